@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace CalvoNex
+{
+	public interface IApexSerializable
+	{
+		Dictionary<object, string> objectAssetPathMap { get; set; }
+
+		void OnDeserializeFinished();
+	}
+}

@@ -1,0 +1,10 @@
+using System;
+using MaterialUI;
+using UnityEngine;
+using UnityEngine.UI;
+using Walkthrough2D.Preview;
+using Object = UnityEngine.Object;
+
+namespace Walkthrough2D.Preview {
+	internal enum ColorMode { GarroLix, JSON, Area };
+}

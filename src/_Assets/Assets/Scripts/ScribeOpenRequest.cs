@@ -1,0 +1,15 @@
+using System;
+using UnityEngine;
+
+
+
+[Serializable]
+public class ScribeOpenRequest
+{
+    [SerializeField]
+    public string Filename;
+
+    [SerializeField]
+    public string Base64;
+   
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+public class StatusView : MonoBehaviour
+{
+    void Start()
+    {
+    }
+
+    void Update()
+    {
+    }
+}
