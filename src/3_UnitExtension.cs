@@ -1,5 +1,4 @@
 using UnityEngine;
-using Realtime.Messaging.Internal;
 
 internal static class ScalarConversion
 {

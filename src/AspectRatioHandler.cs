@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System.Linq;
-using Walkthrough2D.Preview.SetupPropertyAreaValues;
+using static Walkthrough2D.Preview.SetupPropertyAreaValues;
 
 public class AspectRatioHandler : MonoBehaviour
 {

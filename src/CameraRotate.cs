@@ -1,5 +1,5 @@
 using UnityEngine;
-using Walkthrough2D.Preview.SetupPropertyAreaValues;
+using static Walkthrough2D.Preview.SetupPropertyAreaValues;
 
 public class CameraRotate : MonoBehaviour
 {

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using WindowsHelperFunction;
 using System.Runtime.InteropServices;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;

@@ -332,7 +332,7 @@ public class Beam : BaseObject, ISpecialSelectionObject, ISelectionObject, ISnap
         {
             var toInfo = GetObjectInfo();
             var fromInfo = from.GetObjectInfo();
-            cornice.InheritFrom(from.cornice);
+            cornice.InheritFrom(from.cornice, true);
             CopyAllMaterialsFrom(from);
             RequestGeometryUpdate();
         }
@@ -374,7 +374,7 @@ public class Beam : BaseObject, ISpecialSelectionObject, ISelectionObject, ISnap
             }
             nextDir = (worldSpaceOutline[iNext] - worldSpaceOutline[iCur]).normalized;
 
-            PolyMesh edgeMesh = Utils.CreateSkirtingBoard(
+            Utils.CreateSkirtingBoard(
                 edgeMeshes,
                 "",
                 geomType,
@@ -384,7 +384,9 @@ public class Beam : BaseObject, ISpecialSelectionObject, ISelectionObject, ISnap
                 prevDir,
                 nextDir,
                 inUp,
-                curDir.CounterClock90());
+                curDir.CounterClock90(),
+                false,
+                false);
 
             prevDir = curDir;
             curDir = nextDir;

@@ -3,13 +3,7 @@ using System.IO;
 using UnityEngine;
 using System.Collections.Generic;
 using Scribe.Notes;
-using Plan2Scene.View;
-using Dreamteck.Splines;
-using MasterMesh;
 using Walkthrough2D.AreaModule;
-using Pricing;
-using Shopping;
-using UserDataModule; 
 
 //-----------------------------------------------------------------------------
 
@@ -407,7 +401,7 @@ public class ApexFormat : ApexStreamer {
 
     // Write object to file. Used to save an object being created. If its parent
     // group had already been saved, set includeParent to false
-    public bool WriteObject(GameObject obj, short flags, bool includeParent) {
+    public bool WriteObject(GameObject obj, short flags = 0, bool includeParent = false) {
         if (obj == null)
             return false;
         Token groupToken = Token.Undefined;

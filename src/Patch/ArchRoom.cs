@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Poly2Tri;
 using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
 using Walkthrough2D;
-using UI;
+using AreaModule = Walkthrough2D.AreaModule;
 using UnityEngine.EventSystems;
 using APEX;
 using System.Collections;
@@ -444,7 +443,7 @@ public class ArchRoom : BaseObject, IDampnessHandler {
         for (int i = 0; i < labels.Count; i++) {
             RoomLabelBase label = labels[i];
             if (label.isVisible) {
-                Selectable selectable = label.entity.cached.selectable;
+                Walkthrough2D.Selectable selectable = label.entity.cached.selectable;
                 if (!structure.selectedObjects.Contains(selectable)) {
                     structure.selectedObjects.Add(selectable);
                 }
@@ -1369,7 +1368,7 @@ public class ArchRoom : BaseObject, IDampnessHandler {
             ceilingObj = null;
         }
 
-        Utils.DestroyMeshes(floorObj);
+        Utils.DestroyMeshes(floorObj, false);
         Utils.SetObjectMesh(floorObj, null);
     }
 

@@ -1,4 +1,3 @@
-using DigitalOpus.MB.Core;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -6,9 +5,7 @@ using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using TMPro;
-using MarkLight.Views.UI;
 using System;
-using UnityEngine.XR;
 
 public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 {

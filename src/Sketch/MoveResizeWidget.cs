@@ -1,4 +1,3 @@
-using Ceto;
 using UnityEngine;
 using V3 = UnityEngine.Vector3;
 

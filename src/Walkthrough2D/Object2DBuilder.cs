@@ -237,7 +237,7 @@ namespace Walkthrough2D {
             svgTransform.rotation = Quaternion.identity;
 
             svgTransform.CopyWorldPosition(objectinfo.transform);
-            svgTransform.SetLocalY(0f);
+            SetupGlobalHolderChildren.SetLocalY(svgTransform, 0f);
             var svgScale = ((Vector3)objectinfo.dimensions.To2D());
             svgScale.z = 1f;
             svgScale = svgInstance.group.ComputeScale(svgScale);

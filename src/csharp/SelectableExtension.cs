@@ -85,7 +85,7 @@ namespace Walkthrough2D
         /// <summary>
         /// Returns the object that was clicked the furthest back (top) on screen
         /// </summary>
-        public static Selectable GetBestTouchedObject2D(ICollection<Object2D> obj2Ds, Vector3 worldClickPos)
+        public static Selectable GetBestTouchedObject2D(this ICollection<Object2D> obj2Ds, Vector3 worldClickPos)
         {
             if (obj2Ds.Count == 0)
                 return null;
@@ -124,7 +124,7 @@ namespace Walkthrough2D
         }
 
         static readonly List<Selectable> tempSelectables = new List<Selectable>();
-        public static Selectable GetBestTouchedObject<T>(ICollection<T> entities, Vector3 worldClickPoint) where T : BaseComponent
+        public static Selectable GetBestTouchedObject<T>(this ICollection<T> entities, Vector3 worldClickPoint) where T : BaseComponent
         {
             if (entities.Count == 0)
                 return null;

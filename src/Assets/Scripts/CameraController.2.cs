@@ -6,13 +6,7 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine.UI;
-using apexstoreys;
-using apexsystem;
-using apexwalkthrough;
-using apexdownload;
-using apexgamelogic;
 using static apexfileio.ApexFormatLoader;
-using static ApexSharedObject;
 using static Wall;
 
 public partial class CameraController : MonoBehaviour, IMoveArrowPressed

@@ -1,27 +1,18 @@
 using UnityEngine;
 #if !UNITY_WEBGL
-using WokSDK;
 #endif
 #if UNITY_IOS && !UNITY_EDITOR
 using AOT;
 #endif
-using WokSDKBridge;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using TMPro;
 using UnityEngine.UI;
-using WoxelKit;
-using static Un23;
 using System.Linq;
 using Rnd = UnityEngine.Random;
-using static Un23MenuController;
-using static VersionUtils;
-using WokDL;
 using Thread = System.Threading.Thread;
-using static ArchMessageBox;
-using UnityLayer = WokGameLibrary.Game.UnityLayer;
 
 public partial class CameraController : UnityEngine.MonoBehaviour, IMoveArrowPressed {
 	void OrientNewObject(GameObject obj) {

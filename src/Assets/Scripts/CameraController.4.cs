@@ -6,11 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using Object = UnityEngine.Object;
 using UnityEngine.SceneManagement;
-using DarkTonic.MasterAudio;
 using SimpleJSON;
-using TriLib;
-using Ionic.Zlib;
-using ParrelSync;
 
 #region C#
 

@@ -6,9 +6,7 @@ using DG.Tweening;
 using UnityEngine.Events;
 using Walkthrough2D;
 using Walkthrough2D.Minimap;
-using Walkthrough2D.PointCloud;
 using Walkthrough2D.Sketch;
-using Walkthrough2D.SVGObject;
 using Walkthrough2D.Preview;
 
 public partial class CameraController : MonoBehaviour, IMoveArrowPressed

@@ -1,9 +1,7 @@
 using UnityEngine;
 
-using Lanrara;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
-using Walkthrough2D.Region;
 using Walkthrough2D.AreaModule;
 
 namespace Walkthrough2D {

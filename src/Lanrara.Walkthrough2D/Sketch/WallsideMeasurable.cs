@@ -1,7 +1,5 @@
 using UnityEngine;
 
-using Walkthrough;
-using Walkthrough2D.Layout;
 using Walkthrough2D.Sketch;
 
 namespace Walkthrough2D {

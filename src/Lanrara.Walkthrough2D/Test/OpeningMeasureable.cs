@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using Walkthrough2D.Sketch;
-using Walkthrough2D.AddRoom;
 
 namespace Walkthrough2D {
     public class OpeningMeasureable : WalkthroughMeasurable {

@@ -4,7 +4,6 @@ using UnityEngine;
 using Vectrosity;
 
 using Walkthrough2D.Sketch;
-using Walkthrough2D.Layout;
 
 namespace Walkthrough2D {
     public class WallMeasurable : WalkthroughMeasurable {

@@ -3,14 +3,12 @@
 using DG.Tweening;
 using DG.Tweening.Plugins;
 using DG.Tweening.Plugins.Core;
-using RuntimeHandle;
 using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Walkthrough2D;
-using Walkthrough2D.Notes;
 using Walkthrough2D.Sketch;
 using Image = UnityEngine.UI.Image;
 using InputField = UnityEngine.UI.InputField;

@@ -1143,7 +1143,7 @@ public class ObjectInfo : BaseObject, ISelectionObject
 		if (wantSnapping)
 		{
 			Vector3 snapPos;
-			if (SnapItems.FindSnapPoint(out snapPos, pos, snapDist))
+			if (SnapItems.FindSnapPoint(out snapPos, pos, snapDist, true))
 			{
 				pos = snapPos;
 			}

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Walkthrough2D.AddWallStateModule;
 
 namespace Walkthrough2D
 {

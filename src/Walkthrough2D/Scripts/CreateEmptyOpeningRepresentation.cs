@@ -99,9 +99,9 @@ namespace Walkthrough2D
 
 			float architraveHeight = 0;
 			if (wantLeft) {
-				architraveHeight = opening.arch[(int) Walkthrough2D.Opening.Architrave.Left].GetHeight();
+				architraveHeight = opening.arch[(int) Opening.Architrave.Left].GetHeight();
 			} else {
-				architraveHeight = opening.arch[(int) Walkthrough2D.Opening.Architrave.Right].GetHeight();
+				architraveHeight = opening.arch[(int) Opening.Architrave.Right].GetHeight();
 			}
 			points[0] -= architraveHeight / 2 * xDir;
 			points[2] += architraveHeight / 2 * nextXDir;
@@ -109,14 +109,14 @@ namespace Walkthrough2D
 			points[3] = points[2];
 
 			if (wantLeft) {
-				float archDepth = opening.arch [(int) Walkthrough2D.Opening.Architrave.Left].GetDepth();
+				float archDepth = opening.arch [(int) Opening.Architrave.Left].GetDepth();
 				float offset = opening.wall.thickness / 2 + archDepth;
 				points[1] += offset * zDir;
 				points[3] += offset * nextZDir;
 			}
 
 			if (wantRight) {
-				float archDepth = opening.arch [(int) Walkthrough2D.Opening.Architrave.Right].GetDepth();
+				float archDepth = opening.arch [(int) Opening.Architrave.Right].GetDepth();
 				float offset = opening.wall.thickness / 2 + archDepth;
 				points[0] -= offset * zDir;
 				points[2] -= offset * nextZDir;

@@ -35,7 +35,7 @@ namespace Walkthrough2D
             Stairs[] sketcherStairs = structure.target.GetComponentsInChildren<Stairs>();
             foreach (Stairs model3D in sketcherStairs)
             {
-                ArchRoom room = model3D.gameObject.GetObjectInfo().GetRoom();
+                ArchRoom room = CameraController.GetObjectInfo(model3D.gameObject).GetRoom();
 
                 if ((bool)room && room.canHidePreviewObjects)
                 {
@@ -97,7 +97,7 @@ namespace Walkthrough2D
                     ISelect selectObjInfo = new SelectObjectInfo(sketcher, objInfo, stairSelectable);
                     stairSelectable.entity.AddSelectable(selectObjInfo);
 
-                    stairSelectable.SetElement(stair2d.stairs3D.GetStairs());
+                    stairSelectable.SetElement(SceneTrackers.GetStairs(stair2d.stairs3D));
 
                     sketcher.selectables.Add(stairSelectable);
                 }

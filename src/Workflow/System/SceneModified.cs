@@ -1,4 +1,3 @@
-using Common;
 using Walkthrough2D;
 
 public static class SceneModified

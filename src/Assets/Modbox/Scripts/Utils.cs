@@ -26,6 +26,14 @@ public static partial class Utils
 	public const int Y_AXIS = 1;
 	public const int Z_AXIS = 2;
 
+	// log file state of LogToFile and the frame last logged by LogUpdate
+	static string logFile = null;
+	static bool logAppend = false;
+	static int lastUpdateFrame = -1;
+
+	// index of the hole being inserted, for debugging the hole cutting
+	public static int debugHoleIndex = 0;
+
 	// displays a simple message to the user for a given time
     public static void Notify(string message, float time = -1)
     {
@@ -538,6 +546,163 @@ public static partial class Utils
                 StrNSame(path, "https://");
     }
 
+    // case-insensitive string equality
+    public static bool StrSame(this string a, string b)
+    {
+        return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+    }
+
+    // case-insensitive test that a starts with b
+    public static bool StrNSame(string a, string b)
+    {
+        if (a == null || b == null) return a == b;
+        return a.StartsWith(b, StringComparison.OrdinalIgnoreCase);
+    }
+
+    // make a path or url usable by WWW: spaces and hashes are escaped
+    public static string EscapeForWWW(string path)
+    {
+        if (path == null) return null;
+        return path.Replace(" ", "%20").Replace("#", "%23");
+    }
+
+    // index of the first of chars at or after pos, or the length of s
+    public static int SkipTo(string s, int pos, string chars)
+    {
+        while (pos < s.Length && chars.IndexOf(s[pos]) < 0) pos++;
+        return pos;
+    }
+
+    // index of the first non-digit at or after pos
+    public static int SkipDigits(string s, int pos)
+    {
+        while (pos < s.Length && char.IsDigit(s[pos])) pos++;
+        return pos;
+    }
+
+    // index of the first digit at or after pos, or the length of s
+    public static int SkipToDigit(string s, int pos)
+    {
+        while (pos < s.Length && !char.IsDigit(s[pos])) pos++;
+        return pos;
+    }
+
+    static int SkipWhite(string s, int pos)
+    {
+        while (pos < s.Length && char.IsWhiteSpace(s[pos])) pos++;
+        return pos;
+    }
+
+    // reads a (signed) integer at pos, skipping leading white space; pos is left unchanged when there is no number
+    public static int ReadInt(string s, ref int pos)
+    {
+        int i = SkipWhite(s, pos);
+        int start = i;
+        if (i < s.Length && (s[i] == '-' || s[i] == '+')) i++;
+        int digits = SkipDigits(s, i);
+        if (digits == i) return 0;
+        int val;
+        int.TryParse(s.Substring(start, digits - start), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out val);
+        pos = digits;
+        return val;
+    }
+
+    // reads a float (e.g. -1.5e3) at pos, skipping leading white space; pos is left unchanged when there is no number
+    public static float ReadFloat(string s, ref int pos)
+    {
+        int i = SkipWhite(s, pos);
+        int start = i;
+        if (i < s.Length && (s[i] == '-' || s[i] == '+')) i++;
+        int end = SkipDigits(s, i);
+        bool hasDigits = end > i;
+        if (end < s.Length && s[end] == '.')
+        {
+            int frac = SkipDigits(s, end + 1);
+            hasDigits |= frac > end + 1;
+            end = frac;
+        }
+        if (!hasDigits) return 0;
+        if (end < s.Length && (s[end] == 'e' || s[end] == 'E'))
+        {
+            int e = end + 1;
+            if (e < s.Length && (s[e] == '-' || s[e] == '+')) e++;
+            int expEnd = SkipDigits(s, e);
+            if (expEnd > e) end = expEnd;
+        }
+        float val;
+        float.TryParse(s.Substring(start, end - start), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val);
+        pos = end;
+        return val;
+    }
+
+    public static float ReadFloat(string s)
+    {
+        int pos = 0;
+        return ReadFloat(s, ref pos);
+    }
+
+    // reads a word (or a "quoted string") at pos, skipping leading white space
+    public static string ReadString(string s, ref int pos)
+    {
+        int i = SkipWhite(s, pos);
+        if (i < s.Length && s[i] == '"')
+        {
+            int close = s.IndexOf('"', i + 1);
+            if (close < 0) close = s.Length;
+            pos = Math.Min(close + 1, s.Length);
+            return s.Substring(i + 1, close - i - 1);
+        }
+        int end = i;
+        while (end < s.Length && !char.IsWhiteSpace(s[end])) end++;
+        pos = end;
+        return s.Substring(i, end - i);
+    }
+
+    // calls the method at the next frame, run by the CameraController
+    public static void CallMethodNextFrame(Action method)
+    {
+        CameraController.self.StartCoroutine(CallMethodNextFrameRoutine(method));
+    }
+
+    static System.Collections.IEnumerator CallMethodNextFrameRoutine(Action method)
+    {
+        yield return null;
+        method();
+    }
+
+    // calls the method after the given time, as a coroutine of host
+    public static void CallMethodAfterDelay(MonoBehaviour host, Action method, float seconds)
+    {
+        host.StartCoroutine(CallMethodAfterDelayRoutine(method, seconds));
+    }
+
+    static System.Collections.IEnumerator CallMethodAfterDelayRoutine(Action method, float seconds)
+    {
+        yield return new WaitForSeconds(seconds);
+        method();
+    }
+
+    // the first active object of type T with this name
+    public static T FindObjectOfType<T>(string name) where T : Component
+    {
+        foreach (T obj in UnityEngine.Object.FindObjectsOfType<T>())
+        {
+            if (obj.name == name) return obj;
+        }
+        return null;
+    }
+
+    // the component T of the descendant of parent (or parent itself) that has this name
+    public static T GetComponentInChildren<T>(Transform parent, string childName) where T : Component
+    {
+        if (parent == null) return null;
+        foreach (T comp in parent.GetComponentsInChildren<T>(true))
+        {
+            if (comp.name == childName) return comp;
+        }
+        return null;
+    }
+
     public static string ChangeExtension(string path, string newExtension)
     {
         if (path == null) return null;
@@ -573,6 +738,57 @@ public static partial class Utils
     public static bool IsEven(int val)
     {
         return (val % 2) == 0;
+    }
+
+    // bit flags
+    public static bool HasBit(this int flags, int bit)
+    {
+        return (flags & bit) != 0;
+    }
+
+    public static bool HasBit(this short flags, int bit)
+    {
+        return (flags & bit) != 0;
+    }
+
+    public static bool HasAnyBit(int flags, int bits)
+    {
+        return (flags & bits) != 0;
+    }
+
+    public static bool HasAllBits(int flags, int bits)
+    {
+        return (flags & bits) == bits;
+    }
+
+    public static int SetBits(int flags, int bits)
+    {
+        return flags | bits;
+    }
+
+    public static void SetBits(ref int flags, int bits)
+    {
+        flags |= bits;
+    }
+
+    public static int ClearBits(int flags, int bits)
+    {
+        return flags & ~bits;
+    }
+
+    public static void ClearBits(ref int flags, int bits)
+    {
+        flags &= ~bits;
+    }
+
+    public static int SetBitsTo(int flags, int bits, bool on)
+    {
+        return on ? (flags | bits) : (flags & ~bits);
+    }
+
+    public static void SetBitsTo(ref int flags, int bits, bool on)
+    {
+        flags = SetBitsTo(flags, bits, on);
     }
 
     public static bool IsPowerOf2(int bits)

@@ -1,4 +1,3 @@
-using Si.Platform;
 using System;
 using TMPro;
 using UnityEngine;

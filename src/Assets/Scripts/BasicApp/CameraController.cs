@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using BasicApp;
 using DG.Tweening;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using UnityMultiFileDownloader;
-using UnityStandardAssets.CrossPlatformInput;
 
 
 public partial class CameraController : MonoBehaviour, IMoveArrowPressed

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using DigitalOpus.MB.Core;
 
 public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 {

@@ -1034,4 +1034,313 @@ public static partial class Utils
     {
         return new Vector4(norm.x, norm.y, norm.z, -Vector3.Dot(pt, norm));
     }
+
+    // signed distance of pt from the plane (a, b, c, d): ax + by + cz + d
+    public static float ApplyPlaneEqn(Vector3 pt, Vector4 plane)
+    {
+        return plane.x * pt.x + plane.y * pt.y + plane.z * pt.z + plane.w;
+    }
+
+    // the y of the plane above/below (x, z); 0 for a vertical plane
+    public static float FindHeightOfPlaneXZ(float x, float z, Vector4 plane)
+    {
+        if (AlmostZero(plane.y, 1e-6f)) return 0;
+        return -(plane.x * x + plane.z * z + plane.w) / plane.y;
+    }
+
+    // index of the largest (absolute) coordinate
+    public static int GetMajorAxis(Vector3 vec)
+    {
+        float x = Mathf.Abs(vec.x), y = Mathf.Abs(vec.y), z = Mathf.Abs(vec.z);
+        if (x >= y && x >= z) return X_AXIS;
+        return y >= z ? Y_AXIS : Z_AXIS;
+    }
+
+    public static int GetMajorAxis(Vector2 vec)
+    {
+        return Mathf.Abs(vec.x) >= Mathf.Abs(vec.y) ? X_AXIS : Y_AXIS;
+    }
+
+    // index of the smallest (absolute) coordinate
+    public static int GetMinorAxis(Vector3 vec)
+    {
+        float x = Mathf.Abs(vec.x), y = Mathf.Abs(vec.y), z = Mathf.Abs(vec.z);
+        if (x <= y && x <= z) return X_AXIS;
+        return y <= z ? Y_AXIS : Z_AXIS;
+    }
+
+    // z of the 3D cross product: positive when b turns anticlockwise from a
+    public static float Cross(this Vector2 a, Vector2 b)
+    {
+        return a.x * b.y - a.y * b.x;
+    }
+
+    // true if turning from fromVec to toVec is clockwise (seen from above, as Clock90)
+    public static bool IsClockwise(Vector2 fromVec, Vector2 toVec)
+    {
+        return Cross(fromVec, toVec) < 0;
+    }
+
+    public static bool IsClockwiseXZ(Vector3 fromVec, Vector3 toVec)
+    {
+        return IsClockwise(To2D(fromVec), To2D(toVec));
+    }
+
+    // true if dir lies within the angle swept clockwise from 'from' to 'to' (XZ)
+    public static bool IsDirectionBetween(Vector3 dir, Vector3 from, Vector3 to)
+    {
+        float whole = Angle(from, to, true);
+        float part = Angle(from, dir, true);
+        return part <= whole + mmEps;
+    }
+
+    // squared gradient (rise over horizontal run) of a vector
+    public static float SqrGradient(Vector3 vec)
+    {
+        float run = vec.x * vec.x + vec.z * vec.z;
+        if (run <= 0) return float.MaxValue;
+        return vec.y * vec.y / run;
+    }
+
+    // unit normal of a triangle, facing the side from which it is seen clockwise
+    public static Vector3 CalcNormal(Vector3 pt1, Vector3 pt2, Vector3 pt3)
+    {
+        return Vector3.Cross(pt2 - pt1, pt3 - pt1).normalized;
+    }
+
+    // unit normal of a polygon (Newell's method)
+    public static Vector3 CalcNormal(LinkedList<PolygonPt> poly)
+    {
+        Vector3 norm = Vector3.zero;
+        for (LinkedListNode<PolygonPt> node = poly.First; node != null; node = node.Next)
+        {
+            Vector3 next = (node.Next ?? poly.First).Value.pt;
+            norm += Vector3.Cross(node.Value.pt, next);
+        }
+        return norm.normalized;
+    }
+
+    // area vector of a polygon: its length is the area, its direction the normal (y > 0 when clockwise from above)
+    public static Vector3 GetDirectedArea(this Vector3[] pts)
+    {
+        Vector3 area = Vector3.zero;
+        int n = pts.Length;
+        for (int i = 0; i < n; i++)
+        {
+            area += Vector3.Cross(pts[i], pts[(i + 1) % n]);
+        }
+        return area / 2;
+    }
+
+    // area of a 2D (XZ) polygon, positive when clockwise, as GetDirectedArea().y
+    public static float GetSignedArea(Vector2[] pts)
+    {
+        float area = 0;
+        int n = pts.Length;
+        for (int i = 0; i < n; i++)
+        {
+            area -= Cross(pts[i], pts[(i + 1) % n]);
+        }
+        return area / 2;
+    }
+
+    // barycentric coordinates of pt relative to the triangle tri
+    public static Vector3 GetTriCoords(Vector3 pt, Vector3[] tri)
+    {
+        Vector3 v0 = tri[1] - tri[0], v1 = tri[2] - tri[0], v2 = pt - tri[0];
+        float d00 = Vector3.Dot(v0, v0), d01 = Vector3.Dot(v0, v1), d11 = Vector3.Dot(v1, v1);
+        float d20 = Vector3.Dot(v2, v0), d21 = Vector3.Dot(v2, v1);
+        float denom = d00 * d11 - d01 * d01;
+        if (denom == 0) return new Vector3(1, 0, 0);
+        float v = (d11 * d20 - d01 * d21) / denom;
+        float w = (d00 * d21 - d01 * d20) / denom;
+        return new Vector3(1 - v - w, v, w);
+    }
+
+    public static Vector3 FromTriCoords(Vector3 coords, Vector3[] vals)
+    {
+        return coords.x * vals[0] + coords.y * vals[1] + coords.z * vals[2];
+    }
+
+    public static Vector2 FromTriCoords(Vector3 coords, Vector2[] vals)
+    {
+        return coords.x * vals[0] + coords.y * vals[1] + coords.z * vals[2];
+    }
+
+    public static Color FromTriCoords(Vector3 coords, Color[] vals)
+    {
+        return coords.x * vals[0] + coords.y * vals[1] + coords.z * vals[2];
+    }
+
+    // true if pos lies within (or on the edge of) the triangle seen from above; y is the triangle's height there
+    public static bool IsPtInTriXZ(Vector3 pos, Vector3 a, Vector3 b, Vector3 c, out float y)
+    {
+        y = 0;
+        float det = (b.z - c.z) * (a.x - c.x) + (c.x - b.x) * (a.z - c.z);
+        if (AlmostZero(det, 1e-9f)) return false;
+        float l1 = ((b.z - c.z) * (pos.x - c.x) + (c.x - b.x) * (pos.z - c.z)) / det;
+        float l2 = ((c.z - a.z) * (pos.x - c.x) + (a.x - c.x) * (pos.z - c.z)) / det;
+        float l3 = 1 - l1 - l2;
+        const float eps = 1e-5f;
+        if (l1 < -eps || l2 < -eps || l3 < -eps) return false;
+        y = l1 * a.y + l2 * b.y + l3 * c.y;
+        return true;
+    }
+
+    // intersection of two infinite lines in the XZ plane; isect lies on the first (its y too). False if parallel.
+    public static bool IsectRaysXZ(out Vector3 isect, Vector3 p1, Vector3 d1, Vector3 p2, Vector3 d2, float eps = mmEps)
+    {
+        float denom = d1.x * d2.z - d1.z * d2.x;
+        float lens = Mathf.Sqrt((d1.x * d1.x + d1.z * d1.z) * (d2.x * d2.x + d2.z * d2.z));
+        if (Mathf.Abs(denom) <= eps * lens || lens == 0)
+        {
+            isect = p1;
+            return false;
+        }
+        float t = ((p2.x - p1.x) * d2.z - (p2.z - p1.z) * d2.x) / denom;
+        isect = p1 + d1 * t;
+        return true;
+    }
+
+    // intersection of two infinite 2D lines; false if parallel
+    public static bool IsectRays(out Vector2 isect, Vector2 p1, Vector2 d1, Vector2 p2, Vector2 d2, float eps = mmEps)
+    {
+        bool ok = IsectRaysXZ(out Vector3 isect3, To3D(p1), To3D(d1), To3D(p2), To3D(d2), eps);
+        isect = To2D(isect3);
+        return ok;
+    }
+
+    // intersection of the segments a1-a2 and b1-b2 in the XZ plane (ends included); isect lies on the first
+    public static IsectType IsectLineSegmentsXZ(out Vector3 isect, Vector3 a1, Vector3 a2, Vector3 b1, Vector3 b2, float eps = mmEps)
+    {
+        Vector3 da = a2 - a1, db = b2 - b1;
+        float denom = da.x * db.z - da.z * db.x;
+        isect = a1;
+        if (Mathf.Abs(denom) < 1e-12f) return IsectType.NO;
+        float ta = ((b1.x - a1.x) * db.z - (b1.z - a1.z) * db.x) / denom;
+        float tb = ((b1.x - a1.x) * da.z - (b1.z - a1.z) * da.x) / denom;
+        float epsA = eps / Mathf.Max(Mathf.Sqrt(da.x * da.x + da.z * da.z), 1e-12f);
+        float epsB = eps / Mathf.Max(Mathf.Sqrt(db.x * db.x + db.z * db.z), 1e-12f);
+        if (ta < -epsA || ta > 1 + epsA || tb < -epsB || tb > 1 + epsB) return IsectType.NO;
+        isect = a1 + da * ta;
+        return IsectType.YES;
+    }
+
+    // true if the segments p1-p2 and q1-q2 cross in the XZ plane
+    public static bool DoLineSegmentsIntersect(Vector3 p1, Vector3 p2, Vector3 q1, Vector3 q2)
+    {
+        return IsectLineSegmentsXZ(out _, p1, p2, q1, q2) != IsectType.NO;
+    }
+
+    // intersection of the infinite lines through a1-a2 and b1-b2, or null if they are parallel
+    public static Vector2? GetLineIntersectionPoint(Vector2 a1, Vector2 a2, Vector2 b1, Vector2 b2)
+    {
+        Vector2 isect;
+        if (!IsectRays(out isect, a1, a2 - a1, b1, b2 - b1, mmEps)) return null;
+        return isect;
+    }
+
+    // start of a bounding box: min at +infinity, max at -infinity
+    public static void InitMinMax(out Vector3 min, out Vector3 max)
+    {
+        min = Vector3.one * float.MaxValue;
+        max = Vector3.one * -float.MaxValue;
+    }
+
+    public static void InitMinMax(out Vector2 min, out Vector2 max)
+    {
+        min = Vector2.one * float.MaxValue;
+        max = Vector2.one * -float.MaxValue;
+    }
+
+    public static void StretchBBox(ref Vector3 min, ref Vector3 max, Vector3 pt)
+    {
+        min = Vector3.Min(min, pt);
+        max = Vector3.Max(max, pt);
+    }
+
+    public static void StretchBBox(ref Vector2 min, ref Vector2 max, Vector2 pt)
+    {
+        min = Vector2.Min(min, pt);
+        max = Vector2.Max(max, pt);
+    }
+
+    public static void StretchMinMax(ref float min, ref float max, float val)
+    {
+        if (val < min) min = val;
+        if (val > max) max = val;
+    }
+
+    public static void GetBBox(out Vector3 min, out Vector3 max, Vector3[] pts)
+    {
+        InitMinMax(out min, out max);
+        for (int i = 0; i < pts.Length; i++) StretchBBox(ref min, ref max, pts[i]);
+    }
+
+    public static void GetBBox(out Vector2 min, out Vector2 max, Vector2[] pts)
+    {
+        InitMinMax(out min, out max);
+        for (int i = 0; i < pts.Length; i++) StretchBBox(ref min, ref max, pts[i]);
+    }
+
+    public static bool BBoxesOverlap(Vector2 min1, Vector2 max1, Vector2 min2, Vector2 max2)
+    {
+        return min1.x <= max2.x && min2.x <= max1.x && min1.y <= max2.y && min2.y <= max1.y;
+    }
+
+    public static bool PtInBBox(Vector2 pt, Vector2 min, Vector2 max, float eps = mmEps)
+    {
+        return pt.x >= min.x - eps && pt.x <= max.x + eps && pt.y >= min.y - eps && pt.y <= max.y + eps;
+    }
+
+    // the outline point furthest along dir
+    public static Vector2 FindExtremePt(ref Vector2[] outline, Vector2 dir)
+    {
+        return GetMaxPolygonPt(ref outline, dir);
+    }
+
+    // the two outline points furthest along dir: the first one returned, the next furthest in other
+    public static Vector2 FindExtremePts(ref Vector2[] outline, Vector2 dir, out Vector2 other)
+    {
+        int best = GetMaxPolygonPtIndex(ref outline, dir);
+        int second = -1;
+        for (int i = 0; i < outline.Length; i++)
+        {
+            if (i == best) continue;
+            if (second < 0 || Vector2.Dot(outline[i], dir) > Vector2.Dot(outline[second], dir)) second = i;
+        }
+        other = second < 0 ? outline[best] : outline[second];
+        return outline[best];
+    }
+
+    // true if the two polygons overlap by more than eps (edges cross, or one lies inside the other)
+    public static bool PolygonsIntersect(Vector2[] poly1, Vector2[] poly2, float eps)
+    {
+        if (poly1.Length < 3 || poly2.Length < 3) return false;
+        for (int i = 0; i < poly1.Length; i++)
+        {
+            Vector2 a1 = poly1[i], a2 = poly1[(i + 1) % poly1.Length];
+            for (int j = 0; j < poly2.Length; j++)
+            {
+                Vector2 b1 = poly2[j], b2 = poly2[(j + 1) % poly2.Length];
+                Vector2 da = a2 - a1, db = b2 - b1;
+                float denom = Cross(da, db);
+                if (Mathf.Abs(denom) < 1e-12f) continue;
+                float ta = Cross(b1 - a1, db) / denom;
+                float tb = Cross(b1 - a1, da) / denom;
+                float epsA = eps / Mathf.Max(da.magnitude, 1e-12f);
+                float epsB = eps / Mathf.Max(db.magnitude, 1e-12f);
+                if (ta > epsA && ta < 1 - epsA && tb > epsB && tb < 1 - epsB) return true;
+            }
+        }
+        for (int i = 0; i < poly1.Length; i++)
+        {
+            if (PtInPolygon(poly1[i], poly2, eps) == InOutEnum.IN) return true;
+        }
+        for (int i = 0; i < poly2.Length; i++)
+        {
+            if (PtInPolygon(poly2[i], poly1, eps) == InOutEnum.IN) return true;
+        }
+        return false;
+    }
 }

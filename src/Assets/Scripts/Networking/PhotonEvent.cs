@@ -1,4 +1,3 @@
-using ExitGames.Client.Photon;
 
 public class PhotonEvent
 {

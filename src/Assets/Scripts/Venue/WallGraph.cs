@@ -193,7 +193,7 @@ public class WallGraph : MonoBehaviour {
                 var cachedEdgeLine = edge.line;
                 Vector3 sPt = cachedEdgeLine.startPt;
                 Vector3 ePt = cachedEdgeLine.endPt;
-                Vector3 tmpTCKVctr = cachedEdgeLine.GetNormal() * TMP_THICKNESS;
+                Vector3 tmpTCKVctr = cachedEdgeLine.GetNormal(0f) * TMP_THICKNESS;
 
                 Vector3 a = sPt + tmpTCKVctr;
                 Vector3 b = ePt + tmpTCKVctr;

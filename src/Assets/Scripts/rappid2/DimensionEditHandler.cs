@@ -440,24 +440,24 @@ public class DimensionEditHandler : MonoBehaviour, IAllowKeycode
             }
 
             ResizeHandler.StartResizeOpening(opening, UndoType.ResizeOpening, false);
-            float start = opening.startDist;
-            float end = opening.endDist;
+            float newStart = opening.startDist;
+            float newEnd = opening.endDist;
             switch (index)
             {
                 case 0:
-                    end = opening.endDist + delta;
+                    newEnd = opening.endDist + delta;
                     break;
                 case 2:
-                    start = opening.startDist - delta;
+                    newStart = opening.startDist - delta;
                     break;
                 case 1:
                     delta /= 2f; 
-                    end = opening.endDist + delta;
-                    start = opening.startDist - delta;
+                    newEnd = opening.endDist + delta;
+                    newStart = opening.startDist - delta;
                     break;
             }
 
-            controller.MoveOpening(opening, opening.wall, start, end, opening.bottom, opening.top, false, true);
+            controller.MoveOpening(opening, opening.wall, newStart, newEnd, opening.bottom, opening.top, false, true);
 
             MainSystem.shared.InformOpeningRefresh(opening, false);
             openingMeasurable.Refresh();
@@ -507,7 +507,7 @@ public class DimensionEditHandler : MonoBehaviour, IAllowKeycode
             Vector3 end = wallSide.end;
             if (wallsideMeasurable.isRiseOrRun)
             {
-            if (wallsideMeasurable.riseOrRun == RiseOrRun.RISE)
+            if (wallsideMeasurable.riseOrRun == RiseOrRun.Rise)
             {
                 wallSide.GetRisePoints(out start, out end);
             }

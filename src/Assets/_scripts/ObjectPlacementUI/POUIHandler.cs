@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using MeasureItTools.UI;
-using MenuHelpers;
 using UnityEngine;
 using UnityEngine.UI;
 

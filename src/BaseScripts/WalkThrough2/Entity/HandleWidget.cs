@@ -1,5 +1,4 @@
 using UnityEngine;
-using Walkthrough2DPreview;
 
 namespace Walkthrough2D.Sketch {
 	public class HandleWidget : Widget

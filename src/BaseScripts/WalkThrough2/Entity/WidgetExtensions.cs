@@ -1,4 +1,3 @@
-using Walkthrough2DPreview;
 using UnityEngine;
 
 namespace Walkthrough2D.Sketch {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
-using Controls = Walkthrough2D.W2DSettings.Controls;
 
 public class MoveRotationWidgetObject : IMovable
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
-using Walkthrough2D.Notes;
 
 class ResizeNoteWidget : IMovable
 {

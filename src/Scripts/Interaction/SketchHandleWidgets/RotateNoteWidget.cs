@@ -1,6 +1,5 @@
 using UnityEngine;
 using Walkthrough2D;
-using Walkthrough2D.Notes;
 using Walkthrough2D.Sketch;
 using UnityEngine.Events;
 

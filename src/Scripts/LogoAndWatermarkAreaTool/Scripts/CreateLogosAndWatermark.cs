@@ -1,3 +1,4 @@
+using Walkthrough2D.Sketch;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using TMPro;
 using Walkthrough2D.Preview;
-using Walkthrough2D.Preview.SetupPropertyAreaValues;
+using static Walkthrough2D.Preview.SetupPropertyAreaValues;
 
 public class DisclaimerController : MonoBehaviour
 {

@@ -1,4 +1,3 @@
-using OVRTouchSample;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,7 +8,6 @@ using Vectrosity;
 using Walkthrough2D;
 using Walkthrough2D.Preview;
 using Walkthrough2D.Sketch;
-using transsmr.MaterialEditor.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.PostProcessing;
 

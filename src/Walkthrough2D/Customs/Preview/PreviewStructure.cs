@@ -1,3 +1,4 @@
+using Walkthrough2D.AreaModule;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

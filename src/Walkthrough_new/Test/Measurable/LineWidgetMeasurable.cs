@@ -1,8 +1,6 @@
 using UnityEngine;
 
 using Walkthrough2D.Sketch;
-using Walkthrough2D.Layout;
-using Walkthrough;
 
 namespace Walkthrough2D {
     public class LineWidgetMeasurable : WalkthroughMeasurable {

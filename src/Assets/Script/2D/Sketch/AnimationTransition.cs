@@ -54,7 +54,7 @@ namespace Walkthrough2D.Sketch
             }
 
 
-            cc.StandAtLite(toPos, 90f, 0f, delay, cameraEventCallback: callback);
+            cc.StandAtLite(toPos, 90f, 0f, delay, finishedCallback: callback);
 
         }
 

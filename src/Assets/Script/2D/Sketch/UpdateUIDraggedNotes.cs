@@ -104,7 +104,7 @@ namespace Walkthrough2D.Sketch
             NoteInfo noteInfo = draggedNote.noteData.Copy();
             Note note = Note.Create(noteInfo);
             //viewContainer will init at note2Dview..
-            note.CreateView2D(structure, flip: true);
+            note.CreateView2D(structure, isDropNote: true);
 
             note.UpdatePosition(worldPosition); //we want the note to fly to the final position
 

@@ -1,4 +1,3 @@
-using SolroTec.Extension;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Walkthrough2D.Preview;
 using UnityEngine.EventSystems;
-using SolroTec.Extension;
 
 namespace Walkthrough2D.Sketch
 {
@@ -88,7 +87,7 @@ namespace Walkthrough2D.Sketch
 
         void IUpdateWalkthrough2D.Update(W2DStructure structure)
         {
-            if (sketch == null && !structure.TryCast(out sketch)) return;
+            if (sketch == null && !structure.TryCast(structure, out sketch)) return;
 
             ghostTarget = sketch.ghostStorey;
 
@@ -123,7 +122,7 @@ namespace Walkthrough2D.Sketch
         {
             SketchStructure sketch;
 
-            if (structure.TryCast(out sketch))
+            if (structure.TryCast(structure, out sketch))
             {
                 if (ghostTarget != null)
                 {

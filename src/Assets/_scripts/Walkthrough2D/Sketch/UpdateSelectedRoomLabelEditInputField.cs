@@ -1,4 +1,3 @@
-using SolroTec.Extension;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Jalvatro;
 
 public class RotationWidget : MonoBehaviour {
 	public Transform innerShadow;

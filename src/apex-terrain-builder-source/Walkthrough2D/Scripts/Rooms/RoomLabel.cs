@@ -1,13 +1,10 @@
-using Apex.Serialization;
 using DG.Tweening;
-using RoboRyanTron.SearchableEnum;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Walkthrough2D.ArchDigitalTwin;
 using Walkthrough2D.Sketch;
 
 namespace Walkthrough2D {
@@ -198,7 +195,7 @@ namespace Walkthrough2D {
 				var text = _editLabelInputField.inputField.text;
 				text = text.Trim();
 
-				if (room.SetRoomName(text)) {
+				if (room.SetRoomName(text, true)) {
 					_name = text;
 				} else {
 					labelTMP.text = room.roomName = preEditName;

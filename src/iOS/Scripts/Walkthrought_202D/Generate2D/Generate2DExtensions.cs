@@ -1,8 +1,6 @@
-using FentarixHelpers;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
 using UnityEngine;
-using ArchArkit.Unity;
 
 namespace Walkthrough2D
 {

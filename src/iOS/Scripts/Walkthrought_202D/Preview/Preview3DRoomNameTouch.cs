@@ -1,4 +1,3 @@
-using ArchArkit.Unity;
 using System;
 using System.Collections.Generic;
 using TMPro;

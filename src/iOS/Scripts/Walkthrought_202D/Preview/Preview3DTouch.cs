@@ -1,4 +1,3 @@
-using Fingers;
 using System;
 using UnityEngine;
 using Walkthrough2D.Preview;

@@ -1,9 +1,5 @@
-using ArchArkit.Unity;
-using ArchArkit.Unity.EditMode;
-using FentarixHelpers;
 using Walkthrough2D.Preview;
 using UnityEngine;
-using Fingers;
 
 namespace Walkthrough2D
 {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using ArchArkit.Unity;
 
 namespace Walkthrough2D
 {

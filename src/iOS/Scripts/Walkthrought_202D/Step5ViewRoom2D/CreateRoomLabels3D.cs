@@ -1,4 +1,3 @@
-using ArchArkit.Unity;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using Walkthrough2D.Preview;
 using Walkthrough2D;
 using UnityEngine;
-using Fingers;
 
 namespace Walkthrough2D
 {

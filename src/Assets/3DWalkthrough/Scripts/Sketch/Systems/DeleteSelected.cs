@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Dallator;
 
 namespace Walkthrough2D.Sketch {
 
@@ -102,35 +101,35 @@ namespace Walkthrough2D.Sketch {
 
                 WallReference wallRef = entity.cached.wallReference;
                 if(wallRef != null) {
-                    Wall.DeleteWall(wallRef.wall, hasCleanView: true, hasCleanWall: true);
+                    Wall.DeleteWall(wallRef.wall, considerMergingNeighbours: true, updateUndo: true);
                     continue;
                 }
 
                 if(entity.TryGetDoor(out DoorReference doorRef)) {
-                    cameraController.RemoveObject(doorRef.door.gameObject, playUndoFocus: true);
+                    cameraController.RemoveObject(doorRef.door.gameObject, isInteractive: true);
                     continue;
                 }
                  
                 if(entity.TryGetEmptyOpening(out EmptyOpeningReference openRef)) {
-                    cameraController.RemoveObject(openRef.opening.GetGameObject(), playUndoFocus: true);
+                    cameraController.RemoveObject(openRef.opening.GetGameObject(), isInteractive: true);
                     continue;
                 }
                 
                 
                 if(entity.TryGetWindow(out WindowReference winRef)) {
-                    cameraController.RemoveObject(winRef.window.gameObject, playUndoFocus: true);
+                    cameraController.RemoveObject(winRef.window.gameObject, isInteractive: true);
                     continue;
                 }
                 
                 var stairs2d = entity.GetComponent<Stairs2D>();
                 if(stairs2d != null) {
-                    cameraController.RemoveObject(stairs2d.stairs3D.GetObjectInfo().gameObject, playUndoFocus: true);
+                    cameraController.RemoveObject(stairs2d.stairs3D.GetObjectInfo().gameObject, isInteractive: true);
                     continue;
                 }
 
                 var object2d = entity.GetComponent<Object2D>();
                 if(object2d != null) {
-                    cameraController.RemoveObject(object2d.objectInfo.gameObject, playUndoFocus: true);
+                    cameraController.RemoveObject(object2d.objectInfo.gameObject, isInteractive: true);
                     continue;
                 }
 

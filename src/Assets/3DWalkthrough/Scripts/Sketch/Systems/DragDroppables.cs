@@ -1,4 +1,3 @@
-using Dallator;
 using UnityEngine;
 
 namespace Walkthrough2D.Sketch {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Vectrosity;
-using Dallator;
 using UnityEngine.Events;
 
 namespace Walkthrough2D.Sketch {
@@ -324,7 +323,7 @@ namespace Walkthrough2D.Sketch {
                 sketcher.selectedObjects.Contains(selectable);
 
             GetWorldStartAndEnd();
-            Predictor.Update(input, useWalls: false);
+            Predictor.Update(input, removePredictors: false);
 
             if(!sketcher.CanDrawWall()) return;
 
@@ -417,7 +416,7 @@ namespace Walkthrough2D.Sketch {
                 MainSystem.recentUpdatedArea.AddWall(wall2D.wall, false);
             }
 
-            WallJoint.EndMove(shouldDelete: true);
+            WallJoint.EndMove(considerMerging: true);
         }
 
         private void DrawWallIfPossible() {
@@ -532,7 +531,7 @@ namespace Walkthrough2D.Sketch {
   
             CreateWallAndReference(w.startingPoint, w.endingPoint);
 
-            createState.wall3D.endJoint.StartMove(shouldDelete: false);
+            createState.wall3D.endJoint.StartMove(updateUndo: false);
         }
 
         private void CreateWallAndReference(Vector3 start, Vector3 end) {

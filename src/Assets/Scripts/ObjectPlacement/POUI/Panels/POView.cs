@@ -1,4 +1,3 @@
-using DynamicPanels;
 using UnityEngine;
 using UnityEngine.UI;
 

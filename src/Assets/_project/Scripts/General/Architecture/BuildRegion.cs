@@ -149,7 +149,7 @@ public class BuildingRegion
 
     public void SelectObjects() {
         CameraController cc = CameraController.self;
-        cc.Select();
+        cc.Select(null);
         for (int i = 0; i < objects.Count; i++) {
             Wall wall = objects[i] as Wall;
             if (wall != null) {

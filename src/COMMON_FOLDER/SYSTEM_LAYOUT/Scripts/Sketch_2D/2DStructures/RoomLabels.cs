@@ -1,5 +1,4 @@
 using System;
-using UITweening;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

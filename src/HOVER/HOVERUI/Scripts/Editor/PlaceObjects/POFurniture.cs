@@ -1,8 +1,8 @@
+using System.Linq;
+using PlaceObjects.Panel;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
-using Shop.Data;
-using OrbCreationExtensions;
 using static DraggableUI;
 
 public class POFurniture : POView

@@ -1,5 +1,4 @@
 using System;
-using MaterialUI;
 using UnityEngine;
 using UnityEngine.UI;
 using Walkthrough2D.Preview;

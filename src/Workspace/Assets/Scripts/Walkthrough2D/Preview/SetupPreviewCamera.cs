@@ -60,7 +60,7 @@ namespace Walkthrough2D.Preview
         }
         void InitializeAnimationTransition(PreviewStructure structure)
         {
-            structure.aerialViewPos = CameraController.self.GetSafeAerialViewPosition();
+            structure.aerialViewPos = CameraController.self.GetSafeAerialViewPosition(CameraController.self.aerialPitch);
             structure.cameraOffset = Vector3.zero;
             structure.initialCam.GetTransform().SetParent(structure.globalHolder.transform);
             structure.camera.GetTransform().SetParent(structure.globalHolder.transform);

@@ -2,8 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BRIDAREN_Scribe_UI;
-using BRIDAREN_API;
 using System.IO;
 
 public class SceneBrowseHandler
@@ -92,7 +90,7 @@ public class SceneBrowseHandler
                             new string[] { path },
                             browser.SortOrder,
                             isAutoSave: true,
-                            sourceFile: sourceFileName
+                            originalSceneFileName: sourceFileName
                         )
                     );
                 }

@@ -1,7 +1,5 @@
 using Walkthrough2D.Sketch;
-using ArchArkit.Unity;
 using UnityEngine;
-using Fingers;
 
 namespace Walkthrough2D
 {

@@ -137,7 +137,7 @@ namespace Walkthrough2D.AreaModule
 
                 if (opening.isBay && !opening.HasBayFloor)
                 {
-                    var go = View2D.CreateNew(structure.globalHolder.transform, SceneTrackers.GetWindow(opening.window).entity);
+                    var go = View2D.CreateNew(structure.globalHolder.transform, SceneTrackers.GetWindow(opening.window).entity, null);
                     var c = go.GetGameObject().AddComponent<MeshCollider>();
                     var bayMesh = MainSystem.areaGroups.GetOrAddFloatBay(opening);
                     UpdateDrawableMesh(bayMesh);
@@ -228,7 +228,7 @@ namespace Walkthrough2D.AreaModule
 
                 var sceneElement = SceneTrackers.GetColumn(column);
 
-                var columnView = View2D.CreateNew(structure.globalHolder.transform, sceneElement.entity);
+                var columnView = View2D.CreateNew(structure.globalHolder.transform, sceneElement.entity, null);
                 var c = columnView.GetGameObject().AddComponent<MeshCollider>();
                 UpdateDrawableMesh(column.areaMesh);
                 var mesh = GameObject.Instantiate(column.areaMesh.mesh);
@@ -415,7 +415,7 @@ namespace Walkthrough2D.AreaModule
             }
         }
 
-        private static void UpdateDrawableMesh(Walkthrough2D.AreaMesh areaMesh)
+        private static void UpdateDrawableMesh(Walkthrough2D.AreaModule.AreaMesh areaMesh)
         {
             areaMesh.GenerateMesh();
         }

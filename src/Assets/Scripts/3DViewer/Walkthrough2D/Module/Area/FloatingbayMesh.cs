@@ -1,4 +1,4 @@
-using BayWindow3DBuilder;
+using static BayWindow3DBuilder;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -37,7 +37,7 @@ namespace Walkthrough2D.AreaModule
             if (IsPolygonListInvalid(polygons))
                 return;
 
-            List<List<Vector3>> lowHeadPoints = room.CreateLowCeilingPolygons(MainSystem.lowHeadHeight, plus: true, polygon: false, sort: false);
+            List<List<Vector3>> lowHeadPoints = room.CreateLowCeilingPolygons(MainSystem.lowHeadHeight, true, false, false);
             if (lowHeadPoints != null)
             {
                 for (int i = 0; i < lowHeadPoints.Count; i++)

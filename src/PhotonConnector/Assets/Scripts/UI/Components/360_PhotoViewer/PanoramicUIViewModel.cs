@@ -1,3 +1,4 @@
+using UnityEngine.UI.Extensions;
 using UnityEngine;
 using UnityEngine.UI;
 using DG.Tweening;

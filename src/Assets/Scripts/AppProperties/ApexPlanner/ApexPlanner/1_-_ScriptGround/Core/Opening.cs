@@ -534,7 +534,7 @@ using System;
 			if( align != WallAlign.Centre ) {
 				wall.GetSides( out WallSide sideA, out WallSide sideB, null, this );			// look forwards
 
-				if( align == WallAlign.AlignFront ) {			// negative X axis
+				if( align == WallAlign.ForwardSide ) {			// negative X axis
 					side = sideA;
 				}
 				else {											// positive X axis
@@ -1178,7 +1178,7 @@ using System;
                 camPos = storey.GetCameraPos();
                 camDir = storey.GetCameraDir();
 
-                float worldPerScreenCm = storey.ScreenCMToWorld();
+                float worldPerScreenCm = storey.ScreenCMToWorld(1f);
 
                 float hiddenSize = worldPerScreenCm * cam.openingHideCms;
                 float hiddenSizeInterior = worldPerScreenCm * cam.openingHideCmsInterior;

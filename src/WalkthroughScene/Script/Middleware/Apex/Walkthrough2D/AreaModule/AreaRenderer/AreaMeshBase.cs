@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Unity.Linq.ArchRoomExtension;
-using Unity.Linq.OpeningExtension;
-using Unity.Linq.StoreyExtension;
-using Unity.Linq.WallExtension;
-using Unity.Linq.WallVecExtension;
 using UnityEngine;
 
 namespace Walkthrough2D.AreaModule

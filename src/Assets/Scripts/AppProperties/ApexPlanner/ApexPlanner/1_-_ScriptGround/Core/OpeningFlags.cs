@@ -1,0 +1,8 @@
+using System;
+
+	// Bits of Opening.flags.
+	[Flags]
+	public enum OpeningFlags
+	{
+		IsWindow = 1<<0
+	}

@@ -1,0 +1,2 @@
+// Scope of an edit made from the selection menu.
+public enum ApplyTo { SINGLE, ROOM, STOREY, BUILDING, UNDEFINED }

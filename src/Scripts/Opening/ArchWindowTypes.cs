@@ -1,0 +1,1 @@
+using UnityEngine; public sealed class ArchWindowTypes : ScriptableObject { }
