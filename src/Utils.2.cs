@@ -932,4 +932,211 @@ public static partial class Utils {
 
         return newMesh;
     }
+
+    // World bounding box of the renderers of obj and its descendants
+    public static void GetBBox(GameObject obj, out Vector3 min, out Vector3 max) {
+        InitMinMax(out min, out max);
+        foreach (Renderer r in obj.GetComponentsInChildren<Renderer>()) {
+            Bounds b = r.bounds;
+            StretchBBox(ref min, ref max, b.min);
+            StretchBBox(ref min, ref max, b.max);
+        }
+        if (min.x > max.x) {
+            min = max = obj.transform.position;
+        }
+    }
+
+    // World bounds of the renderers under root, leaving out the branch under exclude
+    public static Bounds GetTotalBounds(this Transform root, Transform exclude = null) {
+        GetTotalBounds(out Vector3 min, out Vector3 max, root, exclude);
+        Bounds bounds = new Bounds();
+        bounds.SetMinMax(min, max);
+        return bounds;
+    }
+
+    public static void GetTotalBounds(out Vector3 min, out Vector3 max, Transform root, Transform exclude = null) {
+        if (!TryGetTotalBounds(out min, out max, root, exclude)) {
+            min = max = root.position;
+        }
+    }
+
+    // false if nothing under root is rendered
+    public static bool TryGetTotalBounds(this Transform root, out Bounds bounds) {
+        bool found = TryGetTotalBounds(out Vector3 min, out Vector3 max, root, null);
+        bounds = new Bounds();
+        if (found) {
+            bounds.SetMinMax(min, max);
+        }
+        return found;
+    }
+
+    static bool TryGetTotalBounds(out Vector3 min, out Vector3 max, Transform root, Transform exclude) {
+        InitMinMax(out min, out max);
+        bool found = false;
+        foreach (Renderer r in root.GetComponentsInChildren<Renderer>()) {
+            if (exclude != null && IsAncestor(exclude, r.transform)) {
+                continue;
+            }
+            Bounds b = r.bounds;
+            StretchBBox(ref min, ref max, b.min);
+            StretchBBox(ref min, ref max, b.max);
+            found = true;
+        }
+        return found;
+    }
+
+    // Box of the colliders of obj (and descendants) in the local coords of relativeTo, leaving out the branch under exclude
+    public static bool GetRelativeColliderBBox(GameObject obj, Transform relativeTo, out Vector3 min, out Vector3 max, Transform exclude = null) {
+        InitMinMax(out min, out max);
+        if (obj == null) {
+            min = max = Vector3.zero;
+            return false;
+        }
+        bool found = false;
+        foreach (Collider c in obj.GetComponentsInChildren<Collider>()) {
+            if (exclude != null && IsAncestor(exclude, c.transform)) {
+                continue;
+            }
+            Bounds b = c.bounds;
+            if (b.size == Vector3.zero && b.center == Vector3.zero) {
+                continue;
+            }
+            Vector3 bmin = b.min, bmax = b.max;
+            for (int i = 0; i < 8; i++) {
+                Vector3 corner = new Vector3((i & 1) == 0 ? bmin.x : bmax.x, (i & 2) == 0 ? bmin.y : bmax.y, (i & 4) == 0 ? bmin.z : bmax.z);
+                StretchBBox(ref min, ref max, relativeTo != null ? relativeTo.InverseTransformPoint(corner) : corner);
+            }
+            found = true;
+        }
+        if (!found) {
+            min = max = Vector3.zero;
+        }
+        return found;
+    }
+
+    // Local bounds of the object's own mesh (empty if it has none)
+    public static Bounds GetMeshBounds(this GameObject obj) {
+        Mesh mesh = GetObjectMesh(obj);
+        if (mesh == null) {
+            return new Bounds();
+        }
+        Vector3[] vs = mesh.vertices;
+        if (vs.Length == 0) {
+            return new Bounds();
+        }
+        GetBBox(out Vector3 min, out Vector3 max, vs);
+        Bounds bounds = new Bounds();
+        bounds.SetMinMax(min, max);
+        return bounds;
+    }
+
+    // World bounds of the object and its descendants
+    public static Bounds GetObjectBounds(GameObject obj) {
+        GetBBox(obj, out Vector3 min, out Vector3 max);
+        Bounds bounds = new Bounds();
+        bounds.SetMinMax(min, max);
+        return bounds;
+    }
+
+    // Sets the layer of transform and all its descendants, leaving those on ignoreLayer as they are
+    public static void SetRecursiveLayer(Transform transform, int layer, int ignoreLayer = -1) {
+        if (transform.gameObject.layer != ignoreLayer || ignoreLayer < 0) {
+            transform.gameObject.layer = layer;
+        }
+        for (int i = 0; i < transform.childCount; i++) {
+            SetRecursiveLayer(transform.GetChild(i), layer, ignoreLayer);
+        }
+    }
+
+    public static void SetEmission(Material material, Color color) {
+        if (material == null) {
+            return;
+        }
+        if (color.r > 0 || color.g > 0 || color.b > 0) {
+            material.EnableKeyword("_EMISSION");
+        } else {
+            material.DisableKeyword("_EMISSION");
+        }
+        material.SetColor("_EmissionColor", color);
+    }
+
+    // The material, given a shader if it has lost its own
+    public static Material GetSafeMaterial(Material material) {
+        if (material != null && material.shader == null) {
+            material.shader = Shader.Find("Standard");
+        }
+        return material;
+    }
+
+    // true if the two materials look the same: shader, colour and tiling (and name, and main texture, when asked)
+    public static bool CompareMaterialProperties(Material a, Material b, bool compareNames, bool compareTextures) {
+        if (a == null || b == null) {
+            return a == b;
+        }
+        if (compareNames && a.name != b.name) {
+            return false;
+        }
+        if (a.shader != b.shader || a.color != b.color) {
+            return false;
+        }
+        if (a.mainTextureScale != b.mainTextureScale || a.mainTextureOffset != b.mainTextureOffset) {
+            return false;
+        }
+        return !compareTextures || a.mainTexture == b.mainTexture;
+    }
+
+    public static Rect RectUnion(Rect a, Rect b) {
+        return Rect.MinMaxRect(Mathf.Min(a.xMin, b.xMin), Mathf.Min(a.yMin, b.yMin), Mathf.Max(a.xMax, b.xMax), Mathf.Max(a.yMax, b.yMax));
+    }
+
+    // Grows the movable sides of rect to at least minWidth x minHeight
+    public static Rect CheckMinimumSize(Rect rect, RectMask movableSides, float minWidth, float minHeight) {
+        if (rect.width < minWidth) {
+            if ((movableSides & RectMask.Right) != 0) {
+                rect.xMax = rect.xMin + minWidth;
+            } else if ((movableSides & RectMask.Left) != 0) {
+                rect.xMin = rect.xMax - minWidth;
+            }
+        }
+        if (rect.height < minHeight) {
+            if ((movableSides & RectMask.Top) != 0) {
+                rect.yMax = rect.yMin + minHeight;
+            } else if ((movableSides & RectMask.Bottom) != 0) {
+                rect.yMin = rect.yMax - minHeight;
+            }
+        }
+        return rect;
+    }
+
+    // Keeps rect clear of obstacle: when resizing, the movable sides stop at the obstacle; else the rect is moved sideways
+    // to the nearer free side within boundary, and boundary shrinks to that side of the obstacle.
+    public static Rect MoveToAvoidCollision(Rect rect, Rect obstacle, ref Rect boundary, RectMask movableSides, bool isResizing, float minWidth, float minHeight) {
+        if (!rect.Overlaps(obstacle)) {
+            return rect;
+        }
+        if (isResizing) {
+            if ((movableSides & RectMask.Left) != 0 && obstacle.center.x < rect.center.x) {
+                rect.xMin = Mathf.Min(obstacle.xMax, rect.xMax - minWidth);
+            } else if ((movableSides & RectMask.Right) != 0 && obstacle.center.x >= rect.center.x) {
+                rect.xMax = Mathf.Max(obstacle.xMin, rect.xMin + minWidth);
+            } else if ((movableSides & RectMask.Bottom) != 0 && obstacle.center.y < rect.center.y) {
+                rect.yMin = Mathf.Min(obstacle.yMax, rect.yMax - minHeight);
+            } else if ((movableSides & RectMask.Top) != 0 && obstacle.center.y >= rect.center.y) {
+                rect.yMax = Mathf.Max(obstacle.yMin, rect.yMin + minHeight);
+            }
+            return rect;
+        }
+        float moveLeft = obstacle.xMin - rect.xMax;
+        float moveRight = obstacle.xMax - rect.xMin;
+        bool leftFits = rect.xMin + moveLeft >= boundary.xMin;
+        bool rightFits = rect.xMax + moveRight <= boundary.xMax;
+        if (leftFits && (!rightFits || -moveLeft <= moveRight)) {
+            rect.x += moveLeft;
+            boundary.xMax = Mathf.Min(boundary.xMax, obstacle.xMin);
+        } else if (rightFits) {
+            rect.x += moveRight;
+            boundary.xMin = Mathf.Max(boundary.xMin, obstacle.xMax);
+        }
+        return rect;
+    }
 }

@@ -5,6 +5,12 @@ using System.Collections.Generic;
 
 public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 {
+	/** Walls moved in the current move operation (StartMoveWall to EndMoveWall), the positions along their
+		direction where they started, and the objects snapped to them; null between moves. */
+	public static List<Wall> movedWalls;
+	public static List<float> movedWallStartDots;
+	public static List<ObjectInfo> snappedObjs;
+
 	public static void StartMoveWall(bool updateUndo = false)
 	{
 		movedWalls = new List<Wall>();
@@ -22,6 +28,48 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 			UndoAction.StartLongAction();
 			UndoAction.Open(UndoType.MoveWall);
 		}
+	}
+
+	/** Adds this wall to the walls of the current move, noting where it started and the objects snapped to it. */
+	public void AddMovingWall()
+	{
+		if (movedWalls == null || movedWalls.Contains(this))
+			return;
+		movedWalls.Add(this);
+		movedWallStartDots.Add(Vector3.Dot(offsetStartPt, wallVecs[0].dir));
+		if (snappedObjs != null)
+			AddSnappedObjects(snappedObjs);
+	}
+
+	/** Adds the storey's objects that are snapped to any side of this wall (once each). */
+	public void AddSnappedObjects(List<ObjectInfo> objs)
+	{
+		if (storey == null)
+			return;
+		foreach (ObjectInfo info in storey.GetComponentsInChildren<ObjectInfo>(true))
+		{
+			if (objs.Contains(info))
+				continue;
+			if (IsSideOfThis(info.snappedWall) || IsSideOfThis(info.snappedWall2) || IsSideOfThis(info.snappedWall3))
+				objs.Add(info);
+		}
+	}
+
+	bool IsSideOfThis(WallSide side)
+	{
+		return side != null && side.wall == this;
+	}
+
+	/** Whether this wall can be slid sideways, dragging only the joint other than the given one: it must be whole,
+		unlocked, and that other joint must join no more than one other wall. */
+	public bool SafeToMoveWall(WallJoint joint)
+	{
+		if (isBeingDeleted || !AreJointsSetUp())
+			return false;
+		if (wallVecs[0].IsLocked() || wallVecs[1].IsLocked())
+			return false;
+		WallJoint other = joint == startJoint ? endJoint : (joint == endJoint ? startJoint : null);
+		return other != null && other.GetNumWallVecs() <= 2;
 	}
 
 	public static void EndMoveWall()
@@ -794,6 +842,12 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 					return opening;
 		}
 		return null;
+	}
+
+	/** Iterates over every wall of the building: pass null to start, then the last wall; null at the end. */
+	public static Wall ForEachWall(Wall prev)
+	{
+		return CameraController.self.ForEachWall(prev);
 	}
 
 	public WallSide ForEachWallSide(WallSide side)

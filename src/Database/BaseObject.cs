@@ -194,4 +194,8 @@ public enum BaseFlags
     IsBeingDeleted=0x00000001,
     HasRegionNames=0x00000002,
     IsVisualized=0x00000004,
+    AddedToUndo=0x00000008,             // saved in the open undo action
+    AddedToUndoRecursive=0x00000010,    // saved with its children in the open undo action
+    AddedToUndoMask=AddedToUndo | AddedToUndoRecursive,
+    BeingCreated=0x00000800,            // being created: as an undo flag, the same bit as ApexFormat.isCreating
 }

@@ -466,6 +466,60 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
         return ForEachRoom(null, false);
     }
 
+    // Iterators over the whole building, storey by storey from the lowest: pass null to start, then the last item; null at the end.
+
+    public ArchRoom ForEachRoom(ArchRoom room, bool includeExterior = false)
+    {
+        Storey storey = room == null ? Storey.lowest : room.storey;
+        room = room == null ? (storey != null ? storey.firstRoom : null) : room.nextRoom;
+        while (storey != null)
+        {
+            for (; room != null; room = room.nextRoom)
+            {
+                if (includeExterior || room.isInterior) return room;
+            }
+            storey = storey.nextAbove;
+            room = storey != null ? storey.firstRoom : null;
+        }
+        return null;
+    }
+
+    public Wall ForEachWall(Wall wall)
+    {
+        Storey storey = wall == null ? Storey.lowest : wall.storey;
+        wall = wall == null ? (storey != null ? storey.firstWall : null) : wall.nextWall;
+        while (wall == null && storey != null)
+        {
+            storey = storey.nextAbove;
+            wall = storey != null ? storey.firstWall : null;
+        }
+        return wall;
+    }
+
+    public ObjectInfo ForEachObject(ObjectInfo objInfo)
+    {
+        Storey storey = objInfo == null ? Storey.lowest : objInfo.storey;
+        objInfo = objInfo == null ? (storey != null ? storey.firstObject : null) : objInfo.nextInStorey;
+        while (objInfo == null && storey != null)
+        {
+            storey = storey.nextAbove;
+            objInfo = storey != null ? storey.firstObject : null;
+        }
+        return objInfo;
+    }
+
+    public Downlight ForEachDownlight(Downlight light, ref ArchRoom room, ref int index)
+    {
+        Storey storey = light == null || room == null ? Storey.lowest : room.storey;
+        while (storey != null)
+        {
+            light = storey.ForEachDownlight(light, ref room, ref index);
+            if (light != null) return light;
+            storey = storey.nextAbove;
+        }
+        return null;
+    }
+
     public Storey GetStoreyOfObj(GameObject obj)
     {
         return obj.GetComponentInParent<Storey>();

@@ -526,6 +526,9 @@ public partial class Wall : BaseObject, Directable {
         }
     }
 
+    /** NeedCurveUpdate is running (guards re-entry); a curve must be refreshed from its WallVecs. */
+    static bool needCurveUpdateBusy, needUpdateCurvesFromWallVecs;
+
     public static void LockStableCurveSides(LockStableSide until) {
         if (until > lockStableCurveSides) {
             lockStableCurveSides = until; // but never get smaller, just feedback on old value
@@ -741,8 +744,8 @@ public partial class Wall : BaseObject, Directable {
                 }
 
                 if (wvPrev.GetIntersectionPt(out pt, prevEnd, wv.stableSidePt, wv.stableSideEndPt,
-                    stableSideDir, centre, radius, clockwise, altOffsetStartPt: wv.stableSidePt,
-                    offset: -prevAlignOffset, addFromJoint: -effectiveThickness)) {
+                    stableSideDir, centre, radius, clockwise,
+                    offset: -prevAlignOffset, offset2: -effectiveThickness, nearIsect: wv.stableSidePt)) {
                     wv.startJoint.SetPt(pt);
                 }
             }

@@ -34,7 +34,7 @@ namespace Walkthrough2D
             return component.entity.cached.selectable;
         }
         
-        public static Selectable AddSelectable( this BaseEntity entity, ITouchable touch, IHighlight highlight)
+        public static Selectable AddSelectable( this BaseEntity entity, ITouchable touch, IHighlight highlight = null)
         {
             Selectable selectable = entity.AddOrGetSelectable();
             entity.AddSelectable(highlight);

@@ -344,8 +344,8 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
                     ParametricToStoreySpace(part2);
                     if (!nextSide.isCap)
                     {
-                        FillGapAboveShortWalls(part2, wallTopMesh, nextSide, Wall.WhichEnd.Start);
-                        FillGapAboveShortWalls(part2, wallTopMesh, nextSide, Wall.WhichEnd.End);
+                        FillGapAboveShortWalls(part2, wallTopMesh, nextSide, WhichEnd.Start);
+                        FillGapAboveShortWalls(part2, wallTopMesh, nextSide, WhichEnd.End);
                     }
                     part2.ApplyToObject(nextSide.gameObject);
                 }
@@ -532,7 +532,7 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
             if (!wall.HasBit(BaseFlags.AddedToUndo))
             {
                 UndoAction.Log("DeleteWall: " + wall.description);
-                UndoAction.Add(UndoType.DeleteWall, wall.gameObject, BaseFlags.BeingCreated);
+                UndoAction.Add(UndoType.DeleteWall, wall.gameObject, (short)BaseFlags.BeingCreated);
             }
             else if (UndoAction.newWalls.Contains(wall))
             {
@@ -542,7 +542,7 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
             else
             {
                 UndoAction.Log("DeleteWall: Wall was already in undo: " + wall.description);
-                UndoAction.FindCurrentNode(wall.gameObject, BaseFlags.BeingCreated);
+                UndoAction.FindCurrentNode(wall.gameObject, (short)BaseFlags.BeingCreated);
             }
         }
         if(updateUndo)
@@ -650,12 +650,12 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
             {
                 if (prevWallVec.IsLocked())
                 {
-                    prevWallVec.SetSideLength(prevWallVec.GetLockedLength(), Wall.WhichEnd.Start,
+                    prevWallVec.SetSideLength(prevWallVec.GetLockedLength(), WhichEnd.Start,
                             Wall.SetLengthType.FROM_WALL);
                 }
                 else if (prevWallVec.otherWay.IsLocked())
                 {
-                    prevWallVec.otherWay.SetSideLength(prevWallVec.otherWay.GetLockedLength(), Wall.WhichEnd.End,
+                    prevWallVec.otherWay.SetSideLength(prevWallVec.otherWay.GetLockedLength(), WhichEnd.End,
                             Wall.SetLengthType.FROM_WALL);
                 }
             }
@@ -663,12 +663,12 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
             {
                 if (nextWallVec.IsLocked())
                 {
-                    nextWallVec.SetSideLength(nextWallVec.GetLockedLength(), Wall.WhichEnd.Start,
+                    nextWallVec.SetSideLength(nextWallVec.GetLockedLength(), WhichEnd.Start,
                             Wall.SetLengthType.FROM_WALL);
                 }
                 else if (nextWallVec.otherWay.IsLocked())
                 {
-                    nextWallVec.otherWay.SetSideLength(nextWallVec.otherWay.GetLockedLength(), Wall.WhichEnd.End,
+                    nextWallVec.otherWay.SetSideLength(nextWallVec.otherWay.GetLockedLength(), WhichEnd.End,
                             Wall.SetLengthType.FROM_WALL);
                 }
             }
@@ -872,13 +872,26 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
     {
         NeedUpdateFromWallVecs();
 
-        wallVecs[0].NeedNeighbouringWallSideUpdate(Wall.WhichEnd.Start);
+        wallVecs[0].NeedNeighbouringWallSideUpdate(WhichEnd.Start);
 
-        wallVecs[0].NeedNeighbouringWallSideUpdate(Wall.WhichEnd.End);
+        wallVecs[0].NeedNeighbouringWallSideUpdate(WhichEnd.End);
 
-        wallVecs[1].NeedNeighbouringWallSideUpdate(Wall.WhichEnd.Start);
+        wallVecs[1].NeedNeighbouringWallSideUpdate(WhichEnd.Start);
 
-        wallVecs[1].NeedNeighbouringWallSideUpdate(Wall.WhichEnd.End);
+        wallVecs[1].NeedNeighbouringWallSideUpdate(WhichEnd.End);
+    }
+
+    /** Walls waiting for each kind of update, applied together by the static Update* functions. */
+    public static List<Wall> toUpdateSidesFromWallVecs = new List<Wall>(),
+                             toUpdateOpeningOrder = new List<Wall>(),
+                             toUpdateMeshes = new List<Wall>(),
+                             toUpdateCutMeshes = new List<Wall>(),
+                             toUpdateObjects = new List<Wall>();
+
+    /** Int option values of SetLength (WallVec.SetSideLength): FROM_WALL lengths come from the wall's own dimension. */
+    public static class SetLengthType
+    {
+        public const int FROM_WALL = WallVec.DefaultSetLengthOptions | WallVec.MoveNeighbourWallIfSafe;
     }
 
     public static void UpdateAllFromWallVecs(bool updateWallThickness = true)

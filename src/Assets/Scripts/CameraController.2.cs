@@ -606,6 +606,33 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 
     // Send stats: empty
     // Receive stats: empty
+    // Writes the whole scene (ApexFormat.Write) to fileName, with the file version first, as FinishLoadingScene reads it.
+    public bool SaveScene(string fileName)
+    {
+        ApexFormat io = new ApexFormat(Vector3.zero, ioDebugLevel);
+        bool success = false;
+        try
+        {
+            success = io.StartSave(fileName, true) && io.Write();
+        }
+        catch (Exception e)
+        {
+            Utils.LogError("Failed to save " + fileName + ": " + e);
+            success = false;
+        }
+        finally
+        {
+            io.Close();
+        }
+        return success;
+    }
+
+    // Every empty opening (doorway, archway) of the scene
+    public List<EmptyOpening> GetAllOpenings()
+    {
+        return new List<EmptyOpening>(FindObjectsOfType<EmptyOpening>());
+    }
+
     public bool SaveSceneCB(string fileName)
     {
         return SaveScene(fileName);

@@ -276,12 +276,12 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 	public int breakWhenSpreadTo = -1;
 	public int breakWhenChangeJoint = -1;
 
-	public ApexDebugLevel logCollisions = ApexDebugLevel.NONE;	// Debugging object collisions with roofs & walls
+	public ApexDebugLevel logCollisions = ApexDebugLevel.None;	// Debugging object collisions with roofs & walls
 	public bool logUpdates = false;
 	public bool logUpdateOverview = false;
 	public bool ioLoggingEnabled = false;
-	public ApexDebugLevel ioDebugLevel = ApexDebugLevel.NONE;
-	public LogMultiplayer logMultiplayer = LogMultiplayer.NONE;
+	public ApexDebugLevel ioDebugLevel = ApexDebugLevel.None;
+	public LogMultiplayer logMultiplayer = LogMultiplayer.OFF;
 	public bool logJointOptimise = false;
 	public bool wallSketchLoggingEnabled = false;
 	public bool wallSplitLoggingEnabled = false;
@@ -291,7 +291,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 
 	public bool logRoomInheritance = false;			// Logging of inheriting ArchRoom properties
 	public bool logRoomAccessibility = false;		// Logging of ArchRoom accessibility determination
-	public ApexDebugLevel logTriangulation = ApexDebugLevel.NONE;			// Logging of triangulation searching
+	public ApexDebugLevel logTriangulation = ApexDebugLevel.None;			// Logging of triangulation searching
 	public int minPolygonSizeToLogTriangulation = 5;
 	public bool holeLoggingEnabled = false;			// Logging of BaseHole updates
 	public bool undoLoggingEnabled = false;	// Logging of  Starting Undo/Redo function

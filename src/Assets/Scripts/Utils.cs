@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using UnityEngine;
 
 public static partial class Utils {
+	// sentinel directions passed as prevDir/nextDir to CreateSkirtingBoard: cap that end (and shorten the board by its depth)
+	public static readonly Vector3 CapSkirting = new Vector3(0, 1000, 0);
+	public static readonly Vector3 CapSkirtingAndShorten = new Vector3(0, 2000, 0);
+
 	public static bool CreatePolygons(out Vector3[] vertices, out int[] triangles, List<LinkedList<PolygonPt>> polygons, bool reverseVertexOrder=false, bool isUneven=false, float edgeDepth=0, bool useValuesAsMaxYForThickEdges=false) {
 		vertices = null; triangles = null;
 
@@ -870,5 +874,324 @@ public static partial class Utils {
 		mesh.vertices = verts.ToArray();
 		mesh.triangles = tris.ToArray();
 		mesh.RecalculateBounds();
+	}
+
+	public static LinkedListNode<T> GetNextCyclic<T>(this LinkedListNode<T> node, LinkedList<T> list) {
+		return node.Next ?? list.First;
+	}
+
+	public static LinkedListNode<T> GetPrevCyclic<T>(this LinkedListNode<T> node, LinkedList<T> list) {
+		return node.Previous ?? list.Last;
+	}
+
+	// Newell normal (not normalized) of a polygon
+	static Vector3 PolygonNormal(IList<Vector3> poly) {
+		var norm = Vector3.zero;
+		for (var i = 0; i < poly.Count; i++) { norm += Vector3.Cross(poly[i], poly[(i+1) % poly.Count]); }
+		return norm;
+	}
+
+	// Triangulates a planar polygon (any orientation in 3D); degenerate points are removed from poly. The triangles
+	// (indices into poly) keep the polygon's facing.
+	public static int[] Triangulate(ref Vector3[] poly, float eps) {
+		if (poly.Length < 3) { return new int[0]; }
+		var norm = PolygonNormal(poly);
+		var unIdx = GetMajorAxis(norm);
+		var idxx = IncMod3(unIdx);
+		var idxy = IncMod3(idxx);
+		var pts2 = new Vector2[poly.Length];
+		for (var i = 0; i < poly.Length; i++) { pts2[i] = new Vector2(poly[i][idxx], poly[i][idxy]); }
+		var triangulator = new Triangulator(ref pts2, ref poly, eps);
+		var tris = triangulator.Triangulate();
+		for (var i = 2; i < tris.Length; i += 3) {
+			if (Vector3.Dot(Vector3.Cross(poly[tris[i-1]] - poly[tris[i-2]], poly[tris[i]] - poly[tris[i-2]]), norm) < 0) {
+				Swap(ref tris[i-1], ref tris[i]);
+			}
+		}
+		return tris;
+	}
+
+	// Mesh of one polygon
+	public static Mesh CreatePolygon(Vector3[] poly, bool createUVs=false) {
+		var polygons = new List<LinkedList<PolygonPt>>();
+		polygons.Add(ToPolygonPtLinkedList(new List<Vector3>(poly)));
+		return CreatePolygons(polygons, createUVs);
+	}
+
+	// Adds a convex polygon (fan triangulated) with one normal, or per-point normals, to the mesh lists (norms and uvs may be
+	// null). A zero normal is computed from the points. reverse flips the facing; twoSided adds the back face too.
+	public static void AddConvexPolygon(List<Vector3> verts, List<Vector3> norms, List<Vector2> uvs, List<int> tris, Vector3[] poly,
+		Vector3 normal, Vector2[] polyUVs=null, bool reverse=false, bool twoSided=false) {
+		AddConvexPolygon(verts, norms, uvs, tris, poly, normal, null, polyUVs, reverse, twoSided);
+	}
+
+	public static void AddConvexPolygon(List<Vector3> verts, List<Vector3> norms, List<Vector2> uvs, List<int> tris, Vector3[] poly,
+		Vector3 normal, Vector3[] polyNorms, Vector2[] polyUVs, bool reverse, bool twoSided) {
+		var triangles = new int[Math.Max(0, poly.Length-2)*3];
+		for (var i = 2; i < poly.Length; i++) {
+			triangles[(i-2)*3] = 0;
+			triangles[(i-2)*3+1] = i-1;
+			triangles[(i-2)*3+2] = i;
+		}
+		AddTriangles(verts, norms, uvs, tris, poly, triangles, normal, polyNorms, polyUVs, reverse, twoSided);
+	}
+
+	// As AddConvexPolygon, for any simple polygon
+	public static void AddPolygon(List<Vector3> verts, List<Vector3> norms, List<Vector2> uvs, List<int> tris, Vector3[] poly,
+		Vector3 normal=default(Vector3), Vector2[] polyUVs=null, bool reverse=false, bool twoSided=false) {
+		var pts = (Vector3[])poly.Clone();
+		var triangles = Triangulate(ref pts, mmEps);
+		if (pts.Length != poly.Length) {
+			// degenerate points were removed: map the triangles back to the original points
+			var map = new int[pts.Length];
+			for (int i = 0, j = 0; i < pts.Length; i++) {
+				while (j < poly.Length && poly[j] != pts[i]) { j++; }
+				map[i] = Math.Min(j, poly.Length-1);
+			}
+			for (var i = 0; i < triangles.Length; i++) { triangles[i] = map[triangles[i]]; }
+		}
+		AddTriangles(verts, norms, uvs, tris, poly, triangles, normal, null, polyUVs, reverse, twoSided);
+	}
+
+	static void AddTriangles(List<Vector3> verts, List<Vector3> norms, List<Vector2> uvs, List<int> tris, Vector3[] poly, int[] triangles,
+		Vector3 normal, Vector3[] polyNorms, Vector2[] polyUVs, bool reverse, bool twoSided) {
+		if (poly.Length < 3) { return; }
+		if (normal == Vector3.zero && polyNorms == null) {
+			normal = PolygonNormal(poly).normalized;
+			if (reverse) { normal = -normal; }
+		}
+		for (var side = 0; side < (twoSided ? 2 : 1); side++) {
+			var flip = reverse != (side == 1);
+			var offset = verts.Count;
+			for (var i = 0; i < poly.Length; i++) {
+				verts.Add(poly[i]);
+				if (norms != null) {
+					var n = polyNorms != null ? polyNorms[i] : normal;
+					norms.Add(side == 1 ? -n : n);
+				}
+				if (uvs != null) { uvs.Add(polyUVs != null && i < polyUVs.Length ? polyUVs[i] : new Vector2(poly[i].x, poly[i].z)); }
+			}
+			for (var i = 2; i < triangles.Length; i += 3) {
+				tris.Add(offset+triangles[i-2]);
+				tris.Add(offset+(flip ? triangles[i] : triangles[i-1]));
+				tris.Add(offset+(flip ? triangles[i-1] : triangles[i]));
+			}
+		}
+	}
+
+	// Triangles of a strip of count vertices from start (pairs across the strip), alternating as a triangle strip
+	public static void AddTriangleStrip(List<int> tris, int start, int count, bool reverse) {
+		for (var i = 0; i + 2 < count; i++) {
+			var a = start+i;
+			var b = start+i+1;
+			if ((i % 2 == 1) != reverse) { Swap(ref a, ref b); }
+			tris.Add(a);
+			tris.Add(b);
+			tris.Add(start+i+2);
+		}
+	}
+
+	// Planar UV coordinates in metres. With a normal the whole mesh is projected on its plane (u along axis, if given);
+	// else each vertex is projected along the major axis of the normal of the first triangle using it. With obj the
+	// coordinates are taken in world space, so neighbouring objects line up.
+	public static void AddUVCoords(Mesh mesh, GameObject obj=null, Vector3 normal=default(Vector3), Vector3 axis=default(Vector3), float eps=mmEps) {
+		var vertices = mesh.vertices;
+		var triangles = mesh.triangles;
+		var uv = new Vector2[vertices.Length];
+		var world = new Vector3[vertices.Length];
+		for (var i = 0; i < vertices.Length; i++) { world[i] = obj != null ? obj.transform.TransformPoint(vertices[i]) : vertices[i]; }
+		if (!AlmostZero(normal, eps)) {
+			normal.Normalize();
+			if (AlmostZero(axis, eps) || AlmostParallel(axis, normal, eps)) { axis = GetPerpVec3D(normal); }
+			var uAxis = (axis - Vector3.Dot(axis, normal) * normal).normalized;
+			var vAxis = Vector3.Cross(normal, uAxis);
+			for (var i = 0; i < vertices.Length; i++) { uv[i] = new Vector2(Vector3.Dot(world[i], uAxis), Vector3.Dot(world[i], vAxis)); }
+		} else {
+			var done = new bool[vertices.Length];
+			for (var t = 2; t < triangles.Length; t += 3) {
+				var n = Vector3.Cross(world[triangles[t-1]] - world[triangles[t-2]], world[triangles[t]] - world[triangles[t-2]]);
+				var un = GetMajorAxis(n);
+				var ix = IncMod3(un);
+				var iy = IncMod3(ix);
+				if (un == Y_AXIS) { Swap(ref ix, ref iy); }
+				for (var k = t-2; k <= t; k++) {
+					var v = triangles[k];
+					if (done[v]) { continue; }
+					uv[v] = new Vector2(world[v][ix], world[v][iy]);
+					done[v] = true;
+				}
+			}
+		}
+		mesh.uv = uv;
+	}
+
+	// Splits polygon lList along the diagonal from a to b: the points from a to b (going Next) become a new polygon added to
+	// polygons, lList keeps b to a. The diagonal's edges are marked as not original.
+	public static void CutAlongDiagonal(List<LinkedList<PolygonPt>> polygons, LinkedList<PolygonPt> lList, LinkedListNode<PolygonPt> a,
+		LinkedListNode<PolygonPt> b) {
+		var newList = new LinkedList<PolygonPt>();
+		var node = a;
+		while (true) {
+			var v = node.Value;
+			newList.AddLast(new PolygonPt(v.pt, node == b ? false : v.isOrigEdge, CopyArray(v.values)));
+			if (node == b) { break; }
+			node = node.GetNextCyclic(lList);
+		}
+		node = a.GetNextCyclic(lList);
+		while (node != b) {
+			var next = node.GetNextCyclic(lList);
+			lList.Remove(node);
+			node = next;
+		}
+		a.Value.isOrigEdge = false;
+		polygons.Add(newList);
+	}
+
+	// True if the segment a-b lies inside the polygon (seen from above) without crossing any of its edges
+	public static bool IsValidDiagonal(LinkedList<PolygonPt> lList, LinkedListNode<PolygonPt> a, LinkedListNode<PolygonPt> b) {
+		if (a == b || a.GetNextCyclic(lList) == b || b.GetNextCyclic(lList) == a) { return false; }
+		var pa = a.Value.pt;
+		var pb = b.Value.pt;
+		if (AlmostEqualXZ(pa, pb, mmEps)) { return false; }
+		for (var node = lList.First; node != null; node = node.Next) {
+			var next = node.GetNextCyclic(lList);
+			if (node == a || node == b || next == a || next == b) { continue; }
+			if (IsectLineSegmentsXZ(out _, pa, pb, node.Value.pt, next.Value.pt, 0) != IsectType.NO) { return false; }
+		}
+		return PtInPolygonXZ((pa + pb) / 2, lList, mmEps) != InOutEnum.OUT;
+	}
+
+	// Cuts the hole out of the polygons that it overlaps; each overlapped polygon is replaced by the pieces of it that lie
+	// outside the hole (split along fake, i.e. not original, edges). The cut is done in the plane of each polygon, or seen
+	// from above when coplanar is false. Without twoSided, only polygons wound opposite to the hole are cut.
+	// fakeHoleEdges marks the hole's own edges as not original. Returns true if any polygon was cut.
+	public static bool InsertHole(List<LinkedList<PolygonPt>> polygons, PolygonPt[] hole, bool twoSided, bool fakeHoleEdges, bool coplanar,
+		float eps=mmEps) {
+		if (hole == null || hole.Length < 3) { return false; }
+		var changed = false;
+		var originals = polygons.ToArray();
+		foreach (var polygon in originals) {
+			if (polygon.Count < 3) { continue; }
+			var pts = new List<PolygonPt>(polygon);
+			var norm = coplanar ? PolygonNormal(pts.ConvertAll(p => p.pt)) : Vector3.up;
+			var un = GetMajorAxis(norm);
+			var ix = IncMod3(un);
+			var iy = IncMod3(ix);
+			Func<Vector3, Vector2> proj = v => new Vector2(v[ix], v[iy]);
+
+			var hole2 = new Vector2[hole.Length];
+			for (var i = 0; i < hole.Length; i++) { hole2[i] = proj(hole[i].pt); }
+			var holeArea = GetSignedArea2D(hole2);
+			var polyArea = GetSignedArea2D(pts.ConvertAll(p => proj(p.pt)).ToArray());
+			if (Mathf.Abs(holeArea) < eps * eps || Mathf.Abs(polyArea) < eps * eps) { continue; }
+			if (!twoSided && (holeArea > 0) == (polyArea > 0)) { continue; }
+
+			// the hole counterclockwise in 2D, in convex pieces
+			var holePts = new List<PolygonPt>(hole);
+			if (holeArea < 0) { holePts.Reverse(); Array.Reverse(hole2); }
+			var pieces = new List<PolygonPt[]>();
+			if (IsConvex(hole2)) {
+				pieces.Add(holePts.ToArray());
+			} else {
+				var tri2 = (Vector2[])hole2.Clone();
+				var tri3 = holePts.ConvertAll(p => p.pt).ToArray();
+				var tris = new Triangulator(ref tri2, ref tri3, eps).Triangulate();
+				for (var t = 2; t < tris.Length; t += 3) {
+					var tri = new PolygonPt[3];
+					for (var k = 0; k < 3; k++) {
+						var p3 = tri3[tris[t-2+k]];
+						tri[k] = holePts.Find(p => p.pt == p3) ?? new PolygonPt(p3);
+					}
+					if (Cross(proj(tri[1].pt) - proj(tri[0].pt), proj(tri[2].pt) - proj(tri[0].pt)) < 0) { Swap(ref tri[1], ref tri[2]); }
+					pieces.Add(tri);
+				}
+			}
+
+			var result = new List<List<PolygonPt>> { pts };
+			var cutHere = false;
+			foreach (var piece in pieces) {
+				var next = new List<List<PolygonPt>>();
+				foreach (var subject in result) {
+					var inside = subject;
+					var outsideParts = new List<List<PolygonPt>>();
+					for (var i = 0; i < piece.Length && inside.Count >= 3; i++) {
+						var h0 = piece[i];
+						var h1 = piece[(i+1) % piece.Length];
+						var i0 = holePts.IndexOf(h0);
+						var realEdge = !fakeHoleEdges && i0 >= 0 && holePts.IndexOf(h1) == (i0+1) % holePts.Count;
+						var outside = ClipHalfPlane(inside, proj, proj(h0.pt), proj(h1.pt), false, realEdge, h0.values);
+						if (outside.Count >= 3 && Mathf.Abs(GetSignedArea2D(outside.ConvertAll(p => proj(p.pt)).ToArray())) > eps * eps) {
+							outsideParts.Add(outside);
+						}
+						inside = ClipHalfPlane(inside, proj, proj(h0.pt), proj(h1.pt), true, false, null);
+					}
+					if (inside.Count >= 3 && Mathf.Abs(GetSignedArea2D(inside.ConvertAll(p => proj(p.pt)).ToArray())) > eps * eps) {
+						next.AddRange(outsideParts);
+						cutHere = true;
+					} else {
+						next.Add(subject);
+					}
+				}
+				result = next;
+			}
+			if (!cutHere) { continue; }
+
+			var index = polygons.IndexOf(polygon);
+			polygons.RemoveAt(index);
+			foreach (var part in result) {
+				var list = new LinkedList<PolygonPt>();
+				foreach (var p in part) { list.AddLast(p); }
+				polygons.Insert(index++, list);
+			}
+			changed = true;
+		}
+		debugHoleIndex++;
+		return changed;
+	}
+
+	// InsertHole for each hole (given as points)
+	public static bool InsertHoles(List<LinkedList<PolygonPt>> polygons, List<Vector3[]> holes, bool twoSided, bool fakeHoleEdges, bool coplanar,
+		float eps) {
+		var changed = false;
+		foreach (var hole in holes) {
+			changed |= InsertHole(polygons, ToPolygonPtArray(hole), twoSided, fakeHoleEdges, coplanar, eps);
+		}
+		return changed;
+	}
+
+	static float GetSignedArea2D(Vector2[] pts) {
+		float area = 0;
+		for (var i = 0; i < pts.Length; i++) { area += Cross(pts[i], pts[(i+1) % pts.Length]); }
+		return area / 2;
+	}
+
+	// Sutherland-Hodgman clip of a polygon by the line a-b (2D projection): keeps the left side (keepLeft) or the right side.
+	// New points are interpolated along the subject's edges; the edges made along the line get lineIsOrigEdge and lineValues.
+	static List<PolygonPt> ClipHalfPlane(List<PolygonPt> subject, Func<Vector3, Vector2> proj, Vector2 a, Vector2 b, bool keepLeft,
+		bool lineIsOrigEdge, float[] lineValues) {
+		var output = new List<PolygonPt>();
+		var n = subject.Count;
+		var dir = b - a;
+		Func<PolygonPt, float> side = p => { var s = Cross(dir, proj(p.pt) - a); return keepLeft ? s : -s; };
+		for (var i = 0; i < n; i++) {
+			var cur = subject[i];
+			var next = subject[(i+1) % n];
+			var sc = side(cur);
+			var sn = side(next);
+			if (sc >= 0) {
+				// a point on the line that is leaving starts an edge along the line
+				output.Add(new PolygonPt(cur.pt, (sc == 0 && sn < 0) ? lineIsOrigEdge : cur.isOrigEdge, CopyArray(cur.values)));
+				if (sn < 0 && sc > 0) {
+					// leaving: the edge from here on runs along the line
+					var t = sc / (sc - sn);
+					output.Add(new PolygonPt(Vector3.Lerp(cur.pt, next.pt, t), lineIsOrigEdge, CopyArray(lineValues ?? cur.values)));
+				}
+			} else if (sn > 0) {
+				// entering: the edge from the new point continues the subject's edge
+				var t = sc / (sc - sn);
+				output.Add(new PolygonPt(Vector3.Lerp(cur.pt, next.pt, t), cur.isOrigEdge, CopyArray(cur.values)));
+			}
+		}
+		return output;
 	}
 }

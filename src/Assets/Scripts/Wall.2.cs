@@ -432,6 +432,16 @@ public partial class Wall : BaseObject, Directable
 
     #region cutting based on camera height
 
+    /** How walls are drawn: all full height, all cut down, or only the walls facing the camera cut down;
+        UseCurrent keeps the method in force. */
+    public enum RenderMethod {AllUp, AllDown, FrontDown, UseCurrent}
+
+    public static RenderMethod renderMethod = RenderMethod.AllUp;
+    public static float cutHeight = 1f;
+    public static bool allNeedCutGeometry, allNeedCutDisplayUpdate;
+    /** Walls whose height changed since the last UpdateCeilingHeights. */
+    public static List<Wall> changedHeightList = new List<Wall>();
+
     public static RenderMethod GetRenderMethod()
     {
         return renderMethod;

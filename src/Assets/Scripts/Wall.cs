@@ -65,7 +65,7 @@ public partial class Wall : BaseObject, Directable {
         bool hasIntersection;
         bool isParallel;
         bool logMerge = CameraController.self.wallMergeLoggingEnabled;
-        hasIntersection = curve.GetIntersectionPt(out isectPt, WhichEnd.Start, curve2);
+        hasIntersection = curve.GetIntersectionPt(out isectPt, WhichEnd.Start, curve2, null, MayExtend.Both);
         isParallel = curve.IfParallelGetSeparation(curve2, out dist, eps);
 
         if (logMerge)
@@ -503,6 +503,9 @@ public partial class Wall : BaseObject, Directable {
         flags = Utils.SetBitsTo((int)flags, (int)bit, on);
     }
 
+    /** Slots of the wall's own materialRefs (the sides' materials are on the WallVecs). */
+    public enum MaterialIndex {WallTop, Count, Default = -1}
+
     public MaterialReference GetMaterialRef(MaterialIndex materialIndex)
     {
         int index = (int)materialIndex;
@@ -767,7 +770,7 @@ public partial class Wall : BaseObject, Directable {
 			sides[1] = null;
 		}
         WallSide next;
-        WallSide curr = ForEachWallSide(null);
+        WallSide curr = ForEachWallSide((WallSide)null);
         while(curr != null)
         {
             next = curr;
@@ -813,5 +816,53 @@ public partial class Wall : BaseObject, Directable {
             if(sides[0].radius < 0.002f) sides[0].radius = 0.002f;
             if(sides[1].radius < 0.002f) sides[1].radius = 0.002f;
         }
+    }
+
+    /** Second pass of the side update (after every wall has done Part1): places the two sides along the WallVecs,
+        meeting the neighbouring sides at the room corners, hands them to the WallVecs and adds the caps. */
+    void UpdateWallSidesFromWallVecs_Part2(WallSide[] sides)
+    {
+        if (sides == null || sides[0] == null || sides[1] == null) return;
+        ClearBit(WallFlags.NeedWallSides);
+
+        for (int i = 0; i < 2; i++)
+        {
+            WallVec wv = wallVecs[i];
+            Vector3 normal = Utils.Clock90(wv.dir).normalized;
+            Vector3 sideStart, sideEnd;
+            if (!wv.IsStartConnected() || !wv.GetPrevSideCornerPoint(out sideStart)) sideStart = wv.offsetStartPt + normal * thickness / 2f;
+            if (!wv.IsEndConnected() || !wv.GetNextSideCornerPoint(out sideEnd)) sideEnd = wv.offsetEndPt + normal * thickness / 2f;
+            sideStart.y = 0f;
+            sideEnd.y = 0f;
+            sides[i].SetEndPoints(sideStart, sideEnd);
+            sides[i].dir = wv.dir;
+            sides[i].room = wv.room;
+        }
+        firstSide = sides[0];
+        SetWallVecSides();
+
+        for (int e = 0; e < 2; e++)
+        {
+            WhichEnd whichEnd = e == 0 ? WhichEnd.End : WhichEnd.Start;
+            int forwardSide = whichEnd == WhichEnd.End ? 0 : 1;
+            CapAndConnect(whichEnd, sides, out WallSide endCap, out WallSide stepCap0, out WallSide stepCap1);
+            if (endCap != null)
+            {
+                endCap.SetEndPoints(sides[forwardSide].end, sides[1 - forwardSide].start);
+                endCap.room = sides[forwardSide].room;
+            }
+            if (stepCap0 != null && stepCap0.nextInRoom != null)
+            {
+                stepCap0.SetEndPoints(sides[forwardSide].end, stepCap0.nextInRoom.start);
+                stepCap0.room = sides[forwardSide].room;
+            }
+            if (stepCap1 != null && stepCap1.prevInRoom != null)
+            {
+                stepCap1.SetEndPoints(stepCap1.prevInRoom.end, sides[1 - forwardSide].start);
+                stepCap1.room = sides[1 - forwardSide].room;
+            }
+        }
+        UpdateTransform();
+        NeedUpdate();
     }
 }

@@ -61,8 +61,8 @@ public static class UIHelper
 		Vector2 reference = scaler.referenceResolution;
 		if (reference.x <= 0f || reference.y <= 0f)
 			return 1f;
-		float logWidth = Mathf.Log(width / reference.x, 2f);
-		float logHeight = Mathf.Log(height / reference.y, 2f);
+		float logWidth = (float)System.Math.Log(width / reference.x, 2.0);
+		float logHeight = (float)System.Math.Log(height / reference.y, 2.0);
 		switch (scaler.screenMatchMode)
 		{
 			case CanvasScaler.ScreenMatchMode.Expand:

@@ -39,6 +39,13 @@ public class APEXButton : Button
 			listener(state);
 	}
 
+	// One icon colour for every state.
+	public void SetIconColor(Color color)
+	{
+		iconColorBlk = new ColorBlock { normalColor = color, highlightedColor = color, pressedColor = color, selectedColor = color, disabledColor = color, colorMultiplier = 1f };
+		ForceStateUpdate(lastState);
+	}
+
 	void UpdateState()
 	{
 		APEXSelectState state = (APEXSelectState)(int)currentSelectionState;

@@ -578,6 +578,120 @@ public partial class Wall: BaseObject, Directable
 		return CreateWall(startPt, endPt, _thickness, height, _storey, options, snapDist, viewId);
 	}
 	
+	/** Debug name: the wall's object name, its joints and ends, thickness and heights. */
+	public string description
+	{
+		get
+		{
+			string s = name;
+			if (wallVecs != null && wallVecs[0] != null && wallVecs[1] != null && startJoint != null && endJoint != null)
+				s += " " + startJoint.index + "-" + endJoint.index + ", " + Utils.To2D(startPt).ToString("f3") + " - " + Utils.To2D(endPt).ToString("f3");
+			s += ", " + thickness + " thick, h " + startHeight + "/" + endHeight;
+			if (isBeingDeleted) s += ", DELETED";
+			return s;
+		}
+	}
+	
+	public string ShortName()
+	{
+		if (wallVecs == null || wallVecs[0] == null || wallVecs[1] == null || startJoint == null || endJoint == null)
+			return name;
+		return name + " " + startJoint.index + "-" + endJoint.index;
+	}
+	
+	public static void MergeLog(string message)
+	{
+		if (CameraController.self != null && CameraController.self.wallMergeLoggingEnabled)
+			Utils.Log("Merge: " + message);
+	}
+	
+	public static void SketchLog(string message)
+	{
+		if (CameraController.self != null && CameraController.self.wallSketchLoggingEnabled)
+			Utils.Log("Sketch: " + message);
+	}
+	
+	public static void LogWall(string message)
+	{
+		if (CameraController.self != null && CameraController.self.logUpdates)
+			Utils.Log("Wall: " + message);
+	}
+	
+	/** Logs every wall (and with sides, each of its sides) under the title. */
+	public static void LogAllWalls(string title, bool withSides)
+	{
+		Utils.Log("All walls" + (string.IsNullOrEmpty(title) ? "" : ": " + title));
+		Wall wall = null;
+		while ((wall = CameraController.self.ForEachWall(wall)) != null)
+		{
+			Utils.Log(" " + wall.description);
+			for (int i = 0; wall.wallVecs != null && i < 2; i++)
+				Utils.Log("  " + WallVec.SafeDescription(wall.wallVecs[i]));
+			if (!withSides)
+				continue;
+			WallSide side = null;
+			while ((side = wall.ForEachWallSide(side)) != null)
+				Utils.Log("   " + side.description);
+		}
+	}
+	
+	/** Unhides every wall (debug key). */
+	public static void ShowAllWalls()
+	{
+		Wall wall = null;
+		while ((wall = CameraController.self.ForEachWall(wall)) != null)
+		{
+			wall.isWallShown = true;
+			wall.SetActive(true);
+		}
+	}
+	
+	/** Debug drawing of the walls' ids, lengths, locks and spans as the CameraController's show flags ask. */
+	public static void DrawWallIds()
+	{
+		CameraController cc = CameraController.self;
+		Wall wall = null;
+		while ((wall = cc.ForEachWall(wall)) != null)
+		{
+			if (!wall.AreJointsSetUp())
+				continue;
+			for (int i = 0; i < 2; i++)
+			{
+				WallVec wv = wall.wallVecs[i];
+				Vector3 pt = wv.offsetMidPt + Utils.Clock90(wv.dir) * wall.thickness;
+				string text = "";
+				if (cc.showWallIds) text += wall.ShortName() + " ";
+				if (cc.showWallLengths && wv.wallSide != null) text += wv.wallSide.Length().ToString("f3") + " ";
+				if (cc.showThicknessLocks && wall.isThicknessLocked) text += "T ";
+				if (cc.showHeightLocks && wall.isHeightLocked) text += "H ";
+				if (cc.showAlreadyBrokenFlags && wv.HasBit(WallVecFlags.LockAlreadyBroken)) text += "B ";
+				if (cc.showEndOfLockedSpans && wv.endOfLockedSpan == wv) text += "E ";
+				if (wv.IsLocked()) text += "L" + wv.GetLockedLength().ToString("f3");
+				if (text != "")
+					Utils.DebugDrawText(wall.storey.transform.TransformPoint(pt), text);
+			}
+		}
+	}
+	
+	/** Debug: draws the outline of one side of the wall (whichSide 0 or 1; -1 for the whole wall) and logs its points. */
+	public void DrawHalfWall(int whichSide)
+	{
+		List<Vector3> outline = GetOutline(false, false, whichSide);
+		string s = name + " side " + whichSide + ":";
+		for (int i = 0; i < outline.Count; i++)
+		{
+			Vector3 a = outline[i], b = outline[(i + 1) % outline.Count];
+			if (storey != null)
+			{
+				a = storey.transform.TransformPoint(a);
+				b = storey.transform.TransformPoint(b);
+			}
+			Utils.DebugDrawLine(a, b, whichSide == 1 ? Color.red : Color.green);
+			s += " " + Utils.To2D(outline[i]).ToString("f3");
+		}
+		Utils.Log(s);
+	}
+	
 	/** Create a new WallSide on this wall, and link it into its room after the previous side if one is given,
 		otherwise append it to the room. */
 	public WallSide CreateWallSide(string name, Vector3 _start, Vector3 _end, bool _isCap, ArchRoom _room,
@@ -705,6 +819,8 @@ public partial class Wall: BaseObject, Directable
 			}
 		}
 	}
+	
+	private static LockStableSide _lockStableCurveSides = LockStableSide.Off;
 	
 	/** Do we want to lock stable curve side when moving a joint etc? Required when creating
 		curves, but interferes with straight walls if always on. States are LockStableSides. */
@@ -864,6 +980,10 @@ public partial class Wall: BaseObject, Directable
 					wall, but A already has its length locked in. With normal joins, this A will be
 					kept, but in a reverse case lock is lost as wall B takes over, so we must note
 					which wallVecs have locks, and restore unless/until there is slippage. */
+	/** WallVecs whose locked lengths are kept across a merge (PreMergeWalls to PostMergeWalls), and those lengths. */
+	public static List<WallVec> lockedWallVecs;
+	public static List<float> lockedWallVecLengths;
+	
 	public static void PreMergeWalls(Storey _storey)
 	{
 		MergeLog("PreMergeWalls");

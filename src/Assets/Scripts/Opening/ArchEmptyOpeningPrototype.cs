@@ -1,1 +1,7 @@
-public class ArchEmptyOpeningPrototype : ArchOpeningPrototype { }
+using System;
+
+[Serializable]
+public class ArchEmptyOpeningPrototype : ArchOpeningPrototype
+{
+    public SizeEvaluator.Axes defaultSize;
+}

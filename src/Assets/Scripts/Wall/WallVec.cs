@@ -2822,7 +2822,7 @@ public class WallVec : ICurveUser
     // Same again, but moves this end too.
     bool PushConnectedWallsFromStart(Vector3 offset) {return PushConnectedJoints(offset, endJoint, startJoint, true);}
 
-    public bool ShouldNeighbourLockBeFixed(WallVec neighbour, float extraOffset, out float finalOffset, out int whichSideToOffset, bool fixAngledWalls)
+    public bool ShouldNeighbourLockBeFixed(WallVec neighbour, float extraOffset, out float finalOffset, out int whichSideToOffset, bool fixAngledWalls = false)
     {
         finalOffset = 0;        whichSideToOffset = 0;
         if(IsCurved() || neighbour == null || neighbour.IsCurved()) return false;
@@ -3288,7 +3288,7 @@ public class WallVec : ICurveUser
         {
             vec.curveMethod = DefineCurveUsing.ArcHeight;           // Convert.
             vec.wall.NeedUpdateCurveFromWallVec();
-            if (io.debug > DebugType.LogNothing) io.Log("  -> " + vec.wall.description);
+            if (io.debug > ApexDebugLevel.None) io.Log("  -> " + vec.wall.description);
         }
 
         if(AREA_VERSIONS.CanLoadV1(io.version))

@@ -855,4 +855,73 @@ public static partial class Utils
 		return height;
 	}
 
+
+	// Arc heights are signed: positive when the arc runs clockwise from start to end, i.e. bulges to the left
+	// (CounterClock90) of the chord direction.
+	public static bool IsArcHeightClockwise(float arcHeight)
+	{
+		return arcHeight >= 0;
+	}
+
+	// Radius of the arc of the given (signed) height over the chord
+	public static float ArcHeightToRadius(float arcHeight, float chord)
+	{
+		float h = Mathf.Abs(arcHeight);
+		if (h < mmEps * mmEps)
+			return -1;
+		return (h * h + chord * chord / 4) / (2 * h);
+	}
+
+	// Centre, radius and direction of the arc of the given (signed) height from start to end (centre at the chord's mid height)
+	public static void ArcHeightToCentreAndRadius(float arcHeight, Vector3 start, Vector3 end, out Vector3 centre, out float radius, out bool clockwise)
+	{
+		clockwise = IsArcHeightClockwise(arcHeight);
+		Vector3 chord = SetY(end - start, 0);
+		Vector3 mid = (start + end) / 2;
+		radius = ArcHeightToRadius(arcHeight, chord.magnitude);
+		if (radius < 0)
+		{
+			centre = mid;
+			return;
+		}
+		Vector3 bulge = CounterClock90(chord.normalized);
+		if (!clockwise)
+			bulge = -bulge;
+		centre = mid + bulge * (Mathf.Abs(arcHeight) - radius);
+	}
+
+	// Signed arc height of the arc around centre from start to end
+	public static float ChordToArcHeight(Vector3 start, Vector3 end, Vector3 centre, bool clockwise)
+	{
+		Vector3 chord = SetY(end - start, 0);
+		Vector3 mid = (start + end) / 2;
+		float radius = SetY(start - centre, 0).magnitude;
+		Vector3 bulge = CounterClock90(chord.normalized);
+		if (!clockwise)
+			bulge = -bulge;
+		float height = radius + Vector3.Dot(SetY(centre - mid, 0), bulge);
+		return clockwise ? height : -height;
+	}
+
+	// Snaps an arc height to straight (within snapDist of 0) or to a semicircle (within snapDist of half the chord)
+	public static float SnapArcHeight(float arcHeight, float chordLength, float snapDist)
+	{
+		float h = Mathf.Abs(arcHeight);
+		if (h < snapDist)
+			return 0;
+		if (chordLength > 0 && Mathf.Abs(h - chordLength / 2) < snapDist)
+			return Mathf.Sign(arcHeight) * chordLength / 2;
+		return arcHeight;
+	}
+
+	// Number of segments for the arc swept from fromVec to toVec (vectors from the centre), in proportion to
+	// numFullCircleSubdivs per full circle and at least minSubdivs; angle in degrees
+	public static int ArcNumSubdivs(out float angle, out float arcLength, Vector3 fromVec, Vector3 toVec, bool clockwise,
+		float numFullCircleSubdivs, int minSubdivs)
+	{
+		angle = Angle(fromVec, toVec, clockwise);
+		arcLength = fromVec.magnitude * angle * Mathf.Deg2Rad;
+		int num = Mathf.CeilToInt(numFullCircleSubdivs * angle / 360f);
+		return Mathf.Max(num, minSubdivs);
+	}
 }

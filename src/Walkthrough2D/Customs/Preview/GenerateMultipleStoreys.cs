@@ -1,4 +1,4 @@
-using Walkthrough2D.Sketch;
+using System.Collections.Generic;
 
 namespace Walkthrough2D.Preview
 {
@@ -45,29 +45,22 @@ namespace Walkthrough2D.Preview
             storeyStructure.storey.AddSelectable(preview.selectables, preview.camera.unityCamera,
                 HighlightFinalize.sketchHighlightMaterial, storeyStructure);
 
-            foreach (RoomLabel roomLabel in storeyStructure.roomLabels)
-            {
-                AddLabelSelectable(preview, roomLabel, new HighlightRoomLabel(roomLabel));
-            }
-
-            foreach (MetricLabel metricLabel in storeyStructure.metricLabels)
-            {
-                AddLabelSelectable(preview, metricLabel, Selectable.defaultHighlight);
-            }
-
-            foreach (ImperialLabel imperialLabel in storeyStructure.imperialLabels)
-            {
-                AddLabelSelectable(preview, imperialLabel, Selectable.defaultHighlight);
-            }
+            // CreateRoomLabels made the labels selectable on the storey structure; the preview deselects them too
+            AddLabelSelectables(preview, storeyStructure.roomLabels);
+            AddLabelSelectables(preview, storeyStructure.metricLabels);
+            AddLabelSelectables(preview, storeyStructure.imperialLabels);
         }
 
-        private void AddLabelSelectable(PreviewStructure preview, RoomLabelBase label, IHighlight highlight)
+        private void AddLabelSelectables<T>(PreviewStructure preview, List<T> labels) where T : RoomLabelBase
         {
-            SelectableExtension.AddSelectable(label.entity, new TouchLabel(label), highlight);
-
-            Selectable selectable = SelectableExtension.AddSelectable(label.entity, new SelectRoomLabel(preview, label, true, true));
-            selectable.AllowMultiselect(false);
-            preview.TryAddSelectable(selectable);
+            foreach (T label in labels)
+            {
+                Selectable selectable = label.GetSelectable();
+                if (selectable != null)
+                {
+                    preview.TryAddSelectable(selectable);
+                }
+            }
         }
     }
 }

@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace Walkthrough2D.Sketch
 {
     /// <summary>

@@ -47,7 +47,7 @@ public sealed class LineXZ :
 
 	public bool GetIntersection(out Vector3 result, LineXZ line)
 	{
-		if (Utils.IsectLineSegmentsXZ(out result, this.startPt, this.endPt, line.startPt, line.endPt, 0.001f) != IntersectResult.False) 
+		if (Utils.IsectLineSegmentsXZ(out result, this.startPt, this.endPt, line.startPt, line.endPt, 0.001f) != IsectType.NO) 
 		{
 			return true;
 		}

@@ -52,7 +52,7 @@ public static class MainSystem
     public static APEX.RegionController buildingRegion { get; private set; }
     public static AreaModuleController area2D { get; private set; }
     public static SketchController sketch { get { return shared.sketch; } }
-    public static APEX.SVGObjectController svgsObjects { get { return shared.svgObject; } }
+    public static SVGObjectController svgsObjects { get { return shared.svgObject; } }
     public static ScaleWidget scaleWidget { get { return shared.scaleWidget; } }
 
     public static void Initialize()

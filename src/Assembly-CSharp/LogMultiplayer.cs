@@ -1,0 +1,6 @@
+// Logging of multiplayer events (CameraController.logMultiplayer).
+public enum LogMultiplayer
+{
+	OFF,
+	ON,
+}

@@ -1,0 +1,4 @@
+// A selection object with its own selection menu (stairs, columns, beams, skirting).
+public interface ISpecialSelectionObject : ISelectionObject
+{
+}

@@ -1,0 +1,139 @@
+using System;
+using System.Globalization;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace AccordionUI
+{
+	// A numeric setting shown as a slider with a typed-value field; pointer and drag events of the slider are
+	// passed on to listeners with the variable.
+	[Serializable]
+	public class SliderViewInstance : ViewInstance
+	{
+		public delegate void SliderPointerDownDelegate(VariableViewData variable);
+		public delegate void SliderPointerUpDelegate(VariableViewData variable);
+		public delegate void SliderDragStartDelegate(VariableViewData variable);
+		public delegate void SliderDraggingDelegate(VariableViewData variable);
+		public delegate void SliderEndDragDelegate(VariableViewData variable);
+
+		event SliderPointerDownDelegate onPointerDown;
+		event SliderPointerUpDelegate onPointerUp;
+		event SliderDragStartDelegate onDragStart;
+		event SliderDraggingDelegate onDragging;
+		event SliderEndDragDelegate onEndDrag;
+
+		public void AddSliderPointerDownListener(SliderPointerDownDelegate listener) { onPointerDown -= listener; onPointerDown += listener; }
+		public void RemoveSliderPointerDownListener(SliderPointerDownDelegate listener) { onPointerDown -= listener; }
+		public void AddSliderPointerUpListener(SliderPointerUpDelegate listener) { onPointerUp -= listener; onPointerUp += listener; }
+		public void RemoveSliderPointerUpListener(SliderPointerUpDelegate listener) { onPointerUp -= listener; }
+		public void AddSliderDragStartListener(SliderDragStartDelegate listener) { onDragStart -= listener; onDragStart += listener; }
+		public void RemoveSliderDragStartListener(SliderDragStartDelegate listener) { onDragStart -= listener; }
+		public void AddSliderDraggingListener(SliderDraggingDelegate listener) { onDragging -= listener; onDragging += listener; }
+		public void RemoveSliderDraggingListener(SliderDraggingDelegate listener) { onDragging -= listener; }
+		public void AddSliderEndDragListener(SliderEndDragDelegate listener) { onEndDrag -= listener; onEndDrag += listener; }
+		public void RemoveSliderEndDragListener(SliderEndDragDelegate listener) { onEndDrag -= listener; }
+
+		public override void RemoveAllListeners()
+		{
+			base.RemoveAllListeners();
+			onPointerDown = null;
+			onPointerUp = null;
+			onDragStart = null;
+			onDragging = null;
+			onEndDrag = null;
+		}
+
+		// Relays the slider's pointer and drag events to the instance.
+		class PointerRelay : MonoBehaviour, IPointerDownHandler, IPointerUpHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
+		{
+			internal SliderViewInstance owner;
+			public void OnPointerDown(PointerEventData eventData) { if (owner.onPointerDown != null) owner.onPointerDown(owner.drawableVariable); }
+			public void OnPointerUp(PointerEventData eventData) { if (owner.onPointerUp != null) owner.onPointerUp(owner.drawableVariable); }
+			public void OnBeginDrag(PointerEventData eventData) { if (owner.onDragStart != null) owner.onDragStart(owner.drawableVariable); }
+			public void OnDrag(PointerEventData eventData) { if (owner.onDragging != null) owner.onDragging(owner.drawableVariable); }
+			public void OnEndDrag(PointerEventData eventData) { if (owner.onEndDrag != null) owner.onEndDrag(owner.drawableVariable); }
+		}
+
+		internal Slider slider;
+		internal InputField valueField;
+		internal string unit = string.Empty;
+		float defaultValue;
+
+		internal void Bind(Slider slider, InputField valueField)
+		{
+			this.slider = slider;
+			this.valueField = valueField;
+			defaultValue = CurrentValue();
+			slider.gameObject.AddComponent<PointerRelay>().owner = this;
+			slider.onValueChanged.AddListener(value =>
+			{
+				Store(value);
+				ShowValue();
+				SafeValueChangedInvoke(slider);
+			});
+			if (valueField != null)
+			{
+				valueField.onEndEdit.AddListener(text =>
+				{
+					float value;
+					string number = unit.Length > 0 ? text.Replace(unit, string.Empty) : text;
+					if (float.TryParse(number.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+						slider.value = value;
+					else
+						ShowValue();
+				});
+			}
+			UpdateView();
+		}
+
+		float CurrentValue()
+		{
+			return drawableVariable.varData.type == VAR_TYPE.INT ? drawableVariable.intValue : drawableVariable.numValue;
+		}
+
+		void Store(float value)
+		{
+			if (drawableVariable.varData.type == VAR_TYPE.INT)
+			{
+				drawableVariable.intValue = Mathf.RoundToInt(value);
+				IntNode node = drawableVariable.dataValueNode as IntNode;
+				if (node != null)
+					node.IntValue = drawableVariable.intValue;
+			}
+			else if (!drawableVariable.SetFloat(value))
+				drawableVariable.SetUnconvertedValue(value);
+		}
+
+		void ShowValue()
+		{
+			if (valueField != null)
+				valueField.SetTextWithoutNotify(slider.value.ToString(slider.wholeNumbers ? "0" : "0.##", CultureInfo.InvariantCulture) + unit);
+		}
+
+		public override void UpdateView()
+		{
+			slider.SetValueWithoutNotify(CurrentValue());
+			slider.interactable = drawableVariable.interactable;
+			ShowValue();
+		}
+
+		public override void ResetValue()
+		{
+			slider.value = defaultValue;
+		}
+
+		public override void SetInteractableState(bool state)
+		{
+			drawableVariable.interactable = state;
+			slider.interactable = state;
+			if (valueField != null)
+				valueField.interactable = state;
+		}
+
+		public override bool IsFocused()
+		{
+			return valueField != null && valueField.isFocused;
+		}
+	}
+}
