@@ -6,7 +6,7 @@ public static partial class Utils {
     // Mesh Access
 
     // Get the mesh of a given object.
-    public static Mesh GetObjectMesh(GameObject obj, bool createMeshIfMissing = false) {
+    public static Mesh GetObjectMesh(this GameObject obj, bool createMeshIfMissing = false) {
         if (obj == null) {
             return null;
         }
@@ -39,7 +39,7 @@ public static partial class Utils {
     }
 
     // Set the mesh of a given object.
-    public static void SetObjectMesh(GameObject obj, Mesh mesh, Mesh colliderMesh = null, float smoothAngle = 0.0f, bool needsRecalculate = true) {
+    public static void SetObjectMesh(this GameObject obj, Mesh mesh, Mesh colliderMesh = null, float smoothAngle = 0.0f, bool needsRecalculate = true) {
         if (needsRecalculate && mesh != null) {
             int vertexCount = mesh.vertexCount;
             Vector3[] normals = mesh.normals;

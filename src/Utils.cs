@@ -646,7 +646,7 @@ public static partial class Utils
 		return null;
 	}
 
-	public static void DestroyChildren(Transform transform, string withTag = null, bool fullClean = false, int firstIndex = 0) {
+	public static void DestroyChildren(this Transform transform, string withTag = null, bool fullClean = false, int firstIndex = 0) {
 		for (int i = transform.childCount - 1; i >= firstIndex; i--) {
 			var child = transform.GetChild (i);
 			if (withTag == null || child.CompareTag (withTag)) {
@@ -656,7 +656,7 @@ public static partial class Utils
 		}
 	}
 	
-	public static void DestroyChildren(GameObject obj, string withTag = null, bool fullClean = false, int firstIndex = 0) {
+	public static void DestroyChildren(this GameObject obj, string withTag = null, bool fullClean = false, int firstIndex = 0) {
 		DestroyChildren (obj.transform, withTag, fullClean, firstIndex);
 	}
 
@@ -805,7 +805,7 @@ public static partial class Utils
 		return thicknessObj;
 	}
 	
-	public static void DestroyMeshes(GameObject go, bool includeChildren, bool deleteMaterials = false) {
+	public static void DestroyMeshes(this GameObject go, bool includeChildren, bool deleteMaterials = false) {
 		if (deleteMaterials) {
 			DestroyMaterials(go);
 		}
@@ -839,7 +839,7 @@ public static partial class Utils
 		}
 	}
 	
-	public static void DestroyHierarchyMaterials(GameObject go) {
+	public static void DestroyHierarchyMaterials(this GameObject go) {
 		var children = go.GetComponentsInChildren<Transform> (true);
 		int numKids = children.Length;
 		for (int i = 0; i < numKids; i++) {
@@ -871,7 +871,7 @@ public static partial class Utils
 		}
 	}
 	
-	public static void DestroyMaterials(GameObject go, bool immediate = false) {
+	public static void DestroyMaterials(this GameObject go, bool immediate = false) {
 		if (CameraController.GetMaterialReference (go) != null) {
 			return; // some references are shared with the main model, so its unsafe.
 		}
@@ -899,7 +899,7 @@ public static partial class Utils
 		}
 	}
 	
-	public static void DestroyObject(GameObject obj, bool fullClean = false, bool immediate = false ) {
+	public static void DestroyObject(this GameObject obj, bool fullClean = false, bool immediate = false ) {
 		if (fullClean) {
 			if (!immediate) {
 				DestroyMeshes(obj, true); // just mesh colliders and object meshes

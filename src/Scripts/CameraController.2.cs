@@ -909,7 +909,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
         if (pt.y < 0 || pt.y > height)
             return false;
 
-        Mesh mesh = Utils.GetObjectMesh(room.floorObj, local: false);
+        Mesh mesh = Utils.GetObjectMesh(room.floorObj, createMeshIfMissing: false);
         return Utils.PtInFlatMesh(Utils.To2D(pt), mesh);
     }
 

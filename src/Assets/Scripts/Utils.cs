@@ -94,7 +94,7 @@ public static partial class Utils {
 		return true;
 	}
 
-	public static Mesh CreatePolygons(List<LinkedList<PolygonPt>> polygons, bool createUVs=false, GameObject obj=null, Mesh mesh=null, bool reverseVertexOrder=false, bool isUneven=false, float edgeDepth=0, bool useValuesAsMaxYForThickEdges=false) {
+	public static Mesh CreatePolygons(this List<LinkedList<PolygonPt>> polygons, bool createUVs=false, GameObject obj=null, Mesh mesh=null, bool reverseVertexOrder=false, bool isUneven=false, float edgeDepth=0, bool useValuesAsMaxYForThickEdges=false) {
 		if (mesh == null) {
 			mesh = new Mesh();
 		} else {

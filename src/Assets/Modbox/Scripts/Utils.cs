@@ -552,6 +552,45 @@ public static partial class Utils
         return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
     }
 
+    // case-insensitive test that s contains part
+    public static bool IsLowerContains(this string s, string part)
+    {
+        if (s == null || part == null) return false;
+        return s.ToLowerInvariant().Contains(part.ToLowerInvariant());
+    }
+
+    // a scene name made safe as a file name (the characters a file name may not hold are %-escaped); UnescapeFilename undoes it
+    public static string EscapeFileName(this string name)
+    {
+        if (name == null) return null;
+        var sb = new System.Text.StringBuilder();
+        foreach (char c in name)
+        {
+            if (c == '%' || Array.IndexOf(Path.GetInvalidFileNameChars(), c) >= 0 || "<>:\"/\\|?*".IndexOf(c) >= 0)
+                sb.Append('%').Append(((int)c).ToString("X2"));
+            else
+                sb.Append(c);
+        }
+        return sb.ToString();
+    }
+
+    public static string UnescapeFilename(this string name)
+    {
+        if (name == null) return null;
+        return Uri.UnescapeDataString(name);
+    }
+
+    // true if s holds anything but letters, digits, spaces, '-', '_' and '.'
+    public static bool HasSpecialCharacters(this string s)
+    {
+        if (s == null) return false;
+        foreach (char c in s)
+        {
+            if (!char.IsLetterOrDigit(c) && c != ' ' && c != '-' && c != '_' && c != '.') return true;
+        }
+        return false;
+    }
+
     // case-insensitive test that a starts with b
     public static bool StrNSame(string a, string b)
     {
@@ -855,7 +894,7 @@ public static partial class Utils
         if (val > 0) return val - 1;
         return 2;
     }
-    public static int IncMod(int val, int mod)
+    public static int IncMod(this int val, int mod)
     {
         // get next with mod
         if (++val >= mod)
@@ -864,7 +903,7 @@ public static partial class Utils
         }
         return val;
     }
-    public static int DecMod(int val, int mod)
+    public static int DecMod(this int val, int mod)
     {
         // get previous with mod
         if (--val < 0)
@@ -966,7 +1005,7 @@ public static partial class Utils
         return Ratio(To2D(pt), To2D(from), To2D(to));
     }
 
-    public static float DegToRad(float deg)
+    public static float DegToRad(this float deg)
     {
         return deg * Mathf.PI / (float)180;
     }
@@ -1128,17 +1167,17 @@ public static partial class Utils
     }
 
     // 3D <-> 2D
-    public static Vector2 To2D(Vector3 vec)
+    public static Vector2 To2D(this Vector3 vec)
     {
         return new Vector2(vec.x, vec.z);
     }
 
-    public static Vector3 To3D(Vector2 vec, float y = 0)
+    public static Vector3 To3D(this Vector2 vec, float y = 0)
     {
         return new Vector3(vec.x, y, vec.y);
     }
 
-    public static Vector2[] To2D(Vector3[] vecs)
+    public static Vector2[] To2D(this Vector3[] vecs)
     {
         if (vecs == null) return null;
         int numVals = vecs.Length;
@@ -1150,7 +1189,7 @@ public static partial class Utils
         return vec2s;
     }
 
-    public static Vector3[] To3D(Vector2[] vecs2, float y = 0)
+    public static Vector3[] To3D(this Vector2[] vecs2, float y = 0)
     {
         if (vecs2 == null) return null;
         int numVals = vecs2.Length;
@@ -1162,7 +1201,7 @@ public static partial class Utils
         return vecs;
     }
 
-    public static List<Vector2> To2D(List<Vector3> vecs)
+    public static List<Vector2> To2D(this List<Vector3> vecs)
     {
         if (vecs == null) return null;
         int numVals = vecs.Count;
@@ -1174,7 +1213,7 @@ public static partial class Utils
         return vec2s;
     }
 
-    public static List<Vector3> To3D(List<Vector2> vecs2, float y = 0)
+    public static List<Vector3> To3D(this List<Vector2> vecs2, float y = 0)
     {
         if (vecs2 == null) return null;
         int numVals = vecs2.Count;
@@ -1187,7 +1226,7 @@ public static partial class Utils
     }
 
     // converts to 2D, stripping out Y value
-    public static Vector2[] To2D(PolygonPt[] pts)
+    public static Vector2[] To2D(this PolygonPt[] pts)
     {
         if (pts == null) return null;
         int numVals = pts.Length;
@@ -1200,7 +1239,7 @@ public static partial class Utils
     }
 
     // converts to 2D, stripping out Y value
-    public static Vector2[] To2D(LinkedList<PolygonPt> polyPts)
+    public static Vector2[] To2D(this LinkedList<PolygonPt> polyPts)
     {
         if (polyPts == null) return null;
 
@@ -1262,7 +1301,7 @@ public static partial class Utils
         return polyPts;
     }
 
-    public static List<LinkedList<PolygonPt>> CopyPolygons(List<LinkedList<PolygonPt>> polygons)
+    public static List<LinkedList<PolygonPt>> CopyPolygons(this List<LinkedList<PolygonPt>> polygons)
     {
         if (polygons == null) return null;
         List<LinkedList<PolygonPt>> copy = new List<LinkedList<PolygonPt>>();
@@ -1280,7 +1319,7 @@ public static partial class Utils
     }
 
     // must only operate on uniquely owned arrays
-    public static Vector3 SetY(Vector3 vec, float y = 0)
+    public static Vector3 SetY(this Vector3 vec, float y = 0)
     {
         vec.y = y;
         return vec;
@@ -1297,7 +1336,7 @@ public static partial class Utils
     }
 
 
-    public static void BatchSetY(IList<Vector3> points, float y = 0)
+    public static void BatchSetY(this IList<Vector3> points, float y = 0)
     {
         int numPts = points.Count;
         // must use indices to retain normals

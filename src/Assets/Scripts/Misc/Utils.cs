@@ -200,7 +200,7 @@ public static partial class Utils
     }
 
     // Find the centre of the widest triangle in the X-Z plane, the width along x being weighted by widthBias.
-    public static Vector3 GetWidestPtInMeshXZ(Mesh mesh, float widthBias = 0.5f)
+    public static Vector3 GetWidestPtInMeshXZ(this Mesh mesh, float widthBias = 0.5f)
     {
         if (mesh == null || mesh.triangles.Length < 3) return Vector3.zero;
 
@@ -243,7 +243,7 @@ public static partial class Utils
     }
 
     // Calc the area within a mesh in the X-Z plane.
-    public static float GetFlatMeshArea(Mesh mesh)
+    public static float GetFlatMeshArea(this Mesh mesh)
     {
         if (mesh == null || mesh.triangles.Length < 3) return 0;
 
@@ -883,17 +883,17 @@ public static partial class Utils
         return AlmostEqual(a.magnitude, 1, eps);
     }
 
-    public static bool AlmostEqual(float a, float b, float eps = mmEps)
+    public static bool AlmostEqual(this float a, float b, float eps = mmEps)
     {
         return a >= b - eps && a <= b + eps;
     }
 
-    public static bool AlmostEqual(Vector2 a, Vector2 b, float eps = mmEps)
+    public static bool AlmostEqual(this Vector2 a, Vector2 b, float eps = mmEps)
     {
         return AlmostEqual(a.x, b.x, eps) && AlmostEqual(a.y, b.y, eps);
     }
 
-    public static bool AlmostEqual(Vector3 a, Vector3 b, float eps = mmEps)
+    public static bool AlmostEqual(this Vector3 a, Vector3 b, float eps = mmEps)
     {
         return AlmostEqual(a.x, b.x, eps) && AlmostEqual(a.y, b.y, eps) && AlmostEqual(a.z, b.z, eps);
     }
@@ -984,12 +984,12 @@ public static partial class Utils
         return new Vector3(vec.z, 0, -vec.x);
     }
 
-    public static Vector2 CounterClock90(Vector2 vec)
+    public static Vector2 CounterClock90(this Vector2 vec)
     {
         return new Vector2(-vec.y, vec.x);
     }
 
-    public static Vector3 CounterClock90(Vector3 vec)
+    public static Vector3 CounterClock90(this Vector3 vec)
     {
         return new Vector3(-vec.z, 0, vec.x);
     }

@@ -803,7 +803,7 @@ public static partial class Utils
 	}
 	
 	// Returns angle = angle mod (2 * halfCircle)
-	public static float StandardAngle(float angle, float halfCircle = 180f)
+	public static float StandardAngle(this float angle, float halfCircle = 180f)
 	{
 		return Mod(angle, 2 * halfCircle);
 	}
