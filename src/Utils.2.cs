@@ -933,8 +933,8 @@ public static partial class Utils {
         return newMesh;
     }
 
-    // World bounding box of the renderers of obj and its descendants
-    public static void GetBBox(GameObject obj, out Vector3 min, out Vector3 max) {
+    // World bounding box of the renderers of obj and its descendants; false (and the object's position) if none
+    public static bool GetBBox(GameObject obj, out Vector3 min, out Vector3 max) {
         InitMinMax(out min, out max);
         foreach (Renderer r in obj.GetComponentsInChildren<Renderer>()) {
             Bounds b = r.bounds;
@@ -943,7 +943,9 @@ public static partial class Utils {
         }
         if (min.x > max.x) {
             min = max = obj.transform.position;
+            return false;
         }
+        return true;
     }
 
     // World bounds of the renderers under root, leaving out the branch under exclude
@@ -1058,6 +1060,14 @@ public static partial class Utils {
             material.DisableKeyword("_EMISSION");
         }
         material.SetColor("_EmissionColor", color);
+    }
+
+    // The emission colour set by SetEmission (black when emission is off)
+    public static Color GetEmission(this Material material) {
+        if (material == null || !material.IsKeywordEnabled("_EMISSION") || !material.HasProperty("_EmissionColor")) {
+            return Color.black;
+        }
+        return material.GetColor("_EmissionColor");
     }
 
     // The material, given a shader if it has lost its own

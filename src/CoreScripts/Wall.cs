@@ -215,6 +215,217 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 		return newPt;
 	}
 
+	/** Stops a wall that was dragged across another wall (one that doesn't share a joint with it) where its side meets
+		that wall's end, moving it back there. newPt is set to the stopped position; true if the move was cut short.
+		Only the first pass truncates, so a second pass can't bounce the wall back and forth. */
+	private bool TruncateToOtherWalls(ref Vector3 newPt, Vector3 oldPt, bool secondPass, float snapDist)
+	{
+		if (secondPass || storey == null || IsCurved() || !AreJointsSetUp())
+			return false;
+		Vector3 normal = GetNormalUncurved3D();
+		float moved = Vector3.Dot(newPt - oldPt, normal);
+		if (Utils.AlmostZero(moved, eps))
+			return false;
+		Vector3 travel = moved > 0 ? normal : -normal;
+		UpdateAllFromWallVecs(false);
+
+		Vector3 a = offsetStartPt, b = offsetEndPt;
+		float newDot = Vector3.Dot(a, travel), oldDot = newDot - Mathf.Abs(moved);
+		float stopDot = float.MaxValue;
+		Wall stopWall = null;
+		for (Wall wall = storey.firstWall; wall != null; wall = wall.nextWall)
+		{
+			if (wall == this || wall.isBeingDeleted || !wall.AreJointsSetUp() || wall.IsCurved())
+				continue;
+			if (wall.startJoint == startJoint || wall.startJoint == endJoint || wall.endJoint == startJoint || wall.endJoint == endJoint)
+				continue;
+			Vector3 c = wall.offsetStartPt, d = wall.offsetEndPt;
+			Vector3 isect;
+			if (!Utils.IsectRaysXZ(out isect, a, b - a, c, d - c))
+				continue;
+			float t = Vector3.Dot(isect - a, b - a) / Mathf.Max((b - a).sqrMagnitude, eps * eps);
+			float u = Vector3.Dot(isect - c, d - c) / Mathf.Max((d - c).sqrMagnitude, eps * eps);
+			if (t <= 0f || t >= 1f || u <= 0f || u >= 1f)
+				continue;
+			// The end of the other wall that this wall passed over, and where this wall's leading side would touch it.
+			float nearEnd = Mathf.Min(Vector3.Dot(c, travel), Vector3.Dot(d, travel));
+			if (nearEnd < oldDot - eps)
+				continue;		// It was already across this wall before the move.
+			float touchDot = nearEnd - thickness / 2f;
+			if (touchDot < stopDot)
+			{
+				stopDot = touchDot;
+				stopWall = wall;
+			}
+		}
+		if (stopWall == null)
+			return false;
+
+		float pullBack = newDot - Mathf.Max(stopDot, oldDot);
+		if (pullBack <= eps)
+			return false;
+		SketchLog(" TruncateToOtherWalls: " + ShortName() + " stops at " + stopWall.ShortName() + ", back " + pullBack);
+		Vector3 stoppedPt = newPt - pullBack * travel;
+		float snap = Mathf.Min(snapDist, eps);
+		if (!wallVecs[0].MoveWall(stoppedPt, newPt, ref snap).HasValue)
+			return false;
+		if (!wallVecs[1].MoveWall(stoppedPt, newPt, ref snap).HasValue)
+			return false;
+		newPt = stoppedPt;
+		return true;
+	}
+
+	/** Splits this wall at a point on it: a new joint is made there if createJoint, else the two new ends are left
+		for the caller to add to a joint. teeOnSide0 / teeOnSide1 tell which side a wall will tee in from: that side's
+		rooms are checked again. Returns the new wall, from the point to the old end; this wall keeps the start. */
+	public Wall Split(Vector3 pt, bool createJoint, bool teeOnSide0, bool teeOnSide1)
+	{
+		if (!AreJointsSetUp())
+			return null;
+		pt.y = 0f;
+		WallJoint joint = new WallJoint(pt, storey);
+		Wall newWall = Split(joint);
+		if (newWall == null)
+		{
+			joint.DeleteJoint();
+			return null;
+		}
+		if (!createJoint)
+		{
+			wallVecs[1].RemoveFromJoint(false);
+			newWall.wallVecs[0].RemoveFromJoint(false);
+			joint.DeleteJoint();
+		}
+		if (teeOnSide0)
+		{
+			wallVecs[0].ConnectionChanged();
+			newWall.wallVecs[0].ConnectionChanged();
+		}
+		if (teeOnSide1)
+		{
+			wallVecs[1].ConnectionChanged();
+			newWall.wallVecs[1].ConnectionChanged();
+		}
+		return newWall;
+	}
+
+	/** Splits this wall at a joint lying on it (not yet one of its ends): this wall goes from its start to the joint and
+		the new wall, which it returns, from the joint to the old end, with the same thickness, heights along the slope,
+		curve, materials, rooms, locks and the openings past the joint. Null if the joint isn't between the ends. */
+	public Wall Split(WallJoint joint)
+	{
+		if (joint == null || !AreJointsSetUp() || joint == startJoint || joint == endJoint)
+			return null;
+		WallVec vec0 = wallVecs[0], vec1 = wallVecs[1];
+		Vector3 pt = joint.pt;
+		float length = vec0.ArcLength();
+		float splitDist = vec0.ArcDist(pt);
+		if (length <= eps || splitDist <= eps || splitDist >= length - eps)
+		{
+			if (CameraController.self.wallSplitLoggingEnabled)
+				Utils.Log("Wall.Split: joint " + joint.index + " not within " + description);
+			return null;
+		}
+		if (CameraController.self.wallSplitLoggingEnabled)
+			Utils.Log("Wall.Split: " + description + " at joint " + joint.index + ", dist " + splitDist + " of " + length);
+		SaveForUndo(UndoType.ChangeWall, "Split");
+
+		bool curved = IsCurved();
+		float radius = vec0.radius;
+		Vector3 centre = vec0.arcCentre;
+		bool clockwise = vec0.arcClockwise;
+
+		Wall newWall = CreateWallObject(name, transform.parent, -1, vec0.curveMethod);
+		newWall._thickness = _thickness;
+		newWall.SetBitTo(WallFlags.ThicknessLocked, isThicknessLocked);
+		newWall.SetBitTo(WallFlags.HeightLocked, isHeightLocked);
+		newWall.SetBitTo(WallFlags.AutoReachCeiling, autoReachCeiling);
+		newWall.SetBitTo(WallFlags.ReachesCeiling, reachesCeiling);
+		newWall.SetBitTo(WallFlags.CurveStableOtherSide, HasBit(WallFlags.CurveStableOtherSide));
+		newWall.stableSideDir = stableSideDir;
+		float splitHeight = Mathf.Lerp(startHeight, endHeight, splitDist / length);
+		newWall.startHeight = splitHeight;
+		newWall.endHeight = endHeight;
+		endHeight = splitHeight;
+		newWall.CopyAllMaterialsFrom(this);
+		for (int i = 0; i < 2; i++)
+		{
+			newWall.wallVecs[i].CopyAllMaterialsFrom(wallVecs[i]);
+			newWall.wallVecs[i].lockMask = wallVecs[i].lockMask;
+			newWall.wallVecs[i].flags = wallVecs[i].flags & (int)WallVecFlags.WasInterior;
+		}
+
+		// Joints: the new wall takes the old end, this wall's far end moves to the joint.
+		WallJoint oldEndJoint = endJoint;
+		float endAlignment = vec1.alignmentOffset;
+		float endLock = vec1.GetPrivateLockedLength();
+		vec1.RemoveFromJoint(false);
+		oldEndJoint.AddWall(newWall.wallVecs[1], UpdateOptions.Now);
+		newWall.wallVecs[1].alignmentOffset = endAlignment;
+		joint.AddWall(vec1, UpdateOptions.Now);
+		joint.AddWall(newWall.wallVecs[0], UpdateOptions.Now);
+		vec1.alignmentOffset = 0f;
+		newWall.wallVecs[0].alignmentOffset = 0f;
+
+		// Rooms run on along both sides.
+		for (int i = 0; i < 2; i++)
+		{
+			newWall.wallVecs[i].room = wallVecs[i].room;
+			newWall.wallVecs[i].UpdateDirection();
+			wallVecs[i].UpdateDirection();
+		}
+
+		if (curved)
+		{	// Both parts keep the arc; the caller may convert them back to arc heights.
+			for (int w = 0; w < 2; w++)
+			{
+				WallVec vec = w == 0 ? vec0 : newWall.wallVecs[0];
+				vec.radius = radius;
+				vec.arcClockwise = clockwise;
+				vec.arcCentre = centre;
+			}
+			// A locked length of a curved wall can't carry over to its parts.
+			if (vec0.IsLocked())
+				vec0.UnlockLength(true);
+			if (endLock >= 0f)
+				vec1.UnlockLength(true);
+		}
+		else if (endLock >= 0f)
+		{	// The reverse side's span now starts at the new wall.
+			vec1.SetLockLength(-1f);
+			newWall.wallVecs[1].SetLockLength(endLock);
+		}
+
+		// Openings past the joint move to the new wall.
+		for (int i = openings.Count - 1; i >= 0; i--)
+		{
+			Opening opening = openings[i];
+			if ((opening.startDist + opening.endDist) / 2f < splitDist)
+				continue;
+			BaseObject parent = opening.GetBaseObject();
+			if (UndoAction.isOpen && parent != null && !parent.HasBit(BaseFlags.AddedToUndo))
+				UndoAction.Add(UndoType.ChangeOpening, parent.gameObject);
+			RemoveOpening(i);
+			opening.startDist -= splitDist;
+			opening.endDist -= splitDist;
+			newWall.AddOpening(opening);
+			GameObject openingObj = opening.GetGameObject();
+			if (openingObj != null)
+				openingObj.transform.SetParent(newWall.transform, true);
+		}
+
+		joint.NeedUpdate();
+		oldEndJoint.NeedUpdate();
+		NeedCurveUpdate();
+		newWall.NeedCurveUpdate();
+		NeedNeighbouringWallSidesUpdate();
+		newWall.NeedNeighbouringWallSidesUpdate();
+		NeedUpdate();
+		newWall.NeedUpdate();
+		RequestObjectUpdate();
+		return newWall;
+	}
+
 	public void PostProcessWallMove(Vector3 newPt, Vector3 oldPt)
 	{
 		bool bothAxisAligned = false;

@@ -366,7 +366,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
 		}
 	}
 
-	public static void EnableCollisionDetection(GameObject obj, bool enable) {
+	public static void EnableCollisionDetection(GameObject obj, bool enable = true) {
 		if (obj != null) {
 			Rigidbody r = obj.GetComponent<Rigidbody>();
 			if (r != null) {
@@ -469,6 +469,10 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
 		IgnoreSelectedObj          = 1 << 2,
 		HitFloorPlane              = 1 << 3,
 		SnapToWallEnds             = 1 << 4,
+		IgnoreMoveWidget           = 1 << 5,
+		IgnoreEditorOnly           = 1 << 6,
+		IgnoreRotationWidget       = 1 << 7,
+		DropTouchingObj            = 1 << 8,
 	}
 	public bool Raycast(Ray ray, out Vector3 hitPt, out GameObject hitObj, int layerMask, RaycastOptions options, float maxDist = Mathf.Infinity) {
 		hitPt = Vector3.zero;
@@ -477,6 +481,20 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
 		bool isActive = widgetRoot.activeSelf;
 		if ((options & RaycastOptions.IgnoreWidgets) != 0) {
 			widgetRoot.SetActive(false);
+		}
+		// single widgets and the touched object hidden from this ray only
+		List<GameObject> hidden = new List<GameObject>();
+		if ((options & RaycastOptions.IgnoreMoveWidget) != 0 && moveWallWidget != null && moveWallWidget.activeSelf) {
+			hidden.Add(moveWallWidget);
+		}
+		if ((options & RaycastOptions.IgnoreRotationWidget) != 0 && rotationWidget != null && rotationWidget.activeSelf) {
+			hidden.Add(rotationWidget);
+		}
+		if ((options & RaycastOptions.DropTouchingObj) != 0 && touchingObj != null && touchingObj.activeSelf) {
+			hidden.Add(touchingObj);
+		}
+		foreach (GameObject obj in hidden) {
+			obj.SetActive(false);
 		}
 		Wall selectedWall = null;
 		bool isSelectedObjActive = false;
@@ -493,8 +511,26 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
 		}
 
 		RaycastHit hit;
-		bool didHit = Physics.Raycast(ray, out hit, maxDist, layerMask);
+		bool didHit;
+		if ((options & RaycastOptions.IgnoreEditorOnly) != 0) {
+			// nearest hit that is not an editor-only object
+			didHit = false;
+			hit = default(RaycastHit);
+			foreach (RaycastHit h in Physics.RaycastAll(ray, maxDist, layerMask)) {
+				if (h.collider != null && h.collider.CompareTag("EditorOnly"))
+					continue;
+				if (!didHit || h.distance < hit.distance) {
+					hit = h;
+					didHit = true;
+				}
+			}
+		} else {
+			didHit = Physics.Raycast(ray, out hit, maxDist, layerMask);
+		}
 
+		foreach (GameObject obj in hidden) {
+			obj.SetActive(true);
+		}
 		if ((options & RaycastOptions.IgnoreWidgets) != 0) {
 			widgetRoot.SetActive(isActive);
 		}

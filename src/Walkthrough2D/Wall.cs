@@ -526,6 +526,43 @@ public partial class Wall : BaseObject, Directable {
         }
     }
 
+    /** After this wall changed shape, puts back the locked lengths that no longer match: those of the walls at its
+        two joints (each moves its far end) and, if includeThisWall, this wall's own sides. */
+    public void FixNeighbouringSideLengths(bool includeThisWall = true) {
+        if (!AreJointsSetUp()) {
+            return;
+        }
+        UpdateAllFromWallVecs(false);
+        if (includeThisWall) {
+            for (int i = 0; i < 2; i++) {
+                if (!wallVecs[i].MatchesLockedLength()) {
+                    wallVecs[i].SetSideLength(wallVecs[i].GetLockedLength(), WhichEnd.Middle, WallVec.AutoLock);
+                }
+            }
+        }
+        // Gather first: fixing a length may change the joints.
+        List<WallVec> neighbours = new List<WallVec>();
+        WallJoint[] joints = { startJoint, endJoint };
+        foreach (WallJoint joint in joints) {
+            WallVec wv = null;
+            while ((wv = joint.ForEachWallVec(wv)) != null) {
+                if (wv.wall != this && !neighbours.Contains(wv)) {
+                    neighbours.Add(wv);
+                }
+            }
+        }
+        foreach (WallVec wv in neighbours) {
+            if (BaseObject.IsValid(wv.wall) && wv.startJoint != null) {
+                if (!wv.MatchesLockedLength()) {
+                    wv.SetSideLength(wv.GetLockedLength(), WhichEnd.End, WallVec.AutoLock);
+                }
+                if (!wv.otherWay.MatchesLockedLength()) {
+                    wv.otherWay.SetSideLength(wv.otherWay.GetLockedLength(), WhichEnd.Start, WallVec.AutoLock);
+                }
+            }
+        }
+    }
+
     /** NeedCurveUpdate is running (guards re-entry); a curve must be refreshed from its WallVecs. */
     static bool needCurveUpdateBusy, needUpdateCurvesFromWallVecs;
 

@@ -113,7 +113,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
                 {
                     if (exportFile)
                     {
-                        ExportAreaCalculationPreview(true, true);
+                        ExportAreaCalculationPreview(true, true, false);
                     }
                     else
                     {

@@ -22,13 +22,6 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
     public static string oldSceneExt = ".mdl";
     public static string loadableExts = sceneExt + "," + oldSceneExt + ",.ifc";
 
-    public enum RaycastOptions {
-        IgnoreWidgets = 1 << 0,
-        IgnoreSelectedObj = 1 << 1,
-        HitFloorPlane = 1 << 2,
-        SnapToWallEnds = 1 << 3
-    }
-
     public delegate bool ActOnFileFunc(string path);
 
     public void GetBuildingBBox(out Vector3 min, out Vector3 max) {
@@ -711,8 +704,6 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
             });
         });
     }
-
-    public delegate void StandingAtCallback();
 
     public delegate void TapImageFunc(GameObject obj);
 

@@ -339,7 +339,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 	WallJoint movingJoint;
 
 	private PolygonObject currentPolygon = null;
-	private PolygonOperation polygonOperation = PolygonOperation.NONE;
+	private PolygonOperation polygonOperation = PolygonOperation.None;
 	int currentPolygonIndex = -1;
 	bool wantNewWall = false;
 

@@ -1096,4 +1096,58 @@ public partial class Wall : BaseObject, Directable
         }
         io.WriteGroupEnd(Token.CurrentWall);
     }
+
+    /** Reads a wall written by Write: creates it in the storey being read (or finds it when changing or deleting),
+        then its properties. Its WallVecs, openings and objects follow in its Token.CurrentWall group. */
+    public static GameObject Read(ApexFormat io, short ioFlags = 2048)
+    {
+        GameObject go = io.ReadObjectHeader(ioFlags, out string readName, out int netId);
+        if (Utils.HasBit(ioFlags, ApexFormat.isDeleting))
+        {
+            io.skipNextGroup = true;
+            return null;
+        }
+        Wall wall = null;
+        if (Utils.HasBit(ioFlags, ApexFormat.isCreating))
+        {
+            Storey readStorey = io.storey != null ? io.storey : CameraController.self.currentStorey;
+            if (readStorey != null)
+            {
+                wall = CreateWallObject(readName, readStorey.transform, netId);
+            }
+        }
+        else if (go != null)
+        {
+            wall = go.GetComponent<Wall>();
+        }
+        if (wall == null)
+        {
+            io.skipNextGroup = true;
+            return null;
+        }
+
+        wall.startHeight = io.ReadFloat("startHeight");
+        wall.endHeight = io.ReadFloat("endHeight");
+        wall.thickness = io.ReadFloat("thickness");
+        wall.isThicknessLocked = io.ReadBool("isThicknessLocked");
+        wall.isHeightLocked = io.ReadBool("isHeightLocked");
+        wall.autoReachCeiling = io.ReadBool("autoReachCeiling");
+        wall.reachesCeiling = io.ReadBool("reachesCeiling");
+        if (io.version >= 12)      // Older files give radius and direction in each WallVec instead.
+        {
+            wall.wallVecs[0].curveMethod = DefineCurveUsing.ArcHeight;
+            wall.wallVecs[0].arcHeight = io.ReadFloat("arcHeight");
+        }
+        io.Read(ref wall.materialRefs, false);
+        if (io.version >= 45)
+        {
+            BuildingRegion.ReadRegions(io, wall);
+        }
+        if (io.debug > ApexDebugLevel.None)
+        {
+            io.Log("  Wall " + readName + ": " + wall.thickness + " thick, heights " + wall.startHeight + ", " + wall.endHeight);
+        }
+        wall.NeedUpdate();
+        return wall.gameObject;
+    }
 }

@@ -11,7 +11,8 @@ namespace Walkthrough2D
         NORMAL,
         LOCKED,
         FAILED_LOCK,
-        SELECTED
+        SELECTED,
+        FREE = NORMAL   // not locked
     }
 
     public class Dimension2D : MonoBehaviour

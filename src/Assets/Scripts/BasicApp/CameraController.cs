@@ -466,10 +466,10 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 					info.snapSides = sharedInfo.snapSides;
 					info.Init();
 
-					var column = info.GetColumn();
-					if (column != null)
+					var internalColumn = info.GetColumn();
+					if (internalColumn != null)
 					{
-						column.flags = sharedInfo.columnFlags;
+						internalColumn.flags = sharedInfo.columnFlags;
 					}
 
 					var stairs = info.GetStairs();
@@ -727,7 +727,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 
 			// The code deletes the components of this object which have been snapped to other objects.
 			ObjectInfo next = null;
-			while ((next = objInfo.ForEachDescendantObject(next)) != null)
+			while ((next = objInfo.ForEachDescendantObject(next, false)) != null)
 			{
 				next.RemoveFromStoreyList();
 			}

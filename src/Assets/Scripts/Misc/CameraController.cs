@@ -522,10 +522,10 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 					ApexFormat formatLoad = new ApexFormat(new Vector3(), ApexDebugLevel.None);
 					if (formatLoad.StartLoad(ref copiedObject, "Pasting object")) {
 						if (groupToken != Token.Undefined) {
-							_ = formatLoad.PushGroup(groupToken, objToCopy);
+							formatLoad.PushGroup(groupToken, objToCopy);
 						}
 						if (ptIndex >= 0) {
-							_ = formatLoad.PushGroup(Token.CurrentWallSideIndex, null, ptIndex);
+							formatLoad.PushGroup(Token.CurrentWallSideIndex, null, ptIndex);
 						}
 						ReadType type;
 						if (!shiftKeyDown) {
@@ -747,7 +747,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 			if (deleteObj) {
 				UpdateCurrentPolygon(touchingObj);
 				if (IsPolygonCornerWidget(touchingObj) && currentPolygon != null && currentPolygonIndex >= 0) {
-					_ = currentPolygon.RemoveCorner(currentPolygonIndex);
+					currentPolygon.RemoveCorner(currentPolygonIndex);
 				}
 				else if (CanDelete(selectedObj)) {
 					DeleteSelectedObj();
@@ -847,7 +847,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 					SetLastGoodPos();
 					Opening opening = openingHandler.createdOpening;
 					if (opening.isWindow && !opening.isEmpty) {
-						_ = openingHandler.createdOpening.wall.RegenerateMesh();
+						openingHandler.createdOpening.wall.RegenerateMesh();
 					}
 					Select(createdOpeningTransform.gameObject, null, false, false);
 

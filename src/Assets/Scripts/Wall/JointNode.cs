@@ -10,9 +10,9 @@ public class JointNode
 
     const float eps = 0.0001f;
 
-    public WallJoint joint;
-    public Vector3 offset;
-    public bool isFixed;
+    WallJoint joint;
+    Vector3 offset;
+    bool isFixed;
 
     struct Row              // dot(a, offset) == b, in the XZ plane.
     {
@@ -45,15 +45,10 @@ public class JointNode
         return Spread(title, first.startJoint, last.endJoint, startOffset, endOffset, SpreadFlags.Default, null, 0f, 0f, changing);
     }
 
-    public static bool SpreadToFixLocks(string title, WallJoint firstJoint, WallJoint secondJoint, Vector3 firstOffset, Vector3 secondOffset)
-    {
-        return SpreadToFixLocks(title, firstJoint, secondJoint, firstOffset, secondOffset, SpreadFlags.Default, null, 0f, 0f);
-    }
-
     // Moves firstJoint by firstOffset and secondJoint by secondOffset, and spreads the moves to the connected joints.
     // alignVec and its alignments tell which side of the wall between the joints took the move through its alignment offset.
     public static bool SpreadToFixLocks(string title, WallJoint firstJoint, WallJoint secondJoint, Vector3 firstOffset, Vector3 secondOffset,
-                                        SpreadFlags flags, WallVec alignVec, float firstAlign, float secondAlign)
+                                        SpreadFlags flags = SpreadFlags.Default, WallVec alignVec = null, float firstAlign = 0f, float secondAlign = 0f)
     {
         return Spread(title, firstJoint, secondJoint, firstOffset, secondOffset, flags, alignVec, firstAlign, secondAlign, new HashSet<Wall>());
     }

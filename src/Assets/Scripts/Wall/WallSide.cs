@@ -9,7 +9,7 @@ using Walkthrough2D.AreaModule;
 /// Sides are linked in a cycle per wall (nextInWall) and in a doubly linked cycle per room (next/prevInRoom).
 /// The per-direction geometry (locks, spans, joints, curve) belongs to the side's WallVec; this hands on to it.
 /// </summary>
-public class WallSide : BaseObject
+public class WallSide : BaseObject, IDampnessHandler
 {
     const float eps = 0.001f;
 
@@ -950,4 +950,13 @@ public class WallSide : BaseObject
     }
 
     static Vector3 Flat(Vector3 v) {v.y = 0f; return v;}
+
+    // Dampness readings on a wall side belong to the room it borders (as Ceiling hands them to its room).
+    public void AttachDampness(DampnessObject dampObj) {
+        room.AttachDampness(dampObj);
+    }
+
+    public void RemoveDampness(int id) {
+        room.RemoveDampness(id);
+    }
 }

@@ -1432,7 +1432,12 @@ public class Door : EmptyOpening
         Slide,
         SlideCavity,
         Garage,
-        Count
+        Podium,
+        Count,
+        // other names of the types above
+        Door = Single,
+        Swing = Single,
+        DoubleDoor = Double
     }
 
 

@@ -649,7 +649,7 @@ public static partial class Utils
 	// returns false if parallel or behind, sets p regardless
 	// If !allowBehind, but line is parallel rather than behind, we will return false and set p to the start param
 	public static bool PlaneIsectLine(out Vector3 p, Vector3 norm, float d, Vector3 start, Vector3 vec,
-		bool allowBehind, float eps = mmEps)
+		bool allowBehind = false, float eps = mmEps)
 	{
 		p = start;
 		float t2 = Vector3.Dot(vec, norm);
@@ -789,7 +789,7 @@ public static partial class Utils
 
 	// Makes 360 from 0
 	// clockwise: Clockwise vs anticlockwise (relative to a top down 2D view)
-	public static float Angle(Vector2 fromVec, Vector2 toVec, bool clockwise)
+	public static float Angle(Vector2 fromVec, Vector2 toVec, bool clockwise = false)
 	{
 		float angle = Vector2.Angle(fromVec, toVec);
 		if (clockwise != IsClockwise(fromVec, toVec))
@@ -797,7 +797,7 @@ public static partial class Utils
 		return angle;
 	}
 
-	public static float Angle(Vector3 fromVec, Vector3 toVec, bool clockwise)
+	public static float Angle(Vector3 fromVec, Vector3 toVec, bool clockwise = false)
 	{
 		return Angle(To2D(fromVec), To2D(toVec), clockwise);
 	}

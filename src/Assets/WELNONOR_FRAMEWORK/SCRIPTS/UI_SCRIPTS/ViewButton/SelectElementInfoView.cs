@@ -12,7 +12,6 @@ public class SelectElementInfoView
 	private const float PADDING = 15f;
 
 	public GameObject go { get; private set; }
-	public Text text { get; private set; }
 
 	public static SelectElementInfoView Create(InfoData data)
 	{
@@ -27,9 +26,9 @@ public class SelectElementInfoView
 		textRect.anchorMax = Vector2.one;
 		textRect.offsetMin = new Vector2(PADDING, PADDING);
 		textRect.offsetMax = new Vector2(-PADDING, -PADDING);
-		view.text = textGO.AddComponent<Text>();
-		view.text.text = data.text ?? string.Empty;
-		ApplyTextTheme.ApplyBody(view.text);
+		Text text = textGO.AddComponent<Text>();
+		text.text = data.text ?? string.Empty;
+		ApplyTextTheme.ApplyB1(text);
 		return view;
 	}
 
@@ -41,6 +40,5 @@ public class SelectElementInfoView
 			Object.Destroy(go);
 		}
 		go = null;
-		text = null;
 	}
 }

@@ -226,6 +226,7 @@ public enum PredictorType
 
 public enum SideBarType
 {
+	NONE = -1,
 	PHOTOS,
 	TEXTURES,
 	PROFILES,
@@ -284,7 +285,8 @@ public enum StairSupport
 	Boxed,
 	UnderSides,
 	UnderCentral,
-	Count
+	Count,
+	Open = None		// no support under the steps
 }
 
 public enum StairType
@@ -299,7 +301,8 @@ public enum StairType
 
 public enum SceneGroupOrder
 {
-	AllSaveFiles, ManualSave, AutoSave
+	AllSaveFiles, ManualSave, AutoSave,
+	NoGroup = AllSaveFiles	// all the files, not grouped
 }
 
 public enum SceneSortOrder

@@ -33,11 +33,11 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 
 			if (room.IsFloorHidden())
 			{
-				room.ShowFloor();
+				room.ShowFloor(true);
 			}
 			if (room.IsCeilingHidden())
 			{
-				room.ShowCeiling();
+				room.ShowCeiling(true);
 			}
 		}
 
@@ -58,7 +58,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 		{
 			return null;
 		}
-		if (!saver.WriteObject(storey.gameObject, (int)ApexBuilderItem.Storey))
+		if (!saver.WriteObject(storey.gameObject, (short)ApexBuilderItem.Storey))
 		{
 			saver.Close();
 			return null;

@@ -171,7 +171,7 @@ namespace Walkthrough2D.Sketch
             
             for (int i = 0; i < widget3Ds.Length; i++)
             {
-                if (i == (int)ScaleType.Up || i == (int)ScaleType.Down && !isEdge)
+                if (i == (int)ScaleFace.Up || i == (int)ScaleFace.Down && !isEdge)
                 {
                     continue;
                 }
@@ -275,7 +275,7 @@ namespace Walkthrough2D.Sketch
             
             for (int i = 0; i < widget3Ds.Length; i++)
             {
-                if (i == (int)ScaleType.Up || i == (int)ScaleType.Down && !isEdge)
+                if (i == (int)ScaleFace.Up || i == (int)ScaleFace.Down && !isEdge)
                 {
                     continue;
                 }

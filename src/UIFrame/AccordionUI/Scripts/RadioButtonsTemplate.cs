@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace AccordionUI
+{
+	// Draws an int setting as radio buttons, one toggle per option of its view data (laid out as for
+	// DropdownViewTemplate). The template's first toggle is the pattern of the option toggles.
+	public class RadioButtonsTemplate : ItemViewTemplate
+	{
+		class RadioButtonsViewInstance : ViewInstance
+		{
+			readonly List<Toggle> toggles = new List<Toggle>();
+			List<KeyValuePair<string, int>> options;
+			int defaultValue;
+
+			internal void Bind(Toggle pattern)
+			{
+				options = DropdownViewTemplate.GetOptions(drawableVariable.viewNode);
+				defaultValue = DropdownViewTemplate.GetValue(drawableVariable);
+				ToggleGroup group = UIHelper.AddOrGet<ToggleGroup>(pattern.transform.parent.gameObject);
+				for (int i = 0; i < options.Count; i++)
+				{
+					Toggle toggle = i == 0 ? pattern : Object.Instantiate(pattern.gameObject, pattern.transform.parent).GetComponent<Toggle>();
+					toggle.onValueChanged.RemoveAllListeners();
+					toggle.group = group;
+					Text text = toggle.GetComponentInChildren<Text>(true);
+					if (text != null)
+						text.text = options[i].Key;
+					int value = options[i].Value;
+					toggle.onValueChanged.AddListener(isOn =>
+					{
+						if (!isOn)
+							return;
+						DropdownViewTemplate.SetValue(drawableVariable, value);
+						SafeValueChangedInvoke(toggle);
+					});
+					toggles.Add(toggle);
+				}
+				if (options.Count == 0)
+					pattern.gameObject.SetActive(false);
+				UpdateView();
+			}
+
+			public override void UpdateView()
+			{
+				int value = DropdownViewTemplate.GetValue(drawableVariable);
+				for (int i = 0; i < toggles.Count; i++)
+				{
+					toggles[i].SetIsOnWithoutNotify(options[i].Value == value);
+					toggles[i].interactable = drawableVariable.interactable;
+				}
+			}
+
+			public override void ResetValue()
+			{
+				int index = options.FindIndex(o => o.Value == defaultValue);
+				if (index >= 0)
+					toggles[index].isOn = true;
+			}
+
+			public override void SetInteractableState(bool state)
+			{
+				drawableVariable.interactable = state;
+				foreach (Toggle toggle in toggles)
+					toggle.interactable = state;
+			}
+
+			public override bool IsFocused() { return false; }
+		}
+
+		public override bool IsValidTemplate()
+		{
+			return template != null && template.GetComponentInChildren<Toggle>(true) != null;
+		}
+
+		public override ViewInstance Create(VariableViewData data)
+		{
+			GameObject view = Object.Instantiate(template);
+			view.SetActive(true);
+			RadioButtonsViewInstance instance = ViewInstance.Create<RadioButtonsViewInstance>(view, data);
+			Text label = view.transform.FindObject<Text>("Name");
+			if (label != null)
+				label.text = data.shownName;
+			instance.Bind(view.GetComponentInChildren<Toggle>(true));
+			return instance;
+		}
+	}
+}

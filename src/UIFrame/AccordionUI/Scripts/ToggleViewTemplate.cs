@@ -1,0 +1,66 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace AccordionUI
+{
+	// Draws a bool setting as a toggle.
+	public class ToggleViewTemplate : ItemViewTemplate
+	{
+		class ToggleViewInstance : ViewInstance
+		{
+			internal Toggle toggle;
+			bool defaultValue;
+
+			internal void Bind(Toggle toggle)
+			{
+				this.toggle = toggle;
+				defaultValue = drawableVariable.boolValue;
+				toggle.onValueChanged.AddListener(isOn =>
+				{
+					drawableVariable.boolValue = isOn;
+					BoolNode node = drawableVariable.dataValueNode as BoolNode;
+					if (node != null)
+						node.BoolValue = isOn;
+					SafeValueChangedInvoke(toggle);
+				});
+				UpdateView();
+			}
+
+			public override void UpdateView()
+			{
+				toggle.SetIsOnWithoutNotify(drawableVariable.boolValue);
+				toggle.interactable = drawableVariable.interactable;
+			}
+
+			public override void ResetValue()
+			{
+				toggle.isOn = defaultValue;
+			}
+
+			public override void SetInteractableState(bool state)
+			{
+				drawableVariable.interactable = state;
+				toggle.interactable = state;
+			}
+
+			public override bool IsFocused() { return false; }
+		}
+
+		public override bool IsValidTemplate()
+		{
+			return template != null && template.GetComponentInChildren<Toggle>(true) != null;
+		}
+
+		public override ViewInstance Create(VariableViewData data)
+		{
+			GameObject view = Object.Instantiate(template);
+			view.SetActive(true);
+			ToggleViewInstance instance = ViewInstance.Create<ToggleViewInstance>(view, data);
+			Text label = view.transform.FindObject<Text>("Name");
+			if (label != null)
+				label.text = data.shownName;
+			instance.Bind(view.GetComponentInChildren<Toggle>(true));
+			return instance;
+		}
+	}
+}
