@@ -660,6 +660,73 @@ public static partial class Utils
 		DestroyChildren (obj.transform, withTag, fullClean, firstIndex);
 	}
 
+	public static void DestroyChilds(this Transform transform) {
+		DestroyChildren (transform);
+	}
+
+	// First descendant (depth first, children before grandchildren of the next child) with the name
+	public static Transform FindFirstChildWithName(this Transform transform, string name) {
+		for (int i = 0; i < transform.childCount; ++i) {
+			var child = transform.GetChild (i);
+			if (child.name == name) {
+				return child;
+			}
+			var found = FindFirstChildWithName (child, name);
+			if (found != null) {
+				return found;
+			}
+		}
+		return null;
+	}
+
+	public static void SetRectOffsetMax(this RectTransform rect, Vector2 offset) {
+		rect.offsetMax = offset;
+	}
+
+	public static void SetRectOffsetMin(this RectTransform rect, Vector2 offset) {
+		rect.offsetMin = offset;
+	}
+
+	public static void SetAnchorPosition(this Transform transform, Vector2 position) {
+		var rect = transform as RectTransform;
+		if (rect != null) {
+			rect.anchoredPosition = position;
+		} else {
+			transform.localPosition = new Vector3 (position.x, position.y, transform.localPosition.z);
+		}
+	}
+
+	// Puts transform under parent with no offset, turn or scale of its own, so it follows the parent exactly
+	public static void FollowParent(this Transform transform, Transform parent) {
+		transform.SetParent (parent, false);
+		transform.localPosition = Vector3.zero;
+		transform.localRotation = Quaternion.identity;
+		transform.localScale = Vector3.one;
+	}
+
+	public static void FollowParent(this GameObject obj, GameObject parent) {
+		FollowParent (obj.transform, parent != null ? parent.transform : null);
+	}
+
+	// Keeps the x and z, at the parent's height
+	public static void FollowParentYAxis(this Transform transform) {
+		var pos = transform.localPosition;
+		pos.y = 0f;
+		transform.localPosition = pos;
+	}
+
+	// Keeps the height, over the parent's x and z
+	public static void AlignWithParentXZ(this Transform transform) {
+		var pos = transform.localPosition;
+		pos.x = 0f;
+		pos.z = 0f;
+		transform.localPosition = pos;
+	}
+
+	public static void CopyWorldPosition(this Transform transform, Transform from) {
+		transform.position = from.position;
+	}
+
 
 	public static GameObject FindChild(GameObject obj, string name) {
 		if (obj == null) {

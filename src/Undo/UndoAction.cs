@@ -14,6 +14,13 @@ using static ApexFormat;
  *  Each UndoAction holds its own doubly-linked list of UndoNodes.
  */
 public class UndoAction {
+    /// What an undo node does to its object, as io flags (the creation bits of ApexFormat)
+    [Flags]
+    public enum Operation : short {
+        Create = ApexFormat.isCreating,
+        Delete = ApexFormat.isDeleting
+    }
+
     public static short dataTransferVersion = 1;
     public static int stateId = 0;
     public static UndoAction oldest = null;

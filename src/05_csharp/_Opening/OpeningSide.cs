@@ -12,6 +12,13 @@ public class OpeningSide : MonoBehaviour
     public WallSide side => opening.wall.GetSide(sideIndex);
 
     private Wall wall => opening.wall;
+
+    // false while the side has no opening or the opening no wall
+    public bool TryGetWall(out Wall parentWall)
+    {
+        parentWall = opening != null ? opening.wall : null;
+        return parentWall != null;
+    }
     private Curve curve => wall.wallVecs[0].curve;
 
     private SceneElement _element;

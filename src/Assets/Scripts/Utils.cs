@@ -94,6 +94,14 @@ public static partial class Utils {
 		return true;
 	}
 
+	public static Mesh CreatePolygons(List<LinkedList<Vector3>> polygons, bool createUVs=false) {
+		var polyPts = new List<LinkedList<PolygonPt>>();
+		foreach (var polygon in polygons) {
+			polyPts.Add(ToPolygonPtLinkedList(new List<Vector3>(polygon)));
+		}
+		return CreatePolygons(polyPts, createUVs);
+	}
+
 	public static Mesh CreatePolygons(this List<LinkedList<PolygonPt>> polygons, bool createUVs=false, GameObject obj=null, Mesh mesh=null, bool reverseVertexOrder=false, bool isUneven=false, float edgeDepth=0, bool useValuesAsMaxYForThickEdges=false) {
 		if (mesh == null) {
 			mesh = new Mesh();

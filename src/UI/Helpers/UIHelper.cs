@@ -154,6 +154,13 @@ public static class UIHelper
 		rect.pivot = pivot;
 	}
 
+	// Puts the rect's edges on its anchors (no offsets).
+	public static void ResetOffset(this RectTransform rect)
+	{
+		rect.offsetMin = Vector2.zero;
+		rect.offsetMax = Vector2.zero;
+	}
+
 	// The screen rectangle that the bounds cover in the camera's view.
 	public static Rect GetScreenRect(Camera camera, Bounds bounds)
 	{

@@ -93,7 +93,7 @@ namespace Walkthrough2D
 
                     stair2d.entity.AddSelectable(new MoveStairs(stair2d, highlight));
 
-                    ObjectInfo objInfo = stair2d.source.GetObjectInfo();
+                    ObjectInfo objInfo = CameraController.GetObjectInfo(stair2d.source);
                     ISelect selectObjInfo = new SelectObjectInfo(sketcher, objInfo, stairSelectable);
                     stairSelectable.entity.AddSelectable(selectObjInfo);
 

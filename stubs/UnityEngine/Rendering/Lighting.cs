@@ -15,6 +15,7 @@ namespace UnityEngine
     public static class RenderSettings
     {
         public static Color ambientLight { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
+        public static Material skybox { get; set; }
     }
 
     public static class QualitySettings

@@ -57,6 +57,9 @@ namespace UnityEngine.UI
 
         public bool isFocused => m_AllowInput;
 
+        // ILayoutElement's preferred height: the text's height, as Unity's input field reports it.
+        public float preferredHeight => m_TextComponent != null ? m_TextComponent.preferredHeight : 0f;
+
         public Text textComponent
         {
             get { return m_TextComponent; }

@@ -1307,7 +1307,13 @@ public static partial class Utils
         List<LinkedList<PolygonPt>> copy = new List<LinkedList<PolygonPt>>();
         for (int i = 0; i < polygons.Count; i++)
         {
-            copy.Add(new LinkedList<PolygonPt>(polygons[i]));
+            // new points, so that changes to the copy leave the original alone
+            LinkedList<PolygonPt> poly = new LinkedList<PolygonPt>();
+            foreach (PolygonPt pt in polygons[i])
+            {
+                poly.AddLast(new PolygonPt(pt.pt, pt.isOrigEdge, pt.values));
+            }
+            copy.Add(poly);
         }
         return copy;
     }
@@ -1343,6 +1349,17 @@ public static partial class Utils
         for (int i = 0; i < numPts; i++)
         {
             points[i] = SetY(points[i], y);
+        }
+    }
+
+    public static void BatchSetY(this List<LinkedList<PolygonPt>> polygons, float y = 0)
+    {
+        foreach (LinkedList<PolygonPt> polygon in polygons)
+        {
+            foreach (PolygonPt pt in polygon)
+            {
+                pt.y = y;
+            }
         }
     }
 }

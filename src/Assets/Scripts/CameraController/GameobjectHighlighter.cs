@@ -31,7 +31,7 @@ public sealed class GameobjectHighlighter
             return;
         }
 
-        if (color == Vector4.zero)
+        if (color == Color.clear)
         {
             ObjectInfo info = obj.GetComponent<ObjectInfo>();
             if (info != null && info.snappedWall != null)

@@ -200,7 +200,7 @@ public class SceneHighlighter : MonoBehaviour
     private void HighlightSelectedSimilarObjects(ApplyTo applyTo)
     {
         FindSimilarGameobject _find = new FindSimilarGameobject();
-        HashSet<GameObject> allObjs = _find.Find(applyTo);
+        List<GameObject> allObjs = _find.Find(applyTo);
 
         foreach (GameObject obj in allObjs)
         {

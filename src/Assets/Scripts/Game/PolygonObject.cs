@@ -508,7 +508,7 @@ public class PolygonObject : BaseObject
 		
 		for (int i = 0; i < edges.Count; i++) {
 			int oldCount = pts.Count;
-			edges[i].curve.GetOutline(pts);
+			edges[i].curve.GetOutline(pts, IncludeEnds.Start);
 			if (mapToOrigIndex != null) {
 				mapToOrigIndex.Add(i);
 				for (int j = oldCount + 1; j < pts.Count; j++) {

@@ -209,6 +209,16 @@ public class DimensionObject
     }
 
 
+    // Moves a wall's dimension with its storey (when the storey's 2D position is offset)
+    public void AddOffsetToWallDimensionPosition(Vector3 offset, Storey storey)
+    {
+        if (metaData != null && metaData.measurable is WallsideMeasurable measurable &&
+            measurable.wall != null && measurable.wall.storey == storey)
+        {
+            transform.position += offset;
+        }
+    }
+
     public void OnPointerClick(PointerEventData eventData)
     {
         SketchController.SelectDimension(this);

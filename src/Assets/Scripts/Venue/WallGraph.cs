@@ -116,8 +116,8 @@ public class WallGraph : MonoBehaviour {
 
         foreach (var shape in edgesToCheck) {
             Vector2 pt;
-            if (IsectRays(out pt, To2D(edgeCutter.startPt), To2D(lookDir), To2D(shape.line.startPt), To2D(shape.GetDirection()), .001f)) {
-                var target3DPos = To3D(pt);
+            if (IsectRays(out pt, Utils.To2D(edgeCutter.startPt), Utils.To2D(lookDir), Utils.To2D(shape.line.startPt), Utils.To2D(shape.GetDirection()), .001f)) {
+                var target3DPos = Utils.To3D(pt);
 
                 float lookRatio = Ratio(target3DPos, edgeCutter.startPt, edgeCutter.endPt);
                 float shapeRatio = Ratio(target3DPos, shape.line.startPt, shape.line.endPt);
@@ -392,7 +392,7 @@ public class WallGraph : MonoBehaviour {
     }
 
     static Vector3? GetJunctionPoint(Vector3 a, Vector3 b, out bool isClose) {
-        isClose = AlmostEqual(a, b, .001f);
+        isClose = Utils.AlmostEqual(a, b, .001f);
 
         if (!isClose) {
             return null;

@@ -23,7 +23,7 @@ namespace Walkthrough2D {
 			imperialName.Initialise(_roomLabel);
 			_roomLabel.room.labels.Add(imperialName);
 			baseEntity.cached.labelReference = imperialName;
-			imperialName.CreateLabel("Imperial_Dimension");
+			imperialName.CreateLabel("Imperial_Dimension", true);
 			imperialName.UpdateText();
 			return imperialName;
 		}

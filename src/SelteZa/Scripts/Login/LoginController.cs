@@ -50,7 +50,7 @@ public class LoginController : MonoBehaviour, LoginView.IEvent, LoginAPI.IEvent 
     public LoginAPI API { get { return _api; } }
 	private LoadSceneController sceneLoader { get { return MainSystem.shared.loadSceneController; } }
 
-    [HideInInspector] public BackgroundRoutines connection { get { return BackgroundRoutines.instance; } }
+    public BackgroundRoutines connection { get { return BackgroundRoutines.instance; } }
     private CameraController cameraController { get { return MainSystem.shared; } }
 
 	//Needs mentioning if this action is from Log out Event.

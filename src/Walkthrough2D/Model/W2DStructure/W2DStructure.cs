@@ -94,6 +94,7 @@ namespace Walkthrough2D
 		public int currentSelection = 0;
 		public bool isSelectedObjectDirty = false;
 		public bool isDeleteSelectedObjectDirty = false;
+		public bool isDimensionsDirty = false;	// a length lock changed: the dimensions need refreshing
 		public bool arePreviewDimensionsShown;
 		public List<Selectable> selectables;
 

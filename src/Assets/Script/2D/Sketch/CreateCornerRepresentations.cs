@@ -71,7 +71,7 @@ namespace Walkthrough2D.Sketch
                 pos = _cam.WorldToScreenPoint(pos);
                 pos.z = 0;
                 var dist = Vector3.Distance(pos, mousePos);
-                if (pos == mousePos || dist < MIN_DIST) {
+                if ((Vector2)pos == mousePos || dist < MIN_DIST) {
                     widget.Show(true);
                 }
             }

@@ -26,6 +26,13 @@ using System;
 			END
 		}
 
+		// the side of the wall an architrave is on: the index into arch[], archObj[]
+		public enum Architrave
+		{
+			Left,
+			Right
+		}
+
 	    public OpeningSnapLineGroup snapLines { get; private set; }
 	    
 		public const int maxAccessibleDepthForOpenings = 2;
@@ -144,6 +151,12 @@ using System;
 
 			materialRefs = MaterialReference.CreateArray( (int)MaterialIndex.Count );
             snapLines = new OpeningSnapLineGroup( this );
+		}
+
+		public bool TryGetWall( out Wall parentWall )
+		{
+			parentWall = wall;
+			return parentWall != null;
 		}
 
 		public void GetPlasterRange( out float minimumMetres, out float maxMetres )
@@ -661,6 +674,11 @@ using System;
 		public bool WantArchitrave( int sideIndex )
 		{
 			return (arch[sideIndex] != null && arch[sideIndex].isEnabled);
+		}
+
+		public bool WantArchitrave( Architrave side )
+		{
+			return WantArchitrave( (int)side );
 		}
 
 		public bool WantSill( int sideIndex )
