@@ -6,7 +6,6 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine.UI;
-using static apexfileio.ApexFormatLoader;
 using static Wall;
 
 public partial class CameraController : MonoBehaviour, IMoveArrowPressed
@@ -625,6 +624,106 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
             io.Close();
         }
         return success;
+    }
+
+    // Gives every opening of the building that has no scene object (door, window or hole) an EmptyOpening
+    public void CreateEmptyOpenings()
+    {
+        Wall wall = null;
+        while ((wall = ForEachWall(wall)) != null)
+        {
+            foreach (Opening opening in wall.openings.ToArray())
+            {
+                if (opening.emptyOpening != null)
+                    continue;
+                GameObject obj = Multiplayer.Instantiate(ReadIFC.self.emptyOpeningPrefab, "EmptyOpening", wall.transform, -1);
+                EmptyOpening emptyOpening = obj.GetComponent<EmptyOpening>();
+                if (emptyOpening == null)
+                    emptyOpening = obj.AddComponent<EmptyOpening>();
+                opening.AttachOpening(emptyOpening, false);
+                emptyOpening.CreateColliders();
+            }
+        }
+    }
+
+    // Cuts the holes that objects make in the objects they stand on (e.g. a sink in a bench)
+    public void UpdateAllHoles()
+    {
+        ObjectInfo objInfo = null;
+        while ((objInfo = ForEachObject(objInfo)) != null)
+            objInfo.UpdateHoles();
+    }
+
+    // Gives every object its meshes without holes back
+    public void RemoveAllHoles()
+    {
+        ObjectInfo objInfo = null;
+        while ((objInfo = ForEachObject(objInfo)) != null)
+            objInfo.RemoveHoles();
+    }
+
+    // The rest of a downloaded file (from where its reader stands) as text
+    static string ReadAllText(ApexStreamer io)
+    {
+        Stream stream = io.stream;
+        if (stream == null)
+            return "";
+        using (MemoryStream bytes = new MemoryStream())
+        {
+            stream.CopyTo(bytes);
+            return System.Text.Encoding.UTF8.GetString(bytes.ToArray());
+        }
+    }
+
+    // The lines of a list file (.txt): one scene file a line, blank lines left out
+    static string[] ReadListLines(ApexStreamer io)
+    {
+        return ReadAllText(io).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
+    }
+
+    [Serializable]
+    class ObjectIdList
+    {
+        public SharedObjectInfo[] objects;
+    }
+
+    // The object catalogue (.ids): JSON {"objects":[SharedObjectInfo, ...]}, each keyed by its unique id
+    public void FinishLoadingObjectIds(ApexFormat io)
+    {
+        string json = ReadAllText(io);
+        ObjectIdList list = null;
+        try
+        {
+            list = JsonUtility.FromJson<ObjectIdList>(json);
+        }
+        catch (Exception e)
+        {
+            Utils.LogError("FinishLoadingObjectIds: can't read " + io.url + ": " + e.Message);
+        }
+        if (list == null || list.objects == null)
+            return;
+        foreach (SharedObjectInfo info in list.objects)
+        {
+            if (info == null || info.uniqueId < 0)
+                continue;
+            if (info.instances == null)
+                info.instances = new List<GameObject>();
+            ObjectIdMap.objectIDMap[info.uniqueId] = info;
+        }
+        ioLog("Object ids: " + ObjectIdMap.objectIDMap.Count + " objects from " + io.url);
+    }
+
+    // The portal's backups (revisions) of the scene: added to the scene browser as auto-saves
+    public void FinishLoadingRevisionsList(ApexFormat io)
+    {
+        loadSceneController.IncludeInSceneList(ReadListLines(io), io.url);
+    }
+
+    // The scenes of a server folder (Files.txt): shown in the scene browser
+    public void FinishLoadingSceneList(ApexFormat io)
+    {
+        loadSceneController.OpenCommand(ReadListLines(io));
     }
 
     // Every empty opening (doorway, archway) of the scene

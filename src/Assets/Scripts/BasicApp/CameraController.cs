@@ -418,6 +418,24 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 		return root;
 	}
 
+	// The built-in prefab of a catalogue object whose geometry the app makes itself (index: its ObjectGeomType),
+	// or null for an object that is downloaded
+	public GameObject GetInternalItemByIndex(int index)
+	{
+		ReadIFC prefabs = ReadIFC.self;
+		if (prefabs == null)
+			return null;
+		switch ((ObjectGeomType)index)
+		{
+			case ObjectGeomType.ColumnAuto:
+				return prefabs.columnPrefab;
+			case ObjectGeomType.Stairs:
+				return prefabs.stairsPrefab;
+			default:
+				return null;
+		}
+	}
+
 	public GameObject StartImportingObject(string url, string name = null, SharedObjectInfo sharedInfo = null, Transform parent = null, bool interactive = true)
 	{
 		if (url != null)

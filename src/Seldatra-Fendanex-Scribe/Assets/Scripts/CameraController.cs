@@ -89,7 +89,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 		Mesh navigationArrowMesh = Utils.CreateExtrusion(new[] {
 			new Vector3(-0.036f, 0, -0.18f), new Vector3(-0.036f, 0, -0.108f), new Vector3(-0.072f, 0, -0.108f),
 			new Vector3(0, 0, 0), new Vector3(0.072f, 0, -0.108f), new Vector3(0.036f, 0, -0.108f), new Vector3(0.036f, 0, -0.18f)
-		}, Vector3.up, 0f, 0.036f);
+		}, Vector3.up, 0f, 0.036f, false);
 
 		Utils.SetObjectMesh(forwardWidget, navigationArrowMesh);
 		Utils.SetObjectMesh(backwardWidget, navigationArrowMesh);
@@ -777,6 +777,144 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 		if (skirting != null) {
 			skirting.SetProfile(skirtingProfile, skirtingHeight);
 		}
+	}
+
+	// ***** Old scene format (.mdl), read by FinishLoadingMDL *****
+	// Stage 1, one object of a storey: its kind (the undo label), its name, then its data:
+	//   "Wall": start, end, thickness, height
+	//   "Door", "Window", "Opening": the name of its wall in the storey, startDist, endDist, bottom, top;
+	//     a door then its type, panels on each side, swingLeft, hingeAtStart
+	//   "Object": catalogue url, local position, rotation, size
+	// Stage 2, per object: the paths of the objects it is connected to, up to a null (an object stands on the first)
+	// Stage 3, per object: the number of materials, then each material (LoadMaterial)
+
+	public void LoadMdlObject(FileStreamer io, string undoLabel, Storey storey, List<GameObject> allChildren)
+	{
+		string name = io.LoadString();
+		GameObject obj = null;
+		switch (undoLabel) {
+		case "Wall": {
+				Vector3 start = io.LoadVector3();
+				Vector3 end = io.LoadVector3();
+				float thickness = io.LoadFloat();
+				float height = io.LoadFloat();
+				Wall wall = Wall.CreateWall(start, end, thickness, height, storey, 0, -1f, -1);
+				if (wall != null)
+					obj = wall.gameObject;
+				break;
+			}
+		case "Door":
+		case "Window":
+		case "Opening": {
+				string wallName = io.LoadString();
+				float startDist = io.LoadFloat();
+				float endDist = io.LoadFloat();
+				float bottom = io.LoadFloat();
+				float top = io.LoadFloat();
+				Door.Type doorType = Door.Type.Single;
+				int numPanels1 = 1, numPanels2 = 0;
+				bool swingLeft = false, hingeAtStart = true;
+				if (undoLabel == "Door") {
+					doorType = (Door.Type)(int)io.Deserialize();
+					numPanels1 = (int)io.Deserialize();
+					numPanels2 = (int)io.Deserialize();
+					swingLeft = (bool)io.Deserialize();
+					hingeAtStart = (bool)io.Deserialize();
+				}
+				Wall wall = null;
+				for (Wall w = storey.firstWall; w != null && wall == null; w = w.nextWall) {
+					if (w.name == wallName)
+						wall = w;
+				}
+				if (wall == null) {
+					ioLogError("LoadMdlObject: no wall " + wallName + " for " + undoLabel + " " + name);
+					return;
+				}
+				GameObject prefab = undoLabel == "Door" ? ReadIFC.self.doorRootPrefab :
+					undoLabel == "Window" ? ReadIFC.self.windowPrefab : ReadIFC.self.emptyOpeningPrefab;
+				obj = Multiplayer.Instantiate(prefab, name, wall.transform);
+				EmptyOpening anyOpening = obj.GetComponent<EmptyOpening>();
+				if (anyOpening == null)
+					anyOpening = obj.AddComponent<EmptyOpening>();
+				Opening opening = new Opening(wall);
+				opening.startDist = startDist;
+				opening.endDist = endDist;
+				opening.bottom = bottom;
+				opening.top = top;
+				opening.AttachOpening(anyOpening, false);
+				Door door = anyOpening as Door;
+				if (door != null) {
+					door.swingLeft = swingLeft;
+					door.hingeAtStart = hingeAtStart;
+					door.SetType(doorType, numPanels1, numPanels2);
+				}
+				break;
+			}
+		case "Object": {
+				string url = io.LoadString();
+				Vector3 localPos = io.LoadVector3();
+				Quaternion localRot = io.LoadQuaternion();
+				Vector3 size = io.LoadVector3();
+				obj = StartImportingObject(url, name, null, storey.transform, false);
+				if (obj == null) {
+					ioLogError("LoadMdlObject: no catalogue object " + url);
+					return;
+				}
+				obj.transform.localPosition = localPos;
+				obj.transform.localRotation = localRot;
+				ObjectInfo info = obj.GetComponent<ObjectInfo>();
+				if (info != null)
+					info.SetSize(size, false);
+				break;
+			}
+		default:
+			// the values of an unknown kind can't be skipped
+			throw new System.Runtime.Serialization.SerializationException("LoadMdlObject: unknown object kind " + undoLabel);
+		}
+		if (obj != null) {
+			obj.name = name;
+			allChildren.Add(obj);
+		}
+	}
+
+	// Old object paths: "Building/..." from the scene root, and backslash separators
+	public static string FixOldObjectPath(string path)
+	{
+		if (path == null)
+			return null;
+		path = path.Replace('\\', '/');
+		if (path.StartsWith("Building/"))
+			path = path.Substring("Building/".Length);
+		return path;
+	}
+
+	public void LoadObjectConnections(FileStreamer io, GameObject obj)
+	{
+		GameObject first = null;
+		bool isFirst = true;
+		GameObject other;
+		while (io.LoadGameObject(out other, "Connections of " + (obj != null ? obj.name : "a missing object"), null, FixOldObjectPath)) {
+			if (isFirst)
+				first = other;
+			isFirst = false;
+		}
+		// walls are joined again from their end points (WallJoint.CreateJointStructure); an object stands on the first
+		ObjectInfo info = obj != null ? obj.GetComponent<ObjectInfo>() : null;
+		if (info != null && first != null)
+			info.PutDown(first, true, true, true);
+	}
+
+	public void LoadObjectMaterials(FileStreamer io, GameObject obj, List<string> errors)
+	{
+		int numMaterials = (int)io.Deserialize();
+		Renderer rend = obj != null ? obj.GetComponent<Renderer>() : null;
+		Material[] materials = rend != null ? rend.materials : null;
+		for (int i = 0; i < numMaterials; i++) {
+			Material material = materials != null && i < materials.Length ? materials[i] : null;
+			LoadMaterial(io, material, obj, i);
+		}
+		if (obj != null && materials != null && numMaterials > materials.Length)
+			errors.Add("Load materials: " + obj.name + " has " + materials.Length + " materials, file " + numMaterials);
 	}
 
 

@@ -1,9 +1,9 @@
 using UnityEngine;
 using System.Collections.Generic;
 
-// The resize gizmo of the selected object or opening: a handle on each face of its box (faces, in the order
-// right, left, forward, back, up, down of the target's own axes) and, for round columns, one on each
-// vertical edge (edges). Dragging a handle resizes the target with the opposite side held in place
+// The resize gizmo of the selected object or opening: a handle on each face of its box (faces) and, for round
+// columns, handles on its outline (edges: on the side at left, right, back, front, and on the bottom and top rim),
+// both indexed by ScaleFace. Dragging a handle resizes the target with the opposite side held in place
 // (CameraController in 3D, MoveResizeWidget in the sketch); ResizeHandler drives the same scaling from the
 // size sliders through PreScale / StoreChildPositions / UpdateScale / PostScale.
 public class ScaleWidget : MonoBehaviour
@@ -20,9 +20,11 @@ public class ScaleWidget : MonoBehaviour
 	[HideInInspector]
 	public Vector3 startMax;
 
-	const int Right = 0, Left = 1, Forward = 2, Back = 3, Up = 4, Down = 5;
-	static readonly Vector3[] faceDirs = { Vector3.right, Vector3.left, Vector3.forward, Vector3.back, Vector3.up, Vector3.down };
-	static readonly Vector3[] edgeDirs = { new Vector3(1, 0, 1), new Vector3(-1, 0, 1), new Vector3(-1, 0, -1), new Vector3(1, 0, -1) };
+	const int Left = (int)ScaleFace.Left, Right = (int)ScaleFace.Right, Down = (int)ScaleFace.Down,
+			  Up = (int)ScaleFace.Up, Back = (int)ScaleFace.Back, Front = (int)ScaleFace.Front;
+	static readonly Vector3[] faceDirs = { Vector3.left, Vector3.right, Vector3.down, Vector3.up, Vector3.back, Vector3.forward };
+	const float rim = 0.70710678f;		// the rim handles sit on the circle, half way between right and front
+	static readonly Vector3[] edgeDirs = { Vector3.left, Vector3.right, new Vector3(rim, -1, rim), new Vector3(rim, 1, rim), Vector3.back, Vector3.forward };
 
 	const float minSize = 0.05f;			// smallest size an object can be scaled down to, in m
 	const float handleSizePerMetre = 0.04f;	// handle size for each metre between camera and widget
@@ -62,7 +64,7 @@ public class ScaleWidget : MonoBehaviour
 		set
 		{
 			_isUsingScaleWidget = value;
-			if (!value && (scaleOpening != null || (scaleTarget != null && grabbedHandle >= 0)) && cc != null && !cc.is2DMode)
+			if (!value && grabbedHandle >= 0 && cc != null && !cc.is2DMode)
 			{
 				EndDrag();
 			}
@@ -107,15 +109,20 @@ public class ScaleWidget : MonoBehaviour
 
 	public void InitialiseMaterials()
 	{
+		Shader shader = Shader.Find("Unlit/Color");
+		if (shader == null)
+		{
+			shader = Shader.Find("Standard");
+		}
 		if (normalMaterial == null)
 		{
-			normalMaterial = new Material(Shader.Find("Unlit/Color"));
+			normalMaterial = new Material(shader);
 			normalMaterial.name = "ScaleWidgetNormal";
 			normalMaterial.color = new Color(0.16f, 0.59f, 0.94f);
 		}
 		if (highlightMaterial == null)
 		{
-			highlightMaterial = new Material(Shader.Find("Unlit/Color"));
+			highlightMaterial = new Material(shader);
 			highlightMaterial.name = "ScaleWidgetHighlight";
 			highlightMaterial.color = new Color(1.0f, 0.6f, 0.1f);
 		}
@@ -149,17 +156,29 @@ public class ScaleWidget : MonoBehaviour
 		return cc.selectedObj;
 	}
 
-	// Records the pose and size of the object (default: the current target) that scaling starts from
+	// Records the pose and size of the object (default: the current target) that scaling starts from.
+	// A handle grabbed by StartScaling that hasn't scaled anything yet is let go of.
 	public void UpdateOrigTransform(GameObject obj = null)
 	{
 		if (obj == null)
 		{
 			obj = GetTarget();
 		}
+		if (!isScaling && scaleOpening == null && grabbedHandle >= 0)
+		{
+			ReleaseHandle();
+			_isUsingScaleWidget = false;
+			scaleTarget = null;
+		}
 		if (obj == null || (isScaling && obj == scaleTarget))
 		{
 			return;
 		}
+		TakeOrigTransform(obj);
+	}
+
+	void TakeOrigTransform(GameObject obj)
+	{
 		origTarget = obj;
 		origTransform.position = obj.transform.position;
 		origTransform.rotation = obj.transform.rotation;
@@ -217,9 +236,9 @@ public class ScaleWidget : MonoBehaviour
 		}
 		Column column = objInfo.GetColumn();
 		bool isRound = column != null && column.GetShape() == ColumnFlags.Round;
-		foreach (GameObject edge in edges)
+		for (int i = 0; i < edges.Length && i < edgeDirs.Length; i++)
 		{
-			edge.SetActive(isRound);
+			edges[i].SetActive(isRound && IsDirectionAllowed(objInfo, shared, t.rotation * EdgeDragDir(i)));
 		}
 		return true;
 	}
@@ -244,7 +263,7 @@ public class ScaleWidget : MonoBehaviour
 
 		faces[Right].SetActive(true);
 		faces[Left].SetActive(true);
-		faces[Forward].SetActive(false);
+		faces[Front].SetActive(false);
 		faces[Back].SetActive(false);
 		faces[Up].SetActive(!opening.mustStayOnCeiling);
 		faces[Down].SetActive(!opening.mustStayOnFloor);
@@ -268,12 +287,20 @@ public class ScaleWidget : MonoBehaviour
 		}
 		for (int i = 0; i < edges.Length && i < edgeDirs.Length; i++)
 		{
-			Vector3 dir = edgeDirs[i];
+			Vector3 dir = EdgeDragDir(i);
 			Transform edge = edges[i].transform;
-			edge.localPosition = Vector3.Scale(dir, half) + dir.normalized * (size * 0.25f);
-			edge.localRotation = Quaternion.FromToRotation(Vector3.up, dir.normalized);
+			edge.localPosition = Vector3.Scale(edgeDirs[i], half) + dir * (size * 0.25f);
+			edge.localRotation = Quaternion.FromToRotation(Vector3.up, dir);
 			edge.localScale = new Vector3(size * 0.5f, size * 0.5f, size * 0.5f);
 		}
+	}
+
+	// edges always pull outwards, across the column
+	static Vector3 EdgeDragDir(int i)
+	{
+		Vector3 dir = edgeDirs[i];
+		dir.y = 0;
+		return dir.normalized;
 	}
 
 	float GetHandleSize()
@@ -381,6 +408,7 @@ public class ScaleWidget : MonoBehaviour
 
 	bool GrabHandle()
 	{
+		ReleaseHandle();
 		grabbedHandle = FindHandle(cc != null ? cc.touchingObj : null, out grabbedIsEdge);
 		if (grabbedHandle < 0)
 		{
@@ -428,16 +456,21 @@ public class ScaleWidget : MonoBehaviour
 	// Objects
 	//
 
-	// Starts scaling the target by the handle being touched (CameraController.touchingObj)
+	// Starts scaling the target by the handle being touched (CameraController.touchingObj); DoScaling does the scaling
 	public void StartScaling()
 	{
 		GameObject target = GetTarget();
 		ObjectInfo objInfo = target != null ? target.GetComponent<ObjectInfo>() : null;
-		if (objInfo == null || !GrabHandle())
+		if (objInfo == null)
 		{
 			return;
 		}
-		PreScale(target);
+		isScaling = false;
+		Prepare(target);
+		if (!GrabHandle())
+		{
+			return;
+		}
 
 		// the opposite side stays put; on the other axes, keep the sides that can't move
 		SharedObjectInfo shared = ObjectIdMap.Find(target);
@@ -458,7 +491,7 @@ public class ScaleWidget : MonoBehaviour
 				pivot[axis] = 1;
 			}
 		}
-		Vector3 dir = grabbedIsEdge ? edgeDirs[grabbedHandle] : faceDirs[grabbedHandle];
+		Vector3 dir = grabbedIsEdge ? EdgeDragDir(grabbedHandle) : faceDirs[grabbedHandle];
 		for (int axis = 0; axis < 3; axis++)
 		{
 			if (dir[axis] > 0)
@@ -476,7 +509,7 @@ public class ScaleWidget : MonoBehaviour
 
 	public void DoScaling(Ray ray)
 	{
-		if (!isScaling || scaleTarget == null || grabbedHandle < 0)
+		if (scaleTarget == null || scaleOpening != null || grabbedHandle < 0)
 		{
 			return;
 		}
@@ -485,12 +518,15 @@ public class ScaleWidget : MonoBehaviour
 		{
 			return;
 		}
+		isScaling = true;
 		Vector3 size = startMax - startMin;
 		Vector3 dims = origTransform.scale;
 		float factor;
 		int axis = 0;
-		if (grabbedIsEdge)
+		Vector3 dir = grabbedIsEdge ? EdgeDragDir(grabbedHandle) : faceDirs[grabbedHandle];
+		if (grabbedIsEdge && Mathf.Abs(dir.x) > 0.01f && Mathf.Abs(dir.z) > 0.01f)
 		{
+			// rim handle: pulls the diameter out along the diagonal
 			float diagonal = new Vector2(size.x, size.z).magnitude;
 			factor = Mathf.Max(minSize, diagonal + dist) / Mathf.Max(diagonal, 1e-4f);
 			dims.x *= factor;
@@ -498,7 +534,7 @@ public class ScaleWidget : MonoBehaviour
 		}
 		else
 		{
-			axis = grabbedHandle == Up || grabbedHandle == Down ? 1 : (grabbedHandle == Forward || grabbedHandle == Back ? 2 : 0);
+			axis = Mathf.Abs(dir.y) > 0.5f ? 1 : (Mathf.Abs(dir.z) > 0.5f ? 2 : 0);
 			factor = Mathf.Max(minSize, size[axis] + dist) / Mathf.Max(size[axis], 1e-4f);
 			dims[axis] *= factor;
 		}
@@ -521,18 +557,22 @@ public class ScaleWidget : MonoBehaviour
 		cc.UpdateObjectOutOfBoundsValue();
 	}
 
-	// Gets obj ready to be scaled: its pose, size and bbox now are what the scaling works from
+	// Gets obj ready to be scaled (by ResizeHandler's sliders): its pose, size and bbox now are what the scaling works from
 	public void PreScale(GameObject obj)
 	{
-		ObjectInfo objInfo = obj != null ? obj.GetComponent<ObjectInfo>() : null;
-		if (objInfo == null)
+		if (obj == null || obj.GetComponent<ObjectInfo>() == null)
 		{
 			return;
 		}
-		isScaling = false;
-		UpdateOrigTransform(obj);
-		scaleTarget = obj;
+		Prepare(obj);
 		isScaling = true;
+	}
+
+	void Prepare(GameObject obj)
+	{
+		ObjectInfo objInfo = obj.GetComponent<ObjectInfo>();
+		TakeOrigTransform(obj);
+		scaleTarget = obj;
 		GetObjectBBox(objInfo, out startMin, out startMax);
 		Vector3 size = startMax - startMin;
 		for (int axis = 0; axis < 3; axis++)
@@ -609,7 +649,7 @@ public class ScaleWidget : MonoBehaviour
 		}
 		if (obj != scaleTarget || obj != origTarget)
 		{
-			PreScale(obj);
+			Prepare(obj);
 		}
 		Stairs stairs = objInfo.GetStairs();
 		Curve curve = objInfo.GetCurve();
@@ -637,7 +677,10 @@ public class ScaleWidget : MonoBehaviour
 			}
 			obj.transform.position = pos;
 			objInfo.RequestGeometryUpdate(false);
-			CameraController.sceneHighlighter.UpdateHighlight(obj, true);
+			if (cc != null && CameraController.sceneHighlighter != null)
+			{
+				CameraController.sceneHighlighter.UpdateHighlight(obj, true);
+			}
 		}
 		UpdateChildPositions(obj.transform);
 		if (updateWidget)
@@ -740,6 +783,11 @@ public class ScaleWidget : MonoBehaviour
 		}
 
 		GameObject obj = scaleTarget;
+		if (obj == null)
+		{
+			PostScale(null);
+			return;
+		}
 		ObjectInfo objInfo = obj.GetComponent<ObjectInfo>();
 		if (objInfo != null && objInfo.HasBit(ObjectFlags.IsPickedUp))
 		{
