@@ -86,6 +86,10 @@ public class FlexibleDraggableObject : MonoBehaviour, IBeginDragHandler, IDragHa
             return;
         }
         Rect bounds = parent.rect;
+        if (bounds.width <= 0f || bounds.height <= 0f)
+        {
+            return;
+        }
         Rect own = Target.rect;
         Vector3 local = Target.localPosition;
         float xMin = local.x + own.xMin, xMax = local.x + own.xMax;

@@ -58,6 +58,13 @@ public class APEXInputField : MonoBehaviour
 		AllowNumbersOnly();
 	}
 
+	// Numbers with a decimal point: the decimal pad.
+	public void SetToNumberPadDecimal()
+	{
+		keyboardType = TouchScreenKeyboardType.DecimalPad;
+		AllowNumbersOnly();
+	}
+
 	public void AddEditValueProtocol(string unit)
 	{
 		protocol = new EditValueProtocol(unit);

@@ -11,6 +11,7 @@ namespace UnityEngine.UI
     public class InputField : Selectable, IPointerClickHandler, ISubmitHandler
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
 
         [Serializable]
         public class SubmitEvent : UnityEvent<string> { }
@@ -21,6 +22,7 @@ namespace UnityEngine.UI
         [SerializeField] protected Text m_TextComponent;
         [SerializeField] protected Graphic m_Placeholder;
         [SerializeField] private LineType m_LineType = LineType.SingleLine;
+        [SerializeField] private ContentType m_ContentType = ContentType.Standard;
         [SerializeField] private int m_CharacterLimit;
         [SerializeField] private bool m_ReadOnly;
         [SerializeField] private SubmitEvent m_OnEndEdit = new SubmitEvent();
@@ -74,6 +76,13 @@ namespace UnityEngine.UI
         {
             get { return m_Placeholder; }
             set { m_Placeholder = value; }
+        }
+
+        // Password and Pin show the text masked with '*', as Unity's label does.
+        public ContentType contentType
+        {
+            get { return m_ContentType; }
+            set { m_ContentType = value; UpdateLabel(); }
         }
 
         public LineType lineType
@@ -138,7 +147,8 @@ namespace UnityEngine.UI
 
         protected void UpdateLabel()
         {
-            if (m_TextComponent != null) m_TextComponent.text = m_Text;
+            bool masked = m_ContentType == ContentType.Password || m_ContentType == ContentType.Pin;
+            if (m_TextComponent != null) m_TextComponent.text = masked ? new string('*', m_Text.Length) : m_Text;
             if (m_Placeholder != null) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
         }
 
