@@ -10,6 +10,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.PostProcessing;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace Scribe.Example
 {
@@ -103,13 +104,15 @@ namespace Scribe.Example
             GameObject sceneNamePanel = Ui("SceneNamePanel", toolbarGo.transform);
             Ui("SceneName", sceneNamePanel.transform, typeof(TextExtension));
             Ui("FloorName", sceneNamePanel.transform, typeof(TextExtension));
-            Ui("BottomUI", canvas.transform, typeof(BottomUIController));
+            Object.Instantiate(Prefab("BottomUI"), canvas.transform).name = "BottomUI";
             Ui("OnScreenKeyboard", canvas.transform, typeof(OnScreenKeyboard));
             GameObject walkButton = Ui("WalkButton", canvas.transform, typeof(Image), typeof(Button));
             GameObject stopButton = Ui("StopButton", canvas.transform, typeof(Image), typeof(Button));
             GameObject fpsText = Ui("FPSText", canvas.transform, typeof(Text));
             Text debugText = Ui("DebugText", canvas.transform, typeof(Text)).GetComponent<Text>();
             GameObject dimensionsPanel = Ui("DimensionsPanel", canvas.transform);
+            Object.Instantiate(Prefab("RegionUI"), canvas.transform).name = "RegionUI";
+            Object.Instantiate(Prefab("AreaSideBar"), canvas.transform).name = "AreaSideBar";
 
             GameObject draggableCanvas = Canvas("DraggableUICanvas", roots);
 
@@ -153,13 +156,15 @@ namespace Scribe.Example
             cc.hollowHighlightMaterial = new Material(Shader.Find("Standard")) { name = "HollowHighlight" };
             cc.dimensionsPanel = dimensionsPanel;
             cc.thumbnailCamera = thumbnailCamera;
+            cc.prefabHighlight = Prefab("Highlight");
             cc.prefabMenuItem = Prefab("MenuItem");
             cc.prefabDropdownButton = Prefab("DropdownButton");
 
             // Unity wakes the scene's objects once all are there; the camera's CameraController goes last.
             foreach (GameObject root in roots)
                 root.SetActive(true);
-            Console.WriteLine("[start] Walkthrough scene built");
+            Console.WriteLine("[start] Walkthrough scene built (SplashScene loaded it after its connection and trial checks); CameraController "
+                + (CameraController.self == cc ? "awake" : "NOT awake"));
         }
 
         // A private [SerializeField] field, set as the scene file sets it.

@@ -68,8 +68,16 @@ public class POController : MonoBehaviour
 
     #region Show & Hide
 
+    // Nothing in the app calls Intialize: the panel sets itself up under the main canvas on first use.
+    void EnsureInitialized()
+    {
+        if (_poFurniture == null)
+            Intialize(CameraController.self.newCanvas.transform);
+    }
+
     public void Show()
     {
+        EnsureInitialized();
         if (!_isShowing)
         {
             _poFurniture.Show();
@@ -94,11 +102,13 @@ public class POController : MonoBehaviour
 
     public void SetCurrentTab(POType type)
     {
+        EnsureInitialized();
         _poFurniture.SetCurrentTab(type);
     }
 
     public void SetCurrentTab(int index)
     {
+        EnsureInitialized();
         POType type = _poFurniture.IndexToType(index);
         _poFurniture.SetCurrentTab(type);
     }
