@@ -82,6 +82,8 @@ namespace Scribe.Example
             ifc.ceilingPrefab = Prefab("Ceiling");
             ifc.roofPrefab = Prefab("Roof");
             ifc.downlightPrefab = Prefab("Downlight");
+            ifc.skirtingAsset = Resources.Load<TextAsset>("Profiles/Skirting/Skirting");
+            ifc.corniceAsset = Resources.Load<TextAsset>("Profiles/Cornice/Cornice");
 
             GameObject multiplayer = Root("Multiplayer", roots);
             Multiplayer mp = multiplayer.AddComponent<Multiplayer>();

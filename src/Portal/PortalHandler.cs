@@ -97,7 +97,7 @@ public class PortalHandler : MonoBehaviour
             case WebGLReleasedType.PROD: websiteURL = DEV_LIVE_URL; break;
         }
 
-        return websiteURL;
+        return ServiceUrls.Resolve(websiteURL);
     }
 
     public WebGLReleasedType releaseType { get; private set; }

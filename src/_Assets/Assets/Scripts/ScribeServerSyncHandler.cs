@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 public class ScribeServerSyncHandler
 {
-    private string API_URL = "https://scribe.example/API";
+    private string API_URL = ServiceUrls.Resolve("https://scribe.example/API");
 
     List<ScribeSketch> _onlineSketches = new List<ScribeSketch>();
 

@@ -15,7 +15,7 @@ public class SkyboxHandler
 {
     public const string ROOT_KEY = "SKYBOX_CONFIG", ID_KEY = "ID", MATERIAL_KEY = "MAT";
 
-    private const string SKYBOX_LIST_URL = CameraController.webSite + "Skybox/Skyboxes.json";
+    private static readonly string SKYBOX_LIST_URL = CameraController.webSite + "Skybox/Skyboxes.json";
     private const string SKYBOX_BUNDLE_NAME = "skyboxes";
     private const string DEFAULT_SKYBOX_NAME = "Default";
     private const string DEFAULT_SKYBOX_MATERIAL = "Materials/Skybox/Default";
