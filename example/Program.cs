@@ -123,6 +123,9 @@ namespace Scribe.Example
             camera.tag = "MainCamera";
             camera.AddComponent<Camera>();
             camera.AddComponent<Rigidbody>();
+            CapsuleCollider body = camera.AddComponent<CapsuleCollider>();
+            body.radius = 0.3f;
+            body.height = 1.7f;
             camera.AddComponent<PostProcessingBehaviour>();
             VRController vr = camera.AddComponent<VRController>();
             GameObject thumbnailCamera = Child("ThumbnailCamera", camera.transform, typeof(Camera));

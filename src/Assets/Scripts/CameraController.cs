@@ -622,6 +622,9 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 		bayWindowWidget = BayWindowWidget.instance;
 
 		hotSpotHandler = gameObject.AddComponent<HotspotHandler>();
+		headCapsule = new GameObject("HeadCapsule").AddComponent<HeadCapsule>();	// the head's collider, kept upright under the camera
+		headCapsule.transform.SetParent(transform, false);
+		headCapsule.UpdatePosition(GetComponent<CapsuleCollider>());
 		openingHandler = gameObject.AddComponent<OpeningHandler> ();
 		resizeHandler = gameObject.AddComponent<ResizeHandler> ();
 		dimensionEditHandler = gameObject.AddComponent<DimensionEditHandler> ();

@@ -58,6 +58,7 @@ namespace UnityEngine
             s_Phase = Phase.None;
             s_BuildingSceneHandle = 0;
             quitRequested = false;
+            s_RuntimeInitialized = false;   // Application.ResetState clears wantsToQuit: the next run hooks it again
             deltaTime = 1f / 30f;
             Time.ResetClock();
             Input.ResetState();
