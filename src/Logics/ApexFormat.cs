@@ -279,7 +279,7 @@ public class ApexFormat : ApexStreamer {
         }
         if (skirting != null) {
             skirting.SetProfile(path, scale);
-            skirting.EnableSkirting(isEnabled);
+            skirting.EnableSkirting(isEnabled, false);  // reading a file, an undo step or a paste records no undo action
         }
     }
 

@@ -179,6 +179,9 @@ public class UserDataPreference {
             settingsAttributeData = new SettingsAttributeData(CameraController.self);
             settingAttributeDataDictionary.Add(fileName, settingsAttributeData);
         }
+        else if (settingsAttributeData == null) {
+            settingsAttributeData = new SettingsAttributeData(CameraController.self);
+        }
     }
 
     public void SaveSettingsAttributeDataToDictionary() {

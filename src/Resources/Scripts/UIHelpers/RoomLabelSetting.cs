@@ -74,6 +74,7 @@ namespace Walkthrough2D
                 cameraController.showThirdLogo = userPreference.showLogos;
                 cameraController.showWatermark = userPreference.showWatermarks;
                 cameraController.showDisclaimerText = userPreference.showDisclaimer;
+                userDataPrefs.LoadSettingsAttributeData();
                 SetAttributeSettingsData();
             }
 
