@@ -119,14 +119,14 @@ namespace Scribe.Example
             GameObject draggableCanvas = Canvas("DraggableUICanvas", roots);
 
             // The main camera and its widgets; CameraController's Awake runs last, when the rest of the scene is there.
-            GameObject camera = Root("Main Camera", roots);
-            camera.tag = "MainCamera";
-            camera.AddComponent<Camera>();
+            // The camera itself is a child (the 2D views switch it off while CameraController goes on running).
+            GameObject camera = Root("Player", roots);
             camera.AddComponent<Rigidbody>();
             CapsuleCollider body = camera.AddComponent<CapsuleCollider>();
             body.radius = 0.3f;
             body.height = 1.7f;
-            camera.AddComponent<PostProcessingBehaviour>();
+            GameObject mainCamera = Child("Main Camera", camera.transform, typeof(Camera), typeof(PostProcessingBehaviour));
+            mainCamera.tag = "MainCamera";
             VRController vr = camera.AddComponent<VRController>();
             GameObject thumbnailCamera = Child("ThumbnailCamera", camera.transform, typeof(Camera));
             GameObject widgets = Child("Widgets", camera.transform);

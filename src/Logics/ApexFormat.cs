@@ -401,7 +401,7 @@ public class ApexFormat : ApexStreamer {
 
     // Write object to file. Used to save an object being created. If its parent
     // group had already been saved, set includeParent to false
-    public bool WriteObject(GameObject obj, short flags = 0, bool includeParent = false) {
+    public bool WriteObject(GameObject obj, short flags = isCreating, bool includeParent = false) {
         if (obj == null)
             return false;
         Token groupToken = Token.Undefined;
@@ -985,7 +985,7 @@ public class ApexFormat : ApexStreamer {
             if (version < 0) {
                 version = currentVersion;
             }
-            if (readType == ReadType.Undo || readType == ReadType.Paste) {
+            if (readType == ReadType.Paste) {
                 this.allocateNewIds = true;
             }
 

@@ -1,9 +1,4 @@
-using System;
-using System.IO;
-using System.Runtime.CompilerServices;
-using Scribe.Example;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 // The building model (JOBS.md E) and objects (F): walls, rooms, storeys, openings, doors, parts, holes, dampness, regions.
@@ -14,11 +9,10 @@ public class BuildingModelTests
     [Fact]
     public void FourWallsSnapIntoOneClosedNetwork()
     {
-        InWalkthrough(() =>
+        AppRun.Started((cc, log) =>
         {
-            Storey storey = CameraController.self.currentStorey;
-            Rectangle(4, 3, 2.4f);
-            Host.Step(2);
+            Storey storey = cc.currentStorey;
+            AppRun.Room(0, 0, 4, 3, 2.4f, 0.2f);
             Assert.Equal(4, storey.joints.Count);
             int walls = 0;
             for (Wall w = storey.firstWall; w != null; w = w.nextWall, walls++)
@@ -30,18 +24,20 @@ public class BuildingModelTests
             Assert.Equal(4, walls);
             foreach (WallJoint j in storey.joints)
                 Assert.False(j.isCap);
-        });
+            AppRun.NoException(log);
+        }, newScene: true);
     }
 
     // J20: the closed loop becomes one interior room inside the walls (3.8 x 2.8) and an exterior room around it.
     [Fact]
     public void ClosedLoopBecomesAnInteriorRoom()
     {
-        InWalkthrough(() =>
+        AppRun.Started((cc, log) =>
         {
-            Storey storey = CameraController.self.currentStorey;
-            Rectangle(4, 3, 2.4f);
-            Host.Step(2);
+            Storey storey = cc.currentStorey;
+            AppRun.Room(0, 0, 4, 3, 2.4f, 0.2f);
+            cc.SetSketchActive(false);      // out of the 2D plan: the 3D view builds the floors inside the walls
+            Host.Step(5);
             ArchRoom inside = storey.FindRoom(new Vector3(2, 0, 1.5f));
             Assert.NotNull(inside);
             Assert.True(inside.isInterior);
@@ -52,36 +48,38 @@ public class BuildingModelTests
             Assert.False(inside.IsPointInRoom(new Vector3(5, 0, 1.5f)));
             Assert.True(storey.IsPtInAnyRoom(new Vector3(1, 0, 1)));
             Assert.False(storey.IsPtInAnyRoom(new Vector3(-1, 0, 1)));
-        });
+            AppRun.NoException(log);
+        }, newScene: true);
     }
 
     // J21: a second floor stands on the first: its elevation is the first floor's ceiling height (its highest wall) plus ceilingToFloor.
     [Fact]
     public void UpperFloorStandsOnTheCeilingOfTheOneBelow()
     {
-        InWalkthrough(() =>
+        AppRun.Started((cc, log) =>
         {
-            Storey ground = CameraController.self.currentStorey;
-            Rectangle(4, 3, 3.0f);
-            Storey first = Storey.AddStorey("F1");
+            Storey ground = cc.currentStorey;
+            AppRun.Room(0, 0, 4, 3, 3.0f, 0.2f);
+            cc.SetSketchActive(false);              // in the 3D view
+            Storey first = cc.AddStorey("F1");       // as the Add Floor popup's OnClickSaved does, then a frame
+            Storey.RearrangeStoreys(new System.Collections.Generic.List<Storey> { ground, first });
             Assert.Same(ground, Storey.lowest);
             Assert.Same(first, ground.nextAbove);
             Assert.Equal(2, Storey.GetNumStoreys());
-            Storey.RequestUpdateStoreyHeights();
-            Storey.UpdateStoreyHeights();
+            Host.Step(1);
             Assert.Equal(3.0f, ground.ceilingHeight, 3);
             Assert.Equal(3.0f + ReadIFC.self.ceilingToFloor, first.transform.localPosition.y, 3);
             Assert.Equal(first.transform.localPosition.y, ground.GetNextStoreyElevation(), 3);
-        });
+            AppRun.NoException(log);
+        }, newScene: true);
     }
 
     // J22: an opening is fitted within its wall: one near an end snaps to it keeping its width; one wider than the wall fills it.
     [Fact]
     public void OpeningIsFittedWithinTheWall()
     {
-        InWalkthrough(() =>
+        AppRun.Started((cc, log) =>
         {
-            CameraController cc = CameraController.self;
             RectMask all = RectMask.LeftOrRight | RectMask.TopOrBottom;
             Rect near = cc.FitOpeningWithin(new Rect(0.1f, 0.9f, 1f, 1.2f), 0, 3, 0, 2.4f, all, false, 0.2f);
             Assert.Equal(0f, near.xMin, 4);
@@ -99,6 +97,7 @@ public class BuildingModelTests
             Assert.Equal(0f, resized.xMin, 4);
             Assert.Equal(0.5f, resized.xMax, 4);
             Assert.Equal(2.4f, resized.yMax, 4);
+            AppRun.NoException(log);
         });
     }
 
@@ -129,13 +128,11 @@ public class BuildingModelTests
     [Fact]
     public void RoomJoinsARegionWithItsWalls()
     {
-        InWalkthrough(() =>
+        AppRun.Started((cc, log) =>
         {
-            Storey storey = CameraController.self.currentStorey;
-            Rectangle(4, 3, 2.4f);
-            Host.Step(2);
-            BuildingRegion.DeleteAll();
-            ArchRoom room = storey.FindRoom(new Vector3(2, 0, 1.5f));
+            Storey storey = cc.currentStorey;
+            AppRun.Room(0, 0, 4, 3, 2.4f, 0.2f);
+            ArchRoom room = cc.ForEachRoom(null, false);
             BuildingRegion a = BuildingRegion.FindOrCreate("A", false);
             Assert.Same(a, BuildingRegion.FindOrCreate("A", false));
             a.Add(room, false);
@@ -148,7 +145,8 @@ public class BuildingModelTests
             Assert.Empty(room.GetRegions());
             for (Wall w = storey.firstWall; w != null; w = w.nextWall)
                 Assert.Empty(w.GetRegions());
-        });
+            AppRun.NoException(log);
+        }, newScene: true);
     }
 
     // J29: an object turned to within 10 degrees of a right angle snaps to it; further off it keeps its angle.
@@ -162,59 +160,5 @@ public class BuildingModelTests
         Assert.Equal(75f, obj.SnapAngle(75f), 3);
         Assert.Equal(0f, obj.SnapAngle(-4f), 3);
         Host.Reset();
-    }
-
-    // A w x d rectangle of 0.2 m walls, drawn corner to corner with both ends snapping (as Predictor and DrawWalls' drop do).
-    static void Rectangle(float w, float d, float height)
-    {
-        Vector3[] c = { new Vector3(0, 0, 0), new Vector3(w, 0, 0), new Vector3(w, 0, d), new Vector3(0, 0, d) };
-        for (int i = 0; i < 4; i++)
-            Wall.CreateWall(c[i], c[(i + 1) % 4], 0.2f, height, null, 7, 0.1f, -1);
-    }
-
-    // Runs check in the Walkthrough scene as example/ builds it, in a fresh data folder.
-    static void InWalkthrough(Action check, [CallerFilePath] string here = "")
-    {
-        string oldResources = Environment.GetEnvironmentVariable("SCRIBE_RESOURCES_PATH");
-        Environment.SetEnvironmentVariable("SCRIBE_RESOURCES_PATH", Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../Resources")));
-        string data = Path.Combine(Path.GetTempPath(), "scribe-model-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(data);
-        string oldData = Environment.GetEnvironmentVariable("SCRIBE_PERSISTENT_DATA_PATH");
-        Environment.SetEnvironmentVariable("SCRIBE_PERSISTENT_DATA_PATH", data);
-        // The settings tree goes through BinaryFormatter, which Scribe.csproj enables for the app; the test host needs the switch too.
-        AppContext.SetSwitch("System.Runtime.Serialization.EnableUnsafeBinaryFormatterSerialization", true);
-        try
-        {
-            Host.Reset();
-            Scenes.Register();
-            SceneManager.LoadScene(Scenes.Walkthrough);
-            Host.Step(2);
-            // Serialized fields of the Building's ReadIFC that example/ leaves empty: the default skirting and cornice profiles.
-            ReadIFC.self.skirtingAsset = new TextAsset("") { name = "Skirting" };
-            ReadIFC.self.corniceAsset = new TextAsset("") { name = "Cornice" };
-            // The Room prefab's floor child (ArchRoom.floorObj), which the scene's prefab carries in Unity.
-            GameObject floor = new GameObject("Floor", typeof(MeshFilter), typeof(MeshRenderer), typeof(MeshCollider));
-            floor.transform.SetParent(ReadIFC.self.roomPrefab.transform, false);
-            ReadIFC.self.roomPrefab.GetComponent<ArchRoom>().floorObj = floor;
-            // CameraController.headCapsule is assigned nowhere in src/; rooms with a ceiling use its collider.
-            CameraController.self.headCapsule = new GameObject("HeadCapsule").AddComponent<HeadCapsule>();
-            // The user settings (wall thicknesses): Initialize loads them, then stops at the settings popup (Resources UI/SettingsCanvas, absent).
-            SettingsController settings = CameraController.self.settings;
-            try { settings.Initialize(); } catch (ArgumentException) { }
-            settings.ApplyWallThicknessSettings();
-            // What StartNewScene does (its DeleteBuilding stops at the settings popup, absent here): a fresh, empty building.
-            WallVec.wallSidesHaveBeenSet = true;
-            Storey.ClearList();
-            CameraController.self.currentStorey = Storey.newStorey;
-            Host.Step(1);
-            check();
-        }
-        finally
-        {
-            Host.Reset();
-            Environment.SetEnvironmentVariable("SCRIBE_PERSISTENT_DATA_PATH", oldData);
-            Environment.SetEnvironmentVariable("SCRIBE_RESOURCES_PATH", oldResources);
-            try { Directory.Delete(data, true); } catch (IOException) { }
-        }
     }
 }

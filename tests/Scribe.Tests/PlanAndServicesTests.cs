@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using Scribe.Example;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Walkthrough2D;
 using Walkthrough2D.AreaModule;
 using CalvoNex;
@@ -74,12 +72,28 @@ public class PlanAndServicesTests
         Assert.Equal("2' 6\" x 2' 0\"", carried.GetStringEquivalent());
     }
 
-    // J39: the undo stack's node list: append, insert before, remove from either end, walk both ways.
+    // J39: a drawn room is undone and redone as the toolbar's buttons do; the undo stack's node list: append,
+    // insert before, remove from either end, walk both ways.
     [Fact]
-    public void UndoNodesLinkAndUnlinkInOrder()
+    public void UndoRedoOfAWallAndUndoNodesLinkInOrder()
     {
-        Boot(dataFolder =>
+        AppRun.Started((cc, log) =>
         {
+            cc.SetSketchActive(false);      // in the 3D view
+            Host.Step(5);
+            Assert.False(UndoAction.CanUndo());
+            Wall.CreateWall(new Vector3(0, 0, 0), new Vector3(4, 0, 0), 0.1f, 2.4f, null, Wall.Option_SnapBoth | Wall.Option_UpdateUndo);
+            Host.Step(1);
+            Assert.True(UndoAction.CanUndo());
+            UndoAction.DoUndo();
+            Host.Step(2);
+            Assert.Null(cc.currentStorey.firstWall);
+            Assert.True(UndoAction.CanRedo());
+            UndoAction.DoRedo();
+            Host.Step(2);
+            Assert.NotNull(cc.currentStorey.firstWall);
+            AppRun.NoException(log);
+
             var action = new UndoAction(UndoType.MoveWall);
             UndoNode a = new UndoNode(UndoType.MoveWall), b = new UndoNode(UndoType.MoveWall), c = new UndoNode(UndoType.MoveWall);
             a.AddToList(action);
@@ -97,7 +111,7 @@ public class PlanAndServicesTests
             Assert.Null(b.Next(true));
             Assert.Null(b.Next(false));
             Assert.False(a.IsInList(action));
-        });
+        }, newScene: true);
     }
 
     // J40: the standard areas are found by their group names, and an element's area is its flat mesh area.
@@ -120,12 +134,13 @@ public class PlanAndServicesTests
     [Fact]
     public void PreviewCaptureWritesTheScreenshotFile()
     {
-        Boot(dataFolder =>
+        AppRun.Started((cc, log) =>
         {
+            string dataFolder = Application.persistentDataPath;
             var camera = new GameObject("Capture").AddComponent<Camera>();
-            CameraController.self.is2DPreview = false;
+            cc.is2DPreview = false;
             ScreenshotHandler.Capture(camera, dataFolder + "/", "plan", ScreenshotHandler.ImageFormat.PNG, 40, 30);
-            CameraController.self.is2DPreview = true;
+            cc.is2DPreview = true;
             ScreenshotHandler.Capture(camera, dataFolder + "/", "plan", ScreenshotHandler.ImageFormat.PNG, 40, 30);
             Assert.True(File.Exists(Path.Combine(dataFolder, "ScreenShot", "plan2D.png")));
             string file = Path.Combine(dataFolder, "ScreenShot", "plan3D.png");
@@ -134,6 +149,7 @@ public class PlanAndServicesTests
             Assert.True(image.LoadImage(File.ReadAllBytes(file)));
             Assert.Equal(120, image.width);
             Assert.Equal(90, image.height);
+            AppRun.NoException(log);
         });
     }
 
@@ -141,28 +157,29 @@ public class PlanAndServicesTests
     [Fact]
     public void PropertyAddressRoundTripsThroughTheSceneFormat()
     {
-        Host.Reset();
-        const string xml = "<Table><Columns><Column Name=\"Label\"/></Columns><Rows><Row Label=\"1 High St, Bath\"/></Rows></Table>";
-        var saved = new GameObject("Address").AddComponent<AddressPropertyController>();
-        saved.SetPropertyResponse(LoqateUtility.RetrieveResponse.ParseXML(xml));
-        Assert.True(saved.hasAssignedAddress);
+        AppRun.Started((cc, log) =>      // the scene format reads CameraController.self.ioDebugLevel
+        {
+            const string xml = "<Table><Columns><Column Name=\"Label\"/></Columns><Rows><Row Label=\"1 High St, Bath\"/></Rows></Table>";
+            var saved = new GameObject("Address").AddComponent<AddressPropertyController>();
+            saved.SetPropertyResponse(LoqateUtility.RetrieveResponse.ParseXML(xml));
+            Assert.True(saved.hasAssignedAddress);
 
-        byte[] bytes = WriteAddress(saved);
-        var loaded = new GameObject("Loaded").AddComponent<AddressPropertyController>();
-        var io = new ApexFormat(Vector3.zero, ApexDebugLevel.None);
-        Assert.True(io.StartLoad(ref bytes));
-        Assert.Equal((short)Token.AddressProperty, io.ReadToken());
-        loaded.Read(io);
-        Assert.True(loaded.hasAssignedAddress);
-        Assert.Equal(bytes, WriteAddress(loaded));
+            byte[] bytes = WriteAddress(saved);
+            var loaded = new GameObject("Loaded").AddComponent<AddressPropertyController>();
+            var io = new ApexFormat(Vector3.zero, ApexDebugLevel.None);
+            Assert.True(io.StartLoad(ref bytes));
+            Assert.Equal((short)Token.AddressProperty, io.ReadToken());
+            loaded.Read(io);
+            Assert.True(loaded.hasAssignedAddress);
+            Assert.Equal(bytes, WriteAddress(loaded));
 
-        loaded.ResetProperty();             // no address: an empty string, read back as none
-        bytes = WriteAddress(loaded);
-        Assert.True(io.StartLoad(ref bytes));
-        io.ReadToken();
-        saved.Read(io);
-        Assert.False(saved.hasAssignedAddress);
-        Host.Reset();
+            loaded.ResetProperty();             // no address: an empty string, read back as none
+            bytes = WriteAddress(loaded);
+            Assert.True(io.StartLoad(ref bytes));
+            io.ReadToken();
+            saved.Read(io);
+            Assert.False(saved.hasAssignedAddress);
+        });
     }
 
     // J43: without the scene's photo metadata, a room's photos come back as a 404 naming the scene.
@@ -223,37 +240,5 @@ public class PlanAndServicesTests
         Step GetStep() => step ?? (step = new Step { owner = this });
         protected override IGenerateWalkthrough2D[] OnAdditionalGenerators() => new IGenerateWalkthrough2D[] { GetStep() };
         protected override IUpdateWalkthrough2D[] OnAdditionalRunners() => new IUpdateWalkthrough2D[] { GetStep() };
-    }
-
-    // Runs the app's start (splash, then the Walkthrough scene) in a fresh data folder, then the check.
-    static void Boot(Action<string> check, [System.Runtime.CompilerServices.CallerFilePath] string here = "")
-    {
-        string data = Path.Combine(Path.GetTempPath(), "scribe-plan-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(data);
-        string oldData = Environment.GetEnvironmentVariable("SCRIBE_PERSISTENT_DATA_PATH");
-        string oldResources = Environment.GetEnvironmentVariable("SCRIBE_RESOURCES_PATH");
-        TextWriter oldOut = Console.Out;
-        Environment.SetEnvironmentVariable("SCRIBE_PERSISTENT_DATA_PATH", data);
-        Environment.SetEnvironmentVariable("SCRIBE_RESOURCES_PATH",
-            Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "Resources")));
-        Console.SetOut(TextWriter.Null);
-        try
-        {
-            Host.Reset();
-            Scenes.Register();
-            SceneManager.LoadScene(Scenes.Splash);
-            Host.Step(5);
-            Console.SetOut(oldOut);
-            Assert.NotNull(CameraController.self);
-            check(data);
-        }
-        finally
-        {
-            Console.SetOut(oldOut);
-            Host.Reset();
-            Environment.SetEnvironmentVariable("SCRIBE_PERSISTENT_DATA_PATH", oldData);
-            Environment.SetEnvironmentVariable("SCRIBE_RESOURCES_PATH", oldResources);
-            try { Directory.Delete(data, true); } catch (IOException) { }
-        }
     }
 }

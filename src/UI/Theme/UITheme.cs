@@ -160,7 +160,7 @@ public static class UITheme
 	public static readonly Var<float> WALK_SPD_BACKWARD_VAR_KEY = new Var<float>(1.5f);
 	public static readonly Var<float> STRAFE_SPD_VAR_KEY = new Var<float>(1.5f);
 	public static readonly Var<float> HEAD_HEIGHT_VAR_KEY = new Var<float>(1.6f);
-	public static readonly Var<float> CAMERA_DEFAULT_ANGLE_VAR_KEY = new Var<float>(0f);
+	public static readonly Var<float> CAMERA_DEFAULT_ANGLE_VAR_KEY = new Var<float>(60f);   // the camera view angle (30 to 120 in the panel)
 	public static readonly Var<float> ANGLE_TURN_SPD_VAR_KEY = new Var<float>(45f);
 	public static readonly Var<float> DOWNLIGHT_BRIGHTNESS_VAR_KEY = new Var<float>(1f);
 	public static readonly Var<float> SUNLIGHT_BRIGHTNESS_VAR_KEY = new Var<float>(1f);
