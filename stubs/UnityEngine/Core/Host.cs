@@ -65,6 +65,7 @@ namespace UnityEngine
             Application.ResetState();
             Screen.ResetState();
             Cursor.ResetState();
+            Resources.ResetState();     // loaded prefab templates and assets: each run loads its own
         }
 
         // Application.Quit hands on here once the quit is accepted: OnApplicationQuit goes to every script.
