@@ -862,6 +862,18 @@ public partial class Wall : BaseObject, Directable {
                 stepCap1.room = sides[1 - forwardSide].room;
             }
         }
+        for (int i = 0; i < 2; i++)     // The neighbours' sides share the corners: a moved corner moves theirs too.
+        {
+            WallSide next = sides[i].nextInRoom, prev = sides[i].prevInRoom;
+            if (next != null && next.wall != this && !next.isCap && next.start != sides[i].end) {
+                next.SetEndPoints(sides[i].end, next.end);
+                next.wall.NeedUpdate();
+            }
+            if (prev != null && prev.wall != this && !prev.isCap && prev.end != sides[i].start) {
+                prev.SetEndPoints(prev.start, sides[i].start);
+                prev.wall.NeedUpdate();
+            }
+        }
         UpdateTransform();
         NeedUpdate();
     }
