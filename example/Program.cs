@@ -84,6 +84,10 @@ namespace Scribe.Example
             ifc.downlightPrefab = Prefab("Downlight");
             ifc.skirtingAsset = Resources.Load<TextAsset>("Profiles/Skirting/Skirting");
             ifc.corniceAsset = Resources.Load<TextAsset>("Profiles/Cornice/Cornice");
+            ifc.doorArchAsset = Resources.Load<TextAsset>("Profiles/Skirting/DoorArchitrave");
+            ifc.windowArchAsset = Resources.Load<TextAsset>("Profiles/Skirting/WindowArchitrave");
+            ifc.sillAsset = Resources.Load<TextAsset>("Profiles/Sill/Sill");
+            ifc.apronAsset = Resources.Load<TextAsset>("Profiles/Skirting/Apron");
 
             GameObject multiplayer = Root("Multiplayer", roots);
             Multiplayer mp = multiplayer.AddComponent<Multiplayer>();

@@ -160,7 +160,8 @@ public class MenuHelper : MonoBehaviour
 	void ClearItems()
 	{
 		foreach (ItemView item in items)
-			Destroy(item.gameobject);
+			if (item.gameobject.transform.parent == menuScroll.content)	// items moved out of the list (the level menu's Add/Manage Floor) stay
+				Destroy(item.gameobject);
 		items.Clear();
 		selectedItem = null;
 	}

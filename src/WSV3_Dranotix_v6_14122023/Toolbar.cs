@@ -109,8 +109,8 @@ public class Toolbar : MonoBehaviour
 
     public void SetAddAndManageFloorState(bool state)
     {
-        addFloorRect.GetComponentInChildren<APEXButton>().interactable = state;
-        manageFloorRect.GetComponentInChildren<APEXButton>().interactable = state;
+        addFloorRect.GetComponentInChildren<APEXButton>(true).interactable = state;
+        manageFloorRect.GetComponentInChildren<APEXButton>(true).interactable = state;
     }
     void Awake()
     {

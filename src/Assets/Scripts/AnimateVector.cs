@@ -9,6 +9,7 @@ public class AnimateVector
 {
 	public AnimateValue[] mValues;
 	private readonly Action<Vector3, bool> mCallback;
+	private bool mFinishPending;
 
 	public AnimateVector(Vector3 value, Action<Vector3, bool> callback = null)
 	{
@@ -21,8 +22,7 @@ public class AnimateVector
 		bool started = false;
 		for (int i = 0; i < 3; i++)
 			started |= mValues[i].SetTarget(target[i], duration);
-		if (!started && mCallback != null)
-			mCallback(GetCurrentValue(), true);
+		mFinishPending = !started;	// reported by the next Update: callers (StandAtLite) set their finish callback after SetTarget
 	}
 
 	/// Moves one step; true when the vector changed this frame
@@ -31,8 +31,9 @@ public class AnimateVector
 		bool changed = false;
 		for (int i = 0; i < 3; i++)
 			changed |= mValues[i].Update();
-		if (changed && mCallback != null)
+		if ((changed || mFinishPending) && mCallback != null)
 			mCallback(GetCurrentValue(), !IsActive());
+		mFinishPending = false;
 		return changed;
 	}
 

@@ -307,7 +307,7 @@ public class AreaSideBar : MonoBehaviour, CreateNewView.Event
     {
         GameObject entry = Instantiate(layerEntry);
         entry.transform.SetParent(groupContainer, false);
-        var view = entry.GetComponentInChildren<LayerEntryView>();
+        var view = entry.GetComponentInChildren<LayerEntryView>(true);
 
         LayerGroup tmpLayer = layer;
 

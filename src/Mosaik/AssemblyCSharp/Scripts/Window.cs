@@ -86,8 +86,14 @@ public class Window : EmptyOpening
         return Window2DBuilder.NewBuilder<OpeningFiller2DBuilder>(windowReference);
     }
 
+    void Awake()
+    {
+        SceneTrackers.CreateWindow(this);
+    }
+
     void OnDestroy()
     {
+        SceneTrackers.DestroyWindow(this);
         if (builder3D != null)
             builder3D.Destroy();
     }

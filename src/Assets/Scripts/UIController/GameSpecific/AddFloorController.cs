@@ -105,7 +105,7 @@ public class AddFloorController : MonoBehaviour
 
         newFloorObj.floorView.storey = newStorey;
 
-        Storey.RearrangeStoreys(m_modelView.AddFloorBrowser.GetStoreyOrder());
+        Storey.RearrangeStoreys(m_modelView.AddFloorBrowser.GetStoreyOrder(), true);   // the list shows the floors highest first
 
         cc.ChangeStorey(prevStorey, true);
         modelView.AddFloorBrowser.DeactivateInputField();
