@@ -948,11 +948,11 @@ public static partial class Utils {
         return true;
     }
 
-    // World bounds of the renderers under root, leaving out the branch under exclude
+    // World bounds of the renderers under root, leaving out the branch under exclude; centred at -infinity if none
     public static Bounds GetTotalBounds(this Transform root, Transform exclude = null) {
-        GetTotalBounds(out Vector3 min, out Vector3 max, root, exclude);
-        Bounds bounds = new Bounds();
-        bounds.SetMinMax(min, max);
+        Bounds bounds = new Bounds(Vector3.one * float.NegativeInfinity, Vector3.zero);     // InitialSketchSetup checks for it
+        if (TryGetTotalBounds(out Vector3 min, out Vector3 max, root, exclude))
+            bounds.SetMinMax(min, max);
         return bounds;
     }
 

@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Walkthrough2D.AreaModule;
 using Walkthrough2D.Preview;
 using Xunit;
@@ -50,9 +51,8 @@ public class ModeScreensTests
                 Assert.Equal(cc.GetRoomName(room), ((RoomGroup)listed.areaGroup).roomName);
                 AppRun.NoException(log);
 
-                // J41: Preview: the storey laid out, the property-area panel with the group's area as the net internal area.
-                // (The room-label settings panel that the preview opens once its camera has arrived still lacks its
-                // Resources UI_v2/DraggableUI/RoomLabelSetting/ToggleDefault, APEXDropDown, ... : not asserted here.)
+                // J41: Preview: the storey laid out, the property-area panel with the group's area as the net internal area,
+                // and the room-label settings panel built once its camera has arrived.
                 Click(bar.previewModeButton);
                 Assert.True(cc.preview.isActive);
                 Assert.True(cc.preview.isOnPreviewMode);
@@ -62,15 +62,61 @@ public class ModeScreensTests
                 Assert.NotNull(panel);
                 Assert.Equal(nia.group.totalArea.ToString("0.00") + "m²", panel.netInternalAreaText.text);
                 Assert.Equal("0.00m²", panel.grossInternalAreaText.text);
+                Assert.NotNull(cc.newCanvas.transform.Find("RoomlabelSettingPanel/Content/ContentPanel/APEXDropDown(Clone)"));
+                AppRun.NoException(log);
             }
             finally
             {
-                MainSystem.userPrefs.GetDataFromJSONString("{}");      // no area types left for the next tests
-                MainSystem.userPrefs.Clear();
-                MainSystem.userPrefs.SetFileName(null);
-                MainSystem.userPrefs.prefsLoadedFrame = 0;
+                ForgetPrefs();
             }
         }, newScene: true);
+    }
+
+    // J35 in Preview: the room-label settings panel, opened with its edit button, lists the room on its "Room Labels"
+    // tab; unticking the room's dimension toggle hides the area on the room's label and leaves its name.
+    [Fact]
+    public void RoomLabelSettingsHideTheRoomsAreaOnItsLabel()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            try
+            {
+                MainSystem.userPrefs.GetDataFromJSONString(Prefs);
+                AppRun.Room(0f, 0f, 4f, 3f);
+                ArchRoom room = cc.ForEachRoom(null, false);
+                Click(Toolbar.self.previewModeButton);
+
+                Transform canvas = cc.newCanvas.transform;
+                canvas.Find("EditButton(Clone)").GetComponent<APEXButton>().onClick.Invoke();
+                Transform panel = canvas.Find("RoomlabelSettingPanel");
+                Assert.True(panel.gameObject.activeSelf);
+                panel.Find("TabPanel").GetComponentsInChildren<APEXToggle>().Single(t => t.GetComponentInChildren<Text>().text == "Room Labels").isOn = true;
+                Host.Step(2);
+                Transform row = panel.GetComponentsInChildren<Text>().Single(t => t.text == cc.GetRoomName(room) && t.transform.parent.Find("ToggleDimension") != null).transform.parent;
+                Transform label = GameObject.Find("Preview-Holder").transform.Find("Storey-Holder-Ground/RoomNameHolder").GetChild(0);
+                Assert.True(label.Find("Metric_Dimension").gameObject.activeSelf);
+
+                row.Find("ToggleDimension").GetComponent<APEXToggle>().isOn = false;
+                Host.Step(5);
+                Assert.False(room.isToggleDimension);
+                Assert.False(label.Find("Metric_Dimension").gameObject.activeSelf);
+                Assert.False(label.Find("Imperial_Dimension").gameObject.activeSelf);
+                Assert.True(label.Find("Room_Name").gameObject.activeSelf);
+                AppRun.NoException(log);
+            }
+            finally
+            {
+                ForgetPrefs();
+            }
+        }, newScene: true);
+    }
+
+    static void ForgetPrefs()
+    {
+        MainSystem.userPrefs.GetDataFromJSONString("{}");      // no area types left for the next tests
+        MainSystem.userPrefs.Clear();
+        MainSystem.userPrefs.SetFileName(null);
+        MainSystem.userPrefs.prefsLoadedFrame = 0;
     }
 
     static void Click(MenuHelper.ItemView item)

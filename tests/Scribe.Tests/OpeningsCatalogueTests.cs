@@ -51,9 +51,10 @@ public class OpeningsCatalogueTests
             Assert.Equal(Door.Type.Single, door.door.type);
             Assert.Equal((0.82f, 0f, 2.04f), ((float)System.Math.Round(door.ArcWidth(), 3), door.bottom, door.top));
             Assert.True(door.door.transform.childCount > 0);
-            // the window: 1 m x 1 m from 1.1 m up, its pane built
+            // the window: 1 m x 1 m, put in 1.1 m up, its top snapped to the door's top (SnapOpening, within 0.5 cm on
+            // the screen of the plan's 20 m view); its pane built
             Assert.Equal("window", window.window.type.id);
-            Assert.Equal((1f, 1.1f, 2.1f), ((float)System.Math.Round(window.ArcWidth(), 3), (float)System.Math.Round(window.bottom, 3), (float)System.Math.Round(window.top, 3)));
+            Assert.Equal((1f, 1.04f, 2.04f), ((float)System.Math.Round(window.ArcWidth(), 3), (float)System.Math.Round(window.bottom, 3), (float)System.Math.Round(window.top, 3)));
             Assert.Single(window.window.panels);
 
             // the walk view makes the architraves around both, and the sill under the window, on both sides

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Walkthrough2D;
@@ -6,7 +7,8 @@ using Walkthrough2D.Sketch;
 using Xunit;
 
 // The plan's editing widgets after a new scene, reached as a user reaches them: the corner handles of a tapped wall
-// (J33), the dimension edit dialog (J34), a note card dropped on the plan (J36) and the place-objects panel (J28).
+// (J33), the dimension edit dialog (J34), a note card dropped on the plan (J36), the place-objects panel (J28) and a room
+// label's handles (J35).
 [Collection("Host")]
 public class PlanWidgetsTests
 {
@@ -25,9 +27,8 @@ public class PlanWidgetsTests
         sketch.walls.Select(r => r.wall).First(w => Mathf.Abs(w.startPt.z - w.endPt.z) < 0.01f && w.startPt.z < 1f);
 
     // J33: a tap on the south wall of a 4 m x 3 m room selects it; the sketch shows a handle (Minimap/JointHandlePrefab)
-    // on each of its two corners. (The wall height indicators, Minimap/WallHeightIndicatorPrefab, come from the selection
-    // menu's "WallResize" item, whose view handler asset is not under Resources/SelectElementData/ViewHandlers yet: here
-    // only the HandleWidget.Create that UpdateSelectionAccordion.ShowWallHeightIndicators makes.)
+    // on each of its two corners. The selection menu's "WallResize" item (SelectElementData/ViewHandlers/WallResize)
+    // then shows the wall height indicators A and B (Minimap/WallHeightIndicatorPrefab) on the wall's ends.
     [Fact]
     public void TappingAWallShowsAHandleOnEachCorner()
     {
@@ -45,9 +46,16 @@ public class PlanWidgetsTests
             Assert.All(handles, h => Assert.True(h.isShown && h.collider != null));
             Assert.Equal(south.GetJoints().Where(j => j != null).Select(j => (j.pt.x, j.pt.z)).OrderBy(p => p),
                 handles.Select(h => (h.GetPos().x, h.GetPos().z)).OrderBy(p => p));
-            HandleWidget indicator = HandleWidget.Create(WidgetType.WallHeightIndicator);
-            Assert.NotNull(indicator.go.GetComponent<ObjectScalerByCameraSize>());
-            Assert.NotNull(indicator.go.GetComponentInChildren<TMPro.TextMeshPro>());
+
+            SelectElementViewHandler wallResize = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName("WallResize");
+            Assert.True(wallResize.openerToggle.gameObject.activeInHierarchy);
+            wallResize.openerToggle.isOn = true;
+            Host.Step(3);
+            Assert.Same(wallResize, SelectionMenuManager.Instance.currentViewHandler);
+            Widget[] indicators = sketch.widgets.Where(w => w.type == WidgetType.WallHeightIndicator).ToArray();
+            Assert.Equal(new[] { "A", "B" }, indicators.Select(i => i.go.GetComponentInChildren<TMPro.TextMeshPro>().text));
+            Assert.Equal(new[] { (south.startPt.x, south.startPt.z), (south.endPt.x, south.endPt.z) },
+                indicators.Select(i => (i.GetPos().x, i.GetPos().z)));
             AppRun.NoException(log);
         }, newScene: true);
     }
@@ -139,6 +147,85 @@ public class PlanWidgetsTests
             Assert.NotEmpty(tabs);
             Assert.Contains(tabs, t => t.isOn && t.gameObject.activeInHierarchy);
             AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // A room whose label is at the middle of the screen; the sketch preference a signed-in user has gives the room
+    // types that the label's "RoomType" panel lists.
+    static RoomLabel LabelOfSmallRoom(CameraController cc)
+    {
+        ClearEmptyGridPool();
+        MainSystem.userPrefs.GetDataFromJSONString("{\"RoomTypes\":[{\"RoomTypeName\":\"Living\",\"RoomNames\":[\"Lounge\",\"Kitchen\"]}]}");
+        AppRun.Room(-1f, -0.8f, 2f, 1.6f);
+        return cc.sketch.structure.selectables.Select(s => s.select).OfType<SelectRoomLabel>()
+            .Select(s => s.iRoomLabel).OfType<RoomLabel>().Single();
+    }
+
+    // The selection menu pools its empty grids in a static that outlives an app run; the test host destroys them.
+    static void ClearEmptyGridPool() =>
+        typeof(SelectElementViewHandler).GetField("_emptyGridPool", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+
+    // J35: a tap on a room's label selects it; the sketch shows its rotate, move and resize handles
+    // (Minimap/LabelRotateWidget, LabelMoveWidget, LabelResizeWidget) and the room type panel.
+    [Fact]
+    public void TappingARoomLabelSelectsItAndShowsItsHandles()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            try
+            {
+                RoomLabel label = LabelOfSmallRoom(cc);
+                SketchStructure sketch = cc.sketch.structure;
+                Tap(Screen(cc, label.GetTransform().position));
+
+                Selectable selected = Assert.Single(sketch.selectedObjects);
+                Assert.Same(label, ((SelectRoomLabel)selected.select).iRoomLabel);
+                Widget[] handles = sketch.widgets.Where(w => w.type == WidgetType.Rotate || w.type == WidgetType.Move || w.type == WidgetType.Resize).Distinct().ToArray();
+                Assert.Equal(new[] { WidgetType.Rotate, WidgetType.Move, WidgetType.Resize }, handles.Select(h => h.type));
+                Assert.All(handles, h => Assert.True(h.isShown && h.collider != null));
+                Assert.True(handles[0].GetPos().x < handles[1].GetPos().x && handles[1].GetPos().x < handles[2].GetPos().x);
+                Assert.Equal("RoomType", SelectionMenuManager.Instance.currentViewHandler.viewHandlerName);
+                AppRun.NoException(log);
+            }
+            finally { MainSystem.userPrefs.GetDataFromJSONString("{}"); ClearEmptyGridPool(); }
+        }, newScene: true);
+    }
+
+    // J35: with the label selected, pressing and holding its move handle, then dragging it 150 px (0.28 m) east moves
+    // the label there and records its new place in the room.
+    [Fact]
+    public void DraggingTheMoveHandleMovesTheLabel()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            try
+            {
+                RoomLabel label = LabelOfSmallRoom(cc);
+                SketchStructure sketch = cc.sketch.structure;
+                Vector3 before = label.GetTransform().position;
+                Tap(Screen(cc, before));
+                Vector3 from = Screen(cc, sketch.widgets.First(w => w.type == WidgetType.Move).GetPos());
+
+                Input.SetMousePosition(from);
+                Input.SetMouseButton(0, true);
+                Host.Step(20);      // held: the handle joins the selection
+                for (int i = 1; i <= 5; i++)
+                {
+                    Input.SetMousePosition(from + new Vector3(30f * i, 0f, 0f));
+                    Host.Step(1);
+                }
+                Input.SetMouseButton(0, false);
+                Host.Step(3);
+
+                float metres = 150f / (Screen(cc, Vector3.right).x - Screen(cc, Vector3.zero).x);
+                Vector3 after = label.GetTransform().position;
+                Assert.Equal(before.x + metres, after.x, 2);
+                Assert.Equal(before.z, after.z, 1);
+                Assert.Equal(after.x, label.room.roomLabelPlacement.x, 3);
+                Assert.Equal(after.z, label.room.roomLabelPlacement.y, 3);
+                AppRun.NoException(log);
+            }
+            finally { MainSystem.userPrefs.GetDataFromJSONString("{}"); ClearEmptyGridPool(); }
         }, newScene: true);
     }
 }

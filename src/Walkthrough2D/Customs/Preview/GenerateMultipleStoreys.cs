@@ -14,8 +14,8 @@ namespace Walkthrough2D.Preview
 
             IGenerateWalkthrough2D[] storeyGenerators = new IGenerateWalkthrough2D[]
             {
+                new CreateRoomLabels3D(),       // first: a new label destroys the room's listed labels, and only 2D ones are listed
                 new CreateRoomLabels(true),
-                new CreateRoomLabels3D(),
                 new DrawMiscSpace(preview),
                 new CreateEmptyOpeningRepresentation(),
                 new CreateDoorRepresentations(),

@@ -415,7 +415,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 	public void ApplyToStartHeight(ApplyTo applyTo, Wall selectedWall, float height)
 	{
 		FindSimilarGameobject similarObject = new FindSimilarGameobject();
-		foreach (GameObject obj in similarObject.Find(applyTo, null))
+		foreach (GameObject obj in similarObject.Find(applyTo, selectedWall != null ? selectedWall.gameObject : null))
 		{
 			obj.GetComponent<Wall>().SetStartHeight(height, true);
 		}
@@ -430,7 +430,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 	public void ApplyToEndHeight(ApplyTo applyTo, Wall selectedWall, float height)
 	{
 		FindSimilarGameobject similarObject = new FindSimilarGameobject();
-		foreach (GameObject obj in similarObject.Find(applyTo, null))
+		foreach (GameObject obj in similarObject.Find(applyTo, selectedWall != null ? selectedWall.gameObject : null))
 		{
 			obj.GetComponent<Wall>().SetEndHeight(height, true);
 		}
