@@ -1034,9 +1034,13 @@ public static partial class Utils {
 	}
 
 	// Splits polygon lList along the diagonal from a to b: the points from a to b (going Next) become a new polygon added to
-	// polygons, lList keeps b to a. The diagonal's edges are marked as not original.
+	// polygons, lList keeps b to a. The diagonal's edges are marked as not original. Nothing is cut when a-b is no
+	// diagonal of lList (a or b not in it, the same point, or neighbours: either piece would have fewer than 3 points),
+	// as happens when a caller's earlier cut has already taken off a piece (CleverCeilingSplit's vertical edges).
 	public static void CutAlongDiagonal(List<LinkedList<PolygonPt>> polygons, LinkedList<PolygonPt> lList, LinkedListNode<PolygonPt> a,
 		LinkedListNode<PolygonPt> b) {
+		if (a == null || b == null || a.List != lList || b.List != lList || a == b
+			|| a.GetNextCyclic(lList) == b || b.GetNextCyclic(lList) == a) { return; }
 		var newList = new LinkedList<PolygonPt>();
 		var node = a;
 		while (true) {
