@@ -69,19 +69,12 @@ namespace AccordionUI
 
 		public override bool IsValidTemplate()
 		{
-			return template != null && template.GetComponentInChildren<Toggle>(true) != null;
+			return ToggleViewTemplate.HasToggle(template);
 		}
 
 		public override ViewInstance Create(VariableViewData data)
 		{
-			GameObject view = Object.Instantiate(template);
-			view.SetActive(true);
-			CheckBoxButtonsViewInstance instance = ViewInstance.Create<CheckBoxButtonsViewInstance>(view, data);
-			Text label = view.transform.FindObject<Text>("Name");
-			if (label != null)
-				label.text = data.shownName;
-			instance.Bind(view.GetComponentInChildren<Toggle>(true));
-			return instance;
+			return ToggleViewTemplate.CreateView<CheckBoxButtonsViewInstance>(template, data, (instance, toggle) => instance.Bind(toggle));
 		}
 	}
 }

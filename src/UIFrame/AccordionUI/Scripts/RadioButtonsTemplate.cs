@@ -71,19 +71,12 @@ namespace AccordionUI
 
 		public override bool IsValidTemplate()
 		{
-			return template != null && template.GetComponentInChildren<Toggle>(true) != null;
+			return ToggleViewTemplate.HasToggle(template);
 		}
 
 		public override ViewInstance Create(VariableViewData data)
 		{
-			GameObject view = Object.Instantiate(template);
-			view.SetActive(true);
-			RadioButtonsViewInstance instance = ViewInstance.Create<RadioButtonsViewInstance>(view, data);
-			Text label = view.transform.FindObject<Text>("Name");
-			if (label != null)
-				label.text = data.shownName;
-			instance.Bind(view.GetComponentInChildren<Toggle>(true));
-			return instance;
+			return ToggleViewTemplate.CreateView<RadioButtonsViewInstance>(template, data, (instance, toggle) => instance.Bind(toggle));
 		}
 	}
 }

@@ -48,18 +48,30 @@ namespace AccordionUI
 
 		public override bool IsValidTemplate()
 		{
+			return HasToggle(template);
+		}
+
+		// A template for the toggle-based views: it holds a toggle.
+		internal static bool HasToggle(GameObject template)
+		{
 			return template != null && template.GetComponentInChildren<Toggle>(true) != null;
 		}
 
 		public override ViewInstance Create(VariableViewData data)
 		{
+			return CreateView<ToggleViewInstance>(template, data, (instance, toggle) => instance.Bind(toggle));
+		}
+
+		// Makes a toggle-based view from the template: named after the setting, its first toggle bound to the instance.
+		internal static T CreateView<T>(GameObject template, VariableViewData data, System.Action<T, Toggle> bind) where T : ViewInstance, new()
+		{
 			GameObject view = Object.Instantiate(template);
 			view.SetActive(true);
-			ToggleViewInstance instance = ViewInstance.Create<ToggleViewInstance>(view, data);
+			T instance = ViewInstance.Create<T>(view, data);
 			Text label = view.transform.FindObject<Text>("Name");
 			if (label != null)
 				label.text = data.shownName;
-			instance.Bind(view.GetComponentInChildren<Toggle>(true));
+			bind(instance, view.GetComponentInChildren<Toggle>(true));
 			return instance;
 		}
 	}
