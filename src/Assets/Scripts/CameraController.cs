@@ -14,7 +14,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 	private const int cMDLFileVersion = 46;			// Update this when there are breaking changes with the .mdl file
 	public const int cAssetVersion = 8;						// Update this when there are breaking changes with the Assets
 	private const float minMoveDistance = 0.16f;
-	public static readonly string webSite = ServiceUrls.Resolve("https://configs.example/configs/");
+	public static string webSite { get { return ServiceUrls.Resolve("https://configs.example/configs/"); } }
 	private const string sharedAssetsFolder = "AssetsShared/";
 	public  const string scenesFolder = "Scenes/";
 

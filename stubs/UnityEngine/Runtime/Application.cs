@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Application (Unity is not here): paths come from environment variables
-// (SCRIBE_PERSISTENT_DATA_PATH, SCRIBE_DATA_PATH, SCRIBE_PLATFORM, SCRIBE_ONLINE); Quit hands on to the host.
+// (SCRIBE_PERSISTENT_DATA_PATH, SCRIBE_DATA_PATH, SCRIBE_PLATFORM, SCRIBE_ONLINE, SCRIBE_SERVER_URL); Quit hands on to the host.
 using System;
 using System.Globalization;
 using System.IO;
@@ -79,15 +79,30 @@ namespace UnityEngine
         public static string companyName { get { return "Scribe"; } }
         public static string identifier { get { return "com.Scribe.Scribe"; } }
 
-        /// <summary>NotReachable unless $SCRIBE_ONLINE is 1.</summary>
+        /// <summary>NotReachable unless $SCRIBE_ONLINE is 1, or the setting SCRIBE_SERVER_URL (player preference, else
+        /// environment variable) names a server on this machine that answers (the web requests reach only this machine).</summary>
         public static NetworkReachability internetReachability
         {
             get
             {
-                return Environment.GetEnvironmentVariable("SCRIBE_ONLINE") == "1"
+                return Environment.GetEnvironmentVariable("SCRIBE_ONLINE") == "1" || LocalServerAnswers()
                     ? NetworkReachability.ReachableViaLocalAreaNetwork
                     : NetworkReachability.NotReachable;
             }
+        }
+
+        static bool LocalServerAnswers()
+        {
+            string server = PlayerPrefs.GetString("SCRIBE_SERVER_URL", "");
+            if (string.IsNullOrEmpty(server)) server = Environment.GetEnvironmentVariable("SCRIBE_SERVER_URL");
+            Uri uri;
+            if (string.IsNullOrEmpty(server) || !Uri.TryCreate(server, UriKind.Absolute, out uri) || !uri.IsLoopback) return false;
+            try
+            {
+                using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient())
+                    return client.ConnectAsync(uri.Host, uri.Port).Wait(1000) && client.Connected;
+            }
+            catch (Exception) { return false; }
         }
 
         public static SystemLanguage systemLanguage

@@ -127,6 +127,26 @@ namespace UnityEngine.Networking
 
         public bool isDone { get { return m_Done; } }
 
+        readonly ManualResetEventSlim m_DoneEvent = new ManualResetEventSlim();
+        static int s_WaitFrame = -1;
+        static DateTime s_FrameEnd;
+
+        // A frame of a running player takes real time (Host.deltaTime): a request still pending when the player loop
+        // polls it is waited for until that much real time of the frame has passed, so that an answer of this machine
+        // comes within frames as in Unity, however fast the stand-in runs its frames.
+        internal bool IsDoneWithinFrame()
+        {
+            if (m_Done || !m_Sent) return m_Done;
+            if (Time.frameCount != s_WaitFrame)
+            {
+                s_WaitFrame = Time.frameCount;
+                s_FrameEnd = DateTime.UtcNow.AddSeconds(Host.deltaTime);
+            }
+            TimeSpan left = s_FrameEnd - DateTime.UtcNow;
+            if (left > TimeSpan.Zero) m_DoneEvent.Wait(left);
+            return m_Done;
+        }
+
         public Result result { get { return m_Done ? m_Result : Result.InProgress; } }
 
         public bool isNetworkError { get { return result == Result.ConnectionError || result == Result.DataProcessingError; } }
@@ -298,6 +318,7 @@ namespace UnityEngine.Networking
             m_ResponseHeaders = responseHeaders;
             if (downloadHandler != null) downloadHandler.Receive(data ?? new byte[0], outcome == Result.Success || outcome == Result.ProtocolError);
             m_Done = true;
+            m_DoneEvent.Set();
         }
 
         /// <summary>Stops the request: it ends as a connection error ("Request aborted").</summary>
@@ -328,7 +349,7 @@ namespace UnityEngine.Networking
         // Done when the request is; the completed handlers run on the main thread the first time that is seen.
         internal override bool IsDoneNow()
         {
-            if (!webRequest.isDone) return false;
+            if (!webRequest.IsDoneWithinFrame()) return false;
             if (!m_Reported)
             {
                 m_Reported = true;
@@ -539,7 +560,7 @@ namespace UnityEngine
 
         public string url { get; private set; }
 
-        public override bool keepWaiting { get { return !m_Request.isDone; } }
+        public override bool keepWaiting { get { return !m_Request.IsDoneWithinFrame(); } }
 
         public bool isDone { get { return m_Request.isDone; } }
 

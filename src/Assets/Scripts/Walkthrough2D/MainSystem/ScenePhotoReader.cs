@@ -8,7 +8,7 @@ using UnityEngine;
 public class ScenePhotoReader
 {
     private const string URL = "https://configs.example/configs/";
-    private static readonly string scenePhotosFolder = ServiceUrls.Resolve("https://configs.example/configs/ScenePhotos/");
+    private static string scenePhotosFolder { get { return ServiceUrls.Resolve("https://configs.example/configs/ScenePhotos/"); } }
     public const int CODE404 = 404;
     private const string CODE_404_MESSAGE = "Unable to find item: {0}";
 
