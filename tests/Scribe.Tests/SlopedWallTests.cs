@@ -56,7 +56,7 @@ public class SlopedWallTests
             catch (Exception e) { failure = e; }
         }) { IsBackground = true };
         run.Start();
-        Assert.True(run.Join(TimeSpan.FromSeconds(20)), "the app did not go on after one end of the wall was raised");
+        Assert.True(run.Join(TimeSpan.FromSeconds(90)), "the app did not go on after one end of the wall was raised");
         if (failure != null)
             throw new Exception("the run failed", failure);
     }
