@@ -5,6 +5,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -40,6 +41,7 @@ namespace UnityEngine
         {
             s_PendingDestroy.Clear();
             s_PendingLoads.Clear();
+            s_MainContext.Clear();      // what a stopped player still had to continue is dropped
             foreach (GameObject go in s_GameObjects.ToArray())
                 if (!go.m_Destroyed && !go.m_IsAsset && go.transform.parent == null)
                     DestroyNow(go);
@@ -508,6 +510,62 @@ namespace UnityEngine
 
         // ---- the player loop ----
 
+        static readonly MainThreadContext s_MainContext = new MainThreadContext();
+
+        // Unity's UnitySynchronizationContext: the main thread's context, so that the code after an await on the main
+        // thread comes back to it, run by the player loop after Update (what the main thread itself sends runs at once).
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            readonly Queue<(SendOrPostCallback, object)> m_Posted = new Queue<(SendOrPostCallback, object)>();
+            int m_MainThread;
+
+            internal void Install()
+            {
+                m_MainThread = Thread.CurrentThread.ManagedThreadId;
+                SetSynchronizationContext(this);
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                lock (m_Posted) m_Posted.Enqueue((d, state));
+            }
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                if (Thread.CurrentThread.ManagedThreadId == m_MainThread)
+                {
+                    d(state);
+                    return;
+                }
+                using (ManualResetEventSlim done = new ManualResetEventSlim())
+                {
+                    Post(s => { try { d(s); } finally { done.Set(); } }, state);
+                    done.Wait();
+                }
+            }
+
+            public override SynchronizationContext CreateCopy() { return this; }
+
+            internal void Clear()
+            {
+                lock (m_Posted) m_Posted.Clear();
+            }
+
+            // Runs what was posted before this frame's turn (what those post in turn waits for the next frame).
+            internal void RunPosted()
+            {
+                int count;
+                lock (m_Posted) count = m_Posted.Count;
+                for (int i = 0; i < count; i++)
+                {
+                    (SendOrPostCallback d, object state) item;
+                    lock (m_Posted) item = m_Posted.Dequeue();
+                    try { item.d(item.state); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
+            }
+        }
+
         internal enum Phase { None, Start, FixedUpdate, Update, Coroutines, LateUpdate, EndOfFrame, Cleanup }
 
         static Phase s_Phase = Phase.None;
@@ -518,6 +576,8 @@ namespace UnityEngine
         static void RunFrame()
         {
             s_FrameIndex++;
+            if (SynchronizationContext.Current != s_MainContext)
+                s_MainContext.Install();
             if (!s_RuntimeInitialized)
             {
                 s_RuntimeInitialized = true;
@@ -548,6 +608,8 @@ namespace UnityEngine
 
             s_Phase = Phase.Update;
             ForEachLive(m => m.Update);
+
+            s_MainContext.RunPosted();
 
             s_Phase = Phase.Coroutines;
             RunCoroutines(Coroutine.Wait.NextFrame);
