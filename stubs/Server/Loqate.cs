@@ -3,7 +3,8 @@
 //   Keys.txt        the account keys that are accepted, one a line (another key gets Loqate's "Unknown key" error)
 //   Addresses.txt   one address a line, tab-separated: Id Company Line1 Line2 City PostalCode CountryIso2 CountryName
 // Find: a postcode (or its start) or a street finds its addresses; several at one postcode or street come back as
-// a container (Type Postcode or Street) whose addresses a Find with Container lists. Retrieve: the address of an Id.
+// a container (Type Postcode or Street) whose addresses a Find with Container lists (at most Limit rows, default 10).
+// Retrieve: the address of an Id.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -41,13 +42,16 @@ namespace ScribeServer
                 return Error("2", "Unknown key", "The key you are using to access the service was not found.", "Please check that the key is correct. It should be in the form AA11-AA11-AA11-AA11.");
             string service = parts.Length > 2 ? parts[2] : "";
             if (Server.Is(service, "Find"))
-                return Find(query["Text"] ?? "", query["Container"], query["Countries"]);
+            {
+                int limit;
+                return Find(query["Text"] ?? "", query["Container"], query["Countries"], int.TryParse(query["Limit"], out limit) ? limit : 10);
+            }
             if (Server.Is(service, "Retrieve"))
                 return Retrieve(query["Id"]);
             return Error("1", "Unknown service", "The service " + service + " does not exist.", "Use Find or Retrieve.");
         }
 
-        string Find(string text, string container, string countries)
+        string Find(string text, string container, string countries, int limit)
         {
             List<Address> all = Addresses();
             if (!string.IsNullOrEmpty(countries))
@@ -61,7 +65,7 @@ namespace ScribeServer
                 IEnumerable<Address> inside = c.Length == 2 && c[0] == "PC" ? all.Where(a => Normal(a.postalCode) == c[1])
                     : c.Length == 3 && c[0] == "ST" ? all.Where(a => Server.Is(a.Street, c[1]) && Server.Is(a.city, c[2]))
                     : Enumerable.Empty<Address>();
-                return Table(FindColumns, inside.Select(AddressRow));
+                return Table(FindColumns, inside.Select(AddressRow).Take(limit));
             }
             if (text.Trim().Length == 0)
                 return Error("1001", "Text or Container Required", "The Text or Container parameters were not supplied.", "Please check that you have supplied a Text or Container parameter.");
@@ -80,7 +84,7 @@ namespace ScribeServer
                 foreach (IGrouping<string, Address> g in all.Where(a => (a.line1 + " " + a.city).ToLowerInvariant().Contains(words)).GroupBy(a => a.Street + "|" + a.city))
                     rows.Add(g.Count() == 1 ? AddressRow(g.First()) : Row("ST|" + g.Key, "Street", g.First().Street, g.First().city + " - " + g.Count() + " Addresses"));
             }
-            return Table(FindColumns, rows);
+            return Table(FindColumns, rows.Take(limit));
         }
 
         string Retrieve(string id)
