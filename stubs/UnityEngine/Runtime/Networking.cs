@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.Networking.UnityWebRequest (+ download/upload handlers), UnityEngine.WWW and
 // UnityEngine.Caching (Unity is not here): real HTTP through System.Net.Http.HttpClient on a background task,
-// reported done through isDone, which the player loop polls. file:// URLs read the file. Only this machine
-// (localhost / 127.x / ::1) is reached unless SCRIBE_ONLINE=1; another host fails as a connection error.
+// reported done through isDone, which the player loop polls (a frame waits for a pending request up to its length).
+// file:// URLs read the file. Only this machine (localhost / 127.x / ::1) is reached unless SCRIBE_ONLINE=1; another
+// host fails as a connection error.
 using System;
 using System.Collections.Generic;
 using System.IO;
