@@ -352,6 +352,7 @@ public class AreaSideBar : MonoBehaviour, CreateNewView.Event
         {
             var areaEntry = CreateNewGroup(name);
             selectedLayer.layer.AddGroup(areaEntry.group);
+            areaEntry.group.AssignToLayer(selectedLayer.layer);
             
             // Show area tree after adding new group
             ShowAreaTree();

@@ -33,6 +33,7 @@ namespace Walkthrough2D.Preview
                 structure.isActive = true;
                 preview.isTransitioning = false;
                 W2DController.EnableLights(!preview.isOn2DViewMode);
+                cc.aspectRationHandler.Show();      // the print frame and the UI inside it (area table, property areas)
             });
 
             float delay = 0f;
@@ -54,6 +55,7 @@ namespace Walkthrough2D.Preview
                 preview.isTransitioning = false;
             }
             cc.building.SetActive(true);
+            cc.aspectRationHandler.Hide();
             cc.mCamera.gameObject.SetActive(true);
             cc.bottomUIController.Show(true);
         }

@@ -28,6 +28,7 @@ namespace Walkthrough2D.Preview
             }
 
             preview.storeyCount = preview.storeyStructures.Count;
+            preview.areasInStoreys = AreaModule.AreasInStoreys.FindFrom(preview.storeyStructures);
         }
 
         private W2DStructure CreateStoreyStructure(PreviewStructure preview, Storey storey)

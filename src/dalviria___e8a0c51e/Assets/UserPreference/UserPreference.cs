@@ -16,7 +16,7 @@ public class UserPreference
     private const string WARNING_FORMAT = "Trying to Read Field {0}, but field is missing";
     public string fileName { get; private set; }
     public AreaTypePrefs[] areaTypes { get; private set; }
-    public LayerPref[] layerTypes { get; private set; }
+    public LayerPref[] layerTypes { get; private set; } = new LayerPref[0];
     public float lowHeadHeightDistance { get; private set; }
     public float unusableAreaThreshold { get; private set; }
     public string defaultFloorMaterial { get; private set; }

@@ -98,10 +98,8 @@ public static class MainSystem
     {
         inBayObjects.Clear();
         sceneNotes.OnChangeScene();
-        if (userPrefs.layerTypes != null)
-            areaGroups.Reset();             // groups anew from the loaded preference
-        else
-            areaGroups.DeleteAllGroups();   // preference not loaded yet: its load resets them
+        areaGroups.Reset();             // groups anew from the loaded preference (none before one loads)
+        areaGroups.previewLayerName = null;     // the next scene's tail names its own
     }
 
     public static void StartLoadStreaming()
