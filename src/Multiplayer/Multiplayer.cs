@@ -177,6 +177,8 @@ public class Multiplayer : Photon.PunBehaviour
         if (!isConnected)
             return;
         self.eventQueue.Enqueue(new KeyValuePair<Event, object>(code, content));
+        if (!CameraController.self.isDownloadingScene)
+            self.FlushEventQueue();     // held while a scene downloads: the download flushes them
     }
 
     public static void SendLoadSceneEvent(string fileName)
@@ -281,6 +283,26 @@ public class Multiplayer : Photon.PunBehaviour
         if (PlayerTarget.local != null)
             Destroy(PlayerTarget.local.gameObject);
         activePlayerId = -1;
+    }
+
+    string sessionName;
+
+    /// Joins the multiplayer session of the property: Photon's room of that name.
+    public static void JoinSession(string propertyName)
+    {
+        self.sessionName = propertyName;
+        PhotonNetwork.ConnectUsingSettings(Application.version);
+    }
+
+    public override void OnConnectedToMaster()
+    {
+        if (sessionName != null)
+            PhotonNetwork.JoinOrCreateRoom(sessionName, null, null);
+    }
+
+    public override void OnJoinedRoom()
+    {
+        Log("joined the session of \"" + sessionName + "\" as player " + PhotonNetwork.player.ID);
     }
 
     public static void LeaveMultiplayer(Action onLeft)

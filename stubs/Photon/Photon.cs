@@ -1,11 +1,17 @@
-// Stand-in for Photon PUN classic (v1): there is no Photon server here, so the network is offline, as the app expects
-// when Photon doesn't say it is connected. The local player has ID 1 and is master client; an RPC whose targets include
-// this client runs the [PunRPC] method locally on the view's GameObject; RPCs to others go nowhere.
+// Stand-in for Photon PUN classic (v1): there is no Photon server here. Until the app connects the network is offline,
+// as the app expects when Photon doesn't say it is connected. Connecting stands in for the Photon cloud as PUN's
+// offline mode does: the connection is made at once, and a room joined is a local room with this client alone. The
+// local player has ID 1 and is master client; an RPC whose targets include this client runs the [PunRPC] method
+// locally on the view's GameObject; an RPC to the others, sent while in a room, is logged and reaches no one.
 using System;
 using System.Reflection;
 using UnityEngine;
 
 public class PunRPC : Attribute { }
+
+public class RoomOptions { }
+
+public class TypedLobby { }
 
 public enum PhotonTargets { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
 
@@ -46,9 +52,11 @@ public static class PhotonNetwork
     static bool s_connected;
     static readonly PhotonPlayer s_localPlayer = new PhotonPlayer(true, 1, "");
 
+    static string s_room;
+
     public static bool connected => s_connected;
     public static bool offlineMode { get; set; }
-    public static bool inRoom => false;
+    public static bool inRoom => s_room != null;
     public static PhotonPlayer player => s_localPlayer;
     public static PhotonPlayer masterClient => s_localPlayer;
     public static bool isMasterClient => !s_connected || masterClient == player;
@@ -57,6 +65,24 @@ public static class PhotonNetwork
     public static void Disconnect()
     {
         s_connected = false;
+        s_room = null;
+    }
+
+    // Connects at once and calls OnConnectedToMaster, as PUN does when it reaches the master server.
+    public static bool ConnectUsingSettings(string gameVersion)
+    {
+        s_connected = true;
+        foreach (var behaviour in UnityEngine.Object.FindObjectsOfType<Photon.PunBehaviour>()) behaviour.OnConnectedToMaster();
+        return true;
+    }
+
+    // Joins the room of that name (a local room: no other player is ever in it) and calls OnJoinedRoom.
+    public static bool JoinOrCreateRoom(string roomName, RoomOptions roomOptions, TypedLobby typedLobby)
+    {
+        if (!s_connected) return false;
+        s_room = roomName ?? "";
+        foreach (var behaviour in UnityEngine.Object.FindObjectsOfType<Photon.PunBehaviour>()) behaviour.OnJoinedRoom();
+        return true;
     }
 
     internal static int ServerTimestamp => Environment.TickCount;
@@ -91,6 +117,7 @@ public class PhotonView : Photon.MonoBehaviour
         bool reachesThisClient = target != PhotonTargets.Others && target != PhotonTargets.OthersBuffered;
         if (target == PhotonTargets.MasterClient) reachesThisClient = PhotonNetwork.isMasterClient;
         if (reachesThisClient) ExecuteLocally(methodName, parameters);
+        else if (PhotonNetwork.inRoom) Debug.Log("Photon: RPC \"" + methodName + "\" of view " + viewID + " sent to " + target);
     }
 
     public void RPC(string methodName, PhotonPlayer targetPlayer, params object[] parameters)
@@ -147,5 +174,9 @@ namespace Photon
         public PhotonView photonView => GetComponent<PhotonView>();
     }
 
-    public class PunBehaviour : MonoBehaviour { }
+    public class PunBehaviour : MonoBehaviour
+    {
+        public virtual void OnConnectedToMaster() { }
+        public virtual void OnJoinedRoom() { }
+    }
 }
