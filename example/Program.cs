@@ -91,6 +91,12 @@ namespace Scribe.Example
 
             GameObject multiplayer = Root("Multiplayer", roots);
             Multiplayer mp = multiplayer.AddComponent<Multiplayer>();
+            mp.playerPrefab = Prefab("Avatar");
+            GameObject pozyxGo = Root("Pozyx", roots);
+            pozyxGo.AddComponent<PhotonView>();
+            Pozyx pozyx = pozyxGo.AddComponent<Pozyx>();
+            pozyx.dataAsset = Resources.Load<TextAsset>(ScenePrefabs + "PozyxTrack");
+            pozyx.calibration = Child("Calibration", pozyxGo.transform).transform;
 
             GameObject events = Root("EventSystem", roots);
             events.AddComponent<EventSystem>();

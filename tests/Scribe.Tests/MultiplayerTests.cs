@@ -71,4 +71,39 @@ public class MultiplayerTests
           finally { PhotonNetwork.Disconnect(); }
         }, newScene: true);
     }
+    // J44: Shift+F5 plays the Walkthrough scene's recorded Pozyx track (FPS 10, one tag walking 2 m along x at y 1.5 m):
+    // the avatar (the scene's player prefab) walks along it; F5 stops the tracking and removes the avatar.
+    [Fact]
+    public void ShiftF5PlaysTheRecordedTrackWithTheAvatar()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            Input.SetKey(KeyCode.LeftShift, true);
+            Input.SetKey(KeyCode.F5, true);
+            Host.Step(1);
+            Input.SetKey(KeyCode.F5, false);
+            Input.SetKey(KeyCode.LeftShift, false);
+            Host.Step(6);
+            Transform avatar = Pozyx.self.transform.Find("Avatar(Clone)");
+            Assert.NotNull(avatar);
+            Assert.True(Pozyx.self.isTracking);
+            float x = avatar.position.x;
+            for (int i = 0; i < 3; i++)
+            {
+                Host.Step(6);
+                Assert.InRange(avatar.position.x, x + 0.005f, 3f);     // on along the track (eased: SmoothDamp), at most to its end
+                Assert.Equal(1.5f, avatar.position.z, 2);
+                Assert.Equal(0f, avatar.position.y, 3);
+                x = avatar.position.x;
+            }
+
+            Input.SetKey(KeyCode.F5, true);
+            Host.Step(1);
+            Input.SetKey(KeyCode.F5, false);
+            Host.Step(2);
+            Assert.False(Pozyx.self.isTracking);
+            Assert.Null(Pozyx.self.transform.Find("Avatar(Clone)"));
+            AppRun.NoException(log);
+        });
+    }
 }
