@@ -12,7 +12,7 @@ using Xunit;
 public class AreaPreviewTests
 {
     const string Prefs = "{\"MeasurementTypes\":[{\"TypeName\":\"NIA\"},{\"TypeName\":\"GIA\",\"PerimeterWalls\":\"Inside\"},"
-        + "{\"TypeName\":\"GEA\"}],"
+        + "{\"TypeName\":\"GEA\",\"PerimeterWalls\":\"Outside\",\"IncludedWalls\":\"Include\"}],"
         + "\"AreaTypes\":[{\"AreaName\":\"Net Internal Area\",\"MeasurementType\":\"NIA\",\"OrderId\":\"1\"},"
         + "{\"AreaName\":\"Gross Internal Area\",\"MeasurementType\":\"GIA\",\"OrderId\":\"2\"},"
         + "{\"AreaName\":\"Gross External Area\",\"MeasurementType\":\"GEA\",\"OrderId\":\"3\"}],"
@@ -38,7 +38,9 @@ public class AreaPreviewTests
                 MainSystem.userPrefs.GetDataFromJSONString(Prefs);
                 AppRun.Room(0f, 0f, 4f, 3f);
                 AppRun.Room(6f, 0f, 3f, 3f);
-                const float floors = 3.9f * 2.9f + 2.9f * 2.9f;     // inside the 0.1 m walls
+                const float floors = 3.9f * 2.9f + 2.9f * 2.9f;     // inside the walls (on the lines, 0.1 m in)
+                const float outside = 4.3f * 3.3f + 3.3f * 3.3f;    // to the outer faces of the 0.2 m outer walls
+                float[] totals = { floors, floors, outside };
 
                 // Calculate: each group picked in the side bar, then both rooms tapped
                 Toolbar bar = Toolbar.self;
@@ -47,18 +49,18 @@ public class AreaPreviewTests
                 Camera cam = MainSystem.area2D.structure.mainCamera;
                 AreaEntryView[] groups = side.GetComponentsInChildren<AreaEntryView>();
                 Assert.Equal(new[] { "Net Internal Area", "Gross Internal Area", "Gross External Area" }, groups.Select(g => g.GetShownName()));
-                foreach (AreaEntryView g in groups)
+                for (int i = 0; i < groups.Length; i++)
                 {
-                    g.toggle.isOn = true;
+                    groups[i].toggle.isOn = true;
                     Host.Step(2);
                     Tap(cam, new Vector3(2f, 0f, 1.5f));
                     Tap(cam, new Vector3(7.5f, 0f, 1.5f));
-                    Assert.Equal(floors.ToString("0.00") + "m²", g.transform.Find("Toggle/Area").GetComponent<TMPro.TextMeshProUGUI>().text);
+                    Assert.Equal(totals[i].ToString("0.00") + "m²", groups[i].transform.Find("Toggle/Area").GetComponent<TMPro.TextMeshProUGUI>().text);
                 }
                 StandardArea standard = MainSystem.areaGroups.standardArea;
                 Assert.Equal(floors, standard.NIA, 2);
                 Assert.Equal(floors, standard.GIA, 2);
-                Assert.Equal(floors, standard.GEA, 2);
+                Assert.Equal(outside, standard.GEA, 2);
 
                 // a custom group: the GEA layer picked, Add, a name typed, Save: it shows in the side bar under that layer
                 AddGroup(side, "GEA", "Garden Room");
@@ -67,7 +69,8 @@ public class AreaPreviewTests
 
                 // Preview: the "Show Area Calculation" choice of the room-label panel shows the NIA layer's table
                 Click(bar.previewModeButton);
-                Assert.Equal(floors.ToString("0.00") + "m²", SetupPropertyAreaValues.MonoPropertyAreaUIHandler.instance.grossExternalAreaText.text);
+                Assert.Equal(floors.ToString("0.00") + "m²", SetupPropertyAreaValues.MonoPropertyAreaUIHandler.instance.netInternalAreaText.text);
+                Assert.Equal(outside.ToString("0.00") + "m²", SetupPropertyAreaValues.MonoPropertyAreaUIHandler.instance.grossExternalAreaText.text);
                 cc.newCanvas.transform.Find("EditButton(Clone)").GetComponent<APEXButton>().onClick.Invoke();
                 Host.Step(2);
                 Assert.Equal(new[] { "None", "NIA", "GIA", "GEA" }, AreaChoiceItems(cc));
@@ -86,12 +89,13 @@ public class AreaPreviewTests
                 Input.SetKey(KeyCode.LeftControl, false);
                 Host.Step(120);
                 string folder = ScreenshotHandler.EXPORTED_PATH;
-                foreach (string layer in new[] { "NIA", "GIA", "GEA" })
+                string[] layers = { "NIA", "GIA", "GEA" };
+                foreach (string layer in layers)
                     Assert.True(System.IO.File.Exists(folder + layer + ".jpg"), layer);
                 var json = SimpleJSON.JSON.Parse(System.IO.File.ReadAllText(folder + JSONExporter.AREA_FILE_NAME));
                 Assert.Equal(3, json["layers"].Count);
                 for (int i = 0; i < 3; i++)
-                    Assert.Equal(System.Math.Round(floors, 2), json["layers"][i]["total"].AsFloat, 2);
+                    Assert.Equal(System.Math.Round(totals[System.Array.IndexOf(layers, (string)json["layers"][i]["name"])], 2), json["layers"][i]["total"].AsFloat, 2);
                 AppRun.NoException(log);
             }
             finally
