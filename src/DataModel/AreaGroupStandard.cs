@@ -149,7 +149,7 @@ namespace Walkthrough2D.AreaModule {
 				return;
 			}
 
-			var areas = MainSystem.areaGroups.aliveGroups.OrderBy(o => o.areaType.orderId).ToList();
+			var areas = MainSystem.areaGroups.aliveGroups.OrderBy(o => o.areaType != null ? o.areaType.orderId : int.MaxValue).ToList();
 			foreach (var area in areas) {
 				var meshes = area.FindAreaMeshesInStorey(storey);
 

@@ -98,7 +98,7 @@ namespace Walkthrough2D.AreaModule
                     _areaNames = new string[groups.Count];
 
                     int i = 0;
-                    foreach (AreaGroup group in groups.OrderBy(o => o.areaType.orderId))
+                    foreach (AreaGroup group in groups.OrderBy(o => o.areaType != null ? o.areaType.orderId : int.MaxValue))
                     {
                         _areaNames[i] = group.areaName;
                         i++;

@@ -330,7 +330,7 @@ namespace Walkthrough2D.AreaModule
                 }
             }
 
-            AreaGroup g = new AreaGroup(name, newKey) { areaType = new AreaType() { areaName = name } };
+            AreaGroup g = new AreaGroup(name, newKey);
             groups.Add(g);
             RefreshIDs();
             return g;
