@@ -100,6 +100,7 @@ public class AreaPreviewTests
             }
             finally
             {
+                MainSystem.areaGroups.previewLayerName = null;       // the area groups outlive Host.Reset
                 MainSystem.userPrefs.GetDataFromJSONString("{}");
                 MainSystem.userPrefs.Clear();
                 MainSystem.userPrefs.SetFileName(null);
@@ -115,6 +116,8 @@ public class AreaPreviewTests
     {
         AppRun.Started((cc, log) =>
         {
+          try
+          {
             AppRun.Room(0f, 0f, 4f, 3f);
             Toolbar bar = Toolbar.self;
             Click(bar.calculateModeButton);
@@ -137,6 +140,8 @@ public class AreaPreviewTests
             Assert.Equal((3.9f * 2.9f).ToString("0.00") + "m²", table.transform.Find("Layer/Area").GetComponent<TMPro.TextMeshProUGUI>().text);
             Assert.Equal("Office", table.transform.Find("Areas").GetComponentInChildren<AreaEntryView>().GetShownName());
             AppRun.NoException(log);
+          }
+          finally { MainSystem.areaGroups.previewLayerName = null; }     // the area groups outlive Host.Reset
         }, newScene: true);
     }
 

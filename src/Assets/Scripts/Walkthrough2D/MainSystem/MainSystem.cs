@@ -99,7 +99,6 @@ public static class MainSystem
         inBayObjects.Clear();
         sceneNotes.OnChangeScene();
         areaGroups.Reset();             // groups anew from the loaded preference (none before one loads)
-        areaGroups.previewLayerName = null;     // the next scene's tail names its own
     }
 
     public static void StartLoadStreaming()
