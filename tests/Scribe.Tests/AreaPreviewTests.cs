@@ -64,7 +64,14 @@ public class AreaPreviewTests
 
                 // a custom group: the GEA layer picked, Add, a name typed, Save: it shows in the side bar under that layer
                 AddGroup(side, "GEA", "Garden Room");
-                Assert.Contains("Garden Room", side.GetComponentsInChildren<AreaEntryView>().Select(g => g.GetShownName()));
+                AreaEntryView[] listed = side.GetComponentsInChildren<AreaEntryView>();
+                Assert.Equal(new[] { "Net Internal Area", "Gross Internal Area", "Gross External Area", "Garden Room" }, listed.Select(g => g.GetShownName()));
+                // it shares its layer with GEA: a room already in GEA is refused
+                listed[3].toggle.isOn = true;
+                Host.Step(2);
+                Tap(cam, new Vector3(2f, 0f, 1.5f));
+                Assert.Contains("Element is already assigned on Gross External Area", log.ToString());
+                Assert.Equal(0f, listed[3].group.totalArea);
                 AppRun.NoException(log);
 
                 // Preview: the "Show Area Calculation" choice of the room-label panel shows the NIA layer's table
