@@ -7,14 +7,15 @@ namespace AccordionUI
 	// side pictures and the number of divisions.
 	public class SliderViewTemplate : ItemViewTemplate
 	{
-		const string MinKey = "min", MaxKey = "max", UnitKey = "unit", DivisionKey = "division";
+		const string RangeKey = "float_range", MinKey = "min", MaxKey = "max", UnitKey = "unit", DivisionKey = "division";
 		const string LeftTextKey = "left_text", RightTextKey = "right_text", LeftPhotoKey = "left_photo", RightPhotoKey = "right_photo";
 
 		public static DataNode CreateViewData(float min, float max)
 		{
-			DataNode node = DataNode.Create("SliderViewData");
-			node.AddChild(FloatNode.CreateFloatNode(MinKey, min));
-			node.AddChild(FloatNode.CreateFloatNode(MaxKey, max));
+			DataNode node = DataNode.Create("SliderViewData"), range = DataNode.Create(RangeKey);
+			node.AddChild(range);
+			range.AddChild(FloatNode.CreateFloatNode(MinKey, min));
+			range.AddChild(FloatNode.CreateFloatNode(MaxKey, max));
 			return node;
 		}
 
@@ -58,10 +59,11 @@ namespace AccordionUI
 				label.text = data.shownName;
 			if (node != null)
 			{
-				if (node.HasChild<FloatNode>(MinKey))
-					slider.minValue = node.FindChild<FloatNode>(MinKey).FloatValue;
-				if (node.HasChild<FloatNode>(MaxKey))
-					slider.maxValue = node.FindChild<FloatNode>(MaxKey).FloatValue;
+				DataNode range = node.FindChild<DataNode>(RangeKey);
+				if (range.HasChild<FloatNode>(MinKey))
+					slider.minValue = range.FindChild<FloatNode>(MinKey).FloatValue;
+				if (range.HasChild<FloatNode>(MaxKey))
+					slider.maxValue = range.FindChild<FloatNode>(MaxKey).FloatValue;
 				if (node.HasChild<IntNode>(DivisionKey))
 					slider.wholeNumbers = true;
 				if (node.HasChild<StringNode>(UnitKey))
