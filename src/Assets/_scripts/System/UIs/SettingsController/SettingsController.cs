@@ -129,6 +129,7 @@ public class SettingsController : MonoBehaviour
 
         variableGroup = VariableGroup.CreateUserSettingInstance(true);
         variableGroup.LoadData("UserSetting");
+        UnitConversionController.AssignUnitOFMeasurement(variableGroup.GetDataNode<IntNode>("UNIT_OF_MEASUREMENT").IntValue);
 
         InitializeDrawables();
         modelView.ShowVariables(variables);

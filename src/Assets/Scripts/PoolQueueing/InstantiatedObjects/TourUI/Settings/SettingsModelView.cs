@@ -147,6 +147,7 @@ public class SettingsModelView : MonoBehaviour
                 case VAR_TYPE.STRING:
                 case VAR_TYPE.FLOAT:
                 case VAR_TYPE.BOOL:
+                case VAR_TYPE.INT:
                     break;
                 default:
                     Utils.LogError($"Variable: '{data.varData.key}' has unsupported variable type");
