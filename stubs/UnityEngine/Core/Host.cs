@@ -21,6 +21,7 @@ namespace UnityEngine
 
         public static void Step(int frames = 1)
         {
+            UnitySynchronizationContext.Install();
             for (int i = 0; i < frames; i++) RunFrame();
         }
 
@@ -38,6 +39,7 @@ namespace UnityEngine
 
         public static void Reset()
         {
+            UnitySynchronizationContext.Renew();
             s_PendingDestroy.Clear();
             s_PendingLoads.Clear();
             foreach (GameObject go in s_GameObjects.ToArray())
@@ -548,6 +550,7 @@ namespace UnityEngine
 
             s_Phase = Phase.Update;
             ForEachLive(m => m.Update);
+            UnitySynchronizationContext.ExecuteTasks();
 
             s_Phase = Phase.Coroutines;
             RunCoroutines(Coroutine.Wait.NextFrame);
