@@ -29,7 +29,7 @@ public class PopupView : MonoBehaviour
 		isShown = true;
 		gameObject.SetActive(true);
 		float duration = OnShowAnimation();
-		RunAfter(duration, () => { if (onFinishShow != null) onFinishShow(); });
+		RunAfter(duration, () => { if (onFinishShow != null) onFinishShow(); }, this);	// hidden before the end, it does not finish
 	}
 
 	public void Close()
@@ -45,17 +45,17 @@ public class PopupView : MonoBehaviour
 			return;
 		isShown = false;
 		float duration = OnCloseAnimation();
-		RunAfter(animate ? duration : 0f, () => { if (onFinishClose != null) onFinishClose(); });
+		RunAfter(animate ? duration : 0f, () => { if (onFinishClose != null) onFinishClose(); }, QueuedPopupViews.instance);
 	}
 
-	void RunAfter(float seconds, Action action)
+	void RunAfter(float seconds, Action action, MonoBehaviour runner)
 	{
 		if (seconds <= 0f)
 		{
 			action();
 			return;
 		}
-		MonoBehaviour runner = QueuedPopupViews.instance != null && QueuedPopupViews.instance.isActiveAndEnabled ? (MonoBehaviour)QueuedPopupViews.instance : this;
+		runner = runner != null && runner.isActiveAndEnabled ? runner : this;
 		if (runner.isActiveAndEnabled)
 			runner.StartCoroutine(Delayed(seconds, action));
 		else
