@@ -1,0 +1,123 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using Scribe.Example;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// J2, J3, J4 from the start with the server stand-in running: the startup login through the login view's own fields
+// and buttons, the user's sketch preference and settings from the server, and the settings panel of the toolbar.
+[Collection("Host")]
+public class LoginTests
+{
+    // J2: refused with a wrong password, logged in with the right one; at the next start the remembered user is
+    // logged in again; Site > Logout shows the login again, and the user goes on as a guest.
+    [Fact]
+    public void WrongPasswordIsRefusedRightOneIsRememberedUntilLogoutThenGuest()
+    {
+        using (ServerRun server = ServerRun.Start())
+            AppRun.Started((cc, log) =>
+            {
+                LoginView view = LogIn("wrong", () => Object.FindObjectOfType<LoginView>().transform.Find("WrongUserNamePassword").gameObject.activeSelf);
+                Assert.True(view.popup.isShown);
+                Assert.False(MainSystem.login.API.isServerValidSession);
+
+                LogIn(ServerRun.Password, () => MainSystem.login.API.isServerValidSession);
+                Assert.Equal(ServerRun.User, MainSystem.login.currentSession.username);
+                Assert.Equal(1, MainSystem.login.currentUserId);
+                Assert.False(view.popup.isShown);
+
+                Restart();      // the remembered user is logged in without the view
+                StepUntil(() => MainSystem.login.API.isServerValidSession);
+                Assert.Equal(1, MainSystem.login.currentUserId);
+                Assert.False(Object.FindObjectOfType<LoginView>().popup.isShown);
+
+                SiteMenu("Logout");
+                StepUntil(() => Object.FindObjectOfType<LoginView>().popup.isShown);
+                Assert.False(MainSystem.login.API.isActiveSession);
+                Click(Object.FindObjectOfType<LoginView>(), "GuestButton");
+                Host.Step(30);
+                Assert.Same(LoginAPI.GUEST, MainSystem.login.currentSession);
+                Assert.Null(MainSystem.login.userPath);
+                AppRun.NoException(log);
+            });
+    }
+
+    // J3: the login loads the server's sketch preference and applies the user settings; Site > New opens the sketch.
+    [Fact]
+    public void LoginLoadsTheServersPreferenceAndSettingsThenSiteNewOpensTheSketch()
+    {
+        using (ServerRun server = ServerRun.Start())
+            AppRun.Started((cc, log) =>
+            {
+                LogIn(ServerRun.Password, () => MainSystem.login.API.isServerValidSession);
+                StepUntil(() => cc.settings.isApplied && MainSystem.userPrefs.floorNames != null);
+                UserPreference prefs = MainSystem.userPrefs;
+                Assert.Equal(new[] { "Bedroom", "Kitchen", "Living", "Bathroom" }, prefs.roomTypes.Select(t => t.name));
+                Assert.Equal(new[] { "Gross Internal Area", "Net Internal Area" }, prefs.areaTypes.Select(t => t.model.areaName));
+                Assert.Equal(new[] { "Ground Floor", "First Floor", "Second Floor" }, prefs.floorNames.Select(f => f.name));
+                Assert.Equal(cc.settings.outerWallThickness.GetBaseUnitValue(), cc.outerWallThickness);
+
+                SiteMenu("New");
+                StepUntil(() => cc.sketchMode && cc.sketch.isActive);
+                Assert.NotNull(cc.currentStorey);
+                AppRun.NoException(log);
+            });
+    }
+
+    // Types the user's name and the password into the login view's fields, presses Login and waits for the answer.
+    static LoginView LogIn(string password, Func<bool> answered)
+    {
+        LoginView view = null;
+        StepUntil(() => (view = Object.FindObjectOfType<LoginView>()) != null && view.popup.isShown);
+        Type(view, "Username", ServerRun.User);
+        Type(view, "Password", password);
+        Click(view, "LoginButton");
+        StepUntil(answered);
+        Host.Step(10);
+        return view;
+    }
+
+    static void Type(Component view, string field, string text)
+    {
+        InputField input = view.transform.Find(field).GetComponentInChildren<InputField>();
+        input.text = text;
+        input.onEndEdit.Invoke(text);
+    }
+
+    static void Click(Component view, string button)
+    {
+        view.GetComponentsInChildren<Button>(true).Single(b => b.name == button).onClick.Invoke();
+    }
+
+    static void SiteMenu(string item)
+    {
+        Toolbar.siteMenu.apexButton.onClick.Invoke();
+        Toolbar.siteMenu.menuScroll.content.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == item).onClick.Invoke();
+    }
+
+    // The next start of the app, in the same data folder.
+    static void Restart()
+    {
+        Host.Reset();
+        Scenes.Register();
+        SceneManager.LoadScene(Scenes.Splash);
+        Host.Step(5);
+    }
+
+    // Runs frames until done (the server answers in real time), at most 20 s.
+    static void StepUntil(Func<bool> done)
+    {
+        Stopwatch waited = Stopwatch.StartNew();
+        while (!done() && waited.Elapsed.TotalSeconds < 20)
+        {
+            Host.Step(1);
+            Thread.Sleep(5);
+        }
+        Assert.True(done());
+    }
+}
