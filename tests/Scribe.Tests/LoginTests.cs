@@ -39,8 +39,7 @@ public class LoginTests
                 SiteMenu("Logout");
                 StepUntil(() => Object.FindObjectOfType<LoginView>().popup.isShown);
                 Assert.False(MainSystem.login.API.isActiveSession);
-                Click(Object.FindObjectOfType<LoginView>(), "GuestButton");
-                Host.Step(30);
+                AsGuest();
                 Assert.Same(LoginAPI.GUEST, MainSystem.login.currentSession);
                 Assert.Null(MainSystem.login.userPath);
                 AppRun.NoException(log);
@@ -69,6 +68,55 @@ public class LoginTests
             });
     }
 
+    // J4: as a guest, Settings from the toolbar: the unit (feet) and the cut wall height apply on close, a typed word
+    // is refused, and both are kept at the next start.
+    [Fact]
+    public void SettingsFromTheToolbarApplyOnCloseAndAreKeptAtTheNextStart()
+    {
+        using (ServerRun server = ServerRun.Start())
+            AppRun.Started((cc, log) =>
+            {
+                AsGuest();
+                Toolbar.settingMenu.apexButton.onClick.Invoke();
+                Host.Step(10);
+                SettingsPopup panel = Object.FindObjectOfType<SettingsPopup>();
+                Assert.True(cc.settings.isOpen && panel.gameObject.activeInHierarchy);
+                Transform View(string name) => panel.GetComponentsInChildren<Text>(true).Single(t => t.name == "Name" && t.text == name).transform.parent;
+
+                panel.GetComponentsInChildren<Text>().Single(t => t.text == "Advanced Setting").GetComponentInParent<Button>().onClick.Invoke();
+                View("Unit of Measurement").GetComponentInChildren<Dropdown>().value = 3;     // Feet (ft)
+                Assert.Equal("ft", UnitConversionController.Instance.GetCurrentUnit());
+                InputField cut = View("Cut Wall Height").GetComponentInChildren<InputField>();
+                string shown = cut.text;
+                Type(cut, "high");
+                Assert.Equal(shown, cut.text);
+                Assert.Equal(1f, cc.settings.cutWallHeight.FloatValue);
+                Type(cut, "1.4");
+                Host.Step(5);
+                Assert.Equal(1f, Wall.cutHeight);       // not before the panel closes
+                panel.GetComponentsInChildren<Button>(true).Single(b => b.name == "CloseButton").onClick.Invoke();
+                Host.Step(30);
+                Assert.False(cc.settings.isOpen);
+                Assert.Equal(1.4f * 0.3048f, Wall.cutHeight, 4);
+
+                Restart();
+                AsGuest();
+                Assert.Equal("ft", UnitConversionController.Instance.GetCurrentUnit());
+                Assert.Equal(1.4f * 0.3048f, Wall.cutHeight, 4);
+                AppRun.NoException(log);
+                Wall.SetCutHeight(1f);
+            });
+    }
+
+    // Goes on as a guest from the login view.
+    static void AsGuest()
+    {
+        LoginView view = null;
+        StepUntil(() => (view = Object.FindObjectOfType<LoginView>()) != null && view.popup.isShown);
+        Click(view, "GuestButton");
+        StepUntil(() => CameraController.self.settings.isApplied);
+    }
+
     // Types the user's name and the password into the login view's fields, presses Login and waits for the answer.
     static LoginView LogIn(string password, Func<bool> answered)
     {
@@ -84,7 +132,11 @@ public class LoginTests
 
     static void Type(Component view, string field, string text)
     {
-        InputField input = view.transform.Find(field).GetComponentInChildren<InputField>();
+        Type(view.transform.Find(field).GetComponentInChildren<InputField>(), text);
+    }
+
+    static void Type(InputField input, string text)
+    {
         input.text = text;
         input.onEndEdit.Invoke(text);
     }
