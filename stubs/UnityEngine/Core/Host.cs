@@ -22,7 +22,6 @@ namespace UnityEngine
 
         public static void Step(int frames = 1)
         {
-            UnitySynchronizationContext.Install();
             for (int i = 0; i < frames; i++) RunFrame();
         }
 
@@ -40,7 +39,6 @@ namespace UnityEngine
 
         public static void Reset()
         {
-            UnitySynchronizationContext.Renew();
             s_PendingDestroy.Clear();
             s_PendingLoads.Clear();
             s_MainContext.Clear();      // what a stopped player still had to continue is dropped
@@ -610,7 +608,6 @@ namespace UnityEngine
 
             s_Phase = Phase.Update;
             ForEachLive(m => m.Update);
-            UnitySynchronizationContext.ExecuteTasks();
 
             s_MainContext.RunPosted();
 
