@@ -42,6 +42,9 @@ public class LoginTests
                 AsGuest();
                 Assert.Same(LoginAPI.GUEST, MainSystem.login.currentSession);
                 Assert.Null(MainSystem.login.userPath);
+                SiteMenu("Login");      // the guest's way back to the login
+                Host.Step(5);
+                Assert.True(Object.FindObjectOfType<LoginView>().popup.isShown);
                 AppRun.NoException(log);
             });
     }
@@ -149,7 +152,7 @@ public class LoginTests
     static void SiteMenu(string item)
     {
         Toolbar.siteMenu.apexButton.onClick.Invoke();
-        Toolbar.siteMenu.menuScroll.content.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == item).onClick.Invoke();
+        Toolbar.siteMenu.menuScroll.content.GetComponentsInChildren<APEXButton>(true).Single(b => b.GetComponentInChildren<Text>(true).text == item).onClick.Invoke();
     }
 
     // The next start of the app, in the same data folder.

@@ -147,6 +147,7 @@ public class LoginController : MonoBehaviour, LoginView.IEvent, LoginAPI.IEvent 
 		LoadSceneController.onInit = true;
         //load the stored user session
         _api.InitializeAPI();
+        UpdateLogInButtonStatus();
 
         //check if portal is online
         bool isSessionAnonymous = connection.isOffline && _api.isAnonymousUser ? true : PortalHandler.instance.IsPortal;
