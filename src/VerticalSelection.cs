@@ -10,11 +10,11 @@ public class VerticalSelection : MonoBehaviour
 	private static readonly float[] OPTION_SPACING = { 10f, 4f };
 	private static readonly int[] OPTION_PADDING = { 10, 2 };
 
-	private ScrollRect _scrollRect;
-	private RectTransform _contentArea;
-	private VerticalLayoutGroup _layout;
-	private Image _fadeTop, _fadeBottom;
-	private Text _noResults;
+	[SerializeField] private ScrollRect _scrollRect;
+	[SerializeField] private RectTransform _contentArea;
+	[SerializeField] private VerticalLayoutGroup _layout;
+	[SerializeField] private Image _fadeTop, _fadeBottom;
+	[SerializeField] private Text _noResults;
 
 	public ScrollRect ScrollRect
 	{

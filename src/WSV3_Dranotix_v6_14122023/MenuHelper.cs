@@ -134,8 +134,9 @@ public class MenuHelper : MonoBehaviour
 		go.transform.SetParent(menuScroll.content, false);
 		Image background = go.AddComponent<Image>();
 		ItemView item = new ItemView { gameobject = go };
-		item.icon = NewChild<Image>(go.transform, "Icon");
-		item.text = NewChild<Text>(go.transform, "Text");
+		Transform row = NewChild<HorizontalLayoutGroup>(go.transform, "HLGMenuItem").transform;	// the names Toolbar.UpdateButtonIcon looks up
+		item.icon = NewChild<Image>(NewChild<LayoutElement>(row, "LEIcon").transform, "ImgIcon");
+		item.text = NewChild<TextExtension>(NewChild<LayoutElement>(row, "LEName").transform, "TxtName");
 		item.button = go.AddComponent<APEXButton>();
 		item.button.targetGraphic = background;
 		item.ChangeIcon(icon);
@@ -329,7 +330,7 @@ public class MenuHelper : MonoBehaviour
 
 	public void SetMenuItemIconSize(GameObject item, Vector2 size)
 	{
-		Image icon = item.transform.FindObject<Image>("Icon");
+		Image icon = item.transform.FindObject<Image>("ImgIcon");
 		if (icon != null)
 			((RectTransform)icon.transform).sizeDelta = size;
 	}
@@ -341,7 +342,7 @@ public class MenuHelper : MonoBehaviour
 			return;
 		ColorBlock icon = ColorBlock.defaultColorBlock;
 		UIThemeBindExtension.BindIconColorBlock(ref icon);
-		APEXButton.AttachIconContent(button, icon, item.transform.FindObject<Image>("Icon"));
+		APEXButton.AttachIconContent(button, icon, item.transform.FindObject<Image>("ImgIcon"));
 	}
 
 	public void SetMenuItemBorder(GameObject item, bool show)

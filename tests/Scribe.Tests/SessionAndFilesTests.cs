@@ -187,6 +187,8 @@ public class SessionAndFilesTests
         AppRun.Started((cc, log) =>
         {
             AppRun.Room(0, 0, 4, 3);
+            Wall north = Walls().First(w => w.startPt.z > 2f && w.endPt.z > 2f);
+            Vector3 windowStart = OpeningsCatalogueTests.Insert(cc, north, POType.WINDOW, "!res-windows/window").GetWorldStartPt();
             string path = cc.GetSceneFile("house");
             Assert.True(cc.SaveScene(path));
 
@@ -201,6 +203,7 @@ public class SessionAndFilesTests
             Host.Step(3);
             Assert.Equal(4, Walls().Count);
             Assert.Single(Rooms());
+            Assert.InRange(Vector3.Distance(windowStart, Walls().SelectMany(w => w.openings).Single().GetWorldStartPt()), 0f, 0.001f);   // the window where it was saved
             Assert.Equal("house", cc.sceneName);
         }, newScene: true);
     }

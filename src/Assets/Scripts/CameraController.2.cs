@@ -692,6 +692,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
     public void FinishLoadingObjectIds(ApexFormat io)
     {
         string json = ReadAllText(io);
+        isFinishLoadinObjectIDs = true;
         ObjectIdList list = null;
         try
         {

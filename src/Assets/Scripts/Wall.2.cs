@@ -1126,6 +1126,7 @@ public partial class Wall : BaseObject, Directable
             return null;
         }
 
+        wall.isTransformBasedOnWallVecs = true;     // its openings were written against its WallVecs' start, not its old transform
         wall.startHeight = io.ReadFloat("startHeight");
         wall.endHeight = io.ReadFloat("endHeight");
         wall.thickness = io.ReadFloat("thickness");

@@ -14,7 +14,7 @@ public static class ObjectIdMap
 
 	public static bool HasDownloaded()
 	{
-		return objectIDMap.Count > 0;
+		return objectIDMap.Count > 0 || (CameraController.self != null && CameraController.self.isFinishLoadinObjectIDs);
 	}
 
 	public static SharedObjectInfo FindByURL(string url)

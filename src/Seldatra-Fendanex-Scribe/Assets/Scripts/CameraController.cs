@@ -56,6 +56,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 		camRotAnim = new AnimateVector(transform.eulerAngles, SetCamRotAnimCB);
 		ApexTouch.Init();
 		ObjectIdMap.Init();
+		DownloadFile(webSite + "Objects.ids", -1, false, objectIdsDownloadLatency);
 		debugText.gameObject.SetActive(Application.isEditor || (int)logMultiplayer != 0);
 		debugText.text = "";
 

@@ -1,0 +1,148 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// Issue 12: scene files from the site menu: Save (the SaveScenePopup), the scene browser (sort, delete, open) and the
+// round trip of walls, rooms and openings, Save As, Minimise, and Exit with changes.
+[Collection("Host")]
+public class SceneFilesTests
+{
+    static void Click(string siteItem)
+    {
+        Toolbar.siteMenu.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == siteItem).onClick.Invoke();
+        Host.Step(30);
+    }
+
+    static void ClickText(Component root, string text)
+    {
+        root.GetComponentsInChildren<Button>().First(b => b.GetComponentsInChildren<Text>(true).Any(t => t.text == text)).onClick.Invoke();
+        Host.Step(30);
+    }
+
+    // Types the name into the save popup and presses its Save.
+    static void SaveAs(CameraController cc, string name)
+    {
+        SaveSceneModelView popup = cc.saveSceneController.modelView;
+        Assert.True(popup.gameObject.activeInHierarchy);
+        InputField field = popup.transform.Find("TargetFileInputField").GetComponent<InputField>();
+        field.text = name;
+        field.onEndEdit.Invoke(name);
+        ClickText(popup.transform.Find("Footer"), "Save");
+    }
+
+    static List<Wall> Walls()
+    {
+        List<Wall> walls = new List<Wall>();
+        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
+            walls.Add(w);
+        return walls;
+    }
+
+    // Each wall's ends, thickness and heights, and each opening's ends, bottom and top in the world, rounded.
+    static List<string> Plan()
+    {
+        List<string> plan = new List<string>();
+        foreach (Wall w in Walls())
+        {
+            plan.Add($"wall {w.startPt:F3} {w.endPt:F3} {w.thickness:F3} {w.startHeight:F3} {w.endHeight:F3}");
+            foreach (Opening o in w.openings)
+                plan.Add($"  {(o.isDoor ? "door" : "window")} {o.GetWorldStartPt():F3} {o.GetWorldEndPt():F3} {o.bottom:F3} {o.top:F3}");
+        }
+        plan.Sort();
+        return plan;
+    }
+
+    static List<string> Rooms(CameraController cc)
+    {
+        List<string> rooms = new List<string>();
+        for (ArchRoom r = cc.ForEachRoom(null, false); r != null; r = cc.ForEachRoom(r, false))
+            rooms.Add(r.area.ToString("F3"));
+        rooms.Sort();
+        return rooms;
+    }
+
+    // J5-J8, J11: from a new scene, two rooms with a door and a window saved as "house", a second scene as "shed";
+    // the browser lists both, sorts by name, deletes "shed" after its "Hold On!", opens "house" with everything where
+    // it was; Save As writes "house copy"; Minimise; Exit with changes asks first.
+    [Fact]
+    public void SaveBrowseOpenSaveAsMinimiseAndExit()
+    {
+        bool oldOpenLocal = MainSystem.hasOpenLocal;
+        MainSystem.hasOpenLocal = true;     // DevSettings "HasOpenLocal": the site menu's "Open Local"
+        try
+        {
+            AppRun.Started((cc, log) =>
+            {
+                AppRun.Room(0f, 0f, 4f, 3f, 2.4f, 0.2f);
+                AppRun.Room(6f, 0f, 3f, 3f, 2.4f, 0.2f);
+                Wall south = Walls().First(w => w.startPt.z < 1f && w.endPt.z < 1f && w.startPt.x < 5f);
+                Wall north = Walls().First(w => w.startPt.z > 2f && w.endPt.z > 2f && w.startPt.x > 5f);
+                OpeningsCatalogueTests.Insert(cc, south, POType.DOOR, "!res-doors/single");
+                OpeningsCatalogueTests.Insert(cc, north, POType.WINDOW, "!res-windows/window");
+                List<string> plan = Plan(), rooms = Rooms(cc);
+                Assert.Equal(2, rooms.Count);
+                Assert.Equal(2, plan.Count(line => line.StartsWith("  ")));    // the door and the window
+                QueuedPopupViews.CloseAll();    // the first run's "No Internet Connection"
+
+                Click("Save");
+                SaveAs(cc, "house");
+                Assert.True(File.Exists(cc.GetSceneFile("house")));
+                Assert.False(SceneModified.isModified);
+
+                Click("New");
+                AppRun.Room(0f, 0f, 2f, 2f);
+                Click("Save");
+                SaveAs(cc, "shed");
+                Assert.True(File.Exists(cc.GetSceneFile("shed")));
+
+                Click("Open Local");
+                LoadSceneModelView browser = cc.loadSceneController.modelView;
+                List<Text> Names() => browser.GetComponentsInChildren<Text>().Where(t => t.name == "MainName").ToList();
+                APEXDropdown sort = browser.transform.Find("SortDropdown").GetComponent<APEXDropdown>();
+                sort.value = (int)SceneSortOrder.Name;
+                Host.Step(10);
+                Assert.Equal(new[] { "house", "shed" }, Names().Select(t => t.text));
+
+                Text shed = Names().Single(t => t.text == "shed");
+                shed.transform.parent.parent.Find("Delete").GetComponent<APEXButton>().onClick.Invoke();
+                Host.Step(10);
+                Assert.True(File.Exists(cc.GetSceneFile("shed")));     // not before the confirmation
+                ClickText(PopupUtility.instance, "Delete");
+                Host.Step(60);
+                Assert.False(File.Exists(cc.GetSceneFile("shed")));
+                Assert.Equal(new[] { "house" }, Names().Select(t => t.text));
+
+                Names().Single().GetComponentInParent<APEXButton>().onClick.Invoke();
+                Host.Step(60);
+                Assert.Equal("house", cc.sceneName);
+                Assert.Equal(plan, Plan());
+                Assert.Equal(rooms, Rooms(cc));
+
+                Click("Save As");
+                SaveAs(cc, "house copy");
+                Assert.True(File.Exists(cc.GetSceneFile("house copy")));
+
+                string window = Screen.fullScreen ? "Minimise" : "Maximise";
+                Click(window);
+                Assert.Equal(window, Toolbar.siteMenu.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == window).GetComponentInChildren<TextExtension>(true).text);
+
+                OpeningsCatalogueTests.Insert(cc, Walls().First(w => w.startPt.x < 1f && w.endPt.x < 1f), POType.WINDOW, "!res-windows/window");
+                Assert.True(SceneModified.isModified);
+                Click("Exit");
+                Assert.False(Host.quitRequested);
+                Assert.True(PopupUtility.instance.isShown);
+                Assert.Contains(PopupUtility.instance.GetComponentsInChildren<Text>(true), t => t.text.Contains("Changes you made will not be saved."));
+                AppRun.NoException(log);
+            }, newScene: true);
+        }
+        finally
+        {
+            MainSystem.hasOpenLocal = oldOpenLocal;
+            FullScreenModeButtons.quitConfirmation = false;
+            FullScreenModeButtons.isModified = false;
+        }
+    }
+}
