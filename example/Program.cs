@@ -18,7 +18,11 @@ namespace Scribe.Example
     {
         public static int Main(string[] args)
         {
-            int frames = args.Length > 0 ? int.Parse(args[0]) : 10;
+            // the frame count is optional; the app's own arguments (-source= ...) pass through to it
+            int frames = Array.Exists(args, a => a.StartsWith("-source=")) ? int.MaxValue : 10;    // a batch runs until the app quits
+            foreach (string arg in args)
+                if (int.TryParse(arg, out int count))
+                    frames = count;
             Scenes.Register();
             SceneManager.LoadScene(Scenes.Splash);
             Console.WriteLine("[start] splash scene created");

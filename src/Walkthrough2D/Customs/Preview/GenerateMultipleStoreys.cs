@@ -38,6 +38,7 @@ namespace Walkthrough2D.Preview
 
                 AddSelectables(preview, storeyStructure);
             }
+            preview.areasInStoreys = AreaModule.AreasInStoreys.FindFrom(preview.storeyStructures);    // the areas that the area table and the highlights show
         }
 
         private void AddSelectables(PreviewStructure preview, W2DStructure storeyStructure)
