@@ -150,10 +150,10 @@ namespace Scribe.Example
             cc.stopButton = stopButton;
             cc.widgetRoot = widgets;
             cc.scaleWidget = Child("ScaleWidget", widgets.transform, typeof(ScaleWidget)).GetComponent<ScaleWidget>();
-            cc.moveWallWidget = Child("MoveWallWidget", widgets.transform);
-            cc.startWallWidget = Child("StartWallWidget", widgets.transform);
-            cc.endWallWidget = Child("EndWallWidget", widgets.transform);
-            cc.rotationWidget = Child("RotationWidget", widgets.transform);
+            cc.moveWallWidget = Arrow("MoveWallWidget", widgets.transform);
+            cc.startWallWidget = Arrow("StartWallWidget", widgets.transform);
+            cc.endWallWidget = Arrow("EndWallWidget", widgets.transform);
+            cc.rotationWidget = Object.Instantiate(Prefab("RotationWidget"), widgets.transform);
             cc.movingRoomsWidget = Child("MovingRoomsWidget", widgets.transform);
             cc.movingArrowWidgets = movingArrows;
             cc.forwardWidget = Arrow("ForwardWidget", movingArrows.transform);
@@ -166,6 +166,8 @@ namespace Scribe.Example
             cc.dimensionsPanel = dimensionsPanel;
             cc.thumbnailCamera = thumbnailCamera;
             cc.prefabHighlight = Prefab("Highlight");
+            cc.prefabCutGeom = Prefab("CutGeom");
+            cc.prefabDimensionLabel = Prefab("DimensionLabel");
             cc.prefabMenuItem = Prefab("MenuItem");
             cc.prefabDropdownButton = Prefab("DropdownButton");
 

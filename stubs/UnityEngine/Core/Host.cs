@@ -534,6 +534,7 @@ namespace UnityEngine
                 try
                 {
                     ForEachLive(m => m.FixedUpdate);
+                    Rigidbody.Simulate(Time.fixedDeltaTime);
                     RunCoroutines(Coroutine.Wait.FixedUpdate);
                 }
                 finally

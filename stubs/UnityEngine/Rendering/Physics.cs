@@ -440,7 +440,8 @@ namespace UnityEngine
         }
     }
 
-    // Holds what is set on it; nothing is simulated. Forces change the velocity at once as one physics step would.
+    // Holds what is set on it; forces change the velocity at once as one physics step would. At each fixed step a
+    // body that is not kinematic moves by its velocity (no gravity or collisions are simulated).
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
@@ -459,6 +460,13 @@ namespace UnityEngine
                 case ForceMode.Impulse: velocity += force / m; break;
                 case ForceMode.VelocityChange: velocity += force; break;
             }
+        }
+
+        // The engine's physics step, after the scripts' FixedUpdate.
+        internal static void Simulate(float dt)
+        {
+            foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>())
+                if (!rb.isKinematic && rb.velocity != Vector3.zero) rb.transform.position += rb.velocity * dt;
         }
     }
 

@@ -11,6 +11,7 @@ namespace Walkthrough2D.Preview
             structure.input = new InputState();
 
             preview.isOnPreviewMode = true;
+            CameraController.self.OnPreviewMode();
             preview.isOn2DViewMode = CameraController.self.is2DPreview;
             preview.startModeSwitch = false;
             preview.hasLowCeiling = preview.hasUnusableSpace = false;

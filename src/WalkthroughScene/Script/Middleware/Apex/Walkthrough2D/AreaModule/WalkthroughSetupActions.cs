@@ -47,7 +47,7 @@ namespace Walkthrough2D.AreaModule
             cameraController.minimap.DoMinimapToggle(false);
             if (!area.isTransitioningWhileActive)
             {
-                cameraController.ShowStorey(cameraController.currentStorey);
+                cameraController.ShowStorey(cameraController.currentStorey, true, false);
             }
             cameraController.bottomUIController.Show(false);
             cameraController.UpdateAerialOrWalkthroughMode();
