@@ -133,7 +133,8 @@ namespace Scribe.Example
             mainCamera.tag = "MainCamera";
             VRController vr = camera.AddComponent<VRController>();
             GameObject thumbnailCamera = Child("ThumbnailCamera", camera.transform, typeof(Camera));
-            GameObject widgets = Child("Widgets", camera.transform);
+            GameObject widgets = Root("Widgets");     // a root of its own: the widgets are placed in world space, off the player's body
+            roots.Insert(roots.IndexOf(camera), widgets);
             GameObject movingArrows = Child("MovingArrowWidgets", widgets.transform);
             GameObject turningArrows = Child("TurningArrowWidgets", widgets.transform);
 
@@ -165,6 +166,7 @@ namespace Scribe.Example
             cc.hollowHighlightMaterial = new Material(Shader.Find("Standard")) { name = "HollowHighlight" };
             cc.dimensionsPanel = dimensionsPanel;
             cc.thumbnailCamera = thumbnailCamera;
+            cc.camDimension = Child("DimensionCamera", mainCamera.transform, typeof(Camera)).GetComponent<Camera>();    // draws the dimension lines over the view
             cc.prefabHighlight = Prefab("Highlight");
             cc.prefabCutGeom = Prefab("CutGeom");
             cc.prefabDimensionLabel = Prefab("DimensionLabel");

@@ -482,7 +482,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
 		if ((options & RaycastOptions.IgnoreWidgets) != 0) {
 			widgetRoot.SetActive(false);
 		}
-		// single widgets and the touched object hidden from this ray only
+		// single widgets and the touched object hidden from this ray only (not a floor: a new wall is drawn on it)
 		List<GameObject> hidden = new List<GameObject>();
 		if ((options & RaycastOptions.IgnoreMoveWidget) != 0 && moveWallWidget != null && moveWallWidget.activeSelf) {
 			hidden.Add(moveWallWidget);
@@ -490,7 +490,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
 		if ((options & RaycastOptions.IgnoreRotationWidget) != 0 && rotationWidget != null && rotationWidget.activeSelf) {
 			hidden.Add(rotationWidget);
 		}
-		if ((options & RaycastOptions.DropTouchingObj) != 0 && touchingObj != null && touchingObj.activeSelf) {
+		if ((options & RaycastOptions.DropTouchingObj) != 0 && touchingObj != null && touchingObj.activeSelf && !CanStandOn(touchingObj)) {
 			hidden.Add(touchingObj);
 		}
 		foreach (GameObject obj in hidden) {

@@ -348,6 +348,7 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
                         FillGapAboveShortWalls(part2, wallTopMesh, nextSide, WhichEnd.End);
                     }
                     part2.ApplyToObject(nextSide.gameObject);
+                    CameraController.ApplyMaterialReference(nextSide.gameObject);
                 }
             }
         }

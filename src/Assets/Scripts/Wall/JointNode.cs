@@ -158,7 +158,7 @@ public class JointNode
         }
         if (moved > 0) Wall.UpdateAllFromWallVecs(false);
         if (logging) Utils.Log(" JointNode: moved " + moved + " of " + order.Count + " joints");
-        if (logging || recordSteps) Record(title, order, false);
+        Record(title, order, false);     // each spread's result; its steps too with recordJointNodesEveryStep
         return true;
     }
 

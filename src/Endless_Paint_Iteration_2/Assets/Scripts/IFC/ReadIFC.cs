@@ -82,6 +82,7 @@ public class ReadIFC : MonoBehaviour {
         } else {
             obj = Utils.CreateEmptyMeshObject(name, null, parent);
             obj.AddComponent<SkirtingObj>();
+            obj.AddComponent<MeshCollider>();
             switch (type) {
                 case GeometryType.SKIRTING:
                 case GeometryType.ColumnSkirting:
