@@ -1,6 +1,7 @@
 // Stand-in for Unity's physics queries (Unity is not here): LayerMask, Physics (raycasts), RaycastHit, Collider,
 // BoxCollider, SphereCollider, CapsuleCollider, MeshCollider, Rigidbody, Collision, ContactPoint and their enums.
-// There is no simulation: bodies hold their values. Raycasts are real geometry: a ray is tested against the exact shape
+// No collisions are simulated: a rigidbody only moves by its velocity at the fixed step.
+// Raycasts are real geometry: a ray is tested against the exact shape
 // of every enabled collider on an active object whose layer is in the mask (boxes, spheres and capsules as such, mesh
 // colliders triangle by triangle, front faces only), and, as Unity, a ray that starts inside a shape does not hit it.
 using System;
