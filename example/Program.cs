@@ -143,7 +143,8 @@ namespace Scribe.Example
             mainCamera.tag = "MainCamera";
             VRController vr = camera.AddComponent<VRController>();
             GameObject thumbnailCamera = Child("ThumbnailCamera", camera.transform, typeof(Camera));
-            GameObject widgets = Child("Widgets", camera.transform);
+            GameObject widgets = Root("Widgets");     // a root of its own: the widgets are placed in world space, off the player's body
+            roots.Insert(roots.IndexOf(camera), widgets);
             GameObject movingArrows = Child("MovingArrowWidgets", widgets.transform);
             GameObject turningArrows = Child("TurningArrowWidgets", widgets.transform);
 
@@ -160,10 +161,10 @@ namespace Scribe.Example
             cc.stopButton = stopButton;
             cc.widgetRoot = widgets;
             cc.scaleWidget = Child("ScaleWidget", widgets.transform, typeof(ScaleWidget)).GetComponent<ScaleWidget>();
-            cc.moveWallWidget = Child("MoveWallWidget", widgets.transform);
-            cc.startWallWidget = Child("StartWallWidget", widgets.transform);
-            cc.endWallWidget = Child("EndWallWidget", widgets.transform);
-            cc.rotationWidget = Child("RotationWidget", widgets.transform);
+            cc.moveWallWidget = Arrow("MoveWallWidget", widgets.transform);
+            cc.startWallWidget = Arrow("StartWallWidget", widgets.transform);
+            cc.endWallWidget = Arrow("EndWallWidget", widgets.transform);
+            cc.rotationWidget = Object.Instantiate(Prefab("RotationWidget"), widgets.transform);
             cc.movingRoomsWidget = Child("MovingRoomsWidget", widgets.transform);
             cc.movingArrowWidgets = movingArrows;
             cc.forwardWidget = Arrow("ForwardWidget", movingArrows.transform);
@@ -175,7 +176,10 @@ namespace Scribe.Example
             cc.hollowHighlightMaterial = new Material(Shader.Find("Standard")) { name = "HollowHighlight" };
             cc.dimensionsPanel = dimensionsPanel;
             cc.thumbnailCamera = thumbnailCamera;
+            cc.camDimension = Child("DimensionCamera", mainCamera.transform, typeof(Camera)).GetComponent<Camera>();    // draws the dimension lines over the view
             cc.prefabHighlight = Prefab("Highlight");
+            cc.prefabCutGeom = Prefab("CutGeom");
+            cc.prefabDimensionLabel = Prefab("DimensionLabel");
             cc.prefabMenuItem = Prefab("MenuItem");
             cc.prefabDropdownButton = Prefab("DropdownButton");
 
