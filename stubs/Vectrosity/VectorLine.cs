@@ -270,6 +270,23 @@ namespace Vectrosity
                 if (vo == null) vo = m_go.AddComponent<VectorObject3D>();
                 vo.vectorLine = this;
             }
+            // As Vectrosity, the 3D line is a mesh in the scene, lineWidth pixels wide on the screen of the 3D camera:
+            // its renderer's bounds are those of the drawn points, widened by half the width (for an orthographic camera).
+            var filter = m_go.GetComponent<MeshFilter>() ?? m_go.AddComponent<MeshFilter>();
+            if (m_go.GetComponent<MeshRenderer>() == null) m_go.AddComponent<MeshRenderer>();
+            var vertices = new Vector3[m_points3.Count];
+            for (int i = 0; i < vertices.Length; i++)
+                vertices[i] = m_go.transform.InverseTransformPoint(drawTransform != null ? drawTransform.TransformPoint(m_points3[i]) : m_points3[i]);
+            if (filter.sharedMesh == null) filter.sharedMesh = new Mesh();
+            filter.sharedMesh.vertices = vertices;
+            filter.sharedMesh.RecalculateBounds();
+            Camera cam = s_camera3D != null ? s_camera3D : Camera.main;
+            if (cam != null && cam.orthographic && Screen.height > 0)
+            {
+                Bounds b = filter.sharedMesh.bounds;
+                b.Expand(m_lineWidth * 2f * cam.orthographicSize / Screen.height);
+                filter.sharedMesh.bounds = b;
+            }
             draw3DCount++;
             drawnIn3D = true;
         }

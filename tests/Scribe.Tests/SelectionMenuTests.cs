@@ -71,6 +71,9 @@ public class SelectionMenuTests
             Press("AddWindow");
             Opening window = PickItem(south, "!res-windows/window");
             Assert.Equal("window", window.window.type.id);
+            Tap(new Vector3(50f, 50f, 0f));
+            Tap(Screen(cc, window.GetCenter()));      // a tap on the window selects it
+            Assert.Same(window.window, Assert.Single(cc.sketch.structure.selectedObjects).sceneElement.window);
             AppRun.NoException(log);
         }, newScene: true);
     }
@@ -90,6 +93,30 @@ public class SelectionMenuTests
             TapAt(cc, north, 0.5f);
             Press("WallHide");
             Assert.All(north.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    [Fact]
+    public void ADoorTappedInThePlanFlipsItsSwingAndItsHinge()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            Wall south = South();
+            SketchStructure sketch = cc.sketch.structure;
+            TapAt(cc, south, 0.3f);
+            Press("AddDoor");
+            Opening door = PickItem(south, "!res-doors/single");
+            Tap(new Vector3(50f, 50f, 0f));
+            Assert.Empty(sketch.selectedObjects);
+            Tap(Screen(cc, door.GetCenter()));
+            Assert.Same(door.door, Assert.Single(sketch.selectedObjects).sceneElement.door);
+            bool swing = door.door.swingLeft, hinge = door.door.hingeAtStart;
+            Press("Swing");
+            Assert.NotEqual(swing, door.door.swingLeft);
+            Press("Hinge");
+            Assert.NotEqual(hinge, door.door.hingeAtStart);
             AppRun.NoException(log);
         }, newScene: true);
     }

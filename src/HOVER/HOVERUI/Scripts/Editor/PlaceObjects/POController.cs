@@ -214,7 +214,7 @@ public class POController : MonoBehaviour
             {
                 SketchStructure sketch = CameraController.self.sketch.structure;
 
-                DropCreatedOpeningFromPlaceObjects.GenerateDropOpening(sketch, opening, out var selectable);
+                DropCreatedOpeningFromPlaceObjects.GenerateDropOpening(sketch, opening, out var selectable, true);
 
                 if (!moveResult)
                 {
