@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
 using Xunit;
@@ -117,6 +118,60 @@ public class SelectionMenuTests
             Assert.NotEqual(swing, door.door.swingLeft);
             Press("Hinge");
             Assert.NotEqual(hinge, door.door.hingeAtStart);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // Picks the option of that text in the selection menu's apply-to dropdown, as a user clicks it open and on the item.
+    static void ApplyTo(string option)
+    {
+        APEXDropdown dropdown = SelectionMenuManager.Instance.selectionView.applyToDropdownSelection;
+        Assert.True(dropdown.gameObject.activeInHierarchy, "the apply-to dropdown is not shown");
+        dropdown.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+        dropdown.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>().text == option).onClick.Invoke();
+        Host.Step(3);
+    }
+
+    // J27: in the walk view a tap on the north wall selects its side and shows the 3D wall group's items; the wall
+    // item's material grid and colour picker, for the room, change all four inner sides; a tap on the floor deselects.
+    [Fact]
+    public void AWallTappedIn3DTakesAColourAndAMaterialForTheRoomAndATapElsewhereDeselects()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            cc.SetSketchActive(false);
+            Host.Step(5);
+            cc.WalkthroughMode();
+            Host.Step(60);
+            Camera cam = cc.mCamera;
+            Tap(cam.WorldToScreenPoint(new Vector3(2f, 1.2f, 2.95f)));
+            WallSide side = cc.selectedObj.GetComponent<WallSide>();
+            Assert.Same(North(), side.wall);
+            Assert.Equal(SelectionGroupType.WALL, SelectionMenuManager.Instance.currentGroup);
+
+            Press("Material");
+            ApplyTo("Room");
+            // the grid's cells, in the order of the handler's textures: Paint, Timber, Tiles, Concrete, Carpet
+            Button timber = SelectionMenuManager.Instance.GetComponentsInChildren<Button>().Where(b => b.transform.parent.name == "SelectElementGrid").ElementAt(1);
+            timber.onClick.Invoke();
+            Host.Step(3);
+            WallSide[] inner = Object.FindObjectsOfType<WallSide>().Where(ws => ws.room == side.room).ToArray();
+            Assert.Equal(4, inner.Length);
+            Assert.All(inner, ws => Assert.Equal("Timber", ws.GetComponent<Renderer>().sharedMaterial.name));
+            Assert.All(Object.FindObjectsOfType<WallSide>().Except(inner), ws => Assert.NotEqual("Timber", ws.GetComponent<Renderer>().sharedMaterial?.name));
+            // the colour section of the same item: its red slider at half
+            SelectionMenuManager.Instance.GetComponentsInChildren<AccordionUI.AccordionViewSection>()
+                .First(a => a.data.headerText == "Colour").Header.onClick.Invoke();
+            Host.Step(10);
+            Slider red = SelectionMenuManager.Instance.GetComponentsInChildren<Slider>().First(sl => sl.name == "R");
+            red.value = 0.5f;
+            Host.Step(3);
+            Assert.All(inner, ws => Assert.Equal(0.5f, ws.GetComponent<Renderer>().sharedMaterial.color.r, 2));
+
+            Tap(new Vector3(960f, 1075f, 0f));     // above the wall's top: nothing there
+            Assert.Null(cc.selectedObj);
+            Assert.False(SelectionMenuManager.Instance.hasGroup);
             AppRun.NoException(log);
         }, newScene: true);
     }
