@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -173,6 +174,44 @@ public class SelectionMenuTests
             Assert.Null(cc.selectedObj);
             Assert.False(SelectionMenuManager.Instance.hasGroup);
             AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // J35: with a sketch preference of room types loaded, a tap on a room's label shows the room type list; pressing
+    // "Lounge" names the room so.
+    [Fact]
+    public void ARoomIsRenamedFromTheRoomTypeList()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            try
+            {
+                System.IO.File.WriteAllText(Application.persistentDataPath + "/SketchPreference.json",
+                    "{\"RoomTypes\":[{\"RoomTypeName\":\"Living\",\"RoomNames\":[\"Lounge\",\"Kitchen\"]}]}");
+                bool startupLogin = MainSystem.isStartupLogin;
+                MainSystem.isStartupLogin = false;      // no login: the preference of the data folder
+                MainSystem.userPrefs.LoadJSON();
+                MainSystem.isStartupLogin = startupLogin;
+                AppRun.Room(-1f, -0.8f, 2f, 1.6f);
+                ArchRoom room = cc.ForEachRoom(null, false);
+                RoomLabel label = cc.sketch.structure.selectables.Select(x => x.select).OfType<SelectRoomLabel>().Select(x => x.iRoomLabel).OfType<RoomLabel>().Single();
+                Tap(Screen(cc, label.GetTransform().position));
+                Host.Step(30);      // the menu's window opens
+                SelectionMenuManager.Instance.GetComponentsInChildren<AccordionUI.AccordionViewSection>()
+                    .First(a => a.data.headerText == "Living").Header.onClick.Invoke();
+                Host.Step(10);
+                Button lounge = SelectionMenuManager.Instance.GetComponentsInChildren<Button>().First(b => b.name == "Lounge");
+                lounge.onClick.Invoke();
+                Host.Step(3);
+                Assert.Equal("Lounge", room.name);
+                AppRun.NoException(log);
+            }
+            finally     // static state that outlives the run: the preference, the recent names, the grid pool
+            {
+                MainSystem.userPrefs.GetDataFromJSONString("{}");
+                SelectRoomTypeDelegatesHandler.ClearRecentRoomNames();
+                typeof(SelectElementViewHandler).GetField("_emptyGridPool", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
         }, newScene: true);
     }
 }

@@ -97,11 +97,12 @@ namespace AccordionUI
 			bodyLayout.preferredHeight = Mathf.Min(data != null ? data.height : 0f, maxHeight);
 		}
 
+		// Collapsed, not switched off: the body's mask hides its content, which stays there for its owner
+		// (SelectRoomTypeDelegatesHandler.OnRoomTypeOpen listens to the buttons of every section).
 		internal void Close()
 		{
 			isOpen = false;
 			bodyLayout.preferredHeight = 0f;
-			BodyContentArea.gameObject.SetActive(false);
 		}
 
 		private LayoutElement bodyLayout
