@@ -57,6 +57,8 @@ public class SelectionMenuTests
         return Assert.Single(wall.openings.Except(before));
     }
 
+    // J31/J22: a tapped wall's AddDoor and AddWindow items open the catalogue panel on their tab; its item goes into the
+    // wall where it was tapped. A tap on the window then selects the window.
     [Fact]
     public void AWallTappedInThePlanTakesADoorAndThenAWindowThroughTheMenu()
     {
@@ -80,6 +82,8 @@ public class SelectionMenuTests
         }, newScene: true);
     }
 
+    // J31/J33: the south wall's WallCurve item shows its curve handle (Minimap/CurvingWallHandlePrefab), selected; the north
+    // wall's WallHide item hides its meshes.
     [Fact]
     public void OneWallGetsItsCurveHandleFromTheMenuAndAnotherIsHidden()
     {
@@ -99,6 +103,8 @@ public class SelectionMenuTests
         }, newScene: true);
     }
 
+    // J31/J23: a tap on the door (after a tap on empty plan) selects it; the menu's Swing flips the side it opens to, Hinge
+    // its hinge end (and so its swing).
     [Fact]
     public void ADoorTappedInThePlanFlipsItsSwingAndItsHinge()
     {
@@ -133,8 +139,8 @@ public class SelectionMenuTests
         Host.Step(3);
     }
 
-    // J27: in the walk view a tap on the north wall selects its side and shows the 3D wall group's items; the wall
-    // item's material grid and colour picker, for the room, change all four inner sides; a tap on the floor deselects.
+    // J15/J18: in the walk view a tap on the north wall selects its side and shows the 3D wall group's items; the wall
+    // item's material grid and colour picker, for the room, change all four inner sides; a tap above the walls, on nothing, deselects.
     [Fact]
     public void AWallTappedIn3DTakesAColourAndAMaterialForTheRoomAndATapElsewhereDeselects()
     {
@@ -212,6 +218,60 @@ public class SelectionMenuTests
                 SelectRoomTypeDelegatesHandler.ClearRecentRoomNames();
                 typeof(SelectElementViewHandler).GetField("_emptyGridPool", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             }
+        }, newScene: true);
+    }
+
+    // J37: the door, then the north wall, tapped and deleted by the menu's Delete item.
+    [Fact]
+    public void AWallAndADoorAreDeletedThroughTheMenu()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            Wall south = South(), north = North();
+            TapAt(cc, south, 0.3f);
+            Press("AddDoor");
+            Opening door = PickItem(south, "!res-doors/single");
+            Tap(new Vector3(50f, 50f, 0f));
+            Tap(Screen(cc, door.GetCenter()));
+            Press("Delete");
+            Host.Step(3);
+            Assert.Empty(south.openings);
+            Assert.True(door.door == null);
+            TapAt(cc, north, 0.5f);
+            Press("Delete");
+            Host.Step(3);
+            Assert.DoesNotContain(north, Walls());
+            Assert.Equal(3, Walls().Length);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // J38: the door tapped and copied by the menu; a tap on the north wall 2.8 m east, then the menu's Paste, puts a
+    // copy of the door there.
+    [Fact]
+    public void ADoorIsCopiedAndPastedOntoAnotherWallAtTheTappedPoint()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            Wall south = South(), north = North();
+            TapAt(cc, south, 0.3f);
+            Press("AddDoor");
+            Opening door = PickItem(south, "!res-doors/single");
+            Tap(new Vector3(50f, 50f, 0f));
+            Tap(Screen(cc, door.GetCenter()));
+            Press("Copy");
+            Tap(new Vector3(50f, 50f, 0f));
+            Vector3 at = Vector3.Lerp(north.startPt, north.endPt, 0.3f);      // 2.8 m east
+            Tap(Screen(cc, at));
+            Press("Paste");
+            Host.Step(5);
+            Opening pasted = Assert.Single(north.openings);
+            Assert.NotNull(pasted.door);
+            Assert.Equal(at.x, pasted.GetCenter().x, 1);
+            Assert.Same(door, Assert.Single(south.openings));
+            AppRun.NoException(log);
         }, newScene: true);
     }
 }
