@@ -209,6 +209,9 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 				break;
 		}
 		CameraController.self.UpdateWallWidgets();
+		foreach (WallJoint joint in GetJoints())	// the walls at its ends changed too: their plan views and dimensions follow
+			for (WallVec v = null; joint != null && (v = joint.ForEachWallVec(v)) != null; )
+				CameraController.self.sketch.AddUpdatedWalls(v.wall);
 
 		PostProcessWallMove(newPt, prevPt);
 		wallVecs[0].LockDirection(dirWasLocked);

@@ -25,24 +25,20 @@ namespace Walkthrough2D.Sketch
 
         public void Show()
         {
-            if(_sketcher.selectedObjects.Contains(_widgetSelectable))
-            {
-                return;
-            }
-
             _isSelected = true;
 
             for (int i = _sketcher.selectedObjects.Count - 1; i >= 0; --i)
             {
                 var item = _sketcher.selectedObjects[i];
 
-                if (item != null && !(item.select is SelectRoomLabel))
+                if (item != null && item != _widgetSelectable && !(item.select is SelectRoomLabel))
                 {
                     _sketcher.selectedObjects.RemoveAt(i);
                 }
             }
 
-            _sketcher.selectedObjects.Add(_widgetSelectable);
+            if (!_sketcher.selectedObjects.Contains(_widgetSelectable))
+                _sketcher.selectedObjects.Add(_widgetSelectable);
         }
     }
 }

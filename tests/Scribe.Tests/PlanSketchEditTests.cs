@@ -1,0 +1,99 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Walkthrough2D;
+using Walkthrough2D.Sketch;
+using Xunit;
+
+// Editing a plan drawn in the sketch as a user draws it (press, hold and drag), after a new scene: a corner handle
+// (J33), dimension labels (J34), room labels (J35), notes (J36), undo of a delete (J37/J38) and drawing after a door.
+[Collection("Host")]
+public partial class PlanSketchEditTests
+{
+    static Vector3 Screen(CameraController cc, Vector3 world) => cc.sketch.structure.mainCamera.WorldToScreenPoint(world);
+
+    static List<Wall> Walls()
+    {
+        List<Wall> walls = new List<Wall>();
+        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
+            walls.Add(w);
+        return walls;
+    }
+
+    static bool Has(Wall w, float x0, float z0, float x1, float z1) =>
+        (w.startPt - new Vector3(x0, 0f, z0)).magnitude < 0.02f && (w.endPt - new Vector3(x1, 0f, z1)).magnitude < 0.02f;
+
+    static void Tap(Vector3 screen)
+    {
+        Input.SetMousePosition(screen);
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        Input.SetMouseButton(0, false);
+        Host.Step(3);
+    }
+
+    // Presses on the plan at the first point, holds it for about half a second, drags through the others and lets go.
+    static void Drag(CameraController cc, params Vector3[] points)
+    {
+        Input.SetMousePosition(Screen(cc, points[0]));
+        Input.SetMouseButton(0, true);
+        Host.Step(20);
+        for (int i = 1; i < points.Length; i++)
+            for (int k = 1; k <= 10; k++)
+            {
+                Input.SetMousePosition(Screen(cc, Vector3.Lerp(points[i - 1], points[i], k / 10f)));
+                Host.Step(1);
+            }
+        Input.SetMouseButton(0, false);
+        Host.Step(5);
+    }
+
+    // A 4 m x 3 m room drawn in one stroke from (0, 0) round its corners.
+    static void DrawRoom(CameraController cc) =>
+        Drag(cc, new Vector3(0f, 0f, 0f), new Vector3(4f, 0f, 0f), new Vector3(4f, 0f, 3f), new Vector3(0f, 0f, 3f), new Vector3(0f, 0f, 0f));
+
+    // J33: the east wall tapped, its north corner handle held and dragged 1 m east: that corner and the ends of the
+    // east and north walls move there; the other corners stay and the room stays closed (a trapezoid, larger).
+    [Fact]
+    public void DraggingTheCornerHandleOfADrawnRoomMovesBothItsWalls()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            DrawRoom(cc);
+            float area = cc.ForEachRoom(null, false).area;
+            Tap(Screen(cc, new Vector3(4f, 0f, 0.6f)));
+            Widget handle = cc.sketch.structure.widgets.Single(w => w.type == WidgetType.JointHandle && w.GetPos().z > 2f);
+            Drag(cc, handle.GetPos(), new Vector3(5f, 0f, 3f));
+
+            List<Wall> walls = Walls();
+            Assert.Equal(4, walls.Count);
+            Assert.Contains(walls, w => Has(w, 0f, 0f, 4f, 0f));
+            Assert.Contains(walls, w => Has(w, 4f, 0f, 5f, 3f));
+            Assert.Contains(walls, w => Has(w, 5f, 3f, 0f, 3f));
+            Assert.Contains(walls, w => Has(w, 0f, 3f, 0f, 0f));
+            ArchRoom room = Assert.Single(cc.ForEachRoom(null, false) is ArchRoom r ? new[] { r } : new ArchRoom[0]);
+            Assert.InRange(room.area - area, 1.3f, 1.5f);       // half of 1 m x 2.8 m inside
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // J34: the east wall tapped, held and dragged 1 m east: the labels of the south and north walls' sides read their
+    // new lengths (outer 5.20 m, inner 4.80 m; the drawn walls are 0.2 m thick) at their new middles.
+    [Fact]
+    public void MovingAWallUpdatesItsNeighboursDimensionLabels()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            DrawRoom(cc);
+            Tap(Screen(cc, new Vector3(4f, 0f, 0.6f)));
+            Drag(cc, new Vector3(4f, 0f, 0.6f), new Vector3(5f, 0f, 0.6f));
+
+            DimensionObject[] labels = DimensionObject.pool.GetAllActiveItems()
+                .Where(d => Mathf.Abs(d.transform.position.z - 1.5f) > 1f).ToArray();     // those of the south and north walls
+            Assert.Equal(4, labels.Length);
+            Assert.Equal(new[] { "4.80m", "4.80m", "5.20m", "5.20m" }, labels.Select(d => d.unitText.text).OrderBy(t => t));
+            Assert.All(labels, d => Assert.Equal(2.5f, d.transform.position.x, 2));
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+}
