@@ -94,6 +94,7 @@ namespace Scribe.Example
 
             GameObject events = Root("EventSystem", roots);
             events.AddComponent<EventSystem>();
+            events.AddComponent<StandaloneInputModule>();
 
             GameObject popups = Root("QueuedPopupViews", roots, true);
             popups.AddComponent<QueuedPopupViews>();

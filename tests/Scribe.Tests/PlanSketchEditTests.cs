@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
 using Xunit;
@@ -93,6 +94,35 @@ public partial class PlanSketchEditTests
             Assert.Equal(4, labels.Length);
             Assert.Equal(new[] { "4.80m", "4.80m", "5.20m", "5.20m" }, labels.Select(d => d.unitText.text).OrderBy(t => t));
             Assert.All(labels, d => Assert.Equal(2.5f, d.transform.position.x, 2));
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // J34: a tap on the label of the south wall's room side (3.80 m) opens the dimension editor (UI/DimensionEditView)
+    // with that length; 5 typed and a direction clicked make that side 5 m long and close the editor.
+    [Fact]
+    public void TappingADimensionLabelEditsTheLength()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            DrawRoom(cc);
+            DimensionObject label = DimensionObject.pool.GetAllActiveItems().Single(d => d.unitText.text == "3.80m" && d.transform.position.z < 1f);
+            WallSide side = ((WallsideMeasurable)label.metaData.measurable).wallSide;
+            Tap(Screen(cc, label.transform.position));
+
+            DimensionEditHandler editor = cc.dimensionEditHandler;
+            Assert.True(editor.IsEditingDimension);
+            Transform view = cc.newCanvas.transform.Find("DimensionEditView(Clone)");
+            UnityEngine.UI.InputField field = view.GetComponentInChildren<APEXInputField>().inputField;
+            Assert.Equal("3.800", field.text);
+            field.text = "5";
+            ExecuteEvents.Execute(view.Find("DimensionPanel/ToggleEnd").gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            Host.Step(5);
+
+            Assert.Equal(5f, side.Length(), 3);
+            Assert.False(editor.IsEditingDimension);
+            Assert.False(view.gameObject.activeSelf);
+            Assert.DoesNotContain("DimensionEditView.prefab.json", log.ToString());
             AppRun.NoException(log);
         }, newScene: true);
     }

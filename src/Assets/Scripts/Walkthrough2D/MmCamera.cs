@@ -48,6 +48,7 @@ namespace Walkthrough2D
 
 			var camera = cameraObject.AddComponent<Camera>();
 			camera.orthographic = true;
+			cameraObject.AddComponent<UnityEngine.EventSystems.PhysicsRaycaster>().eventMask = UnityLayer.DimensionMask;	// taps reach the dimension labels
 			mmCamera.unityCamera = camera;
 			mmCamera.RotateToTopDownView();
 			return mmCamera;
