@@ -126,4 +126,21 @@ public partial class PlanSketchEditTests
             AppRun.NoException(log);
         }, newScene: true);
     }
+
+    // J35: a room drawn 2.63 m x 3.2 m (0.2 m walls): its label reads the inside, 2.43 m x 3.00 m, and in feet and
+    // inches 8' 0" x 9' 10" (2.43 m is 7' 11.7", which rounds up into the feet).
+    [Fact]
+    public void RoomLabelShowsMetricAndImperialSizes()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            Drag(cc, new Vector3(0f, 0f, 0f), new Vector3(2.63f, 0f, 0f), new Vector3(2.63f, 0f, 3.2f), new Vector3(0f, 0f, 3.2f), new Vector3(0f, 0f, 0f));
+            RoomLabel label = cc.sketch.structure.selectables.Select(s => s.select).OfType<SelectRoomLabel>()
+                .Select(s => s.iRoomLabel).OfType<RoomLabel>().Single();
+
+            Assert.Equal("2.43m x 3.00m", label.metricLabel.labelTMP.text);
+            Assert.Equal("8' 0\" x 9' 10\"", label.imperialLabel.labelTMP.text);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
 }

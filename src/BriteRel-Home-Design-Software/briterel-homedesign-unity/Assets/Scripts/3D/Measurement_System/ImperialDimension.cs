@@ -53,8 +53,8 @@ public class ImperialDimension  {
     /// convert the feet to inches and vice versa
     /// </summary>
     public void Validate() { 
-        w_inches += MeasurementConversionUtils.FeetToInches(w_feet);
-        h_inches += MeasurementConversionUtils.FeetToInches(h_feet);
+        w_inches = (float)Math.Round(w_inches + MeasurementConversionUtils.FeetToInches(w_feet));  // whole inches, so that 11.7" carries into the feet
+        h_inches = (float)Math.Round(h_inches + MeasurementConversionUtils.FeetToInches(h_feet));
         w_feet = w_inches / 12.0f;
         w_inches = w_feet % 1.0f;
         w_feet -= w_inches;
