@@ -197,5 +197,5 @@ public enum BaseFlags
     AddedToUndo=0x00000008,             // saved in the open undo action
     AddedToUndoRecursive=0x00000010,    // saved with its children in the open undo action
     AddedToUndoMask=AddedToUndo | AddedToUndoRecursive,
-    BeingCreated=0x00000800,            // being created: as an undo flag, the same bit as ApexFormat.isCreating
+    BeingCreated=0x00000400,            // created again by an undo: the undo flag of a deleted object, ApexFormat.isDeleting
 }

@@ -143,4 +143,39 @@ public partial class PlanSketchEditTests
             AppRun.NoException(log);
         }, newScene: true);
     }
+
+    static void Press(KeyCode key)
+    {
+        Input.SetKey(key, true);
+        Host.Step(1);
+        Input.SetKey(key, false);
+        Host.Step(3);
+    }
+
+    // J37/J38: the east wall tapped and deleted with the Delete key, then Ctrl+Z: the wall is back, in the plan too,
+    // and the room is closed again.
+    [Fact]
+    public void CtrlZBringsBackADeletedWall()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            DrawRoom(cc);
+            float area = cc.ForEachRoom(null, false).area;
+            Tap(Screen(cc, new Vector3(4f, 0f, 0.6f)));
+            Press(KeyCode.Delete);
+            Assert.Equal(3, Walls().Count);
+            Assert.Null(cc.ForEachRoom(null, false));
+
+            Input.SetKey(KeyCode.LeftControl, true);
+            Press(KeyCode.Z);
+            Input.SetKey(KeyCode.LeftControl, false);
+            Host.Step(5);
+
+            Wall east = Assert.Single(Walls(), w => Has(w, 4f, 0f, 4f, 3f));
+            Assert.Equal(4, Walls().Count);
+            Assert.Contains(cc.sketch.structure.walls, r => r.wall == east);
+            Assert.Equal(area, cc.ForEachRoom(null, false).area, 3);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
 }
