@@ -155,7 +155,9 @@ namespace Scribe.Example
             cc.startWallWidget = Child("StartWallWidget", widgets.transform);
             cc.endWallWidget = Child("EndWallWidget", widgets.transform);
             cc.rotationWidget = Child("RotationWidget", widgets.transform);
-            cc.movingRoomsWidget = Child("MovingRoomsWidget", widgets.transform);
+            cc.movingRoomsWidget = Child("MovingRoomsWidget", widgets.transform, typeof(MeshFilter), typeof(MeshRenderer));
+            cc.movingRoomsWidget.GetComponent<MeshFilter>().sharedMesh = new Mesh();
+            cc.movingRoomsWidget.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "MovingRooms" };
             cc.movingArrowWidgets = movingArrows;
             cc.forwardWidget = Arrow("ForwardWidget", movingArrows.transform);
             cc.backwardWidget = Arrow("BackwardWidget", movingArrows.transform);

@@ -178,4 +178,72 @@ public partial class PlanSketchEditTests
             AppRun.NoException(log);
         }, newScene: true);
     }
+
+    // J28/J29: the single door of the place-objects panel (Doors tab) dragged onto the south wall and dropped there
+    // (the panel's item gets the pointer's drag events, as the card in PlanWidgetsTests); then a wall is drawn with
+    // press, hold and drag beside the room.
+    [Fact]
+    public void AWallIsDrawnAfterADoorWasDroppedOnAWall()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            DrawRoom(cc);
+            Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
+            Host.Step(5);
+            DragAndDropUI item = Object.FindObjectsOfType<DragAndDropUI>().First(b => b.path == "!res-doors/single" && b.isActiveAndEnabled);
+            PointerEventData drag = new PointerEventData(EventSystem.current);
+            Vector3 wall = Screen(cc, new Vector3(0.8f, 0f, 0f));
+            Input.SetMousePosition(wall + new Vector3(0f, 200f, 0f));
+            Input.SetMouseButton(0, true);
+            Host.Step(1);
+            item.OnBeginDrag(drag);
+            for (int k = 1; k <= 5; k++)
+            {
+                Input.SetMousePosition(wall + new Vector3(0f, 200f - 40f * k, 0f));
+                item.OnDrag(drag);
+                Host.Step(1);
+            }
+            Input.SetMouseButton(0, false);
+            item.OnPointerUp(drag);
+            item.OnEndDrag(drag);
+            Host.Step(5);
+            Assert.Single(Walls().Single(w => Has(w, 0f, 0f, 4f, 0f)).openings);
+
+            Drag(cc, new Vector3(1f, 0f, 5f), new Vector3(3f, 0f, 5f));
+            Assert.Equal(5, Walls().Count);
+            Assert.Contains(Walls(), w => Has(w, 1f, 5f, 3f, 5f));
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // J33: the room tapped on its floor (beside its label) and dragged at once 1 m east: the moving-room widget follows
+    // and the room's four walls move with it.
+    [Fact]
+    public void ASelectedRoomDraggedMovesWithItsWalls()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            DrawRoom(cc);
+            Vector3 from = new Vector3(0.5f, 0f, 0.5f), to = new Vector3(1.5f, 0f, 0.5f);
+            Tap(Screen(cc, from));
+            Assert.NotNull(Assert.Single(cc.sketch.structure.selectedObjects).entity.cached.roomReference);
+            Input.SetMousePosition(Screen(cc, from));
+            Input.SetMouseButton(0, true);
+            Host.Step(1);
+            for (int k = 1; k <= 10; k++)
+            {
+                Input.SetMousePosition(Screen(cc, Vector3.Lerp(from, to, k / 10f)));
+                Host.Step(1);
+            }
+            Input.SetMouseButton(0, false);
+            Host.Step(5);
+
+            List<Wall> walls = Walls();
+            Assert.Equal(4, walls.Count);
+            Assert.Contains(walls, w => Has(w, 1f, 0f, 5f, 0f));
+            Assert.Contains(walls, w => Has(w, 5f, 3f, 1f, 3f));
+            Assert.DoesNotContain("MoveRooms:", log.ToString());
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
 }

@@ -22,8 +22,8 @@ namespace Walkthrough2D
             if (label == null || label.labelGO == null || !label.labelGO.activeInHierarchy)
                 return false;
 
-            Bounds bounds;
-            if (!TryGetTextBounds(out bounds))
+            Bounds bounds = label.lastValidBounds;     // the text's own bounds: its rect is much larger
+            if (bounds.size == Vector3.zero)
                 return false;
 
             var center = bounds.center;
@@ -31,40 +31,6 @@ namespace Walkthrough2D
 
             return worldClick.x >= bounds.min.x && worldClick.x <= bounds.max.x &&
                    worldClick.z >= bounds.min.z && worldClick.z <= bounds.max.z;
-        }
-
-        static readonly Vector3[] corners = new Vector3[4];
-
-        bool TryGetTextBounds(out Bounds bounds)
-        {
-            bounds = new Bounds();
-            bool hasBounds = false;
-
-            foreach (var text in label.labelGO.GetComponentsInChildren<TextMeshPro>())
-            {
-                if (string.IsNullOrEmpty(text.text) || !text.gameObject.activeInHierarchy)
-                    continue;
-
-                var rect = text.transform as RectTransform;
-                if (rect == null)
-                    continue;
-
-                rect.GetWorldCorners(corners);
-                foreach (var corner in corners)
-                {
-                    if (hasBounds)
-                    {
-                        bounds.Encapsulate(corner);
-                    }
-                    else
-                    {
-                        bounds = new Bounds(corner, Vector3.zero);
-                        hasBounds = true;
-                    }
-                }
-            }
-
-            return hasBounds;
         }
     }
 }
