@@ -226,7 +226,7 @@ public partial class PlanSketchEditTests
             DrawRoom(cc);
             Vector3 from = new Vector3(0.5f, 0f, 0.5f), to = new Vector3(1.5f, 0f, 0.5f);
             Tap(Screen(cc, from));
-            Assert.NotNull(Assert.Single(cc.sketch.structure.selectedObjects).entity.cached.roomReference);
+            Assert.NotNull(Assert.Single(cc.sketch.structure.selectedObjects).entity.GetComponent<RoomReference>());
             Input.SetMousePosition(Screen(cc, from));
             Input.SetMouseButton(0, true);
             Host.Step(1);
