@@ -246,4 +246,43 @@ public partial class PlanSketchEditTests
             AppRun.NoException(log);
         }, newScene: true);
     }
+
+    // The selection menu pools its empty grids in a static that outlives an app run; the test host destroys them.
+    static void ClearEmptyGridPool() =>
+        typeof(SelectElementViewHandler).GetField("_emptyGridPool", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+
+    // J35: the room's label tapped twice opens its name for editing (with the tick and cross buttons of
+    // UI/TickCrossButtons); "Study" typed and a tap beside the room: the room and its label are named Study.
+    [Fact]
+    public void TappingARoomLabelTwiceRenamesTheRoom()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            try
+            {
+                ClearEmptyGridPool();       // the room types a signed-in user's sketch preference gives the label's panel
+                MainSystem.userPrefs.GetDataFromJSONString("{\"RoomTypes\":[{\"RoomTypeName\":\"Living\",\"RoomNames\":[\"Lounge\",\"Study\"]}]}");
+                DrawRoom(cc);
+                RoomLabel label = cc.sketch.structure.selectables.Select(s => s.select).OfType<SelectRoomLabel>()
+                    .Select(s => s.iRoomLabel).OfType<RoomLabel>().Single();
+                Tap(Screen(cc, label.GetTransform().position));
+                Tap(Screen(cc, label.GetTransform().position));
+
+                Assert.True(label.isEditing);
+                Assert.NotNull(label.GetTickButton());
+                Assert.NotNull(label.GetCrossButton());
+                UnityEngine.UI.InputField field = label.editLabelInputField.inputField;
+                Assert.Equal("Room", field.text);
+                field.text = "Study";
+                Host.Step(10);
+                Tap(Screen(cc, new Vector3(8f, 0f, 8f)));
+
+                Assert.False(label.isEditing);
+                Assert.Equal("Study", label.room.roomName);
+                Assert.Equal("Study", label.labelTMP.text);
+                AppRun.NoException(log);
+            }
+            finally { MainSystem.userPrefs.GetDataFromJSONString("{}"); ClearEmptyGridPool(); }
+        }, newScene: true);
+    }
 }
