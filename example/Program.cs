@@ -104,6 +104,7 @@ namespace Scribe.Example
 
             GameObject events = Root("EventSystem", roots);
             events.AddComponent<EventSystem>();
+            events.AddComponent<StandaloneInputModule>();
 
             GameObject popups = Root("QueuedPopupViews", roots, true);
             popups.AddComponent<QueuedPopupViews>();
@@ -165,7 +166,9 @@ namespace Scribe.Example
             cc.startWallWidget = Arrow("StartWallWidget", widgets.transform);
             cc.endWallWidget = Arrow("EndWallWidget", widgets.transform);
             cc.rotationWidget = Object.Instantiate(Prefab("RotationWidget"), widgets.transform);
-            cc.movingRoomsWidget = Child("MovingRoomsWidget", widgets.transform);
+            cc.movingRoomsWidget = Child("MovingRoomsWidget", widgets.transform, typeof(MeshFilter), typeof(MeshRenderer));
+            cc.movingRoomsWidget.GetComponent<MeshFilter>().sharedMesh = new Mesh();
+            cc.movingRoomsWidget.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "MovingRooms" };
             cc.movingArrowWidgets = movingArrows;
             cc.forwardWidget = Arrow("ForwardWidget", movingArrows.transform);
             cc.backwardWidget = Arrow("BackwardWidget", movingArrows.transform);
