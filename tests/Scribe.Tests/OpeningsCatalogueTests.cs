@@ -14,7 +14,7 @@ using Xunit;
 public class OpeningsCatalogueTests
 {
     // Selects the wall in the plan, asks for the tab as the selection menu does, and taps the panel's item of that path.
-    static Opening Insert(CameraController cc, Wall wall, POType tab, string path)
+    internal static Opening Insert(CameraController cc, Wall wall, POType tab, string path)
     {
         SketchStructure sketch = cc.sketch.structure;
         Selectable selectable = sketch.walls.First(r => r.wall == wall).GetSelectable();

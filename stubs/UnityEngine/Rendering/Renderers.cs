@@ -53,10 +53,11 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get { return m_Shared; } set { m_Shared = value; } }
 
-        // The filter's own mesh: a copy named "<name> Instance" is made the first time a shared mesh is asked for.
+        // The filter's own mesh: a copy named "<name> Instance" is made the first time a shared mesh is asked for;
+        // with no mesh, a new empty one is made and assigned (as Unity does).
         public Mesh mesh {
             get {
-                if (m_Shared == null) return null;
+                if (m_Shared == null) m_Shared = m_Own = new Mesh();
                 if (!ReferenceEquals(m_Own, m_Shared)) {
                     m_Own = m_Shared.CopyMesh(m_Shared.name + " Instance");
                     m_Shared = m_Own;
