@@ -133,6 +133,7 @@ namespace Scribe.Example
             mainCamera.tag = "MainCamera";
             VRController vr = camera.AddComponent<VRController>();
             GameObject thumbnailCamera = Child("ThumbnailCamera", camera.transform, typeof(Camera));
+            GameObject dimensionCamera = Child("DimensionCamera", mainCamera.transform, typeof(Camera));     // draws the 3D dimension labels
             GameObject widgets = Child("Widgets", camera.transform);
             GameObject movingArrows = Child("MovingArrowWidgets", widgets.transform);
             GameObject turningArrows = Child("TurningArrowWidgets", widgets.transform);
@@ -166,6 +167,8 @@ namespace Scribe.Example
             cc.dimensionsPanel = dimensionsPanel;
             cc.thumbnailCamera = thumbnailCamera;
             cc.prefabHighlight = Prefab("Highlight");
+            cc.prefabDimensionLabel = Prefab("DimensionLabel");
+            cc.camDimension = dimensionCamera.GetComponent<Camera>();
             cc.prefabMenuItem = Prefab("MenuItem");
             cc.prefabDropdownButton = Prefab("DropdownButton");
 

@@ -712,6 +712,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
             ObjectIdMap.objectIDMap[info.uniqueId] = info;
         }
         ioLog("Object ids: " + ObjectIdMap.objectIDMap.Count + " objects from " + io.url);
+        poController.Intialize(newCanvas.transform);     // the place-objects tabs again, with the catalogue's folders
     }
 
     // The portal's backups (revisions) of the scene: added to the scene browser as auto-saves
