@@ -116,7 +116,75 @@ public class FloorsAndPartsTests
         }, newScene: true);
     }
 
-    static void Dbg(string s) => System.IO.File.AppendAllText("/tmp/i16-dbg.txt", s + "\n");
+    // J26: from the Tools tab, a dampness reading dropped on the room's floor and one on a wall; each gets its room as
+    // handler, its number and its F / wall label; readings typed in its edit view and saved show it normal, valid or invalid.
+    [Fact]
+    public void DampnessReadingsOnAFloorAndAWall()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            ArchRoom room = AerialOverRoom(cc);
+            Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
+            Host.Step(5);
+            DragFromPanel(cc, POType.TOOLS, "tools/dampness_data", cc.cam.WorldToScreenPoint(new Vector3(2f, 0f, 2f)));
+            DampnessObject floor = Assert.Single(cc.dampnessHandler.allDampness);
+            DragFromPanel(cc, POType.TOOLS, "tools/dampness_data", cc.cam.WorldToScreenPoint(new Vector3(3f, 1.2f, 3.95f)));
+            DampnessObject wall = Assert.Single(cc.dampnessHandler.allDampness, d => d != floor);
+            Assert.Same(room, floor.dampnessData.dampHandler);
+            Assert.Equal(("1", "F"), (floor.idLabel.text, floor.typeLabel.text));
+            Assert.Same(room, ((WallSide)wall.dampnessData.dampHandler).room);
+            Assert.Equal(("2", ""), (wall.idLabel.text, wall.typeLabel.text));
+            Assert.Equal(new[] { floor, wall }, room.dampnessList);
+
+            // the wall's reading, in the edit view that its drop opened: 20 is above the threshold
+            EditReading(cc, "20");
+            Assert.True(wall.invalidDampObj.activeSelf);
+            // a tap on the floor's reading opens its edit view: 10 is valid, then Clear makes it normal
+            Tap(cc.cam.WorldToScreenPoint(floor.transform.position));
+            EditReading(cc, "10");
+            Assert.True(floor.validDampObj.activeSelf);
+            Assert.Equal(10f, floor.dampnessData.reading);
+            Tap(cc.cam.WorldToScreenPoint(floor.transform.position));
+            cc.dampnessHandler.dampnessEditView.clearBtn.onClick.Invoke();
+            Assert.True(floor.normalDampObj.activeSelf && !floor.validDampObj.activeSelf);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // Types the reading into the edit view and saves it, without a new time stamp ("No" on the popup that asks).
+    static void EditReading(CameraController cc, string reading)
+    {
+        DampnessEditView view = cc.dampnessHandler.dampnessEditView;
+        Assert.True(view.gameObject.activeInHierarchy);
+        view.readingInputField.inputField.text = reading;
+        view.readingInputField.inputField.onEndEdit.Invoke(reading);
+        view.saveBtn.onClick.Invoke();
+        Host.Step(2);
+        Assert.Contains(PopupUtility.instance.GetComponentsInChildren<Text>(), t => t.text == "Do you want to update the time stamp");
+        PopupUtility.instance.GetComponentsInChildren<Text>().Single(t => t.text == "No").GetComponentInParent<Button>().onClick.Invoke();
+        Host.Step(2);
+    }
+
+    static void Tap(Vector3 screen)
+    {
+        Input.SetMousePosition(screen);
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        Input.SetMouseButton(0, false);
+        Host.Step(3);
+    }
+
+    // The aerial view over a 6 m x 4 m room, out of the sketch as the toolbar's mode menu does it.
+    static ArchRoom AerialOverRoom(CameraController cc)
+    {
+        AppRun.Room(0f, 0f, 6f, 4f);
+        cc.SetSketchActive(false);
+        Host.Step(5);
+        cc.AerialMode();
+        Host.Step(60);
+        QueuedPopupViews.CloseAll();
+        return cc.ForEachRoom(null, false);
+    }
 
     static APEXToggle[] Tabs(CameraController cc) =>
         cc.newCanvas.GetComponentsInChildren<APEXToggle>(true).Where(t => t.name.StartsWith("POTab") && t.gameObject.activeInHierarchy).ToArray();
