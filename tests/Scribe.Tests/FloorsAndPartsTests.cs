@@ -151,6 +151,77 @@ public class FloorsAndPartsTests
         }, newScene: true);
     }
 
+    // J27: with building regions on in the sketch preference, Tab shows the region panel; a region made with its New
+    // button is the focused one, and a room drawn then joins it (with its walls): "Building 1" gets the first room,
+    // "Building 2" the second; a wall of the first, tapped in the plan, is linked to "Building 2" from the panel's link
+    // list. In Calculate, focusing a region in the panel filters the area totals to its rooms.
+    [Fact]
+    public void RegionsLinkRoomsAndWallsAndFilterTheAreaTotals()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            try
+            {
+                MainSystem.userPrefs.GetDataFromJSONString("{\"GlobalSetting\":[{\"EnableBuildingRegion\":\"Yes\"}],"
+                    + "\"MeasurementTypes\":[{\"TypeName\":\"NIA\"}],\"AreaTypes\":[{\"AreaName\":\"Net Internal Area\",\"MeasurementType\":\"NIA\",\"OrderId\":\"1\"}],"
+                    + "\"LayerNames\":[{\"LayerName\":\"Floor Areas\",\"AreaTypes\":[\"Net Internal Area\"]}]}");
+                QueuedPopupViews.CloseAll();
+                Input.SetKey(KeyCode.Tab, true);
+                Host.Step(1);
+                Input.SetKey(KeyCode.Tab, false);
+                Host.Step(1);
+                RegionUIView panel = Object.FindObjectOfType<RegionUIView>(true);
+                Assert.True(panel.gameObject.activeInHierarchy);
+                APEXButton Button(string name) => panel.GetComponentsInChildren<APEXButton>(true).Single(x => x.name == name);
+                TMPro.TMP_Dropdown focus = panel.GetComponentsInChildren<TMPro.TMP_Dropdown>(true).Single(d => d.name == "FocusedRegion");
+                TMPro.TMP_Dropdown linkList = panel.GetComponentsInChildren<TMPro.TMP_Dropdown>(true).Single(d => d.name == "SelectedRegionLink");
+                foreach ((string name, float x) in new[] { ("Building 1", 0f), ("Building 2", 6f) })
+                {
+                    Button("NewRegion").onClick.Invoke();
+                    panel.GetComponentsInChildren<TMPro.TMP_InputField>(true).Single(f => f.name == "NameField").text = name;
+                    Button("AcceptEdit").onClick.Invoke();
+                    Host.Step(1);
+                    AppRun.Room(x, 0f, x == 0f ? 4f : 3f, 3f);
+                }
+                Assert.Equal(new[] { "NONE", "Building 1", "Building 2" }, focus.options.Select(o => o.text));
+                BuildingRegion one = BuildingRegion.Find("Building 1"), two = BuildingRegion.Find("Building 2");
+                ArchRoom a = cc.currentStorey.FindRoom(new Vector3(2f, 0f, 1.5f)), b = cc.currentStorey.FindRoom(new Vector3(7.5f, 0f, 1.5f));
+                Assert.Equal(new[] { one }, a.GetRegions());
+                Assert.Equal(new[] { two }, b.GetRegions());
+                Assert.All(Walls(cc.currentStorey).Where(w => w.startPt.x < 5f), w => Assert.Contains(one, w.GetRegions()));
+
+                // the first room's south wall tapped, linked to "Building 2" too
+                Wall south = Walls(cc.currentStorey).First(w => w.startPt.x < 5f && w.startPt.z < 0.5f && w.endPt.z < 0.5f);
+                Tap(cc.sketch.structure.mainCamera.WorldToScreenPoint((south.startPt + south.endPt) / 2f));
+                Assert.True(linkList.gameObject.activeInHierarchy);
+                Assert.Equal(new[] { "SELECT A REGION", "Building 1", "Building 2", "REMOVE ALL" }, linkList.options.Select(o => o.text));
+                linkList.value = 2;
+                Host.Step(2);
+                Assert.Equal(new[] { one, two }, south.GetRegions());
+
+                // Calculate: both rooms in the net internal area (as a tap on each with the group picked adds them)
+                ModeScreensTests.Click(Toolbar.self.calculateModeButton);
+                AreaEntryView nia = MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Single();
+                nia.toggle.isOn = true;
+                Host.Step(2);
+                a.SelectRelatedAreas(nia.group, false, true, false);
+                b.SelectRelatedAreas(nia.group, false, true, false);
+                Host.Step(5);
+                float both = nia.group.totalArea;
+                Assert.InRange(both, 11f + 8f, 12.5f + 9f);
+                focus.value = 1;
+                Host.Step(3);
+                Assert.Same(one, MainSystem.buildingRegion.current);
+                Assert.InRange(nia.group.totalArea, 11f, 12.5f);       // the first room only: 3.9 m x 2.9 m
+                focus.value = 0;
+                Host.Step(3);
+                Assert.Equal(both, nia.group.totalArea, 3);
+                AppRun.NoException(log);
+            }
+            finally { MainSystem.userPrefs.GetDataFromJSONString("{}"); }
+        }, newScene: true);
+    }
+
     // Types the reading into the edit view and saves it, without a new time stamp ("No" on the popup that asks).
     static void EditReading(CameraController cc, string reading)
     {

@@ -119,7 +119,7 @@ public class ModeScreensTests
         MainSystem.userPrefs.prefsLoadedFrame = 0;
     }
 
-    static void Click(MenuHelper.ItemView item)
+    internal static void Click(MenuHelper.ItemView item)
     {
         item.button.onClick.Invoke();
         Host.Step(200);     // the items' next-frame calls and the camera's move to the plan

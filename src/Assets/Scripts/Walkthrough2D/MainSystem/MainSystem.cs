@@ -92,12 +92,14 @@ public static class MainSystem
         inBayObjects.OnLateUpdate();
         areaGroups.OnLateUpdate();
         recentUpdatedArea.OnLateUpdate();
+        buildingRegion.OnLateUpdate();      // last: the area requests above read its events of this frame
     }
 
     public static void OnChangeScene()
     {
         inBayObjects.Clear();
         sceneNotes.OnChangeScene();
+        buildingRegion.OnChangeScene();
         if (userPrefs.layerTypes != null)
             areaGroups.Reset();             // groups anew from the loaded preference
         else
