@@ -222,6 +222,26 @@ public class FloorsAndPartsTests
         }, newScene: true);
     }
 
+    // J23: a bay window from the Windows tab goes into the south wall of the plan and is built as a bay: its 3D builder
+    // with the bay's node under the window and its three sections.
+    [Fact]
+    public void BayWindowFromTheWindowsTab()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            Wall south = Walls(cc.currentStorey).First(w => w.startPt.z < 0.5f && w.endPt.z < 0.5f);
+            Opening bay = OpeningsCatalogueTests.Insert(cc, south, POType.WINDOW, "!res-windows/bay");
+            Host.Step(5);
+            Assert.Equal("bay", bay.window.type.id);
+            BayWindow3DBuilder builder = bay.window.bayWindow;
+            Assert.NotNull(builder);
+            Assert.Same(bay.window.transform, builder.bayObjectNode.parent);
+            Assert.Equal(3, builder.subPanelCount);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
     // Types the reading into the edit view and saves it, without a new time stamp ("No" on the popup that asks).
     static void EditReading(CameraController cc, string reading)
     {

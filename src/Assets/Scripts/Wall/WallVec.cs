@@ -377,6 +377,7 @@ public class WallVec : ICurveUser
     {
         wallSide = side;
         if(side == null) return;
+        ApplyMaterial(MaterialIndex.WallSide);      // the side made after its material was set gets it too
         if (!inheritToWallVec)
         {
             if (_room != null)

@@ -45,7 +45,7 @@ namespace Tango_AR_3D_Space_Plotter
 
         public void Create3D()
         {
-            Destroy();
+            DestroyHolder();    // the panes made before; a subclass's own parts (a bay's node) are kept and reused
             if (wall == null)
                 return;
             UpdatePanels();
@@ -95,6 +95,11 @@ namespace Tango_AR_3D_Space_Plotter
         }
 
         public virtual void Destroy()
+        {
+            DestroyHolder();
+        }
+
+        void DestroyHolder()
         {
             if (holderGameobject != null)
                 Object.Destroy(holderGameobject);
