@@ -1,0 +1,290 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// Floors, building parts, dampness, regions, the place-objects catalogue and placed objects (issue 16), from the start.
+[Collection("Host")]
+public class FloorsAndPartsTests
+{
+    // J21: Add Floor with "Copy existing" (doors and windows too) makes a second floor, a copy of the ground floor's
+    // walls, room and window; the ground floor keeps its name and its window.
+    [Fact]
+    public void CopiedFloorLeavesTheGroundFloorUnchanged()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            Storey ground = cc.currentStorey;
+            string groundName = ground.name;
+            Wall north = Walls(ground).First(w => w.startPt.z > 2f && w.endPt.z > 2f);
+            OpeningsCatalogueTests.Insert(cc, north, POType.WINDOW, "!res-windows/window");
+            QueuedPopupViews.CloseAll();
+
+            cc.addFloorController.OpenAddFloorScreen();
+            Host.Step(30);
+            AddFloorModelView popup = cc.addFloorController.modelView;
+            popup.GetComponentsInChildren<InputField>().Single(f => f.name == "InputFieldAddFloor").text = "First";
+            foreach (string name in new[] { "ToggleCopyExisting", "ToggleDoors", "ToggleWindows", "ToggleIndoorWalls" })
+                popup.GetComponentsInChildren<Toggle>(true).Single(t => t.name == name).isOn = true;
+            popup.GetComponentsInChildren<APEXButton>().Single(b => b.textContent != null && b.textContent.text == "Save").onClick.Invoke();
+            Host.Step(30);
+
+            Assert.Equal(2, Storey.GetNumStoreys());
+            Assert.Same(ground, Storey.lowest);
+            Assert.Equal(groundName, ground.name);
+            Storey first = Storey.highest;
+            Assert.Equal("First", first.name);
+            foreach (Storey s in new[] { ground, first })
+            {
+                Assert.Equal(4, Walls(s).Count);
+                Assert.NotNull(s.firstRoom);
+                Assert.Single(Walls(s).SelectMany(w => w.openings), o => o.isWindow);
+            }
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // The object catalogue of the server, read as the app reads it (DownloadFile of Objects.ids → FinishLoadingObjectIds)
+    static void LoadCatalogue(CameraController cc)
+    {
+        cc.DownloadFile(CameraController.webSite + "Objects.ids");
+        for (int i = 0; i < 100 && !ObjectIdMap.HasDownloaded(); i++)
+            Host.Step(1);
+        Host.Step(2);
+    }
+
+    // Drags the panel's item of the path onto the screen point and drops it there.
+    static GameObject DragFromPanel(CameraController cc, POType tab, string path, Vector3 screen)
+    {
+        Tabs(cc)[cc.poController.pouiHandler.tabItems.FindIndex(t => t.type == tab)].isOn = true;
+        Host.Step(3);
+        DragAndDropUI item = Object.FindObjectsOfType<DragAndDropUI>().Single(b => b.path == path);
+        var drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+        Input.SetMousePosition(item.transform.position);
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        item.OnBeginDrag(drag);
+        Input.SetMousePosition(screen);
+        item.OnDrag(drag);
+        Host.Step(2);
+        item.OnDrag(drag);
+        Host.Step(2);
+        GameObject obj = cc.touchingObj;
+        Input.SetMouseButton(0, false);
+        item.OnEndDrag(drag);
+        item.OnPointerUp(drag);
+        Host.Step(3);
+        return obj;
+    }
+
+    [Fact]
+    public void CatalogueTabsPlaceStairsColumnAndFurniture()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            using ServerRun server = ServerRun.Start();     // after the start: the login view is not there yet
+            AppRun.Room(0f, 0f, 6f, 4f);
+            cc.SetSketchActive(false);
+            Host.Step(5);
+            cc.AerialMode();
+            Host.Step(60);
+            QueuedPopupViews.CloseAll();
+            LoadCatalogue(cc);
+            Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
+            Host.Step(5);
+            Assert.Contains(POType.STAIRS, cc.poController.pouiHandler.tabItems.Select(t => t.type));
+            Vector3 Screen(float x, float z) => cc.cam.WorldToScreenPoint(new Vector3(x, 0f, z));
+            GameObject stairs = DragFromPanel(cc, POType.STAIRS, "stairs/straight stair", Screen(1f, 2f));
+            GameObject column = DragFromPanel(cc, POType.PILLARS, "pillars and beams/square pillar", Screen(5f, 0.5f));
+            GameObject sofa = DragFromPanel(cc, POType.FURNITURE, "furniture/sofa", Screen(3.5f, 3f));
+            GameObject bed = DragFromPanel(cc, POType.FURNITURE, "furniture/bed", Screen(4f, 1.5f));
+            Host.Step(30);
+            // each where it was dropped, on the ground floor: the stairs with their steps, the column with its geometry,
+            // the furniture's models in place of the placeholder cubes
+            var drops = new[] { (stairs, 1f, 2f), (column, 5f, 0.5f), (sofa, 3.5f, 3f), (bed, 4f, 1.5f) };
+            foreach ((GameObject o, float x, float z) in drops)
+            {
+                Assert.Same(cc.currentStorey.transform, o.transform.parent);
+                Assert.Equal((x, 0f, z), ((float)System.Math.Round(o.transform.position.x, 2), (float)System.Math.Round(o.transform.position.y, 2), (float)System.Math.Round(o.transform.position.z, 2)));
+            }
+            Assert.True(stairs.GetComponent<ObjectInfo>().GetStairs().numSteps > 0);
+            Assert.True(Utils.GetObjectMesh(column.GetComponent<ObjectInfo>().GetColumn().transform.GetChild(0).gameObject, false).vertexCount > 0);
+            Assert.Equal(new[] { "sofa" }, sofa.transform.GetChild(0).Cast<Transform>().Select(t => t.name));
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // J26: from the Tools tab, a dampness reading dropped on the room's floor and one on a wall; each gets its room as
+    // handler, its number and its F / wall label; readings typed in its edit view and saved show it normal, valid or invalid.
+    [Fact]
+    public void DampnessReadingsOnAFloorAndAWall()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            ArchRoom room = AerialOverRoom(cc);
+            Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
+            Host.Step(5);
+            DragFromPanel(cc, POType.TOOLS, "tools/dampness_data", cc.cam.WorldToScreenPoint(new Vector3(2f, 0f, 2f)));
+            DampnessObject floor = Assert.Single(cc.dampnessHandler.allDampness);
+            DragFromPanel(cc, POType.TOOLS, "tools/dampness_data", cc.cam.WorldToScreenPoint(new Vector3(3f, 1.2f, 3.95f)));
+            DampnessObject wall = Assert.Single(cc.dampnessHandler.allDampness, d => d != floor);
+            Assert.Same(room, floor.dampnessData.dampHandler);
+            Assert.Equal(("1", "F"), (floor.idLabel.text, floor.typeLabel.text));
+            Assert.Same(room, ((WallSide)wall.dampnessData.dampHandler).room);
+            Assert.Equal(("2", ""), (wall.idLabel.text, wall.typeLabel.text));
+            Assert.Equal(new[] { floor, wall }, room.dampnessList);
+
+            // the wall's reading, in the edit view that its drop opened: 20 is above the threshold
+            EditReading(cc, "20");
+            Assert.True(wall.invalidDampObj.activeSelf);
+            // a tap on the floor's reading opens its edit view: 10 is valid, then Clear makes it normal
+            Tap(cc.cam.WorldToScreenPoint(floor.transform.position));
+            EditReading(cc, "10");
+            Assert.True(floor.validDampObj.activeSelf);
+            Assert.Equal(10f, floor.dampnessData.reading);
+            Tap(cc.cam.WorldToScreenPoint(floor.transform.position));
+            cc.dampnessHandler.dampnessEditView.clearBtn.onClick.Invoke();
+            Assert.True(floor.normalDampObj.activeSelf && !floor.validDampObj.activeSelf);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // J27: with building regions on in the sketch preference, Tab shows the region panel; a region made with its New
+    // button is the focused one, and a room drawn then joins it (with its walls): "Building 1" gets the first room,
+    // "Building 2" the second; a wall of the first, tapped in the plan, is linked to "Building 2" from the panel's link
+    // list. In Calculate, focusing a region in the panel filters the area totals to its rooms.
+    [Fact]
+    public void RegionsLinkRoomsAndWallsAndFilterTheAreaTotals()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            try
+            {
+                MainSystem.userPrefs.GetDataFromJSONString("{\"GlobalSetting\":[{\"EnableBuildingRegion\":\"Yes\"}],"
+                    + "\"MeasurementTypes\":[{\"TypeName\":\"NIA\"}],\"AreaTypes\":[{\"AreaName\":\"Net Internal Area\",\"MeasurementType\":\"NIA\",\"OrderId\":\"1\"}],"
+                    + "\"LayerNames\":[{\"LayerName\":\"Floor Areas\",\"AreaTypes\":[\"Net Internal Area\"]}]}");
+                QueuedPopupViews.CloseAll();
+                Input.SetKey(KeyCode.Tab, true);
+                Host.Step(1);
+                Input.SetKey(KeyCode.Tab, false);
+                Host.Step(1);
+                RegionUIView panel = Object.FindObjectOfType<RegionUIView>(true);
+                Assert.True(panel.gameObject.activeInHierarchy);
+                APEXButton Button(string name) => panel.GetComponentsInChildren<APEXButton>(true).Single(x => x.name == name);
+                TMPro.TMP_Dropdown focus = panel.GetComponentsInChildren<TMPro.TMP_Dropdown>(true).Single(d => d.name == "FocusedRegion");
+                TMPro.TMP_Dropdown linkList = panel.GetComponentsInChildren<TMPro.TMP_Dropdown>(true).Single(d => d.name == "SelectedRegionLink");
+                foreach ((string name, float x) in new[] { ("Building 1", 0f), ("Building 2", 6f) })
+                {
+                    Button("NewRegion").onClick.Invoke();
+                    panel.GetComponentsInChildren<TMPro.TMP_InputField>(true).Single(f => f.name == "NameField").text = name;
+                    Button("AcceptEdit").onClick.Invoke();
+                    Host.Step(1);
+                    AppRun.Room(x, 0f, x == 0f ? 4f : 3f, 3f);
+                }
+                Assert.Equal(new[] { "NONE", "Building 1", "Building 2" }, focus.options.Select(o => o.text));
+                BuildingRegion one = BuildingRegion.Find("Building 1"), two = BuildingRegion.Find("Building 2");
+                ArchRoom a = cc.currentStorey.FindRoom(new Vector3(2f, 0f, 1.5f)), b = cc.currentStorey.FindRoom(new Vector3(7.5f, 0f, 1.5f));
+                Assert.Equal(new[] { one }, a.GetRegions());
+                Assert.Equal(new[] { two }, b.GetRegions());
+                Assert.All(Walls(cc.currentStorey).Where(w => w.startPt.x < 5f), w => Assert.Contains(one, w.GetRegions()));
+
+                // the first room's south wall tapped, linked to "Building 2" too
+                Wall south = Walls(cc.currentStorey).First(w => w.startPt.x < 5f && w.startPt.z < 0.5f && w.endPt.z < 0.5f);
+                Tap(cc.sketch.structure.mainCamera.WorldToScreenPoint((south.startPt + south.endPt) / 2f));
+                Assert.True(linkList.gameObject.activeInHierarchy);
+                Assert.Equal(new[] { "SELECT A REGION", "Building 1", "Building 2", "REMOVE ALL" }, linkList.options.Select(o => o.text));
+                linkList.value = 2;
+                Host.Step(2);
+                Assert.Equal(new[] { one, two }, south.GetRegions());
+
+                // Calculate: both rooms in the net internal area (as a tap on each with the group picked adds them)
+                ModeScreensTests.Click(Toolbar.self.calculateModeButton);
+                AreaEntryView nia = MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Single();
+                nia.toggle.isOn = true;
+                Host.Step(2);
+                a.SelectRelatedAreas(nia.group, false, true, false);
+                b.SelectRelatedAreas(nia.group, false, true, false);
+                Host.Step(5);
+                float both = nia.group.totalArea;
+                Assert.InRange(both, 11f + 8f, 12.5f + 9f);
+                focus.value = 1;
+                Host.Step(3);
+                Assert.Same(one, MainSystem.buildingRegion.current);
+                Assert.InRange(nia.group.totalArea, 11f, 12.5f);       // the first room only: 3.9 m x 2.9 m
+                focus.value = 0;
+                Host.Step(3);
+                Assert.Equal(both, nia.group.totalArea, 3);
+                AppRun.NoException(log);
+            }
+            finally { MainSystem.userPrefs.GetDataFromJSONString("{}"); }
+        }, newScene: true);
+    }
+
+    // J23: a bay window from the Windows tab goes into the south wall of the plan and is built as a bay: its 3D builder
+    // with the bay's node under the window and its three sections.
+    [Fact]
+    public void BayWindowFromTheWindowsTab()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            Wall south = Walls(cc.currentStorey).First(w => w.startPt.z < 0.5f && w.endPt.z < 0.5f);
+            Opening bay = OpeningsCatalogueTests.Insert(cc, south, POType.WINDOW, "!res-windows/bay");
+            Host.Step(5);
+            Assert.Equal("bay", bay.window.type.id);
+            BayWindow3DBuilder builder = bay.window.bayWindow;
+            Assert.NotNull(builder);
+            Assert.Same(bay.window.transform, builder.bayObjectNode.parent);
+            Assert.Equal(3, builder.subPanelCount);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // Types the reading into the edit view and saves it, without a new time stamp ("No" on the popup that asks).
+    static void EditReading(CameraController cc, string reading)
+    {
+        DampnessEditView view = cc.dampnessHandler.dampnessEditView;
+        Assert.True(view.gameObject.activeInHierarchy);
+        view.readingInputField.inputField.text = reading;
+        view.readingInputField.inputField.onEndEdit.Invoke(reading);
+        view.saveBtn.onClick.Invoke();
+        Host.Step(2);
+        Assert.Contains(PopupUtility.instance.GetComponentsInChildren<Text>(), t => t.text == "Do you want to update the time stamp");
+        PopupUtility.instance.GetComponentsInChildren<Text>().Single(t => t.text == "No").GetComponentInParent<Button>().onClick.Invoke();
+        Host.Step(2);
+    }
+
+    static void Tap(Vector3 screen)
+    {
+        Input.SetMousePosition(screen);
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        Input.SetMouseButton(0, false);
+        Host.Step(3);
+    }
+
+    // The aerial view over a 6 m x 4 m room, out of the sketch as the toolbar's mode menu does it.
+    static ArchRoom AerialOverRoom(CameraController cc)
+    {
+        AppRun.Room(0f, 0f, 6f, 4f);
+        cc.SetSketchActive(false);
+        Host.Step(5);
+        cc.AerialMode();
+        Host.Step(60);
+        QueuedPopupViews.CloseAll();
+        return cc.ForEachRoom(null, false);
+    }
+
+    static APEXToggle[] Tabs(CameraController cc) =>
+        cc.newCanvas.GetComponentsInChildren<APEXToggle>(true).Where(t => t.name.StartsWith("POTab") && t.gameObject.activeInHierarchy).ToArray();
+
+    static List<Wall> Walls(Storey storey)
+    {
+        var walls = new List<Wall>();
+        for (Wall w = storey.firstWall; w != null; w = w.nextWall)
+            walls.Add(w);
+        return walls;
+    }
+}
