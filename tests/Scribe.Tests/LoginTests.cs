@@ -27,12 +27,14 @@ public class LoginTests
                 Assert.False(MainSystem.login.API.isServerValidSession);
 
                 LogIn(ServerRun.Password, () => MainSystem.login.API.isServerValidSession);
+                Synced(log, 1);
                 Assert.Equal(ServerRun.User, MainSystem.login.currentSession.username);
                 Assert.Equal(1, MainSystem.login.currentUserId);
                 Assert.False(view.popup.isShown);
 
                 Restart();      // the remembered user is logged in without the view
                 StepUntil(() => MainSystem.login.API.isServerValidSession);
+                Synced(log, 2);
                 Assert.Equal(1, MainSystem.login.currentUserId);
                 Assert.False(Object.FindObjectOfType<LoginView>().popup.isShown);
 
@@ -57,7 +59,8 @@ public class LoginTests
             AppRun.Started((cc, log) =>
             {
                 LogIn(ServerRun.Password, () => MainSystem.login.API.isServerValidSession);
-                StepUntil(() => cc.settings.isApplied && MainSystem.userPrefs.floorNames != null);
+                Synced(log, 1);
+                Assert.True(cc.settings.isApplied);
                 UserPreference prefs = MainSystem.userPrefs;
                 Assert.Equal(new[] { "Bedroom", "Kitchen", "Living", "Bathroom" }, prefs.roomTypes.Select(t => t.name));
                 Assert.Equal(new[] { "Gross Internal Area", "Net Internal Area" }, prefs.areaTypes.Select(t => t.model.areaName));
@@ -162,6 +165,17 @@ public class LoginTests
         Scenes.Register();
         SceneManager.LoadScene(Scenes.Splash);
         Host.Step(5);
+    }
+
+    // Waits for the end of the n-th sync with the server after a login (what it awaits would outlive the run).
+    static void Synced(System.IO.StringWriter log, int n)
+    {
+        StepUntil(() => Count(log, "User Sync successfully") >= n && Count(log, @"rofiles[^\n]* time \d") >= n);
+    }
+
+    static int Count(System.IO.StringWriter log, string line)
+    {
+        return System.Text.RegularExpressions.Regex.Matches(log.ToString(), line).Count;
     }
 
     // Runs frames until done (the server answers in real time), at most 20 s.
