@@ -141,10 +141,11 @@ namespace UnityEngine
             quitCancelled = true;
         }
 
-        /// <summary>Calls a function of the web page that holds a WebGL player; there is no page here, so nothing happens.</summary>
+        /// <summary>Calls a function of the web page that holds a WebGL player; there is no page here: the call is logged.</summary>
         [Obsolete("Application.ExternalCall is deprecated. See https://docs.unity3d.com/Manual/webgl-interactingwithbrowserscripting.html for alternatives.")]
         public static void ExternalCall(string functionName, params object[] args)
         {
+            Debug.Log("Application.ExternalCall: " + functionName + "(" + string.Join(", ", args ?? new object[0]) + ")");
         }
 
         /// <summary>Opens nothing here: the URL is logged.</summary>

@@ -43,8 +43,8 @@ namespace Walkthrough2D.Preview
             storeyStructure.isActive = true;
 
             surfaceReferences.Generate(storeyStructure);
-            openingReferences.Generate(storeyStructure);
             new CreateHolders("Storey-Holder-" + storey.name, true, true).Generate(storeyStructure);
+            openingReferences.Generate(storeyStructure);     // after the holders: the openings' references go into them
             holderChildren.Generate(storeyStructure);
 
             // the storey holder belongs to the preview; the shared cameras stay with the preview holder
