@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -143,6 +144,48 @@ public class SceneFilesTests
             MainSystem.hasOpenLocal = oldOpenLocal;
             FullScreenModeButtons.quitConfirmation = false;
             FullScreenModeButtons.isModified = false;
+        }
+    }
+    // J7 + J45 online (the server running): Save asks for the property's address first: a postcode typed into the
+    // AddressPropertyPopup lists Loqate's addresses, one picked and saved, then the save popup names the scene.
+    [Fact]
+    public void SaveOnlineAsksForTheAddressFirst()
+    {
+        string oldKey = Environment.GetEnvironmentVariable("LOQATE_KEY");
+        Environment.SetEnvironmentVariable("LOQATE_KEY", "SC11-RB22-DE33-MO44");     // the server's Loqate/Keys.txt
+        try
+        {
+            using (ServerRun server = ServerRun.Start())
+            AppRun.Started((cc, log) =>
+            {
+                int start = log.ToString().Length;      // (the start logs the missing Resources of the login view: another issue's)
+                Host.Step(2);       // CameraController's Start (AppRun's newScene comes a frame early after a server's answer)
+                cc.ApplyUserSettings();
+                cc.StartNewScene();
+                Host.Step(60);
+                AppRun.Room(0f, 0f, 4f, 3f);
+                QueuedPopupViews.CloseAll();
+                Click("Save");
+                AddressPopupModelView address = UnityEngine.Object.FindObjectOfType<AddressPopupModelView>();
+                Assert.True(address.gameObject.activeInHierarchy);
+                InputField postcode = address.transform.Find("PostcodeInput").GetComponent<InputField>();
+                postcode.text = "EX1 2AB";
+                Host.Step(60);
+                Toggle first = address.GetComponentsInChildren<Toggle>().First(t => t.GetComponentInChildren<Text>().text.StartsWith("1 Acacia Avenue"));
+                first.isOn = true;
+                Host.Step(2);
+                ClickText(address, "Save");
+                Host.Step(60);
+                Assert.True(MainSystem.addressProperty.hasAssignedAddress);
+
+                SaveAs(cc, "house");
+                Assert.True(File.Exists(cc.GetSceneFile("house")));
+                AppRun.NoException(new StringWriter(new System.Text.StringBuilder(log.ToString().Substring(start))));
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LOQATE_KEY", oldKey);
         }
     }
 }
