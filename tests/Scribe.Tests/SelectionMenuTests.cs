@@ -82,10 +82,10 @@ public class SelectionMenuTests
         }, newScene: true);
     }
 
-    // J31/J33: the south wall's WallCurve item shows its curve handle (Minimap/CurvingWallHandlePrefab), selected; the north
-    // wall's WallHide item hides its meshes.
+    // J31/J33: the south wall's WallCurve item shows its curve handle (Minimap/CurvingWallHandlePrefab), selected;
+    // pressed, held and dragged 60 px south it curves the wall out to there. The north wall's WallHide item hides its meshes.
     [Fact]
-    public void OneWallGetsItsCurveHandleFromTheMenuAndAnotherIsHidden()
+    public void OneWallIsCurvedByItsMenuHandleAndAnotherIsHidden()
     {
         AppRun.Started((cc, log) =>
         {
@@ -96,6 +96,21 @@ public class SelectionMenuTests
             Press("WallCurve");
             Widget handle = Assert.Single(sketch.widgets, w => w.type == WidgetType.CurveHandle);
             Assert.Same(handle.GetSelectable(), Assert.Single(sketch.selectedObjects));
+            Vector3 from = Screen(cc, handle.GetPos());
+            Input.SetMousePosition(from);
+            Input.SetMouseButton(0, true);
+            Host.Step(20);      // held, then dragged 60 px south
+            for (int i = 1; i <= 5; i++)
+            {
+                Input.SetMousePosition(from + new Vector3(0f, -12f * i, 0f));
+                Host.Step(1);
+            }
+            Input.SetMouseButton(0, false);
+            Host.Step(3);
+            float metres = 60f / (Screen(cc, Vector3.right).x - Screen(cc, Vector3.zero).x);
+            Assert.True(south.IsCurved());
+            Assert.Equal(handle.GetPos().z, south.wallVecs[0].arcMidPt.z, 1);    // the handle follows the curve's middle
+            Assert.Equal(-0.1f - metres, south.wallVecs[0].arcMidPt.z, 1);
             TapAt(cc, north, 0.5f);
             Press("WallHide");
             Assert.All(north.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));

@@ -840,6 +840,7 @@ public partial class Wall : BaseObject, Directable {
         }
         firstSide = sides[0];
         SetWallVecSides();
+        if (!IsCurved()) UpdateStableSidePoints();      // a straight wall's stable side is its side: a curve starts from it
 
         for (int e = 0; e < 2; e++)
         {
