@@ -285,4 +285,94 @@ public partial class PlanSketchEditTests
             finally { MainSystem.userPrefs.GetDataFromJSONString("{}"); ClearEmptyGridPool(); }
         }, newScene: true);
     }
+
+    // The Notes panel's "New Custom Note" card clicked, the title and text typed in its popup (UI_v2/EditCustomNote)
+    // and applied: a card of that note joins the panel.
+    static DragNote NewCustomNote(RoomNoteSettings panel, string title, string content)
+    {
+        panel.transform.Find("NewCustomNote").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Host.Step(10);
+        EditCustomNote popup = Object.FindObjectsOfType<EditCustomNote>().Last(e => e.transform.localScale != Vector3.zero);
+        APEXInputField[] fields = popup.GetComponentsInChildren<APEXInputField>();
+        fields[0].inputField.text = title;
+        fields[1].inputField.text = content;
+        popup.transform.Find("Apply").GetComponent<APEXButton>().onClick.Invoke();
+        Host.Step(10);
+        return panel.GetComponentsInChildren<DragNote>().Single(d => d.noteData.title == title);
+    }
+
+    // A card pressed, dragged onto the plan and let go there (the card gets the pointer's drag events).
+    static void DropCard(CameraController cc, DragNote card, Vector3 at)
+    {
+        PointerEventData drag = new PointerEventData(EventSystem.current);
+        Input.SetMousePosition(card.transform.position);        // an overlay canvas: world is screen
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        card.OnBeginDrag(drag);
+        Host.Step(1);
+        Input.SetMousePosition(Screen(cc, at));
+        card.OnDrag(drag);
+        Host.Step(1);
+        card.OnDrag(drag);
+        Host.Step(1);
+        Input.SetMouseButton(0, false);
+        card.OnEndDrag(drag);
+        Host.Step(3);
+    }
+
+    // J36: from the toolbar's Notes menu two custom notes are made and dragged onto the room; the first tapped (selected)
+    // and tapped again opens its text in the edit popup, where a new text is applied; the second tapped and deleted with
+    // the Delete key. Saved to a local file, a new scene, and the file read back: the edited note is there, alone.
+    [Fact]
+    public void NotesDraggedFromTheNotesPanelAreEditedDeletedAndSaved()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            // Note2DView keeps the prefab it loaded in a static that outlives an app run; the test host destroys it.
+            typeof(Note2DView).GetField("_prefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            DrawRoom(cc);
+            QueuedPopupViews.CloseAll();        // the first run's "No Internet Connection"
+            Host.Step(10);
+            Toolbar.roomNoteMenu.apexButton.onClick.Invoke();
+            Host.Step(5);
+            RoomNoteSettings panel = RoomNoteSettings.instance;
+            Assert.True(panel.gameObject.activeInHierarchy);
+            DropCard(cc, NewCustomNote(panel, "Boiler", "Check the flue"), new Vector3(0.8f, 0f, 0.8f));
+            DropCard(cc, NewCustomNote(panel, "Window", "Cracked pane"), new Vector3(3.2f, 0f, 2.2f));
+            Assert.Equal(2, MainSystem.sceneNotes.Notes.Count());
+
+            Tap(Screen(cc, new Vector3(0.8f, 0f, 0.8f)));
+            Assert.Equal("Boiler", MainSystem.sceneNotes.selectedNote.info.title);
+            Tap(Screen(cc, new Vector3(0.8f, 0f, 0.8f)));
+            Host.Step(10);
+            EditCustomNote popup = Object.FindObjectsOfType<EditCustomNote>().Last(e => e.transform.localScale != Vector3.zero);
+            APEXInputField content = popup.GetComponentsInChildren<APEXInputField>().Last();
+            Assert.Equal("Check the flue", content.inputField.text);
+            content.inputField.text = "Flue replaced";
+            popup.transform.Find("Apply").GetComponent<APEXButton>().onClick.Invoke();
+            Host.Step(10);
+
+            Tap(Screen(cc, new Vector3(3.2f, 0f, 2.2f)));
+            Assert.Equal("Window", MainSystem.sceneNotes.selectedNote.info.title);
+            Press(KeyCode.Delete);
+            Note kept = Assert.Single(MainSystem.sceneNotes.Notes);
+            Assert.Equal("Flue replaced", kept.notes2DView.noteContent.text);
+
+            cc.saveSceneController.SaveBlankScene("notes");     // the local save (no server)
+            Host.Step(2);
+            cc.StartNewScene();
+            Host.Step(5);
+            Assert.Empty(MainSystem.sceneNotes.Notes);
+            ApexFormat io = new ApexFormat(Vector3.zero);
+            Assert.True(io.StartLoad(CameraController.GetScenesFolder() + "/notes.apex3d"));
+            Assert.True(io.ReadVersion());
+            Assert.True(io.Read(ReadType.Full, new List<string>()));
+            io.Close();
+            Host.Step(3);
+            Note read = Assert.Single(MainSystem.sceneNotes.Notes);
+            Assert.Equal(("Boiler", "Flue replaced"), (read.info.title, read.info.content));
+            Assert.NotNull(read.room);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
 }

@@ -45,6 +45,7 @@ namespace UnityEngine
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             if (rect == null) return false;
+            if (rect.lossyScale.x == 0f || rect.lossyScale.y == 0f) return false;     // scaled to nothing (a closed popup): covers no point
             Vector2 local;
             if (!ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out local)) return false;
             return rect.rect.Contains(local);

@@ -82,6 +82,7 @@ namespace Walkthrough2D
 
             AddSection("Recent Notes", sceneNotes.recentNotes);
             AddSection("Custom Notes", sceneNotes.customOptions);
+            AddNewCustomCard();
             foreach (var group in sceneNotes.portalOptions)
             {
                 AddSection(group.Key.type, group.Value);
@@ -122,6 +123,19 @@ namespace Walkthrough2D
             }
 
             entries.Add(entry);
+        }
+
+        // The card that makes a custom note: its text typed in the edit popup, it joins the custom notes' cards.
+        void AddNewCustomCard()
+        {
+            AddEntry("New Custom Note", null);
+            GameObject card = entries[entries.Count - 1];
+            card.name = "NewCustomNote";
+            card.AddComponent<Button>().onClick.AddListener(() => EditCustomNote.ShowAsPanelEdit(info =>
+            {
+                sceneNotes.customOptions.Add(info);
+                Refresh();
+            }, new NoteInfo(false, "Custom", "", "", "#000000", "#FFFF00")));
         }
 
         void ClearEntries()
