@@ -9,7 +9,7 @@ using Xunit;
 // Editing a plan drawn in the sketch as a user draws it (press, hold and drag), after a new scene: a corner handle
 // (J33), dimension labels (J34), room labels (J35), notes (J36), undo of a delete (J37/J38) and drawing after a door.
 [Collection("Host")]
-public partial class PlanSketchEditTests
+public class PlanSketchEditTests
 {
     static Vector3 Screen(CameraController cc, Vector3 world) => cc.sketch.structure.mainCamera.WorldToScreenPoint(world);
 
