@@ -134,7 +134,7 @@ namespace Scribe.Example
             VRController vr = camera.AddComponent<VRController>();
             GameObject thumbnailCamera = Child("ThumbnailCamera", camera.transform, typeof(Camera));
             GameObject dimensionCamera = Child("DimensionCamera", mainCamera.transform, typeof(Camera));     // draws the 3D dimension labels
-            GameObject widgets = Child("Widgets", camera.transform);
+            GameObject widgets = Root("Widgets", roots);     // in world space: the widgets set their localPosition to world points
             GameObject movingArrows = Child("MovingArrowWidgets", widgets.transform);
             GameObject turningArrows = Child("TurningArrowWidgets", widgets.transform);
 
@@ -154,7 +154,13 @@ namespace Scribe.Example
             cc.moveWallWidget = Child("MoveWallWidget", widgets.transform);
             cc.startWallWidget = Child("StartWallWidget", widgets.transform);
             cc.endWallWidget = Child("EndWallWidget", widgets.transform);
-            cc.rotationWidget = Child("RotationWidget", widgets.transform);
+            cc.rotationWidget = Child("RotationWidget", widgets.transform, typeof(MeshFilter), typeof(MeshRenderer));
+            cc.rotationWidget.tag = "RotationWidget";
+            RotationWidget ring = cc.rotationWidget.AddComponent<RotationWidget>();     // its ring and the two shadows under it
+            ring.innerShadow = Child("InnerShadow", cc.rotationWidget.transform, typeof(MeshFilter), typeof(MeshRenderer)).transform;
+            ring.outerShadow = Child("OuterShadow", cc.rotationWidget.transform, typeof(MeshFilter), typeof(MeshRenderer)).transform;
+            foreach (MeshRenderer r in cc.rotationWidget.GetComponentsInChildren<MeshRenderer>(true))
+                r.sharedMaterial = new Material(Shader.Find("Standard")) { name = r.name };
             cc.movingRoomsWidget = Child("MovingRoomsWidget", widgets.transform);
             cc.movingArrowWidgets = movingArrows;
             cc.forwardWidget = Arrow("ForwardWidget", movingArrows.transform);

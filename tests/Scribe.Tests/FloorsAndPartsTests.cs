@@ -79,6 +79,10 @@ public class FloorsAndPartsTests
         return obj;
     }
 
+    // J28/J24/J29: with the catalogue from the server, the place-objects panel has its Stairs, Pillars and Furniture
+    // tabs; straight stairs, a square pillar, a sofa and a bed dragged from them into the aerial view land where they
+    // were dropped, the furniture's downloaded models in place of the placeholder cubes. The pillar is then selected,
+    // moved, turned with its rotation ring (84 degrees snap to 90) and made wider in the selection menu's Resize.
     [Fact]
     public void CatalogueTabsPlaceStairsColumnAndFurniture()
     {
@@ -112,6 +116,45 @@ public class FloorsAndPartsTests
             Assert.True(stairs.GetComponent<ObjectInfo>().GetStairs().numSteps > 0);
             Assert.True(Utils.GetObjectMesh(column.GetComponent<ObjectInfo>().GetColumn().transform.GetChild(0).gameObject, false).vertexCount > 0);
             Assert.Equal(new[] { "sofa" }, sofa.transform.GetChild(0).Cast<Transform>().Select(t => t.name));
+
+            // the column tapped (selected), then pressed on it and dragged 1 m west
+            Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();       // the panel closed
+            Host.Step(2);
+            Tap(FreePointOn(cc, column));
+            Host.Step(20);
+            Assert.Same(column, cc.selectedObj);
+            Drag(FreePointOn(cc, column), Screen(4.8f, 0.5f), Screen(4.5f, 0.5f), Screen(4.2f, 0.5f), Screen(4f, 0.5f));
+            Host.Step(20);
+            Assert.InRange(column.transform.position.x, 3.9f, 4.4f);
+            Assert.Equal(0.5f, column.transform.position.z, 1);
+
+            // tapped off and on again, its rotation ring dragged round by 84 degrees: turned by a quarter (snapped to 90 degrees)
+            for (int i = 0; i < 2; i++)
+            {
+                Tap(FreePointOn(cc, column));
+                Host.Step(20);
+            }
+            Assert.True(cc.rotationWidget.activeSelf);
+            Vector3 c = column.transform.position;
+            float y = cc.rotationWidget.transform.position.y;
+            Drag(Enumerable.Range(0, 8).Select(i => cc.cam.WorldToScreenPoint(new Vector3(c.x + 0.45f * Mathf.Cos(Mathf.Deg2Rad * (90f + 12f * i)), y, c.z + 0.45f * Mathf.Sin(Mathf.Deg2Rad * (90f + 12f * i))))).ToArray());
+            Host.Step(5);
+            Assert.Equal(270f, column.transform.eulerAngles.y, 1);
+
+            // the selection menu's Resize: 0.5 typed as its width makes the column 0.5 m wide (ResizeHandler keeps the
+            // app's CameraController in a static, which outlives the test host's earlier runs: it is this run's here)
+            typeof(ResizeHandler).GetField("cameraController", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, cc);
+            SelectElementViewHandler resize = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName("Resize");
+            Assert.True(resize.openerToggle.gameObject.activeInHierarchy);
+            resize.openerToggle.isOn = true;
+            Host.Step(30);      // the menu's opening animation
+            InputField width = Object.FindObjectsOfType<InputField>().Single(f => f.transform.parent.name == "WIDTH");
+            Assert.Equal("0.30", width.text);
+            width.text = "0.5";
+            width.onEndEdit.Invoke("0.5");
+            Host.Step(5);
+            Assert.Equal(new Vector3(0.5f, 2.4f, 0.3f), column.GetComponent<ObjectInfo>().dimensions);
+            Assert.Equal(0.5f, Utils.GetObjectMesh(column.GetComponent<ObjectInfo>().GetColumn().transform.GetChild(0).gameObject, false).bounds.size.x, 3);
             AppRun.NoException(log);
         }, newScene: true);
     }
@@ -254,6 +297,34 @@ public class FloorsAndPartsTests
         Assert.Contains(PopupUtility.instance.GetComponentsInChildren<Text>(), t => t.text == "Do you want to update the time stamp");
         PopupUtility.instance.GetComponentsInChildren<Text>().Single(t => t.text == "No").GetComponentInParent<Button>().onClick.Invoke();
         Host.Step(2);
+    }
+
+    // A screen point on the object that the selection panel beside it leaves free, as a user would press it.
+    static Vector3 FreePointOn(CameraController cc, GameObject obj) =>
+        Enumerable.Range(0, 24).Select(i => cc.cam.WorldToScreenPoint(obj.transform.position + Vector3.up * (0.1f * i)))
+            .First(p => UiUnder(p) == "" && Physics.Raycast(cc.cam.ScreenPointToRay(p), out RaycastHit h) && CameraController.GetMainObject(h.collider.gameObject) == obj);
+
+    static string UiUnder(Vector3 p)
+    {
+        var d = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = p };
+        var l = new List<UnityEngine.EventSystems.RaycastResult>();
+        UnityEngine.EventSystems.EventSystem.current.RaycastAll(d, l);
+        return string.Join(",", l.Select(r => r.gameObject.name + "<" + r.gameObject.transform.parent?.name + "<" + r.gameObject.transform.parent?.parent?.name));
+    }
+
+    // Presses at the first point, held, moves through the others and releases at the last.
+    static void Drag(params Vector3[] points)
+    {
+        Input.SetMousePosition(points[0]);
+        Input.SetMouseButton(0, true);
+        Host.Step(2);
+        foreach (Vector3 p in points.Skip(1))
+        {
+            Input.SetMousePosition(p);
+            Host.Step(2);
+        }
+        Input.SetMouseButton(0, false);
+        Host.Step(3);
     }
 
     static void Tap(Vector3 screen)
