@@ -68,7 +68,7 @@ public class POController : MonoBehaviour
 
     #region Show & Hide
 
-    // Nothing in the app calls Intialize: the panel sets itself up under the main canvas on first use.
+    // Intialize runs when the catalogue has arrived (FinishLoadingObjectIds); used before that, the panel sets itself up here.
     void EnsureInitialized()
     {
         if (_poFurniture == null)
