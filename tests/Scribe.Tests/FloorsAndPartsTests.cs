@@ -261,7 +261,7 @@ public class FloorsAndPartsTests
                 Assert.Equal(both, nia.group.totalArea, 3);
                 AppRun.NoException(log);
             }
-            finally { MainSystem.userPrefs.GetDataFromJSONString("{}"); }
+            finally { MainSystem.userPrefs.Clear(); }     // the preference outlives the app run (showBuildingRegion would stay on)
         }, newScene: true);
     }
 
