@@ -73,7 +73,8 @@ public class SelectionMenuManager : MonoBehaviour
 	{
 		GameObject root = NewNode("SelectionMenu", null);
 		GameObject panel = NewNode("SelectionObjectPanel", root.transform);
-		NewNode("ButtonGroup", panel.transform).AddComponent<ToggleGroup>();
+		panel.GetComponent<RectTransform>().pivot = new Vector2(0f, 1f);     // the opener toggles stand right of and below the panel's position
+		NewNode("ButtonGroup", panel.transform).AddComponent<ToggleGroup>().allowSwitchOff = true;     // no opener is on until tapped
 		GameObject dropdownPanel = NewNode("SelectionDropDownPanel", panel.transform);
 		APEXDropdown dropdown = NewNode("SelectionDropdown", dropdownPanel.transform).AddComponent<APEXDropdown>();
 		dropdown.captionText = NewNode("Label", dropdown.transform).AddComponent<Text>();
