@@ -73,7 +73,7 @@ public class SelectionMenuManager : MonoBehaviour
 	{
 		GameObject root = NewNode("SelectionMenu", null);
 		GameObject panel = NewNode("SelectionObjectPanel", root.transform);
-		NewNode("ButtonGroup", panel.transform).AddComponent<ToggleGroup>();
+		NewNode("ButtonGroup", panel.transform).AddComponent<ToggleGroup>().allowSwitchOff = true;      // all off until one is pressed
 		GameObject dropdownPanel = NewNode("SelectionDropDownPanel", panel.transform);
 		APEXDropdown dropdown = NewNode("SelectionDropdown", dropdownPanel.transform).AddComponent<APEXDropdown>();
 		dropdown.captionText = NewNode("Label", dropdown.transform).AddComponent<Text>();

@@ -229,8 +229,11 @@ public class SelectionMenuDelegate3D : MonoBehaviour
 			return selectionView.selectionPanelPosition;
 		Camera camera = cc.mCamera;
 		Vector3 screen = camera.WorldToScreenPoint(_objectBBox.center);
-		Vector3 corner = camera.WorldToScreenPoint(_objectBBox.max);
-		float x = Mathf.Max(screen.x, corner.x) + PANEL_OFFSET * UIHelper.dpiRatio;
+		float right = screen.x;     // the right-most of the box's corners on the screen, whichever way it is seen
+		Vector3 min = _objectBBox.min, max = _objectBBox.max;
+		for (int i = 0; i < 8; i++)
+			right = Mathf.Max(right, camera.WorldToScreenPoint(new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z)).x);
+		float x = right + PANEL_OFFSET * UIHelper.dpiRatio;
 		x = Mathf.Clamp(x, 0f, Screen.width - selectionView.openerTogglesViewSize.x * 2f);
 		float y = Mathf.Clamp(screen.y, 0f, Screen.height);
 		return new Vector3(x, y, 0f);
