@@ -74,7 +74,7 @@ public class SelectionMenuManager : MonoBehaviour
 		GameObject root = NewNode("SelectionMenu", null);
 		GameObject panel = NewNode("SelectionObjectPanel", root.transform);
 		panel.GetComponent<RectTransform>().pivot = new Vector2(0f, 1f);     // the opener toggles stand right of and below the panel's position
-		NewNode("ButtonGroup", panel.transform).AddComponent<ToggleGroup>().allowSwitchOff = true;     // no opener is on until tapped
+		NewNode("ButtonGroup", panel.transform).AddComponent<ToggleGroup>().allowSwitchOff = true;      // all off until one is pressed
 		GameObject dropdownPanel = NewNode("SelectionDropDownPanel", panel.transform);
 		APEXDropdown dropdown = NewNode("SelectionDropdown", dropdownPanel.transform).AddComponent<APEXDropdown>();
 		dropdown.captionText = NewNode("Label", dropdown.transform).AddComponent<Text>();
