@@ -534,6 +534,9 @@ namespace UnityEngine
         AssetBundle m_Bundle;
         bool m_BundleRead;
 
+        // As in Unity, a request is not done in the frame that made it (a refused one would otherwise be).
+        readonly int m_Frame = Time.frameCount;
+
         public WWW(string url)
         {
             this.url = url;
@@ -561,7 +564,7 @@ namespace UnityEngine
 
         public string url { get; private set; }
 
-        public override bool keepWaiting { get { return !m_Request.IsDoneWithinFrame(); } }
+        public override bool keepWaiting { get { return Time.frameCount == m_Frame || !m_Request.IsDoneWithinFrame(); } }
 
         public bool isDone { get { return m_Request.isDone; } }
 
