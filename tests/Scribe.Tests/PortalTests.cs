@@ -61,6 +61,10 @@ public class PortalTests
             AppRun.Started((cc, log) =>
             {
                 int start = log.ToString().Length;      // (the start logs the missing Resources of the login view: another issue's)
+                Host.Step(2);       // CameraController's Start (AppRun's newScene comes a frame early after a server's answer)
+                cc.ApplyUserSettings();
+                cc.StartNewScene();
+                Host.Step(60);
                 Page("ReceivedCheckIfPortal", "true");
                 Page("ReceivedPortalUserPROD", "1~false~false");     // the portal's user 1 (the server's sample user)
                 Page("OpenSketchFileBase64", "{\"Filename\":\"Sample House.apex3d\",\"Base64\":\"" + Convert.ToBase64String(sketch) + "\"}");
@@ -77,7 +81,7 @@ public class PortalTests
                 Assert.Contains("Floor Areas", File.ReadAllText(JSONExporter.exportFilePath));
                 Assert.True(log.ToString().Contains("Application.ExternalCall: ExportComplete(" + JSONExporter.exportFilePath + ", "), Errors(log));
                 AppRun.NoException(new StringWriter(new System.Text.StringBuilder(log.ToString().Substring(start))));
-            }, newScene: true);
+            });
         }
         finally
         {
