@@ -112,7 +112,8 @@ namespace Scribe.Example
             Ui("SceneName", sceneNamePanel.transform, typeof(TextExtension));
             Ui("FloorName", sceneNamePanel.transform, typeof(TextExtension));
             Object.Instantiate(Prefab("BottomUI"), canvas.transform).name = "BottomUI";
-            Ui("OnScreenKeyboard", canvas.transform, typeof(OnScreenKeyboard));
+            GameObject keyboard = Ui("OnScreenKeyboard", canvas.transform, typeof(OnScreenKeyboard));
+            Ui("Text", Ui("Key 53", keyboard.transform, typeof(Image), typeof(Button)).transform, typeof(Text));     // its enter key, which label edits relabel
             GameObject walkButton = Ui("WalkButton", canvas.transform, typeof(Image), typeof(Button));
             GameObject stopButton = Ui("StopButton", canvas.transform, typeof(Image), typeof(Button));
             GameObject fpsText = Ui("FPSText", canvas.transform, typeof(Text));

@@ -252,16 +252,20 @@ public class PlanSketchEditTests
         typeof(SelectElementViewHandler).GetField("_emptyGridPool", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
 
     // J35: the room's label tapped twice opens its name for editing (with the tick and cross buttons of
-    // UI/TickCrossButtons); "Study" typed and a tap beside the room: the room and its label are named Study.
+    // UI/TickCrossButtons); "Den" typed and a tap beside the room: the room and its label are named Den. Then its
+    // metric size (shown in the sketch by the user's sketch preference) tapped twice: 3.5, Tab, 4.2, Tab typed (Tab adds
+    // the units and the " x ") and a tap beside: the room's size is 3.5 m x 4.2 m.
     [Fact]
-    public void TappingARoomLabelTwiceRenamesTheRoom()
+    public void TappingARoomLabelTwiceRenamesTheRoomAndSetsItsSize()
     {
         AppRun.Started((cc, log) =>
         {
             try
             {
-                ClearEmptyGridPool();       // the room types a signed-in user's sketch preference gives the label's panel
-                MainSystem.userPrefs.GetDataFromJSONString("{\"RoomTypes\":[{\"RoomTypeName\":\"Living\",\"RoomNames\":[\"Lounge\",\"Study\"]}]}");
+                ClearEmptyGridPool();       // the room types and room size display a signed-in user's sketch preference gives
+                MainSystem.userPrefs.prefsLoadedFrame = 0;      // the frame of a load in an earlier app run
+                MainSystem.userPrefs.GetDataFromJSONString("{\"GlobalSetting\":[{\"DisplayRDSketchMode\":\"Yes\",\"RoomDimensionMeasurementType\":\"Metres\"}]," +
+                    "\"RoomTypes\":[{\"RoomTypeName\":\"Living\",\"RoomNames\":[\"Lounge\",\"Study\"]}]}");
                 DrawRoom(cc);
                 RoomLabel label = cc.sketch.structure.selectables.Select(s => s.select).OfType<SelectRoomLabel>()
                     .Select(s => s.iRoomLabel).OfType<RoomLabel>().Single();
@@ -273,16 +277,36 @@ public class PlanSketchEditTests
                 Assert.NotNull(label.GetCrossButton());
                 UnityEngine.UI.InputField field = label.editLabelInputField.inputField;
                 Assert.Equal("Room", field.text);
-                field.text = "Study";
+                field.text = "Den";       // no room type's name: a room type could hide the room's size
+                Host.Step(10);
+                Tap(Screen(cc, new Vector3(8f, 0f, 8f)));
+                Assert.False(label.isEditing);
+                Assert.Equal("Den", label.room.roomName);
+                Assert.Equal("Den", label.labelTMP.text);
+
+                MetricLabel size = label.metricLabel;
+                Vector3 sizeEnd = new Vector3(3f, 0f, 1.5f);     // on the size's text, right of the shorter name
+                Tap(Screen(cc, sizeEnd));
+                Tap(Screen(cc, sizeEnd));
+                Assert.True(size.isEditing);
+                field = size.editLabelInputField.inputField;
+                Assert.Equal("3.80m x 2.80m", field.text);
+                field.text = "3.5";
+                Host.Step(2);
+                Press(KeyCode.Tab);
+                field.text += "4.2";
+                Host.Step(2);
+                Press(KeyCode.Tab);
+                Assert.Equal("3.5m x 4.2m", field.text);
                 Host.Step(10);
                 Tap(Screen(cc, new Vector3(8f, 0f, 8f)));
 
-                Assert.False(label.isEditing);
-                Assert.Equal("Study", label.room.roomName);
-                Assert.Equal("Study", label.labelTMP.text);
+                Assert.False(size.isEditing);
+                Assert.Equal((3.5f, 4.2f), (label.room.metricDimension.width, label.room.metricDimension.height));
+                Assert.Equal("3.50m x 4.20m", size.labelTMP.text);
                 AppRun.NoException(log);
             }
-            finally { MainSystem.userPrefs.GetDataFromJSONString("{}"); ClearEmptyGridPool(); }
+            finally { MainSystem.userPrefs.prefsLoadedFrame = 0; MainSystem.userPrefs.GetDataFromJSONString("{}"); ClearEmptyGridPool(); }
         }, newScene: true);
     }
 

@@ -27,7 +27,7 @@ public class OnScreenKeyboard : MonoBehaviour
 	public void Show(bool show)
 	{
 		isActive = show;
-		gameObject.SetActive(show);
+		transform.localScale = show ? Vector3.one : Vector3.zero;	// hidden, not inactive: label editors relabel its keys while it is hidden
 		if (!show)
 			focus = null;
 	}
