@@ -6,7 +6,8 @@ using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 
 // Reader of the old scene format (.mdl, see CameraController.FinishLoadingMDL): a stream of single values, each
-// written with a BinaryFormatter (bool, int, float, string; null strings end lists), starting with the file version.
+// written with a BinaryFormatter (bool, int, float, string), starting with the file version. A list ends with an empty
+// string (BinaryFormatter can't write a null), which LoadString reads as null, the end that the loaders test for.
 // Vectors, quaternions and colours are their float components in turn; an object is named by its path under the building.
 public class FileStreamer
 {
@@ -65,7 +66,8 @@ public class FileStreamer
 
     public string LoadString()
     {
-        return (string)Deserialize();
+        string value = (string)Deserialize();
+        return value == "" ? null : value;
     }
 
     public float LoadFloat()
@@ -103,7 +105,7 @@ public class FileStreamer
     }
 
     // Reads the path of an object under the building (fixed up by fixPath, if given) and finds it.
-    // False at the end of the list (a null path). True otherwise, with obj null (and an error noted) if it isn't there:
+    // False at the end of the list (an empty path). True otherwise, with obj null (and an error noted) if it isn't there:
     // the object's data still follows and must be read.
     public bool LoadGameObject(out GameObject obj, string context, List<string> errors, Func<string, string> fixPath = null)
     {

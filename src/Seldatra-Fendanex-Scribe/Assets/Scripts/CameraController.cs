@@ -785,7 +785,8 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 	//   "Door", "Window", "Opening": the name of its wall in the storey, startDist, endDist, bottom, top;
 	//     a door then its type, panels on each side, swingLeft, hingeAtStart
 	//   "Object": catalogue url, local position, rotation, size
-	// Stage 2, per object: the paths of the objects it is connected to, up to a null (an object stands on the first)
+	// Each list (storeys, a storey's objects, the objects of stages 2 and 3) ends with an empty string.
+// Stage 2, per object: the paths of the objects it is connected to, up to an empty one (an object stands on the first)
 	// Stage 3, per object: the number of materials, then each material (LoadMaterial)
 
 	public void LoadMdlObject(FileStreamer io, string undoLabel, Storey storey, List<GameObject> allChildren)
@@ -798,7 +799,9 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 				Vector3 end = io.LoadVector3();
 				float thickness = io.LoadFloat();
 				float height = io.LoadFloat();
-				Wall wall = Wall.CreateWall(start, end, thickness, height, storey, 0, -1f, -1);
+				// joined as they are made: CreateJointStructure can't set the sides of walls that have no joints yet
+				WallVec.wallSidesHaveBeenSet = true;
+				Wall wall = Wall.CreateWall(start, end, thickness, height, storey, Wall.Option_SnapBoth, 0.01f, -1);
 				if (wall != null)
 					obj = wall.gameObject;
 				break;
