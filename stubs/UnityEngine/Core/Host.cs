@@ -542,6 +542,7 @@ namespace UnityEngine
                 }
                 Time.s_FixedTime += Time.fixedDeltaTime;
             }
+            TriggerEvents.Step();
 
             s_Phase = Phase.Start;
             RunStarts();

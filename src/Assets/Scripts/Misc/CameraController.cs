@@ -661,7 +661,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 				}
 				else if (controlKeyDown && !shiftKeyDown) {
 					UndoAction.Add(UndoType.ChangeOpening, selectedObj);
-					if (door.numPanels1 >= 1 && door.numPanels2 >= 0) {
+					if (door.numPanels1 >= 1 && door.numPanels2 >= 1) {
 						door.SetType(door.type, door.numPanels1 - 1, door.numPanels2 - 1);
 					}
 					door.Create();
