@@ -112,8 +112,6 @@ namespace Scribe.Example
             Ui("FloorName", sceneNamePanel.transform, typeof(TextExtension));
             Object.Instantiate(Prefab("BottomUI"), canvas.transform).name = "BottomUI";
             Ui("OnScreenKeyboard", canvas.transform, typeof(OnScreenKeyboard));
-            GameObject walkButton = Ui("WalkButton", canvas.transform, typeof(Image), typeof(Button));
-            GameObject stopButton = Ui("StopButton", canvas.transform, typeof(Image), typeof(Button));
             GameObject fpsText = Ui("FPSText", canvas.transform, typeof(Text));
             Text debugText = Ui("DebugText", canvas.transform, typeof(Text)).GetComponent<Text>();
             GameObject dimensionsPanel = Ui("DimensionsPanel", canvas.transform);
@@ -133,9 +131,13 @@ namespace Scribe.Example
             mainCamera.tag = "MainCamera";
             VRController vr = camera.AddComponent<VRController>();
             GameObject thumbnailCamera = Child("ThumbnailCamera", camera.transform, typeof(Camera));
-            GameObject widgets = Child("Widgets", camera.transform);
+            GameObject widgets = Root("Widgets");      // a root at the origin: the app places its widgets by world points
+            roots.Insert(roots.IndexOf(camera), widgets);
             GameObject movingArrows = Child("MovingArrowWidgets", widgets.transform);
             GameObject turningArrows = Child("TurningArrowWidgets", widgets.transform);
+            // The VR gaze controls: looked at, they start and stop the walk (CameraController.WidgetLookedAt)
+            GameObject walkButton = GazeWidget("WalkButton", widgets.transform);
+            GameObject stopButton = GazeWidget("StopButton", widgets.transform);
 
             CameraController cc = camera.AddComponent<CameraController>();
             SetSerialized(cc, "vrRef", vr);
@@ -221,6 +223,16 @@ namespace Scribe.Example
         static GameObject Arrow(string name, Transform parent)
         {
             return Child(name, parent, typeof(MeshFilter), typeof(MeshRenderer), typeof(SphereCollider));
+        }
+
+        // A 3D widget that the VR view's gaze picks: tagged "Widget", on the widget layer, its third material the fill
+        static GameObject GazeWidget(string name, Transform parent)
+        {
+            GameObject go = Arrow(name, parent);
+            go.tag = "Widget";
+            go.layer = LayerMask.NameToLayer("Widgets");
+            go.GetComponent<MeshRenderer>().materials = new[] { new Material(Shader.Find("Standard")), new Material(Shader.Find("Standard")), new Material(Shader.Find("Standard")) };
+            return go;
         }
 
         static GameObject Prefab(string name)
