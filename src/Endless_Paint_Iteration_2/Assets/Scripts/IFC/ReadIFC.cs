@@ -184,7 +184,7 @@ public class ReadIFC : MonoBehaviour {
             if (CreateWall(node, storey))
                 numWalls++;
         }
-        currentStorey = Storey.lowest;
+        CameraController.self.currentStorey = currentStorey = Storey.lowest;
         Utils.Log("ReadIFC: " + url + ": " + storeyNodes.Count + " storeys, " + numWalls + " walls");
         return storeyNodes.Count > 0 || numWalls > 0;
     }
@@ -243,7 +243,7 @@ public class ReadIFC : MonoBehaviour {
         if (height <= 0)
             height = storey.GetCeilingHeight();
         currentStorey = storey;
-        return Wall.CreateWall(startPt, endPt, thickness, height, storey) != null;
+        return Wall.CreateWall(startPt, endPt, thickness, height, storey, Wall.Option_SnapBoth | Wall.Option_FixNeighbouringLocks) != null;
     }
 
     // the total thickness of the material layers given to an element (or -1)
