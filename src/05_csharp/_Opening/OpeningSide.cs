@@ -128,7 +128,7 @@ public class OpeningSide : MonoBehaviour
 
     private Vector3[] FindOpeningMeshPoints(float halfWallExtrudeRatio)
     {
-        if (opening == null || opening.wall == null) return null;
+        if (opening == null || opening.wall == null || side == null) return null;
 
         GetOpeningData(0, 0, out var dValue, out var dValue2, out var sideOffset);
 

@@ -1,0 +1,148 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// Issue 18: holes in a room's floor and ceiling cut, moved and turned in 3D and kept in a saved scene; a window
+// dragged and resized in 3D; F8 on stairs and doors; skirting and cornices through the selection menu.
+[Collection("Host")]
+public class HolesAndDragsTests
+{
+    static List<Wall> Walls()
+    {
+        List<Wall> walls = new List<Wall>();
+        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
+            walls.Add(w);
+        return walls;
+    }
+
+    static void Click(MenuHelper.ItemView item)
+    {
+        item.button.onClick.Invoke();
+        Host.Step(200);     // the items' next-frame calls and the camera's move
+    }
+
+    static void Click(string siteItem)
+    {
+        Toolbar.siteMenu.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == siteItem).onClick.Invoke();
+        Host.Step(30);
+    }
+
+    static void Key(KeyCode key, params KeyCode[] held)
+    {
+        foreach (KeyCode k in held) Input.SetKey(k, true);
+        Input.SetKey(key, true);
+        Host.Step(1);
+        Input.SetKey(key, false);
+        foreach (KeyCode k in held) Input.SetKey(k, false);
+        Host.Step(3);
+    }
+
+    static void Tap(Vector3 world)
+    {
+        Input.SetMousePosition(CameraController.self.mCamera.WorldToScreenPoint(world));
+        Host.Step(1);
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        Input.SetMouseButton(0, false);
+        Host.Step(30);      // the tap's wait for a double click
+    }
+
+    // Presses at one world point and moves to another over ten frames.
+    static void Drag(Vector3 fromWorld, Vector3 toWorld)
+    {
+        Camera cam = CameraController.self.mCamera;
+        Vector3 from = cam.WorldToScreenPoint(fromWorld), to = cam.WorldToScreenPoint(toWorld);
+        Input.SetMousePosition(from);
+        Host.Step(1);
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        for (int i = 1; i <= 10; i++)
+        {
+            Input.SetMousePosition(Vector3.Lerp(from, to, i / 10f));
+            Host.Step(1);
+        }
+        Input.SetMouseButton(0, false);
+        Host.Step(5);
+    }
+
+    static string Outline(HoleObject hole) => string.Join(" ", hole.GetOutline().Select(p => p.ToString("F2")));
+
+    // Types the name into the save popup and presses its Save.
+    static void SaveAs(CameraController cc, string name)
+    {
+        InputField field = cc.saveSceneController.modelView.transform.Find("TargetFileInputField").GetComponent<InputField>();
+        field.text = name;
+        field.onEndEdit.Invoke(name);
+        cc.saveSceneController.modelView.transform.Find("Footer").GetComponentsInChildren<Button>()
+            .First(b => b.GetComponentsInChildren<Text>(true).Any(t => t.text == "Save")).onClick.Invoke();
+        Host.Step(30);
+    }
+
+    // J25, J5-J7: in Aerial, a tap on the room's floor and H cut a hole there; the hole is turned by the rotation widget
+    // and dragged by its body; in Walk, the same on the ceiling; after a mode switch the scene (with a door and a
+    // window) is saved in Aerial and opened again from the scene browser, both holes where they were left.
+    [Fact]
+    public void HolesCutInFloorAndCeilingMovedTurnedSavedAndReopened()
+    {
+        bool oldOpenLocal = MainSystem.hasOpenLocal;
+        MainSystem.hasOpenLocal = true;
+        try
+        {
+            AppRun.Started((cc, log) =>
+            {
+                AppRun.Room(0f, 0f, 4f, 3f);
+                Wall south = Walls().First(w => w.startPt.z < 1f && w.endPt.z < 1f);
+                Wall north = Walls().First(w => w.startPt.z > 2f && w.endPt.z > 2f);
+                OpeningsCatalogueTests.Insert(cc, south, POType.DOOR, "!res-doors/single");
+                OpeningsCatalogueTests.Insert(cc, north, POType.WINDOW, "!res-windows/window");
+                QueuedPopupViews.CloseAll();
+                ArchRoom room = cc.ForEachRoom(null, false);
+
+                Click(Toolbar.self.aerialModeButton);
+                Tap(new Vector3(1.5f, 0f, 1.5f));
+                Assert.Same(room, cc.GetSelectedRoom());
+                Key(KeyCode.H);
+                HoleObject floorHole = Assert.Single(room.customFloorHoles);
+                Assert.Same(floorHole.gameObject, cc.selectedObj);
+                Assert.True(cc.rotationWidget.activeSelf);
+                Drag(new Vector3(2.35f, 0f, 1.5f), new Vector3(2.1f, 0f, 2.1f));
+                Assert.Equal(315f, floorHole.transform.eulerAngles.y, 1);      // turned by 45 degrees
+                Vector3 rim = new Vector3(1.15f, -0.25f, 1.85f);                 // on the inside of its north-west side
+                Drag(rim, rim + new Vector3(0.5f, 0f, 0f));
+                Assert.True(Vector3.Distance(new Vector3(2f, 0f, 1.5f), floorHole.GetWorldCentre()) < 0.01f, floorHole.GetWorldCentre().ToString("F3"));
+
+                Click(Toolbar.self.walkModeButton);
+                Input.SetKey(KeyCode.S, true);      // steps back to see the ceiling's middle
+                for (int n = 0; n < 100 && cc.transform.position.z > 0.8f; n++)
+                    Host.Step(1);
+                Input.SetKey(KeyCode.S, false);
+                Host.Step(30);
+                Tap(new Vector3(2f, 2.4f, 1.8f));
+                Assert.Same(room, cc.GetSelectedRoom());
+                Key(KeyCode.H);
+                HoleObject ceilingHole = Assert.Single(room.customCeilingHoles);
+                Assert.True(Vector3.Distance(new Vector3(2f, 2.4f, 1.8f), ceilingHole.GetWorldCentre()) < 0.01f);
+                string[] holes = { Outline(floorHole), Outline(ceilingHole) };
+
+                Click(Toolbar.self.sketchModeButton);
+                Click(Toolbar.self.aerialModeButton);
+                Click("Save");
+                SaveAs(cc, "holes");
+                Click("New");
+                Assert.Null(cc.ForEachRoom(null, false));
+                Click("Open Local");
+                cc.loadSceneController.modelView.GetComponentsInChildren<Text>().Single(t => t.name == "MainName" && t.text == "holes")
+                    .GetComponentInParent<APEXButton>().onClick.Invoke();
+                Host.Step(60);
+                room = cc.ForEachRoom(null, false);
+                Assert.Equal(holes, new[] { Outline(Assert.Single(room.customFloorHoles)), Outline(Assert.Single(room.customCeilingHoles)) });
+                Assert.Equal(2, Walls().Sum(w => w.openings.Count));
+                Assert.DoesNotContain("Failed to load", log.ToString());
+                AppRun.NoException(log);
+            }, newScene: true);
+        }
+        finally { MainSystem.hasOpenLocal = oldOpenLocal; }
+    }
+}
