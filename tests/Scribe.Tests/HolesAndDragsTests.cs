@@ -145,4 +145,32 @@ public class HolesAndDragsTests
         }
         finally { MainSystem.hasOpenLocal = oldOpenLocal; }
     }
+
+    // J16/J22: in Walk, a tap on the window selects it; dragged by the scale widget's right handle, it widens; dragged by
+    // its pane, it slides along its wall.
+    [Fact]
+    public void AWindowIsDraggedAlongItsWallAndResizedByItsHandlesIn3D()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            Wall north = Walls().First(w => w.startPt.z > 2f && w.endPt.z > 2f);
+            Opening window = OpeningsCatalogueTests.Insert(cc, north, POType.WINDOW, "!res-windows/window");
+            QueuedPopupViews.CloseAll();
+            Click(Toolbar.self.walkModeButton);
+            Vector3 pane = (window.GetWorldStartPt() + window.GetWorldEndPt()) / 2f + Vector3.up * 0.5f;
+            Tap(pane);
+            Assert.Same(window.window.gameObject, cc.selectedObj);
+            Assert.True(cc.scaleWidget.gameObject.activeSelf);
+            Vector3 handle = cc.scaleWidget.faces[(int)ScaleFace.Right].transform.position;      // at the window's end, to the west
+            Drag(handle, handle + Vector3.left * 0.3f);
+            Assert.Equal(1.3f, window.ArcWidth(), 1);
+            float x = window.GetWorldStartPt().x;
+            Drag(pane, pane + Vector3.left * 0.5f);
+            Assert.InRange(x - window.GetWorldStartPt().x, 0.3f, 0.55f);      // westwards, along the wall
+            Assert.Equal(1.3f, window.ArcWidth(), 1);
+            Assert.Same(north, window.wall);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
 }
