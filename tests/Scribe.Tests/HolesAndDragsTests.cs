@@ -173,4 +173,62 @@ public class HolesAndDragsTests
             AppRun.NoException(log);
         }, newScene: true);
     }
+
+    // J20/J24: in Aerial, straight stairs from the catalogue tapped and F8 pressed: F8 takes the next support, Ctrl+F8
+    // the next style under the stairs, Shift+F8 toggles the risers; in Walk, the single door tapped: Shift+F8 makes it
+    // the next type (double, then bifold), F8 adds a panel to each side, Ctrl+F8 takes them away again.
+    [Fact]
+    public void F8ChangesTheSelectedStairsAndDoor()
+    {
+        try
+        {
+            AppRun.Started((cc, log) =>
+            {
+                // the catalogue entry of straight stairs, as the .ids object list gives it
+                ObjectIdMap.objectIDMap[900] = new SharedObjectInfo { uniqueId = 900, url = "objects/stairs/straight", geomType = ObjectGeomType.Stairs,
+                    snapSides = (int)(SnapSides.ObjectBack | SnapSides.ObjectFront), extents = new Vector3(1.5f, 1f, 0.45f) };
+                AppRun.Room(0f, 0f, 4f, 3f);
+                Wall south = Walls().First(w => w.startPt.z < 1f && w.endPt.z < 1f);
+                Door door = OpeningsCatalogueTests.Insert(cc, south, POType.DOOR, "!res-doors/single").door;
+                QueuedPopupViews.CloseAll();
+                Click(Toolbar.self.aerialModeButton);
+                GameObject obj = cc.StartImportingObject("objects/stairs/straight", null, null, cc.currentStorey.transform, false);
+                obj.transform.position = new Vector3(2f, 0f, 2f);
+                Host.Step(5);
+                Stairs stairs = obj.GetComponentInChildren<Stairs>();
+                Tap(new Vector3(2f, 1.35f, 2f));
+                Assert.Same(stairs, CameraController.GetStairs(cc.selectedObj));
+                StairSupport support = stairs.supportType;
+                UnderStairs under = stairs.underType;
+                bool risers = stairs.hasRisers;
+                Key(KeyCode.F8);
+                Assert.Equal((int)support + 1, (int)stairs.supportType);
+                Key(KeyCode.F8, KeyCode.LeftControl);
+                Assert.Equal(((int)under + 1) % 3, (int)stairs.underType);
+                Key(KeyCode.F8, KeyCode.LeftShift);
+                Assert.Equal(!risers, stairs.hasRisers);
+
+                Click(Toolbar.self.walkModeButton);
+                Input.SetKey(KeyCode.LeftArrow, true);      // turns to face the door
+                for (int n = 0; n < 400 && Mathf.Abs(Mathf.DeltaAngle(cc.transform.eulerAngles.y, 180f)) > 2f; n++)
+                    Host.Step(1);
+                Input.SetKey(KeyCode.LeftArrow, false);
+                Host.Step(2);
+                Tap(door.GetComponentsInChildren<Collider>().First(c => c.name == "Panel").bounds.center);
+                Assert.Same(door.gameObject, cc.selectedObj);
+                Assert.Equal((Door.Type.Single, 1, 0), (door.type, door.numPanels1, door.numPanels2));
+                Key(KeyCode.F8, KeyCode.LeftShift);
+                Assert.Equal((Door.Type.Double, 1, 1), (door.type, door.numPanels1, door.numPanels2));
+                Key(KeyCode.F8, KeyCode.LeftShift);
+                Assert.Equal((Door.Type.Bifold, 1, 1), (door.type, door.numPanels1, door.numPanels2));
+                Key(KeyCode.F8);
+                Assert.Equal((2, 2), (door.numPanels1, door.numPanels2));
+                Assert.Equal(4, door.GetComponentsInChildren<Collider>().Count(c => c.name == "Panel"));
+                Key(KeyCode.F8, KeyCode.LeftControl);
+                Assert.Equal((1, 1), (door.numPanels1, door.numPanels2));
+                AppRun.NoException(log);
+            }, newScene: true);
+        }
+        finally { ObjectIdMap.objectIDMap.Remove(900); }
+    }
 }
