@@ -113,4 +113,79 @@ END-ISO-10303-21;
         }
         finally { MainSystem.hasOpenLocal = oldOpenLocal; }
     }
+
+    // A tap in the 3D view at a world point, then the app's double-click wait.
+    static void TapAt(CameraController cc, Vector3 world)
+    {
+        Input.SetMousePosition(cc.GetCameraTransform().GetComponent<Camera>().WorldToScreenPoint(world));
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        Input.SetMouseButton(0, false);
+        Host.Step(30);
+    }
+
+    // J23: a sliding door from the Doors tab, tapped in the walk view (the first tap selects it), slides its second
+    // panel open, and back shut when tapped again.
+    [Fact]
+    public void ASlidingDoorSlidesOpenAndShutWhenTapped()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f, 2.4f, 0.2f);
+            Wall south = Walls().First(w => w.startPt.z < 1f && w.endPt.z < 1f);
+            Opening door = OpeningsCatalogueTests.Insert(cc, south, POType.DOOR, "!res-doors/slide");
+            Assert.Equal((Door.Type.Slide, 2, 0), (door.door.type, door.door.numPanels1, door.door.numPanels2));
+            Toolbar.self.walkModeButton.button.onClick.Invoke();
+            Host.Step(90);
+            Vector3 centre = door.GetCenter() + Vector3.up;
+            cc.transform.LookAt(centre);
+            Host.Step(2);
+            Transform sliding = door.door.GetPanelTransform(0, 2);
+            Vector3 shut = sliding.position;
+            TapAt(cc, centre);
+            TapAt(cc, centre);
+            Host.Step(100);
+            Assert.True(door.door.isOpen);
+            Assert.True(Vector3.Distance(shut, sliding.position) > 0.5f, "the panel did not slide");
+            TapAt(cc, centre);      // the open door is still selected: this tap clears the selection, the next closes it
+            TapAt(cc, centre);
+            Host.Step(100);
+            Assert.False(door.door.isOpen);
+            Assert.Equal(shut, sliding.position);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // J15: in VR, looking at the Walk widget for its trigger time starts walking forward; looking away and then at the
+    // Stop widget stops.
+    [Fact]
+    public void InVrTheGazeWidgetsStartAndStopTheWalk()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 12f);
+            cc.SetSketchActive(false);
+            Host.Step(5);
+            Toolbar.self.vrModeButton.button.onClick.Invoke();
+            Host.Step(120);
+            Transform head = cc.GetCameraTransform();
+            Assert.True(cc.walkButton.activeInHierarchy);
+            head.LookAt(cc.walkButton.transform.position);
+            Host.Step(200);
+            Assert.False(cc.walkButton.activeSelf);
+            Assert.True(cc.stopButton.activeSelf);
+            Vector3 start = cc.transform.position;
+            Host.Step(30);
+            Assert.True(cc.transform.position.z > start.z + 0.1f, "not walking");
+            head.LookAt(head.position + Vector3.up);
+            Host.Step(10);
+            head.LookAt(cc.stopButton.transform.position);
+            Host.Step(200);
+            Assert.True(cc.walkButton.activeSelf);
+            Vector3 stopped = cc.transform.position;
+            Host.Step(30);
+            Assert.Equal(stopped, cc.transform.position);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
 }
