@@ -188,4 +188,60 @@ END-ISO-10303-21;
             AppRun.NoException(log);
         }, newScene: true);
     }
+
+    static void PlanTap(CameraController cc, Vector3 world)
+    {
+        Input.SetMousePosition(cc.sketch.structure.mainCamera.WorldToScreenPoint(world));
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        Input.SetMouseButton(0, false);
+        Host.Step(3);
+    }
+
+    static void Press(string name)
+    {
+        SelectElementViewHandler handler = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName(name);
+        handler.openerToggle.isOn = true;
+        Host.Step(3);
+    }
+
+    // J23: a door put near a room's corner through the menu and turned to swing into the room stops, in the walk view,
+    // where its leaf meets the next wall instead of opening to its full angle.
+    [Fact]
+    public void ADoorLeafStopsAtAWall()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f, 2.4f, 0.2f);
+            Wall south = Walls().First(w => w.startPt.z < 1f && w.endPt.z < 1f);
+            PlanTap(cc, new Vector3(0.6f, 0f, 0f));
+            Press("AddDoor");
+            UnityEngine.Object.FindObjectsOfType<DragAndDropUI>().First(b => b.path == "!res-doors/single").OnPointerUp(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            Host.Step(5);
+            Opening door = Assert.Single(south.openings);
+            Input.SetMousePosition(new Vector3(50f, 50f, 0f));       // a tap on empty plan clears the selection
+            Input.SetMouseButton(0, true);
+            Host.Step(1);
+            Input.SetMouseButton(0, false);
+            Host.Step(3);
+            PlanTap(cc, door.GetCenter());
+            if (Vector3.Dot(door.door.GetDoorSwingDirection(), Vector3.forward) < 0f)
+                Press("Swing");         // into the room
+            Toolbar.self.walkModeButton.button.onClick.Invoke();
+            Host.Step(90);
+            Vector3 centre = door.GetCenter() + Vector3.up;
+            cc.transform.position = new Vector3(2.5f, 1.6f, 2f);
+            cc.transform.LookAt(centre);
+            Host.Step(2);
+            TapAt(cc, centre);
+            TapAt(cc, centre);
+            Host.Step(150);
+            Assert.True(door.door.isOpen);
+            Assert.True(door.door.panelCollection.HasCollision);
+            // hinged 0.19 m from the west wall's face line, the 0.82 m leaf meets that wall a little past 90 degrees
+            float angle = Mathf.Abs(Mathf.DeltaAngle(0f, door.door.GetPanelTransform(0, 1).localEulerAngles.y));
+            Assert.InRange(angle, 90f, 110f);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
 }
