@@ -113,4 +113,135 @@ END-ISO-10303-21;
         }
         finally { MainSystem.hasOpenLocal = oldOpenLocal; }
     }
+
+    // A tap in the 3D view at a world point, then the app's double-click wait.
+    static void TapAt(CameraController cc, Vector3 world)
+    {
+        Input.SetMousePosition(cc.GetCameraTransform().GetComponent<Camera>().WorldToScreenPoint(world));
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        Input.SetMouseButton(0, false);
+        Host.Step(30);
+    }
+
+    // J23: a sliding door from the Doors tab, tapped in the walk view (the first tap selects it), slides its second
+    // panel open, and back shut when tapped again.
+    [Fact]
+    public void ASlidingDoorSlidesOpenAndShutWhenTapped()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f, 2.4f, 0.2f);
+            Wall south = Walls().First(w => w.startPt.z < 1f && w.endPt.z < 1f);
+            Opening door = OpeningsCatalogueTests.Insert(cc, south, POType.DOOR, "!res-doors/slide");
+            Assert.Equal((Door.Type.Slide, 2, 0), (door.door.type, door.door.numPanels1, door.door.numPanels2));
+            Toolbar.self.walkModeButton.button.onClick.Invoke();
+            Host.Step(90);
+            Vector3 centre = door.GetCenter() + Vector3.up;
+            cc.transform.LookAt(centre);
+            Host.Step(2);
+            Transform sliding = door.door.GetPanelTransform(0, 2);
+            Vector3 shut = sliding.position;
+            TapAt(cc, centre);
+            TapAt(cc, centre);
+            Host.Step(100);
+            Assert.True(door.door.isOpen);
+            Assert.True(Vector3.Distance(shut, sliding.position) > 0.5f, "the panel did not slide");
+            TapAt(cc, centre);      // the open door is still selected: this tap clears the selection, the next closes it
+            TapAt(cc, centre);
+            Host.Step(100);
+            Assert.False(door.door.isOpen);
+            Assert.Equal(shut, sliding.position);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // J15: in VR, looking at the Walk widget for its trigger time starts walking forward; looking away and then at the
+    // Stop widget stops.
+    [Fact]
+    public void InVrTheGazeWidgetsStartAndStopTheWalk()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 12f);
+            cc.SetSketchActive(false);
+            Host.Step(5);
+            Toolbar.self.vrModeButton.button.onClick.Invoke();
+            Host.Step(120);
+            Transform head = cc.GetCameraTransform();
+            Assert.True(cc.walkButton.activeInHierarchy);
+            head.LookAt(cc.walkButton.transform.position);
+            Host.Step(200);
+            Assert.False(cc.walkButton.activeSelf);
+            Assert.True(cc.stopButton.activeSelf);
+            Vector3 start = cc.transform.position;
+            Host.Step(30);
+            Assert.True(cc.transform.position.z > start.z + 0.1f, "not walking");
+            head.LookAt(head.position + Vector3.up);
+            Host.Step(10);
+            head.LookAt(cc.stopButton.transform.position);
+            Host.Step(200);
+            Assert.True(cc.walkButton.activeSelf);
+            Vector3 stopped = cc.transform.position;
+            Host.Step(30);
+            Assert.Equal(stopped, cc.transform.position);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    static void PlanTap(CameraController cc, Vector3 world)
+    {
+        Input.SetMousePosition(cc.sketch.structure.mainCamera.WorldToScreenPoint(world));
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        Input.SetMouseButton(0, false);
+        Host.Step(3);
+    }
+
+    static void Press(string name)
+    {
+        SelectElementViewHandler handler = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName(name);
+        handler.openerToggle.isOn = true;
+        Host.Step(3);
+    }
+
+    // J23: a door put near a room's corner through the menu and turned to swing into the room stops, in the walk view,
+    // where its leaf meets the next wall instead of opening to its full angle.
+    [Fact]
+    public void ADoorLeafStopsAtAWall()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f, 2.4f, 0.2f);
+            Wall south = Walls().First(w => w.startPt.z < 1f && w.endPt.z < 1f);
+            PlanTap(cc, new Vector3(0.6f, 0f, 0f));
+            Press("AddDoor");
+            UnityEngine.Object.FindObjectsOfType<DragAndDropUI>().First(b => b.path == "!res-doors/single").OnPointerUp(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            Host.Step(5);
+            Opening door = Assert.Single(south.openings);
+            Input.SetMousePosition(new Vector3(50f, 50f, 0f));       // a tap on empty plan clears the selection
+            Input.SetMouseButton(0, true);
+            Host.Step(1);
+            Input.SetMouseButton(0, false);
+            Host.Step(3);
+            PlanTap(cc, door.GetCenter());
+            if (Vector3.Dot(door.door.GetDoorSwingDirection(), Vector3.forward) < 0f)
+                Press("Swing");         // into the room
+            Toolbar.self.walkModeButton.button.onClick.Invoke();
+            Host.Step(90);
+            Vector3 centre = door.GetCenter() + Vector3.up;
+            cc.transform.position = new Vector3(2.5f, 1.6f, 2f);
+            cc.transform.LookAt(centre);
+            Host.Step(2);
+            TapAt(cc, centre);
+            TapAt(cc, centre);
+            Host.Step(150);
+            Assert.True(door.door.isOpen);
+            Assert.True(door.door.panelCollection.HasCollision);
+            // hinged 0.19 m from the west wall's face line, the 0.82 m leaf meets that wall a little past 90 degrees
+            float angle = Mathf.Abs(Mathf.DeltaAngle(0f, door.door.GetPanelTransform(0, 1).localEulerAngles.y));
+            Assert.InRange(angle, 90f, 110f);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
 }
