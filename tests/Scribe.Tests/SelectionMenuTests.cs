@@ -155,7 +155,7 @@ public class SelectionMenuTests
     }
 
     // J15/J18: in the walk view a tap on the north wall selects its side and shows the 3D wall group's items; the wall
-    // item's material grid and colour picker, for the room, change all four inner sides; a tap above the walls, on nothing, deselects.
+    // item's material grid and colour picker, for the room, change all four inner sides; a second tap on the wall deselects.
     [Fact]
     public void AWallTappedIn3DTakesAColourAndAMaterialForTheRoomAndATapElsewhereDeselects()
     {
@@ -191,7 +191,7 @@ public class SelectionMenuTests
             Host.Step(3);
             Assert.All(inner, ws => Assert.Equal(0.5f, ws.GetComponent<Renderer>().sharedMaterial.color.r, 2));
 
-            Tap(new Vector3(960f, 1075f, 0f));     // above the wall's top: nothing there
+            Tap(cam.WorldToScreenPoint(new Vector3(2f, 1.2f, 2.95f)));     // the selected wall again (above it, the ceiling is there to tap)
             Assert.Null(cc.selectedObj);
             Assert.False(SelectionMenuManager.Instance.hasGroup);
             AppRun.NoException(log);
