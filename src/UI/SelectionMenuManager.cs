@@ -110,6 +110,7 @@ public class SelectionMenuManager : MonoBehaviour
 		_selectionView.Initialize();
 		_selectionView.SetViewHandlerMap(Resources.LoadAll<SelectElementViewHandler>(VIEW_HANDLERS_PATH));
 		_selectionView.SetAllOpenerTogglesListener(OnOpenerToggleValueChanged);
+		_selectionView.SetAllShowTogglesListener(OnShowToggleValueChanged);
 		currentGroup = SelectionGroupType.NONE;
 		ResetApplyToDropDown();
 	}
@@ -321,6 +322,15 @@ public class SelectionMenuManager : MonoBehaviour
 		Material material = Resources.Load<Material>(assetPath);
 		ApplyData data = material != null ? new ApplyData(material, applyType & ~ApplyType.MATERIAL) : new ApplyData(applyType, assetPath);
 		CameraController.self.ApplyMaterial(data, viewHandler.GetGameObject());
+	}
+
+	// The show toggle of a skirting (or cornice) section switches it on or off for what the apply-to scope covers.
+	private static void OnShowToggleValueChanged(SelectElementViewHandler viewHandler, bool isOn)
+	{
+		SelectElementApplyToViewHandler applyTo = viewHandler as SelectElementApplyToViewHandler;
+		Skirting skirting = applyTo != null ? CameraController.self.GetSelectedObjectSpecific(applyTo.mcApplyType, viewHandler.GetGameObject()) as Skirting : null;
+		if (skirting != null)
+			CameraController.self.EnableSkirting(new ApplyData(applyTo.mcApplyType | ApplyType.SHOW), skirting, isOn);
 	}
 
 	private static Color GetGridCellTint(SelectElementApplyToViewHandler viewHandler, ApplyType applyType)

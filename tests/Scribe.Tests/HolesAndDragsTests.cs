@@ -231,4 +231,37 @@ public class HolesAndDragsTests
         }
         finally { ObjectIdMap.objectIDMap.Remove(900); }
     }
+
+    // J18/J24: in Walk, a tap on the north wall and the menu's Skirting item, for the room: its show toggle, on as the
+    // wall's skirting is shown, takes the skirting off every inner side of the room.
+    [Fact]
+    public void SkirtingShownAndStyledForARoomThroughTheSelectionMenu()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            QueuedPopupViews.CloseAll();
+            Click(Toolbar.self.walkModeButton);
+            Tap(new Vector3(2f, 1.2f, 2.95f));
+            WallSide side = cc.selectedObj.GetComponent<WallSide>();
+            Assert.NotNull(side);
+            SelectElementViewHandler handler = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName("Skirting");
+            handler.openerToggle.isOn = true;
+            Host.Step(3);
+            APEXDropdown dropdown = SelectionMenuManager.Instance.selectionView.applyToDropdownSelection;
+            dropdown.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            dropdown.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>().text == "Room").onClick.Invoke();
+            Host.Step(3);
+            WallSide[] inner = Object.FindObjectsOfType<WallSide>().Where(ws => ws.room == side.room && !ws.isCap).ToArray();
+            Assert.Equal(4, inner.Length);
+            bool shown = Skirting.IsEnabled(side.skirting);
+            APEXSlideToggle show = handler.showToggleReference;
+            Assert.True(show.gameObject.activeInHierarchy);
+            Assert.Equal(shown, show.CurrentDirection == APEXSlideToggle.Direction.RIGHT);
+            show.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            Host.Step(3);
+            Assert.All(inner, ws => Assert.Equal(!shown, Skirting.IsEnabled(ws.skirting)));
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
 }

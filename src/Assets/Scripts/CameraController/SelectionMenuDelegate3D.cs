@@ -269,6 +269,10 @@ public class SelectionMenuDelegate3D : MonoBehaviour
 				return;
 		}
 
+		SelectElementApplyToViewHandler applyTo = viewHandler as SelectElementApplyToViewHandler;
+		if (applyTo != null && applyTo.mcHasShowToggle)		// the show toggle tells whether the selection's skirting is shown
+			viewHandler.SetShowToggleIsOnValue(Skirting.IsEnabled(cc.GetSelectedObjectSpecific(applyTo.mcApplyType) as Skirting));
+
 		SelectElementResizeViewHandler resizeViewHandler = viewHandler as SelectElementResizeViewHandler;
 		if (resizeViewHandler != null && obj != null)
 		{
