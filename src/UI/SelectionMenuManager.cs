@@ -324,10 +324,12 @@ public class SelectionMenuManager : MonoBehaviour
 		CameraController.self.ApplyMaterial(data, viewHandler.GetGameObject());
 	}
 
-	// The show toggle of a skirting (or cornice) section switches it on or off for what the apply-to scope covers.
+	// The show toggle of a skirting or cornice item switches it on or off for what the apply-to scope covers.
 	private static void OnShowToggleValueChanged(SelectElementViewHandler viewHandler, bool isOn)
 	{
 		SelectElementApplyToViewHandler applyTo = viewHandler as SelectElementApplyToViewHandler;
+		if (viewHandler != Instance.currentViewHandler)		// the items share one toggle: it is the open item's
+			return;
 		Skirting skirting = applyTo != null ? CameraController.self.GetSelectedObjectSpecific(applyTo.mcApplyType, viewHandler.GetGameObject()) as Skirting : null;
 		if (skirting != null)
 			CameraController.self.EnableSkirting(new ApplyData(applyTo.mcApplyType | ApplyType.SHOW), skirting, isOn);

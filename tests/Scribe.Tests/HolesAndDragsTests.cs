@@ -233,9 +233,9 @@ public class HolesAndDragsTests
     }
 
     // J18/J24: in Walk, a tap on the north wall and the menu's Skirting item, for the room: its show toggle, on as the
-    // wall's skirting is shown, takes the skirting off every inner side of the room.
+    // wall's skirting is shown, takes the skirting off every inner side of the room; the Cornice item's puts cornices on.
     [Fact]
-    public void SkirtingShownAndStyledForARoomThroughTheSelectionMenu()
+    public void SkirtingOffAndCornicesOnForARoomThroughTheSelectionMenu()
     {
         AppRun.Started((cc, log) =>
         {
@@ -260,6 +260,18 @@ public class HolesAndDragsTests
             Assert.Equal(shown, show.CurrentDirection == APEXSlideToggle.Direction.RIGHT);
             show.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
             Host.Step(3);
+            Assert.All(inner, ws => Assert.Equal(!shown, Skirting.IsEnabled(ws.skirting)));
+
+            handler = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName("Cornice");
+            handler.openerToggle.isOn = true;
+            Host.Step(3);
+            Assert.False(Skirting.IsEnabled(side.cornice));
+            Assert.Equal(APEXSlideToggle.Direction.LEFT, show.CurrentDirection);
+            show.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            Host.Step(3);
+            Assert.All(inner, ws => Assert.True(Skirting.IsEnabled(ws.cornice)));
+            Host.Step(5);
+            Assert.All(inner, ws => Assert.True(ws.cornice.GetSkirtingObjects.Sum(o => Utils.GetObjectMesh(o, false)?.vertexCount ?? 0) > 0));   // built
             Assert.All(inner, ws => Assert.Equal(!shown, Skirting.IsEnabled(ws.skirting)));
             AppRun.NoException(log);
         }, newScene: true);
