@@ -124,8 +124,6 @@ namespace Scribe.Example
             Object.Instantiate(Prefab("BottomUI"), canvas.transform).name = "BottomUI";
             GameObject keyboard = Ui("OnScreenKeyboard", canvas.transform, typeof(OnScreenKeyboard));
             Ui("Text", Ui("Key 53", keyboard.transform, typeof(Image), typeof(Button)).transform, typeof(Text));     // its enter key, which label edits relabel
-            GameObject walkButton = Ui("WalkButton", canvas.transform, typeof(Image), typeof(Button));
-            GameObject stopButton = Ui("StopButton", canvas.transform, typeof(Image), typeof(Button));
             GameObject fpsText = Ui("FPSText", canvas.transform, typeof(Text));
             Text debugText = Ui("DebugText", canvas.transform, typeof(Text)).GetComponent<Text>();
             GameObject dimensionsPanel = Ui("DimensionsPanel", canvas.transform);
@@ -149,6 +147,9 @@ namespace Scribe.Example
             roots.Insert(roots.IndexOf(camera), widgets);
             GameObject movingArrows = Child("MovingArrowWidgets", widgets.transform);
             GameObject turningArrows = Child("TurningArrowWidgets", widgets.transform);
+            // The VR gaze controls: looked at, they start and stop the walk (CameraController.WidgetLookedAt)
+            GameObject walkButton = GazeWidget("WalkButton", widgets.transform);
+            GameObject stopButton = GazeWidget("StopButton", widgets.transform);
 
             CameraController cc = camera.AddComponent<CameraController>();
             SetSerialized(cc, "vrRef", vr);
@@ -239,6 +240,16 @@ namespace Scribe.Example
         static GameObject Arrow(string name, Transform parent)
         {
             return Child(name, parent, typeof(MeshFilter), typeof(MeshRenderer), typeof(SphereCollider));
+        }
+
+        // A 3D widget that the VR view's gaze picks: tagged "Widget", on the widget layer, its third material the fill
+        static GameObject GazeWidget(string name, Transform parent)
+        {
+            GameObject go = Arrow(name, parent);
+            go.tag = "Widget";
+            go.layer = LayerMask.NameToLayer("Widgets");
+            go.GetComponent<MeshRenderer>().materials = new[] { new Material(Shader.Find("Standard")), new Material(Shader.Find("Standard")), new Material(Shader.Find("Standard")) };
+            return go;
         }
 
         static GameObject Prefab(string name)
