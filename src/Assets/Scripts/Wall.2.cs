@@ -1118,7 +1118,7 @@ public partial class Wall : BaseObject, Directable
         }
         else if (go != null)
         {
-            wall = go.GetComponent<Wall>();
+            wall = io.readType == ReadType.PasteProperties ? CameraController.self.GetSelectedWall() : go.GetComponent<Wall>();
         }
         if (wall == null)
         {
