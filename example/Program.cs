@@ -18,7 +18,11 @@ namespace Scribe.Example
     {
         public static int Main(string[] args)
         {
-            int frames = args.Length > 0 ? int.Parse(args[0]) : 10;
+            // the frame count is optional; the app's own arguments (-source= ...) pass through to it
+            int frames = Array.Exists(args, a => a.StartsWith("-source=")) ? int.MaxValue : 10;    // a batch runs until the app quits
+            foreach (string arg in args)
+                if (int.TryParse(arg, out int count))
+                    frames = count;
             Scenes.Register();
             SceneManager.LoadScene(Scenes.Splash);
             Console.WriteLine("[start] splash scene created");
@@ -91,6 +95,12 @@ namespace Scribe.Example
 
             GameObject multiplayer = Root("Multiplayer", roots);
             Multiplayer mp = multiplayer.AddComponent<Multiplayer>();
+            mp.playerPrefab = Prefab("Avatar");
+            GameObject pozyxGo = Root("Pozyx", roots);
+            pozyxGo.AddComponent<PhotonView>();
+            Pozyx pozyx = pozyxGo.AddComponent<Pozyx>();
+            pozyx.dataAsset = Resources.Load<TextAsset>(ScenePrefabs + "PozyxTrack");
+            pozyx.calibration = Child("Calibration", pozyxGo.transform).transform;
 
             GameObject events = Root("EventSystem", roots);
             events.AddComponent<EventSystem>();
@@ -134,7 +144,8 @@ namespace Scribe.Example
             mainCamera.tag = "MainCamera";
             VRController vr = camera.AddComponent<VRController>();
             GameObject thumbnailCamera = Child("ThumbnailCamera", camera.transform, typeof(Camera));
-            GameObject widgets = Child("Widgets", camera.transform);
+            GameObject widgets = Root("Widgets");     // a root of its own: the widgets are placed in world space, off the player's body
+            roots.Insert(roots.IndexOf(camera), widgets);
             GameObject movingArrows = Child("MovingArrowWidgets", widgets.transform);
             GameObject turningArrows = Child("TurningArrowWidgets", widgets.transform);
 
@@ -151,10 +162,10 @@ namespace Scribe.Example
             cc.stopButton = stopButton;
             cc.widgetRoot = widgets;
             cc.scaleWidget = Child("ScaleWidget", widgets.transform, typeof(ScaleWidget)).GetComponent<ScaleWidget>();
-            cc.moveWallWidget = Child("MoveWallWidget", widgets.transform);
-            cc.startWallWidget = Child("StartWallWidget", widgets.transform);
-            cc.endWallWidget = Child("EndWallWidget", widgets.transform);
-            cc.rotationWidget = Child("RotationWidget", widgets.transform);
+            cc.moveWallWidget = Arrow("MoveWallWidget", widgets.transform);
+            cc.startWallWidget = Arrow("StartWallWidget", widgets.transform);
+            cc.endWallWidget = Arrow("EndWallWidget", widgets.transform);
+            cc.rotationWidget = Object.Instantiate(Prefab("RotationWidget"), widgets.transform);
             cc.movingRoomsWidget = Child("MovingRoomsWidget", widgets.transform, typeof(MeshFilter), typeof(MeshRenderer));
             cc.movingRoomsWidget.GetComponent<MeshFilter>().sharedMesh = new Mesh();
             cc.movingRoomsWidget.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "MovingRooms" };
@@ -168,7 +179,10 @@ namespace Scribe.Example
             cc.hollowHighlightMaterial = new Material(Shader.Find("Standard")) { name = "HollowHighlight" };
             cc.dimensionsPanel = dimensionsPanel;
             cc.thumbnailCamera = thumbnailCamera;
+            cc.camDimension = Child("DimensionCamera", mainCamera.transform, typeof(Camera)).GetComponent<Camera>();    // draws the dimension lines over the view
             cc.prefabHighlight = Prefab("Highlight");
+            cc.prefabCutGeom = Prefab("CutGeom");
+            cc.prefabDimensionLabel = Prefab("DimensionLabel");
             cc.prefabMenuItem = Prefab("MenuItem");
             cc.prefabDropdownButton = Prefab("DropdownButton");
 

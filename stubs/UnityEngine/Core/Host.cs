@@ -594,6 +594,7 @@ namespace UnityEngine
                 try
                 {
                     ForEachLive(m => m.FixedUpdate);
+                    Rigidbody.Simulate(Time.fixedDeltaTime);
                     RunCoroutines(Coroutine.Wait.FixedUpdate);
                 }
                 finally

@@ -1,6 +1,7 @@
 // Stand-in for Unity's physics queries (Unity is not here): LayerMask, Physics (raycasts), RaycastHit, Collider,
 // BoxCollider, SphereCollider, CapsuleCollider, MeshCollider, Rigidbody, Collision, ContactPoint and their enums.
-// There is no simulation: bodies hold their values. Raycasts are real geometry: a ray is tested against the exact shape
+// No collisions are simulated: a rigidbody only moves by its velocity at the fixed step.
+// Raycasts are real geometry: a ray is tested against the exact shape
 // of every enabled collider on an active object whose layer is in the mask (boxes, spheres and capsules as such, mesh
 // colliders triangle by triangle, front faces only), and, as Unity, a ray that starts inside a shape does not hit it.
 using System;
@@ -440,7 +441,8 @@ namespace UnityEngine
         }
     }
 
-    // Holds what is set on it; nothing is simulated. Forces change the velocity at once as one physics step would.
+    // Holds what is set on it; forces change the velocity at once as one physics step would. At each fixed step a
+    // body that is not kinematic moves by its velocity (no gravity or collisions are simulated).
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
@@ -459,6 +461,13 @@ namespace UnityEngine
                 case ForceMode.Impulse: velocity += force / m; break;
                 case ForceMode.VelocityChange: velocity += force; break;
             }
+        }
+
+        // The engine's physics step, after the scripts' FixedUpdate.
+        internal static void Simulate(float dt)
+        {
+            foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>())
+                if (!rb.isKinematic && rb.velocity != Vector3.zero) rb.transform.position += rb.velocity * dt;
         }
     }
 

@@ -92,16 +92,15 @@ public static class MainSystem
         inBayObjects.OnLateUpdate();
         areaGroups.OnLateUpdate();
         recentUpdatedArea.OnLateUpdate();
+        buildingRegion.OnLateUpdate();      // last: the area requests above read its events of this frame
     }
 
     public static void OnChangeScene()
     {
         inBayObjects.Clear();
         sceneNotes.OnChangeScene();
-        if (userPrefs.layerTypes != null)
-            areaGroups.Reset();             // groups anew from the loaded preference
-        else
-            areaGroups.DeleteAllGroups();   // preference not loaded yet: its load resets them
+        buildingRegion.OnChangeScene();
+        areaGroups.Reset();             // groups anew from the loaded preference (none before one loads)
     }
 
     public static void StartLoadStreaming()
