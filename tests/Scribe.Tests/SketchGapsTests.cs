@@ -28,6 +28,100 @@ public class SketchGapsTests
         Host.Step(3);
     }
 
+    static Vector3 Screen(CameraController cc, Vector3 world) => cc.sketch.structure.mainCamera.WorldToScreenPoint(world);
+
+    // Presses on the plan at one point, holds it for about half a second, drags to the other and lets go.
+    static void Drag(CameraController cc, Vector3 from, Vector3 to)
+    {
+        Input.SetMousePosition(Screen(cc, from));
+        Input.SetMouseButton(0, true);
+        Host.Step(20);
+        for (int k = 1; k <= 10; k++)
+        {
+            Input.SetMousePosition(Screen(cc, Vector3.Lerp(from, to, k / 10f)));
+            Host.Step(1);
+        }
+        Input.SetMouseButton(0, false);
+        Host.Step(5);
+    }
+
+    // A note card (DragNote, as the notes panel makes them) dragged onto the plan and dropped at that point.
+    static void DropNote(CameraController cc, string content, Vector3 at)
+    {
+        GameObject cardGo = new GameObject("NoteCard", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+        cardGo.transform.SetParent(cc.newCanvas.transform, false);
+        ((RectTransform)cardGo.transform).sizeDelta = new Vector2(200f, 200f);
+        DragNote card = cardGo.AddComponent<DragNote>();
+        card.noteData = new NoteInfo(false, "Custom", "Note", content, "#000000", "#FFFF00");
+        UnityEngine.EventSystems.PointerEventData drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+        Input.SetMousePosition(cardGo.transform.position);
+        Input.SetMouseButton(0, true);
+        Host.Step(1);
+        card.OnBeginDrag(drag);
+        Host.Step(1);
+        Input.SetMousePosition(Screen(cc, at));
+        card.OnDrag(drag);
+        Host.Step(1);
+        card.OnDrag(drag);
+        Host.Step(1);
+        Input.SetMouseButton(0, false);
+        card.OnEndDrag(drag);
+        Host.Step(2);
+        Object.Destroy(cardGo);
+        Host.Step(1);
+    }
+
+    // 19.1, 19.2: two notes dropped in the room; a tap on one shows its move, rotate and resize handles; each dragged
+    // moves, turns and scales that note; a tap on its text opens the editor (UI_v2/EditCustomNote), whose typed text
+    // and Apply change the note's text.
+    [Fact]
+    public void ANoteTappedInThePlanIsMovedTurnedScaledAndEditedByItsHandles()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            DropNote(cc, "Check the flue", new Vector3(1f, 0f, 1f));
+            DropNote(cc, "Damp patch", new Vector3(3f, 0f, 2f));
+            Note note = MainSystem.sceneNotes.Notes.Single(n => n.info.content == "Check the flue");
+            SketchStructure sketch = cc.sketch.structure;
+            Tap(sketch.mainCamera, note.viewContainer.position);
+            Assert.Same(note, MainSystem.sceneNotes.selectedNote);
+            Widget Handle(WidgetType type) => sketch.widgets.First(w => w.type == type && w.GetGameObject().activeInHierarchy);
+
+            Vector3 at = note.viewContainer.position;
+            Drag(cc, Handle(WidgetType.Move).GetTransform().position, Handle(WidgetType.Move).GetTransform().position + new Vector3(1f, 0f, 0.5f));
+            Assert.True((new Vector2(at.x + 1f, at.z + 0.5f) - note.xformMeta.ratioPosition).magnitude < 0.01f);
+
+            Vector3 centre = note.viewContainer.position;
+            Vector3 from = Handle(WidgetType.Rotate).GetTransform().position - centre;
+            from.y = 0f;
+            Drag(cc, centre + from, centre + Quaternion.Euler(0f, 90f, 0f) * from);
+            Assert.Equal(90f, note.xformMeta.angle);
+            Assert.Equal(90f, note.viewContainer.localEulerAngles.y, 3);
+            Tap(sketch.mainCamera, centre);       // let go beside the turned note: it is tapped again
+
+            Vector3 grip = Handle(WidgetType.Resize).GetTransform().position;
+            Drag(cc, grip, centre + (grip - centre) * 2f);
+            Assert.Equal(2f, note.xformMeta.scale, 3);
+            Assert.Equal(2f, note.viewContainer.localScale.x, 3);
+
+            Tap(sketch.mainCamera, note.viewContainer.position);
+            EditCustomNote editor = Object.FindObjectOfType<EditCustomNote>();
+            Assert.NotNull(editor);
+            APEXInputField content = editor.transform.Find("ContentField").GetComponent<APEXInputField>();
+            Assert.Equal("Check the flue", content.inputField.text);
+            content.inputField.text = "Flue checked";
+            editor.transform.Find("Apply").GetComponent<APEXButton>().onClick.Invoke();
+            Host.Step(3);
+            Assert.Equal("Flue checked", note.info.content);
+            Assert.Equal("Flue checked", note.notes2DView.noteContent.text);
+            Assert.Equal("Damp patch", MainSystem.sceneNotes.Notes.Single(n => n != note).notes2DView.noteContent.text);
+            AppRun.NoException(log);
+            // the view's prefab, kept in a static field, does not outlive Host.Reset
+            typeof(Note2DView).GetField("_prefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+        }, newScene: true);
+    }
+
     static Wall[] Walls()
     {
         List<Wall> walls = new List<Wall>();

@@ -141,7 +141,7 @@ namespace Walkthrough2D.Sketch
                     movable = new ResizeNoteWidget(note, widget);
                 }
 
-                if (movable != null) en.AddSelectable((ISelect)movable);
+                if (movable != null) en.AddSelectable(movable);
 
                 widget.Show(true);
                 _widgets.Add(widget);
