@@ -122,6 +122,80 @@ public class SketchGapsTests
         }, newScene: true);
     }
 
+    // 19.3: the south wall tapped, the menu's "WallCurve" pressed: its curve handle (Minimap/CurvingWallHandlePrefab),
+    // held and dragged 1 m out from the wall's middle, curves the wall (its straight side is where the curve starts).
+    [Fact]
+    public void AWallIsCurvedByItsHandle()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            SketchStructure sketch = cc.sketch.structure;
+            Wall south = Walls().First(w => Mathf.Abs(w.startPt.z - w.endPt.z) < 0.01f && w.startPt.z < 1f);
+            Tap(sketch.mainCamera, Vector3.Lerp(south.startPt, south.endPt, 0.5f));
+            Press("WallCurve");
+            Widget handle = sketch.widgets.Single(w => w.type == WidgetType.CurveHandle);
+            Vector3 from = handle.GetTransform().position;
+            from.y = 0f;
+            Drag(cc, from, from + new Vector3(0f, 0f, -1f));
+
+            Assert.True(south.IsCurved());
+            Assert.InRange(Mathf.Abs(south.wallVecs[0].arcHeight), 0.8f, 1.2f);     // the handle's 1 m out, about the thickness
+            Assert.Equal(4, Walls().Length);
+            Vector3 mid = south.wallVecs[0].arcMidPt, now = handle.GetTransform().position;
+            Assert.True(new Vector2(mid.x - now.x, mid.z - now.z).magnitude < 0.01f, "the handle stays on the curve's middle");
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
+    // The selection menu's opener toggle of that name, as the user sees it beside the selection.
+    static void Press(string name)
+    {
+        SelectElementViewHandler handler = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName(name);
+        Assert.True(handler.openerToggle.gameObject.activeInHierarchy, name + " is not shown");
+        handler.openerToggle.isOn = true;
+        Host.Step(3);
+    }
+
+    // 19.4: a door put on the south wall through the menu, then tapped: it is linked to its plan view, so its end
+    // handles and its width label show; its end handle dragged along the wall widens it, and tapped again its label
+    // reads the new width.
+    [Fact]
+    public void ADoorTappedInThePlanMovesAlongItsWallAndShowsItsWidth()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            SketchStructure sketch = cc.sketch.structure;
+            Wall south = Walls().First(w => Mathf.Abs(w.startPt.z - w.endPt.z) < 0.01f && w.startPt.z < 1f);
+            Tap(sketch.mainCamera, Vector3.Lerp(south.startPt, south.endPt, 0.3f));
+            Press("AddDoor");
+            Object.FindObjectsOfType<DragAndDropUI>().First(b => b.path == "!res-doors/single").OnPointerUp(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            Host.Step(5);
+            Opening door = Assert.Single(south.openings);
+            Tap(sketch.mainCamera, new Vector3(-3f, 0f, -3f));
+            Tap(sketch.mainCamera, door.GetCenter());
+            Selectable sel = Assert.Single(sketch.selectedObjects);
+            Assert.True(sel.sceneElement.HasOpening2D);
+            string Width() => DimensionObject.pool.GetAllActiveItems().Single(d => d.transform.position.z < -0.2f).unitText.text;
+            Assert.Equal((door.endDist - door.startDist).ToString("0.00") + "m", Width());
+
+            // its end handle pressed just beyond the door's end, held and dragged 0.5 m along the wall: that end follows
+            Widget end = sketch.widgets.Where(w => w.type == WidgetType.JointHandle).OrderBy(w => w.GetTransform().position.x).Last();
+            Vector3 grip = end.GetTransform().position + new Vector3(0.3f, 0f, 0f);
+            grip.y = 0f;
+            float startDist = door.startDist, endDist = door.endDist;
+            Drag(cc, grip, grip + new Vector3(0.5f, 0f, 0f));
+            Assert.Equal(startDist, door.startDist, 3);
+            Assert.Equal(endDist + 0.8f, door.endDist, 2);
+
+            Tap(sketch.mainCamera, new Vector3(-3f, 0f, -3f));
+            Tap(sketch.mainCamera, door.GetCenter());
+            Assert.Equal((door.endDist - door.startDist).ToString("0.00") + "m", Width());
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
+
     static Wall[] Walls()
     {
         List<Wall> walls = new List<Wall>();

@@ -364,6 +364,7 @@ public class WallSide : BaseObject, IDampnessHandler
         Vector3 d = newEnd - newStart;
         d.y = 0f;
         if (d.sqrMagnitude > eps * eps && !IsCurved()) dir = d.normalized;
+        if (!IsCurved() && wall != null && wall.GetStableWallSide() == this) UpdateStableSidePoints();     // where a curve starts from
     }
 
     /** The WallVec has changed (room, curve): take its values. */
