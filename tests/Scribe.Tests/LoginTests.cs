@@ -83,6 +83,7 @@ public class LoginTests
             AppRun.Started((cc, log) =>
             {
                 AsGuest();
+                StepUntil(() => QueuedPopupViews.Peak()?.name == "LoadScenePopup(Clone)");     // the scene browser the start opens (its list answers a frame later)
                 Toolbar.settingMenu.apexButton.onClick.Invoke();
                 Host.Step(10);
                 SettingsPopup panel = Object.FindObjectOfType<SettingsPopup>();
