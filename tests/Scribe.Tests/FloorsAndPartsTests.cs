@@ -46,15 +46,6 @@ public class FloorsAndPartsTests
         }, newScene: true);
     }
 
-    // The object catalogue of the server, read as the app reads it (DownloadFile of Objects.ids → FinishLoadingObjectIds)
-    static void LoadCatalogue(CameraController cc)
-    {
-        cc.DownloadFile(CameraController.webSite + "Objects.ids");
-        for (int i = 0; i < 100 && !ObjectIdMap.HasDownloaded(); i++)
-            Host.Step(1);
-        Host.Step(2);
-    }
-
     // Drags the panel's item of the path onto the screen point and drops it there.
     static GameObject DragFromPanel(CameraController cc, POType tab, string path, Vector3 screen)
     {
@@ -86,16 +77,14 @@ public class FloorsAndPartsTests
     [Fact]
     public void CatalogueTabsPlaceStairsColumnAndFurniture()
     {
+        using (ServerRun server = ServerRun.Start())
         AppRun.Started((cc, log) =>
         {
-            using ServerRun server = ServerRun.Start();     // after the start: the login view is not there yet
+            LoginTests.AsGuest();
+            LoginTests.SiteMenu("New");
+            LoginTests.StepUntil(() => cc.sketchMode && cc.sketch.isActive);
             AppRun.Room(0f, 0f, 6f, 4f);
-            cc.SetSketchActive(false);
-            Host.Step(5);
-            cc.AerialMode();
-            Host.Step(60);
-            QueuedPopupViews.CloseAll();
-            LoadCatalogue(cc);
+            ModeScreensTests.Click(Toolbar.self.aerialModeButton);
             Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
             Host.Step(5);
             Assert.Contains(POType.STAIRS, cc.poController.pouiHandler.tabItems.Select(t => t.type));
@@ -141,9 +130,7 @@ public class FloorsAndPartsTests
             Host.Step(5);
             Assert.Equal(270f, column.transform.eulerAngles.y, 1);
 
-            // the selection menu's Resize: 0.5 typed as its width makes the column 0.5 m wide (ResizeHandler keeps the
-            // app's CameraController in a static, which outlives the test host's earlier runs: it is this run's here)
-            typeof(ResizeHandler).GetField("cameraController", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, cc);
+            // the selection menu's Resize: 0.5 typed as its width makes the column 0.5 m wide
             SelectElementViewHandler resize = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName("Resize");
             Assert.True(resize.openerToggle.gameObject.activeInHierarchy);
             resize.openerToggle.isOn = true;
@@ -156,7 +143,7 @@ public class FloorsAndPartsTests
             Assert.Equal(new Vector3(0.5f, 2.4f, 0.3f), column.GetComponent<ObjectInfo>().dimensions);
             Assert.Equal(0.5f, Utils.GetObjectMesh(column.GetComponent<ObjectInfo>().GetColumn().transform.GetChild(0).gameObject, false).bounds.size.x, 3);
             AppRun.NoException(log);
-        }, newScene: true);
+        });
     }
 
     // J26: from the Tools tab, a dampness reading dropped on the room's floor and one on a wall; each gets its room as

@@ -116,7 +116,7 @@ public class LoginTests
     }
 
     // Goes on as a guest from the login view.
-    static void AsGuest()
+    internal static void AsGuest()
     {
         LoginView view = null;
         StepUntil(() => (view = Object.FindObjectOfType<LoginView>()) != null && view.popup.isShown);
@@ -153,7 +153,7 @@ public class LoginTests
         view.GetComponentsInChildren<Button>(true).Single(b => b.name == button).onClick.Invoke();
     }
 
-    static void SiteMenu(string item)
+    internal static void SiteMenu(string item)
     {
         Toolbar.siteMenu.apexButton.onClick.Invoke();
         Toolbar.siteMenu.menuScroll.content.GetComponentsInChildren<APEXButton>(true).Single(b => b.GetComponentInChildren<Text>(true).text == item).onClick.Invoke();
@@ -180,7 +180,7 @@ public class LoginTests
     }
 
     // Runs frames until done (the server answers in real time), at most 20 s.
-    static void StepUntil(Func<bool> done)
+    internal static void StepUntil(Func<bool> done)
     {
         Stopwatch waited = Stopwatch.StartNew();
         while (!done() && waited.Elapsed.TotalSeconds < 20)
