@@ -181,10 +181,11 @@ public class FloorsAndPartsTests
         }, newScene: true);
     }
 
-    // J27: with building regions on in the sketch preference, Tab shows the region panel; a region made with its New
-    // button is the focused one, and a room drawn then joins it (with its walls): "Building 1" gets the first room,
-    // "Building 2" the second; a wall of the first, tapped in the plan, is linked to "Building 2" from the panel's link
-    // list. In Calculate, focusing a region in the panel filters the area totals to its rooms.
+    // J27: with building regions on in the sketch preference and two rooms drawn, Tab shows the region panel; two
+    // regions made with its New button; a tap on each room's floor, then on a wall, shows the panel's link list, where
+    // the room (with its walls) is linked to "Building 1" or "Building 2" and the wall to "Building 2" too. In
+    // Calculate, both rooms tapped into the net internal area; the side bar's region list focuses "Building 1": the
+    // total is its room's alone, and with "All" both again.
     [Fact]
     public void RegionsLinkRoomsAndWallsAndFilterTheAreaTotals()
     {
@@ -196,6 +197,8 @@ public class FloorsAndPartsTests
                     + "\"MeasurementTypes\":[{\"TypeName\":\"NIA\"}],\"AreaTypes\":[{\"AreaName\":\"Net Internal Area\",\"MeasurementType\":\"NIA\",\"OrderId\":\"1\"}],"
                     + "\"LayerNames\":[{\"LayerName\":\"Floor Areas\",\"AreaTypes\":[\"Net Internal Area\"]}]}");
                 QueuedPopupViews.CloseAll();
+                AppRun.Room(0f, 0f, 4f, 3f);
+                AppRun.Room(6f, 0f, 3f, 3f);
                 Input.SetKey(KeyCode.Tab, true);
                 Host.Step(1);
                 Input.SetKey(KeyCode.Tab, false);
@@ -203,49 +206,48 @@ public class FloorsAndPartsTests
                 RegionUIView panel = Object.FindObjectOfType<RegionUIView>(true);
                 Assert.True(panel.gameObject.activeInHierarchy);
                 APEXButton Button(string name) => panel.GetComponentsInChildren<APEXButton>(true).Single(x => x.name == name);
-                TMPro.TMP_Dropdown focus = panel.GetComponentsInChildren<TMPro.TMP_Dropdown>(true).Single(d => d.name == "FocusedRegion");
                 TMPro.TMP_Dropdown linkList = panel.GetComponentsInChildren<TMPro.TMP_Dropdown>(true).Single(d => d.name == "SelectedRegionLink");
-                foreach ((string name, float x) in new[] { ("Building 1", 0f), ("Building 2", 6f) })
+                foreach (string name in new[] { "Building 1", "Building 2" })
                 {
                     Button("NewRegion").onClick.Invoke();
                     panel.GetComponentsInChildren<TMPro.TMP_InputField>(true).Single(f => f.name == "NameField").text = name;
                     Button("AcceptEdit").onClick.Invoke();
                     Host.Step(1);
-                    AppRun.Room(x, 0f, x == 0f ? 4f : 3f, 3f);
                 }
-                Assert.Equal(new[] { "NONE", "Building 1", "Building 2" }, focus.options.Select(o => o.text));
                 BuildingRegion one = BuildingRegion.Find("Building 1"), two = BuildingRegion.Find("Building 2");
                 ArchRoom a = cc.currentStorey.FindRoom(new Vector3(2f, 0f, 1.5f)), b = cc.currentStorey.FindRoom(new Vector3(7.5f, 0f, 1.5f));
+                Wall south = Walls(cc.currentStorey).First(w => w.startPt.x < 5f && w.startPt.z < 0.5f && w.endPt.z < 0.5f);
+                Camera plan = cc.sketch.structure.mainCamera;
+                foreach ((Vector3 at, int region) in new[] { (new Vector3(0.6f, 0f, 0.6f), 1), (new Vector3(6.6f, 0f, 0.6f), 2), ((south.startPt + south.endPt) / 2f, 2) })
+                {
+                    Tap(plan.WorldToScreenPoint(at));
+                    Assert.True(linkList.gameObject.activeInHierarchy);
+                    Assert.Equal(new[] { "SELECT A REGION", "Building 1", "Building 2", "REMOVE ALL" }, linkList.options.Select(o => o.text));
+                    linkList.value = region;
+                    Host.Step(2);
+                    Tap(new Vector3(50f, 50f, 0f));     // off the plan's elements: nothing selected
+                }
                 Assert.Equal(new[] { one }, a.GetRegions());
                 Assert.Equal(new[] { two }, b.GetRegions());
-                Assert.All(Walls(cc.currentStorey).Where(w => w.startPt.x < 5f), w => Assert.Contains(one, w.GetRegions()));
-
-                // the first room's south wall tapped, linked to "Building 2" too
-                Wall south = Walls(cc.currentStorey).First(w => w.startPt.x < 5f && w.startPt.z < 0.5f && w.endPt.z < 0.5f);
-                Tap(cc.sketch.structure.mainCamera.WorldToScreenPoint((south.startPt + south.endPt) / 2f));
-                Assert.True(linkList.gameObject.activeInHierarchy);
-                Assert.Equal(new[] { "SELECT A REGION", "Building 1", "Building 2", "REMOVE ALL" }, linkList.options.Select(o => o.text));
-                linkList.value = 2;
-                Host.Step(2);
                 Assert.Equal(new[] { one, two }, south.GetRegions());
 
-                // Calculate: both rooms in the net internal area (as a tap on each with the group picked adds them)
+                // Calculate: the net internal area picked in the side bar, both rooms tapped; then a region focused
                 ModeScreensTests.Click(Toolbar.self.calculateModeButton);
                 AreaEntryView nia = MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Single();
                 nia.toggle.isOn = true;
                 Host.Step(2);
-                a.SelectRelatedAreas(nia.group, false, true, false);
-                b.SelectRelatedAreas(nia.group, false, true, false);
-                Host.Step(5);
-                float both = nia.group.totalArea;
-                Assert.InRange(both, 11f + 8f, 12.5f + 9f);
-                focus.value = 1;
+                foreach (float x in new[] { 2f, 7.5f })
+                    Tap(MainSystem.area2D.structure.mainCamera.WorldToScreenPoint(new Vector3(x, 0f, 1.5f)));
+                Assert.Equal(3.9f * 2.9f + 2.9f * 2.9f, nia.group.totalArea, 2);
+                TMPro.TMP_Dropdown regions = MainSystem.area2D.sideBar.GetComponentsInChildren<TMPro.TMP_Dropdown>().Single(d => d.name == "Regions");
+                Assert.Equal(new[] { "All", "Building 1", "Building 2" }, regions.options.Select(o => o.text));
+                regions.value = 1;
                 Host.Step(3);
                 Assert.Same(one, MainSystem.buildingRegion.current);
-                Assert.InRange(nia.group.totalArea, 11f, 12.5f);       // the first room only: 3.9 m x 2.9 m
-                focus.value = 0;
+                Assert.Equal(3.9f * 2.9f, nia.group.totalArea, 2);
+                regions.value = 0;
                 Host.Step(3);
-                Assert.Equal(both, nia.group.totalArea, 3);
+                Assert.Equal(3.9f * 2.9f + 2.9f * 2.9f, nia.group.totalArea, 2);
                 AppRun.NoException(log);
             }
             finally { MainSystem.userPrefs.Clear(); }     // the preference outlives the app run (showBuildingRegion would stay on)
