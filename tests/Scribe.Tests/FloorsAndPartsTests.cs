@@ -8,21 +8,22 @@ using Xunit;
 [Collection("Host")]
 public class FloorsAndPartsTests
 {
-    // J21: Add Floor with "Copy existing" (doors and windows too) makes a second floor, a copy of the ground floor's
-    // walls, room and window; the ground floor keeps its name and its window.
+    // J21: a window put into the north wall (the tapped wall's AddWindow); the level menu's Add Floor with "Copy
+    // existing" (doors and windows too) makes a second floor, a copy of the ground floor's walls, room and window; the
+    // ground floor keeps its name and its window.
     [Fact]
     public void CopiedFloorLeavesTheGroundFloorUnchanged()
     {
-        AppRun.Started((cc, log) =>
+        NewSceneAsGuest((cc, log) =>
         {
             AppRun.Room(0f, 0f, 4f, 3f);
             Storey ground = cc.currentStorey;
             string groundName = ground.name;
             Wall north = Walls(ground).First(w => w.startPt.z > 2f && w.endPt.z > 2f);
-            OpeningsCatalogueTests.Insert(cc, north, POType.WINDOW, "!res-windows/window");
-            QueuedPopupViews.CloseAll();
+            AddWindow(cc, north, "!res-windows/window");
 
-            cc.addFloorController.OpenAddFloorScreen();
+            Toolbar.levelMenu.apexButton.onClick.Invoke();
+            Toolbar.levelMenu.dropDownMenuGO.GetComponentsInChildren<APEXButton>().Single(b => b.GetComponentInChildren<Text>(true).text == "Add Floor").onClick.Invoke();
             Host.Step(30);
             AddFloorModelView popup = cc.addFloorController.modelView;
             popup.GetComponentsInChildren<InputField>().Single(f => f.name == "InputFieldAddFloor").text = "First";
@@ -43,10 +44,11 @@ public class FloorsAndPartsTests
                 Assert.Single(Walls(s).SelectMany(w => w.openings), o => o.isWindow);
             }
             AppRun.NoException(log);
-        }, newScene: true);
+        });
     }
 
-    // Drags the panel's item of the path onto the screen point and drops it there.
+    // Drags the panel's item of the path onto the screen point and drops it there (the item's own drag handlers, with
+    // the mouse: the stand-in's root canvas is not sized to the screen, so the panel lies outside the EventSystem's reach).
     static GameObject DragFromPanel(CameraController cc, POType tab, string path, Vector3 screen)
     {
         Tabs(cc)[cc.poController.pouiHandler.tabItems.FindIndex(t => t.type == tab)].isOn = true;
@@ -70,6 +72,21 @@ public class FloorsAndPartsTests
         return obj;
     }
 
+    // From the start with the server running: the login passed as a guest, then Site > New (which closes the scene
+    // browser that the start opens), to the sketch of a new scene.
+    static void NewSceneAsGuest(System.Action<CameraController, System.IO.StringWriter> body)
+    {
+        using (ServerRun server = ServerRun.Start())
+            AppRun.Started((cc, log) =>
+            {
+                LoginTests.AsGuest();
+                LoginTests.StepUntil(() => QueuedPopupViews.Peak()?.name == "LoadScenePopup(Clone)");
+                LoginTests.SiteMenu("New");
+                LoginTests.StepUntil(() => cc.sketchMode && cc.sketch.isActive);
+                body(cc, log);
+            });
+    }
+
     // J28/J24/J29: with the catalogue from the server, the place-objects panel has its Stairs, Pillars and Furniture
     // tabs; straight stairs, a square pillar, a sofa and a bed dragged from them into the aerial view land where they
     // were dropped, the furniture's downloaded models in place of the placeholder cubes. The pillar is then selected,
@@ -77,12 +94,8 @@ public class FloorsAndPartsTests
     [Fact]
     public void CatalogueTabsPlaceStairsColumnAndFurniture()
     {
-        using (ServerRun server = ServerRun.Start())
-        AppRun.Started((cc, log) =>
+        NewSceneAsGuest((cc, log) =>
         {
-            LoginTests.AsGuest();
-            LoginTests.SiteMenu("New");
-            LoginTests.StepUntil(() => cc.sketchMode && cc.sketch.isActive);
             AppRun.Room(0f, 0f, 6f, 4f);
             ModeScreensTests.Click(Toolbar.self.aerialModeButton);
             Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
@@ -151,7 +164,7 @@ public class FloorsAndPartsTests
     [Fact]
     public void DampnessReadingsOnAFloorAndAWall()
     {
-        AppRun.Started((cc, log) =>
+        NewSceneAsGuest((cc, log) =>
         {
             ArchRoom room = AerialOverRoom(cc);
             Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
@@ -178,7 +191,7 @@ public class FloorsAndPartsTests
             cc.dampnessHandler.dampnessEditView.clearBtn.onClick.Invoke();
             Assert.True(floor.normalDampObj.activeSelf && !floor.validDampObj.activeSelf);
             AppRun.NoException(log);
-        }, newScene: true);
+        });
     }
 
     // J27: with building regions on in the sketch preference and two rooms drawn, Tab shows the region panel; two
@@ -189,14 +202,13 @@ public class FloorsAndPartsTests
     [Fact]
     public void RegionsLinkRoomsAndWallsAndFilterTheAreaTotals()
     {
-        AppRun.Started((cc, log) =>
+        NewSceneAsGuest((cc, log) =>
         {
             try
             {
                 MainSystem.userPrefs.GetDataFromJSONString("{\"GlobalSetting\":[{\"EnableBuildingRegion\":\"Yes\"}],"
                     + "\"MeasurementTypes\":[{\"TypeName\":\"NIA\"}],\"AreaTypes\":[{\"AreaName\":\"Net Internal Area\",\"MeasurementType\":\"NIA\",\"OrderId\":\"1\"}],"
                     + "\"LayerNames\":[{\"LayerName\":\"Floor Areas\",\"AreaTypes\":[\"Net Internal Area\"]}]}");
-                QueuedPopupViews.CloseAll();
                 AppRun.Room(0f, 0f, 4f, 3f);
                 AppRun.Room(6f, 0f, 3f, 3f);
                 Input.SetKey(KeyCode.Tab, true);
@@ -251,19 +263,19 @@ public class FloorsAndPartsTests
                 AppRun.NoException(log);
             }
             finally { MainSystem.userPrefs.Clear(); }     // the preference outlives the app run (showBuildingRegion would stay on)
-        }, newScene: true);
+        });
     }
 
-    // J23: a bay window from the Windows tab goes into the south wall of the plan and is built as a bay: its 3D builder
+    // J23: a bay window from the Windows tab (the tapped wall's AddWindow) goes into the south wall of the plan and is built as a bay: its 3D builder
     // with the bay's node under the window and its three sections.
     [Fact]
     public void BayWindowFromTheWindowsTab()
     {
-        AppRun.Started((cc, log) =>
+        NewSceneAsGuest((cc, log) =>
         {
             AppRun.Room(0f, 0f, 4f, 3f);
             Wall south = Walls(cc.currentStorey).First(w => w.startPt.z < 0.5f && w.endPt.z < 0.5f);
-            Opening bay = OpeningsCatalogueTests.Insert(cc, south, POType.WINDOW, "!res-windows/bay");
+            Opening bay = AddWindow(cc, south, "!res-windows/bay");
             Host.Step(5);
             Assert.Equal("bay", bay.window.type.id);
             BayWindow3DBuilder builder = bay.window.bayWindow;
@@ -271,7 +283,15 @@ public class FloorsAndPartsTests
             Assert.Same(bay.window.transform, builder.bayObjectNode.parent);
             Assert.Equal(3, builder.subPanelCount);
             AppRun.NoException(log);
-        }, newScene: true);
+        });
+    }
+
+    // A tap on the wall in the plan, the selection menu's AddWindow, and a tap on the Windows tab's item of that path.
+    static Opening AddWindow(CameraController cc, Wall wall, string path)
+    {
+        SelectionMenuTests.TapAt(cc, wall, 0.5f);
+        SelectionMenuTests.Press("AddWindow");
+        return SelectionMenuTests.PickItem(wall, path);
     }
 
     // Types the reading into the edit view and saves it, without a new time stamp ("No" on the popup that asks).
@@ -325,15 +345,11 @@ public class FloorsAndPartsTests
         Host.Step(3);
     }
 
-    // The aerial view over a 6 m x 4 m room, out of the sketch as the toolbar's mode menu does it.
+    // The aerial view over a 6 m x 4 m room, from the toolbar's mode menu.
     static ArchRoom AerialOverRoom(CameraController cc)
     {
         AppRun.Room(0f, 0f, 6f, 4f);
-        cc.SetSketchActive(false);
-        Host.Step(5);
-        cc.AerialMode();
-        Host.Step(60);
-        QueuedPopupViews.CloseAll();
+        ModeScreensTests.Click(Toolbar.self.aerialModeButton);
         return cc.ForEachRoom(null, false);
     }
 

@@ -15,7 +15,7 @@ public class SelectionMenuTests
 {
     static Vector3 Screen(CameraController cc, Vector3 world) => cc.sketch.structure.mainCamera.WorldToScreenPoint(world);
 
-    static void Tap(Vector3 screen)
+    internal static void Tap(Vector3 screen)
     {
         Input.SetMousePosition(screen);
         Input.SetMouseButton(0, true);
@@ -24,10 +24,10 @@ public class SelectionMenuTests
         Host.Step(3);
     }
 
-    static void TapAt(CameraController cc, Wall wall, float t) => Tap(Screen(cc, Vector3.Lerp(wall.startPt, wall.endPt, t)));
+    internal static void TapAt(CameraController cc, Wall wall, float t) => Tap(Screen(cc, Vector3.Lerp(wall.startPt, wall.endPt, t)));
 
     // The menu's opener toggle of that name, as the user sees it beside the selection.
-    static void Press(string name)
+    internal static void Press(string name)
     {
         SelectElementViewHandler handler = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName(name);
         Assert.NotNull(handler);
@@ -48,7 +48,7 @@ public class SelectionMenuTests
     static Wall North() => Walls().First(w => Mathf.Abs(w.startPt.z - w.endPt.z) < 0.01f && w.startPt.z > 2f);
 
     // Taps the catalogue panel's item of that path.
-    static Opening PickItem(Wall wall, string path)
+    internal static Opening PickItem(Wall wall, string path)
     {
         DragAndDropUI item = Object.FindObjectsOfType<DragAndDropUI>().First(b => b.path == path);
         List<Opening> before = wall.openings.ToList();
