@@ -158,8 +158,8 @@ public class SketchGapsTests
     }
 
     // 19.4: a door put on the south wall through the menu, then tapped: it is linked to its plan view, so its end
-    // handles and its width label show; its end handle dragged along the wall widens it, and tapped again its label
-    // reads the new width.
+    // handles (Minimap/JointHandlePrefab) and its width label show; the door dragged along the wall moves there; its
+    // end handle dragged along the wall widens it, and tapped again its label reads the new width.
     [Fact]
     public void ADoorTappedInThePlanMovesAlongItsWallAndShowsItsWidth()
     {
@@ -180,17 +180,25 @@ public class SketchGapsTests
             string Width() => DimensionObject.pool.GetAllActiveItems().Single(d => d.transform.position.z < -0.2f).unitText.text;
             Assert.Equal((door.endDist - door.startDist).ToString("0.00") + "m", Width());
 
-            // its end handle pressed just beyond the door's end, held and dragged 0.5 m along the wall: that end follows
-            Widget end = sketch.widgets.Where(w => w.type == WidgetType.JointHandle).OrderBy(w => w.GetTransform().position.x).Last();
-            Vector3 grip = end.GetTransform().position + new Vector3(0.3f, 0f, 0f);
-            grip.y = 0f;
+            // the door's leaf (inside the room, between its end handles) held and dragged 0.5 m along the wall: it
+            // moves there, its width still shown
             float startDist = door.startDist, endDist = door.endDist;
+            Vector3 Leaf() => door.GetCenter() + new Vector3(0f, 0f, 0.2f);
+            Drag(cc, Leaf(), Leaf() + new Vector3(0.5f, 0f, 0f));
+            Assert.Equal(startDist + 0.5f, door.startDist, 2);
+            Assert.Equal(endDist + 0.5f, door.endDist, 2);
+            Assert.Equal((endDist - startDist).ToString("0.00") + "m", Width());
+
+            // its end handle held and dragged 0.5 m along the wall: that end follows
+            Widget end = sketch.widgets.Where(w => w.type == WidgetType.JointHandle).OrderBy(w => w.GetTransform().position.x).Last();
+            Vector3 grip = end.GetTransform().position;
+            grip.y = 0f;
             Drag(cc, grip, grip + new Vector3(0.5f, 0f, 0f));
-            Assert.Equal(startDist, door.startDist, 3);
-            Assert.Equal(endDist + 0.8f, door.endDist, 2);
+            Assert.Equal(startDist + 0.5f, door.startDist, 2);
+            Assert.Equal(endDist + 1f, door.endDist, 2);
 
             Tap(sketch.mainCamera, new Vector3(-3f, 0f, -3f));
-            Tap(sketch.mainCamera, door.GetCenter());
+            Tap(sketch.mainCamera, Leaf() + new Vector3(0.5f, 0f, 0f));      // beside the south wall's labels
             Assert.Equal((door.endDist - door.startDist).ToString("0.00") + "m", Width());
             AppRun.NoException(log);
         }, newScene: true);
