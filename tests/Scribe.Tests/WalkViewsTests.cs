@@ -165,9 +165,10 @@ public class WalkViewsTests
         }, newScene: true);
     }
 
-    // J15: in Walk, the first tap on the door's leaf selects the door (its highlight made), the next opens it.
+    // J15: in Walk, the first tap on the door's leaf selects the door (its highlight made), the next opens it (into
+    // room B, the leaf against B's face of the wall); walked into B and turned back to the leaf, two taps close it.
     [Fact]
-    public void TappingTheDoorInWalkSelectsAndOpensIt()
+    public void TappingTheDoorInWalkOpensAndClosesIt()
     {
         AppRun.Started((cc, log) =>
         {
@@ -175,13 +176,25 @@ public class WalkViewsTests
             Door door = DoorBetween(cc);
             Click(Toolbar.self.walkModeButton);
             TurnTo(cc, 90f, KeyCode.RightArrow);
-            Vector3 leaf = door.GetComponentsInChildren<Collider>().First(c => c.name == "Panel").bounds.center;
-            Tap(leaf);
+            Collider leaf = door.GetComponentsInChildren<Collider>().First(c => c.name == "Panel");
+            Tap(leaf.bounds.center);
             Assert.Same(door.gameObject, cc.selectedObj);
             Assert.True(door.isClosed);
-            Tap(leaf);
+            Tap(leaf.bounds.center);
             Host.Step(60);      // the swing
             Assert.True(door.isOpen);
+            Assert.True(leaf.bounds.min.x > 4.1f);      // the open leaf lies in room B, not in the wall
+            Input.SetKey(KeyCode.W, true);
+            for (int n = 0; n < 200 && cc.transform.position.x < 6f; n++)
+                Host.Step(1);
+            Input.SetKey(KeyCode.W, false);
+            TurnTo(cc, 250f, KeyCode.RightArrow);
+            Tap(leaf.bounds.center);
+            Assert.Same(door.gameObject, cc.selectedObj);
+            Tap(leaf.bounds.center);
+            Host.Step(60);
+            Assert.True(door.isClosed);
+            Assert.Equal(4.1f, leaf.bounds.center.x, 1);        // swung back into the doorway
             AppRun.NoException(log);
         }, newScene: true);
     }

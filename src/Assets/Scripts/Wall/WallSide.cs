@@ -598,7 +598,7 @@ public class WallSide : BaseObject, IDampnessHandler
         if (wall == null || wall.wallVecs == null) return 0f;
         WallVec wv0 = wall.wallVecs[0];
         Vector3 normal = Utils.Clock90(wv0.dir).normalized;
-        return Mathf.Abs(Vector3.Dot(Flat(GetPtAtRatio(0.5f) - wv0.offsetStartPt), normal));
+        return -Vector3.Dot(Flat(GetPtAtRatio(0.5f) - wv0.offsetStartPt), normal);      // as the wall's local z
     }
 
     public Vector3 GetEndpoint(WhichEnd whichEnd)
