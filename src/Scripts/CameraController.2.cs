@@ -207,7 +207,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
         else
         {
             // apparently this is the default
-            Skirting skirting = null;
+            Skirting skirting = GetSelectedObjectSpecific(data, obj) as Skirting;    // a skirting object's or a wall side's
             SkirtingObj skirtingObj = obj.GetComponent<SkirtingObj>();
             if (skirtingObj != null)
             {

@@ -320,9 +320,10 @@ public class SelectionMenuManager : MonoBehaviour
 	{
 		if (string.IsNullOrEmpty(assetPath))
 			return;
-		Material material = Resources.Load<Material>(assetPath);
+		Material material = ApplyData.ApplyTypeHas(applyType, ApplyType.MATERIAL) ? Resources.Load<Material>(assetPath) : null;	// else a profile
 		ApplyData data = material != null ? new ApplyData(material, applyType & ~ApplyType.MATERIAL) : new ApplyData(applyType, assetPath);
-		CameraController.self.ApplyMaterial(data, viewHandler.GetGameObject());
+		Skirting skirting = CameraController.self.GetSelectedObjectSpecific(applyType, viewHandler.GetGameObject()) as Skirting;
+		CameraController.self.ApplyMaterial(data, skirting != null && skirting.skirtingObject != null ? skirting.skirtingObject : viewHandler.GetGameObject());
 	}
 
 	// The show toggle of a skirting or cornice item switches it on or off for what the apply-to scope covers.

@@ -276,4 +276,37 @@ public class HolesAndDragsTests
             AppRun.NoException(log);
         }, newScene: true);
     }
+
+    // J24: in Walk, a tap on the north wall, the menu's Skirting item for the room, its Skirting section opened by its
+    // header and the grid's second cell: every inner side of the room gets the second profile, its board rebuilt lower.
+    [Fact]
+    public void SkirtingStyleOfARoomSetThroughTheSelectionMenusGrid()
+    {
+        AppRun.Started((cc, log) =>
+        {
+            AppRun.Room(0f, 0f, 4f, 3f);
+            QueuedPopupViews.CloseAll();
+            Click(Toolbar.self.walkModeButton);
+            Tap(new Vector3(2f, 1.2f, 2.95f));
+            WallSide side = cc.selectedObj.GetComponent<WallSide>();
+            SelectionMenuManager.Instance.GetSelectElementViewHandlerByName("Skirting").openerToggle.isOn = true;
+            Host.Step(3);
+            APEXDropdown dropdown = SelectionMenuManager.Instance.selectionView.applyToDropdownSelection;
+            dropdown.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            dropdown.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>().text == "Room").onClick.Invoke();
+            Host.Step(3);
+            Button header = SelectionMenuManager.Instance.selectionView.GetComponentsInChildren<Button>().Single(b => b.name == "Header" && b.GetComponentInChildren<Text>().text == "Skirting");
+            header.onClick.Invoke();
+            Host.Step(3);
+            Button[] cells = header.transform.parent.Find("Body").GetComponentsInChildren<Button>();
+            Assert.Equal(2, cells.Length);
+            WallSide[] inner = Object.FindObjectsOfType<WallSide>().Where(ws => ws.room == side.room && !ws.isCap).ToArray();
+            Assert.All(inner, ws => Assert.Equal("Profiles/Skirting/Skirting", ws.skirting.profileAssetPath));
+            cells[1].onClick.Invoke();
+            Host.Step(5);
+            Assert.All(inner, ws => Assert.Equal("Profiles/Skirting/Square", ws.skirting.profileAssetPath));
+            Assert.Equal(0.07f, side.skirting.GetSkirtingObjects.Max(o => Utils.GetObjectMesh(o, false).bounds.size.y), 3);
+            AppRun.NoException(log);
+        }, newScene: true);
+    }
 }
