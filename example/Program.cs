@@ -112,6 +112,10 @@ namespace Scribe.Example
             // The main canvas: toolbar, bottom bar, keyboard, buttons and texts.
             GameObject canvas = Canvas("Canvas", roots);
             GameObject toolbarPanel = Ui("ToolbarPanel", canvas.transform);
+            RectTransform toolbarRect = (RectTransform)toolbarPanel.transform;     // along the top of the screen
+            toolbarRect.anchorMin = new Vector2(0f, 1f);
+            toolbarRect.anchorMax = toolbarRect.pivot = Vector2.one;
+            toolbarRect.sizeDelta = new Vector2(0f, 70f);
             GameObject toolbarGo = Ui("Toolbar", toolbarPanel.transform, typeof(Image), typeof(CanvasGroup));
             ((RectTransform)toolbarGo.transform).sizeDelta = new Vector2(0f, 70f);
             Toolbar toolbar = toolbarGo.AddComponent<Toolbar>();

@@ -47,27 +47,23 @@ public class FloorsAndPartsTests
         });
     }
 
-    // Drags the panel's item of the path onto the screen point and drops it there (the item's own drag handlers, with
-    // the mouse: the stand-in's root canvas is not sized to the screen, so the panel lies outside the EventSystem's reach).
+    // Presses the mouse on the panel's item of the path, drags it onto the screen point over frames and releases it
+    // there; the object being placed is read before the release.
     static GameObject DragFromPanel(CameraController cc, POType tab, string path, Vector3 screen)
     {
         Tabs(cc)[cc.poController.pouiHandler.tabItems.FindIndex(t => t.type == tab)].isOn = true;
         Host.Step(3);
-        DragAndDropUI item = Object.FindObjectsOfType<DragAndDropUI>().Single(b => b.path == path);
-        var drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
-        Input.SetMousePosition(item.transform.position);
+        Vector3 item = Object.FindObjectsOfType<DragAndDropUI>().Single(b => b.path == path).transform.position;
+        Input.SetMousePosition(item);
         Input.SetMouseButton(0, true);
         Host.Step(1);
-        item.OnBeginDrag(drag);
-        Input.SetMousePosition(screen);
-        item.OnDrag(drag);
-        Host.Step(2);
-        item.OnDrag(drag);
-        Host.Step(2);
+        for (int i = 1; i <= 4; i++)
+        {
+            Input.SetMousePosition(Vector3.Lerp(item, screen, i / 4f));
+            Host.Step(2);
+        }
         GameObject obj = cc.touchingObj;
         Input.SetMouseButton(0, false);
-        item.OnEndDrag(drag);
-        item.OnPointerUp(drag);
         Host.Step(3);
         return obj;
     }
@@ -102,14 +98,14 @@ public class FloorsAndPartsTests
             Host.Step(5);
             Assert.Contains(POType.STAIRS, cc.poController.pouiHandler.tabItems.Select(t => t.type));
             Vector3 Screen(float x, float z) => cc.cam.WorldToScreenPoint(new Vector3(x, 0f, z));
-            GameObject stairs = DragFromPanel(cc, POType.STAIRS, "stairs/straight stair", Screen(1f, 2f));
+            GameObject stairs = DragFromPanel(cc, POType.STAIRS, "stairs/straight stair", Screen(1.7f, 2f));
             GameObject column = DragFromPanel(cc, POType.PILLARS, "pillars and beams/square pillar", Screen(5f, 0.5f));
             GameObject sofa = DragFromPanel(cc, POType.FURNITURE, "furniture/sofa", Screen(3.5f, 3f));
             GameObject bed = DragFromPanel(cc, POType.FURNITURE, "furniture/bed", Screen(4f, 1.5f));
             Host.Step(30);
             // each where it was dropped, on the ground floor: the stairs with their steps, the column with its geometry,
             // the furniture's models in place of the placeholder cubes
-            var drops = new[] { (stairs, 1f, 2f), (column, 5f, 0.5f), (sofa, 3.5f, 3f), (bed, 4f, 1.5f) };
+            var drops = new[] { (stairs, 1.7f, 2f), (column, 5f, 0.5f), (sofa, 3.5f, 3f), (bed, 4f, 1.5f) };
             foreach ((GameObject o, float x, float z) in drops)
             {
                 Assert.Same(cc.currentStorey.transform, o.transform.parent);
@@ -305,7 +301,7 @@ public class FloorsAndPartsTests
         Host.Step(2);
         Assert.Contains(PopupUtility.instance.GetComponentsInChildren<Text>(), t => t.text == "Do you want to update the time stamp");
         PopupUtility.instance.GetComponentsInChildren<Text>().Single(t => t.text == "No").GetComponentInParent<Button>().onClick.Invoke();
-        Host.Step(2);
+        Host.Step(15);      // the popup's closing animation
     }
 
     // A screen point on the object that the selection panel beside it leaves free, as a user would press it.

@@ -266,7 +266,8 @@ public class PlanSketchEditTests
                 MainSystem.userPrefs.prefsLoadedFrame = 0;      // the frame of a load in an earlier app run
                 MainSystem.userPrefs.GetDataFromJSONString("{\"GlobalSetting\":[{\"DisplayRDSketchMode\":\"Yes\",\"RoomDimensionMeasurementType\":\"Metres\"}]," +
                     "\"RoomTypes\":[{\"RoomTypeName\":\"Living\",\"RoomNames\":[\"Lounge\",\"Study\"]}]}");
-                DrawRoom(cc);
+                // the room right of the plan's centre, clear of the selection menu's window that opens there
+                Drag(cc, new Vector3(4f, 0f, 0f), new Vector3(8f, 0f, 0f), new Vector3(8f, 0f, 3f), new Vector3(4f, 0f, 3f), new Vector3(4f, 0f, 0f));
                 RoomLabel label = cc.sketch.structure.selectables.Select(s => s.select).OfType<SelectRoomLabel>()
                     .Select(s => s.iRoomLabel).OfType<RoomLabel>().Single();
                 Tap(Screen(cc, label.GetTransform().position));
@@ -285,7 +286,7 @@ public class PlanSketchEditTests
                 Assert.Equal("Den", label.labelTMP.text);
 
                 MetricLabel size = label.metricLabel;
-                Vector3 sizeEnd = new Vector3(3f, 0f, 1.5f);     // on the size's text, right of the shorter name
+                Vector3 sizeEnd = new Vector3(7f, 0f, 1.5f);     // on the size's text, right of the shorter name
                 Tap(Screen(cc, sizeEnd));
                 Tap(Screen(cc, sizeEnd));
                 Assert.True(size.isEditing);

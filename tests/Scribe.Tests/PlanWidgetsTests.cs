@@ -105,23 +105,21 @@ public class PlanWidgetsTests
             GameObject cardGo = new GameObject("NoteCard", typeof(RectTransform), typeof(UnityEngine.UI.Image));
             cardGo.transform.SetParent(cc.newCanvas.transform, false);
             ((RectTransform)cardGo.transform).sizeDelta = new Vector2(200f, 200f);
+            ((RectTransform)cardGo.transform).anchoredPosition = new Vector2(-700f, 0f);     // left of the plan, off the room
             DragNote card = cardGo.AddComponent<DragNote>();
             card.noteData = new NoteInfo(false, "Custom", "Boiler", "Check the flue", "#000000", "#FFFF00");
-            PointerEventData drag = new PointerEventData(EventSystem.current);
 
             // pressed on the card, dragged onto the room, released there
-            Input.SetMousePosition(cardGo.transform.position);      // an overlay canvas: world is screen
+            Vector3 from = cardGo.transform.position, to = Screen(cc, new Vector3(0.6f, 0f, 0.2f));     // an overlay canvas: world is screen
+            Input.SetMousePosition(from);
             Input.SetMouseButton(0, true);
             Host.Step(1);
-            card.OnBeginDrag(drag);
-            Host.Step(1);
-            Input.SetMousePosition(Screen(cc, new Vector3(0.6f, 0f, 0.2f)));
-            card.OnDrag(drag);
-            Host.Step(1);
-            card.OnDrag(drag);
-            Host.Step(1);
+            for (int i = 1; i <= 3; i++)
+            {
+                Input.SetMousePosition(Vector3.Lerp(from, to, i / 3f));
+                Host.Step(1);
+            }
             Input.SetMouseButton(0, false);
-            card.OnEndDrag(drag);
             Host.Step(2);
 
             Note note = Assert.Single(MainSystem.sceneNotes.Notes);

@@ -51,21 +51,19 @@ public class SketchGapsTests
         GameObject cardGo = new GameObject("NoteCard", typeof(RectTransform), typeof(UnityEngine.UI.Image));
         cardGo.transform.SetParent(cc.newCanvas.transform, false);
         ((RectTransform)cardGo.transform).sizeDelta = new Vector2(200f, 200f);
+        ((RectTransform)cardGo.transform).anchoredPosition = new Vector2(-700f, 0f);     // left of the plan, off the room
         DragNote card = cardGo.AddComponent<DragNote>();
         card.noteData = new NoteInfo(false, "Custom", "Note", content, "#000000", "#FFFF00");
-        UnityEngine.EventSystems.PointerEventData drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
-        Input.SetMousePosition(cardGo.transform.position);
+        Vector3 from = cardGo.transform.position, to = Screen(cc, at);
+        Input.SetMousePosition(from);
         Input.SetMouseButton(0, true);
         Host.Step(1);
-        card.OnBeginDrag(drag);
-        Host.Step(1);
-        Input.SetMousePosition(Screen(cc, at));
-        card.OnDrag(drag);
-        Host.Step(1);
-        card.OnDrag(drag);
-        Host.Step(1);
+        for (int i = 1; i <= 3; i++)
+        {
+            Input.SetMousePosition(Vector3.Lerp(from, to, i / 3f));
+            Host.Step(1);
+        }
         Input.SetMouseButton(0, false);
-        card.OnEndDrag(drag);
         Host.Step(2);
         Object.Destroy(cardGo);
         Host.Step(1);

@@ -38,7 +38,7 @@ public class SharedObjectInfo
 		{
 			return false;
 		}
-		return CanSitOn(parent);
+		return (Utils.HasBit((int)placement, (int)PlaceOn.Floor) && CameraController.CanStandOn(parent)) || CanSitOn(parent);
 	}
 
 	public bool CanSitOn(GameObject parent)

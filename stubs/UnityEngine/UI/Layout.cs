@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.UI's layout and effect components (Unity is not here): CanvasScaler sets its canvas's
-// scale factor from the screen as Unity's does; the layout components (LayoutElement, the layout groups,
-// ContentSizeFitter) and the Shadow/Outline effects hold their settings, and no layout pass or mesh is made.
+// scale factor from the screen and sizes a root overlay canvas to the screen as Unity's does; GridLayoutGroup puts its
+// children into its cells (upper left, along rows); the other layout components (LayoutElement, the horizontal and
+// vertical groups, ContentSizeFitter) and the Shadow/Outline effects hold their settings, and no other layout pass or
+// mesh is made.
 using System;
 using UnityEngine.EventSystems;
 
@@ -58,6 +60,12 @@ namespace UnityEngine.UI
         {
             if (m_Canvas == null || m_Canvas.rootCanvas != m_Canvas || m_Canvas.renderMode == RenderMode.WorldSpace) return;
             m_Canvas.scaleFactor = m_UiScaleMode == ScaleMode.ScaleWithScreenSize ? ScreenScaleFactor() : m_ScaleFactor;
+            if (m_Canvas.renderMode != RenderMode.ScreenSpaceOverlay) return;
+            // an overlay root canvas covers the screen: its rect is the screen over the scale factor, centred
+            RectTransform rt = (RectTransform)transform;
+            rt.sizeDelta = new Vector2(Screen.width, Screen.height) / m_Canvas.scaleFactor;
+            rt.localScale = Vector3.one * m_Canvas.scaleFactor;
+            rt.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         }
 
         private float ScreenScaleFactor()
@@ -165,6 +173,35 @@ namespace UnityEngine.UI
         public Vector2 spacing { get { return m_Spacing; } set { m_Spacing = value; } }
         public Constraint constraint { get { return m_Constraint; } set { m_Constraint = value; } }
         public int constraintCount { get { return m_ConstraintCount; } set { m_ConstraintCount = Mathf.Max(1, value); } }
+
+        // Unity's layout pass for a grid of the upper left corner along rows: the active children put into cells (with
+        // a vertical preferred-size ContentSizeFitter the height fits the rows first), aligned as childAlignment says.
+        protected virtual void LateUpdate()
+        {
+            RectTransform rt = (RectTransform)transform;
+            var children = new System.Collections.Generic.List<RectTransform>();
+            foreach (Transform t in transform)
+                if (t.gameObject.activeSelf && t is RectTransform c) children.Add(c);
+            float width = rt.rect.width - padding.horizontal;
+            int columns = m_Constraint == Constraint.FixedColumnCount ? m_ConstraintCount
+                : Mathf.Max(1, Mathf.FloorToInt((width + m_Spacing.x + 0.001f) / (m_CellSize.x + m_Spacing.x)));
+            columns = Mathf.Clamp(columns, 1, Mathf.Max(1, children.Count));
+            int rows = Mathf.CeilToInt(children.Count / (float)columns);
+            Vector2 required = new Vector2(columns * (m_CellSize.x + m_Spacing.x) - m_Spacing.x, rows * (m_CellSize.y + m_Spacing.y) - m_Spacing.y);
+            ContentSizeFitter fitter = GetComponent<ContentSizeFitter>();
+            if (fitter != null && fitter.verticalFit == ContentSizeFitter.FitMode.PreferredSize)
+                rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, padding.vertical + required.y);
+            float x0 = padding.left + (width - required.x) * ((int)childAlignment % 3) / 2f;
+            float y0 = padding.top + (rt.rect.height - padding.vertical - required.y) * ((int)childAlignment / 3) / 2f;
+            for (int i = 0; i < children.Count; i++)
+            {
+                RectTransform c = children[i];
+                c.anchorMin = c.anchorMax = new Vector2(0f, 1f);
+                c.sizeDelta = m_CellSize;
+                c.anchoredPosition = new Vector2(x0 + i % columns * (m_CellSize.x + m_Spacing.x) + m_CellSize.x * c.pivot.x,
+                    -(y0 + i / columns * (m_CellSize.y + m_Spacing.y)) - m_CellSize.y * (1f - c.pivot.y));
+            }
+        }
     }
 
     [RequireComponent(typeof(RectTransform))]
