@@ -79,7 +79,7 @@ public class SelectionMenuManager : MonoBehaviour
 		APEXDropdown dropdown = NewNode("SelectionDropdown", dropdownPanel.transform).AddComponent<APEXDropdown>();
 		dropdown.captionText = NewNode("Label", dropdown.transform).AddComponent<Text>();
 
-		GameObject window = NewNode("NewSelectionObjectWindow", root.transform);
+		GameObject window = NewNode("NewSelectionObjectWindow", panel.transform);	// beside the opener toggles (SelectionView.ChangeAnchorPosition)
 		window.AddComponent<Image>();
 		window.AddComponent<VerticalLayoutGroup>().childForceExpandHeight = false;
 		GameObject titlePanel = NewNode("TitlePanel", window.transform);
