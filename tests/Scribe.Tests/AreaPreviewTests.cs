@@ -5,6 +5,7 @@ using UnityEngine.UI;
 using Walkthrough2D.AreaModule;
 using Walkthrough2D.Preview;
 using Xunit;
+using static AppRun;
 
 // J40, J41: two rooms assigned to NIA, GIA and GEA by taps in Calculate, a custom group added from the side bar,
 // then Preview's area table and the export's images and area JSON with the same numbers.
@@ -186,9 +187,4 @@ public class AreaPreviewTests
     static APEXDropdown AreaChoice(CameraController cc) => cc.newCanvas.transform.Find("RoomlabelSettingPanel").GetComponentsInChildren<APEXDropdown>(true)
         .Single(d => d.transform.parent.GetComponentsInChildren<Text>(true).Any(t => t.text == "Show Area Calculation"));
 
-    static void Click(MenuHelper.ItemView item)
-    {
-        item.button.onClick.Invoke();
-        Host.Step(200);
-    }
 }

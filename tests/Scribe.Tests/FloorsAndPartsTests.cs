@@ -93,7 +93,7 @@ public class FloorsAndPartsTests
         NewSceneAsGuest((cc, log) =>
         {
             AppRun.Room(0f, 0f, 6f, 4f);
-            ModeScreensTests.Click(Toolbar.self.aerialModeButton);
+            AppRun.Click(Toolbar.self.aerialModeButton);
             Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
             Host.Step(5);
             Assert.Contains(POType.STAIRS, cc.poController.pouiHandler.tabItems.Select(t => t.type));
@@ -240,7 +240,7 @@ public class FloorsAndPartsTests
                 Assert.Equal(new[] { one, two }, south.GetRegions());
 
                 // Calculate: the net internal area picked in the side bar, both rooms tapped; then a region focused
-                ModeScreensTests.Click(Toolbar.self.calculateModeButton);
+                AppRun.Click(Toolbar.self.calculateModeButton);
                 AreaEntryView nia = MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Single();
                 nia.toggle.isOn = true;
                 Host.Step(2);
@@ -345,7 +345,7 @@ public class FloorsAndPartsTests
     static ArchRoom AerialOverRoom(CameraController cc)
     {
         AppRun.Room(0f, 0f, 6f, 4f);
-        ModeScreensTests.Click(Toolbar.self.aerialModeButton);
+        AppRun.Click(Toolbar.self.aerialModeButton);
         return cc.ForEachRoom(null, false);
     }
 

@@ -3,70 +3,13 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static AppRun;
 
 // Issue 18: holes in a room's floor and ceiling cut, moved and turned in 3D and kept in a saved scene; a window
 // dragged and resized in 3D; F8 on stairs and doors; skirting and cornices through the selection menu.
 [Collection("Host")]
 public class HolesAndDragsTests
 {
-    static List<Wall> Walls()
-    {
-        List<Wall> walls = new List<Wall>();
-        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
-            walls.Add(w);
-        return walls;
-    }
-
-    static void Click(MenuHelper.ItemView item)
-    {
-        item.button.onClick.Invoke();
-        Host.Step(200);     // the items' next-frame calls and the camera's move
-    }
-
-    static void Click(string siteItem)
-    {
-        Toolbar.siteMenu.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == siteItem).onClick.Invoke();
-        Host.Step(30);
-    }
-
-    static void Key(KeyCode key, params KeyCode[] held)
-    {
-        foreach (KeyCode k in held) Input.SetKey(k, true);
-        Input.SetKey(key, true);
-        Host.Step(1);
-        Input.SetKey(key, false);
-        foreach (KeyCode k in held) Input.SetKey(k, false);
-        Host.Step(3);
-    }
-
-    static void Tap(Vector3 world)
-    {
-        Input.SetMousePosition(CameraController.self.mCamera.WorldToScreenPoint(world));
-        Host.Step(1);
-        Input.SetMouseButton(0, true);
-        Host.Step(1);
-        Input.SetMouseButton(0, false);
-        Host.Step(30);      // the tap's wait for a double click
-    }
-
-    // Presses at one world point and moves to another over ten frames.
-    static void Drag(Vector3 fromWorld, Vector3 toWorld)
-    {
-        Camera cam = CameraController.self.mCamera;
-        Vector3 from = cam.WorldToScreenPoint(fromWorld), to = cam.WorldToScreenPoint(toWorld);
-        Input.SetMousePosition(from);
-        Host.Step(1);
-        Input.SetMouseButton(0, true);
-        Host.Step(1);
-        for (int i = 1; i <= 10; i++)
-        {
-            Input.SetMousePosition(Vector3.Lerp(from, to, i / 10f));
-            Host.Step(1);
-        }
-        Input.SetMouseButton(0, false);
-        Host.Step(5);
-    }
-
     static string Outline(HoleObject hole) => string.Join(" ", hole.GetOutline().Select(p => p.ToString("F2")));
 
     // Types the name into the save popup and presses its Save.

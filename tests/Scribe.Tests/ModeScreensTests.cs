@@ -5,6 +5,7 @@ using Walkthrough2D.AreaModule;
 using Walkthrough2D.Preview;
 using Xunit;
 using static Walkthrough2D.Preview.SetupPropertyAreaValues;
+using static AppRun;
 
 // J40, J41: the Calculate and Preview modes, opened from the toolbar's mode menu on a 4 m x 3 m room, with the
 // portal's sketch preference (one layer of two area types) loaded as after a login.
@@ -117,11 +118,5 @@ public class ModeScreensTests
         MainSystem.userPrefs.Clear();
         MainSystem.userPrefs.SetFileName(null);
         MainSystem.userPrefs.prefsLoadedFrame = 0;
-    }
-
-    internal static void Click(MenuHelper.ItemView item)
-    {
-        item.button.onClick.Invoke();
-        Host.Step(200);     // the items' next-frame calls and the camera's move to the plan
     }
 }

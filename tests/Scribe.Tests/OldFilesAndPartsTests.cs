@@ -5,6 +5,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static AppRun;
 
 // Issue 18: the files of other programs and of older versions opened from the scene browser (an IFC file, an old
 // .mdl scene), holes in floors and ceilings kept in a scene, doors in 3D (sliding, stopped by a wall, F8), and the VR
@@ -59,14 +60,6 @@ END-ISO-10303-21;
             W("", "", "", "");                                       // the storey's objects, the storeys, connections, materials
         }
 #pragma warning restore SYSLIB0011
-    }
-
-    static List<Wall> Walls()
-    {
-        List<Wall> walls = new List<Wall>();
-        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
-            walls.Add(w);
-        return walls;
     }
 
     // Opens the scene browser from the site menu and taps the row of that name.

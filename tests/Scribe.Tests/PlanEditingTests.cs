@@ -4,20 +4,13 @@ using UnityEngine;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
 using Xunit;
+using static AppRun;
 
 // Editing the 2D plan after a new scene: dragging handles (J33), typed lengths (J34), notes (J36), deleting the
 // selection (J37) and copy and paste (J38), through the sketch's own classes.
 [Collection("Host")]
 public class PlanEditingTests
 {
-    static List<Wall> Walls()
-    {
-        List<Wall> walls = new List<Wall>();
-        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
-            walls.Add(w);
-        return walls;
-    }
-
     static bool Near(float a, float b) => Mathf.Abs(a - b) < 0.01f;
 
     // J33: dragging the north-east corner handle of a 4 m x 3 m room 1 m east moves the joint and the two walls' ends

@@ -5,6 +5,7 @@ using UnityEngine.EventSystems;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
 using Xunit;
+using static AppRun;
 
 // Editing a plan drawn in the sketch as a user draws it (press, hold and drag), after a new scene: a corner handle
 // (J33), dimension labels (J34), room labels (J35), notes (J36), undo of a delete (J37/J38) and drawing after a door.
@@ -12,14 +13,6 @@ using Xunit;
 public class PlanSketchEditTests
 {
     static Vector3 Screen(CameraController cc, Vector3 world) => cc.sketch.structure.mainCamera.WorldToScreenPoint(world);
-
-    static List<Wall> Walls()
-    {
-        List<Wall> walls = new List<Wall>();
-        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
-            walls.Add(w);
-        return walls;
-    }
 
     static bool Has(Wall w, float x0, float z0, float x1, float z1) =>
         (w.startPt - new Vector3(x0, 0f, z0)).magnitude < 0.02f && (w.endPt - new Vector3(x1, 0f, z1)).magnitude < 0.02f;

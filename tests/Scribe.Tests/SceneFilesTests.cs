@@ -5,18 +5,13 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static AppRun;
 
 // Issue 12: scene files from the site menu: Save (the SaveScenePopup), the scene browser (sort, delete, open) and the
 // round trip of walls, rooms and openings, Save As, Minimise, and Exit with changes.
 [Collection("Host")]
 public class SceneFilesTests
 {
-    static void Click(string siteItem)
-    {
-        Toolbar.siteMenu.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == siteItem).onClick.Invoke();
-        Host.Step(30);
-    }
-
     static void ClickText(Component root, string text)
     {
         root.GetComponentsInChildren<Button>().First(b => b.GetComponentsInChildren<Text>(true).Any(t => t.text == text)).onClick.Invoke();
@@ -32,14 +27,6 @@ public class SceneFilesTests
         field.text = name;
         field.onEndEdit.Invoke(name);
         ClickText(popup.transform.Find("Footer"), "Save");
-    }
-
-    static List<Wall> Walls()
-    {
-        List<Wall> walls = new List<Wall>();
-        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
-            walls.Add(w);
-        return walls;
     }
 
     // Each wall's ends, thickness and heights, and each opening's ends, bottom and top in the world, rounded.

@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static AppRun;
 
 // The scene-file screens: the scene browser (UI/LoadScenePopup) and the floor popups (UI/AddFloorPopup, UI/ManageFloorPopup).
 [Collection("Host")]
@@ -103,13 +104,5 @@ public class SceneScreensTests
             Assert.True(names[0].gameObject.activeInHierarchy);
             AppRun.NoException(log);
         }, newScene: true);
-    }
-
-    static List<Wall> Walls()
-    {
-        var walls = new List<Wall>();
-        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
-            walls.Add(w);
-        return walls;
     }
 }

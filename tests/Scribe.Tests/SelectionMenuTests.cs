@@ -7,6 +7,7 @@ using UnityEngine.UI;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
 using Xunit;
+using static AppRun;
 
 // Issue 13: the selection menu's actions, reached as a user reaches them: a tap on the element in the plan (or in 3D),
 // then the menu's own opener toggle (the view handlers under Resources/SelectElementData/ViewHandlers).
@@ -34,14 +35,6 @@ public class SelectionMenuTests
         Assert.True(handler.openerToggle.gameObject.activeInHierarchy, name + " is not shown");
         handler.openerToggle.isOn = true;
         Host.Step(3);
-    }
-
-    static Wall[] Walls()
-    {
-        List<Wall> walls = new List<Wall>();
-        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
-            walls.Add(w);
-        return walls.ToArray();
     }
 
     static Wall South() => Walls().First(w => Mathf.Abs(w.startPt.z - w.endPt.z) < 0.01f && w.startPt.z < 1f);
@@ -257,7 +250,7 @@ public class SelectionMenuTests
             Press("Delete");
             Host.Step(3);
             Assert.DoesNotContain(north, Walls());
-            Assert.Equal(3, Walls().Length);
+            Assert.Equal(3, Walls().Count);
             AppRun.NoException(log);
         }, newScene: true);
     }

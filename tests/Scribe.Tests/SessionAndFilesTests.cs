@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 using SceneOptionData = SceneFilesBrowseView.SceneOptionData;
+using static AppRun;
 
 // JOBS.md A (session, preferences, settings: J1-J4) and B (scene files: J5-J11).
 [Collection("Host")]
@@ -404,14 +405,6 @@ public class SessionAndFilesTests
         {
             ID = id, Username = name, Password = ScribeDataHelper.SimpleEncrypt(password), LastLoginDate = Stamp(lastLogin),
         });
-    }
-
-    static List<Wall> Walls()
-    {
-        var walls = new List<Wall>();
-        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
-            walls.Add(w);
-        return walls;
     }
 
     static List<ArchRoom> Rooms()

@@ -4,6 +4,7 @@ using UnityEngine;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
 using Xunit;
+using static AppRun;
 
 // Issue 19: jobs of the sketch and the 3D view reached as a user reaches them.
 [Collection("Host")]
@@ -139,7 +140,7 @@ public class SketchGapsTests
 
             Assert.True(south.IsCurved());
             Assert.InRange(Mathf.Abs(south.wallVecs[0].arcHeight), 0.8f, 1.2f);     // the handle's 1 m out, about the thickness
-            Assert.Equal(4, Walls().Length);
+            Assert.Equal(4, Walls().Count);
             Vector3 mid = south.wallVecs[0].arcMidPt, now = handle.GetTransform().position;
             Assert.True(new Vector2(mid.x - now.x, mid.z - now.z).magnitude < 0.01f, "the handle stays on the curve's middle");
             AppRun.NoException(log);
@@ -200,14 +201,6 @@ public class SketchGapsTests
             Assert.Equal((door.endDist - door.startDist).ToString("0.00") + "m", Width());
             AppRun.NoException(log);
         }, newScene: true);
-    }
-
-    static Wall[] Walls()
-    {
-        List<Wall> walls = new List<Wall>();
-        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
-            walls.Add(w);
-        return walls.ToArray();
     }
 
     // 19.5: in the aerial view, a lone wall 3 m high tapped and copied with Ctrl+F4, the room's east wall (2.4 m)

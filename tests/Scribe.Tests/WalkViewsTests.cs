@@ -5,6 +5,7 @@ using UnityEngine.EventSystems;
 using Walkthrough2D;
 using Walkthrough2D.Sketch;
 using Xunit;
+using static AppRun;
 
 // The 3D views (J13, J16, J12, J14) with two rooms side by side (the second drawn against the first's east wall), as a
 // user works them: the walk keys, the bottom bar's wall toggle, taps and drags on the 3D view, the mode menu, debug keys.
@@ -26,14 +27,6 @@ public class WalkViewsTests
         return rooms.OrderBy(r => r.GetPtInRoom().x).ToArray();
     }
 
-    static List<Wall> Walls()
-    {
-        var walls = new List<Wall>();
-        for (Wall w = Wall.ForEachWall(null); w != null; w = Wall.ForEachWall(w))
-            walls.Add(w);
-        return walls;
-    }
-
     // A single door in the shared wall, put in from the plan as the selection menu's "Add door" does (the Doors tab's item).
     static Door DoorBetween(CameraController cc)
     {
@@ -48,50 +41,6 @@ public class WalkViewsTests
         Object.FindObjectsOfType<DragAndDropUI>().First(b => b.path == "!res-doors/single").OnPointerUp(new PointerEventData(EventSystem.current));
         Host.Step(5);
         return Assert.Single(wall.openings).door;
-    }
-
-    static void Click(MenuHelper.ItemView item)
-    {
-        item.button.onClick.Invoke();
-        Host.Step(200);     // the items' next-frame calls and the camera's move
-    }
-
-    static void Key(KeyCode key, params KeyCode[] held)
-    {
-        foreach (KeyCode k in held) Input.SetKey(k, true);
-        Input.SetKey(key, true);
-        Host.Step(1);
-        Input.SetKey(key, false);
-        foreach (KeyCode k in held) Input.SetKey(k, false);
-        Host.Step(3);
-    }
-
-    static void Tap(Vector3 world)
-    {
-        Input.SetMousePosition(CameraController.self.mCamera.WorldToScreenPoint(world));
-        Input.SetMouseButton(0, true);
-        Host.Step(1);
-        Input.SetMouseButton(0, false);
-        Host.Step(30);      // the tap's wait for a double click
-    }
-
-    // Presses at one world point, moves to another over ten frames; the body runs before the release.
-    static void Drag(Vector3 fromWorld, Vector3 toWorld, System.Action whileHeld = null)
-    {
-        Camera cam = CameraController.self.mCamera;
-        Vector3 from = cam.WorldToScreenPoint(fromWorld), to = cam.WorldToScreenPoint(toWorld);
-        Input.SetMousePosition(from);
-        Host.Step(1);       // the pointer comes there first
-        Input.SetMouseButton(0, true);
-        Host.Step(1);
-        for (int i = 1; i <= 10; i++)
-        {
-            Input.SetMousePosition(Vector3.Lerp(from, to, i / 10f));
-            Host.Step(1);
-        }
-        whileHeld?.Invoke();
-        Input.SetMouseButton(0, false);
-        Host.Step(5);
     }
 
     // Turns with the arrow key until the heading is the given one (within 2 degrees).
