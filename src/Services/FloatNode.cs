@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// DataNode holding a float setting. Lengths are held in the unit shown to the user (UnitConversionController).
+/// DataNode holding a float setting. Lengths are held in metres, the base unit (UnitConversionController shows them).
 /// </summary>
 [Serializable]
 public class FloatNode : DataNode {
@@ -17,7 +17,7 @@ public class FloatNode : DataNode {
 
     /// The value in metres
     public float GetBaseUnitValue() {
-        return UnitConversionController.Instance.GetBaseMeasurement(FloatValue);
+        return FloatValue;
     }
 
     /// The value (metres) in the unit shown to the user

@@ -83,14 +83,8 @@ public class LoginTests
             AppRun.Started((cc, log) =>
             {
                 AsGuest();
-                StepUntil(() => QueuedPopupViews.Peak()?.name == "LoadScenePopup(Clone)");     // the scene browser the start opens (its list answers a frame later)
-                Toolbar.settingMenu.apexButton.onClick.Invoke();
-                Host.Step(10);
-                SettingsPopup panel = Object.FindObjectOfType<SettingsPopup>();
-                Assert.True(cc.settings.isOpen && panel.gameObject.activeInHierarchy);
-                Transform View(string name) => panel.GetComponentsInChildren<Text>(true).Single(t => t.name == "Name" && t.text == name).transform.parent;
-
-                panel.GetComponentsInChildren<Text>().Single(t => t.text == "Advanced Setting").GetComponentInParent<Button>().onClick.Invoke();
+                SettingsPopup panel = OpenAdvancedSettings();
+                Transform View(string name) => SettingView(panel, name);
                 View("Unit of Measurement").GetComponentInChildren<Dropdown>().value = 3;     // Feet (ft)
                 Assert.Equal("ft", UnitConversionController.Instance.GetCurrentUnit());
                 InputField cut = View("Cut Wall Height").GetComponentInChildren<InputField>();
@@ -101,8 +95,7 @@ public class LoginTests
                 Type(cut, "1.4");
                 Host.Step(5);
                 Assert.Equal(1f, Wall.cutHeight);       // not before the panel closes
-                panel.GetComponentsInChildren<Button>(true).Single(b => b.name == "CloseButton").onClick.Invoke();
-                Host.Step(30);
+                CloseSettings(panel);
                 Assert.False(cc.settings.isOpen);
                 Assert.Equal(1.4f * 0.3048f, Wall.cutHeight, 4);
 
@@ -113,6 +106,31 @@ public class LoginTests
                 AppRun.NoException(log);
                 Wall.SetCutHeight(1f);
             });
+    }
+
+    // Settings from the toolbar over the scene browser that the start opens, its Advanced Setting section open.
+    internal static SettingsPopup OpenAdvancedSettings()
+    {
+        StepUntil(() => QueuedPopupViews.Peak()?.name == "LoadScenePopup(Clone)");     // the scene browser the start opens (its list answers a frame later)
+        Toolbar.settingMenu.apexButton.onClick.Invoke();
+        Host.Step(10);
+        SettingsPopup panel = Object.FindObjectOfType<SettingsPopup>();
+        Assert.True(CameraController.self.settings.isOpen && panel.gameObject.activeInHierarchy);
+        panel.GetComponentsInChildren<Text>().Single(t => t.text == "Advanced Setting").GetComponentInParent<Button>().onClick.Invoke();
+        return panel;
+    }
+
+    // The settings panel's view of the setting shown under that name.
+    internal static Transform SettingView(SettingsPopup panel, string name)
+    {
+        return panel.GetComponentsInChildren<Text>(true).Single(t => t.name == "Name" && t.text == name).transform.parent;
+    }
+
+    // Presses the settings panel's close button and waits for the values to apply.
+    internal static void CloseSettings(SettingsPopup panel)
+    {
+        panel.GetComponentsInChildren<Button>(true).Single(b => b.name == "CloseButton").onClick.Invoke();
+        Host.Step(30);
     }
 
     // Goes on as a guest from the login view.
@@ -142,7 +160,7 @@ public class LoginTests
         Type(view.transform.Find(field).GetComponentInChildren<InputField>(), text);
     }
 
-    static void Type(InputField input, string text)
+    internal static void Type(InputField input, string text)
     {
         input.text = text;
         input.onEndEdit.Invoke(text);
@@ -160,7 +178,7 @@ public class LoginTests
     }
 
     // The next start of the app, in the same data folder.
-    static void Restart()
+    internal static void Restart()
     {
         Host.Reset();
         Scenes.Register();

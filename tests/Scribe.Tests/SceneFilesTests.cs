@@ -12,7 +12,7 @@ using static AppRun;
 [Collection("Host")]
 public class SceneFilesTests
 {
-    static void ClickText(Component root, string text)
+    internal static void ClickText(Component root, string text)
     {
         root.GetComponentsInChildren<Button>().First(b => b.GetComponentsInChildren<Text>(true).Any(t => t.text == text)).onClick.Invoke();
         Host.Step(30);

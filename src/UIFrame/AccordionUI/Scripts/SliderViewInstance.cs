@@ -59,6 +59,7 @@ namespace AccordionUI
 		internal InputField valueField;
 		internal string unit = string.Empty;
 		float defaultValue;
+		bool showing;
 
 		internal void Bind(Slider slider, InputField valueField)
 		{
@@ -68,6 +69,8 @@ namespace AccordionUI
 			slider.gameObject.AddComponent<PointerRelay>().owner = this;
 			slider.onValueChanged.AddListener(value =>
 			{
+				if (showing)
+					return;
 				Store(value);
 				ShowValue();
 				SafeValueChangedInvoke(slider);
@@ -101,8 +104,13 @@ namespace AccordionUI
 				if (node != null)
 					node.IntValue = drawableVariable.intValue;
 			}
-			else if (!drawableVariable.SetFloat(value))
+			else
+			{
 				drawableVariable.SetUnconvertedValue(value);
+				FloatNode node = drawableVariable.dataValueNode as FloatNode;
+				if (node != null)
+					node.SetFloat(value / SettingsController.UnitFactor(drawableVariable.varData.key));
+			}
 		}
 
 		void ShowValue()
@@ -111,9 +119,27 @@ namespace AccordionUI
 				valueField.SetTextWithoutNotify(slider.value.ToString(slider.wholeNumbers ? "0" : "0.##", CultureInfo.InvariantCulture) + unit);
 		}
 
+		// The range and unit of the view data (the settings give them anew when the unit of measurement changes).
+		void ShowRange()
+		{
+			DataNode node = drawableVariable.viewNode;
+			if (node == null)
+				return;
+			DataNode range = node.FindChild<DataNode>(SliderViewTemplate.RangeKey);
+			if (range.HasChild<FloatNode>(SliderViewTemplate.MinKey))
+				slider.minValue = range.FindChild<FloatNode>(SliderViewTemplate.MinKey).FloatValue;
+			if (range.HasChild<FloatNode>(SliderViewTemplate.MaxKey))
+				slider.maxValue = range.FindChild<FloatNode>(SliderViewTemplate.MaxKey).FloatValue;
+			if (node.HasChild<StringNode>(SliderViewTemplate.UnitKey))
+				unit = node.FindChild<StringNode>(SliderViewTemplate.UnitKey).StrValue;
+		}
+
 		public override void UpdateView()
 		{
+			showing = true;     // a range that clamps the value shown is no value set by the user
+			ShowRange();
 			slider.SetValueWithoutNotify(CurrentValue());
+			showing = false;
 			slider.interactable = drawableVariable.interactable;
 			ShowValue();
 		}

@@ -7,7 +7,8 @@ namespace AccordionUI
 	// side pictures and the number of divisions.
 	public class SliderViewTemplate : ItemViewTemplate
 	{
-		const string RangeKey = "float_range", MinKey = "min", MaxKey = "max", UnitKey = "unit", DivisionKey = "division";
+		internal const string RangeKey = "float_range", MinKey = "min", MaxKey = "max", UnitKey = "unit";
+		const string DivisionKey = "division";
 		const string LeftTextKey = "left_text", RightTextKey = "right_text", LeftPhotoKey = "left_photo", RightPhotoKey = "right_photo";
 
 		public static DataNode CreateViewData(float min, float max)
@@ -59,15 +60,8 @@ namespace AccordionUI
 				label.text = data.shownName;
 			if (node != null)
 			{
-				DataNode range = node.FindChild<DataNode>(RangeKey);
-				if (range.HasChild<FloatNode>(MinKey))
-					slider.minValue = range.FindChild<FloatNode>(MinKey).FloatValue;
-				if (range.HasChild<FloatNode>(MaxKey))
-					slider.maxValue = range.FindChild<FloatNode>(MaxKey).FloatValue;
 				if (node.HasChild<IntNode>(DivisionKey))
 					slider.wholeNumbers = true;
-				if (node.HasChild<StringNode>(UnitKey))
-					instance.unit = node.FindChild<StringNode>(UnitKey).StrValue;
 				SetText(view, "LeftText", node, LeftTextKey);
 				SetText(view, "RightText", node, RightTextKey);
 				SetPhoto(view, "LeftIcon", node, LeftPhotoKey);

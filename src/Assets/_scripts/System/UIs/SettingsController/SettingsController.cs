@@ -282,11 +282,31 @@ public class SettingsController : MonoBehaviour
     public void ApplyUnitMeasurement()
     {
         var measurement = variableGroup.GetDataNode<IntNode>("UNIT_OF_MEASUREMENT").IntValue;
+        var oldFactors = variables.ConvertAll(variable => UnitFactor(variable.varData.key));
         UnitConversionController.AssignUnitOFMeasurement(measurement);
         currentMeasurementIndex = measurement;
 
+        ResetConvertedUnits(oldFactors);
         ResetMinSignificantRange();
         ResetWallThicknessView();
+    }
+
+    // the ranges and unit labels of the lengths and the area in the unit now chosen, their values shown in it
+    private void ResetConvertedUnits(List<float> oldFactors)
+    {
+        for (int i = 0; i < variables.Count; i++)
+        {
+            var key = variables[i].varData.key;
+            if (!IsUnitConvertable(key))
+                continue;
+            var viewNode = variables[i].viewNode;
+            foreach (FloatNode bound in viewNode.FindChild<DataNode>("float_range").ChildrenEnumberable())
+                bound.SetFloat(bound.FloatValue / oldFactors[i] * UnitFactor(key));
+            var unit = viewNode.FindChild<StringNode>("unit");
+            unit.StrValue = UnitConversionController.Instance.GetCurrentUnit() + (unit.StrValue.EndsWith("²") ? "²" : "");
+            AssignVariableData(variables[i]);
+            modelView.GetViewInstance(key).UpdateView();
+        }
     }
 
     private void ResetWallThicknessView()
@@ -574,7 +594,7 @@ public class SettingsController : MonoBehaviour
         InputFieldTemplate.SetTouchKeyboardType(wallCut.viewNode, TouchScreenKeyboardType.NumbersAndPunctuation);
 
         var minSigRoom = GenerateFloat("MIN_SIGNIFICANT_ROOM_AREA", "Min. Room Area", 0f, 10f, "slider_normal").SetSection(SettingSectionHelper.Advance);
-        SliderViewTemplate.SetViewWithUnit(minSigRoom.viewNode, "m²");
+        SliderViewTemplate.SetViewWithUnit(minSigRoom.viewNode, UnitConversionController.Instance.GetCurrentUnit() + "²");
         InputFieldTemplate.SetTouchKeyboardType(minSigRoom.viewNode, TouchScreenKeyboardType.NumbersAndPunctuation);
 
         var innerWallThickness = GenerateFloat("INDOOR_WALL_THICKNESS", "Indoor wall thickness", UnitConversionController.Instance.GetConvertedValue(.01f), UnitConversionController.Instance.GetConvertedValue(10f), "slider_normal").SetSection(SettingSectionHelper.Advance);
@@ -667,15 +687,7 @@ public class SettingsController : MonoBehaviour
                 if (TryGetVariableNode<FloatNode>(key, out FloatNode fNode))
                 {
                     variable.dataValueNode = fNode;
-
-                    if (IsUnitConvertable(key))
-                    {
-                        variable.numValue = fNode.FloatValue;
-                    }
-                    else
-                    {
-                        variable.SetUnconvertedValue(fNode.FloatValue);
-                    }
+                    variable.SetUnconvertedValue(fNode.FloatValue * UnitFactor(key));
                 }
                 break;
             case VAR_TYPE.BOOL:
@@ -820,7 +832,7 @@ public class SettingsController : MonoBehaviour
         float score = ArchRoom.RoomsMaxDimension();
 
         if(UnitConversionController.Instance.GetCurrentUnit() != "m")
-            score = (int)Math.Ceiling(UnitConversionController.Instance.GetConvertedValue(score));
+            score = (int)Math.Ceiling(score * UnitFactor("MIN_SIGNIFICANT_ROOM_AREA"));
 
         // Reset significant room area slider
         var minRoom = modelView.GetViewInstance("MIN_SIGNIFICANT_ROOM_AREA");
@@ -837,5 +849,12 @@ public class SettingsController : MonoBehaviour
             varKey.Equals("VR_CHAR_HEIGHT") ||
             varKey.Equals("INDOOR_WALL_THICKNESS") ||
             varKey.Equals("OUTDOOR_WALL_THICKNESS");
+    }
+
+    /// the setting's value in the unit shown for one in its base unit (metre, square metre for the area)
+    public static float UnitFactor(string varKey)
+    {
+        var perMetre = IsUnitConvertable(varKey) ? UnitConversionController.Instance.GetConvertedValue(1f) : 1f;
+        return varKey.Equals("MIN_SIGNIFICANT_ROOM_AREA") ? perMetre * perMetre : perMetre;
     }
 }
