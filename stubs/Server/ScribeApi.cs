@@ -271,7 +271,7 @@ namespace ScribeServer
 
         static void Deleted(Request r, int count)
         {
-            Text(r, count > 0 ? 200 : 404, count > 0 ? "Deleted " + count + " file(s)" : "Nothing to delete: " + r.path);
+            Text(r, 200, "Deleted " + count + " file(s)");     // deleting nothing (a scene without backups) is no error
         }
 
         // ---- helpers ----

@@ -18,7 +18,7 @@ public class PortalTests
 
     static string Errors(StringWriter log) => string.Join("\n", log.ToString().Split((char)10).Where(l => l.Contains("ExternalCall") || (l.StartsWith("[Error]") && !l.Contains("Variable:") && !l.Contains("Standard Area")) || l.StartsWith("   at")).Select(l => l.Substring(0, Math.Min(200, l.Length))).Take(40));
 
-    static void Page(string method, string value)
+    internal static void Page(string method, string value)
     {
         GameObject.Find("PortalHandler").SendMessage(method, value);
         Host.Step(300);

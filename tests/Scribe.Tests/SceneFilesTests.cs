@@ -18,8 +18,23 @@ public class SceneFilesTests
         Host.Step(30);
     }
 
+    // Types the postcode into the shown address popup, picks the listed address that starts with the line and saves it.
+    internal static void PickAddress(string postcodeText, string line)
+    {
+        AddressPopupModelView address = UnityEngine.Object.FindObjectOfType<AddressPopupModelView>();
+        Assert.True(address.gameObject.activeInHierarchy);
+        InputField postcode = address.transform.Find("PostcodeInput").GetComponent<InputField>();
+        postcode.text = postcodeText;
+        Host.Step(60);
+        Toggle picked = address.GetComponentsInChildren<Toggle>().First(t => t.GetComponentInChildren<Text>().text.StartsWith(line));
+        picked.isOn = true;
+        Host.Step(2);
+        ClickText(address, "Save");
+        Host.Step(60);
+    }
+
     // Types the name into the save popup and presses its Save.
-    static void SaveAs(CameraController cc, string name)
+    internal static void SaveAs(CameraController cc, string name)
     {
         SaveSceneModelView popup = cc.saveSceneController.modelView;
         Assert.True(popup.gameObject.activeInHierarchy);
@@ -153,16 +168,7 @@ public class SceneFilesTests
                 AppRun.Room(0f, 0f, 4f, 3f);
                 QueuedPopupViews.CloseAll();
                 Click("Save");
-                AddressPopupModelView address = UnityEngine.Object.FindObjectOfType<AddressPopupModelView>();
-                Assert.True(address.gameObject.activeInHierarchy);
-                InputField postcode = address.transform.Find("PostcodeInput").GetComponent<InputField>();
-                postcode.text = "EX1 2AB";
-                Host.Step(60);
-                Toggle first = address.GetComponentsInChildren<Toggle>().First(t => t.GetComponentInChildren<Text>().text.StartsWith("1 Acacia Avenue"));
-                first.isOn = true;
-                Host.Step(2);
-                ClickText(address, "Save");
-                Host.Step(60);
+                PickAddress("EX1 2AB", "1 Acacia Avenue");
                 Assert.True(MainSystem.addressProperty.hasAssignedAddress);
 
                 SaveAs(cc, "house");

@@ -463,6 +463,8 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 		sceneFileName = "";
         sceneName = "";
         exportFile = false;
+		if (resetAddress)
+			MainSystem.addressProperty.ResetProperty();
 		BuildingRegion.DeleteAll();
 
 		// For safety in case someone in a multiplayer session don't 
@@ -531,7 +533,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
         DisplaySceneName(NewSceneController.NEW_SCENE_NAME);
 		SetAreaActive(false);
 		SetPreviewActive(false);
-		SetSketchActive(true);
+		SetSketchActive(true, true);
 		OnSketchMode();
 		minimap.DoOnSceneLoad(currentStorey.transform);
 		loadSceneController.DestroyInitialBG();
