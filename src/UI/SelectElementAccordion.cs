@@ -34,7 +34,6 @@ public class SelectElementAccordion : MonoBehaviour
 		content.anchorMax = Vector2.one;
 		content.offsetMin = Vector2.zero;
 		content.offsetMax = Vector2.zero;
-		content.gameObject.SetActive(true);
 		section.maxHeight = limitHeight ? MAX_SECTION_HEIGHT : float.MaxValue;
 	}
 }

@@ -12,12 +12,12 @@ using static AppRun;
 [Collection("Host")]
 public class PlanSketchEditTests
 {
-    static Vector3 Screen(CameraController cc, Vector3 world) => cc.sketch.structure.mainCamera.WorldToScreenPoint(world);
+    internal static Vector3 Screen(CameraController cc, Vector3 world) => cc.sketch.structure.mainCamera.WorldToScreenPoint(world);
 
     static bool Has(Wall w, float x0, float z0, float x1, float z1) =>
         (w.startPt - new Vector3(x0, 0f, z0)).magnitude < 0.02f && (w.endPt - new Vector3(x1, 0f, z1)).magnitude < 0.02f;
 
-    static void Tap(Vector3 screen)
+    internal static void Tap(Vector3 screen)
     {
         Input.SetMousePosition(screen);
         Input.SetMouseButton(0, true);
@@ -27,7 +27,7 @@ public class PlanSketchEditTests
     }
 
     // Presses on the plan at the first point, holds it for about half a second, drags through the others and lets go.
-    static void Drag(CameraController cc, params Vector3[] points)
+    internal static void Drag(CameraController cc, params Vector3[] points)
     {
         Input.SetMousePosition(Screen(cc, points[0]));
         Input.SetMouseButton(0, true);
@@ -241,7 +241,7 @@ public class PlanSketchEditTests
     }
 
     // The selection menu pools its empty grids in a static that outlives an app run; the test host destroys them.
-    static void ClearEmptyGridPool() =>
+    internal static void ClearEmptyGridPool() =>
         typeof(SelectElementViewHandler).GetField("_emptyGridPool", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
 
     // J35: the room's label tapped twice opens its name for editing (with the tick and cross buttons of

@@ -154,6 +154,8 @@ public class JointNode
             if (node.offset.sqrMagnitude < eps * eps) continue;
             if (cc != null && cc.breakWhenChangeJoint >= 0 && node.joint.index == cc.breakWhenChangeJoint) Debug.Break();
             node.joint.SetPt(node.joint.pt + node.offset);
+            for (WallVec v = null; cc != null && (v = node.joint.ForEachWallVec(v)) != null; )
+                cc.sketch.AddUpdatedWalls(v.wall);      // the walls at a moved joint change: their plan views and dimensions follow
             moved++;
         }
         if (moved > 0) Wall.UpdateAllFromWallVecs(false);

@@ -61,6 +61,7 @@ namespace AccordionUI
 			{
 				AccordionViewSection section = _allocator.Create();
 				section.transform.SetParent(contentArea, false);
+				section.transform.SetAsLastSibling();		// a pooled section comes back where it was
 				section.transform.localScale = Vector3.one;
 				section.Setup(this, data);
 				_sections.Add(section);

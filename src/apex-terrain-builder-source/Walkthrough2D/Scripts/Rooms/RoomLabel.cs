@@ -617,7 +617,7 @@ namespace Walkthrough2D {
 
 		public void ShowRoomTypePanel() {
 			if (MainSystem.shared.previewMode) { return; }
-			if (MainSystem.userPrefs == null) { return; }
+			if (!MainSystem.userPrefs.hasData) { return; }
 			SelectionMenuManager.Instance.SetAndShowViewHandler("RoomType");
 			var selectElementView = SelectionMenuManager.Instance.currentViewHandler;
 			SelectionMenuManager.Instance.selectionView.ResetViewSize();

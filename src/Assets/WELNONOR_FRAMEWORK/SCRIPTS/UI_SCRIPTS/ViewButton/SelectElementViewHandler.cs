@@ -676,7 +676,7 @@ using CalvoNex;
 			if ( content != null)
 			{
 				//Might not be ideal, since only one child is present
-				foreach(Button btn in content.GetComponentsInChildren<Button>())
+				foreach(Button btn in content.GetComponentsInChildren<Button>(true))
 				{
 					Destroy( btn.gameObject );
 				}
