@@ -227,8 +227,8 @@ public class LoadSceneController : MonoBehaviour
         }
 
         SceneFilesBrowseView.SceneOptionData data = fileView.data;
-        cameraController.LoadSceneCB((string)data.reference, fileView.data.isAutoSave, fileView.data.originalSceneFile, true);
-        Close();
+        Close();    // before the load: a local file loads at once, and a stub's profile choice must stay on top
+        cameraController.LoadSceneCB((string)data.reference, data.isAutoSave, data.originalSceneFile, true);
     }
 
     public void Close()

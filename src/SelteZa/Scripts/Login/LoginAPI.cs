@@ -227,7 +227,7 @@ public sealed class LoginAPI {
 	}
 
     public void SetAsGuestSession() {
-        currentSession = GUEST;
+        currentSession = new UserSession(GUEST.username, GUEST.password);
     }
 
     private void OnLoginSuccess() {

@@ -61,12 +61,7 @@ public class LoginController : MonoBehaviour, LoginView.IEvent, LoginAPI.IEvent 
 	private void OnLoginSuccessFeedback() {
 		QueuedPopupViews.CloseAll();
         if (isStartup) {
-            if (sceneLoader.hasOnLoadSceneReadyEvent) {
-                cameraController.BrowseToLoadScene();
-                PopupUtility.ShowBackground();
-            } else {
-                sceneLoader.LoadStartupSceneList();
-            }
+            LoadStartupSceneList();
             isStartup = false;
         } else {
             NotificationController.ShowWithInfoIcon("You are now logged in", -1);
@@ -79,6 +74,16 @@ public class LoginController : MonoBehaviour, LoginView.IEvent, LoginAPI.IEvent 
         }));
 
         view.HideError();
+	}
+
+	// The scene list once the login view is passed: the start's ready event opens it the first time, later it opens at once.
+	private void LoadStartupSceneList() {
+		if (sceneLoader.hasOnLoadSceneReadyEvent) {
+			cameraController.BrowseToLoadScene();
+			PopupUtility.ShowBackground();
+		} else {
+			sceneLoader.LoadStartupSceneList();
+		}
 	}
 
 	//What to do when Login is done, Loading Manager, settings?
@@ -252,7 +257,7 @@ public class LoginController : MonoBehaviour, LoginView.IEvent, LoginAPI.IEvent 
 
     void LoginView.IEvent.OnLoginAsGuest() {
         _api.SetAsGuestSession();
-        sceneLoader.LoadStartupSceneList();
+        LoadStartupSceneList();
 	}
 
 	#endregion

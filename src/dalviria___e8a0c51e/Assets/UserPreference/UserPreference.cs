@@ -620,7 +620,7 @@ public class UserPreference
     public bool GetDataFromLocalUser()
     {
         string path = MainSystem.login.userPath;
-        if (path == null) return false;
+        if (path == null || !File.Exists(path + "/" + JSON_FILE_NAME)) return false;
         return GetDataFromJSONFile(path);
     }
 
