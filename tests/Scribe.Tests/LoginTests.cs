@@ -42,7 +42,7 @@ public class LoginTests
                 StepUntil(() => Object.FindObjectOfType<LoginView>().popup.isShown);
                 Assert.False(MainSystem.login.API.isActiveSession);
                 AsGuest();
-                Assert.Same(LoginAPI.GUEST, MainSystem.login.currentSession);
+                Assert.True(MainSystem.login.currentSession.IsEqual(LoginAPI.GUEST));
                 Assert.Null(MainSystem.login.userPath);
                 SiteMenu("Login");      // the guest's way back to the login
                 Host.Step(5);
