@@ -426,6 +426,8 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 		NeedUpdate();
 		newWall.NeedUpdate();
 		RequestObjectUpdate();
+		CameraController.self.sketch.AddUpdatedWalls(this);		// the plan views of both parts follow
+		CameraController.self.sketch.AddUpdatedWalls(newWall);
 		return newWall;
 	}
 
@@ -568,7 +570,7 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 				{
 					minimum = side.radius;
 					// we want the minimum radius wall vec
-					if (requestType == SideType.ForwardAndBackward || IsCurvedClockwise())
+					if (requestType == SideType.InnerAndOuter || IsCurvedClockwise())
 					{
 						side1 = side;	
 					}
@@ -580,7 +582,7 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 				if (side.radius > maximum) 
 				{
 					maximum = side.radius;
-					if (requestType == SideType.ForwardAndBackward || IsCurvedClockwise())
+					if (requestType == SideType.InnerAndOuter || IsCurvedClockwise())
 					{
 						side2 = side;
 					}

@@ -70,7 +70,7 @@ public class FloorsAndPartsTests
 
     // From the start with the server running: the login passed as a guest, then Site > New (which closes the scene
     // browser that the start opens), to the sketch of a new scene.
-    static void NewSceneAsGuest(System.Action<CameraController, System.IO.StringWriter> body)
+    internal static void NewSceneAsGuest(System.Action<CameraController, System.IO.StringWriter> body)
     {
         using (ServerRun server = ServerRun.Start())
             AppRun.Started((cc, log) =>

@@ -46,7 +46,7 @@ namespace Walkthrough2D
 
                 foreach (var renderer in target.GetComponentsInChildren<Renderer>())
                 {
-                    if (!renderer.enabled)
+                    if (!renderer.enabled || renderer.bounds.extents == Vector3.zero)      // nothing drawn (no sprite or mesh): its colliders are touched
                         continue;
                     Encapsulate(ref bounds, ref hasBounds, renderer.bounds);
                 }
