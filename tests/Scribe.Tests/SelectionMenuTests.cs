@@ -14,7 +14,7 @@ using static AppRun;
 [Collection("Host")]
 public class SelectionMenuTests
 {
-    static Vector3 Screen(CameraController cc, Vector3 world) => cc.sketch.structure.mainCamera.WorldToScreenPoint(world);
+    internal static Vector3 Screen(CameraController cc, Vector3 world) => cc.sketch.structure.mainCamera.WorldToScreenPoint(world);
 
     internal static void Tap(Vector3 screen)
     {
@@ -76,7 +76,7 @@ public class SelectionMenuTests
     }
 
     // J31/J33: the south wall's WallCurve item shows its curve handle (Minimap/CurvingWallHandlePrefab), selected;
-    // pressed, held and dragged 60 px south it curves the wall out to there. The north wall's WallHide item hides its meshes.
+    // pressed, held and dragged 60 px south it curves the wall out to there. The north wall's WallHide item hides it.
     [Fact]
     public void OneWallIsCurvedByItsMenuHandleAndAnotherIsHidden()
     {
@@ -106,7 +106,7 @@ public class SelectionMenuTests
             Assert.Equal(-0.1f - metres, south.wallVecs[0].arcMidPt.z, 1);
             TapAt(cc, north, 0.5f);
             Press("WallHide");
-            Assert.All(north.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
+            Assert.False(north.gameObject.activeSelf);
             AppRun.NoException(log);
         }, newScene: true);
     }

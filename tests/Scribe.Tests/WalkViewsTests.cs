@@ -44,7 +44,7 @@ public class WalkViewsTests
     }
 
     // Turns with the arrow key until the heading is the given one (within 2 degrees).
-    static void TurnTo(CameraController cc, float yaw, KeyCode key)
+    internal static void TurnTo(CameraController cc, float yaw, KeyCode key)
     {
         Input.SetKey(key, true);
         for (int n = 0; n < 400 && Mathf.Abs(Mathf.DeltaAngle(cc.transform.eulerAngles.y, yaw)) > 2f; n++)

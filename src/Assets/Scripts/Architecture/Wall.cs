@@ -773,7 +773,7 @@ public partial class Wall: BaseObject, Directable
 	public int stableSideIndex {get { return HasBit(WallFlags.CurveStableOtherSide) ? 1 : 0; }}
 
 										/** True if wall side is shown */
-	public bool isWallShown {get; private set;}
+	public bool isWallShown {get; set;}
 	
 						/** This wall's height using global measurements. In Morphology, at least, walls are not
 							rotated, but "laid out" around the central rectangle (External centreline) by using

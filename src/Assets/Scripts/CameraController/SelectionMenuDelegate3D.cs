@@ -310,17 +310,13 @@ public class SelectionMenuDelegate3D : MonoBehaviour
 			applyToViewHandler.UpdateAllSelected();
 	}
 
-	// Hides the wall's meshes so what stands behind it can be seen; hiding again shows them.
+	// Hides the wall and its sides so what stands behind it can be seen; hiding again shows them (as U shows all walls).
 	public void WallHide(Wall wall)
 	{
 		if (wall == null)
 			return;
-		Renderer[] renderers = wall.GetComponentsInChildren<Renderer>(true);
-		if (renderers.Length == 0)
-			return;
-		bool show = !renderers[0].enabled;
-		foreach (Renderer rend in renderers)
-			rend.enabled = show;
+		wall.isWallShown = !wall.isWallShown;
+		wall.SetActive(wall.isWallShown);
 	}
 
 	#endregion
