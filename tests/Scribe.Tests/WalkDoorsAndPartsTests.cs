@@ -9,6 +9,29 @@ using static AppRun;
 [Collection("Host")]
 public class WalkDoorsAndPartsTests
 {
+    // J24: straight stairs dragged from the Stairs tab into the aerial view of a room (a 2.7 m storey) are built where
+    // they were dropped with as many steps as their length takes, their risers rising the storey's height.
+    [Fact]
+    public void StairsDroppedFromTheStairsTabFitTheStorey()
+    {
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
+        {
+            PlanSketchEditTests.DrawRoom(cc);
+            Click(Toolbar.self.aerialModeButton);
+            Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
+            Host.Step(5);
+            GameObject obj = FloorsAndPartsTests.DragFromPanel(cc, POType.STAIRS, "stairs/straight stair", cc.cam.WorldToScreenPoint(new Vector3(2f, 0f, 1.5f)));
+            Host.Step(30);
+            Stairs stairs = obj.GetComponent<ObjectInfo>().GetStairs();
+            Assert.Equal((2f, 1.5f), ((float)System.Math.Round(obj.transform.position.x, 1), (float)System.Math.Round(obj.transform.position.z, 1)));
+            Assert.Equal(2.7f, stairs.GetStoreyHeight(), 2);
+            Assert.Equal(12, stairs.numSteps);      // 3.2 m of 0.254 m treads
+            Assert.Equal(2.7f, stairs.overallHeight, 2);
+            Assert.Equal(2.7f, obj.GetComponent<ObjectInfo>().dimensions.y, 2);
+            AppRun.NoException(log);
+        });
+    }
+
     // J14: the north wall tapped in the plan and hidden by the selection menu's WallHide is hidden in 3D (the wall and its
     // sides); U shows it again.
     [Fact]
