@@ -32,6 +32,41 @@ public class WalkDoorsAndPartsTests
         });
     }
 
+    // J21: a second floor added by the level menu's Add Floor (its "added" popup closes by itself, under Manage Floor);
+    // Manage Floor, the new floor's Delete and the confirmation's Delete leave the ground floor alone.
+    [Fact]
+    public void AFloorIsDeletedAfterItsConfirmation()
+    {
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
+        {
+            PlanSketchEditTests.DrawRoom(cc);
+            APEXButton LevelItem(string text) =>
+                Toolbar.levelMenu.dropDownMenuGO.GetComponentsInChildren<APEXButton>().Single(b => b.GetComponentInChildren<Text>(true).text == text);
+            Toolbar.levelMenu.apexButton.onClick.Invoke();
+            LevelItem("Add Floor").onClick.Invoke();
+            Host.Step(30);
+            AddFloorModelView popup = cc.addFloorController.modelView;
+            popup.GetComponentsInChildren<InputField>().Single(f => f.name == "InputFieldAddFloor").text = "First";
+            popup.GetComponentsInChildren<APEXButton>().Single(b => b.textContent != null && b.textContent.text == "Save").onClick.Invoke();
+            Host.Step(30);
+            Assert.Equal(2, Storey.GetNumStoreys());
+
+            Toolbar.levelMenu.apexButton.onClick.Invoke();
+            LevelItem("Manage Floor").onClick.Invoke();
+            Host.Step(30);
+            Object.FindObjectOfType<FloorBrowseView>().GetComponentsInChildren<FloorViewObj>().Single(o => o.floorView.storey.name == "First")
+                .GetComponentsInChildren<APEXButton>().Single(b => b.name == "Delete").onClick.Invoke();
+            Host.Step(30);
+            Text[] texts = PopupUtility.instance.GetComponentsInChildren<Text>();
+            Assert.Contains(texts, t => t.text == "Delete First and everything on it?");
+            texts.Single(t => t.text == "Delete").GetComponentInParent<Button>().onClick.Invoke();
+            Host.Step(30);
+            Assert.Equal(1, Storey.GetNumStoreys());
+            Assert.NotEqual("First", Storey.lowest.name);
+            AppRun.NoException(log);
+        });
+    }
+
     // J14: the north wall tapped in the plan and hidden by the selection menu's WallHide is hidden in 3D (the wall and its
     // sides); U shows it again.
     [Fact]

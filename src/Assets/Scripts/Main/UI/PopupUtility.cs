@@ -688,10 +688,7 @@ public class PopupUtility : PopupView
             _autoHideSequence.AppendInterval(ANIM_DUR + p.autoHideDur);
             _autoHideSequence.AppendCallback(() =>
             {
-                if (QueuedPopupViews.Peak() == this)
-                {
-                    QueuedPopupViews.CloseCurrent();
-                }
+                Close();    // also when a popup shown since lies over it
             });
         }
     }
