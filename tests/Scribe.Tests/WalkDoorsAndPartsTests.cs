@@ -4,11 +4,44 @@ using UnityEngine.UI;
 using Xunit;
 using static AppRun;
 
-// Issue 25: doors, bay windows, stairs, floors and hidden walls, from the start with the server running (guest, Site >
+// Issue 25: doors, stairs, floors and hidden walls, from the start with the server running (guest, Site >
 // New), the rooms drawn with strokes in the plan.
 [Collection("Host")]
 public class WalkDoorsAndPartsTests
 {
+    // J23: two rooms drawn side by side; a single door from the Doors tab (the tapped shared wall's AddDoor), turned by its
+    // Swing to open into the east room, where Walk starts; there two taps on the leaf open it and two more close it.
+    [Fact]
+    public void ADoorClosesFromTheRoomItSwingsInto()
+    {
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
+        {
+            PlanSketchEditTests.Drag(cc, new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 3f), new Vector3(4f, 0f, 3f), new Vector3(4f, 0f, 0f), new Vector3(0f, 0f, 0f));
+            PlanSketchEditTests.Drag(cc, new Vector3(4f, 0f, 0f), new Vector3(8f, 0f, 0f), new Vector3(8f, 0f, 3f), new Vector3(4f, 0f, 3f));
+            Wall shared = Walls().Single(w => Mathf.Abs(w.startPt.x - 4f) < 0.2f && Mathf.Abs(w.endPt.x - 4f) < 0.2f);
+            SelectionMenuTests.TapAt(cc, shared, 0.5f);
+            SelectionMenuTests.Press("AddDoor");
+            Door door = SelectionMenuTests.PickItem(shared, "!res-doors/single").door;
+            SelectionMenuTests.Tap(new Vector3(50f, 50f, 0f));
+            SelectionMenuTests.Tap(SelectionMenuTests.Screen(cc, door.opening.GetCenter()));
+            SelectionMenuTests.Press("Swing");
+            Click(Toolbar.self.walkModeButton);
+            Assert.True(cc.transform.position.x > 4f);
+            WalkViewsTests.TurnTo(cc, 270f, KeyCode.RightArrow);
+            Collider leaf = door.GetComponentsInChildren<Collider>().First(c => c.name == "Panel");
+            for (int i = 0; i < 2; i++)
+                Tap(leaf.bounds.center);
+            Host.Step(60);      // the swing
+            Assert.True(door.isOpen);
+            Assert.True(leaf.bounds.min.x > 4f);        // into the east room
+            for (int i = 0; i < 2; i++)
+                Tap(leaf.bounds.center);
+            Host.Step(60);
+            Assert.True(door.isClosed);
+            AppRun.NoException(log);
+        });
+    }
+
     // J24: straight stairs dragged from the Stairs tab into the aerial view of a room (a 2.7 m storey) are built where
     // they were dropped with as many steps as their length takes, their risers rising the storey's height.
     [Fact]

@@ -190,7 +190,7 @@ public class Panel : MonoBehaviour
 
         // Is this the known neigbhouring wall?
         GameObject tmp = collision.gameObject;
-        if (hasWallSide && knownWallside == tmp.gameObject)
+        if (hasWallSide && (knownWallside == tmp.gameObject || tmp.GetComponent<WallSide>()?.wall == parentWall))
             return;
 
         //Check if we collide with another panel of the same door
