@@ -162,7 +162,7 @@ namespace Walkthrough2D {
                 }
 
                 GenerateVectorLine("KitchenBench", benchLinePts);
-            } else if (isColumn) {
+            } else if (isColumn && objectinfo.GetColumn() != null) {
                 RefreshColumn();
             } else {
                 PrepareOtherData();

@@ -320,7 +320,7 @@ public class POUIHandler : MonoBehaviour
             {
                 origFolder += "/";
             }
-            if (origFolder != currentFolder)
+            if (!isDownloadAll && origFolder != currentFolder)
             {
                 yield break;
             }
