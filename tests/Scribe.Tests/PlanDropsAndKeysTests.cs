@@ -26,4 +26,29 @@ public class PlanDropsAndKeysTests
             AppRun.NoException(log);
         });
     }
+
+    // J30: Site > New as a guest, a room drawn; Right held for a second, then Up, each pan the plan by 5 m (the
+    // camera moves left, then down the plan); the room stays as drawn.
+    [Fact]
+    public void ArrowKeysPanThePlan()
+    {
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
+        {
+            DrawRoom(cc);
+            Transform cam = cc.sketch.structure.mainCamera.transform;
+            Vector3 start = cam.position;
+            foreach (KeyCode key in new[] { KeyCode.RightArrow, KeyCode.UpArrow })
+            {
+                Input.SetKey(key, true);
+                Host.Step(30);
+                Input.SetKey(key, false);
+                Host.Step(5);
+            }
+            // 5 m a second each, the view following the key (the camera the other way)
+            Vector3 moved = cam.position - start;
+            Assert.Equal((-5f, 0f, -5f), ((float)System.Math.Round(moved.x, 2), (float)System.Math.Round(moved.y, 2), (float)System.Math.Round(moved.z, 2)));
+            Assert.Equal(4, AppRun.Walls().Count);
+            AppRun.NoException(log);
+        });
+    }
 }

@@ -143,8 +143,13 @@ namespace UnityEngine
             float v;
             if (s_Axes.TryGetValue(axisName, out v)) return v;
             if (axisName == "Mouse ScrollWheel") return s_MouseScrollDelta.y * 0.1f;
+            // Unity's default Input Manager axes, without their smoothing (as GetAxisRaw)
+            if (axisName == "Horizontal") return Button(KeyCode.RightArrow, KeyCode.D) - Button(KeyCode.LeftArrow, KeyCode.A);
+            if (axisName == "Vertical") return Button(KeyCode.UpArrow, KeyCode.W) - Button(KeyCode.DownArrow, KeyCode.S);
             return 0f;
         }
+
+        static float Button(KeyCode key, KeyCode altKey) { return GetKey(key) || GetKey(altKey) ? 1f : 0f; }
     }
 
     public enum KeyCode
