@@ -51,4 +51,55 @@ public class PlanDropsAndKeysTests
             AppRun.NoException(log);
         });
     }
+
+    // J31/J37/J21/J30: Site > New as a guest, a room drawn; a door put into the south wall with the menu's AddDoor,
+    // copied with Copy, a tap on the floor, and pasted into the north wall with Paste; the east wall tapped and deleted
+    // with Delete; a window put into the west wall and tapped; then, the pointer pressed on the toolbar (which clears the
+    // plan's selection), Walk, Sketch and Add Floor: no exception, no "Room has no sides" or "Unable to Generate Rect" line.
+    [Fact]
+    public void TapsDeletesPastesAndModeSwitchesLogNoErrors()
+    {
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
+        {
+            DrawRoom(cc);
+            Wall south = AppRun.Walls().First(w => w.startPt.z < 0.5f && w.endPt.z < 0.5f), north = AppRun.Walls().First(w => w.startPt.z > 2.5f && w.endPt.z > 2.5f);
+            Wall east = AppRun.Walls().First(w => w.startPt.x > 3.5f && w.endPt.x > 3.5f), west = AppRun.Walls().First(w => w.startPt.x < 0.5f && w.endPt.x < 0.5f);
+            SelectionMenuTests.TapAt(cc, south, 0.3f);
+            SelectionMenuTests.Press("AddDoor");
+            Opening door = SelectionMenuTests.PickItem(south, "!res-doors/single");
+            SelectionMenuTests.Tap(new Vector3(50f, 50f, 0f));
+            SelectionMenuTests.Tap(Screen(cc, door.GetCenter()));
+            SelectionMenuTests.Press("Copy");
+            SelectionMenuTests.Tap(Screen(cc, new Vector3(0.6f, 0f, 0.6f)));      // the floor
+            SelectionMenuTests.Tap(new Vector3(50f, 50f, 0f));
+            SelectionMenuTests.TapAt(cc, north, 0.5f);
+            SelectionMenuTests.Press("Paste");
+            Assert.True(Assert.Single(north.openings).isDoor);
+            SelectionMenuTests.Tap(new Vector3(50f, 50f, 0f));
+            SelectionMenuTests.TapAt(cc, east, 0.5f);
+            AppRun.Key(KeyCode.Delete);
+            Assert.Equal(3, AppRun.Walls().Count);
+            SelectionMenuTests.TapAt(cc, west, 0.5f);
+            SelectionMenuTests.Press("AddWindow");
+            Opening window = SelectionMenuTests.PickItem(west, "!res-windows/window");
+            SelectionMenuTests.Tap(new Vector3(50f, 50f, 0f));
+            SelectionMenuTests.Tap(Screen(cc, window.GetCenter()));
+            Assert.Single(cc.sketch.structure.selectedObjects);
+
+            SelectionMenuTests.Tap(Toolbar.levelMenu.apexButton.transform.position);     // the pointer on the toolbar
+            Assert.Empty(cc.sketch.structure.selectedObjects);
+            AppRun.Click(Toolbar.self.walkModeButton);      // (the stand-in's toolbar buttons overlap: their handlers fired)
+            Assert.False(cc.sketchMode);
+            AppRun.Click(Toolbar.self.sketchModeButton);
+            Toolbar.levelMenu.apexButton.onClick.Invoke();
+            Toolbar.levelMenu.dropDownMenuGO.GetComponentsInChildren<APEXButton>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>(true).text == "Add Floor").onClick.Invoke();
+            Host.Step(30);
+            cc.addFloorController.modelView.GetComponentsInChildren<APEXButton>().Single(b => b.textContent != null && b.textContent.text == "Save").onClick.Invoke();
+            Host.Step(30);
+            Assert.Equal(2, Storey.GetNumStoreys());
+            foreach (string line in new[] { "[Error] Room has no sides", "Unable to Generate Rect" })
+                Assert.DoesNotContain(line, log.ToString());
+            AppRun.NoException(log);
+        });
+    }
 }
