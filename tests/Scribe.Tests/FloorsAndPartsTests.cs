@@ -263,13 +263,13 @@ public class FloorsAndPartsTests
     }
 
     // J23: a bay window from the Windows tab (the tapped wall's AddWindow) goes into the south wall of the plan and is built as a bay: its 3D builder
-    // with the bay's node under the window and its three sections.
+    // with the bay's node under the window and its three sections, its panes and the cap's mesh.
     [Fact]
     public void BayWindowFromTheWindowsTab()
     {
         NewSceneAsGuest((cc, log) =>
         {
-            AppRun.Room(0f, 0f, 4f, 3f);
+            PlanSketchEditTests.DrawRoom(cc);
             Wall south = Walls(cc.currentStorey).First(w => w.startPt.z < 0.5f && w.endPt.z < 0.5f);
             Opening bay = AddWindow(cc, south, "!res-windows/bay");
             Host.Step(5);
@@ -278,6 +278,9 @@ public class FloorsAndPartsTests
             Assert.NotNull(builder);
             Assert.Same(bay.window.transform, builder.bayObjectNode.parent);
             Assert.Equal(3, builder.subPanelCount);
+            MeshFilter[] parts = Object.FindObjectsOfType<MeshFilter>().Where(m => m.transform.parent?.name == "WindowPanes").ToArray();
+            Assert.Equal(5, parts.Count(m => m.name == "Pane"));
+            Assert.NotEmpty(parts.Single(m => m.name == "CAP").sharedMesh.vertices);
             AppRun.NoException(log);
         });
     }
