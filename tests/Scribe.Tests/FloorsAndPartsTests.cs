@@ -49,7 +49,7 @@ public class FloorsAndPartsTests
 
     // Presses the mouse on the panel's item of the path, drags it onto the screen point over frames and releases it
     // there; the object being placed is read before the release.
-    static GameObject DragFromPanel(CameraController cc, POType tab, string path, Vector3 screen)
+    internal static GameObject DragFromPanel(CameraController cc, POType tab, string path, Vector3 screen)
     {
         Tabs(cc)[cc.poController.pouiHandler.tabItems.FindIndex(t => t.type == tab)].isOn = true;
         Host.Step(3);
@@ -70,7 +70,7 @@ public class FloorsAndPartsTests
 
     // From the start with the server running: the login passed as a guest, then Site > New (which closes the scene
     // browser that the start opens), to the sketch of a new scene.
-    static void NewSceneAsGuest(System.Action<CameraController, System.IO.StringWriter> body)
+    internal static void NewSceneAsGuest(System.Action<CameraController, System.IO.StringWriter> body)
     {
         using (ServerRun server = ServerRun.Start())
             AppRun.Started((cc, log) =>
@@ -349,7 +349,7 @@ public class FloorsAndPartsTests
         return cc.ForEachRoom(null, false);
     }
 
-    static APEXToggle[] Tabs(CameraController cc) =>
+    internal static APEXToggle[] Tabs(CameraController cc) =>
         cc.newCanvas.GetComponentsInChildren<APEXToggle>(true).Where(t => t.name.StartsWith("POTab") && t.gameObject.activeInHierarchy).ToArray();
 
     static List<Wall> Walls(Storey storey)

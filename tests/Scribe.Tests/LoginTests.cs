@@ -160,7 +160,7 @@ public class LoginTests
     }
 
     // The next start of the app, in the same data folder.
-    static void Restart()
+    internal static void Restart()
     {
         Host.Reset();
         Scenes.Register();

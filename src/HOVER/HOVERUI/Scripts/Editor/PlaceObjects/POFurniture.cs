@@ -160,7 +160,7 @@ public class POFurniture : POView
                 if (isSketchMode && !isAllowedInSketch)
                 {
                     item.apexToggle.interactable = false;    // Disable selection on item
-                    if (needsDefaultInitialIndex)
+                    if (i == initialTabIndex)
                     {
                         initialTabIndex = lowestSketchModeTypeIndex;
                     }
