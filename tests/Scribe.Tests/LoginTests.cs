@@ -125,7 +125,7 @@ public class LoginTests
     }
 
     // Types the user's name and the password into the login view's fields, presses Login and waits for the answer.
-    static LoginView LogIn(string password, Func<bool> answered)
+    internal static LoginView LogIn(string password, Func<bool> answered)
     {
         LoginView view = null;
         StepUntil(() => (view = Object.FindObjectOfType<LoginView>()) != null && view.popup.isShown);
@@ -169,7 +169,7 @@ public class LoginTests
     }
 
     // Waits for the end of the n-th sync with the server after a login (what it awaits would outlive the run).
-    static void Synced(System.IO.StringWriter log, int n)
+    internal static void Synced(System.IO.StringWriter log, int n)
     {
         StepUntil(() => Count(log, "User Sync successfully") >= n && Count(log, @"rofiles[^\n]* time \d") >= n);
     }

@@ -27,7 +27,7 @@ public class PlanSketchEditTests
     }
 
     // Presses on the plan at the first point, holds it for about half a second, drags through the others and lets go.
-    static void Drag(CameraController cc, params Vector3[] points)
+    internal static void Drag(CameraController cc, params Vector3[] points)
     {
         Input.SetMousePosition(Screen(cc, points[0]));
         Input.SetMouseButton(0, true);
@@ -43,7 +43,7 @@ public class PlanSketchEditTests
     }
 
     // A 4 m x 3 m room drawn in one stroke from (0, 0) round its corners.
-    static void DrawRoom(CameraController cc) =>
+    internal static void DrawRoom(CameraController cc) =>
         Drag(cc, new Vector3(0f, 0f, 0f), new Vector3(4f, 0f, 0f), new Vector3(4f, 0f, 3f), new Vector3(0f, 0f, 3f), new Vector3(0f, 0f, 0f));
 
     // J33: the east wall tapped, its north corner handle held and dragged 1 m east: that corner and the ends of the

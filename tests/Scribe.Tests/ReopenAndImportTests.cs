@@ -26,6 +26,86 @@ public class ReopenAndImportTests
         });
     }
 
+    // From the start with the server running: the login view's fields filled in as the sample user, then Site > New
+    // (which closes the scene browser that the login opens), to the sketch of a new scene.
+    static void NewSceneAsDemo(System.Action<CameraController, System.IO.StringWriter> body)
+    {
+        using (ServerRun server = ServerRun.Start())
+            AppRun.Started((cc, log) =>
+            {
+                LoginTests.LogIn(ServerRun.Password, () => MainSystem.login.API.isServerValidSession);
+                LoginTests.Synced(log, 1);
+                LoginTests.SiteMenu("New");
+                LoginTests.StepUntil(() => cc.sketchMode && cc.sketch.isActive);
+                body(cc, log);
+            });
+    }
+
+    // J29/J6: a sofa, straight stairs, a square pillar and a beam dropped from the place-objects panel into the aerial
+    // view of a drawn room, saved by Site > Save, come back where they were when the next start opens the scene from
+    // the scene browser.
+    [Fact]
+    public void PlacedObjectsComeBackAfterAReopen()
+    {
+        NewSceneAsDemo((cc, log) =>
+        {
+            PlanSketchEditTests.DrawRoom(cc);
+            AppRun.Click(Toolbar.self.aerialModeButton);
+            Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
+            Host.Step(5);
+            Vector3 Screen(float x, float z) => cc.cam.WorldToScreenPoint(new Vector3(x, 0f, z));
+            FloorsAndPartsTests.DragFromPanel(cc, POType.FURNITURE, "furniture/sofa", Screen(2f, 2.6f));
+            FloorsAndPartsTests.DragFromPanel(cc, POType.STAIRS, "stairs/straight stair", Screen(0.8f, 1.5f));
+            FloorsAndPartsTests.DragFromPanel(cc, POType.PILLARS, "pillars and beams/square pillar", Screen(3.3f, 1.5f));
+            FloorsAndPartsTests.DragFromPanel(cc, POType.PILLARS, "pillars and beams/beam", Screen(2f, 1f));
+            Host.Step(30);
+            string[] objects = Objects(cc);
+            Assert.Equal(4, objects.Length);
+            cc = SaveAndReopen(cc, log, "objects");
+            Assert.Equal(objects, Objects(cc));
+            AppRun.NoException(log);
+        });
+    }
+
+    // Each placed object's catalogue path, position (rounded to the centimetre) and parent (shown or not: the plan hides a beam).
+    static string[] Objects(CameraController cc) =>
+        Object.FindObjectsOfType<ObjectInfo>(true).Where(o => o.GetSharedInfo() != null)
+            .Select(o => $"{o.GetSharedInfo().url} {o.transform.position:F2} {o.transform.parent?.name}").OrderBy(s => s).ToArray();
+
+    // Site > Save: the property's address found by its postcode, then the scene's name in the save popup; then the next
+    // start of the app (the sample user remembered, logged in again) opens the scene from the row of the scene browser
+    // that the login shows.
+    static CameraController SaveAndReopen(CameraController cc, System.IO.StringWriter log, string name)
+    {
+        string oldKey = System.Environment.GetEnvironmentVariable("LOQATE_KEY");
+        System.Environment.SetEnvironmentVariable("LOQATE_KEY", "SC11-RB22-DE33-MO44");     // the server's Loqate/Keys.txt
+        try
+        {
+            LoginTests.SiteMenu("Save");
+            Host.Step(30);
+            AddressPopupModelView address = Object.FindObjectOfType<AddressPopupModelView>();
+            address.transform.Find("PostcodeInput").GetComponent<InputField>().text = "EX1 2AB";
+            LoginTests.StepUntil(() => address.GetComponentsInChildren<Toggle>().Length > 0);
+            address.GetComponentsInChildren<Toggle>().First().isOn = true;
+            Host.Step(2);
+            SceneFilesTests.ClickText(address, "Save");
+            Host.Step(60);
+            SceneFilesTests.SaveAs(cc, name);
+            Assert.True(System.IO.File.Exists(cc.GetSceneFile(name)));
+        }
+        finally { System.Environment.SetEnvironmentVariable("LOQATE_KEY", oldKey); }
+
+        LoginTests.Restart();       // the user remembered: logged in again
+        LoginTests.Synced(log, 2);
+        cc = CameraController.self;
+        Text row = null;
+        LoginTests.StepUntil(() => (row = Object.FindObjectsOfType<Text>().FirstOrDefault(t => t.name == "MainName" && t.text == name)) != null);
+        row.GetComponentInParent<APEXButton>().onClick.Invoke();
+        LoginTests.StepUntil(() => cc.sceneName == name);
+        Host.Step(60);
+        return cc;
+    }
+
     // Waits for the panel's count buttons, each of the tab's path, to show its item's thumbnail.
     static void Thumbnails(string tab, int count)
     {

@@ -12,14 +12,14 @@ using static AppRun;
 [Collection("Host")]
 public class SceneFilesTests
 {
-    static void ClickText(Component root, string text)
+    internal static void ClickText(Component root, string text)
     {
         root.GetComponentsInChildren<Button>().First(b => b.GetComponentsInChildren<Text>(true).Any(t => t.text == text)).onClick.Invoke();
         Host.Step(30);
     }
 
     // Types the name into the save popup and presses its Save.
-    static void SaveAs(CameraController cc, string name)
+    internal static void SaveAs(CameraController cc, string name)
     {
         SaveSceneModelView popup = cc.saveSceneController.modelView;
         Assert.True(popup.gameObject.activeInHierarchy);

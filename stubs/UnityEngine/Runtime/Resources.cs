@@ -666,12 +666,14 @@ namespace UnityEngine
 
     /// <summary>Unity's asset bundles cannot be read here. The only bundles this stand-in reads are its own: text
     /// that starts with the line "SCRIBE-ASSETBUNDLE" followed by one "TypeName&lt;tab&gt;assetName" line per asset; each
-    /// asset loads as a placeholder of its type. Any other data gives null.</summary>
+    /// asset loads as a placeholder of its type. A GameObject line may end in a third field "x y z": the model's size,
+    /// a BoxCollider of that size standing on the object's origin (a model's collider). Any other data gives null.</summary>
     public class AssetBundle : Object
     {
         const string Magic = "SCRIBE-ASSETBUNDLE";
 
         readonly List<(Type type, string name)> m_Entries = new List<(Type, string)>();
+        readonly Dictionary<string, Vector3> m_Sizes = new Dictionary<string, Vector3>();
         readonly Dictionary<string, Object> m_Loaded = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
         bool m_Unloaded;
 
@@ -693,9 +695,14 @@ namespace UnityEngine
             for (int i = 1; i < lines.Length; i++)
             {
                 string[] parts = lines[i].Split('\t');
-                if (parts.Length != 2 || parts[1].Trim().Length == 0) continue;
+                if (parts.Length < 2 || parts.Length > 3 || parts[1].Trim().Length == 0) continue;
                 Type type = Resources.FindType(parts[0].Trim(), typeof(Object));
                 if (type != null) bundle.m_Entries.Add((type, parts[1].Trim()));
+                if (type != null && parts.Length == 3)
+                {
+                    float[] xyz = parts[2].Trim().Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    bundle.m_Sizes[parts[1].Trim()] = new Vector3(xyz[0], xyz[1], xyz[2]);
+                }
             }
             return bundle;
         }
@@ -754,6 +761,13 @@ namespace UnityEngine
             Object o;
             if (m_Loaded.TryGetValue(entry.name, out o) && o != null) return o;
             o = Resources.MakePlaceholder(entry.type, Path.GetFileNameWithoutExtension(entry.name));
+            Vector3 size;
+            if (o is GameObject model && m_Sizes.TryGetValue(entry.name, out size))
+            {
+                BoxCollider box = model.AddComponent<BoxCollider>();
+                box.size = size;
+                box.center = new Vector3(0f, size.y / 2f, 0f);
+            }
             if (o != null) m_Loaded[entry.name] = o;
             return o;
         }
