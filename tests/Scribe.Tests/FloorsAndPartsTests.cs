@@ -68,14 +68,14 @@ public class FloorsAndPartsTests
         return obj;
     }
 
-    // From the start with the server running: the login passed as a guest, then Site > New (which closes the scene
-    // browser that the start opens), to the sketch of a new scene.
-    internal static void NewSceneAsGuest(System.Action<CameraController, System.IO.StringWriter> body)
+    // From the start with the server running: the login passed as a guest (or by logIn), then Site > New (which closes
+    // the scene browser that the start opens), to the sketch of a new scene.
+    internal static void NewSceneAsGuest(System.Action<CameraController, System.IO.StringWriter> body, System.Action<System.IO.StringWriter> logIn = null)
     {
         using (ServerRun server = ServerRun.Start())
             AppRun.Started((cc, log) =>
             {
-                LoginTests.AsGuest();
+                if (logIn != null) logIn(log); else LoginTests.AsGuest();
                 LoginTests.StepUntil(() => QueuedPopupViews.Peak()?.name == "LoadScenePopup(Clone)");
                 LoginTests.SiteMenu("New");
                 LoginTests.StepUntil(() => cc.sketchMode && cc.sketch.isActive);

@@ -26,28 +26,21 @@ public class ReopenAndImportTests
         });
     }
 
-    // From the start with the server running: the login view's fields filled in as the sample user, then Site > New
-    // (which closes the scene browser that the login opens), to the sketch of a new scene.
-    static void NewSceneAsDemo(System.Action<CameraController, System.IO.StringWriter> body)
+    // The login view's fields filled in as the sample user, and its first sync with the server.
+    static void AsDemo(System.IO.StringWriter log)
     {
-        using (ServerRun server = ServerRun.Start())
-            AppRun.Started((cc, log) =>
-            {
-                LoginTests.LogIn(ServerRun.Password, () => MainSystem.login.API.isServerValidSession);
-                LoginTests.Synced(log, 1);
-                LoginTests.SiteMenu("New");
-                LoginTests.StepUntil(() => cc.sketchMode && cc.sketch.isActive);
-                body(cc, log);
-            });
+        LoginTests.LogIn(ServerRun.Password, () => MainSystem.login.API.isServerValidSession);
+        LoginTests.Synced(log, 1);
     }
 
-    // J29/J6: a sofa, straight stairs, a square pillar and a beam dropped from the place-objects panel into the aerial
+    // J29/J6: logged in as the sample user, a sofa, straight stairs, a square pillar and a beam dropped from the
+    // place-objects panel into the aerial
     // view of a drawn room, saved by Site > Save, come back where they were when the next start opens the scene from
     // the scene browser.
     [Fact]
     public void PlacedObjectsComeBackAfterAReopen()
     {
-        NewSceneAsDemo((cc, log) =>
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
         {
             PlanSketchEditTests.DrawRoom(cc);
             AppRun.Click(Toolbar.self.aerialModeButton);
@@ -64,7 +57,7 @@ public class ReopenAndImportTests
             cc = SaveAndReopen(cc, log, "objects");
             Assert.Equal(objects, Objects(cc));
             AppRun.NoException(log);
-        });
+        }, AsDemo);
     }
 
     // Each placed object's catalogue path, position (rounded to the centimetre) and parent (shown or not: the plan hides a beam).
