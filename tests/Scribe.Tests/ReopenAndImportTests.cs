@@ -34,9 +34,8 @@ public class ReopenAndImportTests
     }
 
     // J29/J6: logged in as the sample user, a sofa, straight stairs, a square pillar and a beam dropped from the
-    // place-objects panel into the aerial
-    // view of a drawn room, saved by Site > Save, come back where they were when the next start opens the scene from
-    // the scene browser.
+    // place-objects panel into the aerial view of a drawn room, saved by Site > Save, come back where they were when
+    // the next start opens the scene from the scene browser.
     [Fact]
     public void PlacedObjectsComeBackAfterAReopen()
     {
