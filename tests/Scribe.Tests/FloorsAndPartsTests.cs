@@ -332,7 +332,7 @@ public class FloorsAndPartsTests
         Host.Step(3);
     }
 
-    static void Tap(Vector3 screen)
+    internal static void Tap(Vector3 screen)
     {
         Input.SetMousePosition(screen);
         Input.SetMouseButton(0, true);

@@ -59,6 +59,44 @@ public class ReopenAndImportTests
         }, AsDemo);
     }
 
+    // J40: logged in as the sample user (the server's preference: GIA and NIA), in Calculate a group "Storage" and one
+    // with an empty name added to the gross internal area's layer in the side bar; with Storage picked, a tap on a drawn
+    // room counts it there. Saved by Site > Save, the scene opens again from the scene browser at the next start, with
+    // the room in Storage.
+    [Fact]
+    public void CustomAreaGroupsTakeRoomsAndReopen()
+    {
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
+        {
+            PlanSketchEditTests.DrawRoom(cc);
+            AppRun.Click(Toolbar.self.calculateModeButton);
+            AreaEntryView gia = Group("Gross Internal Area");
+            foreach (string name in new[] { "Storage", "" })
+            {
+                MainSystem.area2D.sideBar.GetComponentsInChildren<LayerEntryView>().Single(l => l.layer == gia.group.layerGroup).toggle.isOn = true;
+                Host.Step(2);       // the side bar's add button shows for the picked layer
+                MainSystem.area2D.sideBar.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == "AddArea").onClick.Invoke();
+                Host.Step(30);
+                CreateNewView popup = Object.FindObjectOfType<CreateNewView>();
+                popup.GetComponentInChildren<TMPro.TMP_InputField>().text = name;
+                popup.GetComponentsInChildren<Button>().Single(b => b.name == "Save").onClick.Invoke();
+                Host.Step(30);
+            }
+            Group("Storage").toggle.isOn = true;
+            Host.Step(2);
+            FloorsAndPartsTests.Tap(MainSystem.area2D.structure.mainCamera.WorldToScreenPoint(new Vector3(2f, 0f, 1.5f)));
+            float area = Group("Storage").group.totalArea;
+            Assert.Equal((10.64, 0f), (System.Math.Round(area, 2), gia.group.totalArea));
+
+            cc = SaveAndReopen(cc, log, "areas");
+            Assert.Equal(area, MainSystem.areaGroups.FindGroup("Storage").totalArea);
+            AppRun.NoException(log);
+        }, AsDemo);
+    }
+
+    static AreaEntryView Group(string name) =>
+        MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Single(e => e.group.areaName == name);
+
     // Each placed object's catalogue path, position (rounded to the centimetre) and parent (shown or not: the plan hides a beam).
     static string[] Objects(CameraController cc) =>
         Object.FindObjectsOfType<ObjectInfo>(true).Where(o => o.GetSharedInfo() != null)

@@ -317,7 +317,7 @@ namespace Walkthrough2D.AreaModule
         {
             if (version >= 22f)
             {
-                string name = io.ReadString("AreaName");
+                string name = io.ReadString("AreaName") ?? "";      // the stream reads "" as null
                 MainSystem.areaGroups.CreateGroup(name);
             }
         }
