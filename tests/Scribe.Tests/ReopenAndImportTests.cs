@@ -94,6 +94,42 @@ public class ReopenAndImportTests
         }, AsDemo);
     }
 
+    // J6/J1: the start as `dotnet run --project example -- -source=two-walls.ifc -output=<folder>/` gives it (a storey,
+    // wall A (0,0)-(5,0), wall B from (5,0) along y, a wall without a shape): both walls stand, joined at (5,0), and the
+    // batch ends.
+    [Fact]
+    public void IfcWallsOpenFromTheCommandLine()
+    {
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "scribe-ifc-" + System.Guid.NewGuid().ToString("N"));
+        System.IO.Directory.CreateDirectory(dir);
+        string ifc = System.IO.Path.Combine(dir, "two-walls.ifc");
+        System.IO.File.Copy(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Here()), "..", "..", "..", "shared", "samples", "two-walls.ifc"), ifc);
+        System.Reflection.FieldInfo argsField = typeof(System.Environment).GetField("s_commandLineArgs", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        string[] oldArgs = System.Environment.GetCommandLineArgs();
+        string[] args = { "3000", "-source=" + ifc, "-output=" + System.IO.Path.Combine(dir, "out") + "/" };
+        argsField.SetValue(null, new[] { "scribe" }.Concat(args).ToArray());
+        try
+        {
+            AppRun.Started((cc, log) =>
+            {
+                LoginTests.StepUntil(() => Host.quitRequested);      // the batch's images written, the app quits
+                Assert.Contains("ReadIFC: " + ifc + ": 1 storeys, 2 walls", log.ToString());
+                Assert.Equal("(0.00, 0.00, 0.00)-(5.00, 0.00, 0.00) (5.00, 0.00, 0.00)-(5.00, 0.00, 4.00)",
+                    string.Join(" ", AppRun.Walls().Select(w => $"{w.startPt:F2}-{w.endPt:F2}").OrderBy(w => w)));
+                Assert.Equal(3, AppRun.Walls().SelectMany(w => w.wallVecs).Select(v => v.startJoint).Distinct().Count());     // one joint at (5, 0)
+                AppRun.NoException(log);
+            });
+        }
+        finally
+        {
+            argsField.SetValue(null, oldArgs);
+            UnitConversionController.applicationIsQuitting = false;    // set by SettingsController.OnApplicationQuit
+            System.IO.Directory.Delete(dir, true);
+        }
+    }
+
+    static string Here([System.Runtime.CompilerServices.CallerFilePath] string path = "") { return path; }
+
     static AreaEntryView Group(string name) =>
         MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Single(e => e.group.areaName == name);
 

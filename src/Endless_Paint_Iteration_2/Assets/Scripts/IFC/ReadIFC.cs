@@ -243,6 +243,7 @@ public class ReadIFC : MonoBehaviour {
         if (height <= 0)
             height = storey.GetCeilingHeight();
         currentStorey = storey;
+        WallVec.wallSidesHaveBeenSet = true;    // joined as they are made (as .mdl walls): a free end gets a joint of its own
         return Wall.CreateWall(startPt, endPt, thickness, height, storey, Wall.Option_SnapBoth | Wall.Option_FixNeighbouringLocks) != null;
     }
 
