@@ -103,7 +103,7 @@ public class ReopenAndImportTests
         string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "scribe-ifc-" + System.Guid.NewGuid().ToString("N"));
         System.IO.Directory.CreateDirectory(dir);
         string ifc = System.IO.Path.Combine(dir, "two-walls.ifc");
-        System.IO.File.Copy(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Here()), "..", "..", "..", "shared", "samples", "two-walls.ifc"), ifc);
+        System.IO.File.Copy(Sample, ifc);
         System.Reflection.FieldInfo argsField = typeof(System.Environment).GetField("s_commandLineArgs", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
         string[] oldArgs = System.Environment.GetCommandLineArgs();
         string[] args = { "3000", "-source=" + ifc, "-output=" + System.IO.Path.Combine(dir, "out") + "/" };
@@ -114,10 +114,7 @@ public class ReopenAndImportTests
             {
                 LoginTests.StepUntil(() => Host.quitRequested);      // the batch's images written, the app quits
                 Assert.Contains("ReadIFC: " + ifc + ": 1 storeys, 2 walls", log.ToString());
-                Assert.Equal("(0.00, 0.00, 0.00)-(5.00, 0.00, 0.00) (5.00, 0.00, 0.00)-(5.00, 0.00, 4.00)",
-                    string.Join(" ", AppRun.Walls().Select(w => $"{w.startPt:F2}-{w.endPt:F2}").OrderBy(w => w)));
-                Assert.Equal(3, AppRun.Walls().SelectMany(w => w.wallVecs).Select(v => v.startJoint).Distinct().Count());     // one joint at (5, 0)
-                AppRun.NoException(log);
+                IfcWallsJoined(log);
             });
         }
         finally
@@ -127,6 +124,38 @@ public class ReopenAndImportTests
             System.IO.Directory.Delete(dir, true);
         }
     }
+
+    // J6: the sample two-walls.ifc put among the sample user's sketches on the server before the start; logged in as
+    // that user, the login's sync brings it down, and its row is pressed in the scene browser that the login shows.
+    [Fact]
+    public void IfcWallsOpenFromTheSceneBrowser()
+    {
+        using (ServerRun server = ServerRun.Start())
+        {
+            System.IO.File.Copy(Sample, System.IO.Path.Combine(server.DataPath, "Users", "1", "Sketches", "two-walls.ifc"));
+            AppRun.Started((cc, log) =>
+            {
+                AsDemo(log);
+                Text row = null;
+                LoginTests.StepUntil(() => (row = Object.FindObjectsOfType<Text>().FirstOrDefault(t => t.name == "MainName" && t.text == "two-walls.ifc")) != null);
+                row.GetComponentInParent<APEXButton>().onClick.Invoke();
+                LoginTests.StepUntil(() => cc.sceneName == "two-walls");
+                Host.Step(30);
+                IfcWallsJoined(log);
+            });
+        }
+    }
+
+    // The sample's two walls stand, joined at (5, 0) (three joints), and nothing threw.
+    static void IfcWallsJoined(System.IO.StringWriter log)
+    {
+        Assert.Equal("(0.00, 0.00, 0.00)-(5.00, 0.00, 0.00) (5.00, 0.00, 0.00)-(5.00, 0.00, 4.00)",
+            string.Join(" ", AppRun.Walls().Select(w => $"{w.startPt:F2}-{w.endPt:F2}").OrderBy(w => w)));
+        Assert.Equal(3, AppRun.Walls().SelectMany(w => w.wallVecs).Select(v => v.startJoint).Distinct().Count());
+        AppRun.NoException(log);
+    }
+
+    static string Sample => System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Here()), "..", "..", "..", "shared", "samples", "two-walls.ifc");
 
     static string Here([System.Runtime.CompilerServices.CallerFilePath] string path = "") { return path; }
 
