@@ -91,15 +91,45 @@ public class PlanDropsAndKeysTests
             AppRun.Click(Toolbar.self.walkModeButton);      // (the stand-in's toolbar buttons overlap: their handlers fired)
             Assert.False(cc.sketchMode);
             AppRun.Click(Toolbar.self.sketchModeButton);
-            Toolbar.levelMenu.apexButton.onClick.Invoke();
-            Toolbar.levelMenu.dropDownMenuGO.GetComponentsInChildren<APEXButton>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>(true).text == "Add Floor").onClick.Invoke();
-            Host.Step(30);
-            cc.addFloorController.modelView.GetComponentsInChildren<APEXButton>().Single(b => b.textContent != null && b.textContent.text == "Save").onClick.Invoke();
-            Host.Step(30);
+            AddFloor(cc);
             Assert.Equal(2, Storey.GetNumStoreys());
             foreach (string line in new[] { "[Error] Room has no sides", "Unable to Generate Rect" })
                 Assert.DoesNotContain(line, log.ToString());
             AppRun.NoException(log);
         });
+    }
+
+    // J21/J37: Site > New as a guest, a room drawn, a window put into the south wall and tapped; Walk then Sketch, the
+    // window tapped again, then the level menu's Add Floor, each fired by its handler with the window selected (no
+    // pointer press on the toolbar): the rebuilt plan logs no "Unable to Generate Rect" for the old selection.
+    [Fact]
+    public void ModeSwitchAndAddFloorWithAWindowSelectedLogNoRectError()
+    {
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
+        {
+            DrawRoom(cc);
+            Opening window = FloorsAndPartsTests.AddWindow(cc, AppRun.Walls().First(w => w.startPt.z < 0.5f && w.endPt.z < 0.5f), "!res-windows/window");
+            SelectionMenuTests.Tap(new Vector3(50f, 50f, 0f));
+            SelectionMenuTests.Tap(Screen(cc, window.GetCenter()));
+            AppRun.Click(Toolbar.self.walkModeButton);
+            AppRun.Click(Toolbar.self.sketchModeButton);
+            Assert.DoesNotContain("Unable to Generate Rect", log.ToString());
+            SelectionMenuTests.Tap(Screen(cc, window.GetCenter()));
+            Assert.Single(cc.sketch.structure.selectedObjects);
+            AddFloor(cc);
+            Assert.Equal(2, Storey.GetNumStoreys());
+            Assert.DoesNotContain("Unable to Generate Rect", log.ToString());
+            AppRun.NoException(log);
+        });
+    }
+
+    // The level menu's Add Floor, saved as the popup offers it.
+    static void AddFloor(CameraController cc)
+    {
+        Toolbar.levelMenu.apexButton.onClick.Invoke();
+        Toolbar.levelMenu.dropDownMenuGO.GetComponentsInChildren<APEXButton>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>(true).text == "Add Floor").onClick.Invoke();
+        Host.Step(30);
+        cc.addFloorController.modelView.GetComponentsInChildren<APEXButton>().Single(b => b.textContent != null && b.textContent.text == "Save").onClick.Invoke();
+        Host.Step(30);
     }
 }

@@ -33,6 +33,7 @@ namespace Walkthrough2D.Sketch
 		public void Clean(W2DStructure structure)
 		{
 			sketcher = structure as SketchStructure;
+			sketcher.ClearSelectedObjects ();
 			if (sketcher.ghostStorey != null)
 				sketcher.ghostStorey.Clean ();
 
