@@ -294,7 +294,7 @@ public class FloorsAndPartsTests
     }
 
     // Types the reading into the edit view and saves it, without a new time stamp ("No" on the popup that asks).
-    static void EditReading(CameraController cc, string reading)
+    internal static void EditReading(CameraController cc, string reading)
     {
         DampnessEditView view = cc.dampnessHandler.dampnessEditView;
         Assert.True(view.gameObject.activeInHierarchy);

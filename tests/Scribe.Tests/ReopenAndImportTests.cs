@@ -59,6 +59,36 @@ public class ReopenAndImportTests
         }, AsDemo);
     }
 
+    // J26: logged in as the sample user, in the aerial view of a drawn room, a dampness reading dropped from the Tools
+    // tab on the floor and one on a wall (its reading 20: invalid); saved by Site > Save and opened again from the scene
+    // browser at the next start, both come back with their handlers, numbers, readings and states.
+    [Fact]
+    public void DampnessReadingsComeBackAfterAReopen()
+    {
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
+        {
+            PlanSketchEditTests.DrawRoom(cc);
+            AppRun.Click(Toolbar.self.aerialModeButton);
+            Toolbar.placeObjectsMenu.apexButton.onClick.Invoke();
+            Host.Step(5);
+            FloorsAndPartsTests.DragFromPanel(cc, POType.TOOLS, "tools/dampness_data", cc.cam.WorldToScreenPoint(new Vector3(2f, 0f, 1.5f)));
+            FloorsAndPartsTests.DragFromPanel(cc, POType.TOOLS, "tools/dampness_data", cc.cam.WorldToScreenPoint(new Vector3(2f, 1.2f, 2.95f)));
+            FloorsAndPartsTests.EditReading(cc, "20");
+            string[] readings = Readings(cc);
+            Assert.Equal(new[] { "1 F 0 normal ArchRoom", "2  20 invalid WallSide" }, readings);
+            cc = SaveAndReopen(cc, log, "dampness");
+            Assert.Equal(readings, Readings(cc));
+            Assert.DoesNotContain("Does not have an IDampnessHandler", log.ToString());
+            AppRun.NoException(log);
+        }, AsDemo);
+    }
+
+    // Each dampness reading's number, label, reading, state and handler's type.
+    static string[] Readings(CameraController cc) =>
+        cc.dampnessHandler.allDampness.Select(d => $"{d.idLabel.text} {d.typeLabel.text} {d.dampnessData.reading} " +
+            $"{(d.invalidDampObj.activeSelf ? "invalid" : d.validDampObj.activeSelf ? "valid" : "normal")} {d.dampnessData.dampHandler?.GetType().Name}")
+            .OrderBy(s => s).ToArray();
+
     // J40: logged in as the sample user (the server's preference: GIA and NIA), in Calculate a group "Storage" and one
     // with an empty name added to the gross internal area's layer in the side bar; with Storage picked, a tap on a drawn
     // room counts it there. Saved by Site > Save, the scene opens again from the scene browser at the next start, with
@@ -164,12 +194,21 @@ public class ReopenAndImportTests
         LoginTests.Restart();       // the user remembered: logged in again
         LoginTests.Synced(log, 2);
         cc = CameraController.self;
-        Text row = null;
-        LoginTests.StepUntil(() => (row = Object.FindObjectsOfType<Text>().FirstOrDefault(t => t.name == "MainName" && t.text == name)) != null);
-        row.GetComponentInParent<APEXButton>().onClick.Invoke();
+        System.Func<Text[]> rows = () => Object.FindObjectsOfType<Text>().Where(t => t.name == "MainName" && t.text == name).ToArray();
+        LoginTests.StepUntil(() => rows().Length > 0);
+        // the row's handler fired inside a frame, as the input module clicks (the rows overlap in the stand-in); the
+        // newest row, as the browser rebuilds its list when the sync ends
+        cc.StartCoroutine(InFrame(() => rows().Last().GetComponentInParent<APEXButton>().onClick.Invoke()));
         LoginTests.StepUntil(() => cc.sceneName == name);
         Host.Step(60);
         return cc;
+    }
+
+    // Runs the action in the next frame, before its LateUpdate.
+    static System.Collections.IEnumerator InFrame(System.Action action)
+    {
+        yield return null;
+        action();
     }
 
     // Waits for the panel's count buttons, each of the tab's path, to show its item's thumbnail.

@@ -276,6 +276,7 @@ public class DampnessObject : BaseObject, ISelectionObject
                     this.attachedBaseObject = wallSide.gameObject;
                 }
             }
+            if (this.attachedBaseObject == wall.gameObject) return;     // a scene being read has no wall sides yet: PostSceneLoad attaches it the frame after
 
         }
 
