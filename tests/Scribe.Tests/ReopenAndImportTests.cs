@@ -225,19 +225,12 @@ public class ReopenAndImportTests
         cc = CameraController.self;
         System.Func<Text[]> rows = () => Object.FindObjectsOfType<Text>().Where(t => t.name == "MainName" && t.text == name).ToArray();
         LoginTests.StepUntil(() => rows().Length > 0);
-        // the row's handler fired inside a frame, as the input module clicks (the rows overlap in the stand-in); the
-        // newest row, as the browser rebuilds its list when the sync ends
-        cc.StartCoroutine(InFrame(() => rows().Last().GetComponentInParent<APEXButton>().onClick.Invoke()));
+        // the row's handler fired (the rows overlap in the stand-in); the newest row, as the browser rebuilds its list
+        // when the sync ends
+        rows().Last().GetComponentInParent<APEXButton>().onClick.Invoke();
         LoginTests.StepUntil(() => cc.sceneName == name);
         Host.Step(60);
         return cc;
-    }
-
-    // Runs the action in the next frame, before its LateUpdate.
-    static System.Collections.IEnumerator InFrame(System.Action action)
-    {
-        yield return null;
-        action();
     }
 
     // Waits for the panel's count buttons, each of the tab's path, to show its item's thumbnail.

@@ -276,7 +276,11 @@ public class DampnessObject : BaseObject, ISelectionObject
                     this.attachedBaseObject = wallSide.gameObject;
                 }
             }
-            if (this.attachedBaseObject == wall.gameObject) return;     // a scene being read has no wall sides yet: PostSceneLoad attaches it the frame after
+            if (this.attachedBaseObject == wall.gameObject)
+            {
+                Utils.CallMethodAfterDelay(this, EstablishDampnessHandler, 0f);     // a scene being read has no wall sides yet: attached once LateUpdate has built them
+                return;
+            }
 
         }
 
