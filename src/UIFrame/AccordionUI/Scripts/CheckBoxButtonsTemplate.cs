@@ -12,12 +12,10 @@ namespace AccordionUI
 		{
 			readonly List<Toggle> toggles = new List<Toggle>();
 			List<KeyValuePair<string, int>> options;
-			int defaultValue;
 
 			internal void Bind(Toggle pattern)
 			{
 				options = DropdownViewTemplate.GetOptions(drawableVariable.viewNode);
-				defaultValue = DropdownViewTemplate.GetValue(drawableVariable);
 				for (int i = 0; i < options.Count; i++)
 				{
 					Toggle toggle = i == 0 ? pattern : Object.Instantiate(pattern.gameObject, pattern.transform.parent).GetComponent<Toggle>();
@@ -52,9 +50,9 @@ namespace AccordionUI
 
 			public override void ResetValue()
 			{
-				DropdownViewTemplate.SetValue(drawableVariable, defaultValue);
-				UpdateView();
-				SafeValueChangedInvoke(toggles.Count > 0 ? toggles[0] : null);
+				int value = DropdownViewTemplate.GetValue(drawableVariable);
+				for (int i = 0; i < toggles.Count; i++)
+					toggles[i].isOn = (value & (1 << options[i].Value)) != 0;
 			}
 
 			public override void SetInteractableState(bool state)

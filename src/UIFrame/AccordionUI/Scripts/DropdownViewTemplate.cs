@@ -56,7 +56,6 @@ namespace AccordionUI
 		{
 			internal Dropdown dropdown;
 			List<KeyValuePair<string, int>> options;
-			int defaultValue;
 
 			internal void Bind(Dropdown dropdown)
 			{
@@ -67,7 +66,6 @@ namespace AccordionUI
 					texts.Add(option.Key);
 				dropdown.ClearOptions();
 				dropdown.AddOptions(texts);
-				defaultValue = GetValue(drawableVariable);
 				dropdown.onValueChanged.AddListener(index =>
 				{
 					if (index < 0 || index >= options.Count)
@@ -88,8 +86,9 @@ namespace AccordionUI
 
 			public override void ResetValue()
 			{
-				int index = options.FindIndex(o => o.Value == defaultValue);
-				dropdown.value = Mathf.Max(0, index);
+				int value = GetValue(drawableVariable);
+				int index = options.FindIndex(o => o.Value == value);
+				dropdown.value = Mathf.Max(0, index);     // the option shown changes (and applies) only when the setting's value is another
 			}
 
 			public override void SetInteractableState(bool state)

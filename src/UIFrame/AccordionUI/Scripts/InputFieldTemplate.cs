@@ -46,12 +46,10 @@ namespace AccordionUI
 		class InputFieldViewInstance : ViewInstance
 		{
 			internal InputField field;
-			string defaultText;
 
 			internal void Bind(InputField field)
 			{
 				this.field = field;
-				defaultText = CurrentText();
 				field.onEndEdit.AddListener(text =>
 				{
 					Store(text);
@@ -63,13 +61,16 @@ namespace AccordionUI
 
 			VAR_TYPE type { get { return drawableVariable.varData.type; } }
 
+			// The setting's value as its data node holds it.
 			string CurrentText()
 			{
+				FloatNode f = drawableVariable.dataValueNode as FloatNode;
+				StringNode str = drawableVariable.dataValueNode as StringNode;
 				switch (type)
 				{
-					case VAR_TYPE.INT: return drawableVariable.intValue.ToString(CultureInfo.InvariantCulture);
-					case VAR_TYPE.FLOAT: return drawableVariable.numValue.ToString("0.##", CultureInfo.InvariantCulture);
-					default: return drawableVariable.stringValue ?? string.Empty;
+					case VAR_TYPE.INT: return DropdownViewTemplate.GetValue(drawableVariable).ToString(CultureInfo.InvariantCulture);
+					case VAR_TYPE.FLOAT: return (f != null ? f.FloatValue * SettingsController.UnitFactor(drawableVariable.varData.key) : drawableVariable.numValue).ToString("0.##", CultureInfo.InvariantCulture);
+					default: return (str != null ? str.StrValue : drawableVariable.stringValue) ?? string.Empty;
 				}
 			}
 
@@ -109,8 +110,7 @@ namespace AccordionUI
 
 			public override void ResetValue()
 			{
-				field.text = defaultText;
-				field.onEndEdit.Invoke(defaultText);
+				UpdateView();
 			}
 
 			public override void SetInteractableState(bool state)

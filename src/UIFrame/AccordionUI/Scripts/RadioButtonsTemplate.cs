@@ -12,12 +12,10 @@ namespace AccordionUI
 		{
 			readonly List<Toggle> toggles = new List<Toggle>();
 			List<KeyValuePair<string, int>> options;
-			int defaultValue;
 
 			internal void Bind(Toggle pattern)
 			{
 				options = DropdownViewTemplate.GetOptions(drawableVariable.viewNode);
-				defaultValue = DropdownViewTemplate.GetValue(drawableVariable);
 				ToggleGroup group = UIHelper.AddOrGet<ToggleGroup>(pattern.transform.parent.gameObject);
 				for (int i = 0; i < options.Count; i++)
 				{
@@ -54,7 +52,8 @@ namespace AccordionUI
 
 			public override void ResetValue()
 			{
-				int index = options.FindIndex(o => o.Value == defaultValue);
+				int value = DropdownViewTemplate.GetValue(drawableVariable);
+				int index = options.FindIndex(o => o.Value == value);
 				if (index >= 0)
 					toggles[index].isOn = true;
 			}

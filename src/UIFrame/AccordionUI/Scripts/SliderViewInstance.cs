@@ -58,14 +58,12 @@ namespace AccordionUI
 		internal Slider slider;
 		internal InputField valueField;
 		internal string unit = string.Empty;
-		float defaultValue;
 		bool showing;
 
 		internal void Bind(Slider slider, InputField valueField)
 		{
 			this.slider = slider;
 			this.valueField = valueField;
-			defaultValue = CurrentValue();
 			slider.gameObject.AddComponent<PointerRelay>().owner = this;
 			slider.onValueChanged.AddListener(value =>
 			{
@@ -90,9 +88,13 @@ namespace AccordionUI
 			UpdateView();
 		}
 
+		// The setting's value as its data node holds it, in the unit shown.
 		float CurrentValue()
 		{
-			return drawableVariable.varData.type == VAR_TYPE.INT ? drawableVariable.intValue : drawableVariable.numValue;
+			FloatNode node = drawableVariable.dataValueNode as FloatNode;
+			if (drawableVariable.varData.type == VAR_TYPE.INT)
+				return DropdownViewTemplate.GetValue(drawableVariable);
+			return node != null ? node.FloatValue * SettingsController.UnitFactor(drawableVariable.varData.key) : drawableVariable.numValue;
 		}
 
 		void Store(float value)
@@ -146,7 +148,7 @@ namespace AccordionUI
 
 		public override void ResetValue()
 		{
-			slider.value = defaultValue;
+			UpdateView();
 		}
 
 		public override void SetInteractableState(bool state)

@@ -9,12 +9,10 @@ namespace AccordionUI
 		class ToggleViewInstance : ViewInstance
 		{
 			internal Toggle toggle;
-			bool defaultValue;
 
 			internal void Bind(Toggle toggle)
 			{
 				this.toggle = toggle;
-				defaultValue = drawableVariable.boolValue;
 				toggle.onValueChanged.AddListener(isOn =>
 				{
 					drawableVariable.boolValue = isOn;
@@ -34,7 +32,8 @@ namespace AccordionUI
 
 			public override void ResetValue()
 			{
-				toggle.isOn = defaultValue;
+				BoolNode node = drawableVariable.dataValueNode as BoolNode;
+				toggle.isOn = node != null ? node.BoolValue : drawableVariable.boolValue;
 			}
 
 			public override void SetInteractableState(bool state)
