@@ -809,8 +809,18 @@ public class DimensionEditHandler : MonoBehaviour, IAllowKeycode
         this._dimensionObject = null;
     }
 
+    void OnEnable()
+    {
+        InputExtension.AddKeycodeInterface(this);
+    }
+
+    void OnDisable()
+    {
+        InputExtension.RemoveKeycodeInterface(this);
+    }
+
     public bool IsKeyCodeAllowed()
     {
-        return !this._dimensionEditView.inputField.isFocused;
+        return this._dimensionEditView == null || !this._dimensionEditView.inputField.isFocused;
     }
 }

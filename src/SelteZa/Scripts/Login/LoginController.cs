@@ -258,6 +258,7 @@ public class LoginController : MonoBehaviour, LoginView.IEvent, LoginAPI.IEvent 
 
     void LoginView.IEvent.OnLoginAsGuest() {
         _api.SetAsGuestSession();
+        view.popup.Close();
         LoadStartupSceneList();
 	}
 
