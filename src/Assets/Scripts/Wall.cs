@@ -869,10 +869,12 @@ public partial class Wall : BaseObject, Directable {
             if (next != null && next.wall != this && !next.isCap && next.start != sides[i].end) {
                 next.SetEndPoints(sides[i].end, next.end);
                 next.wall.NeedUpdate();
+                CameraController.self.sketch.AddUpdatedWalls(next.wall);     // its plan view and dimensions follow
             }
             if (prev != null && prev.wall != this && !prev.isCap && prev.end != sides[i].start) {
                 prev.SetEndPoints(prev.start, sides[i].start);
                 prev.wall.NeedUpdate();
+                CameraController.self.sketch.AddUpdatedWalls(prev.wall);     // its plan view and dimensions follow
             }
         }
         UpdateTransform();
