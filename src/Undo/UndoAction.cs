@@ -425,6 +425,7 @@ public class UndoAction {
                 for (node = undo ? current.newestNode : current.oldestNode; node != null; node = node.Next(undo)) {
                     node.DoOneUndoRedo(undo, WhatToUndo.WallDeletion);
                 }
+                Wall.UpdateAllFromWallVecs(false);      // the restored walls' sides, which the rooms read next start from
                 for (node = undo ? current.newestNode : current.oldestNode; node != null; node = node.Next(undo)) {
                     node.DoOneUndoRedo(undo, WhatToUndo.NotWallsOpeningsObjects);
                 }

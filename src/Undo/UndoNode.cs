@@ -149,6 +149,9 @@ public class UndoNode
         ApexFormat format = new ApexFormat(Vector3.zero, ApexDebugLevel.None);
         if (format.StartLoad(ref data, undo ? "Undo" : "Redo"))
             format.Read(undo ? ReadType.Undo : ReadType.Redo, null);
+        GameObject wallObj = obj != null ? obj : format.firstCreatedObject;
+        if (token == 111 && wallObj != null && !Utils.HasBit(flags, 1024))     // a wall brought back or changed: its plan view and collider are rebuilt
+            CameraController.self.sketch.AddUpdatedWalls(wallObj.GetComponent<Wall>());
         format.Close();
 
         if (reverseData != null)
