@@ -308,7 +308,7 @@ public class FloorsAndPartsTests
     }
 
     // A screen point on the object that the selection panel beside it leaves free, as a user would press it.
-    static Vector3 FreePointOn(CameraController cc, GameObject obj) =>
+    internal static Vector3 FreePointOn(CameraController cc, GameObject obj) =>
         Enumerable.Range(0, 24).Select(i => cc.cam.WorldToScreenPoint(obj.transform.position + Vector3.up * (0.1f * i)))
             .First(p => UiUnder(p) == "" && Physics.Raycast(cc.cam.ScreenPointToRay(p), out RaycastHit h) && CameraController.GetMainObject(h.collider.gameObject) == obj);
 
@@ -321,7 +321,7 @@ public class FloorsAndPartsTests
     }
 
     // Presses at the first point, held, moves through the others and releases at the last.
-    static void Drag(params Vector3[] points)
+    internal static void Drag(params Vector3[] points)
     {
         Input.SetMousePosition(points[0]);
         Input.SetMouseButton(0, true);

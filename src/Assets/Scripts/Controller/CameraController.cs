@@ -495,6 +495,10 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
             {
                 objInfo = selectedObj.GetComponent<ObjectInfo>();
             }
+            if (objInfo != null)
+            {
+                objInfo.PutDown(touchingParent);
+            }
             if (objInfo != null && objInfo.snappedWall != null)
             {
                 // update the geometry
@@ -504,6 +508,11 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
         else if (touchingObj != null && touchingObj == selectedObj && CanMove(touchingObj))
         {
             Opening snapOpening = GetOpening(touchingObj);
+            ObjectInfo objInfo = touchingObj.GetComponent<ObjectInfo>();
+            if (objInfo != null)
+            {
+                objInfo.PutDown(touchingParent);
+            }
             if (snapOpening != null)
             {
                 ResizeHandler.ResetOpeningResizeInitialization(snapOpening);

@@ -28,6 +28,11 @@ public static class DropDraggable
         else
         {
             cc.touchingObj.SetActive(true);
+            ObjectInfo objInfo = cc.touchingObj.GetComponent<ObjectInfo>();
+            if (objInfo != null)
+            {
+                objInfo.PutDown(cc.touchingParent);
+            }
             cc.DropObjectState();
         }
 
