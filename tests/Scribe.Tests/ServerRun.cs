@@ -65,14 +65,10 @@ sealed class ServerRun : IDisposable
         return run;
     }
 
+    // The server has said that it listens (a connection made while HttpListener.Start runs can crash it).
     bool Answers()
     {
-        try
-        {
-            using (TcpClient client = new TcpClient())
-                return client.ConnectAsync(IPAddress.Loopback, new Uri(Url).Port).Wait(500) && client.Connected;
-        }
-        catch (Exception) { return false; }
+        return Log.Contains("Scribe server stand-in: ");
     }
 
     static void Copy(string from, string to)
