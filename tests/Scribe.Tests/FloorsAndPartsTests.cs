@@ -142,7 +142,7 @@ public class FloorsAndPartsTests
             // the selection menu's Resize: 0.5 typed as its width makes the column 0.5 m wide
             SelectElementViewHandler resize = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName("Resize");
             Assert.True(resize.openerToggle.gameObject.activeInHierarchy);
-            resize.openerToggle.isOn = true;
+            resize.openerToggle.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
             Host.Step(30);      // the menu's opening animation
             InputField width = Object.FindObjectsOfType<InputField>().Single(f => f.transform.parent.name == "WIDTH");
             Assert.Equal("0.30", width.text);

@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using static FloorsAndPartsTests;
@@ -11,6 +12,8 @@ public class PickUpPutDownTests
     // J16/J29: a square pillar dropped from the Pillars tab in Aerial, then moved by a drag, turned by its rotation ring,
     // widened by a scale handle and by the Resize item's typed width: each change is applied, none logs "PickUp: missing
     // call to PutDown()" (the drop and the move's and ring's releases left it picked up); Ctrl+Z undoes the typed width.
+    // The selection menu, hidden while the pillar is dragged or turned, shows again after each release (issue 32), so
+    // its Resize opener takes a click.
     [Fact]
     public void APillarIsPutDownAfterEachChange()
     {
@@ -31,6 +34,8 @@ public class PickUpPutDownTests
             Drag(FreePointOn(cc, column), S(2.8f, 1f), S(2.5f, 1f), S(2.2f, 1f), S(2f, 1f));
             Host.Step(20);
             Assert.InRange(column.transform.position.x, 1.9f, 2.4f);
+            CanvasGroup menu = SelectionMenuManager.Instance.GetComponent<CanvasGroup>();
+            Assert.Equal((1f, true), (menu.alpha, menu.interactable));
 
             // tapped off and on, its ring dragged round by 84 degrees from the camera's side: a quarter turn
             for (int i = 0; i < 2; i++)
@@ -43,12 +48,18 @@ public class PickUpPutDownTests
             Drag(Enumerable.Range(0, 8).Select(i => cc.cam.WorldToScreenPoint(c + Quaternion.Euler(0f, -12f * i, 0f) * new Vector3(0f, 0f, -0.45f))).ToArray());
             Host.Step(5);
             Assert.Equal((angle + 270f) % 360f, column.transform.eulerAngles.y, 1);
+            Assert.Equal((1f, true), (menu.alpha, menu.interactable));
 
             // a side's handle dragged 0.3 m outwards, then 0.5 typed as the Resize item's width
             Vector3 h = cc.scaleWidget.faces[(int)ScaleFace.Right].transform.position;
             AppRun.Drag(h, h + (h - cc.scaleWidget.transform.position).normalized * 0.3f);
             Assert.Equal(0.6f, info.dimensions.x, 1);
-            SelectionMenuManager.Instance.GetSelectElementViewHandlerByName("Resize").openerToggle.isOn = true;
+            Tap(FreePointOn(cc, column));       // tapped off and on again
+            Host.Step(20);
+            Tap(FreePointOn(cc, column));
+            Host.Step(20);
+            Toggle resize = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName("Resize").openerToggle;
+            resize.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
             Host.Step(30);
             InputField width = Object.FindObjectsOfType<InputField>().Single(f => f.transform.parent.name == "WIDTH");
             width.text = "0.5";

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Walkthrough2D
 {
     /// <summary>
-    /// Touched when the click ray hits the handle of a shown 2D rotation widget.
+    /// Touched when the click ray hits the ring of a shown 2D rotation widget (RotationWidget.Raycast).
     /// </summary>
     public sealed class TouchRotationWidget : ITouchable
     {
@@ -27,25 +27,13 @@ namespace Walkthrough2D
             if (widget == null || widget.go == null || !widget.go.activeInHierarchy)
                 return false;
 
+            // the ring's band only, as the 3D view hits it: a click inside it is on the object
             Ray ray = camera.ScreenPointToRay(camera.WorldToScreenPoint(worldClick));
-            var colliders = widget.go.GetComponentsInChildren<Collider>();
-            foreach (var collider in colliders)
-            {
-                RaycastHit hit;
-                if (collider.Raycast(ray, out hit, Mathf.Infinity))
-                {
-                    distance = Vector3.Distance(worldClick, widget.GetPos());
-                    return true;
-                }
-            }
-
-            if (colliders.Length > 0)
+            RaycastHit hit;
+            if (!widget.rotation3DWidget.Raycast(ray, out hit))
                 return false;
-
-            var touchBounds = new TouchBounds(widget.go);
-            bool isTouched = touchBounds.IsTouched(worldClick);
-            distance = touchBounds.distance;
-            return isTouched;
+            distance = Vector3.Distance(worldClick, widget.GetPos());
+            return true;
         }
     }
 }

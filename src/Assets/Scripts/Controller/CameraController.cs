@@ -504,6 +504,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
                 // update the geometry
                 objInfo.RequestGeometryUpdate(false);
             }
+            SelectionMenuDelegate3D.Instance.OnDropSelectedObject();
         }
         else if (touchingObj != null && touchingObj == selectedObj && CanMove(touchingObj))
         {
@@ -519,6 +520,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
                 snapOpening.EndChanging();
             	MainSystem.inBayObjects.OnEndMove();
             }
+            SelectionMenuDelegate3D.Instance.OnDropSelectedObject();
         }
         else
         {
