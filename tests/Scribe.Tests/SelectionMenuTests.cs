@@ -27,13 +27,14 @@ public class SelectionMenuTests
 
     internal static void TapAt(CameraController cc, Wall wall, float t) => Tap(Screen(cc, Vector3.Lerp(wall.startPt, wall.endPt, t)));
 
-    // The menu's opener toggle of that name, as the user sees it beside the selection.
+    // Clicks the menu's opener toggle of that name, as the user sees it beside the selection (the stand-in's toggle
+    // refuses the click while it or a CanvasGroup above it is not interactable).
     internal static void Press(string name)
     {
         SelectElementViewHandler handler = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName(name);
         Assert.NotNull(handler);
         Assert.True(handler.openerToggle.gameObject.activeInHierarchy, name + " is not shown");
-        handler.openerToggle.isOn = true;
+        handler.openerToggle.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
         Host.Step(3);
     }
 

@@ -745,7 +745,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 
 			// The code deletes the components of this object which have been snapped to other objects.
 			ObjectInfo next = null;
-			while ((next = objInfo.ForEachDescendantObject(next, false)) != null)
+			while ((next = objInfo.ForEachDescendantObject(next, true)) != null)
 			{
 				next.RemoveFromStoreyList();
 			}

@@ -39,7 +39,7 @@ public sealed class ShaderHighlight
                 {
                     highlightHolder = CameraController.sceneHighlighter.shaderHighlightPool.Create();
                     highlightHolder.transform.SetParent(obj.transform, false);
-                    highlightMesh = Utils.MergeAllSubmeshes(obj);
+                    highlightMesh = Utils.MergeAllSubmeshes(obj, true);
                     CameraController.sceneHighlighter.AddShaderHighlightUpdate(highlightHolder, highlightMesh, Utils.GetObjectMaterialList(highlightHolder, false).ToArray());
                 }
                 else

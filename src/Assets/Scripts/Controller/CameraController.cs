@@ -499,6 +499,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
             {
                 objInfo.PutDown(touchingParent);
             }
+            rotationWidget.GetComponent<RotationWidget>().Release();
             if (objInfo != null && objInfo.snappedWall != null)
             {
                 // update the geometry
