@@ -81,6 +81,7 @@ namespace Scribe.Example
             ifc.swappedPrefab = Prefab("Swapped");
             ifc.scaleNodePrefab = Prefab("ScaleNode");
             ifc.columnPrefab = Prefab("Column");
+            ifc.beamPrefab = Prefab("Beam");
             ifc.storeyPrefab = Prefab("Storey");
             ifc.roomPrefab = Prefab("Room");
             ifc.ceilingPrefab = Prefab("Ceiling");

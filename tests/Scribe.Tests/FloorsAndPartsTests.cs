@@ -307,9 +307,10 @@ public class FloorsAndPartsTests
         Host.Step(15);      // the popup's closing animation
     }
 
-    // A screen point on the object that the selection panel beside it leaves free, as a user would press it.
-    internal static Vector3 FreePointOn(CameraController cc, GameObject obj) =>
-        Enumerable.Range(0, 24).Select(i => cc.cam.WorldToScreenPoint(obj.transform.position + Vector3.up * (0.1f * i)))
+    // A screen point on the object that the selection panel beside it leaves free, as a user would press it (above its
+    // origin, or above the point offset from it).
+    internal static Vector3 FreePointOn(CameraController cc, GameObject obj, Vector3 offset = default) =>
+        Enumerable.Range(0, 24).Select(i => cc.cam.WorldToScreenPoint(obj.transform.position + offset + Vector3.up * (0.1f * i)))
             .First(p => UiUnder(p) == "" && Physics.Raycast(cc.cam.ScreenPointToRay(p), out RaycastHit h) && CameraController.GetMainObject(h.collider.gameObject) == obj);
 
     static string UiUnder(Vector3 p)

@@ -87,7 +87,7 @@ public class PlacedObjectsTests
 
     // Presses the selected object's ring on its band at the given bearing from its centre and drags it 84 degrees
     // round (snapped to a quarter turn).
-    static void TurnByRing(CameraController cc, GameObject o, float bearing)
+    internal static void TurnByRing(CameraController cc, GameObject o, float bearing)
     {
         Vector3 c = o.transform.position, half = o.GetComponent<ObjectInfo>().dimensions / 2f;
         float r = new Vector2(half.x, half.z).magnitude + cc.rotationWidget.GetComponent<RotationWidget>().ringWidth / 2f;

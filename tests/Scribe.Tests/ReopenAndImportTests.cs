@@ -27,7 +27,7 @@ public class ReopenAndImportTests
     }
 
     // The login view's fields filled in as the sample user, and its first sync with the server.
-    static void AsDemo(System.IO.StringWriter log)
+    internal static void AsDemo(System.IO.StringWriter log)
     {
         LoginTests.LogIn(ServerRun.Password, () => MainSystem.login.API.isServerValidSession);
         LoginTests.Synced(log, 1);
@@ -193,14 +193,14 @@ public class ReopenAndImportTests
         MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Single(e => e.group.areaName == name);
 
     // Each placed object's catalogue path, position (rounded to the centimetre) and parent (shown or not: the plan hides a beam).
-    static string[] Objects(CameraController cc) =>
-        Object.FindObjectsOfType<ObjectInfo>(true).Where(o => o.GetSharedInfo() != null)
+    internal static string[] Objects(CameraController cc) =>
+        Object.FindObjectsOfType<ObjectInfo>(true).Where(o => o.GetSharedInfo() != null && !o.transform.parent.CompareTag("ScaleNode"))
             .Select(o => $"{o.GetSharedInfo().url} {o.transform.position:F2} {o.transform.parent?.name}").OrderBy(s => s).ToArray();
 
     // Site > Save: the property's address found by its postcode, then the scene's name in the save popup; then the next
     // start of the app (the sample user remembered, logged in again) opens the scene from the row of the scene browser
     // that the login shows.
-    static CameraController SaveAndReopen(CameraController cc, System.IO.StringWriter log, string name)
+    internal static CameraController SaveAndReopen(CameraController cc, System.IO.StringWriter log, string name)
     {
         string oldKey = System.Environment.GetEnvironmentVariable("LOQATE_KEY");
         System.Environment.SetEnvironmentVariable("LOQATE_KEY", "SC11-RB22-DE33-MO44");     // the server's Loqate/Keys.txt

@@ -467,11 +467,14 @@ namespace UnityEngine
             public JsonElement fields;
         }
 
-        static GameObject ReadPrefab(string file, string name)
+        static GameObject ReadPrefab(string file, string name) { return ReadPrefab(File.ReadAllText(file), file, name); }
+
+        // A prefab's node tree given as text (file: where it comes from, for the log).
+        internal static GameObject ReadPrefab(string json, string file, string name)
         {
             try
             {
-                using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file), JsonOptions))
+                using (JsonDocument doc = JsonDocument.Parse(json, JsonOptions))
                 {
                     if (doc.RootElement.ValueKind != JsonValueKind.Object) throw new JsonException("a prefab file holds a JSON object");
                     List<PendingFields> pending = new List<PendingFields>();
@@ -666,14 +669,15 @@ namespace UnityEngine
 
     /// <summary>Unity's asset bundles cannot be read here. The only bundles this stand-in reads are its own: text
     /// that starts with the line "SCRIBE-ASSETBUNDLE" followed by one "TypeName&lt;tab&gt;assetName" line per asset; each
-    /// asset loads as a placeholder of its type. A GameObject line may end in a third field "x y z": the model's size,
-    /// a BoxCollider of that size standing on the object's origin (a model's collider). Any other data gives null.</summary>
+    /// asset loads as a placeholder of its type. A GameObject line may end in a third field, the model as a prefab node
+    /// in the .prefab.json form (its components and fields, its children), going on over the lines that follow it
+    /// and start with a space: it loads as a prefab asset, as a bundle's model does. Any other data gives null.</summary>
     public class AssetBundle : Object
     {
         const string Magic = "SCRIBE-ASSETBUNDLE";
 
         readonly List<(Type type, string name)> m_Entries = new List<(Type, string)>();
-        readonly Dictionary<string, Vector3> m_Sizes = new Dictionary<string, Vector3>();
+        readonly Dictionary<string, string> m_Prefabs = new Dictionary<string, string>();
         readonly Dictionary<string, Object> m_Loaded = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
         bool m_Unloaded;
 
@@ -700,8 +704,10 @@ namespace UnityEngine
                 if (type != null) bundle.m_Entries.Add((type, parts[1].Trim()));
                 if (type != null && parts.Length == 3)
                 {
-                    float[] xyz = parts[2].Trim().Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-                    bundle.m_Sizes[parts[1].Trim()] = new Vector3(xyz[0], xyz[1], xyz[2]);
+                    StringBuilder prefab = new StringBuilder(parts[2]);
+                    while (i + 1 < lines.Length && lines[i + 1].StartsWith(" ", StringComparison.Ordinal))
+                        prefab.Append('\n').Append(lines[++i]);
+                    bundle.m_Prefabs[parts[1].Trim()] = prefab.ToString();
                 }
             }
             return bundle;
@@ -760,14 +766,11 @@ namespace UnityEngine
             if (m_Unloaded) return null;
             Object o;
             if (m_Loaded.TryGetValue(entry.name, out o) && o != null) return o;
-            o = Resources.MakePlaceholder(entry.type, Path.GetFileNameWithoutExtension(entry.name));
-            Vector3 size;
-            if (o is GameObject model && m_Sizes.TryGetValue(entry.name, out size))
-            {
-                BoxCollider box = model.AddComponent<BoxCollider>();
-                box.size = size;
-                box.center = new Vector3(0f, size.y / 2f, 0f);
-            }
+            string prefab;
+            if (entry.type == typeof(GameObject) && m_Prefabs.TryGetValue(entry.name, out prefab))
+                o = Resources.ReadPrefab(prefab, entry.name, Path.GetFileNameWithoutExtension(entry.name));
+            else
+                o = Resources.MakePlaceholder(entry.type, Path.GetFileNameWithoutExtension(entry.name));
             if (o != null) m_Loaded[entry.name] = o;
             return o;
         }

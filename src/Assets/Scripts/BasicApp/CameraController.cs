@@ -429,6 +429,8 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 		{
 			case ObjectGeomType.ColumnAuto:
 				return prefabs.columnPrefab;
+			case ObjectGeomType.Beam:
+				return prefabs.beamPrefab;
 			case ObjectGeomType.Stairs:
 				return prefabs.stairsPrefab;
 			default:

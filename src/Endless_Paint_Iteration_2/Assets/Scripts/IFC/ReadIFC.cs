@@ -29,6 +29,7 @@ public class ReadIFC : MonoBehaviour {
     public GameObject swappedPrefab;
     public GameObject scaleNodePrefab;
     public GameObject columnPrefab;
+    public GameObject beamPrefab;
     public GameObject storeyPrefab;
     public GameObject roomPrefab;
     public GameObject ceilingPrefab;
