@@ -1,6 +1,8 @@
 // Stand-in for TMPro.TMP_InputField (TextMesh Pro is not here): the field's text, its events and its focus work
 // as TMP's do. Setting text fires onValueChanged (SetTextWithoutNotify does not) and shows it in textComponent;
-// ActivateInputField focuses the field; DeactivateInputField ends the edit and fires onEndEdit.
+// ActivateInputField (a click, or the field selected) focuses the field and selects its text; while focused the
+// characters of Input.inputString are typed in ('\b' erases, Enter ends the edit); DeactivateInputField ends the edit
+// and fires onEndEdit.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -9,7 +11,7 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_InputField : Selectable
+    public class TMP_InputField : Selectable, IPointerClickHandler
     {
         [Serializable]
         public class OnChangeEvent : UnityEvent<string> { }
@@ -25,6 +27,7 @@ namespace TMPro
         [SerializeField] private SubmitEvent m_OnEndEdit = new SubmitEvent();
 
         private bool m_AllowInput;
+        private bool m_AllSelected;
 
         protected TMP_InputField() { }
 
@@ -88,8 +91,29 @@ namespace TMPro
             if (m_TextComponent == null || !IsActive() || !IsInteractable()) return;
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject)
                 EventSystem.current.SetSelectedGameObject(gameObject);
+            if (!m_AllowInput) m_AllSelected = true;
             m_AllowInput = true;
             UpdateLabel();
+        }
+
+        protected virtual void LateUpdate()
+        {
+            if (!isFocused || string.IsNullOrEmpty(Input.inputString)) return;
+            foreach (char c in Input.inputString)
+            {
+                if (!isFocused) break;
+                if (c == '\n' || c == '\r') { DeactivateInputField(); continue; }
+                string typed = m_AllSelected ? "" : m_Text;
+                m_AllSelected = false;
+                if (c == '\b') typed = typed.Length > 0 ? typed.Substring(0, typed.Length - 1) : typed;
+                else if (m_CharacterLimit <= 0 || typed.Length < m_CharacterLimit) typed += c;
+                SetText(typed, true);
+            }
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField();
         }
 
         public void DeactivateInputField()

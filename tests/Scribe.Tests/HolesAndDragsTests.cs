@@ -12,17 +12,6 @@ public class HolesAndDragsTests
 {
     static string Outline(HoleObject hole) => string.Join(" ", hole.GetOutline().Select(p => p.ToString("F2")));
 
-    // Types the name into the save popup and presses its Save.
-    static void SaveAs(CameraController cc, string name)
-    {
-        InputField field = cc.saveSceneController.modelView.transform.Find("TargetFileInputField").GetComponent<InputField>();
-        field.text = name;
-        field.onEndEdit.Invoke(name);
-        cc.saveSceneController.modelView.transform.Find("Footer").GetComponentsInChildren<Button>()
-            .First(b => b.GetComponentsInChildren<Text>(true).Any(t => t.text == "Save")).onClick.Invoke();
-        Host.Step(30);
-    }
-
     // J25, J5-J7: in Aerial, a tap on the room's floor and H cut a hole there; the hole is turned by the rotation widget
     // and dragged by its body; in Walk, the same on the ceiling; after a mode switch the scene (with a door and a
     // window) is saved in Aerial and opened again from the scene browser, both holes where they were left.
@@ -72,7 +61,7 @@ public class HolesAndDragsTests
                 Click(Toolbar.self.sketchModeButton);
                 Click(Toolbar.self.aerialModeButton);
                 Click("Save");
-                SaveAs(cc, "holes");
+                SceneFilesTests.SaveAs(cc, "holes");
                 Click("New");
                 Assert.Null(cc.ForEachRoom(null, false));
                 Click("Open Local");

@@ -208,13 +208,7 @@ public class ReopenAndImportTests
         {
             LoginTests.SiteMenu("Save");
             Host.Step(30);
-            AddressPopupModelView address = Object.FindObjectOfType<AddressPopupModelView>();
-            address.transform.Find("PostcodeInput").GetComponent<InputField>().text = "EX1 2AB";
-            LoginTests.StepUntil(() => address.GetComponentsInChildren<Toggle>().Length > 0);
-            address.GetComponentsInChildren<Toggle>().First().isOn = true;
-            Host.Step(2);
-            SceneFilesTests.ClickText(address, "Save");
-            Host.Step(60);
+            SceneFilesTests.PickAddress("EX1 2AB", "");
             SceneFilesTests.SaveAs(cc, name);
             Assert.True(System.IO.File.Exists(cc.GetSceneFile(name)));
         }

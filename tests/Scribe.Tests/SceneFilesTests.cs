@@ -24,10 +24,11 @@ public class SceneFilesTests
         AddressPopupModelView address = UnityEngine.Object.FindObjectOfType<AddressPopupModelView>();
         Assert.True(address.gameObject.activeInHierarchy);
         InputField postcode = address.transform.Find("PostcodeInput").GetComponent<InputField>();
-        postcode.text = postcodeText;
-        Host.Step(60);
+        Type(postcode, postcodeText);
+        Assert.Equal(postcodeText, postcode.textComponent.text);
+        LoginTests.StepUntil(() => address.GetComponentsInChildren<Toggle>().Any(t => t.GetComponentInChildren<Text>().text.StartsWith(line)));
         Toggle picked = address.GetComponentsInChildren<Toggle>().First(t => t.GetComponentInChildren<Text>().text.StartsWith(line));
-        picked.isOn = true;
+        Click(picked.gameObject);
         Host.Step(2);
         ClickText(address, "Save");
         Host.Step(60);
@@ -39,8 +40,8 @@ public class SceneFilesTests
         SaveSceneModelView popup = cc.saveSceneController.modelView;
         Assert.True(popup.gameObject.activeInHierarchy);
         InputField field = popup.transform.Find("TargetFileInputField").GetComponent<InputField>();
-        field.text = name;
-        field.onEndEdit.Invoke(name);
+        Type(field, name);
+        Assert.Equal(name, field.textComponent.text);
         ClickText(popup.transform.Find("Footer"), "Save");
     }
 
