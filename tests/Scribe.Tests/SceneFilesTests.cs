@@ -182,4 +182,55 @@ public class SceneFilesTests
             Environment.SetEnvironmentVariable("LOQATE_KEY", oldKey);
         }
     }
+
+    // J7, J5 (issue 41): as the sample user, a drawn room saved under the typed name "kitchen" (its address found by a
+    // typed postcode); a second scene's Save popup lists it, and its search, opened by its button, keeps the names
+    // that hold the typed text; so does the Open popup's over the user's sketches, the second scene saved as "pantry".
+    [Fact]
+    public void SavedUnderATypedNameAndFoundByATypedSearch()
+    {
+        string oldKey = Environment.GetEnvironmentVariable("LOQATE_KEY");
+        Environment.SetEnvironmentVariable("LOQATE_KEY", "SC11-RB22-DE33-MO44");     // the server's Loqate/Keys.txt
+        try
+        {
+            FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
+            {
+                string[] Search(Component popup, string text)
+                {
+                    Click(popup.transform.Find("SearchBar/SearchButton").gameObject);
+                    Host.Step(2);
+                    Type(popup.transform.Find("SearchBar/InputHolder/InputField").GetComponent<InputField>(), text);
+                    return popup.GetComponentsInChildren<Text>().Where(t => t.name == "MainName").Select(t => t.text).OrderBy(n => n).ToArray();
+                }
+                PlanSketchEditTests.DrawRoom(cc);
+                Click("Save");
+                PickAddress("EX1 2AB", "1 Acacia Avenue");
+                SaveAs(cc, "kitchen");
+                Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "Scenes", "kitchen.apex3d")));
+
+                LoginTests.SiteMenu("New");
+                LoginTests.StepUntil(() => Walls().Count == 0);
+                PlanSketchEditTests.DrawRoom(cc);
+                Click("Save");
+                PickAddress("EX1 3CD", "14 Mill Lane");
+                SaveSceneModelView save = cc.saveSceneController.modelView;
+                Assert.Contains("kitchen", save.GetComponentsInChildren<Text>().Where(t => t.name == "MainName").Select(t => t.text));
+                Assert.Equal(new[] { "kitchen" }, Search(save, "kit"));
+                Assert.Empty(Search(save, "pan"));
+                SaveAs(cc, "pantry");
+                Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "Scenes", "pantry.apex3d")));
+
+                LoginTests.SiteMenu("Open");
+                LoadSceneModelView open = cc.loadSceneController.modelView;
+                LoginTests.StepUntil(() => open.GetComponentsInChildren<Text>().Count(t => t.name == "MainName") >= 3);
+                Assert.Equal(new[] { "pantry" }, Search(open, "pan"));
+                AppRun.NoException(log);
+            }, log =>
+            {
+                LoginTests.LogIn(ServerRun.Password, () => MainSystem.login.API.isServerValidSession);
+                LoginTests.Synced(log, 1);
+            });
+        }
+        finally { Environment.SetEnvironmentVariable("LOQATE_KEY", oldKey); }
+    }
 }
