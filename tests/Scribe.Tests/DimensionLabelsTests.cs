@@ -52,7 +52,7 @@ public class DimensionLabelsTests
             Transform view = cc.newCanvas.transform.Find("DimensionEditView(Clone)");
             UnityEngine.UI.InputField field = view.GetComponentInChildren<APEXInputField>().inputField;
             Assert.Equal(side.Length().ToString("F3"), field.text);
-            field.text = "4.5";
+            AppRun.Type(field, "4.5");
             ExecuteEvents.Execute(view.Find("DimensionPanel/ToggleEnd").gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
             Host.Step(5);
             Assert.Equal(4.5f, side.Length(), 3);

@@ -108,7 +108,7 @@ public class PlanSketchEditTests
             Transform view = cc.newCanvas.transform.Find("DimensionEditView(Clone)");
             UnityEngine.UI.InputField field = view.GetComponentInChildren<APEXInputField>().inputField;
             Assert.Equal("3.800", field.text);
-            field.text = "5";
+            AppRun.Type(field, "5");
             ExecuteEvents.Execute(view.Find("DimensionPanel/ToggleEnd").gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
             Host.Step(5);
 
@@ -271,7 +271,7 @@ public class PlanSketchEditTests
                 Assert.NotNull(label.GetCrossButton());
                 UnityEngine.UI.InputField field = label.editLabelInputField.inputField;
                 Assert.Equal("Room", field.text);
-                field.text = "Den";       // no room type's name: a room type could hide the room's size
+                AppRun.Type(field, "Den");       // no room type's name: a room type could hide the room's size
                 Host.Step(10);
                 Tap(Screen(cc, new Vector3(8f, 0f, 8f)));
                 Assert.False(label.isEditing);
@@ -285,10 +285,9 @@ public class PlanSketchEditTests
                 Assert.True(size.isEditing);
                 field = size.editLabelInputField.inputField;
                 Assert.Equal("3.80m x 2.80m", field.text);
-                field.text = "3.5";
-                Host.Step(2);
+                AppRun.Type(field, "3.5", enter: false);
                 Press(KeyCode.Tab);
-                field.text += "4.2";
+                AppRun.Type(field, "4.2", enter: false);
                 Host.Step(2);
                 Press(KeyCode.Tab);
                 Assert.Equal("3.5m x 4.2m", field.text);
@@ -366,7 +365,7 @@ public class PlanSketchEditTests
             EditCustomNote popup = Object.FindObjectsOfType<EditCustomNote>().Last(e => e.transform.localScale != Vector3.zero);
             APEXInputField content = popup.GetComponentsInChildren<APEXInputField>().Last();
             Assert.Equal("Check the flue", content.inputField.text);
-            content.inputField.text = "Flue replaced";
+            AppRun.Type(content.inputField, "Flue replaced");
             popup.transform.Find("Apply").GetComponent<APEXButton>().onClick.Invoke();
             Host.Step(10);
 

@@ -109,7 +109,7 @@ public class SketchGapsTests
             Assert.NotNull(editor);
             APEXInputField content = editor.transform.Find("InputFieldContent").GetComponent<APEXInputField>();
             Assert.Equal("Check the flue", content.inputField.text);
-            content.inputField.text = "Flue checked";
+            AppRun.Type(content.inputField, "Flue checked");
             editor.transform.Find("Apply").GetComponent<APEXButton>().onClick.Invoke();
             Host.Step(3);
             Assert.Equal("Flue checked", note.info.content);
