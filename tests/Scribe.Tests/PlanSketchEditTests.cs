@@ -311,8 +311,8 @@ public class PlanSketchEditTests
         Host.Step(10);
         EditCustomNote popup = Object.FindObjectsOfType<EditCustomNote>().Last(e => e.transform.localScale != Vector3.zero);
         APEXInputField[] fields = popup.GetComponentsInChildren<APEXInputField>();
-        fields[0].inputField.text = title;
-        fields[1].inputField.text = content;
+        AppRun.Type(fields[0].inputField, title);
+        AppRun.Type(fields[1].inputField, content);
         popup.transform.Find("Apply").GetComponent<APEXButton>().onClick.Invoke();
         Host.Step(10);
         return panel.GetComponentsInChildren<DragNote>().Single(d => d.noteData.title == title);

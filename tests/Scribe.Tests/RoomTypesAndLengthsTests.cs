@@ -100,7 +100,7 @@ public class RoomTypesAndLengthsTests
                 DimensionObject east = DimensionObject.pool.GetAllActiveItems().Single(d => d.transform.position.x > 7f && d.transform.position.x < 8f);
                 Tap(Screen(cc, east.transform.position));
                 Transform view = cc.newCanvas.transform.Find("DimensionEditView(Clone)");
-                view.GetComponentInChildren<APEXInputField>().inputField.text = length;
+                AppRun.Type(view.GetComponentInChildren<APEXInputField>().inputField, length);
                 ExecuteEvents.Execute(view.Find("DimensionPanel/ToggleEnd").gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
                 Host.Step(5);
                 Tap(Empty(cc));
