@@ -146,8 +146,7 @@ public class FloorsAndPartsTests
             Host.Step(30);      // the menu's opening animation
             InputField width = Object.FindObjectsOfType<InputField>().Single(f => f.transform.parent.name == "WIDTH");
             Assert.Equal("0.30", width.text);
-            width.text = "0.5";
-            width.onEndEdit.Invoke("0.5");
+            AppRun.Type(width, "0.5");
             Host.Step(5);
             Assert.Equal(new Vector3(0.5f, 2.4f, 0.3f), column.GetComponent<ObjectInfo>().dimensions);
             Assert.Equal(0.5f, Utils.GetObjectMesh(column.GetComponent<ObjectInfo>().GetColumn().transform.GetChild(0).gameObject, false).bounds.size.x, 3);

@@ -11,7 +11,8 @@ public class PickUpPutDownTests
 {
     // J16/J29: a square pillar dropped from the Pillars tab in Aerial, then moved by a drag, turned by its rotation ring,
     // widened by a scale handle and by the Resize item's typed width: each change is applied, none logs "PickUp: missing
-    // call to PutDown()" (the drop and the move's and ring's releases left it picked up); Ctrl+Z undoes the typed width.
+    // call to PutDown()" (the drop and the move's and ring's releases left it picked up); "abc" typed is refused;
+    // Ctrl+Z undoes the typed width.
     // The selection menu, hidden while the pillar is dragged or turned, shows again after each release (issue 32), so
     // its Resize opener takes a click.
     [Fact]
@@ -62,10 +63,12 @@ public class PickUpPutDownTests
             resize.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
             Host.Step(30);
             InputField width = Object.FindObjectsOfType<InputField>().Single(f => f.transform.parent.name == "WIDTH");
-            width.text = "0.5";
-            width.onEndEdit.Invoke("0.5");
+            AppRun.Type(width, "0.5");
             Host.Step(5);
             Assert.Equal(new Vector3(0.5f, 2.4f, 0.3f), info.dimensions);
+            AppRun.Type(width, "abc");      // refused: the width stays and the field shows it again
+            Host.Step(5);
+            Assert.Equal((0.5f, "0.50"), (info.dimensions.x, width.textComponent.text));
             AppRun.Key(KeyCode.Z, KeyCode.LeftControl);
             Assert.Equal(0.6f, info.dimensions.x, 1);
             Assert.Same(cc.currentStorey.transform, column.transform.parent);

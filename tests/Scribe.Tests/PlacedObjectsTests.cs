@@ -151,8 +151,7 @@ public class PlacedObjectsTests
                 Assert.Equal(x + 0.2f, info.dimensions.x, 1);
                 SelectionMenuTests.Press("Resize");
                 InputField field = Object.FindObjectsOfType<InputField>().Single(f => f.transform.parent.name == "WIDTH");
-                field.text = width;
-                field.onEndEdit.Invoke(width);
+                AppRun.Type(field, width);
                 Host.Step(5);
                 Assert.Equal(float.Parse(width), info.dimensions.x, 1);
                 Tap(new Vector3(50f, 50f, 0f));

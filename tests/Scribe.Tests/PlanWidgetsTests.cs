@@ -49,8 +49,7 @@ public class PlanWidgetsTests
 
             SelectElementViewHandler wallResize = SelectionMenuManager.Instance.GetSelectElementViewHandlerByName("WallResize");
             Assert.True(wallResize.openerToggle.gameObject.activeInHierarchy);
-            wallResize.openerToggle.isOn = true;
-            Host.Step(3);
+            SelectionMenuTests.Press("WallResize");
             Assert.Same(wallResize, SelectionMenuManager.Instance.currentViewHandler);
             Widget[] indicators = sketch.widgets.Where(w => w.type == WidgetType.WallHeightIndicator).ToArray();
             Assert.Equal(new[] { "A", "B" }, indicators.Select(i => i.go.GetComponentInChildren<TMPro.TextMeshPro>().text));
@@ -84,8 +83,8 @@ public class PlanWidgetsTests
             APEXToggle[] directions = view.GetComponentsInChildren<APEXToggle>();
             Assert.Equal(3, directions.Length);
 
-            field.text = "5";
-            directions[2].isOn = true;
+            AppRun.Type(field, "5");
+            AppRun.Click(directions[2].gameObject);
             Host.Step(5);
             Assert.Equal(5f, inner.Length(), 3);
             Assert.False(handler.IsEditingDimension);

@@ -112,6 +112,9 @@ using UnityEngine.UI;
 		GameObject fieldGO = new GameObject("Value");
 		fieldGO.AddComponent<RectTransform>().SetParent(rowGO.transform);
 		row.field = fieldGO.AddComponent<InputField>();
+		GameObject valueTextGO = new GameObject("Text", typeof(RectTransform));
+		valueTextGO.transform.SetParent(fieldGO.transform, false);
+		row.field.textComponent = valueTextGO.AddComponent<Text>();
 		row.field.SetTextWithoutNotify(FormatValue(row.metres));
 		row.field.onEndEdit.AddListener(text =>
 		{
