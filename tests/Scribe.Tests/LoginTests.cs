@@ -108,15 +108,16 @@ public class LoginTests
             });
     }
 
-    // Settings from the toolbar over the scene browser that the start opens, its Advanced Setting section open.
+    // Settings clicked in the toolbar, over the scene browser that the start opens or over the sketch of Site > New,
+    // its Advanced Setting section open.
     internal static SettingsPopup OpenAdvancedSettings()
     {
-        StepUntil(() => QueuedPopupViews.Peak()?.name == "LoadScenePopup(Clone)");     // the scene browser the start opens (its list answers a frame later)
-        Toolbar.settingMenu.apexButton.onClick.Invoke();
+        StepUntil(() => QueuedPopupViews.Peak()?.name == "LoadScenePopup(Clone)" || CameraController.self.sketchMode);     // the scene browser the start opens (its list answers a frame later)
+        AppRun.Click(Toolbar.settingMenu.apexButton.gameObject);
         Host.Step(10);
         SettingsPopup panel = Object.FindObjectOfType<SettingsPopup>();
         Assert.True(CameraController.self.settings.isOpen && panel.gameObject.activeInHierarchy);
-        panel.GetComponentsInChildren<Text>().Single(t => t.text == "Advanced Setting").GetComponentInParent<Button>().onClick.Invoke();
+        AppRun.Click(panel.GetComponentsInChildren<Text>().Single(t => t.text == "Advanced Setting").GetComponentInParent<Button>().gameObject);
         return panel;
     }
 
@@ -129,7 +130,7 @@ public class LoginTests
     // Presses the settings panel's close button and waits for the values to apply.
     internal static void CloseSettings(SettingsPopup panel)
     {
-        panel.GetComponentsInChildren<Button>(true).Single(b => b.name == "CloseButton").onClick.Invoke();
+        AppRun.Click(panel.GetComponentsInChildren<Button>(true).Single(b => b.name == "CloseButton").gameObject);
         Host.Step(30);
     }
 
@@ -162,13 +163,12 @@ public class LoginTests
 
     internal static void Type(InputField input, string text)
     {
-        input.text = text;
-        input.onEndEdit.Invoke(text);
+        AppRun.Type(input, text);
     }
 
     static void Click(Component view, string button)
     {
-        view.GetComponentsInChildren<Button>(true).Single(b => b.name == button).onClick.Invoke();
+        AppRun.Click(view.GetComponentsInChildren<Button>(true).Single(b => b.name == button).gameObject);
     }
 
     internal static void SiteMenu(string item)

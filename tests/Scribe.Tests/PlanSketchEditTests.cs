@@ -367,7 +367,7 @@ public class PlanSketchEditTests
             APEXInputField content = popup.GetComponentsInChildren<APEXInputField>().Last();
             Assert.Equal("Check the flue", content.inputField.text);
             content.inputField.text = "Flue replaced";
-            popup.transform.Find("Apply").GetComponent<APEXButton>().onClick.Invoke();
+            AppRun.Click(popup.transform.Find("Apply").gameObject);
             Host.Step(10);
 
             Tap(Screen(cc, new Vector3(3.2f, 0f, 2.2f)));

@@ -1,12 +1,20 @@
 using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
-// Keyboard focus: the keyboard shortcuts are allowed only while every registered IAllowKeycode allows them.
+// Keyboard focus: the keyboard shortcuts are allowed only while no input field is being typed into and every
+// registered IAllowKeycode allows them.
 public static class InputExtension
 {
 	static readonly List<IAllowKeycode> keycodeInterfaces = new List<IAllowKeycode>();
 
 	public static bool AreKeycodesAllowed()
 	{
+		GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+		InputField field = selected != null ? selected.GetComponent<InputField>() : null;
+		if (field != null && field.isFocused)
+			return false;
 		for (int i = 0; i < keycodeInterfaces.Count; i++)
 		{
 			if (keycodeInterfaces[i] != null && !keycodeInterfaces[i].IsKeyCodeAllowed())
