@@ -366,7 +366,7 @@ public class PlanSketchEditTests
             APEXInputField content = popup.GetComponentsInChildren<APEXInputField>().Last();
             Assert.Equal("Check the flue", content.inputField.text);
             AppRun.Type(content.inputField, "Flue replaced");
-            popup.transform.Find("Apply").GetComponent<APEXButton>().onClick.Invoke();
+            AppRun.Click(popup.transform.Find("Apply").gameObject);
             Host.Step(10);
 
             Tap(Screen(cc, new Vector3(3.2f, 0f, 2.2f)));
