@@ -52,7 +52,7 @@ public class AreaPreviewTests
                 Assert.Equal(new[] { "Net Internal Area", "Gross Internal Area", "Gross External Area" }, groups.Select(g => g.GetShownName()));
                 for (int i = 0; i < groups.Length; i++)
                 {
-                    groups[i].toggle.isOn = true;
+                    Click(groups[i].toggle.gameObject);
                     Host.Step(2);
                     Tap(cam, new Vector3(2f, 0f, 1.5f));
                     Tap(cam, new Vector3(7.5f, 0f, 1.5f));
@@ -68,7 +68,7 @@ public class AreaPreviewTests
                 AreaEntryView[] listed = side.GetComponentsInChildren<AreaEntryView>();
                 Assert.Equal(new[] { "Net Internal Area", "Gross Internal Area", "Gross External Area", "Garden Room" }, listed.Select(g => g.GetShownName()));
                 // it shares its layer with GEA: a room already in GEA is refused
-                listed[3].toggle.isOn = true;
+                Click(listed[3].toggle.gameObject);
                 Host.Step(2);
                 Tap(cam, new Vector3(2f, 0f, 1.5f));
                 Assert.Contains("Element is already assigned on Gross External Area", log.ToString());
@@ -134,7 +134,7 @@ public class AreaPreviewTests
             Assert.Empty(side.GetComponentsInChildren<AreaEntryView>());
             AddGroup(side, "Default", "Office");
             AreaEntryView office = Assert.Single(side.GetComponentsInChildren<AreaEntryView>());
-            office.toggle.isOn = true;
+            Click(office.toggle.gameObject);
             Host.Step(2);
             Tap(MainSystem.area2D.structure.mainCamera, new Vector3(2f, 0f, 1.5f));
             Assert.Equal(3.9f * 2.9f, office.group.totalArea, 2);
@@ -155,13 +155,15 @@ public class AreaPreviewTests
 
     static void AddGroup(AreaSideBar side, string layer, string name)
     {
-        side.GetComponentsInChildren<LayerEntryView>().Single(l => l.layer.shownName == layer).toggle.isOn = true;
+        Click(side.GetComponentsInChildren<LayerEntryView>().Single(l => l.layer.shownName == layer).toggle.gameObject);
         Host.Step(2);
-        side.transform.Find("AddArea").GetComponent<APEXButton>().onClick.Invoke();
+        Click(side.transform.Find("AddArea").gameObject);
         Host.Step(2);
         CreateNewView popup = Object.FindObjectOfType<CreateNewView>();
-        popup.transform.Find("Field").GetComponent<TMPro.TMP_InputField>().text = name;
-        popup.transform.Find("Save").GetComponent<Button>().onClick.Invoke();
+        TMPro.TMP_InputField field = popup.transform.Find("Field").GetComponent<TMPro.TMP_InputField>();
+        Type(field, name);
+        Assert.Equal(name, field.textComponent.text);
+        Click(popup.transform.Find("Save").gameObject);
         Host.Step(2);
     }
 

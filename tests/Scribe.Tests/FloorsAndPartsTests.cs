@@ -16,21 +16,13 @@ public class FloorsAndPartsTests
     {
         NewSceneAsGuest((cc, log) =>
         {
-            AppRun.Room(0f, 0f, 4f, 3f);
+            PlanSketchEditTests.DrawRoom(cc);
             Storey ground = cc.currentStorey;
             string groundName = ground.name;
             Wall north = Walls(ground).First(w => w.startPt.z > 2f && w.endPt.z > 2f);
             AddWindow(cc, north, "!res-windows/window");
 
-            Toolbar.levelMenu.apexButton.onClick.Invoke();
-            Toolbar.levelMenu.dropDownMenuGO.GetComponentsInChildren<APEXButton>().Single(b => b.GetComponentInChildren<Text>(true).text == "Add Floor").onClick.Invoke();
-            Host.Step(30);
-            AddFloorModelView popup = cc.addFloorController.modelView;
-            popup.GetComponentsInChildren<InputField>().Single(f => f.name == "InputFieldAddFloor").text = "First";
-            foreach (string name in new[] { "ToggleCopyExisting", "ToggleDoors", "ToggleWindows", "ToggleIndoorWalls" })
-                popup.GetComponentsInChildren<Toggle>(true).Single(t => t.name == name).isOn = true;
-            popup.GetComponentsInChildren<APEXButton>().Single(b => b.textContent != null && b.textContent.text == "Save").onClick.Invoke();
-            Host.Step(30);
+            AddFloor(cc, "First", "ToggleCopyExisting");        // indoor walls, doors and windows are ticked already
 
             Assert.Equal(2, Storey.GetNumStoreys());
             Assert.Same(ground, Storey.lowest);
@@ -47,11 +39,33 @@ public class FloorsAndPartsTests
         });
     }
 
+    // The level menu opened and its item of that text pressed.
+    internal static void LevelItem(string text)
+    {
+        Toolbar.levelMenu.apexButton.onClick.Invoke();
+        Toolbar.levelMenu.dropDownMenuGO.GetComponentsInChildren<APEXButton>().Single(b => b.GetComponentInChildren<Text>(true).text == text).onClick.Invoke();
+        Host.Step(30);
+    }
+
+    // The level menu's Add Floor: the name typed into the popup's field, the popup's toggles of those names clicked, Save.
+    internal static void AddFloor(CameraController cc, string name, params string[] toggles)
+    {
+        LevelItem("Add Floor");
+        AddFloorModelView popup = cc.addFloorController.modelView;
+        AppRun.Type(popup.GetComponentsInChildren<InputField>().Single(f => f.name == "InputFieldAddFloor"), name);
+        foreach (string toggle in toggles)
+            AppRun.Click(popup.GetComponentsInChildren<Toggle>(true).Single(t => t.name == toggle).gameObject);
+        AppRun.Click(popup.GetComponentsInChildren<APEXButton>().Single(b => b.textContent != null && b.textContent.text == "Save").gameObject);
+        Host.Step(30);
+    }
+
     // Presses the mouse on the panel's item of the path, drags it onto the screen point over frames and releases it
     // there; the object being placed is read before the release.
     internal static GameObject DragFromPanel(CameraController cc, POType tab, string path, Vector3 screen)
     {
-        Tabs(cc)[cc.poController.pouiHandler.tabItems.FindIndex(t => t.type == tab)].isOn = true;
+        APEXToggle tabToggle = Tabs(cc)[cc.poController.pouiHandler.tabItems.FindIndex(t => t.type == tab)];
+        if (!tabToggle.isOn)
+            AppRun.Click(tabToggle.gameObject);
         Host.Step(3);
         Vector3 item = Object.FindObjectsOfType<DragAndDropUI>().Single(b => b.path == path).transform.position;
         Input.SetMousePosition(item);
@@ -184,16 +198,16 @@ public class FloorsAndPartsTests
             Assert.True(floor.validDampObj.activeSelf);
             Assert.Equal(10f, floor.dampnessData.reading);
             Tap(cc.cam.WorldToScreenPoint(floor.transform.position));
-            cc.dampnessHandler.dampnessEditView.clearBtn.onClick.Invoke();
+            AppRun.Click(cc.dampnessHandler.dampnessEditView.clearBtn.gameObject);
             Assert.True(floor.normalDampObj.activeSelf && !floor.validDampObj.activeSelf);
             AppRun.NoException(log);
         });
     }
 
     // J27: with building regions on in the sketch preference and two rooms drawn, Tab shows the region panel; two
-    // regions made with its New button; a tap on each room's floor, then on a wall, shows the panel's link list, where
-    // the room (with its walls) is linked to "Building 1" or "Building 2" and the wall to "Building 2" too. In
-    // Calculate, both rooms tapped into the net internal area; the side bar's region list focuses "Building 1": the
+    // regions made with its New button, each name typed into its field and accepted, listed by its focus list; a tap on
+    // each room's floor, then on a wall, shows the panel's link list, where the room (with its walls) is linked to
+    // "Building 1" or "Building 2" and the wall to "Building 2" too. In Calculate, both rooms tapped into the net internal area; the side bar's region list focuses "Building 1": the
     // total is its room's alone, and with "All" both again.
     [Fact]
     public void RegionsLinkRoomsAndWallsAndFilterTheAreaTotals()
@@ -205,8 +219,8 @@ public class FloorsAndPartsTests
                 MainSystem.userPrefs.GetDataFromJSONString("{\"GlobalSetting\":[{\"EnableBuildingRegion\":\"Yes\"}],"
                     + "\"MeasurementTypes\":[{\"TypeName\":\"NIA\"}],\"AreaTypes\":[{\"AreaName\":\"Net Internal Area\",\"MeasurementType\":\"NIA\",\"OrderId\":\"1\"}],"
                     + "\"LayerNames\":[{\"LayerName\":\"Floor Areas\",\"AreaTypes\":[\"Net Internal Area\"]}]}");
-                AppRun.Room(0f, 0f, 4f, 3f);
-                AppRun.Room(6f, 0f, 3f, 3f);
+                PlanSketchEditTests.DrawRoom(cc);
+                PlanSketchEditTests.Drag(cc, new Vector3(6f, 0f, 0f), new Vector3(9f, 0f, 0f), new Vector3(9f, 0f, 3f), new Vector3(6f, 0f, 3f), new Vector3(6f, 0f, 0f));
                 Input.SetKey(KeyCode.Tab, true);
                 Host.Step(1);
                 Input.SetKey(KeyCode.Tab, false);
@@ -215,13 +229,17 @@ public class FloorsAndPartsTests
                 Assert.True(panel.gameObject.activeInHierarchy);
                 APEXButton Button(string name) => panel.GetComponentsInChildren<APEXButton>(true).Single(x => x.name == name);
                 TMPro.TMP_Dropdown linkList = panel.GetComponentsInChildren<TMPro.TMP_Dropdown>(true).Single(d => d.name == "SelectedRegionLink");
+                TMPro.TMP_Dropdown focusList = panel.GetComponentsInChildren<TMPro.TMP_Dropdown>(true).Single(d => d.name == "FocusedRegion");
                 foreach (string name in new[] { "Building 1", "Building 2" })
                 {
-                    Button("NewRegion").onClick.Invoke();
-                    panel.GetComponentsInChildren<TMPro.TMP_InputField>(true).Single(f => f.name == "NameField").text = name;
-                    Button("AcceptEdit").onClick.Invoke();
+                    AppRun.Click(Button("NewRegion").gameObject);
+                    TMPro.TMP_InputField field = panel.GetComponentsInChildren<TMPro.TMP_InputField>().Single(f => f.name == "NameField");
+                    AppRun.Type(field, name);
+                    Assert.Equal(name, field.textComponent.text);
+                    AppRun.Click(Button("AcceptEdit").gameObject);
                     Host.Step(1);
                 }
+                Assert.Equal(new[] { "NONE", "Building 1", "Building 2" }, focusList.options.Select(o => o.text));
                 BuildingRegion one = BuildingRegion.Find("Building 1"), two = BuildingRegion.Find("Building 2");
                 ArchRoom a = cc.currentStorey.FindRoom(new Vector3(2f, 0f, 1.5f)), b = cc.currentStorey.FindRoom(new Vector3(7.5f, 0f, 1.5f));
                 Wall south = Walls(cc.currentStorey).First(w => w.startPt.x < 5f && w.startPt.z < 0.5f && w.endPt.z < 0.5f);
@@ -242,20 +260,20 @@ public class FloorsAndPartsTests
                 // Calculate: the net internal area picked in the side bar, both rooms tapped; then a region focused
                 AppRun.Click(Toolbar.self.calculateModeButton);
                 AreaEntryView nia = MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Single();
-                nia.toggle.isOn = true;
+                AppRun.Click(nia.toggle.gameObject);
                 Host.Step(2);
                 foreach (float x in new[] { 2f, 7.5f })
                     Tap(MainSystem.area2D.structure.mainCamera.WorldToScreenPoint(new Vector3(x, 0f, 1.5f)));
-                Assert.Equal(3.9f * 2.9f + 2.9f * 2.9f, nia.group.totalArea, 2);
+                Assert.Equal(3.8f * 2.8f + 2.8f * 2.8f, nia.group.totalArea, 2);
                 TMPro.TMP_Dropdown regions = MainSystem.area2D.sideBar.GetComponentsInChildren<TMPro.TMP_Dropdown>().Single(d => d.name == "Regions");
                 Assert.Equal(new[] { "All", "Building 1", "Building 2" }, regions.options.Select(o => o.text));
                 regions.value = 1;
                 Host.Step(3);
                 Assert.Same(one, MainSystem.buildingRegion.current);
-                Assert.Equal(3.9f * 2.9f, nia.group.totalArea, 2);
+                Assert.Equal(3.8f * 2.8f, nia.group.totalArea, 2);
                 regions.value = 0;
                 Host.Step(3);
-                Assert.Equal(3.9f * 2.9f + 2.9f * 2.9f, nia.group.totalArea, 2);
+                Assert.Equal(3.8f * 2.8f + 2.8f * 2.8f, nia.group.totalArea, 2);
                 AppRun.NoException(log);
             }
             finally { MainSystem.userPrefs.Clear(); }     // the preference outlives the app run (showBuildingRegion would stay on)
@@ -298,12 +316,12 @@ public class FloorsAndPartsTests
     {
         DampnessEditView view = cc.dampnessHandler.dampnessEditView;
         Assert.True(view.gameObject.activeInHierarchy);
-        view.readingInputField.inputField.text = reading;
-        view.readingInputField.inputField.onEndEdit.Invoke(reading);
-        view.saveBtn.onClick.Invoke();
+        AppRun.Type(view.readingInputField.inputField, reading);
+        Assert.Equal(reading, view.readingInputField.inputField.textComponent.text);
+        AppRun.Click(view.saveBtn.gameObject);
         Host.Step(2);
         Assert.Contains(PopupUtility.instance.GetComponentsInChildren<Text>(), t => t.text == "Do you want to update the time stamp");
-        PopupUtility.instance.GetComponentsInChildren<Text>().Single(t => t.text == "No").GetComponentInParent<Button>().onClick.Invoke();
+        AppRun.Click(PopupUtility.instance.GetComponentsInChildren<Text>().Single(t => t.text == "No").GetComponentInParent<Button>().gameObject);
         Host.Step(15);      // the popup's closing animation
     }
 

@@ -101,18 +101,21 @@ public class ReopenAndImportTests
             PlanSketchEditTests.DrawRoom(cc);
             AppRun.Click(Toolbar.self.calculateModeButton);
             AreaEntryView gia = Group("Gross Internal Area");
-            foreach (string name in new[] { "Storage", "" })
+            foreach (string name in new[] { "Storage", "\b" })     // the second name erased (the field keeps the last one)
             {
-                MainSystem.area2D.sideBar.GetComponentsInChildren<LayerEntryView>().Single(l => l.layer == gia.group.layerGroup).toggle.isOn = true;
+                AppRun.Click(MainSystem.area2D.sideBar.GetComponentsInChildren<LayerEntryView>().Single(l => l.layer == gia.group.layerGroup).toggle.gameObject);
                 Host.Step(2);       // the side bar's add button shows for the picked layer
-                MainSystem.area2D.sideBar.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == "AddArea").onClick.Invoke();
+                AppRun.Click(MainSystem.area2D.sideBar.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == "AddArea").gameObject);
                 Host.Step(30);
                 CreateNewView popup = Object.FindObjectOfType<CreateNewView>();
-                popup.GetComponentInChildren<TMPro.TMP_InputField>().text = name;
-                popup.GetComponentsInChildren<Button>().Single(b => b.name == "Save").onClick.Invoke();
+                TMPro.TMP_InputField field = popup.GetComponentInChildren<TMPro.TMP_InputField>();
+                AppRun.Type(field, name);
+                Assert.Equal(name.Trim('\b'), field.textComponent.text);
+                AppRun.Click(popup.GetComponentsInChildren<Button>().Single(b => b.name == "Save").gameObject);
                 Host.Step(30);
             }
-            Group("Storage").toggle.isOn = true;
+            Assert.Equal(new[] { "Gross Internal Area", "Net Internal Area", "Storage", "" }, MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Select(g => g.GetShownName()));
+            AppRun.Click(Group("Storage").toggle.gameObject);
             Host.Step(2);
             FloorsAndPartsTests.Tap(MainSystem.area2D.structure.mainCamera.WorldToScreenPoint(new Vector3(2f, 0f, 1.5f)));
             float area = Group("Storage").group.totalArea;

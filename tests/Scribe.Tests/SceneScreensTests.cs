@@ -48,61 +48,87 @@ public class SceneScreensTests
         }, newScene: true);
     }
 
-    // J21: the level menu's "Add Floor" lists the floors with the new one on top; Save adds it above the ground floor.
+    // J21: from the start, the level menu's "Add Floor" lists the floors with the new one on top under its suggested
+    // name; the name typed in its field shows on that row, and Save adds the floor above the ground floor under it. The
+    // level menu then lists both floors and its items switch between them.
     [Fact]
     public void AddFloorPopupAddsNamedFloorOnTop()
     {
-        AppRun.Started((cc, log) =>
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
         {
-            AppRun.Room(0f, 0f, 4f, 3f);
             Storey ground = cc.currentStorey;
-            QueuedPopupViews.CloseAll();
-
-            cc.addFloorController.OpenAddFloorScreen();
-            Host.Step(30);
+            FloorsAndPartsTests.LevelItem("Add Floor");
             AddFloorModelView popup = cc.addFloorController.modelView;
             Assert.True(popup.gameObject.activeInHierarchy);
-            Assert.Equal(new[] { "New Floor", ground.name }, popup.GetComponentsInChildren<Text>().Where(t => t.name == "MainName").Select(t => t.text));
+            Text[] names = popup.GetComponentsInChildren<Text>().Where(t => t.name == "MainName").ToArray();
+            Assert.Equal(new[] { "New Floor", ground.name }, names.Select(t => t.text));
             Assert.Equal(ground.name, popup.AddFloorBrowser.GetSelectedStorey());
+            InputField field = popup.GetComponentsInChildren<InputField>().Single(f => f.name == "InputFieldAddFloor");
+            Assert.Equal("New Floor", field.textComponent.text);
 
-            popup.GetComponentsInChildren<InputField>().Single(f => f.name == "InputFieldAddFloor").text = "First";
-            popup.GetComponentsInChildren<APEXButton>().Single(b => b.textContent != null && b.textContent.text == "Save").onClick.Invoke();
+            Type(field, "First");
+            Assert.Equal(("First", "First"), (field.textComponent.text, names[0].text));
+            Click(popup.GetComponentsInChildren<APEXButton>().Single(b => b.textContent != null && b.textContent.text == "Save").gameObject);
             Host.Step(30);
             Assert.Equal(2, Storey.GetNumStoreys());
             Assert.Same(ground, Storey.lowest);
-            Assert.Equal("First", Storey.highest.name);
-            Assert.Same(Storey.highest, cc.currentStorey);
+            Storey first = Storey.highest;
+            Assert.Equal("First", first.name);
+            Assert.Same(first, cc.currentStorey);
             Assert.False(popup.GetComponent<PopupView>().isShown);
+
+            // the level menu: its label the current floor; its items both floors, each switching to its floor
+            Assert.Equal("First", Toolbar.levelMenu.mainTextDisplay.text);
+            Assert.Equal(new[] { "First", ground.name }, LevelItems().Where(t => t != "Add Floor" && t != "Manage Floor"));
+            FloorsAndPartsTests.LevelItem(ground.name);
+            Assert.Same(ground, cc.currentStorey);
+            Assert.Equal(ground.name, Toolbar.levelMenu.mainTextDisplay.text);
+            FloorsAndPartsTests.LevelItem("First");
+            Assert.Same(first, cc.currentStorey);
             AppRun.NoException(log);
-        }, newScene: true);
+        });
     }
 
-    // J21: the level menu's "Manage Floor" lists the floors highest first; a floor's name is edited in its row.
+    // J21: from the start, a floor "First" added by the level menu's Add Floor; in Manage Floor, which lists the floors
+    // highest first, the ground floor's name pressed and "Cellar" typed in its row, then Done: the floor is renamed.
+    // Manage Floor opened again lists the new name, and the level menu's item of that name switches to the floor.
     [Fact]
     public void ManageFloorPopupRenamesFloor()
     {
-        AppRun.Started((cc, log) =>
+        FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
         {
-            Storey first = cc.AddStorey("First");
-            Host.Step(5);
-            QueuedPopupViews.CloseAll();
+            Storey ground = cc.currentStorey;
+            FloorsAndPartsTests.AddFloor(cc, "First");
+            FloorsAndPartsTests.LevelItem("Manage Floor");
+            Text[] names = Names();
+            Assert.Equal(new[] { "First", ground.name }, names.Select(t => t.text));
 
-            cc.manageFloorController.OpenMangeFloorScreen();
-            Host.Step(30);
-            FloorBrowseView view = Object.FindObjectOfType<FloorBrowseView>();
-            Text[] names = view.GetComponentsInChildren<Text>().Where(t => t.name == "MainName").ToArray();
-            Assert.Equal(new[] { "First", Storey.lowest.name }, names.Select(t => t.text));
-
-            names[0].GetComponent<APEXButton>().onClick.Invoke();      // edit
-            Transform row = names[0].transform.parent.parent;
-            InputField input = row.GetComponentsInChildren<InputField>().Single();
-            input.text = "Upstairs";
-            input.GetComponentsInChildren<APEXButton>().Single(b => b.name == "Done").onClick.Invoke();
+            Click(names[1].gameObject);      // edit
+            Host.Step(2);
+            InputField input = names[1].transform.parent.parent.GetComponentsInChildren<InputField>().Single();
+            Assert.Equal(ground.name, input.textComponent.text);
+            Type(input, "Cellar");
+            Assert.Equal("Cellar", input.textComponent.text);
+            Click(input.GetComponentsInChildren<APEXButton>().Single(b => b.name == "Done").gameObject);
             Host.Step(5);
-            Assert.Equal("Upstairs", first.name);
-            Assert.Equal("Upstairs", names[0].text);
-            Assert.True(names[0].gameObject.activeInHierarchy);
+            Assert.Equal("Cellar", ground.name);
+            Assert.Equal("Cellar", names[1].text);
+            Assert.True(names[1].gameObject.activeInHierarchy);
+
+            FloorsAndPartsTests.LevelItem("Manage Floor");
+            Assert.Equal(new[] { "First", "Cellar" }, Names().Select(t => t.text));
+            Assert.Contains("Cellar", LevelItems());
+            FloorsAndPartsTests.LevelItem("Cellar");
+            Assert.Same(ground, cc.currentStorey);
+            Assert.Equal("Cellar", Toolbar.levelMenu.mainTextDisplay.text);
             AppRun.NoException(log);
-        }, newScene: true);
+        });
     }
+
+    // The floor names of the Manage Floor popup's rows.
+    static Text[] Names() => Object.FindObjectOfType<FloorBrowseView>().GetComponentsInChildren<Text>().Where(t => t.name == "MainName").ToArray();
+
+    // The texts of the level menu's items.
+    static string[] LevelItems() =>
+        Toolbar.levelMenu.dropDownMenuGO.GetComponentsInChildren<APEXButton>(true).Select(b => b.GetComponentInChildren<Text>(true).text).ToArray();
 }

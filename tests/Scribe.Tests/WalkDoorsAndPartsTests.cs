@@ -73,26 +73,16 @@ public class WalkDoorsAndPartsTests
         FloorsAndPartsTests.NewSceneAsGuest((cc, log) =>
         {
             PlanSketchEditTests.DrawRoom(cc);
-            APEXButton LevelItem(string text) =>
-                Toolbar.levelMenu.dropDownMenuGO.GetComponentsInChildren<APEXButton>().Single(b => b.GetComponentInChildren<Text>(true).text == text);
-            Toolbar.levelMenu.apexButton.onClick.Invoke();
-            LevelItem("Add Floor").onClick.Invoke();
-            Host.Step(30);
-            AddFloorModelView popup = cc.addFloorController.modelView;
-            popup.GetComponentsInChildren<InputField>().Single(f => f.name == "InputFieldAddFloor").text = "First";
-            popup.GetComponentsInChildren<APEXButton>().Single(b => b.textContent != null && b.textContent.text == "Save").onClick.Invoke();
-            Host.Step(30);
+            FloorsAndPartsTests.AddFloor(cc, "First");
             Assert.Equal(2, Storey.GetNumStoreys());
 
-            Toolbar.levelMenu.apexButton.onClick.Invoke();
-            LevelItem("Manage Floor").onClick.Invoke();
-            Host.Step(30);
-            Object.FindObjectOfType<FloorBrowseView>().GetComponentsInChildren<FloorViewObj>().Single(o => o.floorView.storey.name == "First")
-                .GetComponentsInChildren<APEXButton>().Single(b => b.name == "Delete").onClick.Invoke();
+            FloorsAndPartsTests.LevelItem("Manage Floor");
+            Click(Object.FindObjectOfType<FloorBrowseView>().GetComponentsInChildren<FloorViewObj>().Single(o => o.floorView.storey.name == "First")
+                .GetComponentsInChildren<APEXButton>().Single(b => b.name == "Delete").gameObject);
             Host.Step(30);
             Text[] texts = PopupUtility.instance.GetComponentsInChildren<Text>();
             Assert.Contains(texts, t => t.text == "Delete First and everything on it?");
-            texts.Single(t => t.text == "Delete").GetComponentInParent<Button>().onClick.Invoke();
+            Click(texts.Single(t => t.text == "Delete").GetComponentInParent<Button>().gameObject);
             Host.Step(30);
             Assert.Equal(1, Storey.GetNumStoreys());
             Assert.NotEqual("First", Storey.lowest.name);
