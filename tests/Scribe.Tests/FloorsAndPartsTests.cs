@@ -203,7 +203,7 @@ public class FloorsAndPartsTests
         });
     }
 
-    // J27: with building regions on in the sketch preference and two rooms drawn, Tab shows the region panel; two
+    // J27: logged in as the sample user (building regions on in the server's sketch preference), two rooms drawn; the sketch shows the region panel; two
     // regions made with its New button, each name typed into its field and accepted, listed by its focus list; a tap on
     // each room's floor, then on a wall, shows the panel's link list, where the room (with its walls) is linked to
     // "Building 1" or "Building 2" and the wall to "Building 2" too. In Calculate, both rooms tapped into the net internal area; the side bar's region list focuses "Building 1": the
@@ -215,15 +215,8 @@ public class FloorsAndPartsTests
         {
             try
             {
-                MainSystem.userPrefs.GetDataFromJSONString("{\"GlobalSetting\":[{\"EnableBuildingRegion\":\"Yes\"}],"
-                    + "\"MeasurementTypes\":[{\"TypeName\":\"NIA\"}],\"AreaTypes\":[{\"AreaName\":\"Net Internal Area\",\"MeasurementType\":\"NIA\",\"OrderId\":\"1\"}],"
-                    + "\"LayerNames\":[{\"LayerName\":\"Floor Areas\",\"AreaTypes\":[\"Net Internal Area\"]}]}");
                 PlanSketchEditTests.DrawRoom(cc);
                 PlanSketchEditTests.Drag(cc, new Vector3(6f, 0f, 0f), new Vector3(9f, 0f, 0f), new Vector3(9f, 0f, 3f), new Vector3(6f, 0f, 3f), new Vector3(6f, 0f, 0f));
-                Input.SetKey(KeyCode.Tab, true);
-                Host.Step(1);
-                Input.SetKey(KeyCode.Tab, false);
-                Host.Step(1);
                 RegionUIView panel = Object.FindObjectOfType<RegionUIView>(true);
                 Assert.True(panel.gameObject.activeInHierarchy);
                 APEXButton Button(string name) => panel.GetComponentsInChildren<APEXButton>(true).Single(x => x.name == name);
@@ -258,7 +251,7 @@ public class FloorsAndPartsTests
 
                 // Calculate: the net internal area picked in the side bar, both rooms tapped; then a region focused
                 AppRun.Click(Toolbar.self.calculateModeButton);
-                AreaEntryView nia = MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Single();
+                AreaEntryView nia = MainSystem.area2D.sideBar.GetComponentsInChildren<AreaEntryView>().Single(g => g.GetShownName() == "Net Internal Area");
                 AppRun.Click(nia.toggle.gameObject);
                 Host.Step(2);
                 foreach (float x in new[] { 2f, 7.5f })
@@ -276,7 +269,7 @@ public class FloorsAndPartsTests
                 AppRun.NoException(log);
             }
             finally { MainSystem.userPrefs.Clear(); }     // the preference outlives the app run (showBuildingRegion would stay on)
-        });
+        }, ReopenAndImportTests.AsDemo);
     }
 
     // J23: a bay window from the Windows tab (the tapped wall's AddWindow) goes into the south wall of the plan and is built as a bay: its 3D builder
