@@ -259,7 +259,7 @@ public class OpeningHandler : MonoBehaviour
         {
             opening.SetTop(maxHeight);
             var difference = maxHeight - targetHeight;
-            opening.SetBottom(Mathf.Max(0, maxHeight - difference));
+            opening.SetBottom(Mathf.Max(0, difference));
         }
     }
 
