@@ -108,7 +108,7 @@ namespace Walkthrough2D
                 kvp.Value.color = applyColor;
             }
 
-            this.label.color = applyColor;
+            if (this.label != null) { this.label.color = applyColor; }
         }
 
         public void Refresh()
