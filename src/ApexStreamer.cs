@@ -193,6 +193,11 @@ public class ApexStreamer {
       isMemory = true;
 
       yield return www;
+      if ( !String.IsNullOrEmpty(www.error) ) {
+        LogError( "Load failed: " + www.error );
+        reader = new BinaryReader( new MemoryStream() ); // no data, but a stream all the same: callers go on as with an empty file
+        yield break;
+      }
     }
     else {
       if ( !File.Exists(path) ) {
@@ -295,7 +300,7 @@ public class ApexStreamer {
 
   public bool IsFinished() {
     if ( wasSuccessful ) {
-      return false;
+      return true;
     }
 
     if ( www != null ) {
