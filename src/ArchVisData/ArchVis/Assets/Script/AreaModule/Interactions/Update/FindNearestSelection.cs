@@ -147,6 +147,7 @@ namespace Walkthrough2D.AreaModule
                 {
                     if (HasPreviousSelection(areamesh, currentSelection)) return;
                 }
+                if (IgnoreSelection(areamesh)) return;
                 var willmark = !elements.IsMeshHighlighted(areamesh);
                 elements.OnClickArea(areamesh, willmark, currentSelection, true);
             }
