@@ -555,7 +555,7 @@ namespace Walkthrough2D.Sketch {
             // Case 1 - Snap to new corner
             if(wall3D.IsEndJointConnected()) {
                 var distanceFromInputEnd = Vector3.Distance(inputEndPt, wall3D.endPt);
-                var snapAngleEndPt = W2DUtils.GetXZAngleSnapPosition(wallStartPt, inputEndPt, snappedDirections);
+                var snapAngleEndPt = W2DUtils.GetXZAngleSnapPosition(inputEndPt, wallStartPt, snappedDirections);
 
                 var snapAnglePerpDistance = W2DUtils.GetXZDistanceFromLine(wallStartPt, wallEndPt, snapAngleEndPt);
                 snapAnglePerpDistance = Mathf.Abs(snapAnglePerpDistance);
@@ -575,6 +575,10 @@ namespace Walkthrough2D.Sketch {
                     snapAnglePerpDistance <= guideDistanceThreshold && isInputBeforeWallEnd) {
                     newWallEndPosition = snapAngleEndPt;
                     cornerWallEvaluator.ResetBranching();
+                    if(wall3D.endJoint != null) {
+                        wall3D.endJoint.Move(newWallEndPosition.Value, true, wall3D, false, threshold.snap.inWorld);
+                    }
+                    return;
                 } 
             }
 
