@@ -33,7 +33,7 @@ public class UpdatePreviewUI : IUpdateWalkthrough2D
                 }
                 else
                 {
-                    StartEditDisclaimer();
+                    Show(true);
                 }
             }
             else
