@@ -259,6 +259,8 @@ namespace Walkthrough2D.AreaModule
         {
             this.areaName = name;
             this.key = key;
+            if (layerGroup != null && layerGroup.groups.Contains(this))
+                layerGroup.AddGroup(this);   // marks the layer's name list as stale
         }
 
         public bool IsContain(AreaMesh mesh)
