@@ -329,8 +329,10 @@ public class DampnessHandler : MonoBehaviour
 
     private void SaveDampnessData(bool saveTimeStamp)
     {
+        float reading;
+        if (!float.TryParse(this.dampnessEditView.readingInputField.inputField.text, out reading)) { return; }
         UndoAction.Add(UndoType.EditDampness, this._currentSelectedDampnessObject.gameObject);
-        this._currentSelectedDampnessObject.dampnessData.reading = float.Parse(this.dampnessEditView.readingInputField.inputField.text);
+        this._currentSelectedDampnessObject.dampnessData.reading = reading;
         
         if (saveTimeStamp)
         {
