@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -241,7 +242,11 @@ public class DampnessObject : BaseObject, ISelectionObject
         dampObj.transform.position = io.ReadVector3(null, true);
         dampObj.dampnessData.id = io.ReadInt();
         dampObj.dampnessData.reading = io.ReadFloat();
-        dampObj.dampnessData.timeStamp = Convert.ToDateTime(io.ReadString());
+        string timeStampText = io.ReadString();
+        DateTime timeStamp;
+        if (!DateTime.TryParse(timeStampText, out timeStamp))
+            DateTime.TryParse(timeStampText, CultureInfo.InvariantCulture, DateTimeStyles.None, out timeStamp);
+        dampObj.dampnessData.timeStamp = timeStamp;
         dampObj.SetTypeLabel(io.ReadString());
         dampObj.sideIndex = io.ReadInt();
 
