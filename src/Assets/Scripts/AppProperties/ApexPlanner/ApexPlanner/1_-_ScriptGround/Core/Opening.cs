@@ -520,6 +520,9 @@ using System;
 					}
 				}
 				else {
+					if( sill[i] == null ) sill[i] = new Skirting( this, i, ProfileType.SILL, true );
+					if( apron[i] == null ) apron[i] = new Skirting( this, i, ProfileType.APRON, true );
+
 					profileName = null;
 					if( ReadIFC.self.sillAsset != null ) profileName = "Profiles/Sill/" + ReadIFC.self.sillAsset.name;
 					sill[i].SetProfile( profileName, ReadIFC.self.profileScale );
@@ -818,7 +821,7 @@ using System;
 			int count = skirtings.Length;
 
 			for( int i = 0; i < count; i++ ) {
-				skirtings[i].EnableSkirting( enable, undoable );
+				if( skirtings[i] != null ) skirtings[i].EnableSkirting( enable, undoable );
 			}
 		}
 
@@ -1447,6 +1450,7 @@ using System;
 			DestroyDimensions();
 
 			dimensions = new Dimension3D(CameraController.self.camDimension);
+			wasNull = true;
 
 			dimensions.DrawDimensionLine(Dimension3D.LinePosition.Top, wsCentreTop2, wsCentreTop, null, "Bars", 20);
 			dimensions.DrawDimensionLine(Dimension3D.LinePosition.Vertical, wsCentreTop, wsCentreBtm, null, "Bars", 20);
