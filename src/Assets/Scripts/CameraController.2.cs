@@ -269,11 +269,12 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
         bool isStub = false;
         string fullPath = io.url; //The decrypted and downloaded local path of the downloaded stub file
 
-        StreamReader fileStream = new StreamReader(fullPath);
-        string streamContent = fileStream.ReadToEnd();
-        isStub = streamContent.StartsWith("STUB");
+        StreamReader fileStream = null;
         try
         {
+            fileStream = new StreamReader(fullPath);
+            string streamContent = fileStream.ReadToEnd();
+            isStub = streamContent.StartsWith("STUB");
             if (isStub)
             {
                 fileStream.Close();
@@ -326,7 +327,8 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
             Utils.LogError("Failed to load: " + e);
             isStub = false;
         }
-        fileStream.Close();
+        if (fileStream != null)
+            fileStream.Close();
         return isStub;
     }
 
@@ -885,7 +887,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
     {
         string asset = data.url;
         if (data.isDownloading || data.downloadedObject != null) 
-            yield return null;
+            yield break;
         data.isDownloading = true;
         UnityEngine.Object obj = null;
         asset = asset.ToLower();
