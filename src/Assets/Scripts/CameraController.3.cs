@@ -215,7 +215,8 @@ public partial class CameraController : UnityEngine.MonoBehaviour, IMoveArrowPre
 
 	IEnumerator DisableCollisionDetection(ObjectInfo objInfo) {
 		yield return new WaitForSeconds(0.1f);
-		EnableCollisionDetection(pastedObject, false);
+		if (objInfo != null)
+			EnableCollisionDetection(objInfo.gameObject, false);
 	}
 
 	WallSide FindWallHit(ref RaycastHit hit, Wall wall, Ray ray) {
