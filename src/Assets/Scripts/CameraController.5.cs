@@ -317,7 +317,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
         //In case the door isn't still detected when the player walks away
         if (currentOpenDoor != null) {
             Door doorCurrent = GetMainObject(currentOpenDoor).GetComponent<Door>();
-            if (Vector2.Distance(cam.transform.position, currentOpenDoor.transform.position) > openDistance * 2 && (doorCurrent.isOpen)) {
+            if (Vector2.Distance(new Vector2(cam.position.x, cam.position.z), new Vector2(currentOpenDoor.transform.position.x, currentOpenDoor.transform.position.z)) > openDistance * 2 && (doorCurrent.isOpen)) {
                 SelectHit(hit, false, true, currentOpenDoor);
                 currentOpenDoor = null;
             }
