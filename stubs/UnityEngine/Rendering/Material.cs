@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Material and UnityEngine.Shader (Unity is not here): nothing is drawn; a material keeps its
+// Stand-in for UnityEngine.Material, MaterialPropertyBlock and UnityEngine.Shader (Unity is not here): nothing is drawn; a material keeps its
 // properties by name ("_Color" is color, "_MainTex" is mainTexture) and its keywords. The tables are immutable and
 // replaced on change, so a shallow copy of a Material never shares changes with its source.
 using System.Collections.Generic;
@@ -22,6 +22,15 @@ namespace UnityEngine
                 return s;
             }
         }
+    }
+
+    // Colours that one renderer draws with over its materials' own.
+    public sealed class MaterialPropertyBlock
+    {
+        internal ImmutableDictionary<string, Color> colors = ImmutableDictionary<string, Color>.Empty;
+
+        public void SetColor(string name, Color value) { colors = colors.SetItem(name, value); }
+        public Color GetColor(string name) { Color c; return colors.TryGetValue(name, out c) ? c : new Color(0f, 0f, 0f, 0f); }
     }
 
     public class Material : Object

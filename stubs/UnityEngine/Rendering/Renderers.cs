@@ -121,6 +121,11 @@ namespace UnityEngine
             }
         }
 
+        MaterialPropertyBlock m_Block = new MaterialPropertyBlock();
+
+        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.colors = m_Block.colors; }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { m_Block.colors = properties == null ? m_Block.colors.Clear() : properties.colors; }
+
         Material OwnCopy(Material m)
         {
             if (m_Own.Contains(m)) return m;

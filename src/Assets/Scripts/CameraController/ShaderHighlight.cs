@@ -84,7 +84,10 @@ public sealed class ShaderHighlight
                 rend.sharedMaterial = CameraController.self.hollowHighlightMaterial;
             }
 
-            rend.sharedMaterial.SetColor("_OutlineColor", color);
+            MaterialPropertyBlock block = new MaterialPropertyBlock();
+            rend.GetPropertyBlock(block);
+            block.SetColor("_OutlineColor", color);
+            rend.SetPropertyBlock(block);
             float outlineThickness = CameraController.self.highlightOutline;
             CanvasScaler scaler = CameraController.self.newCanvas.GetComponent<CanvasScaler>();
             if (scaler != null)
