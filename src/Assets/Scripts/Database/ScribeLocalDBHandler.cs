@@ -624,7 +624,8 @@ public class ScribeLocalDBHandler
             else
             {
                 userSketch = new ScribeSketch();
-                userSketchData.Add("ID", GetLatestID("Sketch") + 1);
+                userSketch.ID = GetLatestID("Sketch") + 1;
+                userSketchData.Add("ID", userSketch.ID);
                 userSketchData.Add("PortalUserID", CurrentUserID);
                 userSketchData.Add("FileName", SketchFilename);
                 userSketchData.Add("CreatedBy", CurrentUserID);
@@ -882,7 +883,8 @@ public class ScribeLocalDBHandler
             else
             {
                 userProfile = new ScribeProfile();
-                userSketchData.Add("ID", GetLatestID("UserProfile") + 1);
+                userProfile.ID = GetLatestID("UserProfile") + 1;
+                userSketchData.Add("ID", userProfile.ID);
                 userSketchData.Add("PortalUserID", CurrentUserID);
                 userSketchData.Add("FileName", profileFilename);
                 userSketchData.Add("ExpandOptions", profilesSource.ExpandOptions);
@@ -929,7 +931,7 @@ public class ScribeLocalDBHandler
         bool isSyncing = userPreference.enableSyncing;
         string SketchPreferencesJSONPath = UserDataPath + "/SketchPreference.json";
 
-        if (isSyncing)
+        if (isSyncing && File.Exists(SketchPreferencesJSONPath))
         {
             File.Copy(SketchPreferencesJSONPath, UserSketchPreferenceFilePath, true);
         }
