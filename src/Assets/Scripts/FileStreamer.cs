@@ -18,7 +18,23 @@ public class FileStreamer
     public int version = -1;
     public bool debug;
 
-    readonly BinaryFormatter formatter = new BinaryFormatter();
+    readonly BinaryFormatter formatter = new BinaryFormatter { Binder = new ValueBinder() };
+
+    // Lets the formatter build only the single values a .mdl file holds
+    sealed class ValueBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            switch (typeName)
+            {
+                case "System.Boolean": return typeof(bool);
+                case "System.Int32": return typeof(int);
+                case "System.Single": return typeof(float);
+                case "System.String": return typeof(string);
+            }
+            throw new SerializationException("FileStreamer: unexpected type " + typeName);
+        }
+    }
 
     public bool StartLoad(Stream _stream, string _url = null)
     {
