@@ -203,19 +203,22 @@ public class PolygonObject : BaseObject
 	public bool RaycastWidgets(Ray ray, out RaycastHit hit, float maxDist = Mathf.Infinity)
 	{
 		hit = new RaycastHit();
+		bool found = false;
 		for (int i = 0; i < edges.Count; i++) {
 			EdgeInfo edge = edges[i];
 			RaycastHit hit2;
 			if (Utils.RaycastOneObject(ray, edge.cornerWidget, out hit2, maxDist)) {
 				hit = hit2;
 				maxDist = hit.distance;
+				found = true;
 			}
 			if (Utils.RaycastOneObject(ray, edge.edgeWidget, out hit2, maxDist)) {
 				hit = hit2;
 				maxDist = hit.distance;
+				found = true;
 			}
 		}
-		return maxDist != Mathf.Infinity;
+		return found;
 	}
 
 	public override void OnSelect(bool selected)
