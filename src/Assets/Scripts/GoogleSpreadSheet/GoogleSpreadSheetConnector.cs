@@ -188,7 +188,7 @@ namespace CalvoNex
 
         private IEnumerator SendDataCoroutine(string key, string value)
         {
-            string uri = webServiceUrl + "?ssid=" + spreadsheetId + "&sheet=" + dataLogSheetName + "&pass=" + password + "&key=" + key + "&value=" + value + "&action=SetData";
+            string uri = webServiceUrl + "?ssid=" + spreadsheetId + "&sheet=" + dataLogSheetName + "&pass=" + password + "&key=" + Uri.EscapeDataString(key ?? string.Empty) + "&value=" + Uri.EscapeDataString(value ?? string.Empty) + "&action=SetData";
             if (debugMode) { Debug.Log("Connection String: " + webServiceUrl + " (sheet: " + dataLogSheetName + ", key: " + key + ", value: " + value + ")"); }
             WWW www = new WWW(uri);
 
