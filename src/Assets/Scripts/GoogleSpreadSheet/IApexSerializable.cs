@@ -1,6 +1,7 @@
 using SimpleJSON;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -169,12 +170,12 @@ namespace CalvoNex
             Vector4 v4;
             v4 = new Vector4();
 
-            v4.x = float.Parse(splitValue[0]);
-            v4.y = float.Parse(splitValue[1]);
+            v4.x = float.Parse(splitValue[0], CultureInfo.InvariantCulture);
+            v4.y = float.Parse(splitValue[1], CultureInfo.InvariantCulture);
             if (vectorSize >= 3)
-                v4.z = float.Parse(splitValue[2]);
+                v4.z = float.Parse(splitValue[2], CultureInfo.InvariantCulture);
             if (vectorSize == 4)
-                v4.w = float.Parse(splitValue[3]);
+                v4.w = float.Parse(splitValue[3], CultureInfo.InvariantCulture);
 
             return v4;
         }
@@ -234,7 +235,7 @@ namespace CalvoNex
                 for (int i = 0, matLen = parsedMats.Length; i < matLen; i++)
                 {
                     var entry = parseTexture2DFromMat(parsedMats[i]);
-                    textureMap.Add(entry.Key, entry.Value);
+                    textureMap[entry.Key] = entry.Value;
                 }
             }
 
