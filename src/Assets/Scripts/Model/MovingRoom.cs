@@ -511,8 +511,12 @@ public class MovingRoom
                         MainSystem.recentUpdatedArea.AddWall(wv2.wall, false);
                     }
 
+                    if (wv2 == lastWV)
+                    {
+                        break;
+                    }
                     wv2 = wv2.nextInRoom;
-                } while (wv2 != lastWV);
+                } while (true);
             }
 
             if (lastWV == firstWV)
