@@ -157,6 +157,7 @@ public class Panel : MonoBehaviour
     private void FindKnownWallside()
     {
         knownWallside = null;
+        if (parentWall == null) return;
         float? minDistance = null;
         WallSide wallSide = null;
 
