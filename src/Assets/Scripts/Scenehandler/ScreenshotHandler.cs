@@ -118,6 +118,7 @@ public class ScreenshotHandler : MonoBehaviour
         GameObject.DestroyImmediate(rendTarget);
 
         byte[] bytes = EncodeFormat(texture2D, imageFormat);
+        GameObject.DestroyImmediate(texture2D);
         File.WriteAllBytes(savePath, bytes);
     }
 
