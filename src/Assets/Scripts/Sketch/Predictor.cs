@@ -197,10 +197,6 @@ public sealed class Predictor
 		if (addMin) {
 			// Check for an alignment with an existing predictor
 			for (int i = 0; i < activePredictors.Count; i++) {
-				displacement = UnityEngine.Vector3.Dot(activePredictors[i].GetPos() - startPt, dir);
-				if (displacement < -0.001f && displacement > displacementMin) {
-					displacementMin = displacement;
-				}
 				pt = activePredictors[i].GetPos();
 				displacement = UnityEngine.Vector3.Dot(pt - startPt, dir);
 				if (displacement < -0.001f && displacement > displacementMin) {
