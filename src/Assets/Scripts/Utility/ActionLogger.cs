@@ -52,7 +52,7 @@ public class ActionLogger : MonoBehaviour
         {
             toWrite += "\n" + logs.Dequeue().ToString();
         }
-        File.WriteAllText(Application.persistentDataPath + ".txt", toWrite);
+        File.WriteAllText(Path.Combine(Application.persistentDataPath, Path.GetFileName(Application.persistentDataPath) + ".txt"), toWrite);
         Debug.Log(toWrite);
     }
 
