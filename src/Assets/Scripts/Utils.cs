@@ -580,7 +580,7 @@ public static partial class Utils {
 			}
 		}
 
-		var m = new Mesh { vertices = v, triangles = tris };
+		var m = new Mesh { vertices = v, normals = norms, triangles = tris };
 		return m;
 	}
 
