@@ -22,8 +22,9 @@ public sealed class CircularArcXZLine :
 		float z1 = this.startPt.z;
 		float z2 = this.endPt.z;
 		float distance = UnityEngine.Mathf.Sqrt((x2 - x1) * (x2 - x1) + (z2 - z1) * (z2 - z1));
-		float cX = (x1 + x2) / 2 + Mathf.Sqrt(rSquare - (distance / 2) * (distance / 2)) * ((z1 - z2) / distance);
-		float cZ = (z1 + z2) / 2 + Mathf.Sqrt(rSquare - (distance / 2) * (distance / 2)) * ((x2 - x1) / distance);
+		float side = arcClockwise ? -1f : 1f;
+		float cX = (x1 + x2) / 2 + side * Mathf.Sqrt(rSquare - (distance / 2) * (distance / 2)) * ((z1 - z2) / distance);
+		float cZ = (z1 + z2) / 2 + side * Mathf.Sqrt(rSquare - (distance / 2) * (distance / 2)) * ((x2 - x1) / distance);
 		return new Vector3(cX, 0, cZ);
 	}
 
@@ -35,10 +36,10 @@ public sealed class CircularArcXZLine :
 		c2StartDir = this.startPt - cent;
 		c2EndDir = this.endPt - cent;
 
-		float angleClippedStart = Utils.Angle(c2StartDir, c2EndDir, true);
-		float angleClippedEnd = Utils.Angle(c2EndDir, c2StartDir, true);
+		float angleClippedStart = Mathf.Atan2(c2StartDir.z, c2StartDir.x) * Mathf.Rad2Deg;
+		float angleClippedEnd = Mathf.Atan2(c2EndDir.z, c2EndDir.x) * Mathf.Rad2Deg;
 
-		float clippedAngle = Mathf.Lerp(angleClippedStart, angleClippedEnd, ratio) * Mathf.Deg2Rad;
+		float clippedAngle = Mathf.LerpAngle(angleClippedStart, angleClippedEnd, ratio) * Mathf.Deg2Rad;
 
 		cent.x = cent.x + Mathf.Cos(clippedAngle) * radius;
 		cent.z = cent.z + Mathf.Sin(clippedAngle) * radius;
@@ -54,7 +55,7 @@ public sealed class CircularArcXZLine :
     public override Vector3 GetNormal(float ratio)
     {
         var pt = GetPoint(ratio);
-        var norm = pt - arcCentre;
+        var norm = pt - GetCircleCenter();
         norm.y = 0;
         norm.Normalize();        
         if (!IsCurvedConvex())
