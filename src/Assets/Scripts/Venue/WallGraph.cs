@@ -385,6 +385,14 @@ public class WallGraph : MonoBehaviour {
                 edges.Add(combinedEdge);
 
                 nodes.RemoveAt(i);
+
+                foreach (var other in nodes) {
+                    for (int k = 0; k < other.edges.Count; k++) {
+                        if (other.edges[k] == junc.edges[0] || other.edges[k] == junc.edges[1]) {
+                            other.edges[k] = combinedEdge;
+                        }
+                    }
+                }
             }
         }
 
