@@ -331,7 +331,7 @@ public class ScenePhotoReader
         foreach (var key in keys)
         {
             var photoNode = roomDataNode.FindChild<PhotoNode>(key);
-            if (photoNode == null || photoNode.PhotoType != PhotoNode.TYPE.JPG_360)
+            if (photoNode == null)
             {
                 listener(CreateError404(key + " not PhotoNode"));
                 return;
