@@ -145,6 +145,7 @@ public class BayWindow3DBuilder : Window3DBuilder
     {
         depth = builder.depth;
         isOnFloor = builder.isOnFloor;
+        isOnCeiling = builder.isOnCeiling;
         sidePanelCount = builder.sidePanelCount;
         whichWallSide = builder.whichWallSide;
         needsRoomUpdate = builder.needsRoomUpdate;
