@@ -170,6 +170,7 @@ public class WallSide : BaseObject, IDampnessHandler
             if (prev != null) prev.nextInWall = nextInWall;
             if (wall.firstSide == this) wall.firstSide = nextInWall;
         }
+        else if (wall != null && nextInWall == this && wall.firstSide == this) wall.firstSide = null;
         nextInWall = null;
     }
 
@@ -648,7 +649,7 @@ public class WallSide : BaseObject, IDampnessHandler
                 dip++;
             }
             bool inDip = false;
-            foreach (Vector2 range in dips) if (dist > range.x && dist < range.y) inDip = true;
+            foreach (Vector2 range in dips) if (dist >= range.x && dist < range.y) inDip = true;
             if (!inDip) pts.Add(WithHeight(dist <= 0f ? start : (dist >= len ? end : GetPtAtDist(dist)), withWallHeight, withCeilingHeight));
         }
         return pts;
