@@ -1965,7 +1965,7 @@ public class WallVec : ICurveUser
                     if (hasSkirting)
                     {
                         Utils.CreateSkirtingBoard(meshLines, "", resultType, profile, segStart, segEnd, prevDir, nextDir, up, normal, alignToSide1, false, skirting, 0f, null, null);
-                        PrepareSkirtingMeshes(meshLines, startIndex, sideStart, sideEnd, origin, sideDir, startSideDir, endSideDir, worldNextDir, worldPrevDir, numSubdivs, i == 0, i == meshLines.Count - 1);
+                        PrepareSkirtingMeshes(meshLines, startIndex, sideStart, sideEnd, origin, sideDir, startSideDir, endSideDir, worldNextDir, worldPrevDir, numSubdivs, firstSegment, opening == null);
                     }
                     capStart = false;
                     capEnd = false;
