@@ -708,7 +708,7 @@ public class DimensionEditHandler : MonoBehaviour, IAllowKeycode
 
         if (this._dimensionEditView != null)
         {
-            if (controller.leica.IsConnected)
+            if (controller.leica.IsConnected && this._isEditingDimension)
             {
                 this.SetLeicaValueToEditView();
             }
