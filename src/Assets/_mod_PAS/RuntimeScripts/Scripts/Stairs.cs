@@ -2241,6 +2241,7 @@ public class Stairs : BaseObject, ISpecialSelectionObject, ISnappableDynamicObje
 			if( snaps[i] == snapShape ) continue;
 			Stairs s = snaps[i].GetStairs();
 			if( s == null ) continue;
+			s.CopyAllMaterialsFrom( this );
 			s.InheritPropertiesFrom( this, InheritanceType.AlreadySnapped );
 		}
 	}
