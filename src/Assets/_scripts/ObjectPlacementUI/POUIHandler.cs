@@ -672,19 +672,21 @@ public class POUIHandler : MonoBehaviour
 
         int version = 0;
 
-        int tabItemCount = tabItems.Count - 2;
+        int tabItemCount = tabItems.Count;
         maxDownloadCount = ObjectIdMap.objectIDMap.Count + tabItemCount;
         
         for (int i = 0; i < tabItemCount; i++)
         {
             var item = tabItems[i];
+            if (OpeningHandler.IsRelatedPath(item.path) || item.type == POType.TOOLS)
+                continue;
 
             var type = item.type;
             currentContentIconType = type;
 
             contentIcons.Clear();
             var folderName = item.name.ToLower();
-            yield return DownloadThumbnailBundle(folderName, version, true);
+            yield return CatchThumbnailError(DownloadThumbnailBundle(folderName, version, true));
         }
 
         try
@@ -696,6 +698,34 @@ public class POUIHandler : MonoBehaviour
             NotificationController.ShowWithInfoIcon("Error Download!", 4f);
         }
     }
+    private IEnumerator CatchThumbnailError(IEnumerator routine)
+    {
+        while (true)
+        {
+            bool hasNext;
+            bool failed = false;
+            try
+            {
+                hasNext = routine.MoveNext();
+            }
+            catch (Exception)
+            {
+                hasNext = false;
+                failed = true;
+            }
+            if (failed)
+            {
+                hasErrorDownloadingObjects = true;
+                NotificationController.ShowWithInfoIcon("Error Download!", 4f);
+            }
+            if (!hasNext)
+            {
+                yield break;
+            }
+            yield return routine.Current;
+        }
+    }
+
     float downloadObjectCount = 0;
     float progress = 0;
     float maxDownloadCount = 0;
