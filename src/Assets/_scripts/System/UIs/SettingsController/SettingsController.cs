@@ -848,7 +848,8 @@ public class SettingsController : MonoBehaviour
             varKey.Equals("HEAD_HEIGHT") ||
             varKey.Equals("VR_CHAR_HEIGHT") ||
             varKey.Equals("INDOOR_WALL_THICKNESS") ||
-            varKey.Equals("OUTDOOR_WALL_THICKNESS");
+            varKey.Equals("OUTDOOR_WALL_THICKNESS") ||
+            varKey.Equals("DIMENSION_VISIBILITY_THRESHOLD");
     }
 
     /// the setting's value in the unit shown for one in its base unit (metre, square metre for the area)
