@@ -120,6 +120,9 @@ namespace Walkthrough2D.Sketch
                 }
             }
 
+            if (_widgets == null)
+                return;
+
             foreach (var w in _widgets)
             {
                 GameObject.Destroy(w.GetGameObject());
