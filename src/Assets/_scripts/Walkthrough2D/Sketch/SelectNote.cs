@@ -31,6 +31,8 @@ namespace Walkthrough2D.Sketch
                 }
             }
 
+            if (_widgets == null)
+                return;
             foreach (var w in _widgets)
             {
                 GameObject.Destroy(w.GetGameObject());
