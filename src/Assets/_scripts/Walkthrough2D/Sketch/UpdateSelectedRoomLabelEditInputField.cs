@@ -65,8 +65,10 @@ namespace Walkthrough2D.Sketch
             }
             height /= NumLines; // if multiple lines, divide so the total height is the same as the room size
 
-            if (_labelRef.editLabelInputField.inputField.textComponent.fontSize != _prevFontSize)
+            int targetFontSize = (int)(height * UIHelper.canvasScalerHeight);
+            if (_labelRef.editLabelInputField.inputField.textComponent.fontSize != targetFontSize && targetFontSize != _prevFontSize)
             {
+                _prevFontSize = targetFontSize;
                 CameraController.self.w2dController.StartCoroutineFromMono(ChangeFontSizeDelay(height));
             }
         }
@@ -78,7 +80,7 @@ namespace Walkthrough2D.Sketch
             if (_labelRef.editLabelInputField.inputField.textComponent.fontSize != _prevFontSize)
             {
                 _labelRef.editLabelInputField.inputField.textComponent.fontSize = (int)(ratio * UIHelper.canvasScalerHeight);
-                _prevFontSize = (int)(ratio * UIHelper.canvasScalerHeight);
+                _prevFontSize = 0;
             }
         }
 
