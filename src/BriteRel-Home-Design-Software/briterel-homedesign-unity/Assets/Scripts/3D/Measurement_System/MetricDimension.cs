@@ -29,7 +29,7 @@ public class MetricDimension {
     public static MetricDimension Parse(string value) { 
         string[] splits = {"",""};
         int split_index = 0;
-        char last = value.Last();
+        char last = value.LastOrDefault();
         if (!last.Equals('m')) { 
             value += "m";
         }
