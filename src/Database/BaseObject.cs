@@ -157,6 +157,7 @@ public class BaseObject : MonoBehaviour
     public string[] GetRegionNames()
     {
         List<BuildingRegion> regions = GetRegions();
+        if (regions != null)
         foreach (BuildingRegion region in regions)
         {
             regionNames.Add(region.name);
