@@ -300,10 +300,11 @@ public class Beam : BaseObject, ISpecialSelectionObject, ISelectionObject, ISnap
     void UpdateSides(
         ref Vector3[] outline, ref bool[] hasProfile, ref Vector3[] prevDirs, ref Vector3[] nextDirs)
     {
-        var allVerts = new List<Vector3>();
-        var allNorms = new List<Vector3>();
-        var allUVs = new List<Vector2>();
-        var allTris = new List<int>();
+        var topMesh = geomObj.GetComponent<MeshFilter>().sharedMesh;
+        var allVerts = new List<Vector3>(topMesh.vertices);
+        var allNorms = new List<Vector3>(topMesh.normals);
+        var allUVs = new List<Vector2>(topMesh.uv);
+        var allTris = new List<int>(topMesh.triangles);
         var edgeMeshes = new List<PolyMesh>();
 
         for (int i = 0; i < outline.Length; i++)
