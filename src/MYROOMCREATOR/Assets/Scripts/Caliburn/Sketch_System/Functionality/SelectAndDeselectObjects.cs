@@ -66,7 +66,7 @@ namespace Walkthrough2D.Sketch
                 }
 
                 SceneElement element = selectable.sceneElement;
-                if(element != null && SceneTrackers.currentSelected.Contains(element))
+                if(element != null && !selectedObjects.Contains(selectable) && SceneTrackers.currentSelected.Contains(element))
                 {
                     SceneTrackers.Deselect(element);
                 }
