@@ -110,6 +110,10 @@ public class MinimapUIHandler : MonoBehaviour
             button.textContent.alignment = TextAnchor.MiddleCenter;
             button.onValueChanged.AddListener((bool on) =>
             {
+                if (!on)
+                {
+                    return;
+                }
                 selectedFloorName = button.name;
                 floor.onFloorClicked.Invoke();
             });
