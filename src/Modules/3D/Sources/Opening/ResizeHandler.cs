@@ -316,6 +316,7 @@ public class ResizeHandler : MonoBehaviour
 		if (objectInfo == null)
 		{
 			Utils.LogError("InitializeObjectResize: objectInfo null");
+			ObjectInfo.isResizingByResizeHandler = false;
 			return;
 		}
 		if (backupParent != null)
@@ -554,6 +555,7 @@ public class ResizeHandler : MonoBehaviour
 		ObjectInfo objectInfo = cameraController.selected2Dor3DObj.GetComponent<ObjectInfo>();
 		if (objectInfo == null)
 		{
+			ObjectInfo.isResizingByResizeHandler = false;
 			return;
 		}
 		CameraController.self.CollisionCheck(objectInfo.gameObject, !cameraController.sketchMode);
