@@ -13,6 +13,7 @@ public class AvatarHandler
 
     private static GameObject avatarPrefab;
     private static bool isDownloading;
+    private static int downloadHeartbeat;
 
     public GameObject AvatarPrefab
     {
@@ -27,7 +28,7 @@ public class AvatarHandler
 
     private static IEnumerator DownloadAvatar(Action<bool> onFinished)
     {
-        while (isDownloading)
+        while (isDownloading && Time.frameCount - downloadHeartbeat <= 2)
         {
             yield return null;
         }
@@ -35,10 +36,16 @@ public class AvatarHandler
         if (avatarPrefab == null)
         {
             isDownloading = true;
+            downloadHeartbeat = Time.frameCount;
             string url = ServiceUrls.Resolve(CameraController.GetBundleFolderName() + "/" + AVATAR_BUNDLE_NAME);
             using (UnityWebRequest request = UnityWebRequestAssetBundle.GetAssetBundle(url))
             {
-                yield return request.SendWebRequest();
+                UnityWebRequestAsyncOperation operation = request.SendWebRequest();
+                while (!operation.isDone)
+                {
+                    downloadHeartbeat = Time.frameCount;
+                    yield return null;
+                }
                 AssetBundle bundle = null;
                 if (!request.isNetworkError && !request.isHttpError)
                 {
