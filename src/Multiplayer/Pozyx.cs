@@ -123,7 +123,10 @@ public class Pozyx : PunBehaviour
                 pos = q;
             }
 
-            obj.transform.LookAt(q + (q - p));
+            if (obj != null)
+            {
+                obj.transform.LookAt(q + (q - p));
+            }
         }
 
         public void UpdateAvatar()
@@ -453,7 +456,7 @@ public class Pozyx : PunBehaviour
             curDataIndex++;
 
             //PUN here, updates players if POZYX network tracking is on.
-            if (Multiplayer.isConnected)
+            if (Multiplayer.isConnected && player.obj != null)
             {
                 view.RPC("UpdatePlayers", PhotonTargets.Others, player.id, player.pos, player.obj.transform.rotation);
                 Debug.Log("PUN RPC: LOCAL, Updating client players.");
@@ -470,6 +473,10 @@ public class Pozyx : PunBehaviour
         {
             Debug.Log("Updating own players from master client.");			
             Player player = GetPlayer(playerID);
+            if (player.obj == null)
+            {
+                return;
+            }
             player.obj.transform.position = pos;
             player.obj.transform.rotation = rot;
             player.UpdateAvatar();
@@ -485,7 +492,10 @@ public class Pozyx : PunBehaviour
 
         for (int i = 0; i < players.Count; i++)
         {
-            players[i].obj.SetActive(show);
+            if (players[i].obj != null)
+            {
+                players[i].obj.SetActive(show);
+            }
         }
     }
 
