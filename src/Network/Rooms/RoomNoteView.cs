@@ -69,6 +69,7 @@ public class RoomNoteView : MonoBehaviour
 
     public void SetInputFieldPosition()
     {
+        center = noteBounds.center;
         apexInputField.transform.position = center;
     }
 
