@@ -1560,7 +1560,7 @@ public class ArchRoom : BaseObject, IDampnessHandler {
             if (wallVec.IsCurved() && wallVec.endJoint != null) {
                 wallVec.curve.GetOutline(pts, IncludeEnds.None, 0, 0, 0, 1, 0, 0, 8f);
             }
-            str += " " + wallVec.startJoint.index + ",";
+            str += " " + (wallVec.startJoint == null ? "?" : wallVec.startJoint.index.ToString()) + ",";
             WallVec nextWallVec = wallVec.nextInRoom;
             if (nextWallVec == null || nextWallVec.prevInRoom != wallVec) {
                 break;
@@ -1974,6 +1974,7 @@ public class ArchRoom : BaseObject, IDampnessHandler {
             outlineType = OutlineType.IgnoreOpenings;
         }
         Vector3[] outline = GetOutline(outlineType, doCeiling).ToArray();
+        Vector3[] fillOutline = outline;
         int i;
         int n = outline.Length;
         bool coplanar = true;
@@ -2228,10 +2229,10 @@ public class ArchRoom : BaseObject, IDampnessHandler {
                 Utils.CreatePolygons(out areaCalcCeilingVerts, out areaCalcCeilingTris, polygons, true, !coplanar, 0, false);
             } else {
                 bool isHorizontal = coplanar;
-                if (coplanar) {
-                    roomHeight = outline[0].y;
-                    for (i = 1; i < outline.Length; i++) {
-                        if (!Utils.AlmostEqual(outline[i].y, roomHeight, eps)) {
+                if (coplanar && fillOutline.Length > 0) {
+                    roomHeight = fillOutline[0].y;
+                    for (i = 1; i < fillOutline.Length; i++) {
+                        if (!Utils.AlmostEqual(fillOutline[i].y, roomHeight, eps)) {
                             isHorizontal = false;
                             break;
                         }
@@ -3148,7 +3149,7 @@ public class ArchRoom : BaseObject, IDampnessHandler {
         if (dampnessList.Count > 0) {
             for (int i = 0; i < dampnessList.Count; i++) {
                 string labelText = dampnessList[i].typeLabel.text;
-                if (labelText != null && labelText.Equals("") && labelText.Equals("F")) {
+                if (labelText != null && labelText.Equals("F")) {
                     dampnessList[i].transform.position += offset;
                 }
             }
