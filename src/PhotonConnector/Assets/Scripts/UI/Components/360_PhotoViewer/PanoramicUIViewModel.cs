@@ -188,10 +188,14 @@ public class PanoramicUIViewModel
 		int height  = renderTexture.height;
 		var file    = new Texture2D(width, height);
 
+		var previousActive = RenderTexture.active;
 		RenderTexture.active = renderTexture;
 		file.ReadPixels(new Rect(0.0f,0.0f,width,height),0,0);
 		file.Apply();
 		camera.targetTexture = null;
+		RenderTexture.active = previousActive;
+		renderTexture.Release();
+		UnityEngine.Object.Destroy(renderTexture);
 
 		return file;
 	}
