@@ -294,6 +294,10 @@ public static class SceneTrackers
 
     public static void DestroyAllWallJoint()
     {
+        foreach (var element in wallJoints.Values)
+        {
+            elementList.RemovedComponent(element);
+        }
         wallJoints.Clear();
     }
 
