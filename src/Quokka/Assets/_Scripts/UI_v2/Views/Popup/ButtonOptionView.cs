@@ -134,7 +134,7 @@ public class ButtonOptionView : MonoBehaviour
 			instanceGO.transform.SetParent(parent);
 			instanceGO.transform.localScale = Vector3.one;
 
-			ButtonItemInstance itemInstance = instanceGO.GetComponent<ButtonItemInstance>();
+			ButtonItemInstance itemInstance = instanceGO.GetComponentInChildren<ButtonItemInstance>();
 
 			if (hasText && itemInstance.text)
 			{
@@ -142,7 +142,7 @@ public class ButtonOptionView : MonoBehaviour
 			}
 			if (hasImage && itemInstance.image)
 			{
-				itemIcon.sprite = option.icon;
+				if (itemInstance.image is Image instanceIcon) instanceIcon.sprite = option.icon;
 			}
 
 			itemInstance.button.onClick.AddListener(()=>
