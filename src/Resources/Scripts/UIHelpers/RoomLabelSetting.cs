@@ -115,6 +115,8 @@ namespace Walkthrough2D
             UserDataPreference userDataPrefs = MainSystem.userDataPrefs;
             var cameraController = CameraController.self;
             var settingsAttributeData = userDataPrefs.settingsAttributeData;
+            if (settingsAttributeData != null)
+                settingsAttributeData.saveAttributeSettings = cameraController.saveAttributeSettings;
             if (cameraController.saveAttributeSettings)
             {
                 settingsAttributeData.saveAttributeSettings = cameraController.saveAttributeSettings;
