@@ -190,7 +190,8 @@ public static partial class Utils
 		var mesh = new Mesh();
 		mesh.name = origMesh.name + "_absorbed";
 		mesh.vertices = xfVerts;
-		mesh.normals = xfNorms;
+		if (origNorms != null && origNorms.Length == origVerts.Length)
+			mesh.normals = xfNorms;
 		mesh.uv = origMesh.uv;
 		mesh.uv2 = origMesh.uv2;
 		mesh.uv3 = origMesh.uv3;
@@ -423,6 +424,7 @@ public static partial class Utils
 				SetObjectMesh(cutObj, mesh0);
 				for (var i = 0; i < meshes.Length; i++)
 					UnityEngine.Object.Destroy(meshes[i]);
+				sliced = mesh0;
 			}
 			else
 			{
