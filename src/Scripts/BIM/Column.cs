@@ -514,10 +514,10 @@ public class Column : BaseObject, ISpecialSelectionObject, ISelectionObject, ISn
 
 	void UpdateHeight() {
 		var info = GetObjectInfo();
+		ClearBits( ColumnFlags.NeedHeight );
 		if (info.storey == null) {
 			return;		// if we are a column created by the user, we don't know our floor or ceiling yet
 		}
-		ClearBits( ColumnFlags.NeedHeight );
 
 		float floorHeight = 0;
 		var floorPt = info.transform.position;
