@@ -493,13 +493,12 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
 		if ((options & RaycastOptions.DropTouchingObj) != 0 && touchingObj != null && touchingObj.activeSelf && !CanStandOn(touchingObj)) {
 			hidden.Add(touchingObj);
 		}
+		bool isSelectedObjActive = selectedObj != null && selectedObj.activeSelf;
 		foreach (GameObject obj in hidden) {
 			obj.SetActive(false);
 		}
 		Wall selectedWall = null;
-		bool isSelectedObjActive = false;
 		if (selectedObj != null) {
-			isSelectedObjActive = selectedObj.activeSelf;
 			if ((options & RaycastOptions.IgnoreSelectedObj) != 0) {
 				selectedWall = GetSelectedWall();
 				if (selectedWall != null) {
