@@ -146,8 +146,8 @@ public class ImageReference : BaseComponent
         component.gameObject = core;
 
         UnityEngine.Object.Destroy(gameObject.GetComponent<Collider>());
-        component.textureWidth = texture.width;
-        component.textureHeight = texture.height;
+        component.textureWidth = texture != null ? texture.width : 0;
+        component.textureHeight = texture != null ? texture.height : 0;
 
 
         return component;
