@@ -36,7 +36,8 @@ public class LoginController : MonoBehaviour, LoginView.IEvent, LoginAPI.IEvent 
     private LoginView _view;
     private LoginView view {
         get {
-            if (_view == null && FindObjectOfType<LoginView>() == null) {
+            if (_view == null) _view = FindObjectOfType<LoginView>();
+            if (_view == null) {
                 GameObject make = Resources.Load<GameObject>("UI/Popups/Login/LoginView");
                 _view = Instantiate(make).GetComponent<LoginView>();
                 QueuedPopupViews.SetChild(_view.transform);
