@@ -68,7 +68,14 @@ public class LogosAndWatermark {
             height *= dimensionDifference;
 
             //Apply size restriction
+            RenderTexture scaled = RenderTexture.GetTemporary((int)width, (int)height);
+            Graphics.Blit(loadTexture, scaled);
+            RenderTexture previousActive = RenderTexture.active;
+            RenderTexture.active = scaled;
             loadTexture.Resize((int)width, (int)height);
+            loadTexture.ReadPixels(new Rect(0, 0, (int)width, (int)height), 0, 0);
+            RenderTexture.active = previousActive;
+            RenderTexture.ReleaseTemporary(scaled);
             loadTexture.Apply();
             return loadTexture;
         }

@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.Texture, Texture2D, RenderTexture and ImageConversion (Unity is not here): a Texture2D keeps
-// its pixels as a Color32 array (row 0 at the bottom, as Unity); nothing is drawn, so ReadPixels reads transparent black.
+// Stand-in for UnityEngine.Texture, Texture2D, RenderTexture, Graphics.Blit and ImageConversion (Unity is not here): a
+// Texture2D keeps its pixels as a Color32 array (row 0 at the bottom, as Unity); nothing is drawn but a Blit of a texture
+// into a render texture (sampled to its size), so ReadPixels reads what was blitted, else transparent black.
 // PNG encode/decode is real (8-bit, non-interlaced; grey, RGB, palette, grey+alpha, RGBA). EncodeToJPG writes PNG bytes
 // (no JPEG encoder here); LoadImage reads PNG only and returns false for any other data.
 using System;
@@ -78,13 +79,15 @@ namespace UnityEngine
             return true;
         }
 
-        // Reads from the active render target, which holds nothing here: the rectangle becomes transparent black.
+        // Reads from the active render target: what was blitted into it, else transparent black.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
+            RenderTexture target = RenderTexture.active;
             int w = (int)source.width, h = (int)source.height;
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
-                    SetPixel(destX + x, destY + y, new Color(0f, 0f, 0f, 0f));
+                    SetPixel(destX + x, destY + y, target != null && target.pixels != null
+                        ? target.GetPixel((int)source.x + x, (int)source.y + y) : new Color(0f, 0f, 0f, 0f));
         }
 
         internal Color32[] rawPixels { get { return m_Pixels; } }
@@ -112,7 +115,33 @@ namespace UnityEngine
         public RenderTextureFormat format { get; set; }
 
         public bool Create() { return true; }
-        public void Release() { }
+        public void Release() { pixels = null; }
+
+        public static RenderTexture GetTemporary(int width, int height) { return new RenderTexture(width, height, 0); }
+        public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.Release(); }
+
+        internal Color32[] pixels;
+
+        internal Color GetPixel(int x, int y)
+        {
+            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return new Color(0f, 0f, 0f, 0f);
+            return pixels[y * m_Width + x];
+        }
+    }
+
+    public static class Graphics
+    {
+        // Copies a texture into a render texture, sampled (nearest pixel) to the destination's size.
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            var pixels = new Color32[dest.width * dest.height];
+            var tex = source as Texture2D;
+            for (int y = 0; y < dest.height; y++)
+                for (int x = 0; x < dest.width; x++)
+                    if (tex != null)
+                        pixels[y * dest.width + x] = tex.GetPixel(x * source.width / dest.width, y * source.height / dest.height);
+            dest.pixels = pixels;
+        }
     }
 
     public static class ImageConversion
