@@ -27,14 +27,18 @@ public class QueuedPopupViews : MonoBehaviour
 			return;
 		}
 		instance = this;
-		Canvas canvas = GetComponent<Canvas>() ?? gameObject.AddComponent<Canvas>();
+		Canvas canvas = GetComponent<Canvas>();
+		if (canvas == null)
+			canvas = gameObject.AddComponent<Canvas>();
 		canvas.renderMode = RenderMode.ScreenSpaceOverlay;
 		canvas.sortingOrder = SortingOrder;
 		if (GetComponent<CanvasScaler>() == null)
 			gameObject.AddComponent<CanvasScaler>();
 		if (GetComponent<GraphicRaycaster>() == null)
 			gameObject.AddComponent<GraphicRaycaster>();
-		canvasGroup = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+		canvasGroup = GetComponent<CanvasGroup>();
+		if (canvasGroup == null)
+			canvasGroup = gameObject.AddComponent<CanvasGroup>();
 
 		GameObject bg = new GameObject("Background", typeof(RectTransform));
 		bg.transform.SetParent(transform, false);
@@ -139,6 +143,8 @@ public class QueuedPopupViews : MonoBehaviour
 		{
 			PopupView top = Peak();
 			int index = top != null ? top.transform.GetSiblingIndex() : layer.transform.childCount;
+			if (layer.background.transform.GetSiblingIndex() < index)
+				index--;
 			layer.background.transform.SetSiblingIndex(Mathf.Max(0, index));
 		}
 	}
