@@ -19,7 +19,7 @@ public sealed class PortalNoteGroup
         string type = this.type;
         
         for (int i = 0; i < length; ++i) {
-            string[] pair = titleBodyPair[i].Split(',');
+            string[] pair = titleBodyPair[i].Split(new char[] { ',' }, 2);
             if (pair.Length != 2) {
                 Utils.LogError(titleBodyPair[i] + " has invalid title-body pair");
                 continue;
