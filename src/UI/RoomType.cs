@@ -81,7 +81,7 @@ public class RoomType {
             List<string> names = new List<string>();
 
             JSONArray roomNames = _jNode["RoomNames"].AsArray;
-            for (int i = 0; i < roomNames.Count; ++i)
+            for (int i = 0; roomNames != null && i < roomNames.Count; ++i)
             {
                 names.Add(roomNames[i].Value);
             }
@@ -136,7 +136,7 @@ public class RoomType {
         get {
             var t = (string)_jNode["WallThickness"];
             if (t == null) return CameraController.self.settings.innerWallThickness.GetBaseUnitValue();
-            else return float.Parse(t);
+            else return float.Parse(t, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 
@@ -144,7 +144,7 @@ public class RoomType {
         get {
             var t = (string)_jNode["WallHeight"];
             if (t == null) return 2.4f; //Default Height
-            else return float.Parse(t);
+            else return float.Parse(t, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 
