@@ -652,7 +652,7 @@ public class SelectionView : MonoBehaviour
         else
         {
             rectNewSelectionWindow.localScale = Vector3.one;
-            rectNewSelectionWindow.sizeDelta = menuWindowSize;
+            rectNewSelectionWindow.sizeDelta = MENU_WINDOW_SIZE;
             if (toggleOnAction != null)
             {
                 toggleOnAction();
