@@ -27,7 +27,7 @@ public class APEXButton : Button
 	public void ForceStateUpdate(APEXSelectState state)
 	{
 		lastState = state;
-		if (targetGraphic != null && transition == Transition.ColorTint)
+		if (targetGraphic != null && transition == Transition.None)
 			targetGraphic.color = StateColor(colors, state);
 		if (textContent != null)
 			textContent.color = StateColor(textColorBlk, state);
@@ -51,6 +51,12 @@ public class APEXButton : Button
 		APEXSelectState state = (APEXSelectState)(int)currentSelectionState;
 		if (state != lastState)
 			ForceStateUpdate(state);
+	}
+
+	protected override void DoStateTransition(SelectionState state, bool instant)
+	{
+		base.DoStateTransition(state, instant);
+		UpdateState();
 	}
 
 	protected override void OnEnable()

@@ -122,8 +122,12 @@ namespace UnityEngine.UI
                 m_Interactable = value;
                 if (!m_Interactable && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject)
                     EventSystem.current.SetSelectedGameObject(null);
+                DoStateTransition(currentSelectionState, false);
             }
         }
+
+        // Nothing is drawn, so a state change has no transition of its own; subclasses hear of it here.
+        protected virtual void DoStateTransition(SelectionState state, bool instant) { }
 
         public Image image
         {
