@@ -22,7 +22,11 @@ public class APEXInputField : MonoBehaviour
 	void Awake()
 	{
 		if (inputField == null)
-			inputField = GetComponent<EInputField>() ?? gameObject.AddComponent<EInputField>();
+		{
+			inputField = GetComponent<EInputField>();
+			if (inputField == null)
+				inputField = gameObject.AddComponent<EInputField>();
+		}
 		ReApplyVirtualKeyboardDelegates();
 	}
 
