@@ -19,7 +19,7 @@ public static class ApplyTextTheme
 	{
 		if (text == null)
 			return;
-		text.font = arial ?? (arial = new Font("Arial"));
+		text.font = arial ?? (arial = Font.CreateDynamicFontFromOSFont("Arial", token.size));
 		text.fontSize = token.size;
 		text.fontStyle = bold ? FontStyle.Bold : FontStyle.Normal;
 	}

@@ -28,6 +28,9 @@ namespace UnityEngine
         public Font() { fontSize = 16; }
         public Font(string name) { this.name = name; fontSize = 16; }
 
+        // Every font name is taken as installed.
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) { return new Font(fontname) { fontSize = size }; }
+
         public int fontSize { get; private set; }
         public bool dynamic { get { return true; } }
 
