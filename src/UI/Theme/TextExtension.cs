@@ -11,7 +11,7 @@ public class TextExtension : Text
 		text = value;
 		if (bounds == null || string.IsNullOrEmpty(value))
 			return;
-		float width = bounds.rect.width;
+		float width = bounds.rect.width * pixelsPerUnit;
 		TextGenerationSettings settings = GetGenerationSettings(bounds.rect.size);
 		if (width <= 0f || cachedTextGenerator.GetPreferredWidth(value, settings) <= width)
 			return;

@@ -199,6 +199,9 @@ namespace UnityEngine.UI
 
         public TextGenerator cachedTextGenerator => m_TextCache ?? (m_TextCache = new TextGenerator());
 
+        // Generation pixels per canvas unit: the canvas's scale factor (every font is dynamic here).
+        public float pixelsPerUnit => canvas != null ? canvas.scaleFactor : 1f;
+
         public TextGenerationSettings GetGenerationSettings(Vector2 extents)
         {
             TextGenerationSettings settings = new TextGenerationSettings();
@@ -210,7 +213,7 @@ namespace UnityEngine.UI
             settings.richText = m_RichText;
             settings.textAnchor = m_Alignment;
             settings.alignByGeometry = m_AlignByGeometry;
-            settings.scaleFactor = 1f;
+            settings.scaleFactor = pixelsPerUnit;
             settings.color = color;
             settings.resizeTextForBestFit = m_BestFit;
             settings.resizeTextMinSize = m_MinSize;
