@@ -47,7 +47,7 @@ namespace AccordionUI {
 				target.gameObject.SetActive(false);
 			}
 			else {
-				MonoBehaviour.Destroy(target);
+				MonoBehaviour.Destroy(target.gameObject);
 			}
 
 			return true;
