@@ -101,7 +101,7 @@ public static partial class Utils {
     // Get the submaterial of a given object (linear search).
     public static Material GetObjectMaterial(GameObject obj, string materialName, bool shared = false) {
         Material[] materials = GetObjectMaterials(obj, shared);
-        for (int i = 0, n = materials.Length; i < n; i++) {
+        for (int i = 0, n = materials != null ? materials.Length : 0; i < n; i++) {
             if (materials[i].name.Equals(materialName)) {
                 return materials[i];
             }
@@ -277,7 +277,7 @@ public static partial class Utils {
             return null;
         }
 
-        if (path[s] != '/') {
+        if (s < path.Length && path[s] != '/') {
             s = SkipTo(path, s, "/");
         }
         Transform current = roots[i].transform;
@@ -546,7 +546,7 @@ public static partial class Utils {
         List<Material> newMaterials = new List<Material>();
         Material[] submaterials = GetObjectMaterials(obj);
         for (int i = 0; i < meshes.Length; i++) {
-            Mesh[] submeshes = SplitDisjointMeshes(meshes[i]);
+            Mesh[] submeshes = SplitDisjointMeshes(meshes[i]) ?? new Mesh[0];
             newMeshes.AddRange(submeshes);
             if (submaterials != null) {
                 for (int j = 0; j < submeshes.Length; j++) {
@@ -808,6 +808,7 @@ public static partial class Utils {
 
             meshes[k] = mesh;
         }
+        meshes = System.Array.FindAll(meshes, m => m != null);
 
         // Step 2: merging
         Mesh result = MergeMeshes(meshes);
