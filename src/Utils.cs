@@ -224,7 +224,7 @@ public static partial class Utils
 			if (d [0] < eps) {// Keep those on the clipping plane.
 				newIndices [i] = vertCount++;
 				newVertices.Add (triVertices [0]);
-				if (m.uv != null) {
+				if (m.uv.Length > 0) {
 					newUvs.Add (m.uv [i]);
 				}
 			}
@@ -263,7 +263,7 @@ public static partial class Utils
 			v [1] = Sign (d [1], eps);
 			v [2] = Sign (d [2], eps);
 
-			if (m.uv != null) {
+			if (m.uv.Length > 0) {
 				triUVs [0] = m.uv [indices [0]];
 				triUVs [1] = m.uv [indices [1]];
 				triUVs [2] = m.uv [indices [2]];
@@ -353,7 +353,7 @@ public static partial class Utils
 		newMesh.name = m.name;
 		
 		newMesh.vertices = newVertices.ToArray();
-		if (m.uv != null) {
+		if (m.uv.Length > 0) {
 			newMesh.uv = newUvs.ToArray();
 		}
 
@@ -396,7 +396,7 @@ public static partial class Utils
 			d[0] = ApplyPlaneEqn(triVertices[0], planeEqn);
 
 			newVertices.Add (triVertices [0]);
-			if (m.uv != null) {
+			if (m.uv.Length > 0) {
 				newUvs.Add (m.uv [i]);
 			}
 
@@ -430,7 +430,7 @@ public static partial class Utils
 			v [1] = Sign (d [1], eps);
 			v [2] = Sign (d [2], eps);
 			
-			if (m.uv != null) {
+			if (m.uv.Length > 0) {
 				triUVs [0] = m.uv [indices [0]];
 				triUVs [1] = m.uv [indices [1]];
 				triUVs [2] = m.uv [indices [2]];
@@ -519,7 +519,7 @@ public static partial class Utils
 		newMesh.name = m.name;
 		
 		newMesh.vertices = newVertices.ToArray();
-		if (m.uv != null) {
+		if (m.uv.Length > 0) {
 			newMesh.uv = newUvs.ToArray();
 		}
 		newMesh.triangles = newTriangles.ToArray();
