@@ -43,6 +43,7 @@ public class VerticalSelection : MonoBehaviour
 		contentRect.anchorMin = new Vector2(0f, 1f);
 		contentRect.anchorMax = Vector2.one;
 		contentRect.pivot = new Vector2(0.5f, 1f);
+		contentRect.sizeDelta = Vector2.zero;
 		selection._layout = content.AddComponent<VerticalLayoutGroup>();
 		selection._layout.childControlWidth = true;
 		selection._layout.childForceExpandHeight = false;
