@@ -347,7 +347,9 @@ public class MenuHelper : MonoBehaviour
 
 	public void SetMenuItemBorder(GameObject item, bool show)
 	{
-		Outline outline = item.GetComponent<Outline>() ?? item.AddComponent<Outline>();
+		Outline outline = item.GetComponent<Outline>();
+		if (outline == null)
+			outline = item.AddComponent<Outline>();
 		outline.effectColor = UITheme.inactive_color.color;
 		outline.enabled = show;
 	}
