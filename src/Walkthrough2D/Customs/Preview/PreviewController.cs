@@ -263,6 +263,7 @@ namespace Walkthrough2D.Preview
             }
 
             HideLoader();
+            isExporting = false;
             if (cc.portalHandler != null)
             {
                 cc.portalHandler.SendExportComplete(exportImageOnly);
