@@ -254,6 +254,8 @@ namespace Walkthrough2D
 			for (int j = 0; j < wallCount; j++)
 			{
 				var go = wallRefs[j].GetGameObject();
+				if (go == null)
+					continue;
 				var wall = go.GetComponent<Wall>();
 				nearWallEvaluator.Check(wall);
 			}
