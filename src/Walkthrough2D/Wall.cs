@@ -758,6 +758,9 @@ public partial class Wall : BaseObject, Directable {
         // for each side, just move the previous joint to maintain the sideN point
         for (int i = 0; i < 2; i++) {
             if (!wv.startJoint.CanMoveSafely(wv, out Vector3 _, false)) {
+                wvPrev = wv.nextInRoom;
+                prevEnd = WhichEnd.Start;
+                wv = wv.otherWay;
                 continue;
             }
 
