@@ -20,7 +20,10 @@ namespace Walkthrough2D.Preview
             for (int i = 0; i < previewStructure.storeyStructures.Count; i++)
             {
                 Bounds bs = MmCamera.GetStructureBounds(previewStructure.storeyStructures[i].wallHolder.transform);
-                bounds.SetMinMax(bs.min, bs.max);
+                if (i == 0)
+                    bounds = bs;
+                else
+                    bounds.Encapsulate(bs);
             }
 
             SetCamerasOrthographicSizeAndOrientation(previewStructure, bounds);
