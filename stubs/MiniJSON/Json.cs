@@ -1,15 +1,47 @@
 // Stand-in for MiniJSON (Calvin Rien's public-domain single file; namespace MiniJSON): Json.Serialize writes JSON as the
 // original does: IDictionary -> object, IList -> array, strings escaped, bools, null, numbers invariant (floats "R"),
-// anything else as its ToString() string.
+// anything else as its ToString() string. Json.Deserialize reads JSON (through System.Text.Json) into the same shapes:
+// Dictionary<string, object>, List<object>, string, long or double, bool, null; null for text that is not JSON.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using System.Text.Json;
 
 namespace MiniJSON
 {
     public static class Json
     {
+        public static object Deserialize(string json)
+        {
+            if (json == null) return null;
+            try {
+                using (JsonDocument doc = JsonDocument.Parse(json)) return ToValue(doc.RootElement);
+            }
+            catch (JsonException) { return null; }
+        }
+
+        static object ToValue(JsonElement e)
+        {
+            switch (e.ValueKind)
+            {
+                case JsonValueKind.Object:
+                    var obj = new Dictionary<string, object>();
+                    foreach (JsonProperty p in e.EnumerateObject()) obj[p.Name] = ToValue(p.Value);
+                    return obj;
+                case JsonValueKind.Array:
+                    var list = new List<object>();
+                    foreach (JsonElement item in e.EnumerateArray()) list.Add(ToValue(item));
+                    return list;
+                case JsonValueKind.String: return e.GetString();
+                case JsonValueKind.Number: long l; return e.TryGetInt64(out l) ? (object)l : e.GetDouble();
+                case JsonValueKind.True: return true;
+                case JsonValueKind.False: return false;
+                default: return null;
+            }
+        }
+
         public static string Serialize(object obj)
         {
             var sb = new StringBuilder();

@@ -16,7 +16,7 @@ public class ScribeDataHelper
     {
         Dictionary<string,object> resp = new Dictionary<string, object>();
 
-        resp = JsonUtility.FromJson<Dictionary<string, object>>(Json.Serialize(obj));
+        resp = Json.Deserialize(JsonUtility.ToJson(obj)) as Dictionary<string, object>;
 
         return resp;
     }
@@ -71,7 +71,7 @@ public class ScribeDataHelper
 
     public static IDbCommand CreateReferenceCommand(IDbCommand cmdObj, string RefName, Dictionary<string, object> Param) // no primary keys usually
     {
-        string sqlstr = "INSERT INTO " + RefName + "(" + string.Join(",", Param.Keys.ToArray()) + ") VALUES(@" + string.Join(",@", Param.Keys.ToArray()) + ")";
+        string sqlstr = "INSERT INTO " + RefName + "(" + string.Join(",", Param.Keys.Select(k => k.Replace("@", "")).ToArray()) + ") VALUES(@" + string.Join(",@", Param.Keys.Select(k => k.Replace("@", "")).ToArray()) + ")";
 
         cmdObj.CommandText = sqlstr;
 
