@@ -327,15 +327,25 @@ public class ScribeServerSyncHandler
         string resp ="DONE";
 
         
-        Debug.Log(await SyncUpNewSketches(User.ID));
-        Debug.Log(await SyncUpModifiedSketches(User.ID));
-        Debug.Log(await SyncDownModifiedSketches(User.ID, User.LastSyncDate));
+        string upNew = await SyncUpNewSketches(User.ID);
+        Debug.Log(upNew);
+        string upMod = await SyncUpModifiedSketches(User.ID);
+        Debug.Log(upMod);
+        string downMod = await SyncDownModifiedSketches(User.ID, User.LastSyncDate);
+        Debug.Log(downMod);
 
-        // update the db to database with latest date
-        ScribeUserDBHandler sdbHandler = new ScribeUserDBHandler();
-        sdbHandler.CheckSettingsDatabase();
-        sdbHandler.UpdatePortalUserLastSyncDate(User.ID);
-        ScribeSharedSpace.NotifyAsync("User Sync successfully");
+        if (upNew.Contains(" - ERROR:") || upMod.Contains(" - ERROR:") || downMod.Contains(" - ERROR:"))
+        {
+            resp = "ERROR";
+        }
+        else
+        {
+            // update the db to database with latest date
+            ScribeUserDBHandler sdbHandler = new ScribeUserDBHandler();
+            sdbHandler.CheckSettingsDatabase();
+            sdbHandler.UpdatePortalUserLastSyncDate(User.ID);
+            ScribeSharedSpace.NotifyAsync("User Sync successfully");
+        }
 
 
         PopupUtility.HideLoaderAfterLogin();
@@ -464,22 +474,30 @@ public class ScribeServerSyncHandler
 
                         // do not download sketch which has been downloaded
                         var StateForSketch = sdbHandler.GetUserSketchByFilename(s.FileName);
+                        bool downloadOk = true;
                         if (StateForSketch != null)
                         {
                             if (!StateForSketch.IsDownloaded)
                             {
-                                await DownloadSketchFileAsync(UserID, s.FileName);
+                                downloadOk = await DownloadSketchFileAsync(UserID, s.FileName) == "done";
 
                             }
 
                         }
 
-                        sdbHandler.UpdateSketchIsDownloadedStatus(s.FileName, true);
+                        if (downloadOk)
+                        {
+                            sdbHandler.UpdateSketchIsDownloadedStatus(s.FileName, true);
+                        }
+                        else
+                        {
+                            resp = "SyncDownModifiedSketches - ERROR: " + s.FileName + " not downloaded";
+                        }
                     }
 
                 }
 
-                if (onlineSketches.Count > 0)
+                if (onlineSketches.Count > 0 && !resp.Contains(" - ERROR:"))
                 {
                     resp = "SyncDownModifiedSketches - DONE";
                 }
