@@ -44,6 +44,7 @@ public class SceneBrowseHandler
     public void GenerateSceneList(string[] sceneNames = null, bool addToExistingList = false)
     {
         isLocalFile = sceneNames == null;
+        var previousScenes = addToExistingList ? _allScenes.FindAll(x => x.isAutoSave) : null;
 
         if (isLocalFile)
         {
@@ -56,6 +57,11 @@ public class SceneBrowseHandler
             // server path
             _allScenes = SceneFileHelper.GetScenesFromServerPath(sceneNames, browser.SortOrder, false, "");
             Debug.LogError("server path");
+        }
+
+        if (previousScenes != null)
+        {
+            _allScenes.AddRange(previousScenes);
         }
     }
 
