@@ -476,6 +476,7 @@ public class Curve
         _radius = curve2._radius;
         _arcHeight = curve2._arcHeight;
         _arcClockwise = curve2._arcClockwise;
+        needsUpdate = true;
 
         if (reverseDirection)
         {
@@ -830,6 +831,8 @@ public class Curve
     /// </param>
     public float OutlineRatio(Vector3 pt, float arcRatio = float.MaxValue)
     {
+        UpdateCurve();
+
         if (arcRatio == float.MaxValue)
         {
             arcRatio = ArcRatio(pt);
@@ -1162,7 +1165,7 @@ public class Curve
     {
         if (!IsCurved())
         {
-            return startPt + dist * dir;
+            return startPt + dist * dir - offset * GetNormalUncurved3D();
         }
 
             return GetPtAtRatio(DistToRatio(dist), offset, false);
@@ -1195,7 +1198,7 @@ public class Curve
     public Vector3 GetNearestPt(Vector3 pt)
     {
         // If we are linear, just imagine the arc is radius 0.
-        Vector3 norm = GetNormal(pt);
+        Vector3 norm = GetNormal(pt, false);
         if (Utils.AlmostZero(norm))
         {
             return startPt;
@@ -2033,8 +2036,8 @@ public class Curve
                     // Find the first and last corner to add and just add them directly. Harder to 
                     // to get a good start and stop working with repeated ratio segments. 
                     int dir = (startRatio <= endRatio) ? 1 : -1;
-                    int corneredStartSegment = GetCorneredSegmentIndex(startRatio, dir < 0);
-                    int corneredEndSegment = GetCorneredSegmentIndex(endRatio, dir > 0);
+                    int corneredStartSegment = GetCorneredSegmentIndex(startRatio, dir < 0) - (dir < 0 ? 1 : 0);
+                    int corneredEndSegment = GetCorneredSegmentIndex(endRatio, dir > 0) - (dir < 0 ? 1 : 0);
 
                     for (int i = corneredStartSegment; i != corneredEndSegment; i += dir)
                     {
@@ -2043,10 +2046,10 @@ public class Curve
                         if (offset != 0f)
                         {
                             var origOff = pt;
-                            var nextOff = GetCornerPt(i + dir);
+                            var nextOff = GetCornerPt(i + 1);
 
                             var dirOff = _directions[i];
-                            var nextDirOff = _directions[i + dir];
+                            var nextDirOff = _directions[i + 1];
 
                             // Shift both corners by the offset, then intersect the shifted segment lines.
                             origOff += Utils.CounterClock90(dirOff) * offset;
