@@ -520,13 +520,13 @@ namespace Walkthrough2D {
 				var center = bounds.center;
 				var farX = Vector3.right * float.MaxValue;
 				var leftIsect = Utils.IsectLineSegmentsXZ(out Vector3 isect, start, end, center, center - farX);
-				var rightIsect = Utils.IsectLineSegmentsXZ(out isect, start, end, center, center + farX);
+				var rightIsect = Utils.IsectLineSegmentsXZ(out Vector3 rightPt, start, end, center, center + farX);
 
 				if (leftIsect != IsectType.NO && isect.x < left) {
 					left = isect.x;
 				}
-				if (rightIsect != IsectType.NO && isect.x > right) {
-					right = isect.x;
+				if (rightIsect != IsectType.NO && rightPt.x > right) {
+					right = rightPt.x;
 				}
 			}
 
@@ -570,7 +570,7 @@ namespace Walkthrough2D {
 			if (room.IsFloorHidden()) {
 				_name = labelTMP.text = "Void";
 			} else {
-				if (MainSystem.userPrefs.defaultRoomName != null) {
+				if (string.IsNullOrEmpty(text) && MainSystem.userPrefs.defaultRoomName != null) {
 					_name = labelTMP.text = MainSystem.userPrefs.defaultRoomName;
 				} else {
 					_name = labelTMP.text = text;
