@@ -501,12 +501,16 @@ public class SceneFilesBrowseView : MonoBehaviour
 			var view = views[i];
 			if (Mathf.Abs(view.gameObject.transform.localPosition.y) > bottomOfScreen + buffer)
 			{
-				t.OnComplete(delegate { OnDeleteComplete(data); });
 				break;
 			}
 			var prevVector = i == currentIndex ? fileView.gameObject.transform.localPosition : views[i - 1].gameObject.transform.localPosition;
 			t = view.LocalMoveUpAnimation(prevVector, duration, interval * (i - currentIndex + 1) + delay);
 		}
+
+		if (t != null)
+			t.OnComplete(delegate { OnDeleteComplete(data); });
+		else
+			CallTweenCallbackWithDelay(delegate { OnDeleteComplete(data); }, delay);
 	}
 
 	public class SceneOptionData
