@@ -117,7 +117,11 @@ namespace Walkthrough2D
             _vectorLine.SetWidth(width);
             _vectorLine.Draw3D();
 
-            collider = _vectorLine.rectTransform.gameObject.AddComponent<BoxCollider>();
+            collider = _vectorLine.rectTransform.gameObject.GetComponent<BoxCollider>();
+            if (collider == null)
+            {
+                collider = _vectorLine.rectTransform.gameObject.AddComponent<BoxCollider>();
+            }
             collider.center = _vectorLine.rectTransform.InverseTransformPoint((startPt + endPt) / 2.0f);
             if (dir == Vector3.right)
             {
