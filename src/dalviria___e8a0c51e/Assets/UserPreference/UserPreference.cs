@@ -202,7 +202,7 @@ public class UserPreference
 
         try
         {
-            using (TextWriter tw = new StreamWriter(path + "/" + JSON_FILE_NAME, true))
+            using (TextWriter tw = new StreamWriter(path + "/" + JSON_FILE_NAME, false))
             {
                 tw.Write(jsonText);
             }
@@ -605,7 +605,7 @@ public class UserPreference
             }
         UnityWebRequest request = UnityWebRequest.Get(userAPIURL);
         yield return request.SendWebRequest();
-        if (request.isNetworkError)
+        if (request.isNetworkError || request.isHttpError)
         {
             Debug.Log(request.error);
         }
@@ -686,7 +686,7 @@ public class UserPreference
         else
         {
             // get sketch pref json file
-            GetDataFromJSONString(request.downloadHandler.text, Time.frameCount);
+            if (!request.isHttpError) GetDataFromJSONString(request.downloadHandler.text, Time.frameCount);
             Debug.Log("Success Download JSON ");
             LoadingUtility.Hide();
             if (OnFinished != null) OnFinished();
@@ -815,7 +815,7 @@ public class UserPreference
         UnityWebRequest request = UnityWebRequest.Get(url);
         yield return request.SendWebRequest();
 
-        if (request.isNetworkError)
+        if (request.isNetworkError || request.isHttpError)
         {
             Debug.Log(request.error);
             MainSystem.profileSelection.OnFinishReadingList(new Dictionary<string, string>()); 
@@ -824,12 +824,12 @@ public class UserPreference
         {
             string[] paths = new string[0];
             Dictionary<string, string> references = new Dictionary<string, string>();
-            paths = request.downloadHandler.text.Split(new[] { "\n" }, StringSplitOptions.None);
+            paths = request.downloadHandler.text.Split(new[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
             if (paths != null)
             {
                 foreach (var path in paths)
                 {
-                    references.Add(path, ph.GetSketchPrefFromProfilesAPIURL(path, "-1"));
+                    references[path] = ph.GetSketchPrefFromProfilesAPIURL(path, "-1");
                 }
             }
 
