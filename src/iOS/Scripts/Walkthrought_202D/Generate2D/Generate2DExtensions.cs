@@ -37,11 +37,13 @@ namespace Walkthrough2D
 
         public static bool IsValid(this object obj)
         {
+            if (obj is UnityEngine.Object) return (UnityEngine.Object)obj != null;
             return obj != null;
         }
 
         public static bool IsMissing(this object obj)
         {
+            if (obj is UnityEngine.Object) return (UnityEngine.Object)obj == null;
             return obj == null;
         }
 
@@ -78,7 +80,7 @@ namespace Walkthrough2D
             var magnitude = Vector3.Distance(start, end);
             var direction = new VectorDirectable(start, end, true);
             Directable directable = options.GetClosestDirection(direction);
-            if (directable == null) return direction.direction;
+            if (directable == null) return end;
 
             var calculatedLocation = directable.direction * magnitude;
             return start + calculatedLocation;
