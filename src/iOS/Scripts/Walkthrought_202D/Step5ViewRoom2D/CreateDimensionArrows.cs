@@ -17,7 +17,7 @@ namespace Walkthrough2D
             {
                 var room = CameraController.GetMainObject(rooms[i].entity.GetGameObject()).GetComponent<ArchRoom>();
 
-                if (room.roomType == null || room.roomType.showDimensionArrows)
+                if (room != null && (room.roomType == null || room.roomType.showDimensionArrows))
                 {
                     CreateArrowHolders(room, structure);
                 }
