@@ -1097,8 +1097,14 @@ public class WallJoint
         if (movingWallInfos == null)
         {
             StartMove();
-            movingJointPosOK = MovePrivate(newPt, doSnap, keepAngleWall, considerMerging, snapDist, false);
-            EndMove(considerMerging);
+            try
+            {
+                movingJointPosOK = MovePrivate(newPt, doSnap, keepAngleWall, considerMerging, snapDist, false);
+            }
+            finally
+            {
+                EndMove(considerMerging);
+            }
             return movingJointPosOK;
         }
         
@@ -2108,7 +2114,11 @@ public class WallJoint
                 while ((wallVec = thisJoint.ForEachWallVec(wallVec)) != null)
                 {
                     WallJoint otherJoint = wallVec.GetOtherJoint(thisJoint);
-                    if (otherJoint.IsHeightKnown())
+                    if (otherJoint == null)
+                    {
+                        // dangling wall end, no neighbour to visit
+                    }
+                    else if (otherJoint.IsHeightKnown())
                     {
                         if (otherJoint.ceilingHeight > groupCeiling)
                             groupCeiling = otherJoint.ceilingHeight;
