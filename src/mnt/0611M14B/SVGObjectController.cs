@@ -84,6 +84,8 @@ public class SVGObjectController : MonoBehaviour
 
 		GameObjectSimPool poolObject = null;
 		SVGObjectGroup group = database.FindSVG(info);
+		if (group == null)
+			return null;
 
 		if (!cachedSVG.TryGetValue(group, out poolObject))
 		{
