@@ -25,7 +25,7 @@ public class SVGObjectGroup
 	public Vector3 ComputeScale(Vector3 objSize)
 	{
 		for (int i = 0; i < 3; i++)
-			objSize[i] /= size[i];
+			objSize[i] = size[i] != 0f ? objSize[i] / size[i] : 1f;
 		return objSize;
 	}
 }
