@@ -114,7 +114,13 @@ using UnityEngine.UI;
 		row.field = fieldGO.AddComponent<InputField>();
 		GameObject valueTextGO = new GameObject("Text", typeof(RectTransform));
 		valueTextGO.transform.SetParent(fieldGO.transform, false);
+		RectTransform valueTextRect = (RectTransform)valueTextGO.transform;
+		valueTextRect.anchorMin = Vector2.zero;
+		valueTextRect.anchorMax = Vector2.one;
+		valueTextRect.offsetMin = Vector2.zero;
+		valueTextRect.offsetMax = Vector2.zero;
 		row.field.textComponent = valueTextGO.AddComponent<Text>();
+		ApplyTextTheme.ApplyB1(row.field.textComponent);
 		row.field.SetTextWithoutNotify(FormatValue(row.metres));
 		row.field.onEndEdit.AddListener(text =>
 		{
