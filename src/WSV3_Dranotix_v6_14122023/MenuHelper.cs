@@ -372,7 +372,7 @@ public class MenuHelper : MonoBehaviour
 	{
 		mainTextDisplay.text = fullLabel;
 		RectTransform rect = (RectTransform)transform;
-		float width = rect.rect.width;
+		float width = rect.rect.width * mainTextDisplay.pixelsPerUnit;
 		if (width <= 0f || string.IsNullOrEmpty(fullLabel))
 			return;
 		TextGenerationSettings settings = mainTextDisplay.GetGenerationSettings(rect.rect.size);
