@@ -10,7 +10,7 @@ namespace Walkthrough2D {
         private readonly List<VectorLine> lines = new List<VectorLine>();
 
         public static MeasurementDestroyer GetOrAdd(GameObject holder) {
-            return holder.GetComponent<MeasurementDestroyer>() ?? holder.AddComponent<MeasurementDestroyer>();
+            return UIHelper.AddOrGet<MeasurementDestroyer>(holder);
         }
 
         public void AddLine(VectorLine line) {
