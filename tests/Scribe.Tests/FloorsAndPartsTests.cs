@@ -196,6 +196,11 @@ public class FloorsAndPartsTests
             EditReading(cc, "10");
             Assert.True(floor.validDampObj.activeSelf);
             Assert.Equal(10f, floor.dampnessData.reading);
+            // an emptied reading is not saved: the popup closes, the reading stays and its edit view stays open
+            Tap(cc.cam.WorldToScreenPoint(floor.transform.position));
+            EditReading(cc, "\b");
+            Assert.Equal(10f, floor.dampnessData.reading);
+            Assert.True(cc.dampnessHandler.dampnessEditView.gameObject.activeInHierarchy);
             Tap(cc.cam.WorldToScreenPoint(floor.transform.position));
             AppRun.Click(cc.dampnessHandler.dampnessEditView.clearBtn.gameObject);
             Assert.True(floor.normalDampObj.activeSelf && !floor.validDampObj.activeSelf);
@@ -303,13 +308,14 @@ public class FloorsAndPartsTests
         return SelectionMenuTests.PickItem(wall, path);
     }
 
-    // Types the reading into the edit view and saves it, without a new time stamp ("No" on the popup that asks).
+    // Types the reading into the edit view and saves it, without a new time stamp ("No" on the popup that asks);
+    // "\b" empties the field.
     internal static void EditReading(CameraController cc, string reading)
     {
         DampnessEditView view = cc.dampnessHandler.dampnessEditView;
         Assert.True(view.gameObject.activeInHierarchy);
         AppRun.Type(view.readingInputField.inputField, reading);
-        Assert.Equal(reading, view.readingInputField.inputField.textComponent.text);
+        Assert.Equal(reading.Trim('\b'), view.readingInputField.inputField.textComponent.text);
         AppRun.Click(view.saveBtn.gameObject);
         Host.Step(2);
         Assert.Contains(PopupUtility.instance.GetComponentsInChildren<Text>(), t => t.text == "Do you want to update the time stamp");

@@ -129,6 +129,21 @@ public class SceneFilesTests
                 SaveAs(cc, "house copy");
                 Assert.True(File.Exists(cc.GetSceneFile("house copy")));
 
+                // "house", not the last one listed, deleted: the browser lists "house copy" alone, which opens again
+                Click("Open Local");
+                sort.value = (int)SceneSortOrder.Name;
+                Host.Step(10);
+                AppRun.Click(Names().Single(t => t.text == "house").transform.parent.parent.Find("Delete").gameObject);
+                Host.Step(30);
+                // the "Hold On!" popup's Delete pressed where it shows (its dimming background lies under it)
+                PlanSketchEditTests.Tap(PopupUtility.instance.GetComponentsInChildren<Button>().First(b => b.GetComponentsInChildren<Text>(true).Any(t => t.text == "Delete")).transform.position);
+                Host.Step(60);
+                Assert.False(File.Exists(cc.GetSceneFile("house")));
+                Assert.Equal(new[] { "house copy" }, Names().Select(t => t.text));
+                AppRun.Click(Names().Single().GetComponentInParent<APEXButton>().gameObject);
+                Host.Step(60);
+                Assert.Equal("house copy", cc.sceneName);
+
                 string window = Screen.fullScreen ? "Minimise" : "Maximise";
                 Click(window);
                 Assert.Equal(window, Toolbar.siteMenu.GetComponentsInChildren<APEXButton>(true).Single(b => b.name == window).GetComponentInChildren<TextExtension>(true).text);
