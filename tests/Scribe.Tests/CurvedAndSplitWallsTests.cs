@@ -5,7 +5,7 @@ using Walkthrough2D.Sketch;
 using Xunit;
 using static AppRun;
 
-// Issue 24, items 4-6: curved walls, walls split by a T joint and predicted end points, in a plan drawn with strokes
+// Curved walls, walls split by a T joint and predicted end points, in a plan drawn with strokes
 // after the login as a guest and Site > New.
 [Collection("Host")]
 public class CurvedAndSplitWallsTests

@@ -6,7 +6,7 @@ using Walkthrough2D.Sketch;
 using Xunit;
 using static PlanSketchEditTests;
 
-// Issue 29 item 4: the dimension labels of walls whose sides change at a corner that they share with a moved wall.
+// The dimension labels of walls whose sides change at a corner that they share with a moved wall.
 [Collection("Host")]
 public class DimensionLabelsTests
 {

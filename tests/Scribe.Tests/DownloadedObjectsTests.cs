@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using static PlanSketchEditTests;
 
-// Issue 38: objects of the server's catalogue. Their models carry what the app reads from a model prefab (the
+// Objects of the server's catalogue. Their models carry what the app reads from a model prefab (the
 // catalogue's ObjectInfo, the round pillar's Column with its geometry, a collider of their size); a beam's geometry is
 // the app's own (a built-in item, as stairs and square pillars).
 [Collection("Host")]

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Floors, building parts, dampness, regions, the place-objects catalogue and placed objects (issue 16), from the start.
+// Floors, building parts, dampness, regions, the place-objects catalogue and placed objects, from the start.
 [Collection("Host")]
 public class FloorsAndPartsTests
 {

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 using Xunit;
 using static AppRun;
 
-// Issue 18: holes in a room's floor and ceiling cut, moved and turned in 3D and kept in a saved scene; a window
+// Holes in a room's floor and ceiling cut, moved and turned in 3D and kept in a saved scene; a window
 // dragged and resized in 3D; F8 on stairs and doors; skirting and cornices through the selection menu.
 [Collection("Host")]
 public class HolesAndDragsTests

@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using Xunit;
 using static PlanSketchEditTests;
 
-// Issue 29 items 2 and 5 from the start with the server stand-in running: the login view's Guest at the first start
+// From the start with the server stand-in running: the login view's Guest at the first start
 // and after a logout, and keys pressed while a wall's length is being typed.
 [Collection("Host")]
 public class LoginViewAndKeysTests

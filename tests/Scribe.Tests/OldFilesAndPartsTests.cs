@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 using static AppRun;
 
-// Issue 18: the files of other programs and of older versions opened from the scene browser (an IFC file, an old
+// The files of other programs and of older versions opened from the scene browser (an IFC file, an old
 // .mdl scene), holes in floors and ceilings kept in a scene, doors in 3D (sliding, stopped by a wall, F8), and the VR
 // view's gaze controls.
 [Collection("Host")]

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 using Xunit;
 using static FloorsAndPartsTests;
 
-// Issue 29 item 6: objects picked up in 3D are put down again.
+// Objects picked up in 3D are put down again.
 [Collection("Host")]
 public class PickUpPutDownTests
 {
@@ -13,7 +13,7 @@ public class PickUpPutDownTests
     // widened by a scale handle and by the Resize item's typed width: each change is applied, none logs "PickUp: missing
     // call to PutDown()" (the drop and the move's and ring's releases left it picked up); "abc" typed is refused;
     // Ctrl+Z undoes the typed width.
-    // The selection menu, hidden while the pillar is dragged or turned, shows again after each release (issue 32), so
+    // The selection menu, hidden while the pillar is dragged or turned, shows again after each release, so
     // its Resize opener takes a click.
     [Fact]
     public void APillarIsPutDownAfterEachChange()

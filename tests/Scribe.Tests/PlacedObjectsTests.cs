@@ -6,7 +6,7 @@ using Walkthrough2D;
 using Xunit;
 using static FloorsAndPartsTests;
 
-// Issue 35: a removed object leaves its storey's object list, the 3D rotation ring is released after a turn, and an
+// A removed object leaves its storey's object list, the 3D rotation ring is released after a turn, and an
 // object's outline has a mesh of its own.
 [Collection("Host")]
 public class PlacedObjectsTests

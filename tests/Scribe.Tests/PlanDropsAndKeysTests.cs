@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using static PlanSketchEditTests;
 
-// Issue 24 (items 8-9): the arrow keys in the plan, and ordinary taps, deletes and pastes in the plan without error
+// The arrow keys in the plan, and ordinary taps, deletes and pastes in the plan without error
 // lines, from the start (a drop onto the plan: DownloadedObjectsTests).
 [Collection("Host")]
 public class PlanDropsAndKeysTests

@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using static PlanSketchEditTests;
 
-// Issue 32 item 2: objects in the plan moved by their body and turned by their ring.
+// Objects in the plan moved by their body and turned by their ring.
 [Collection("Host")]
 public class PlanMoveAndTurnTests
 {

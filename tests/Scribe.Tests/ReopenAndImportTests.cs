@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 26: the catalogue's thumbnails, placed objects and dampness readings after a save and a reopen, custom area
+// The catalogue's thumbnails, placed objects and dampness readings after a save and a reopen, custom area
 // groups, IFC import; each from the start with the server running.
 [Collection("Host")]
 public class ReopenAndImportTests

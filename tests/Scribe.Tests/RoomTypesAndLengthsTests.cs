@@ -7,7 +7,7 @@ using Walkthrough2D.Sketch;
 using Xunit;
 using static PlanSketchEditTests;
 
-// Issue 24 from the start with the server stand-in running: a room's label tapped by a guest (no sketch preference),
+// From the start with the server stand-in running: a room's label tapped by a guest (no sketch preference),
 // room names picked from the room-type panel twice as demo, and a wall side's length typed twice.
 [Collection("Host")]
 public class RoomTypesAndLengthsTests

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 using static AppRun;
 
-// Issue 12: scene files from the site menu: Save (the SaveScenePopup), the scene browser (sort, delete, open) and the
+// Scene files from the site menu: Save (the SaveScenePopup), the scene browser (sort, delete, open) and the
 // round trip of walls, rooms and openings, Save As, Minimise, and Exit with changes.
 [Collection("Host")]
 public class SceneFilesTests
@@ -198,7 +198,7 @@ public class SceneFilesTests
         }
     }
 
-    // J7, J5 (issue 41): as the sample user, a drawn room saved under the typed name "kitchen" (its address found by a
+    // J7, J5: as the sample user, a drawn room saved under the typed name "kitchen" (its address found by a
     // typed postcode); a second scene's Save popup lists it, and its search, opened by its button, keeps the names
     // that hold the typed text; so does the Open popup's over the user's sketches, the second scene saved as "pantry".
     [Fact]

@@ -9,7 +9,7 @@ using Walkthrough2D.Sketch;
 using Xunit;
 using static AppRun;
 
-// Issue 13: the selection menu's actions, reached as a user reaches them: a tap on the element in the plan (or in 3D),
+// The selection menu's actions, reached as a user reaches them: a tap on the element in the plan (or in 3D),
 // then the menu's own opener toggle (the view handlers under Resources/SelectElementData/ViewHandlers).
 [Collection("Host")]
 public class SelectionMenuTests

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 23, items 4 and 5: the settings panel's values typed in feet, and the quit of the offline first run.
+// The settings panel's values typed in feet, and the quit of the offline first run.
 [Collection("Host")]
 public class SettingsUnitsTests
 {

@@ -6,7 +6,7 @@ using Walkthrough2D.Sketch;
 using Xunit;
 using static AppRun;
 
-// Issue 19: jobs of the sketch and the 3D view reached as a user reaches them.
+// Jobs of the sketch and the 3D view reached as a user reaches them.
 [Collection("Host")]
 public class SketchGapsTests
 {

@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using static AppRun;
 
-// Issue 29 item 7: the spiral stair from the catalogue, from the start with the server running (guest, Site > New).
+// The spiral stair from the catalogue, from the start with the server running (guest, Site > New).
 [Collection("Host")]
 public class SpiralStairTests
 {

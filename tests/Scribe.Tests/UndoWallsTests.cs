@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using static AppRun;
 
-// Issue 29, item 3: walls brought back by undo in the plan, after the login as a guest and Site > New.
+// Walls brought back by undo in the plan, after the login as a guest and Site > New.
 [Collection("Host")]
 public class UndoWallsTests
 {

@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using Xunit;
 using static AppRun;
 
-// Issue 25: doors, stairs, floors and hidden walls, from the start with the server running (guest, Site >
+// Doors, stairs, floors and hidden walls, from the start with the server running (guest, Site >
 // New), the rooms drawn with strokes in the plan.
 [Collection("Host")]
 public class WalkDoorsAndPartsTests
