@@ -1178,10 +1178,10 @@ public class ApexStreamer {
   public Color32 ReadColor () {
     ReadDataType( DataType.Color );
 
-    byte r = (byte)reader.ReadByte();
-    byte g = (byte)reader.ReadByte();
-    byte b = (byte)reader.ReadByte();
-    byte a = (byte)reader.ReadByte();
+    byte r = reader.ReadByte();
+    byte g = reader.ReadByte();
+    byte b = reader.ReadByte();
+    byte a = reader.ReadByte();
     Color32 result = new Color32( r, g, b, a );
 
     if ( debug == ApexDebugLevel.Full ) {

@@ -164,8 +164,8 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 
     public bool CreateMesh(ReadIFC readIFC, float maxHeight = float.MaxValue)
     {
-        float hing = float.MaxValue;
-        float outg = float.MinValue;
+        float firstOpeningStart = float.MaxValue;
+        float lastOpeningEnd = float.MinValue;
 
         for (int i = 0; i < openings.Count; ++i)
         {
@@ -174,13 +174,13 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
                 o.window.opening = o;
             if (o.door != null)
                 o.door.opening = o;
-            if (o.startDist < hing)
+            if (o.startDist < firstOpeningStart)
             {
-                hing = o.startDist;
+                firstOpeningStart = o.startDist;
             }
-            if (o.endDist > outg)
+            if (o.endDist > lastOpeningEnd)
             {
-                outg = o.endDist;
+                lastOpeningEnd = o.endDist;
             }
         }
 
@@ -305,8 +305,8 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
                     float endX = Mathf.Max(localStart.x, localEnd.x);
 
                     Vector3 localDirection = (localEnd - localStart);
-                    if (hing < endX - eps &&
-                        outg > startX + eps)
+                    if (firstOpeningStart < endX - eps &&
+                        lastOpeningEnd > startX + eps)
                     {
                         Utils.debugHoleIndex = 0;
                         PolygonPt[] holePolygon = PolygonPt.CreateArray(4);

@@ -126,10 +126,10 @@ namespace Walkthrough2D.Preview
                 settings.OnShowAreaColour(state);
             }
 
-            var mapCometPathVisible = !state;
+            var highlightVisibility = !state;
             foreach (var storey in preview.storeyStructures)
             {
-                storey.layers.SetHighlightVisibiliyOfRoom(mapCometPathVisible);
+                storey.layers.SetHighlightVisibiliyOfRoom(highlightVisibility);
             }
         }
 

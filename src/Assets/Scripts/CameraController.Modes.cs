@@ -13,7 +13,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed {
 #if UNITY_WEBGL && !UNITY_EDITOR
 	private static string assetsFolder = "Assets/";
 #else
-    private static string assetsFolder = "AssetsV" + 8 + "/";
+    private static string assetsFolder = "AssetsV" + cAssetVersion + "/";
 #endif
 
     public static CameraController self = null;

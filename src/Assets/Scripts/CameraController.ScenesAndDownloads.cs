@@ -1095,7 +1095,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
         {
             AssetDownloadData data = downloadQueue[i];
             GameObject foundObject = null;
-            int version = 8;
+            int version = cAssetVersion;
 
             // If we are loading a file from a sketch as opposed to a portal, the res file names aren't the same
             // so we have to do some extra steps for this to apply the correct version.
@@ -1105,7 +1105,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
                 version = objectQuery.version;
                 foundObject = objectQuery.GetInstance();
                 if (version < 0)
-                    version = 8;
+                    version = cAssetVersion;
             }
             //This var is assigned from getting all ids in a load file, i.e. a details.ids (8 newest version any object in that pack)
 

@@ -153,9 +153,9 @@ public sealed class FindSimilarGameobject
 				type == ApplyType.SILL || 
 				type == ApplyType.SKIRTING || 
 				type == ApplyType.WINDOW_ARCH) {
-				SkirtingObj ird = obj.GetComponent<SkirtingObj>();
-				if (ird != null &&
-				    cam.ConvertToApplyType(ird.skirting.type) == type) {
+				SkirtingObj skirtingObj = obj.GetComponent<SkirtingObj>();
+				if (skirtingObj != null &&
+				    cam.ConvertToApplyType(skirtingObj.skirting.type) == type) {
 					if (!similarObjects.Contains(obj)) {
 						similarObjects.Add(obj);
 					}

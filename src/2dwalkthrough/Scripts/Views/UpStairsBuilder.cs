@@ -276,7 +276,7 @@ namespace Walkthrough2D
             VectorLine line;
             if (!this.lines.TryGetValue(name, out line))
             {
-                line = new VectorLine(name, linePts, 1f);
+                line = new VectorLine(name, linePts, LINE_THICKNESS);
                 this.lines.Add(name, line);
             }
             else { line.points3 = linePts; }

@@ -31,10 +31,10 @@ namespace Walkthrough2D
 
         Transform transform2D { get { return W2DUtils.GetTransform(entity); } }
 
-        string gothicFont = "Fonts & Materials/ARIALN SDF";
+        string arialNarrowFont = "Fonts & Materials/ARIALN SDF";
         static Color DEFAULT_COLOR = new Color(0.1f, 0f, 0f, 1f);
 
-        TMP_FontAsset targetFont { get { return Resources.Load(gothicFont) as TMP_FontAsset; } }
+        TMP_FontAsset targetFont { get { return Resources.Load(arialNarrowFont) as TMP_FontAsset; } }
 
         StoreyReference storey2D;
         MmCamera viewingCamera;

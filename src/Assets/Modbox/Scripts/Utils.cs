@@ -939,48 +939,48 @@ public static partial class Utils
 
     public static float Interp(float a, float b, float ratio)
     {
-        return (float)(a + ratio * (b - a));
+        return (a + ratio * (b - a));
     }
 
     public static Vector2 Interp(Vector2 a, Vector2 b, float ratio)
     {
         return new Vector2(
-                        (float)(a.x + ratio * (b.x - a.x)),
-                        (float)(a.y + ratio * (b.y - a.y)));
+                        (a.x + ratio * (b.x - a.x)),
+                        (a.y + ratio * (b.y - a.y)));
     }
 
     public static Vector3 Interp(Vector3 a, Vector3 b, float ratio)
     {
         return new Vector3(
-                        (float)(a.x + ratio * (b.x - a.x)),
-                        (float)(a.y + ratio * (b.y - a.y)),
-                        (float)(a.z + ratio * (b.z - a.z)));
+                        (a.x + ratio * (b.x - a.x)),
+                        (a.y + ratio * (b.y - a.y)),
+                        (a.z + ratio * (b.z - a.z)));
     }
 
     public static Color Interp(Color colorA, Color colorB, float ratio)
     {
         return new Color(
-                        (float)(colorA.r + ratio * (colorB.r - colorA.r)),
-                        (float)(colorA.g + ratio * (colorB.g - colorA.g)),
-                        (float)(colorA.b + ratio * (colorB.b - colorA.b)),
-						(float)(colorA.a + ratio * (colorB.a - colorA.a)));
+                        (colorA.r + ratio * (colorB.r - colorA.r)),
+                        (colorA.g + ratio * (colorB.g - colorA.g)),
+                        (colorA.b + ratio * (colorB.b - colorA.b)),
+						(colorA.a + ratio * (colorB.a - colorA.a)));
     }
 
     public static float Interp(float a, float b, float val, float fromVal, float toVal)
     {
-        return (float) (a + (val - fromVal) * (b - a) / (toVal - fromVal));
+        return (a + (val - fromVal) * (b - a) / (toVal - fromVal));
     }
 
     public static int Interp(int a, int b, int val, int fromVal, int toVal)
     {
-        return (int)(a + (val - fromVal) * (b - a) / (toVal - fromVal));
+        return (a + (val - fromVal) * (b - a) / (toVal - fromVal));
     }
 
     public static float Ratio(float val, float from, float to)
     {
         float total = to - from;
         if (Utils.AlmostZero(total, Utils.mmEps)) return 0;
-        return (float)(val - from) / (float)(to - from);
+        return (val - from) / (to - from);
     }
 
     public static float Ratio(Vector2 pt, Vector2 from, Vector2 to)
@@ -1012,7 +1012,7 @@ public static partial class Utils
 
     public static float RadToDeg(float rad)
     {
-        return (float)(rad * 180f / Mathf.PI);
+        return (rad * 180f / Mathf.PI);
     }
     
 

@@ -161,7 +161,7 @@ public partial class Wall: BaseObject, Directable
 				float _thickness,				//!< Physical thickness of the wall
 				float height, 					//!< Height of wall
 				Storey _storey=null,			//!< Storey to add the wall to, or null to get one from CameraController
-				int options=5, 					//! Flags to control snapping, etc. See the Option_ constants.
+				int options=Option_Default, 					//! Flags to control snapping, etc. See the Option_ constants.
 				float snapDist=-1.0f, 			//!< Distance to look for WallJoints to snap to, or <0 to accept all
 				int viewId=-1)			//!< Network view id of the new wall object
 	{

@@ -361,11 +361,11 @@ public class SceneHighlighter : MonoBehaviour
     #region Optimize Outline
     public void AddShaderHighlightUpdate(GameObject target, Mesh mesh, params Material[] materials)
     {
-        var tripper = new ShaderHighlightUpdate();
-        tripper.mesh = mesh;
-        tripper._target = target;
-        tripper.materials = materials;
-        outlineUpdate.Enqueue(tripper);
+        var highlightUpdate = new ShaderHighlightUpdate();
+        highlightUpdate.mesh = mesh;
+        highlightUpdate._target = target;
+        highlightUpdate.materials = materials;
+        outlineUpdate.Enqueue(highlightUpdate);
     }
     
     private const int MAX_POOL_COUNT = 10;

@@ -73,7 +73,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 				}
 
 				hitWall = Wall.CreateWall(startHitPt, pt3d, -1f, 2.4f,
-					(Storey)null, (int)(WallSketch.WallType.IndividualStart | WallSketch.WallType.ScaleToEnd | WallSketch.WallType.Typical),
+					(Storey)null, (WallSketch.WallType.IndividualStart | WallSketch.WallType.ScaleToEnd | WallSketch.WallType.Typical),
 					-1f, -1);
 				hitWall.startJoint.Move(hitWall.startPt);
 				hitWall.InheritMaterialsAtStart();

@@ -36,8 +36,7 @@ namespace Walkthrough2D.Sketch
 
                 var storeyBelow = cc.currentStorey.GetStoreyXformBelow();
                 if(storeyBelow) {
-                    var sbeY = storeyBelow.GetComponent<Storey>();
-                    s.ghostStorey.SetTargetStorey(sbeY);
+                    s.ghostStorey.SetTargetStorey(storeyBelow.GetComponent<Storey>());
                 }
                 W2DController.EnableLights(false);
                 structure.regions.EnableView(true);

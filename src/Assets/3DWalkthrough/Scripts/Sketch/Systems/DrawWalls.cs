@@ -537,7 +537,7 @@ namespace Walkthrough2D.Sketch {
         private void CreateWallAndReference(Vector3 start, Vector3 end) {
 
             float snapThreshold = threshold.snap.inWorld;;
-            Wall createdWall = Wall.CreateWall(start, end, -1f, WALL_HEIGHT, null, 5, snapThreshold, -1);
+            Wall createdWall = Wall.CreateWall(start, end, -1f, WALL_HEIGHT, null, Wall.Option_Default, snapThreshold, -1);
             createState.wall2DReference = WallReference.Create(createdWall);
             WallReference.CreateFullWallViews(createState.wall2DReference, sketcher.wallHolder.transform);
             createState.wall3D.startJoint.Move(createState.wall3D.startPt, true, null, false, snapThreshold);

@@ -36,7 +36,7 @@ public class SetupPropertyAreaValues : IGenerateWalkthrough2D, ICleanWalkthrough
             var components = propertyAreaCanvas.GetComponentsInChildren<Transform>(true);
             foreach (var transform in components)
             {
-                transform.gameObject.layer = (int) UnityLayer.Preview;
+                transform.gameObject.layer = UnityLayer.Preview;
             }
 
             propertyAreaUIHandler = propertyAreaCanvas.AddComponent<MonoPropertyAreaUIHandler>();

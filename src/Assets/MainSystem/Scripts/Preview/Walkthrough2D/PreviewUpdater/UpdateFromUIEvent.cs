@@ -182,7 +182,7 @@ public class UpdateFromUIEvent : IUpdateWalkthrough2D
 
                 highlight.Show();
                 highlight.view.transform.AlignWithParentXZ();
-                highlight.view.layer = (int) UnityLayer.Preview2DOnly;
+                highlight.view.layer = UnityLayer.Preview2DOnly;
             }
         }
     }

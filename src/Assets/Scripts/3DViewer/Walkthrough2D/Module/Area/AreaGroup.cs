@@ -159,9 +159,9 @@ namespace Walkthrough2D.AreaModule
             }
         }
 
-        public bool IsPriorityThan(AreaGroup areaMesh)
+        public bool IsPriorityThan(AreaGroup other)
         {
-            return order < areaMesh.order;
+            return order < other.order;
         }
 
         public LayerGroup layerGroup { get; private set; }
@@ -334,9 +334,9 @@ namespace Walkthrough2D.AreaModule
                 return null;
 
             fill.SetColor("_FGColor", areaType.lineColor);
-            float patternLenthPixel = ScalarConversion.CentimeterToPixels((float)areaType.fillShading.cmSize);
+            float patternLenthPixel = ScalarConversion.CentimeterToPixels(areaType.fillShading.cmSize);
 
-            fill.SetFloat("_Angle", (float)areaType.fillShading.angle.DegToRad());
+            fill.SetFloat("_Angle", areaType.fillShading.angle.DegToRad());
             fill.SetFloat("_ScaleX", Screen.width / patternLenthPixel);
             fill.SetFloat("_ScaleY", Screen.height / patternLenthPixel);
 

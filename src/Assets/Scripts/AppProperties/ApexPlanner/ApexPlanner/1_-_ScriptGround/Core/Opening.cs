@@ -106,7 +106,7 @@ using System;
 		public bool HasBayCeiling => isBay && bay.isOnCeiling;
 		public bool HasBayVerticalExtend => HasBayFloor || HasBayCeiling;
 
-		public bool isOnTopLimit => Mathf.Abs( wall.internalHeight - top) < 0.001f;
+		public bool isOnTopLimit => Mathf.Abs( wall.internalHeight - top) < eps;
 		public Door door { get; private set; }
         public bool isWindow => HasBit(OpeningFlags.IsWindow);
 		public bool isDoor => !isWindow;
@@ -596,7 +596,7 @@ using System;
 					break;
 				}
 
-			if (Utils.AlmostEqual(bottomResult, 0.0f, 0.001f) && !HasBayFloor && hasArchitraves)
+			if (Utils.AlmostEqual(bottomResult, 0.0f, eps) && !HasBayFloor && hasArchitraves)
 				return;
 
             if (HasBayCeiling) {
@@ -1235,9 +1235,9 @@ using System;
                             hideThisWallsOpenings = true;
                     }
 
-                    for (int indOd = 0; indOd < wall.openings.Count; indOd++)
+                    for (int openingIndex = 0; openingIndex < wall.openings.Count; openingIndex++)
                     {
-                        Opening opening = wall.openings[indOd];
+                        Opening opening = wall.openings[openingIndex];
 
                         if (opening.isEmpty) continue;
 
