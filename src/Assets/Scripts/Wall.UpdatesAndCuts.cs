@@ -554,7 +554,7 @@ public partial class Wall : BaseObject, Directable
             {
                 Vector3 pt = new Vector3(0, wallSide.wall.internalHeight, 0);
                 cutPlaneEqn = Utils.CalcPlaneEqn(pt, Vector3.down);
-                Utils.SliceMesh(Utils.GetObjectMesh(obj, false), cutPlaneEqn, obj, cutObj, false, 0.001f);
+                Utils.SliceMesh(Utils.GetObjectMesh(obj, false), cutPlaneEqn, obj, cutObj, false, eps);
                 alreadyCut = true;
             }
         }
@@ -563,7 +563,7 @@ public partial class Wall : BaseObject, Directable
         {
             Vector3 pt = new Vector3(0, cutHeight, 0);
             cutPlaneEqn = Utils.CalcPlaneEqn(pt, Vector3.up);
-            Utils.SliceMesh(Utils.GetObjectMesh(obj, false), cutPlaneEqn, obj, cutObj, alreadyCut, 0.001f);
+            Utils.SliceMesh(Utils.GetObjectMesh(obj, false), cutPlaneEqn, obj, cutObj, alreadyCut, eps);
         }
     }
 
@@ -804,7 +804,7 @@ public partial class Wall : BaseObject, Directable
 
     private GameObject CreateHeightIndicator(Vector3 pt, string ptName)
     {
-        GameObject heightIndicator = GameObject.Instantiate(Resources.Load<GameObject>("Minimap/WallHeightIndicator3DPrefab") as GameObject);
+        GameObject heightIndicator = GameObject.Instantiate(Resources.Load<GameObject>("Minimap/WallHeightIndicator3DPrefab"));
         CameraController cameraController = CameraController.self;
 
         heightIndicator.transform.SetParent(CameraController.self.newCanvas.transform);
@@ -1019,7 +1019,7 @@ public partial class Wall : BaseObject, Directable
 
     // Undo
 
-    public void Write(ApexFormat io, short ioFlags = 2048, bool deep = true, bool includeObjects = true, bool forceDeep = false)
+    public void Write(ApexFormat io, short ioFlags = ApexFormat.isCreating, bool deep = true, bool includeObjects = true, bool forceDeep = false)
     {
         if (startJoint == endJoint)
         {
@@ -1099,7 +1099,7 @@ public partial class Wall : BaseObject, Directable
 
     /** Reads a wall written by Write: creates it in the storey being read (or finds it when changing or deleting),
         then its properties. Its WallVecs, openings and objects follow in its Token.CurrentWall group. */
-    public static GameObject Read(ApexFormat io, short ioFlags = 2048)
+    public static GameObject Read(ApexFormat io, short ioFlags = ApexFormat.isCreating)
     {
         GameObject go = io.ReadObjectHeader(ioFlags, out string readName, out int netId);
         if (Utils.HasBit(ioFlags, ApexFormat.isDeleting))

@@ -166,8 +166,8 @@ public partial class Wall : BaseObject, Directable {
                         endJoint.AddWall(wallVec_);
                         oldSidePt = startJoint.pt;
                     }
-                    float angle = Vector3.Dot(oldSidePt - mergedJointPt, wallVec_.GetNormal(mergedJointPt));
-                    wallVec_.alignmentOffset = currOffset + angle;
+                    float normalOffset = Vector3.Dot(oldSidePt - mergedJointPt, wallVec_.GetNormal(mergedJointPt));
+                    wallVec_.alignmentOffset = currOffset + normalOffset;
                     if (Utils.AlmostZero(wallVec_.alignmentOffset, eps)) wallVec_.alignmentOffset = 0;
                 }
 
@@ -514,17 +514,17 @@ public partial class Wall : BaseObject, Directable {
         return materialRefs[index];
     }
 
-    public void CopyMaterialFrom(MaterialIndex toIndex, Wall fromVec, MaterialIndex fromIndex = MaterialIndex.Default)
+    public void CopyMaterialFrom(MaterialIndex toIndex, Wall fromWall, MaterialIndex fromIndex = MaterialIndex.Default)
     {
         if (fromIndex == MaterialIndex.Default) fromIndex = toIndex;
-        GetMaterialRef(toIndex).Set(fromVec.GetMaterialRef(fromIndex), null);
+        GetMaterialRef(toIndex).Set(fromWall.GetMaterialRef(fromIndex), null);
     }
 
-    public void CopyAllMaterialsFrom(Wall fromVec)
+    public void CopyAllMaterialsFrom(Wall fromWall)
     {
         for (int i = 0; i < materialRefs.Length; i++)
         {
-            CopyMaterialFrom((MaterialIndex)i, fromVec);
+            CopyMaterialFrom((MaterialIndex)i, fromWall);
         }
     }
 

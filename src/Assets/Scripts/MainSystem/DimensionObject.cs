@@ -279,8 +279,7 @@ public class DimensionObject
         }
         else if (state == DimensionState.SELECTED)
         {
-            var bgColor = UIThemeBindExtension.Get_SELECTION_BackgroundNormal();
-            background.color = bgColor;
+            background.color = UIThemeBindExtension.Get_SELECTION_BackgroundNormal();
             _textColor = Color.white;
             SetPadlockVisibility(false);
         }

@@ -312,25 +312,25 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 				}
 
 				// If a number 1,2,3,4 was pressed, change region to add into
-				int activeRegionChanged = -1;
+				int regionIndex = -1;
 				if (Input.GetKeyDown(KeyCode.Alpha1) ||
 					Input.GetKeyDown(KeyCode.Keypad1)) {
-					activeRegionChanged = 0;
+					regionIndex = 0;
 				}
 				if (Input.GetKeyDown(KeyCode.Alpha2) ||
 					Input.GetKeyDown(KeyCode.Keypad2)) {
-					activeRegionChanged = 1;
+					regionIndex = 1;
 				}
 				if (Input.GetKeyDown(KeyCode.Alpha3) ||
 					Input.GetKeyDown(KeyCode.Keypad3)) {
-					activeRegionChanged = 2;
+					regionIndex = 2;
 				}
 				if (Input.GetKeyDown(KeyCode.Alpha4) ||
 					Input.GetKeyDown(KeyCode.Keypad4)) {
-					activeRegionChanged = 3;
+					regionIndex = 3;
 				}
-				if (activeRegionChanged >= 0 && activeRegionChanged < BuildingRegion.regions.Count) {
-					BuildingRegion region = BuildingRegion.regions[activeRegionChanged];
+				if (regionIndex >= 0 && regionIndex < BuildingRegion.regions.Count) {
+					BuildingRegion region = BuildingRegion.regions[regionIndex];
 					// If no selection, select objects in the region
 					if (selectedObj == null) {
 						region.SelectObjects();
@@ -714,14 +714,14 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 			if (!shiftKeyDown) {
 				Wall wall = GetSelectedWall();
 				if (wall != null) {
-					float HigherStep = F11MoveWallDist;
+					float moveDist = F11MoveWallDist;
 					float SidewaysMove = F11MoveWallSideways;
 					if (controlKeyDown) {
-						HigherStep = -HigherStep;
+						moveDist = -moveDist;
 						SidewaysMove = -SidewaysMove;
 					}
 					Vector3 midOnCurrStorey = wall.midpoint;
-					Vector3 ForceMoveTargetOnCurrStorey = midOnCurrStorey + wall.wallVecs[0].GetNormal(midOnCurrStorey) * HigherStep;
+					Vector3 ForceMoveTargetOnCurrStorey = midOnCurrStorey + wall.wallVecs[0].GetNormal(midOnCurrStorey) * moveDist;
 					ForceMoveTargetOnCurrStorey += wall.wallVecs[0].dir * SidewaysMove;
 
 					wall.MoveWall(ForceMoveTargetOnCurrStorey, midOnCurrStorey);

@@ -390,12 +390,12 @@ public static partial class Utils
     public static Vector2 ClosestPointOnLine(Vector2 start, Vector2 end, Vector2 pt)
     {
         Vector2 vec = end - start;
-        float lenSq = vec.magnitude;
-        vec /= lenSq; // normalize
+        float len = vec.magnitude;
+        vec /= len; // normalize
 
         float fwdProj = Vector2.Dot(pt - start, vec);
         if (fwdProj <= 0) return start;
-        if (fwdProj >= lenSq) return end;
+        if (fwdProj >= len) return end;
 
         return start + fwdProj * vec; // on line, starting from line start, projected along line
     }

@@ -80,7 +80,7 @@ public class MovingRoom
 
         apex.saveAndLoadInteriorFlags = true;
 
-        short flattenedThresholdY = 2048;
+        short ioFlags = ApexFormat.isCreating;
 
         // pass 1: gather all walls connected to selected rooms
         ArchRoom room;
@@ -128,12 +128,12 @@ public class MovingRoom
                 }
             }
 
-            wall.Write(apex, flattenedThresholdY, true, false, true);
+            wall.Write(apex, ioFlags, true, false, true);
         }
 
         for (int r = 0; r < rooms.Count; r++)
         {
-            rooms[r].Write(apex, flattenedThresholdY, true);
+            rooms[r].Write(apex, ioFlags, true);
         }
 
         List<ObjectInfo> movedObjects = new List<ObjectInfo>();
@@ -158,7 +158,7 @@ public class MovingRoom
                     apex.WriteGroupStart(Token.CurrentWallSideIndex, null, currentWallSideIndex);
                 }
 
-                prevObj.Write(apex, flattenedThresholdY, true);
+                prevObj.Write(apex, ioFlags, true);
 
                 if (wallSide != null)
                 {
@@ -387,8 +387,7 @@ public class MovingRoom
         widget.SetActive(true);
         widget.transform.localPosition = Vector3.zero;
 
-        int layer = (CameraController.self.is2DMode ? UnityLayer.Sketch : UnityLayer.Architectural);
-        widget.layer = layer;
+        widget.layer = (CameraController.self.is2DMode ? UnityLayer.Sketch : UnityLayer.Architectural);
 
         Mesh mesh = Utils.GetObjectMesh(widget, false);
         if (mesh == null)

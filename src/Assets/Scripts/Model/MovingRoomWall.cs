@@ -167,7 +167,7 @@ public class MovingRoomWall : ICurveUser
 
             if (!doSnap || curve.IsCurved()) continue;
             WallVec facing = wall.wallVecs[0];
-            if (facing.IsCurved() || !Utils.AlmostParallel(facing.dir, dir, 0.001f)) continue;
+            if (facing.IsCurved() || !Utils.AlmostParallel(facing.dir, dir, eps)) continue;
             if (Vector3.Dot(facing.dir, dir) < 0f) facing = facing.otherWay;       // Runs the way this wall does, its room on the same hand.
             float a = Vector3.Dot(facing.startPt, dir), b = Vector3.Dot(facing.endPt, dir);
             if (Mathf.Min(myEnd, Mathf.Max(a, b)) - Mathf.Max(myStart, Mathf.Min(a, b)) <= eps) continue;     // No overlap along the wall.

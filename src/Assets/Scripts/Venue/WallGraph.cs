@@ -116,7 +116,7 @@ public class WallGraph : MonoBehaviour {
 
         foreach (var shape in edgesToCheck) {
             Vector2 pt;
-            if (IsectRays(out pt, Utils.To2D(edgeCutter.startPt), Utils.To2D(lookDir), Utils.To2D(shape.line.startPt), Utils.To2D(shape.GetDirection()), .001f)) {
+            if (IsectRays(out pt, Utils.To2D(edgeCutter.startPt), Utils.To2D(lookDir), Utils.To2D(shape.line.startPt), Utils.To2D(shape.GetDirection()), mmEps)) {
                 var target3DPos = Utils.To3D(pt);
 
                 float lookRatio = Ratio(target3DPos, edgeCutter.startPt, edgeCutter.endPt);
@@ -193,13 +193,13 @@ public class WallGraph : MonoBehaviour {
                 var cachedEdgeLine = edge.line;
                 Vector3 sPt = cachedEdgeLine.startPt;
                 Vector3 ePt = cachedEdgeLine.endPt;
-                Vector3 tmpTCKVctr = cachedEdgeLine.GetNormal(0f) * TMP_THICKNESS;
+                Vector3 thicknessOffset = cachedEdgeLine.GetNormal(0f) * TMP_THICKNESS;
 
-                Vector3 a = sPt + tmpTCKVctr;
-                Vector3 b = ePt + tmpTCKVctr;
+                Vector3 a = sPt + thicknessOffset;
+                Vector3 b = ePt + thicknessOffset;
 
-                Vector3 c = sPt - tmpTCKVctr;
-                Vector3 d = ePt - tmpTCKVctr;
+                Vector3 c = sPt - thicknessOffset;
+                Vector3 d = ePt - thicknessOffset;
 
                 m_CachedLine[0] = LineXZ.Create(a, b);
                 m_CachedLine[1] = LineXZ.Create(b, d);
@@ -214,46 +214,46 @@ public class WallGraph : MonoBehaviour {
     
 
     bool FindMatchingWallLineSide(out Vector3 pt1, out Vector3 pt2, WallLine wall1, WallLine wall2, NodeLineJunction junction) {
-        var edge1pt1 = wall1.lineSide[WallLine.FIRST];
-        var edge1pt2 = wall1.lineSide[WallLine.OPPOSITE];
+        var wall1Side = wall1.lineSide[WallLine.FIRST];
+        var wall1Opposite = wall1.lineSide[WallLine.OPPOSITE];
 
-        var edge2pt1 = wall2.lineSide[WallLine.FIRST];
-        var edge2pt2 = wall2.lineSide[WallLine.OPPOSITE];
+        var wall2Side = wall2.lineSide[WallLine.FIRST];
+        var wall2Opposite = wall2.lineSide[WallLine.OPPOSITE];
 
 
         pt1 = Vector3.zero;
         pt2 = Vector3.zero;
 
-        var edge1lineENDEdge1 = NodeLineJunction.GetClosestEndWithJunction(junction, edge1pt1);
-        var edge1lineENDEdge2 = NodeLineJunction.GetClosestEndWithJunction(junction, edge1pt2);
+        var edge1lineENDEdge1 = NodeLineJunction.GetClosestEndWithJunction(junction, wall1Side);
+        var edge1lineENDEdge2 = NodeLineJunction.GetClosestEndWithJunction(junction, wall1Opposite);
 
-        var edge2lineENDEdge1 = NodeLineJunction.GetClosestEndWithJunction(junction, edge2pt1);
-        var edge2lineENDEdge2 = NodeLineJunction.GetClosestEndWithJunction(junction, edge2pt2);
+        var edge2lineENDEdge1 = NodeLineJunction.GetClosestEndWithJunction(junction, wall2Side);
+        var edge2lineENDEdge2 = NodeLineJunction.GetClosestEndWithJunction(junction, wall2Opposite);
 
         if (edge2lineENDEdge1 == edge2lineENDEdge2) {
             //Doesn't Matter
             return false;
         }
 
-        var A = LineBase.GetPoint(edge1pt1, edge1lineENDEdge1);
-        var AD = LineBase.GetDirection(edge1pt1, edge1lineENDEdge1);
+        var A = LineBase.GetPoint(wall1Side, edge1lineENDEdge1);
+        var AD = LineBase.GetDirection(wall1Side, edge1lineENDEdge1);
 
-        var B = LineBase.GetPoint(edge1pt2, edge1lineENDEdge2);
-        var BD = LineBase.GetDirection(edge1pt2, edge1lineENDEdge2);
+        var B = LineBase.GetPoint(wall1Opposite, edge1lineENDEdge2);
+        var BD = LineBase.GetDirection(wall1Opposite, edge1lineENDEdge2);
 
         if (edge1lineENDEdge1 != edge2lineENDEdge1) {
             // Success
             Debug.Log($"{wall1.edge.name}/{wall2.edge.name}: {edge1lineENDEdge1}/{edge2lineENDEdge1}");
-            pt1 = LineIntersectionPoint(edge1pt1, edge2pt1);
-            pt2 = LineIntersectionPoint(edge1pt2, edge2pt2);
+            pt1 = LineIntersectionPoint(wall1Side, wall2Side);
+            pt2 = LineIntersectionPoint(wall1Opposite, wall2Opposite);
             return true;
         }
 
         if (edge1lineENDEdge1 != edge2lineENDEdge2) {
             // Success
             Debug.Log($"{wall1.edge.name}/{wall2.edge.name}: {edge1lineENDEdge1}/{edge2lineENDEdge2}");
-            pt1 = LineIntersectionPoint(edge1pt1, edge2pt2);
-            pt2 = LineIntersectionPoint(edge1pt2, edge2pt1);
+            pt1 = LineIntersectionPoint(wall1Side, wall2Opposite);
+            pt2 = LineIntersectionPoint(wall1Opposite, wall2Side);
             return true;
         }
 
@@ -400,7 +400,7 @@ public class WallGraph : MonoBehaviour {
     }
 
     static Vector3? GetJunctionPoint(Vector3 a, Vector3 b, out bool isClose) {
-        isClose = Utils.AlmostEqual(a, b, .001f);
+        isClose = Utils.AlmostEqual(a, b, mmEps);
 
         if (!isClose) {
             return null;
@@ -410,8 +410,7 @@ public class WallGraph : MonoBehaviour {
     }
 
     void CreateEdge(Vector3 start, Vector3 end, string name) {
-        var lineObj = EdgeXZLine.Create(start, end, name);
-        edges.Add(lineObj);
+        edges.Add(EdgeXZLine.Create(start, end, name));
     }
 
     void Update() {

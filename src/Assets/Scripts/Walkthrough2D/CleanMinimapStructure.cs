@@ -23,12 +23,10 @@ namespace Walkthrough2D
 			minimapStructure.userHolder = null;
 			minimapStructure.user = null;
 
-			var minimapData = (MinimapStructure)structure;
-
-			minimapData.avatarUsers.Clear();
-			minimapData.objs.Clear();
-			minimapData.followingViews.Clear();
-			minimapData.minimapObjects.Clear();
+			minimapStructure.avatarUsers.Clear();
+			minimapStructure.objs.Clear();
+			minimapStructure.followingViews.Clear();
+			minimapStructure.minimapObjects.Clear();
 		}
 	}
 }

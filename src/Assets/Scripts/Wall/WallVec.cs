@@ -1363,19 +1363,19 @@ public class WallVec : ICurveUser
                             {   // Actually set the thickness.
                                 Utils.LogUpdate("  paraIdx " + paraIdx++ + ", Wall " + vec.ShortName() + ": thickness " + wallThicknesses[which] + " <- " + vec.wall.thickness + ", favourJoint " + (favourJoint == null ? -1 : favourJoint.index));
                                 AnchorSide anchorSide = AnchorSide.Auto;
-                                float doAlign = 0f;
+                                float extraOffset = 0f;
                                 if(anchorIdx < bestAnchors.Count)
                                 {
                                     anchorSide = bestAnchors[anchorIdx];
                                     if(bestDoAlign[anchorIdx])
                                     {
                                         if((anchorSide == AnchorSide.Side0) == (vec.sideIndex == 0))
-                                              doAlign = lastWallVec.GetSideOffset(WhichEnd.End, 0) - vec.GetSideOffset(WhichEnd.Start, 0);
-                                        else  doAlign = lastWallVec.GetSideOffset(WhichEnd.End, 1) - vec.GetSideOffset(WhichEnd.Start, 1);
-                                        if(vec.sideIndex != 0) doAlign = -doAlign;
+                                              extraOffset = lastWallVec.GetSideOffset(WhichEnd.End, 0) - vec.GetSideOffset(WhichEnd.Start, 0);
+                                        else  extraOffset = lastWallVec.GetSideOffset(WhichEnd.End, 1) - vec.GetSideOffset(WhichEnd.Start, 1);
+                                        if(vec.sideIndex != 0) extraOffset = -extraOffset;
                                     }
                                 }
-                                vec.wall.SetThickness(wallThicknesses[which], anchorSide, false, false, favourJoint, true, doAlign);
+                                vec.wall.SetThickness(wallThicknesses[which], anchorSide, false, false, favourJoint, true, extraOffset);
                                 if (--numVecsLeft <= 0) break;     // The rest must wait for another frame.
                             }
                             anchorIdx++;
@@ -3235,7 +3235,7 @@ public class WallVec : ICurveUser
     public string  GetCurveName    () {return Name();}
 
 
-    public void Write(ApexFormat io, short ioFlags = 2048)
+    public void Write(ApexFormat io, short ioFlags = ApexFormat.isCreating)
 	{
         io.WriteToken(Token.WallVec, ioFlags);
         io.WriteByte((byte)sideIndex);
@@ -3253,7 +3253,7 @@ public class WallVec : ICurveUser
         AreaMesh.WriteGroupIDs(io, areaMesh);
     }
 
-    public static WallVec Read(ApexFormat io, short ioFlags = 2048)
+    public static WallVec Read(ApexFormat io, short ioFlags = ApexFormat.isCreating)
     {
         if(io.wall == null) {Utils.LogError("WallVec.Read(): not called within a Token.CurrentWall group"); return null;}
         int index = io.ReadByte();              // WallVec index.

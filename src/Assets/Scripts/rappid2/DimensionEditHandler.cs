@@ -363,7 +363,7 @@ public class DimensionEditHandler : MonoBehaviour, IAllowKeycode
             {
                 this.ApplyValueChange(direction, val);
             }
-            this.autoExpandDirection = (ExpandDirection) direction;
+            this.autoExpandDirection = direction;
             this.Hide();
             foreach(DimensionObject dimObject in DimensionObject.pool.GetAllActiveItems())
             {
@@ -686,9 +686,8 @@ public class DimensionEditHandler : MonoBehaviour, IAllowKeycode
 
     private float GetTextValue(string text)
     {
-        string tempText = text;
         int change = 0;
-        return Utils.ReadFloat(tempText, ref change);
+        return Utils.ReadFloat(text, ref change);
     }
 
     CameraController controller;

@@ -23,12 +23,12 @@ namespace Walkthrough2D
 			GenerateUnhandleOpenings(unhandledOpenings);
 		}
 
-		private void GenerateUnhandleOpenings(List<Opening> allocatedWallList)
+		private void GenerateUnhandleOpenings(List<Opening> openings)
 		{
-			int count = allocatedWallList.Count;
+			int count = openings.Count;
 			for (int i = 0; i < count; i++)
 			{
-				Opening openingToHandle = allocatedWallList[i];
+				Opening openingToHandle = openings[i];
 				if (openingToHandle.GetGameObject() == null)
 				{
 					EmptyOpeningReference emptyReference = null;

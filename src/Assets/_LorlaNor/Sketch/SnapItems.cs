@@ -20,7 +20,7 @@ public class SnapItems {
 	const float snappedWidthScale = 1f;                 // Width multiplier for snapped line
 	public const float gettingCloseFactor = 3f;         // Multiplication factor on snap distance showing the reach of source point in a detection phasis before snapping
 	public const float snapLineReach = 50;              // Scope of research around snapped lines
-	public const float isSnapped = float.MaxValue;      // Quality value given to the best detected snap line (only one of this kind) 
+	public const float snappedQuality = float.MaxValue;      // Quality value given to the best detected snap line (only one of this kind) 
 
 	List<SnapLine> snapLines;
 	List<SnapPoint> snapPoints;
@@ -85,7 +85,7 @@ public class SnapItems {
 		return null;
 	}
 
-	// Return best registered candidate for snapping, and change its quality to isSnapped
+	// Return best registered candidate for snapping, and change its quality to snappedQuality
 	public static SnapLine FindSnapLine() {
 		SnapLine bestSnapLine = null;
 		float bestQuality = 0;
@@ -117,9 +117,9 @@ public class SnapItems {
 				ind--;
 
 				line.tickIndex = ind;
-				float distBefore = isSnapped;
+				float distBefore = snappedQuality;
 				if (ind >= 1) distBefore = Vector3.Dot(line.points[ind] - line.points[ind - 1], line.dir);
-				float distAfter = isSnapped;
+				float distAfter = snappedQuality;
 				if (ind < line.points.Count - 2) distAfter = Vector3.Dot(line.points[ind + 2] - line.points[ind + 1], line.dir);
 
 				line.tickDist = distBefore;
@@ -131,7 +131,7 @@ public class SnapItems {
 			return null;
 
 		// Will be the only line able to say yes
-		bestSnapLine.quality = isSnapped;
+		bestSnapLine.quality = snappedQuality;
 
 		return bestSnapLine;
 	}
@@ -181,7 +181,7 @@ public class SnapItems {
 		if (ind < 0)
 			return false;
 
-		self.snapLines[ind].quality = isSnapped;
+		self.snapLines[ind].quality = snappedQuality;
 		return true;
 	}
 
@@ -206,7 +206,7 @@ public class SnapItems {
 		if (CameraController.self.showWallJoints) {
 			for (int il = 0; il < snapLines.Count; il++) {
 				float quality = snapLines[il].quality;
-				string desc = quality == isSnapped ? "Snap" : quality.ToString();
+				string desc = quality == snappedQuality ? "Snap" : quality.ToString();
 				Utils.DebugDrawText(snapLines[il].pt, desc);
 			}
 		}

@@ -15,7 +15,7 @@ public class SnapLine {
 	public float quality;
 	public List<Vector3> points;       // tick points along the line, or null
 	public int tickIndex = -1;         // index of the last tick point before pt (see SnapItems.FindSnapLine)
-	public float tickDist = SnapItems.isSnapped; // spacing to repeat after points[tickIndex] (>0), or before points[tickIndex+1] (<0)
+	public float tickDist = SnapItems.snappedQuality; // spacing to repeat after points[tickIndex] (>0), or before points[tickIndex+1] (<0)
 
 	public SnapLine(SnapLineType type, Vector3 pt, Vector3 dir, float quality, bool addTicks, Vector3 tickPt) {
 		this.type = type;
@@ -46,7 +46,7 @@ public class SnapLine {
 
 	// Moves pt to the next tick at equal spacing, if the source point is within snapDist of it
 	public void SnapToTick(Vector3 origPt, float snapDist) {
-		if (points == null || tickIndex < 0 || tickDist == SnapItems.isSnapped || tickDist == -SnapItems.isSnapped)
+		if (points == null || tickIndex < 0 || tickDist == SnapItems.snappedQuality || tickDist == -SnapItems.snappedQuality)
 			return;
 
 		int baseIndex = tickDist > 0 ? tickIndex : tickIndex + 1;
@@ -61,7 +61,7 @@ public class SnapLine {
 	}
 
 	internal void Draw(LinePool linePool, int layer, float refWidth, float width, Storey storey) {
-		bool snapped = quality == SnapItems.isSnapped;
+		bool snapped = quality == SnapItems.snappedQuality;
 		float y = (storey != null ? storey.GetElevation() : pt.y) + SnapItems.yOffset;
 
 		Vector3 from, to;

@@ -358,14 +358,12 @@ public class ScenePhotoReader
 
     private void CreateSuccessResult(PhotoNode[] photoResults)
     {
-        var result = new SceneRoomPhotoResult()
+        cachedSuccessResult = new SceneRoomPhotoResult()
         {
             photoNode = photoResults,
             resultString = "success",
             resultCode = CODE200
         };
-            
-        cachedSuccessResult = result; 
     }
     
     private struct PhotoDownloadableData

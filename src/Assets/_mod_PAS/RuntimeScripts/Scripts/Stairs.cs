@@ -238,13 +238,13 @@ public class Stairs : BaseObject, ISpecialSelectionObject, ISnappableDynamicObje
 		for( int i = 0; i < (int)MaterialIndex.Count; i++ ) ApplyMaterial( (MaterialIndex)i );
 	}
 
-	public void CopyMaterialFrom( Stairs.MaterialIndex toIndex, Stairs fromVec, Stairs.MaterialIndex fromIndex = MaterialIndex.Default ) {
+	public void CopyMaterialFrom( Stairs.MaterialIndex toIndex, Stairs fromStairs, Stairs.MaterialIndex fromIndex = MaterialIndex.Default ) {
 		if( fromIndex == MaterialIndex.Default ) fromIndex = toIndex;
-		GetMaterialRef( toIndex ).Set( fromVec.GetMaterialRef(fromIndex), GetObject(toIndex) );
+		GetMaterialRef( toIndex ).Set( fromStairs.GetMaterialRef(fromIndex), GetObject(toIndex) );
 	}
 
-	public void CopyAllMaterialsFrom( Stairs fromVec ) {
-		for( int i = 0; i < materialRefs.Length; i++ ) CopyMaterialFrom( (MaterialIndex)i, fromVec );
+	public void CopyAllMaterialsFrom( Stairs fromStairs ) {
+		for( int i = 0; i < materialRefs.Length; i++ ) CopyMaterialFrom( (MaterialIndex)i, fromStairs );
 	}
 
 	public void SetMaterial( Stairs.MaterialIndex materialIndex, MaterialVariant matVariant, bool applyToAllSnappedStairs = true ) {
@@ -2056,7 +2056,7 @@ public class Stairs : BaseObject, ISpecialSelectionObject, ISnappableDynamicObje
 		} else {
 			// Find closest object in plan that has stairs
 			ObjectInfo thisObjInfo = GetObjectInfo();
-			int storey = GetStorey().index;
+			int storeyIndex = GetStorey().index;
 			int minStoreyDist = int.MaxValue;
 			float minDist = float.MaxValue;
 			Stairs closestStairs = null;
@@ -2066,7 +2066,7 @@ public class Stairs : BaseObject, ISpecialSelectionObject, ISnappableDynamicObje
 				Stairs myStairs = objInfo.GetStairs();
 				if( myStairs == null || myStairs == this ) continue;
 
-				int storeyDist = myStairs.GetStorey().index - storey;
+				int storeyDist = myStairs.GetStorey().index - storeyIndex;
 				if( storeyDist < 0 ) storeyDist = -storeyDist;
 				Vector3 vec = objInfo.transform.position - thisObjInfo.transform.position;
 				vec.y = 0;
@@ -2267,8 +2267,7 @@ public class Stairs : BaseObject, ISpecialSelectionObject, ISnappableDynamicObje
 	public void Highlight (SelectElementViewHandler viewHandler, bool flag)
 	{
 		Color c = (GetObjectInfo () != null && GetObjectInfo().snappedWall) ? CameraController.self.highlightSnapColor : CameraController.self.highlightColor;
-		var shaderHighlight = new ShaderHighlight(gameObject, flag, c, true);
-		shaderHighlight.Execute();
+		new ShaderHighlight(gameObject, flag, c, true).Execute();
 	}
 	#endregion
 

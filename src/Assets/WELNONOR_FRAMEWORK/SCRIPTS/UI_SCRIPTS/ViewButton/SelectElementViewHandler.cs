@@ -361,7 +361,7 @@ using CalvoNex;
 		UserPreference userPref = MainSystem.userPrefs;
 		List<AccordionUI.SectionViewData> sectionViewDataList = new List<AccordionUI.SectionViewData>();
 
-		List<string> roomNames = SelectRoomTypeDelegatesHandler.recentRoomNameList != null ? SelectRoomTypeDelegatesHandler.recentRoomNameList : null;
+		List<string> roomNames = SelectRoomTypeDelegatesHandler.recentRoomNameList;
 		float height = GetApproximateTargetHeight (roomNames);
 		sectionViewDataList.Add(new AccordionUI.SectionViewData("Recent", height ));
 		foreach (RoomType roomType in userPref.roomTypes)

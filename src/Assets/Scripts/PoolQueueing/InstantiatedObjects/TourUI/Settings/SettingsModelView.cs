@@ -48,8 +48,7 @@ public class SettingsModelView : MonoBehaviour
 
     public ViewInstance GetViewInstance(string instanceName)
     {
-        var instance = instances[instanceName];
-        return instance == null ? null : instance; 
+        return instances[instanceName];
     }
 
     private void Awake()

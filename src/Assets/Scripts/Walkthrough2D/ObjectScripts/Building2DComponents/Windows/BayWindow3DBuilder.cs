@@ -163,10 +163,10 @@ public class BayWindow3DBuilder : Window3DBuilder
         isOnFloor = _isOnFloor;
         isOnCeiling = _isOnCeiling;
 
-        float quarter = wall.internalHeight/2f;
-        float eigth = quarter / 2f;
-        float farBottom = quarter - eigth;
-        float farTop = quarter + eigth;
+        float halfHeight = wall.internalHeight/2f;
+        float quarterHeight = halfHeight / 2f;
+        float farBottom = halfHeight - quarterHeight;
+        float farTop = halfHeight + quarterHeight;
         opening.top = isOnCeiling ? wall.internalHeight : farTop;
         opening.bottom = isOnFloor ? 0 : farBottom;
         opening.wall.NeedUpdate();
@@ -188,11 +188,11 @@ public class BayWindow3DBuilder : Window3DBuilder
         }
         whichWallSide = prefferedSide;
 
-        WallVec wallSide = wall.wallVecs[prefferedSide];
+        WallVec wallVec = wall.wallVecs[prefferedSide];
 
         Vector3 median = (opening.GetWorldStartPt() + opening.GetWorldEndPt()) / 2f;
 
-        normal = wallSide.GetNormal(median);
+        normal = wallVec.GetNormal(median);
         directionalOffset = normal;
 
         ComputeSections();
@@ -284,8 +284,7 @@ public class BayWindow3DBuilder : Window3DBuilder
         }
 
         area.normal = direction;
-        LineXZ lineXZ = LineXZ.Create(line.startPt, line.endPt);
-        area.internalSide = lineXZ;
+        area.internalSide = LineXZ.Create(line.startPt, line.endPt);
         area.noWallInternalSide = LineXZ.Create(line.startPt, line.endPt);
     }
 
@@ -306,9 +305,9 @@ public class BayWindow3DBuilder : Window3DBuilder
         AddSubPanels(midSection.line, centralPoint);
         AddSubPanels(endSection.line, centralPoint);
 
-        int countMinusOne = subPanelCount;
-        var externalConstraints = new Vector3[countMinusOne - 1];
-        var midConstraints = new Vector3[countMinusOne - 1];
+        int panelCount = subPanelCount;
+        var externalConstraints = new Vector3[panelCount - 1];
+        var midConstraints = new Vector3[panelCount - 1];
 
         float wallThickness = wall.thickness;
         float halfThickness = wallThickness / 2f;
@@ -324,12 +323,12 @@ public class BayWindow3DBuilder : Window3DBuilder
 
         var buildingWall = LineXZ.Create(new Vector3(0, 0, externalZOffset), new Vector3(wall.Length(), 0, externalZOffset));
       
-        for (int i = 0; i < countMinusOne; i++)
+        for (int i = 0; i < panelCount; i++)
         {
             var subPanel = _areaPanel[i];
 
             int j = i + 1;
-            bool hasNext = j < countMinusOne;
+            bool hasNext = j < panelCount;
             bool hasPrevious = i - 1 >= 0;
 
             Vector3 direction = subPanel.normal;
@@ -375,7 +374,7 @@ public class BayWindow3DBuilder : Window3DBuilder
                 subPanel.midSide.startPt = GetStoreySpaceOverlap(wall, buildingWall, parametricMid);
                 subPanel.noWallInternalSide.startPt = GetStoreySpaceOverlap(wall, buildingWall, parametricInternal);
             }
-            else if (i == countMinusOne - 1)
+            else if (i == panelCount - 1)
             {
                 subPanel.externalSide.endPt = GetStoreySpaceOverlap(wall, buildingWall, parametricExterior);
                 subPanel.midSide.endPt = GetStoreySpaceOverlap(wall, buildingWall, parametricMid);

@@ -163,7 +163,7 @@ public class SelectRoomTypeDelegatesHandler {
 
 		for (int i = length - 1; i >= 0; --i)
 		{
-			bool willRemove = false;
+			bool isInProfile = false;
 			string roomName = _recentRoomNameList[i];
 			int index;
 			for(int r = 0; r < userPrefs.roomTypes.Length; ++r)
@@ -173,13 +173,13 @@ public class SelectRoomTypeDelegatesHandler {
 				{
 					if(roomProfileNaem.Equals(roomName))
 					{
-						willRemove = true;
+						isInProfile = true;
 					}
 				}
 			}
 
 			//CHECK IF THE ROOMNAME DOESNT EXIST JSON THEN REMOVE
-			if(!willRemove)
+			if(!isInProfile)
 			{
 				index = _recentRoomNameList.IndexOf( roomName );
 				_recentRoomNameList.RemoveAt(index);
