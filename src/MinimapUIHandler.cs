@@ -135,11 +135,11 @@ public class MinimapUIHandler : MonoBehaviour
         for (int i = 0; i < contentArea.childCount; i++)
         {
             var child = contentArea.GetChild(i);
-            var hook = child.GetComponent<APEXToggle>();
-            if (hook != null && hook.name == floorName)
+            var toggle = child.GetComponent<APEXToggle>();
+            if (toggle != null && toggle.name == floorName)
             {
-                selectedFloorName = hook.name;
-                hook.isOn = true;
+                selectedFloorName = toggle.name;
+                toggle.isOn = true;
                 break;
             }
         }

@@ -28,8 +28,8 @@ public sealed class OpeningCreateData
 
     public static OpeningCreateData CreateWindow(string path)
     {
-        var doorID = OpeningHandler.GetWindowIDFromPath(path);
-        var type = ArchWindowTypes.basicWindows.GetType(doorID);
+        var windowID = OpeningHandler.GetWindowIDFromPath(path);
+        var type = ArchWindowTypes.basicWindows.GetType(windowID);
         if (type == null) return null;
         return CreateWindow(type);
     }
@@ -179,7 +179,7 @@ public class OpeningHandler : MonoBehaviour
 
     public static Rect GetBorderedWallside(WallSide side)
     {
-        var GetBorderedWallside = new Rect();
+        var bounds = new Rect();
 
         var wall = side.wall;
         //the borders of wallside
@@ -189,17 +189,17 @@ public class OpeningHandler : MonoBehaviour
         //The axes of parametric space has the same direction as angle of wall in space. We want to keep negatives when offseting from 'left' border to right border
         if (x1 > x2) Utils.Swap(ref x1, ref x2);
 
-        GetBorderedWallside.xMin = x1;
-        GetBorderedWallside.xMax = x2;
+        bounds.xMin = x1;
+        bounds.xMax = x2;
 
         //ceiling will always be higher than floor. 
         var height = Mathf.Max(side.endCeilingHeight, side.startCeilingHeight);
         height -= side.GetCorniceHeight();
 
-        GetBorderedWallside.yMax = height;
-        GetBorderedWallside.yMin = side.GetSkirtingHeight();
+        bounds.yMax = height;
+        bounds.yMin = side.GetSkirtingHeight();
 
-        return GetBorderedWallside;
+        return bounds;
     }
 
     public static void SetOpeningPlacement(Opening opening, OpeningCreateData openingCreateData, float centerDistX,

@@ -433,13 +433,13 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 
 	public void PostProcessWallMove(Vector3 newPt, Vector3 oldPt)
 	{
-		bool bothAxisAligned = false;
+		bool isDiagonal = false;
 		float posChange;
 		int startMovedWallIndex = movedWalls.IndexOf(this);
 		if (!Utils.AlmostZero(wallVecs[0].dir.x) && !Utils.AlmostZero(wallVecs[0].dir.z))
-			bothAxisAligned = true;
+			isDiagonal = true;
 
-		if (startMovedWallIndex >= 0 && openings.Count > 0 && !bothAxisAligned)
+		if (startMovedWallIndex >= 0 && openings.Count > 0 && !isDiagonal)
 		{
 			float thisStartDot = Vector3.Dot(offsetStartPt, wallVecs[0].dir);
 			posChange = movedWallStartDots[startMovedWallIndex] - thisStartDot;
@@ -914,12 +914,12 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 		// each opening will start at wallStart and end at wall end - openingWidth
 		// then we add the passing time between them, this passing time is - numberOfOpenings
 
-		float totalPassingTime = (maxEnd - minStart);
+		float totalGap = (maxEnd - minStart);
 		for (int i = 0; i < openings.Count; i++)
 		{
-			totalPassingTime -= openings[i].ArcWidth();
+			totalGap -= openings[i].ArcWidth();
 		}
-		float gap = totalPassingTime / (openings.Count + 1);
+		float gap = totalGap / (openings.Count + 1);
 		if (gap < 0)
 			gap = 0;
 		float nextLeft = minStart + gap;
@@ -1257,8 +1257,8 @@ public partial class Wall : BaseObject, Walkthrough2D.Sketch.Directable
 			{
 				if (whichSide < 0) // we are including the end points
 				{
-					Vector3 oppOther = side.GetPtWithHeight(side.end, WhichEnd.End, withWallHeight, withCeilingHeight);
-					temp.Add(oppOther);
+					Vector3 sideEnd = side.GetPtWithHeight(side.end, WhichEnd.End, withWallHeight, withCeilingHeight);
+					temp.Add(sideEnd);
 				}
 				WallJoint joint = side.GetJoint(WhichEnd.End);
 				if (joint != null && joint.GetNumWallVecs() > 2)

@@ -273,16 +273,16 @@ public class Beam : BaseObject, ISpecialSelectionObject, ISelectionObject, ISnap
 
         var heightOfProfile = GetDimensions().y;
         var halfH = heightOfProfile / 2.0f;
-        var zero = -halfH;
+        var bottom = -halfH;
         outline[0] = endPt;
         outline[1] = endPt;
-        outline[0].y = zero;
+        outline[0].y = bottom;
         outline[1].y = halfH;
 
         outline[2] = startPt;
         outline[3] = startPt;
         outline[2].y = halfH;
-        outline[3].y = zero;
+        outline[3].y = bottom;
         
         var lDir = endPt - startPt;
         var length = lDir.magnitude;
@@ -290,8 +290,8 @@ public class Beam : BaseObject, ISpecialSelectionObject, ISelectionObject, ISnap
         var normal = new Vector3(-lDir.z, 0, lDir.x);
 
         outUVs[0] = SidePointToUV(0, 0);
-        outUVs[1] = SidePointToUV(0, halfH - zero);
-        outUVs[2] = SidePointToUV(length, halfH - zero);
+        outUVs[1] = SidePointToUV(0, halfH - bottom);
+        outUVs[2] = SidePointToUV(length, halfH - bottom);
         outUVs[3] = SidePointToUV(length, 0);
 
         Utils.AddConvexPolygon(allVerts, allNorms, allUVs, allTris, outline, normal, outUVs);
@@ -508,14 +508,14 @@ public class Beam : BaseObject, ISpecialSelectionObject, ISelectionObject, ISnap
         }
         var baseInfo = GetObjectInfo();
         int myStorey = CameraController.self.GetStorey(baseInfo.gameObject).index;
-        int maxStoreyDist = int.MaxValue;
-        float maxPositionDist = float.MaxValue;
+        int minStoreyDist = int.MaxValue;
+        float minPositionDist = float.MaxValue;
         Beam bestBeam = null;
         ObjectInfo objInfo = null;
         while((objInfo = CameraController.self.ForEachObject(objInfo)) != null)
         {
-            var wall = objInfo.GetBeam();
-            if (wall == null || (wall == this))
+            var beam = objInfo.GetBeam();
+            if (beam == null || (beam == this))
                 continue;
             int checkStorey = CameraController.self.GetStorey(objInfo.gameObject).index - myStorey;
             if (checkStorey < 0)
@@ -524,12 +524,12 @@ public class Beam : BaseObject, ISpecialSelectionObject, ISelectionObject, ISnap
             pos.y = 0.0f;
             float checkPosDist = pos.magnitude;
             if(bestBeam == null ||
-                (checkStorey < maxStoreyDist) ||
-                ((checkStorey == maxStoreyDist) && (checkPosDist < maxPositionDist)))
+                (checkStorey < minStoreyDist) ||
+                ((checkStorey == minStoreyDist) && (checkPosDist < minPositionDist)))
             {
-                maxStoreyDist = checkStorey;
-                maxPositionDist = checkPosDist;
-                bestBeam = wall;
+                minStoreyDist = checkStorey;
+                minPositionDist = checkPosDist;
+                bestBeam = beam;
             }
         }
         if (bestBeam != null)

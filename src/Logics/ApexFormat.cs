@@ -991,7 +991,7 @@ public class ApexFormat : ApexStreamer {
 
             while (!IsEndOfStream()) {
                 Token token = (Token)ReadToken(out short flags);    // scan until found Token
-                if ((int)token <= 101) {
+                if (token <= Token.Undefined) {
                     break;
                 }
                 if (readType == ReadType.Undo) {

@@ -392,11 +392,11 @@ public class ArchRoom : BaseObject, IDampnessHandler {
             QueuedPopupViews.CloseAll();
         };
         parameters.btn2Method = () => {
-            GetOtherLabels(newScalse, originalScale);
+            ApplyScaleToOtherLabels(newScalse, originalScale);
             QueuedPopupViews.CloseAll();
         };
         parameters.btn3Method = () => {
-            GetOtherLabels(newScalse, 0f);
+            ApplyScaleToOtherLabels(newScalse, 0f);
             QueuedPopupViews.CloseAll();
         };
         parameters.btnCloseMethod = () => {
@@ -406,7 +406,7 @@ public class ArchRoom : BaseObject, IDampnessHandler {
         PopupUtility.Show(parameters, false);
     }
 
-    public void GetOtherLabels(float newScalse, float originalScale = 0f) {
+    public void ApplyScaleToOtherLabels(float newScalse, float originalScale = 0f) {
         ArchRoom room = null;
         while ((room = CameraController.self.ForEachRoom(room, false)) != null) {
             if (originalScale != 0f && room.roomLabelScale == originalScale) {
@@ -2174,7 +2174,7 @@ public class ArchRoom : BaseObject, IDampnessHandler {
             Vector3[] ceilingHole = null;
             Utils.debugHoleIndex = 0;
             CameraController _cc = CameraController.self;
-            List<SnapShape> citizens = new List<SnapShape>();
+            List<SnapShape> connectedShapes = new List<SnapShape>();
 
             for (ObjectInfo objInfo = storeyBelow.firstObject; objInfo != null; objInfo = objInfo.nextInStorey) {
                 GameObject holeObj = objInfo.gameObject;
@@ -2183,16 +2183,16 @@ public class ArchRoom : BaseObject, IDampnessHandler {
                     continue;
                 }
                 SnapShape snap = stairs.GetSnapShape();
-                if (snap == null || citizens.Contains(snap)) {
+                if (snap == null || connectedShapes.Contains(snap)) {
                     continue;
                 }
 
-                int oldIndex = citizens.Count;
-                snap.GetAllConnected(citizens);
+                int oldIndex = connectedShapes.Count;
+                snap.GetAllConnected(connectedShapes);
                 
                 // Only dealing with the connected stairs - new ones
-                for (int j = oldIndex; j < citizens.Count; j++) {
-                    stairs = citizens[j].GetStairs();
+                for (int j = oldIndex; j < connectedShapes.Count; j++) {
+                    stairs = connectedShapes[j].GetStairs();
                     if (stairs == null) { continue; }
                     holeObj = stairs.gameObject;
                     ceilingHole = storeyBelow.GetCeilingHoleForStairs(holeObj, roomHeight);
@@ -3816,7 +3816,7 @@ public class ArchRoom : BaseObject, IDampnessHandler {
         }
     }
 
-    public void Write(ApexFormat io, short ioFlags = 2048, bool deep = true) {
+    public void Write(ApexFormat io, short ioFlags = ApexFormat.isCreating, bool deep = true) {
         if (!isInterior) {
             return;
         }
@@ -3867,15 +3867,15 @@ public class ArchRoom : BaseObject, IDampnessHandler {
         }
     }
 
-    public static GameObject Read(ApexFormat io, short ioFlags = 2048) {
+    public static GameObject Read(ApexFormat io, short ioFlags = ApexFormat.isCreating) {
         WallJoint.UpdateAll();
         WallVec.CheckChangedConnections();
-        ioFlags = (short)Utils.ClearBits(ioFlags, 3072);
-        ioFlags = (short)Utils.SetBits(ioFlags, 2048);
+        ioFlags = (short)Utils.ClearBits(ioFlags, ApexFormat.creationMask);
+        ioFlags = (short)Utils.SetBits(ioFlags, ApexFormat.isCreating);
         string readName;
         int netId;
         io.ReadObjectHeader(ioFlags, out readName, out netId);
-        if (Utils.HasBit(ioFlags, 1024)) {
+        if (Utils.HasBit(ioFlags, ApexFormat.isDeleting)) {
             io.skipNextGroup = true;
         }
         GameObject wallObj;

@@ -150,7 +150,7 @@ namespace Walkthrough2D {
 
                 this.Destroy();
 
-                Vector3 pt0, pt1, radius, tmpPt;
+                Vector3 pt0, pt1, arcTop, tmpPt;
 
                 float offset = 0.3f;
 
@@ -168,13 +168,13 @@ namespace Walkthrough2D {
                 Vector3 dirp90 = Utils.CounterClock90(dir);
 
                 var middle = (start + end) / 2.0f;
-                radius = middle + dirp90 * arcHeight;
+                arcTop = middle + dirp90 * arcHeight;
 
                 List<Vector3> pts = new List<Vector3>();
-                pts.Add(radius);
+                pts.Add(arcTop);
 
-                float xx = (wall.Length() / 2) * 1.2f;
-                pt0 = radius + (dir * xx);
+                float offsetAlongWall = (wall.Length() / 2) * 1.2f;
+                pt0 = arcTop + (dir * offsetAlongWall);
                 pt1 = pt0 + dir * offset;
                 pts.Add(pt1);
                 pt1 = pt0 + dirp90 * offset;
@@ -185,7 +185,7 @@ namespace Walkthrough2D {
                 // Create the sagitta measurment
                 var meas = new CurveMeasurable(this, wallside, true);
                 var md = new DimensionMetaData();
-                md.Initialize(pt0, middle, radius, in_angle + 90, meas, camera, DimensionState.NORMAL);
+                md.Initialize(pt0, middle, arcTop, in_angle + 90, meas, camera, DimensionState.NORMAL);
                 var dimOb = DimensionObject.Create(md, sketcher.dimensionHolder.transform);
                 dimOb.SetScale(sketcher.camera.unityCamera.orthographicSize / DimensionObject.DIMENSION_SIZE_SCALE_OFFSET);
                 dimensionObjects.Add(dimOb);

@@ -35,8 +35,7 @@ public class DrawModeIndicator : MonoBehaviour
 
     public static DrawModeIndicator CreateInstance()
     {
-        DrawModeIndicator view = Instantiate(Resources.Load<GameObject>(RES_PATH)).GetComponentInChildren<DrawModeIndicator>();
-        return view;
+        return Instantiate(Resources.Load<GameObject>(RES_PATH)).GetComponentInChildren<DrawModeIndicator>();
     }
 
     #endregion

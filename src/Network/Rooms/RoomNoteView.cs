@@ -142,25 +142,25 @@ public class RoomNoteView : MonoBehaviour
 
         apexInputField.gameObject.layer = UnityLayer.SketchDeselectExempted;
         apexInputField.gameObject.SetActive(true);
-        var ipText = apexInputField.inputField;
+        var input = apexInputField.inputField;
 
-        ipText.characterLimit = 30;
+        input.characterLimit = 30;
 
         if (multiLine)
         {
-            ipText.lineType = InputField.LineType.MultiLineNewline;
+            input.lineType = InputField.LineType.MultiLineNewline;
         }
         else
         {
-            ipText.lineType = InputField.LineType.SingleLine;
+            input.lineType = InputField.LineType.SingleLine;
         }
 
-        var iat = ipText.textComponent;
+        var inputText = input.textComponent;
 
-        iat.horizontalOverflow = HorizontalWrapMode.Wrap;
-        iat.alignment = TextAnchor.MiddleCenter;
+        inputText.horizontalOverflow = HorizontalWrapMode.Wrap;
+        inputText.alignment = TextAnchor.MiddleCenter;
 
-        ApplyTextTheme.ApplyArialH1(iat, false);
+        ApplyTextTheme.ApplyArialH1(inputText, false);
 
         ApplyButtonTheme.ApplyInputFieldColor(apexInputField.GetComponent<EInputField>());
         apexInputField.ActivateInputField();
@@ -201,18 +201,18 @@ public class RoomNoteView : MonoBehaviour
     {
         var selectInp = apexInputField;
         var rt = selectInp.transform as RectTransform;
-        var iat = selectInp.inputField.textComponent;
+        var inputText = selectInp.inputField.textComponent;
 
-        string ipText = iat.text;
+        string text = inputText.text;
         TextGenerator generator = new TextGenerator();
-        var settings = iat.GetGenerationSettings(new Vector2(float.MaxValue, float.MaxValue));
+        var settings = inputText.GetGenerationSettings(new Vector2(float.MaxValue, float.MaxValue));
         settings.generateOutOfBounds = true;
 
-        float iW = generator.GetPreferredWidth(ipText, settings);
-        float width = Mathf.Max(iat.preferredWidth, iW) + 50;
+        float iW = generator.GetPreferredWidth(text, settings);
+        float width = Mathf.Max(inputText.preferredWidth, iW) + 50;
 
-        float height = (float)(iat.fontSize) * (float)(NumLines()) * 1.24f + 13.0f;
-        height = Mathf.Max(iat.preferredHeight, height);
+        float height = (float)(inputText.fontSize) * (float)(NumLines()) * 1.24f + 13.0f;
+        height = Mathf.Max(inputText.preferredHeight, height);
         
         rt.sizeDelta = new Vector2(width, height);
     }

@@ -75,10 +75,10 @@ public class POUIHandler : MonoBehaviour
         }
 
         // Add door menu item on the tab list
-        AddTabItem("Doors", "!res-doors/", POType.DOOR);
+        AddTabItem("Doors", OpeningHandler.DOOR_FOLDER_PATH, POType.DOOR);
 
         // Add window menu item on the tab list
-        AddTabItem("Windows", "!res-windows/", POType.WINDOW);
+        AddTabItem("Windows", OpeningHandler.WINDOW_FOLDER_PATH, POType.WINDOW);
 
         // Add tool menu item on the tab list
         AddTabItem("Tools", DampnessData.TOOLS_FOLDER_PATH, POType.TOOLS);
@@ -334,7 +334,7 @@ public class POUIHandler : MonoBehaviour
             var assets = bundle.LoadAllAssets<Texture2D>();
             foreach (var asset in assets)
             {
-                var textureObj = asset as Texture2D;
+                var textureObj = asset;
                 if (textureObj != null)
                 {
                     var icon = CreateIcon(textureObj.name, textureObj);

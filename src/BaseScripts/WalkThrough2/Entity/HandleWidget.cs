@@ -36,29 +36,29 @@ namespace Walkthrough2D.Sketch {
 			return holder;
 		}
 
-		public static HandleWidget Create (WidgetType prefab)
+		public static HandleWidget Create (WidgetType type)
 		{
 			BaseEntity entity = BaseEntity.Create ();
 
 			HandleWidget widget = entity.AddComponent<HandleWidget>();
 
 			//Load the prefabs based on designated type
-			widget.go = CreateWidget (widgetPrefabPath [(int)prefab]);
+			widget.go = CreateWidget (widgetPrefabPath [(int)type]);
 			widget.renderer = widget.go.GetComponentInChildren<SpriteRenderer> ();
 			widget.collider = widget.go.GetComponentInChildren<BoxCollider> ();
 
 			widget.SetWidgetColor(UIThemeBindExtension.Get_SELECTION_BackgroundNormal());
 
-			widget.type = prefab;
+			widget.type = type;
 
 			entity.core.SetCore (widget.go.gameObject);
 			return widget;
 		}
 
 		//Loads the prefabs from given path
-		private static GameObject CreateWidget(string prefab)
+		private static GameObject CreateWidget(string path)
 		{
-			return GameObject.Instantiate(Resources.Load<GameObject>(prefab));
+			return GameObject.Instantiate(Resources.Load<GameObject>(path));
 		}
 
 		public void SetWidgetColor(Color color)

@@ -141,8 +141,7 @@ public class Door : EmptyOpening
         var dir = GetDoorDirection();
         dir *= (swingLeft ? 1.0f : -1.0f);
 
-        var right = Vector3.Cross(Vector3.up, dir);
-        return right;
+        return Vector3.Cross(Vector3.up, dir);
     }
 
     public int GetSwingSide()
@@ -777,8 +776,7 @@ public class Door : EmptyOpening
             return null;
         }
 
-        var geomObj = geomTransform.GetChild(0).gameObject;
-        return geomObj;
+        return geomTransform.GetChild(0).gameObject;
     }
 
     public bool IsPanelGeom(GameObject obj)
@@ -1339,7 +1337,7 @@ public class Door : EmptyOpening
        SceneTrackers.DestroyDoor(this);
     }
 
-    public void Write(ApexFormat io, short flags = 2048)
+    public void Write(ApexFormat io, short flags = ApexFormat.isCreating)
     {   
         if (opening == null)
         {
@@ -1358,16 +1356,16 @@ public class Door : EmptyOpening
         io.WriteString(geomPrefabPath);
     }
 
-    public static GameObject Read(ApexFormat io, short flags = 2048)
+    public static GameObject Read(ApexFormat io, short flags = ApexFormat.isCreating)
     {
-        if (flags.HasBit(2048) && io.wall == null)
+        if (flags.HasBit(ApexFormat.isCreating) && io.wall == null)
         {
             Utils.LogError("Door.Read(): not called within a Token.CurrentWall group");
         }
 
         var gameObject = io.ReadObjectHeader( flags, out var name, out var netId );
 
-        if (flags.HasBit(2048) && io.wall != null)
+        if (flags.HasBit(ApexFormat.isCreating) && io.wall != null)
         {
             var parent = io.wall.transform;
             gameObject = Multiplayer.Instantiate(ReadIFC.self.doorRootPrefab, name, parent);

@@ -86,7 +86,7 @@ public class EmptyOpening : BaseObject
         }
     }
 
-    public void Write(ApexFormat io, short flags = 2048)
+    public void Write(ApexFormat io, short flags = ApexFormat.isCreating)
     {
         if (opening == null)
         {
@@ -97,16 +97,16 @@ public class EmptyOpening : BaseObject
         opening.Write(io);
     }
 
-    public static GameObject Read(ApexFormat io, short flags = 2048)
+    public static GameObject Read(ApexFormat io, short flags = ApexFormat.isCreating)
     {
-        if (flags.HasBit(2048) && io.wall == null)
+        if (flags.HasBit(ApexFormat.isCreating) && io.wall == null)
         {
             Utils.LogError("EmptyOpening.Read(): not called within a Token.CurrentWall group");
         }
 
         var gameObject = io.ReadObjectHeader(flags, out var name, out var netId);
 
-        if (flags.HasBit(2048) && io.wall != null)
+        if (flags.HasBit(ApexFormat.isCreating) && io.wall != null)
         {
             gameObject = Multiplayer.Instantiate(ReadIFC.self.emptyOpeningPrefab, name, io.wall.transform);
             Multiplayer.SetNetId(gameObject, netId);

@@ -98,7 +98,7 @@ public class Window : EmptyOpening
             builder3D.Destroy();
     }
 
-    public new void Write(ApexFormat io, short flags = 2048)
+    public new void Write(ApexFormat io, short flags = ApexFormat.isCreating)
     {
         if (opening == null)
         {
@@ -122,16 +122,16 @@ public class Window : EmptyOpening
         }
     }
 
-    public new static GameObject Read(ApexFormat io, short flags = 2048)
+    public new static GameObject Read(ApexFormat io, short flags = ApexFormat.isCreating)
     {
-        if (flags.HasBit(2048) && io.wall == null)
+        if (flags.HasBit(ApexFormat.isCreating) && io.wall == null)
         {
             Utils.LogError("Window.Read(): not called within a Token.CurrentWall group");
         }
 
         var gameObject = io.ReadObjectHeader(flags, out var name, out var netId);
 
-        if (flags.HasBit(2048) && io.wall != null)
+        if (flags.HasBit(ApexFormat.isCreating) && io.wall != null)
         {
             gameObject = Multiplayer.Instantiate(ReadIFC.self.windowPrefab, name, io.wall.transform);
             Multiplayer.SetNetId(gameObject, netId);

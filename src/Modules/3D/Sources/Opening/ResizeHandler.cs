@@ -323,7 +323,7 @@ public class ResizeHandler : MonoBehaviour
 		{
 			backupParent = null;
 		}
-		UndoAction.Add(UndoType.ResizeObject, objectInfo.gameObject, 512, true);
+		UndoAction.Add(UndoType.ResizeObject, objectInfo.gameObject, ApexFormat.saveChildren, true);
 
 		CameraController.EnableCollisionDetection(objectInfo.gameObject);
 

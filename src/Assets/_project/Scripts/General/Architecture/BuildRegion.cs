@@ -59,7 +59,7 @@ public class BuildingRegion
     public static byte[] CreateData() {
         var data = new ApexFormat(Vector3.zero, ApexDebugLevel.None);
         if (!data.StartSave(null, false)) return null;
-        WriteAllRegions(data, 2048);
+        WriteAllRegions(data, ApexFormat.isCreating);
         return data.Close();
     }
 
@@ -163,7 +163,7 @@ public class BuildingRegion
         }
     }
 
-    public static void WriteAllRegions(ApexFormat io, short ioFlags=2048) {
+    public static void WriteAllRegions(ApexFormat io, short ioFlags=ApexFormat.isCreating) {
         io.WriteToken(Token.BuildingRegions, ioFlags);
         io.WriteInt(regions.Count);
         for (int i = 0; i < regions.Count; i++)

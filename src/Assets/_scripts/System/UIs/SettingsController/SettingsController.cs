@@ -829,14 +829,14 @@ public class SettingsController : MonoBehaviour
 
     public void ResetMinSignificantRange()
     {
-        float score = ArchRoom.RoomsMaxDimension();
+        float rangeMax = ArchRoom.RoomsMaxDimension();
 
         if(UnitConversionController.Instance.GetCurrentUnit() != "m")
-            score = (int)Math.Ceiling(score * UnitFactor("MIN_SIGNIFICANT_ROOM_AREA"));
+            rangeMax = (int)Math.Ceiling(rangeMax * UnitFactor("MIN_SIGNIFICANT_ROOM_AREA"));
 
         // Reset significant room area slider
         var minRoom = modelView.GetViewInstance("MIN_SIGNIFICANT_ROOM_AREA");
-        minRoom.drawableVariable.viewNode.FindChild<DataNode>("float_range").FindChild<FloatNode>("max").SetFloat(score);
+        minRoom.drawableVariable.viewNode.FindChild<DataNode>("float_range").FindChild<FloatNode>("max").SetFloat(rangeMax);
         AssignVariableData(minRoom.drawableVariable);
         minRoom.UpdateView();
     }

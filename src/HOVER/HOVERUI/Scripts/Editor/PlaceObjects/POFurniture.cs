@@ -210,8 +210,8 @@ public class POFurniture : POView
         //Start
         for (int i = 0; i < menus.Count; i++)
         {
-            bool isDisabled = IsAllowedInSketch(i);
-            if (isSketchMode && !isDisabled)
+            bool isAllowed = IsAllowedInSketch(i);
+            if (isSketchMode && !isAllowed)
             {
                 menus[i].apexToggle.interactable = false; // Disable selection on item
                 if (!MainSystem.userPrefs.isAerialModeAccessible && !MainSystem.userPrefs.isWalkModeAccessible)
@@ -304,10 +304,10 @@ public class POFurniture : POView
         {
             int column = (i + 1) % columnCount;
             RectTransform border = childrens[i].transform.Find("Border").GetComponent<RectTransform>();
-            float topPadding = column == 0 ? 0 : 2f;
+            float rightPadding = column == 0 ? 0 : 2f;
             float bottomPadding = checkRow > row ? 0 : 2f;
             border.offsetMin = new Vector2(border.offsetMin.x, bottomPadding);
-            border.offsetMax = new Vector2(-topPadding, border.offsetMax.y);
+            border.offsetMax = new Vector2(-rightPadding, border.offsetMax.y);
             if (column == 0) { checkRow++; }
         }
     }
@@ -342,9 +342,9 @@ public class POFurniture : POView
     {
         for (int j = 0; j < pouiHandler.contentItems.Count; j++)
         {
-            ObjectMenuItem i = pouiHandler.contentItems[j];
+            ObjectMenuItem menuItem = pouiHandler.contentItems[j];
             GameObject item = GameObject.Instantiate(Resources.Load<GameObject>("UI_v2/PlaceObjects/POUI/POContent"));
-            item.name = i.name;
+            item.name = menuItem.name;
             item.transform.SetParent(this.contentPanel);
             item.transform.localScale = Vector3.one;
 
@@ -356,7 +356,7 @@ public class POFurniture : POView
             item_pb_icon.sprite = UITheme.image.sprite;
             item_pb_icon.color = placeholderColor;
 
-            item_pb_text.text = i.name;
+            item_pb_text.text = menuItem.name;
             ApplyTextTheme.ApplyB2(item_pb_text);
             ColorBlock bgCb = ColorBlock.defaultColorBlock;
             bgCb.normalColor = UITheme.thumbnail_bg.color;

@@ -154,18 +154,18 @@ public class ProfileSelectionView : MonoBehaviour
     }
 
     private void ResizeProfileSelection() {
-        Vector2 self = parentRect.sizeDelta;
-        Vector2 canvas = canvasRect.sizeDelta;
+        Vector2 size = parentRect.sizeDelta;
+        Vector2 canvasSize = canvasRect.sizeDelta;
 
         float padding = 80f * UIHelper.canvasScaleFactor;
         //For smaller screens
-        if(self.y > canvas.y || (canvas.y < MAX_HEIGHT)) {
-            self.y = (canvas.y - padding);
+        if(size.y > canvasSize.y || (canvasSize.y < MAX_HEIGHT)) {
+            size.y = (canvasSize.y - padding);
         } else {
-            self.y = MAX_HEIGHT; 
+            size.y = MAX_HEIGHT; 
         }
 
-        parentRect.sizeDelta = self;
+        parentRect.sizeDelta = size;
     }
 
 }

@@ -40,7 +40,7 @@ namespace Walkthrough2D.Sketch
 
         public RoomLabel RoomNameLabel()
         {
-            return _roomLabel.roomLabel as RoomLabel;
+            return _roomLabel.roomLabel;
         }
         public SelectRoomLabel RoomNameSelector()
         {

@@ -174,7 +174,7 @@ public class Dimension3D {
         CameraController camController = CameraController.self;
         foreach (Transform childTransform in camController.dimensionsPanel.transform) {
             if (_2DMode) {                       
-                if(childTransform.gameObject.layer == (int)UnityLayer.Sketch) {
+                if(childTransform.gameObject.layer == UnityLayer.Sketch) {
                     if (camController.dimensionEditHandler.dimensionEditView == null) {
                         UnityEngine.Object.Destroy(childTransform.gameObject);
                     } else {
