@@ -128,8 +128,8 @@ public class Toolbar : MonoBehaviour
         {
             _txtSceneName.SetText(name, this._txtSceneName.GetComponent<RectTransform>());
             var g = _txtSceneName.cachedTextGenerator;
-            TextGenerationSettings q = _txtSceneName.GetGenerationSettings(sceneNameRect.sizeDelta);
-            sceneNameTextWidth = g.GetPreferredWidth(name, q);
+            TextGenerationSettings settings = _txtSceneName.GetGenerationSettings(sceneNameRect.sizeDelta);
+            sceneNameTextWidth = g.GetPreferredWidth(name, settings);
         }
         SetFloorName(null);
     }

@@ -680,8 +680,8 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 
         Downlight d = null;
         ArchRoom r = null;
-        int depth = 0;
-        while ((d = ForEachDownlight(d, ref r, ref depth)) != null)
+        int downlightIndex = 0;
+        while ((d = ForEachDownlight(d, ref r, ref downlightIndex)) != null)
         {
             d.TurnOn(has3dOrModels && r.storey == currentStorey && (ArchRoom.accessibleRooms.Count == 0 || r.accessibleDepth <= 1));
         }
@@ -1063,12 +1063,12 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
         Utils.Log("Select room " + GetRoomName(room));
         Vector3 roomCenter = room.GetPtInRoom();
         Storey prevStorey = currentStorey;
-        float cameraHeight = 0f;
+        float cameraPitch = 0f;
         if (settings.enableAutoLeveling.BoolValue)
         {
-            cameraHeight = -settings.angleLevel.FloatValue;
+            cameraPitch = -settings.angleLevel.FloatValue;
         }
-        StandAt(roomCenter, cameraHeight, false, -1, false, true, () =>
+        StandAt(roomCenter, cameraPitch, false, -1, false, true, () =>
         {
             OnWalkthroughMode();
             SetCurrentRoom(room);

@@ -380,41 +380,41 @@ public class ObjectInfo : BaseObject, ISelectionObject
 			{
 				return LockMask.TopLipShape;
 			}
-			else if (Utils.HasBit((int)applyType, 1024))
+			else if (Utils.HasBit((int)applyType, (int)ApplyType.BENCH_FRONT))
 			{
 				return LockMask.FrontMaterial;
 			}
-			else if (Utils.HasBit((int)applyType, 1))
+			else if (Utils.HasBit((int)applyType, (int)ApplyType.MATERIAL))
 			{
 				return LockMask.TopMaterial;
 			}
 		}
 		if (GetColumn() != null || GetBeam() != null)
 		{
-			if (Utils.HasBit((int)applyType, 1))
+			if (Utils.HasBit((int)applyType, (int)ApplyType.MATERIAL))
 			{
 				return LockMask.SideMaterial;
 			}
 		}
 		if (GetStairs() != null)
 		{
-			if (Utils.HasBit((int)applyType, 4096))
+			if (Utils.HasBit((int)applyType, (int)ApplyType.STAIR_STEP))
 			{
 				return LockMask.TopMaterial;
 			}
-			else if (Utils.HasBit((int)applyType, 8192))
+			else if (Utils.HasBit((int)applyType, (int)ApplyType.STAIR_RISER))
 			{
 				return LockMask.FrontMaterial;
 			}
-			else if (Utils.HasBit((int)applyType, 16384))
+			else if (Utils.HasBit((int)applyType, (int)ApplyType.STAIR_SUPPORT))
 			{
 				return LockMask.SideMaterial;
 			}
-			else if (Utils.HasBit((int)applyType, 32768))
+			else if (Utils.HasBit((int)applyType, (int)ApplyType.STAIR_SUPPORT_TYPE))
 			{
 				return LockMask.StairSupportType;
 			}
-			else if (Utils.HasBit((int)applyType, 65536))
+			else if (Utils.HasBit((int)applyType, (int)ApplyType.STAIR_BENEATH_TYPE))
 			{
 				return LockMask.StairBeneathType;
 			}
@@ -1267,9 +1267,9 @@ public class ObjectInfo : BaseObject, ISelectionObject
 			}
 		}
 
-		bool isInGame = MainSystem.shared.sketchMode;
-		int dimLayer = isInGame ? UnityLayer.Sketch : UnityLayer.Dimension;
-		Camera dimLinesCamera = isInGame ? MainSystem.sketch.structure.camera.unityCamera : cc.camDimension;
+		bool isSketchMode = MainSystem.shared.sketchMode;
+		int dimLayer = isSketchMode ? UnityLayer.Sketch : UnityLayer.Dimension;
+		Camera dimLinesCamera = isSketchMode ? MainSystem.sketch.structure.camera.unityCamera : cc.camDimension;
 
 		bool justCreated = (dimensionLines == null);
 		if (dimensionLines == null)
@@ -1300,7 +1300,7 @@ public class ObjectInfo : BaseObject, ISelectionObject
 	}
 
 	// onlySnapStartOfStairs usually means we're curving, and we don't want to match the stairs curvature exactly
-	public float SnapAngle(float angle, float snapAngle = 90, float tolerance = 10, bool onlySnapStartOfStairs = false)
+	public float SnapAngle(float angle, float snapAngle = snapAngleStep, float tolerance = snapAngleTolerance, bool onlySnapStartOfStairs = false)
 	{
 		Curve curve = GetCurve();
 		if (curve == null || !curve.IsCurved())

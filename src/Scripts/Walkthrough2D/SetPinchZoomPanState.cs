@@ -139,11 +139,8 @@ namespace Walkthrough2D
 				UpdateTouchSeparationChange();
 			}
 
-			var touchZeroMoved = this.touchOneMoved;
-			var touchOneMoved = this.touchZeroMoved;
-
 			// Pan or Zoom Stuff
-			if (touchZeroMoved || touchOneMoved)
+			if (this.touchOneMoved || this.touchZeroMoved)
 			{
 				wasTwoTouchesPan = IsTwoTouchesPan(MIN_PINCH_ANGLE_THRESHOLD);
 
@@ -201,7 +198,7 @@ namespace Walkthrough2D
 				_zoomPanState.pinchTargetZoom /= aDistance / bDistance;
 			}
 
-			_zoomPanState.pinchTargetZoom = Mathf.Max(_zoomPanState.pinchTargetZoom, 1f);
+			_zoomPanState.pinchTargetZoom = Mathf.Max(_zoomPanState.pinchTargetZoom, ZoomPanState.MIN_ORTHO_SIZE);
 		}
 
 		private void ResetInputStateIfActive()
@@ -216,7 +213,7 @@ namespace Walkthrough2D
 			_structure.input.ForceStart();
 		}
 
-		private bool IsTwoTouchesPan(float eps  = 37.5f)
+		private bool IsTwoTouchesPan(float eps  = MIN_PINCH_ANGLE_THRESHOLD)
 		{
 			return touchZeroMoved && touchOneMoved &&
 			       Utils.AlmostParallel(ApexTouch.deltaPos, ApexTouch.deltaPos2, eps) &&

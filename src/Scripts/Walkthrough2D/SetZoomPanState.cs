@@ -86,7 +86,7 @@ namespace Walkthrough2D
             if (zoomState != ZoomPanState.ZOOM.NONE)
             {
                 zoomPan.ResetZoomVelocity();
-                return ZoomPanState.GetZoomViewOffset(camera, zoomState, 0.25f);
+                return ZoomPanState.GetZoomViewOffset(camera, zoomState, ZoomPanState.ZOOM_ONCE_MULTIPLIER);
             }
             return 0;
         }

@@ -17,8 +17,7 @@ namespace Walkthrough2D
             var position = structure.target.transform.position;
             if (isPreview)
             {
-                var updatedY = position.y * StoreyReference.STOREY_POSY_MULTIPLIER;
-                position.y = updatedY;
+                position.y *= StoreyReference.STOREY_POSY_MULTIPLIER;
             }
 
             globalHolder.position = position;

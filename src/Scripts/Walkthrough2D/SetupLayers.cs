@@ -22,8 +22,7 @@ namespace Walkthrough2D
 
             if (!holder.hasChanged && !openingDirty) return;
 
-            var layerNumber = _layer;
-            Utils.SetRecursiveLayer(holder, layerNumber, _ignoreLayer);
+            Utils.SetRecursiveLayer(holder, _layer, _ignoreLayer);
         }
 
         private void RecursiveLayerSet(Transform target, int count, int layer)

@@ -950,17 +950,17 @@ namespace Walkthrough2D
         void ChangeViewMode(APEXSlideToggle.Direction direction)
         {
             previewStructure.startModeSwitch = true;
-            bool is3DMode = (direction == APEXSlideToggle.Direction.LEFT);
-            if (is3DMode != CameraController.self.is2DPreview)
+            bool is2DMode = (direction == APEXSlideToggle.Direction.LEFT);
+            if (is2DMode != CameraController.self.is2DPreview)
             {
                 SceneModified.Set();
             }
-            previewStructure.isOn2DViewMode = is3DMode;
-            cameraController.is2DPreview = is3DMode;
+            previewStructure.isOn2DViewMode = is2DMode;
+            cameraController.is2DPreview = is2DMode;
 
-            show2DColour.SetActive(is3DMode);
+            show2DColour.SetActive(is2DMode);
 
-            if (!is3DMode)
+            if (!is2DMode)
             {
                 // disable tab "3D",to hide all 3D Colors in PreviewRoomColor section
                 for (int i = 0; i < previewRoomColor.jsonRoomColorItems.Count; i++)
@@ -991,7 +991,7 @@ namespace Walkthrough2D
                 }
             }
 
-            if (is3DMode && cameraController.show2DColour)
+            if (is2DMode && cameraController.show2DColour)
             {
                 show2DColourPopup = false;
                 OnShow2DColour(APEXSlideToggle.Direction.RIGHT);

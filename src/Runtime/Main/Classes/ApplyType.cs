@@ -1,7 +1,7 @@
 using System;
 
 // What a change from the selection menu applies to. Bits: MATERIAL and SHOW modify the target kind
-// (e.g. BENCH_FRONT|MATERIAL, SKIRTING|SHOW); ObjectInfo.GetLockBit tests the raw values 1, 1024, 4096…65536.
+// (e.g. BENCH_FRONT|MATERIAL, SKIRTING|SHOW); ObjectInfo.GetLockBit tests MATERIAL, BENCH_FRONT and the stair bits.
 [Flags]
 public enum ApplyType
 {

@@ -126,9 +126,9 @@ public sealed class LoginAPI {
             bool isOnline = MainSystem.login.connection.isConnectedOnline;
             if (user != null)
             {
-                string decryptedPassword = ScribeDataHelper.SimpleEncrypt(session.password);
+                string encryptedPassword = ScribeDataHelper.SimpleEncrypt(session.password);
                 //both username and password match
-                if (session.username.Equals(user.Username) && decryptedPassword.Equals(user.Password))
+                if (session.username.Equals(user.Username) && encryptedPassword.Equals(user.Password))
                 {
                     if (!isOnline && IsLoginExpired(user))
                     {

@@ -163,7 +163,7 @@ public class LoginController : MonoBehaviour, LoginView.IEvent, LoginAPI.IEvent 
 		bool isFirstLoad = connection.isFirstLoad;
 
         if( isFirstLoad && connection.isOffline ){
-            ((Component)PopupUtility.instance.closeButton).gameObject.SetActive(false);
+            PopupUtility.instance.closeButton.gameObject.SetActive(false);
             PopupUtility.Show("No Internet Connection", "Connect to the internet to use the App for the first time.", "OK", () => {
                 cameraController.ApplyUserSettings();   // no login applied them, and the quit saves them and the scene
                 Application.Quit();
