@@ -857,19 +857,19 @@ public static partial class Utils
 	}
 	
 	public static GameObject CreateEmptyMeshObject(string name, Material material, Transform parent) {
-		GameObject thicknessObj = new GameObject ();
-		thicknessObj.name = name;
-		thicknessObj.transform.SetParent (parent, false);
+		GameObject meshObj = new GameObject ();
+		meshObj.name = name;
+		meshObj.transform.SetParent (parent, false);
 		Mesh mesh = new Mesh ();
 		mesh.name = name;
-		MeshFilter filter = thicknessObj.AddComponent<MeshFilter> ();
+		MeshFilter filter = meshObj.AddComponent<MeshFilter> ();
 		DestroyMesh (filter.sharedMesh);
 		filter.sharedMesh = mesh;
-		MeshRenderer renderer = thicknessObj.AddComponent<MeshRenderer> ();
+		MeshRenderer renderer = meshObj.AddComponent<MeshRenderer> ();
 		if (material != null) {
 			renderer.sharedMaterial = material;
 		}
-		return thicknessObj;
+		return meshObj;
 	}
 	
 	public static void DestroyMeshes(this GameObject go, bool includeChildren, bool deleteMaterials = false) {

@@ -161,8 +161,8 @@ public class UndoAction {
             return false;
         }
         if (baseObject.HasAnyBit(BaseFlags.AddedToUndoMask)
-            && !Utils.HasAnyBit(flags, 3072)
-            && (baseObject.HasBit(BaseFlags.AddedToUndoRecursive) || !Utils.HasBit(flags, 512))) {
+            && !Utils.HasAnyBit(flags, creationMask)
+            && (baseObject.HasBit(BaseFlags.AddedToUndoRecursive) || !Utils.HasBit(flags, saveChildren))) {
             return false; //already added
         }
 
@@ -188,7 +188,7 @@ public class UndoAction {
         node.AddToList(current, insertBeforeThis);
         baseObject.SetBit(BaseFlags.AddedToUndo);
 
-        if (Utils.HasBit(flags, 512)) {
+        if (Utils.HasBit(flags, saveChildren)) {
             baseObject.SetBit(BaseFlags.AddedToUndoRecursive); //this object was recursively scanned
         }
 
@@ -278,7 +278,7 @@ public class UndoAction {
             for (int i = 0; i < newWalls.Count; i++) {
                 var newWall = newWalls[i];
                 if (newWall != null) {
-                    Add(UndoType.CreateWall, newWall.gameObject, 2048);
+                    Add(UndoType.CreateWall, newWall.gameObject, isCreating);
                 }
             }
             newWalls.Clear();

@@ -90,8 +90,7 @@ public class UndoNode
 
     public static UndoNode Create(UndoType _type, GameObject obj, short flags, bool includeParent = true)
     {
-        byte[] nodeData = CreateData(obj, flags, includeParent);
-        return Create(_type, nodeData);
+        return Create(_type, CreateData(obj, flags, includeParent));
     }
 
     public GameObject GetGameObject(bool undoing, out short token, out short flags, out int tokenPos)
@@ -106,9 +105,9 @@ public class UndoNode
         short token, flags;
         int tokenPos;
         GameObject obj = GetGameObject(undo, out token, out flags, out tokenPos);
-        if (Utils.HasAnyBit(flags, 3072))
+        if (Utils.HasAnyBit(flags, ApexFormat.creationMask))
             return;
-        if (token == 126)
+        if (token == (short)Token.BuildingRegions)
             reverseData = BuildingRegion.CreateData();
         else
             reverseData = CreateData(obj, flags, true);
@@ -119,26 +118,26 @@ public class UndoNode
         short token, flags;
         int tokenPos;
         GameObject obj = GetGameObject(undo, out token, out flags, out tokenPos);
-        if (whatToUndo == WhatToUndo.AllOtherThanCreation && Utils.HasAnyBit(flags, 3072))
+        if (whatToUndo == WhatToUndo.AllOtherThanCreation && Utils.HasAnyBit(flags, ApexFormat.creationMask))
             return;
         if (whatToUndo == WhatToUndo.WallCreationAndChange)
         {
-            if (token != 111 || Utils.HasBit(flags, 1024))
+            if (token != (short)Token.Wall || Utils.HasBit(flags, ApexFormat.isDeleting))
                 return;
         }
         else if (whatToUndo == WhatToUndo.WallDeletion)
         {
-            if (token != 111 || !Utils.HasBit(flags, 1024))
+            if (token != (short)Token.Wall || !Utils.HasBit(flags, ApexFormat.isDeleting))
                 return;
         }
         else if (whatToUndo == WhatToUndo.OpeningsAndObjects)
         {
-            if (token != 114 && token != 115 && token != 116 && token != 117)
+            if (token != (short)Token.Door && token != (short)Token.Window && token != (short)Token.EmptyOpening && token != (short)Token.Object)
                 return;
         }
         else if (whatToUndo == WhatToUndo.NotWallsOpeningsObjects)
         {
-            if (token == 111 || token == 114 || token == 115 || token == 116 || token == 117)
+            if (token == (short)Token.Wall || token == (short)Token.Door || token == (short)Token.Window || token == (short)Token.EmptyOpening || token == (short)Token.Object)
                 return;
         }
 
@@ -150,7 +149,7 @@ public class UndoNode
         if (format.StartLoad(ref data, undo ? "Undo" : "Redo"))
             format.Read(undo ? ReadType.Undo : ReadType.Redo, null);
         GameObject wallObj = obj != null ? obj : format.firstCreatedObject;
-        if (token == 111 && wallObj != null && !Utils.HasBit(flags, 1024))     // a wall brought back or changed: its plan view and collider are rebuilt
+        if (token == (short)Token.Wall && wallObj != null && !Utils.HasBit(flags, ApexFormat.isDeleting))     // a wall brought back or changed: its plan view and collider are rebuilt
             CameraController.self.sketch.AddUpdatedWalls(wallObj.GetComponent<Wall>());
         format.Close();
 

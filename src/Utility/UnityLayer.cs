@@ -63,7 +63,7 @@ public static class UnityLayer {
         SketchDeselectExemptedMask = 1 << SketchDeselectExempted;
 
         //all objects except the Ignore Raycast layer
-        SceneMask = ~(1 << 2);
+        SceneMask = Physics.DefaultRaycastLayers;
 
         // but not these..
         Utils.ClearBits(ref SceneMask, UIMask | MinimapMask | DoorwayMask);

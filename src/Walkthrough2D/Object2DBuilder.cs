@@ -280,22 +280,22 @@ namespace Walkthrough2D {
             objInfo.GetLocalBBox(out localMin, out localMax);
             halfExtents = objInfo.dimensions / 2f;
 
-            var junks = new Vector3[4];
-            junks[0] = new Vector3(halfExtents.x, halfExtents.y, halfExtents.z);
-            junks[0] = targetTransform.TransformPoint(junks[0]);
-            vectorPoints.Add(junks[0]);
+            var corners = new Vector3[4];
+            corners[0] = new Vector3(halfExtents.x, halfExtents.y, halfExtents.z);
+            corners[0] = targetTransform.TransformPoint(corners[0]);
+            vectorPoints.Add(corners[0]);
 
-            junks[1] = new Vector3(halfExtents.x, halfExtents.y, -halfExtents.z);
-            junks[1] = targetTransform.TransformPoint(junks[1]);
-            vectorPoints.Add(junks[1]);
+            corners[1] = new Vector3(halfExtents.x, halfExtents.y, -halfExtents.z);
+            corners[1] = targetTransform.TransformPoint(corners[1]);
+            vectorPoints.Add(corners[1]);
 
-            junks[2] = new Vector3(-halfExtents.x, halfExtents.y, halfExtents.z);
-            junks[2] = targetTransform.TransformPoint(junks[2]);
-            vectorPoints.Add(junks[2]);
+            corners[2] = new Vector3(-halfExtents.x, halfExtents.y, halfExtents.z);
+            corners[2] = targetTransform.TransformPoint(corners[2]);
+            vectorPoints.Add(corners[2]);
 
-            junks[3] = new Vector3(-halfExtents.x, halfExtents.y, -halfExtents.z);
-            junks[3] = targetTransform.TransformPoint(junks[3]);
-            vectorPoints.Add(junks[3]);
+            corners[3] = new Vector3(-halfExtents.x, halfExtents.y, -halfExtents.z);
+            corners[3] = targetTransform.TransformPoint(corners[3]);
+            vectorPoints.Add(corners[3]);
         }
 
         private void GenerateLine() {

@@ -837,22 +837,22 @@ public partial class Wall : BaseObject, Directable {
 
     public void UpdateTransform(Vector3? start = null, Vector3? end = null) {
         Vector3 localPos;
-        Vector3 euler;
+        Vector3 wallDir;
         bool oldMethod = isTransformBasedOnWallVecs;
 
         if (start.HasValue && end.HasValue) {
             localPos = start.Value;
-            euler = (end.Value - start.Value).normalized;
+            wallDir = (end.Value - start.Value).normalized;
             isTransformBasedOnWallVecs = true;
         }
         else if (AreJointsSetUp()) {
             localPos = startPt;
-            euler = wallVecs[0].dir;
+            wallDir = wallVecs[0].dir;
             isTransformBasedOnWallVecs = true;
         }
         else if (firstSide != null) {
             localPos = firstSide.start;
-            euler = firstSide.dir;
+            wallDir = firstSide.dir;
             isTransformBasedOnWallVecs = false;
         }
         else {
@@ -862,7 +862,7 @@ public partial class Wall : BaseObject, Directable {
         // We need to update opening dists because they may have been saved
         // against an old transform that's been updated.
         if (isTransformBasedOnWallVecs != oldMethod) {
-            float dist = Vector3.Dot(localPos - transform.localPosition, euler);
+            float dist = Vector3.Dot(localPos - transform.localPosition, wallDir);
             if (openings.Count > 0 && !Utils.AlmostZero(dist, eps)) {
                 for (int i = 0; i < openings.Count; i++) {
                     Opening o = openings[i];
@@ -877,7 +877,7 @@ public partial class Wall : BaseObject, Directable {
         transform.localPosition = localPos;
 
         Vector3 ee = Vector3.zero;
-        ee.y = Utils.RadToDeg(Mathf.Atan2(-(euler.z), euler.x));
+        ee.y = Utils.RadToDeg(Mathf.Atan2(-(wallDir.z), wallDir.x));
 
         transform.localEulerAngles = ee;
     }
@@ -981,10 +981,10 @@ public partial class Wall : BaseObject, Directable {
             float dist = Vector3.Dot(joint.pt, dir);
             if (searchWV.wall == this)
             {
-                bool firstBool = whichEnd == WhichEnd.End;
-                float dist0 = wv.GetDistanceToExtendHighStub(whichEnd, firstBool, dist);
+                bool towardsNext = whichEnd == WhichEnd.End;
+                float dist0 = wv.GetDistanceToExtendHighStub(whichEnd, towardsNext, dist);
                 float dist1 = wv.otherWay.GetDistanceToExtendHighStub(WallSide.OtherEnd(whichEnd), 
-                    !firstBool, dist);
+                    !towardsNext, dist);
                 dist = Mathf.Max(dist0, dist1);
                 dist += eps;
             }

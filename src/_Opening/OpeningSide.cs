@@ -130,12 +130,12 @@ public class OpeningSide : MonoBehaviour
     {
         if (opening == null || opening.wall == null || side == null) return null;
 
-        GetOpeningData(0, 0, out var dValue, out var dValue2, out var sideOffset);
+        GetOpeningData(0, 0, out var startRatio, out var endRatio, out var sideOffset);
 
         var frac = sideOffset * (1 - halfWallExtrudeRatio);
 
-        curve.GetOutline(curveResult, IncludeEnds.Both, sideOffset, 0, dValue, dValue2, 0.0f, float.MaxValue, 64.0f);
-        curve.GetOutline(curveResult, IncludeEnds.Both, frac, 1, dValue, dValue2, 0.0f, float.MaxValue, 64.0f);
+        curve.GetOutline(curveResult, IncludeEnds.Both, sideOffset, (int)OutlineOption.None, startRatio, endRatio, 0.0f, float.MaxValue, 64.0f);
+        curve.GetOutline(curveResult, IncludeEnds.Both, frac, (int)OutlineOption.Mirror, startRatio, endRatio, 0.0f, float.MaxValue, 64.0f);
 
         TryReversePoints(curveResult);
 
@@ -146,14 +146,14 @@ public class OpeningSide : MonoBehaviour
     {
         if (opening == null || opening.wall == null) return null;
 
-        GetOpeningData(startBorder, endBorder, out var dValue, out var dValue2, out var sideOffset);
+        GetOpeningData(startBorder, endBorder, out var startRatio, out var endRatio, out var sideOffset);
 
         var u = -Mathf.Sign(sideOffset);
         var frac = sideOffset + depth * u;
 
-        curve.GetOutline(curveResult, IncludeEnds.Both, sideOffset, 0, dValue, dValue2, 0.0f, float.MaxValue, 64.0f);
+        curve.GetOutline(curveResult, IncludeEnds.Both, sideOffset, (int)OutlineOption.None, startRatio, endRatio, 0.0f, float.MaxValue, 64.0f);
         var outline = new List<Vector3>();
-        curve.GetOutline(outline, IncludeEnds.Both, frac, 1, dValue, dValue2, 0.0f, float.MaxValue, 64.0f);
+        curve.GetOutline(outline, IncludeEnds.Both, frac, (int)OutlineOption.Mirror, startRatio, endRatio, 0.0f, float.MaxValue, 64.0f);
 
         curveResult.Add(outline[0]);
         curveResult.Insert(0, outline[outline.Count - 1]);

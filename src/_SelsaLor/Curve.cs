@@ -2002,7 +2002,7 @@ public class Curve
         }
 
         // Frequently processed as Vector3 on inside.
-        if (Utils.HasBit((int)includeEnds, 1))
+        if (Utils.HasBit((int)includeEnds, (int)IncludeEnds.Start))
         {
             Vector3 startPtInGroundingPlane = new Vector3(startPt.x, startY, startPt.z);
 
@@ -2097,8 +2097,7 @@ public class Curve
             }
         }
 
-        int includeEnd2 = (int)IncludeEnds.End;
-        if (Utils.HasBit((int)includeEnds, includeEnd2))
+        if (Utils.HasBit((int)includeEnds, (int)IncludeEnds.End))
         {
             Vector3 endPtInGroundingPlane = new Vector3(endPt.x, endY, endPt.z);
 

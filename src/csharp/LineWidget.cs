@@ -135,8 +135,8 @@ namespace Walkthrough2D
 
         public float GetLengthInScreenSpace(Camera cam)
         {
-            Vector3 startScreen = cam.WorldToScreenPoint(endPt);
-            Vector3 endScreen = cam.WorldToScreenPoint(startPt);
+            Vector3 startScreen = cam.WorldToScreenPoint(startPt);
+            Vector3 endScreen = cam.WorldToScreenPoint(endPt);
 
             return (endScreen - startScreen).magnitude;
 

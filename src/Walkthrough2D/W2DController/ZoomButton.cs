@@ -97,8 +97,8 @@ namespace Walkthrough2D
 		private void ZoomOnce(ZoomPanState.ZOOM state)
 		{
 			// Get to the viewport position of offseted zoom position
-			var zoomWorldPos = ZoomPanState.GetZoomViewOffset(entityCam, state, 0.25f);
-			structure.zoomPanState.zoomOffset = zoomWorldPos;
+			var zoomOffset = ZoomPanState.GetZoomViewOffset(entityCam, state, ZoomPanState.ZOOM_ONCE_MULTIPLIER);
+			structure.zoomPanState.zoomOffset = zoomOffset;
 
 			this.isZoomOnceApplied = true;
 		}

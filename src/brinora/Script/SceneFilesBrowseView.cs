@@ -375,12 +375,12 @@ public class SceneFilesBrowseView : MonoBehaviour
 
 	public void ClearOptions()
 	{
-		for (int count = 0; count < views.Count; count++)
+		for (int i = 0; i < views.Count; i++)
 		{
-			var i = views[count];
-			if (i.gameObject != null)
+			var view = views[i];
+			if (view.gameObject != null)
 			{
-				i.Destroy();
+				view.Destroy();
 			}
 		}
 		views.Clear();

@@ -313,8 +313,8 @@ namespace Walkthrough2D.Preview
 
         IEnumerator InitializePreviewForExport(Transform target, bool flag, bool animated)
         {
-            var screenshots = DimensionObject.pool.GetAllActiveItems();
-            foreach (var item in screenshots)
+            var dimensionObjects = DimensionObject.pool.GetAllActiveItems();
+            foreach (var item in dimensionObjects)
             {
                 if(item != null)
                     item.gameObject.SetActive(false);

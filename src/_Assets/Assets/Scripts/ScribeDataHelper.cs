@@ -14,11 +14,7 @@ public class ScribeDataHelper
 
     public static Dictionary<string, object> ObjectToDictionary(object obj)
     {
-        Dictionary<string,object> resp = new Dictionary<string, object>();
-
-        resp = Json.Deserialize(JsonUtility.ToJson(obj)) as Dictionary<string, object>;
-
-        return resp;
+        return Json.Deserialize(JsonUtility.ToJson(obj)) as Dictionary<string, object>;
     }
 
     public static T JSONToObject<T>(string jsonString)
@@ -127,14 +123,12 @@ public class ScribeDataHelper
 
     public static string SimpleEncrypt(string msg)
     {
-        string ret = ToBase64String(msg);
-        return ret;
+        return ToBase64String(msg);
     }
 
     public static string SimpleDecrypt(string encmsg)
     {
-        string ret = FromBase64String(encmsg);
-        return ret;
+        return FromBase64String(encmsg);
     }
     public static string ToBase64String(string msg)
     {

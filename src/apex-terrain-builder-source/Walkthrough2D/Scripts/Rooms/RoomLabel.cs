@@ -322,9 +322,9 @@ namespace Walkthrough2D {
 
 		private void SetIndividualDimensionVisibility(GameObject labelObject, bool show, bool isMeeter) {
 			bool showDMLabel = false;
-			if (CameraController.self.modeStatus == 1) {
+			if (CameraController.self.sketchMode) {
 				showDMLabel = MainSystem.userPrefs.showRDSketchMode && show ? true : false;
-			} else if (CameraController.self.modeStatus == 5) {
+			} else if (CameraController.self.areaMode) {
 				showDMLabel = MainSystem.userPrefs.showRDCalculateMode && show ? true : false;
 			}
 
@@ -338,11 +338,11 @@ namespace Walkthrough2D {
 			labelObject.SetActive(showDMLabel);
 		}
 		private void SetLabelVisibility() {
-			if (CameraController.self.modeStatus != 4) {
+			if (!CameraController.self.previewMode) {
 				bool showLabel = false;
-				if (CameraController.self.modeStatus == 1) {
+				if (CameraController.self.sketchMode) {
 					showLabel = MainSystem.userPrefs.showRDSketchMode;
-				} else if (CameraController.self.modeStatus == 5) {
+				} else if (CameraController.self.areaMode) {
 					showLabel = MainSystem.userPrefs.showRDCalculateMode;
 				}
 

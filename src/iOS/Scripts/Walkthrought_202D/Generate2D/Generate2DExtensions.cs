@@ -96,8 +96,7 @@ namespace Walkthrough2D
             end -= start;
             point -= start;
             var numerator = point.Cross(end);
-            float distance = numerator / end.magnitude;
-            return distance;
+            return numerator / end.magnitude;
         }
     }
 }

@@ -57,9 +57,9 @@ namespace Walkthrough2D
         {
             Selectable selectable = null;
 
-            var collider = GenerateTouchableCollider();
+            var touchable = GenerateTouchableCollider();
             HighlightRoomLabel highlight = new HighlightRoomLabel(this.roomLabel);
-            selectable = entity.AddSelectable(collider, highlight);
+            selectable = entity.AddSelectable(touchable, highlight);
             selectable = entity.AddSelectable(new MoveLabel(this));
 
             structure.selectables.Add(selectable);
