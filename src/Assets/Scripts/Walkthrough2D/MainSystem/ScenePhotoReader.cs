@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 
@@ -112,7 +113,7 @@ public class ScenePhotoReader
         try
         {
             MemoryStream stream = new MemoryStream(Convert.FromBase64String(sceneWWW.text));
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new MetadataBinder() };
             sceneMetadata = (DataNode)formatter.Deserialize(stream);
             availableRooms.AddRange(sceneMetadata.ChildrenKeys);
             Utils.Log("METADATA BYTE SIZE: " + sceneWWW.bytes.Length);
@@ -127,6 +128,18 @@ public class ScenePhotoReader
         initializedListener(isSuccessful);
     }
     
+    // Lets the formatter build only the nodes of the metadata tree
+    sealed class MetadataBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = Type.GetType(typeName + ", " + assemblyName);
+            if (type != null && (typeof(DataNode).IsAssignableFrom(type) || type == typeof(List<DataNode>) || type == typeof(DataNode[]) || type.IsEnum))
+                return type;
+            throw new SerializationException("ScenePhotoReader: unexpected type " + typeName);
+        }
+    }
+
     private static SceneRoomPhotoResult CreateError404(string content)
     {
         return new SceneRoomPhotoResult()
