@@ -276,7 +276,7 @@ public partial class CameraController : MonoBehaviour, IMoveArrowPressed
 	{
 		if (storey == null) storey = currentStorey;
 		if (storey == null) return 0f;
-		return GetStoreyElevation() + GetCeilingHeight();
+		return GetStoreyElevation(storey) + GetCeilingHeight(storey);
 	}
 
 	public void AdjustObjectBasedOnPlacement(GameObject root, GameObject obj)
