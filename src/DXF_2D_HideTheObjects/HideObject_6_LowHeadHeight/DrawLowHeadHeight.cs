@@ -21,6 +21,7 @@ namespace Walkthrough2D
 
             // Special initialization for LowCiling Rooms
             creator.OnCreateView2D(view);
+            entity.core.SetCore(creator.createdView);
 
             return view;
         }
