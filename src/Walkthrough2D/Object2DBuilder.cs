@@ -253,6 +253,8 @@ namespace Walkthrough2D {
 
         private void PrepareOtherData() {
 
+            FillOtherOutline(objectinfo, parent.position.y);
+
             var room = objectinfo.GetRoom();
             if (room && room.canHidePreviewObjects) {
                 return;
@@ -261,7 +263,6 @@ namespace Walkthrough2D {
 
             Vector3 bbDimensions = objectinfo.dimensions;
 
-            FillOtherOutline(objectinfo, parent.position.y);
 
             var majorAxis = Utils.GetMajorAxis(bbDimensions);
             var bestSize = bbDimensions[majorAxis];
