@@ -245,9 +245,9 @@ namespace Walkthrough2D {
 			ArrangeLayout();
 			float fontSize = 0.5f;
 
-			labelTMP.fontSize = fontSize;
-			metricLabel.labelTMP.fontSize = fontSize;
-			imperialLabel.labelTMP.fontSize = fontSize;
+			if (labelTMP != null) labelTMP.fontSize = fontSize;
+			if (metricLabel != null) metricLabel.labelTMP.fontSize = fontSize;
+			if (imperialLabel != null) imperialLabel.labelTMP.fontSize = fontSize;
 
 			var isDisplayable = true;
 			if (roomLabel.roomLabel.allowVisiblityCheck) {
@@ -273,33 +273,33 @@ namespace Walkthrough2D {
 						}
 					});
 
-					labelTMP.gameObject.SetActive(false);
-					metricLabel.labelTMP.gameObject.SetActive(false);
-					imperialLabel.labelTMP.gameObject.SetActive(false);
+					if (labelTMP != null) labelTMP.gameObject.SetActive(false);
+					metricLabel?.labelTMP.gameObject.SetActive(false);
+					imperialLabel?.labelTMP.gameObject.SetActive(false);
 				} else {
 
 					if (isPreview) {
-						if (labelTMP.gameObject.activeSelf) { labelTMP.gameObject.SetActive(true); }
-						if (metricLabel.labelTMP.gameObject.activeSelf) { metricLabel.labelTMP.gameObject.SetActive(true); }
-						if (imperialLabel.labelTMP.gameObject.activeSelf) { imperialLabel.labelTMP.gameObject.SetActive(true); }
+						if (labelTMP != null && labelTMP.gameObject.activeSelf) { labelTMP.gameObject.SetActive(true); }
+						if (metricLabel != null && metricLabel.labelTMP.gameObject.activeSelf) { metricLabel.labelTMP.gameObject.SetActive(true); }
+						if (imperialLabel != null && imperialLabel.labelTMP.gameObject.activeSelf) { imperialLabel.labelTMP.gameObject.SetActive(true); }
 						ShowHideWidgets(false, true);
 					} else {
-						labelTMP.gameObject.SetActive(true);
-						SetIndividualDimensionVisibility(metricLabel.labelTMP.gameObject, true, true);
-						SetIndividualDimensionVisibility(imperialLabel.labelTMP.gameObject, true, false);
+						if (labelTMP != null) labelTMP.gameObject.SetActive(true);
+						SetIndividualDimensionVisibility(metricLabel?.labelTMP.gameObject, true, true);
+						SetIndividualDimensionVisibility(imperialLabel?.labelTMP.gameObject, true, false);
 						ShowHideWidgets(false, true);
 					}
 				}
 
 				if (room.IsFloorHidden()) {
-					if (CameraController.self.previewMode) {
+					if (CameraController.self.previewMode && labelTMP != null) {
 						labelTMP.gameObject.SetActive(true);
 					}
 				}
 			} else {
-				labelTMP.gameObject.SetActive(false);
-				SetIndividualDimensionVisibility(metricLabel.labelTMP.gameObject, false, true);
-				SetIndividualDimensionVisibility(imperialLabel.labelTMP.gameObject, false, false);
+				if (labelTMP != null) labelTMP.gameObject.SetActive(false);
+				SetIndividualDimensionVisibility(metricLabel?.labelTMP.gameObject, false, true);
+				SetIndividualDimensionVisibility(imperialLabel?.labelTMP.gameObject, false, false);
 				ShowHideWidgets(true, false);
 			}
 
@@ -314,6 +314,9 @@ namespace Walkthrough2D {
 		}
 
 		private void UpdateRoomName(bool nextLine = true) {
+			if (labelTMP == null) {
+				return;
+			}
 			var text = GetStoredText();
 			text = SetRoomNameToNextLine(text, nextLine);
 
@@ -335,7 +338,7 @@ namespace Walkthrough2D {
 			if (MainSystem.userPrefs.roomDMType == "Imperial" && isMeeter) {
 				showDMLabel = false;
 			}
-			labelObject.SetActive(showDMLabel);
+			if (labelObject != null) labelObject.SetActive(showDMLabel);
 		}
 		private void SetLabelVisibility() {
 			if (!CameraController.self.previewMode) {
@@ -349,16 +352,16 @@ namespace Walkthrough2D {
 				/// Check whether room name/dimension is for sketched room
 				/// or the currently selected room
 				if (structure.sketchSelectedRoom == null || structure.sketchSelectedRoom != this.room || showLabel) {
-					metricLabel.labelGO.SetActive(showLabel);
-					imperialLabel.labelGO.SetActive(showLabel);
+					metricLabel?.labelGO.SetActive(showLabel);
+					imperialLabel?.labelGO.SetActive(showLabel);
 				}
 
 				if (MainSystem.userPrefs.roomDMType == "Metres") {
-					imperialLabel.labelGO.SetActive(false);
+					imperialLabel?.labelGO.SetActive(false);
 				}
 
 				if (MainSystem.userPrefs.roomDMType == "Imperial") {
-					metricLabel.labelGO.SetActive(false);
+					metricLabel?.labelGO.SetActive(false);
 				}
 			}
 		}
