@@ -243,8 +243,8 @@ namespace Walkthrough2D {
 			var dir = opening.door.GetDoorWallExtendDirection().To2D();
 			var distance = GetDoorWallExtendDistance();
 			dir *= distance;
-			_doorOutline.Add(worldP1.To2D() + dir);
 			_doorOutline.Add(worldP2.To2D() + dir);
+			_doorOutline.Add(worldP1.To2D() + dir);
 
 			return _doorOutline.ToArrayClean();
 		}
