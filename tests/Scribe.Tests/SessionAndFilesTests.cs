@@ -53,10 +53,12 @@ public class SessionAndFilesTests
             KeepUser(8, "bob", "pw", DateTime.UtcNow.AddDays(-8));
 
             Assert.Equal("Wrong username or password", Login("ann", "nope").error);
+            Assert.False(api.isActiveSession);      // the refused account is not the session
             LoginEvents blocked = Login("bob", "pw");
             Assert.False(blocked.success);
             Assert.Equal("", blocked.error);
             Assert.True(PopupUtility.instance.isShown);
+            Assert.Null(UnityEngine.Object.FindObjectOfType<LoadingUtility>());     // the spinner is gone
 
             Assert.True(Login("ann", "pw").success);
             Assert.Equal(7, api.currentSession.userid);

@@ -88,8 +88,7 @@ public sealed class LoginAPI {
 
     public void Login(UserSession session) {
         isServerValidSession = false;
-        currentSession.Copy(session);
-        HandleSession(currentSession);
+        HandleSession(session);
     }
 
     // for debugging purpose.
@@ -133,6 +132,7 @@ public sealed class LoginAPI {
                     if (!isOnline && IsLoginExpired(user))
                     {
                         PopupUtility.Show("Warning", "Connect to the internet to sync data.", "Ok", null, 475);
+                        LoadingUtility.Hide();
                         Utils.CallMethodAfterDelay(
                             MainSystem.shared, 
                             () => this.listener.OnLoginError(string.Empty), 
