@@ -297,6 +297,25 @@ public class PlanSketchEditTests
                 Assert.False(size.isEditing);
                 Assert.Equal((3.5f, 4.2f), (label.room.metricDimension.width, label.room.metricDimension.height));
                 Assert.Equal("3.50m x 4.20m", size.labelTMP.text);
+
+                // a two-word name that a zoom wraps opens unwrapped, and stays the room's name when left unchanged
+                Tap(Screen(cc, label.GetTransform().position));
+                Tap(Screen(cc, label.GetTransform().position));
+                AppRun.Type(label.editLabelInputField.inputField, "Dining Hall");
+                Host.Step(10);
+                Tap(Screen(cc, new Vector3(8f, 0f, 8f)));
+                Input.SetMousePosition(new Vector3(1500f, 900f, 0f));
+                Input.SetMouseScrollDelta(new Vector2(0f, 0.2f));
+                Host.Step(2);
+                Input.SetMouseScrollDelta(Vector2.zero);
+                Host.Step(30);
+                Assert.Equal("Dining\nHall", label.labelTMP.text);
+                Tap(Screen(cc, label.GetTransform().position));
+                Tap(Screen(cc, label.GetTransform().position));
+                Assert.Equal("Dining Hall", label.editLabelInputField.inputField.text);
+                Host.Step(10);
+                Tap(Screen(cc, new Vector3(8f, 0f, 8f)));
+                Assert.Equal("Dining Hall", label.room.roomName);
                 AppRun.NoException(log);
             }
             finally { MainSystem.userPrefs.prefsLoadedFrame = 0; MainSystem.userPrefs.GetDataFromJSONString("{}"); ClearEmptyGridPool(); }

@@ -320,7 +320,7 @@ namespace Walkthrough2D {
 			var text = GetStoredText();
 			text = SetRoomNameToNextLine(text, nextLine);
 
-			_name = labelTMP.text = text;
+			labelTMP.text = text;
 		}
 
 		private void SetIndividualDimensionVisibility(GameObject labelObject, bool show, bool isMeeter) {
